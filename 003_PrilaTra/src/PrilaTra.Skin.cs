@@ -1,0 +1,369 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using System.Net.WebSockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.TextFormatting;
+using System.Windows.Threading;
+using LibVLCSharp.Shared;
+using PrilaTra.Core;
+namespace PrilaTra;
+sealed partial class Skin
+{
+    sealed partial class cv
+    {
+        internal PlaylistDiagnostics.Sample cru(Uri uri)
+        {
+            SourceObservation observation;
+            // A cached stream sample is reused for only 30 seconds after it was taken. After that
+            // this returns null and the sample is measured again. The key has an empty third part,
+            // so it only matches entries stored under that same empty part.
+            return crh.mediaResults.TryGetValue(SourceKey(scope, uri, ""), out observation) && DateTimeOffset.Now - observation.At < TimeSpan.FromSeconds(30)
+                ? observation.Sample
+                : null;
+        }
+        /// <summary>
+        /// True while a wait period returned by the provider has not yet passed.
+        /// </summary>
+        internal bool crv() => DiagWait(id) > DateTimeOffset.UtcNow;
+        internal void crw() => crq();
+        internal void crx(object a, RoutedEventArgs b) => crq();
+        internal void cry(object a, RoutedEventArgs b)
+        {
+            // An automatic check on load runs only when there is no cached result, no fixture, and
+            // no wait period pending.
+            if (!cached && !crh.VpnFixture && !page.IsCancellationRequested && crm() <= DateTimeOffset.UtcNow) crq();
+        }
+        public async Task crz()
+        {
+            // These early returns happen before busy is set, so the finally block never runs for
+            // them.
+            if (busy || page.IsCancellationRequested) return;
+            scope = crh.DiagnosticScope(id);
+            if (crm() > DateTimeOffset.UtcNow) return;
+            core = RelayHost.Core;
+            gate = RelayHost.Gateway;
+            busy = true;
+            LocalRetry(crh.nextPlaylist, scope);
+            crn();
+            CancellationTokenSource linked = null;
+            try
+            {
+                cz route = new() { crz = this, initial = core?.Read() };
+                mode.Text = "PLAYLIST   " + crh.NameOf(id) + "     •     CONNECTION   " + RouteName(core).ToUpperInvariant();
+                PlaylistCheckResult start = new()
+                {
+                    Route = RouteName(core), Network = network, Catalog = "Reading saved items…"
+                };
+                crl(start);
+                Uri target = null; bool login = false; CancellationToken auth = default;
+                Func<CancellationToken, Task<int>> countProbe = null;
+                string blocked = null;
+                if (core == null)
+                {
+                    if (StalkerPortal.IsMarker(m3) && crh.PortalDirectory(id, cfg).HasValue)
+                    {
+                        Uri.TryCreate(server, UriKind.Absolute, out target);
+                        StalkerGateway adapter = portals[id].Gateway;
+                        countProbe = async token =>
+                        {
+                            using JsonDocument document = JsonDocument.Parse(await adapter.Read("get_live_categories", null, token));
+                            // The category count is the length of the root array. Parse or
+                            // GetArrayLength throws if the reply is not a JSON array.
+                            return document.RootElement.GetArrayLength();
+                        };
+                    }
+                    else if (m3 != "") Uri.TryCreate(m3, UriKind.Absolute, out target);
+                    else if (LiveLogin.From("", server, user, pass) is { } account)
+                    {
+                        // User and password are escaped because they are placed in the query
+                        // string.
+                        target = new Uri(account.Server, "player_api.php?username=" + Uri.EscapeDataString(account.User) + "&password=" + Uri.EscapeDataString(account.Pass));
+                        login = true;
+                    }
+                }
+                else if (route.initial?.Connected != true || gate == null) blocked = "The protected route is paused. No provider connection was attempted.";
+                else
+                {
+                    try { (target, login, auth) = await core.DiagnosticAccountAsync(id, page); }
+                    catch (IOException) { blocked = "This playlist has no registered session on the protected route. No direct request was attempted."; }
+                }
+                // The check stops when the page closes, when the protected-route account token is
+                // cancelled, or after 32 seconds. All later awaits share this token.
+                linked = CancellationTokenSource.CreateLinkedTokenSource(page, auth);
+                linked.CancelAfter(TimeSpan.FromSeconds(32));
+                var catalog = "No readable local catalog"; Uri selected = null; Uri bypass = null;
+                try
+                {
+                    (catalog, selected, bypass) = await crh.DiagnosticCatalog(id, linked.Token).WaitAsync(TimeSpan.FromSeconds(4), linked.Token);
+                }
+                catch (Exception ex) when (!linked.IsCancellationRequested)
+                {
+                    catalog = ex is TimeoutException ? "Local catalog read timed out" : "Local catalog could not be read";
+                }
+                var result = await PlaylistDiagnostics.Run(new CheckTarget(target, login, core != null, RouteName(core), catalog, network, selected, bypass,
+                    core?.Web ?? PlaylistDiagnostics.Direct, core == null ? PlaylistDiagnostics.Direct : PlaylistDiagnostics.Local,
+                    route.csb,
+                    crr, route.csa, blocked,
+                    secs => SetWait(id, secs),
+                    crt,
+                    cru,
+                    null, crv, countProbe, false), crl, linked.Token);
+                // Results from a check whose page closed are never cached or shown.
+                if (page.IsCancellationRequested) return;
+                // The cache holds at most 16 entries. One enumerated key is dropped before the new
+                // one is stored, even when this scope is already present.
+                if (crh.lastCheck.Count >= 16) crh.lastCheck.Remove(crh.lastCheck.Keys.First());
+                crh.lastCheck[scope] = result;
+                crl(result);
+            }
+            catch (OperationCanceledException)
+            {
+                // Nothing is reported when the page itself was cancelled. Only a route or auth
+                // cancellation, or the 32-second timeout, updates the last shown result.
+                if (!page.IsCancellationRequested)
+                {
+                    PlaylistCheckResult last = latest ?? idle;
+                    last.Summary = "The route changed or the check timed out. No direct fallback or route switch was attempted.";
+                    last.Cells[5] = new DiagnosticCell("Incomplete", last.Summary);
+                    crl(last);
+                }
+            }
+            catch (Exception)
+            {
+                if (!page.IsCancellationRequested)
+                {
+                    PlaylistCheckResult last = latest ?? idle;
+                    last.Summary = "This check could not finish. No unmeasured result is inferred.";
+                    last.Cells[5] = new DiagnosticCell("Incomplete", last.Summary);
+                    crl(last);
+                }
+            }
+            finally { linked?.Dispose(); busy = false; crn(); }
+        }
+    }
+    sealed class cz
+    {
+        public RelayCore.Readout initial;
+        public cv crz;
+        /// <summary>
+        /// The route counts as unchanged only while three things hold: the diagnostic scope is the
+        /// same, the relay core is the same instance, and on the protected route the connection is
+        /// still up with the same Since value seen at the start.
+        /// </summary>
+        internal bool csa() => crz.crh.DiagnosticScope(crz.id) == crz.scope
+            && ReferenceEquals(RelayHost.Core, crz.core)
+            && (crz.core == null || (crz.core.Read().Since == initial?.Since && crz.core.Connected));
+        /// <summary>
+        /// On the protected route, a URL may be probed only while the route is unchanged and the
+        /// gateway reports no playback block for this playlist. Every URL must also pass Safe.
+        /// </summary>
+        internal bool csb(Uri u) => PlaylistDiagnostics.Safe(u)
+                        && (crz.core == null || (csa() && crz.gate?.PlaybackBlock(crz.id, u.AbsoluteUri) == null));
+    }
+    sealed class da
+    {
+        public StalkerGateway adapter;
+        public async Task<int> csc(CancellationToken token)
+        {
+            using JsonDocument document = JsonDocument.Parse(await adapter.Read("get_live_categories", null, token));
+            return document.RootElement.GetArrayLength();
+        }
+    }
+    sealed class dd
+    {
+        public string terminalName;
+        public FrameworkElement surface;
+        internal bool csd(TextBox t) => AutomationProperties.GetName(t) == terminalName;
+        internal Rect cse(FrameworkElement e) => e.TransformToAncestor(surface).TransformBounds(new Rect(e.RenderSize));
+    }
+    sealed class dg
+    {
+        public Skin csj;
+        public string kind;
+        public bool opening;
+        public CancellationToken ct;
+        public Place page;
+        public List<FavoriteWallEntry> entries;
+        public StackPanel notices;
+        public Button @add;
+        public ResultsGrid grid;
+        public int slot;
+        public TextBlock state;
+        public Grid root;
+        public Func<object, bool> csk;
+        internal void csl() => csj.Enter(new Place("favorite-add-profiles", "", kind));
+        internal async void csm(SearchListItem result)
+        {
+            // opening stops a second activation while an entry is still opening.
+            if (opening || ct.IsCancellationRequested || result.Link is not FavoriteWallEntry entry) return;
+            opening = true;
+            // Both identity and position are remembered. This lets focus come back to the same
+            // title, or near its old position if the title has gone.
+            csj.favoriteItemCursor[page.Tab] = (entry.Identity, entries.FindIndex(x => x.Identity == entry.Identity));
+            try { await csj.OpenFavoriteEntry(entry, ct); }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+            catch (Exception ex) { if (!ct.IsCancellationRequested) csj.FavoriteRouteError(notices, ex); }
+            finally { opening = false; }
+        }
+        internal void csn() => @add.Focus();
+        internal ContextMenu cso(SearchListItem result) => result.Link is not FavoriteWallEntry e ? null
+            : csj.BookmarkActions(e.Owner, e.Saved, csj.ShowHome);
+        internal void csp(SearchListItem result, Button button)
+        {
+            object data = result.Link;
+            if (data is FavoriteWallEntry e)
+                csj.favoriteItemCursor[page.Tab] = (e.Identity, entries.FindIndex(x => x.Identity == e.Identity));
+        }
+        internal void csq()
+        {
+            if (ct.IsCancellationRequested) return;
+            var cursor = csj.favoriteItemCursor.GetValueOrDefault(page.Tab);
+            // A negative index means nothing could be restored, so focus goes to Add instead.
+            int restored = PrilaTra.Core.UiParityPolicy.RestoreIndex(entries.Select(e => e.Identity).ToArray(), cursor.Identity, cursor.Ordinal);
+            if (restored >= 0) grid.FocusAt(restored); else @add.Focus();
+        }
+        internal async Task csr()
+        {
+            try
+            {
+                if (!csj.FavoriteDisplayAccess(kind, slot, false))
+                {
+                    state.Text = "This folder is locked.";
+                    notices.Children.Add(csj.Choice("Unlock folder", css, "PIN"));
+                    return;
+                }
+                // The profile filter is created once and reused. With an empty page id every
+                // profile is included.
+                foreach (object p in csj.Profiles(false, false).Where(csk ??= cst).ToArray())
+                {
+                    ct.ThrowIfCancellationRequested();
+                    string id = Txt(p, "Id");
+                    if (!csj.FavoriteSectionAllowed(id, kind)) continue;
+                    // A locked playlist that has not been unlocked adds only a PIN notice. Its
+                    // favorites are never read.
+                    if (csj.options.PinHash != "" && csj.options.Locked.Contains(id) && !csj.unlocked.Contains(id))
+                    { notices.Children.Add(csj.Choice("Unlock playlist · " + csj.NameOf(id), () => { if (csj.FavoriteSectionAllowed(id, kind) && csj.Access(id)) csj.ShowHome(); }, "PIN")); continue; }
+                    try
+                    {
+                        // Legacy rows are merged first from the original rows. Saved rows are
+                        // loaded only while legacy items are still pending.
+                        csj.MergeLegacy(id, csj.OriginalRows(id));
+                        var shelf = csj.Shelf(id);
+                        if (shelf.PendingLegacy.Count > 0)
+                        {
+                            IEnumerable r = await csj.SavedRows(id, ct);
+                            ct.ThrowIfCancellationRequested();
+                            if (r != null) csj.MergeLegacy(id, r);
+                        }
+                        FavoriteSlot ownerFolder = shelf.Folder(kind, slot);
+                        // Hidden folders are skipped with no notice.
+                        if (ownerFolder.Hidden) continue;
+                        // A locked folder needs a grant for this exact profile, kind and slot.
+                        // Without it, only an unlock notice is shown.
+                        if (csj.FolderLocked(id, ownerFolder) && !csj.favoriteGrants.Contains(csj.FolderPrivacyKey(id, kind, slot)))
+                        { notices.Children.Add(csj.Choice("Unlock folder · " + csj.NameOf(id), () => { if (csj.FavoriteSectionAllowed(id, kind) && csj.FavoriteAccess(id, ownerFolder, false)) csj.ShowHome(); }, "PIN")); continue; }
+                        HashSet<string> protectedKeys = new();
+                        foreach (SavedFavorite f in shelf.In(kind, slot))
+                        {
+                            if (!csj.FavoriteGroupAllowed(id, f.Kind, f.Group)) continue;
+                            Tile t = csj.FavoritePicture(id, f);
+                            // Hidden titles are left out, and the keys they need are collected so
+                            // that one PIN can reveal them all.
+                            if (!csj.ContentVisible(id, t.Item, f.Group)) { protectedKeys.UnionWith(csj.Needed(id, t.Item, f.Group)); continue; }
+                            entries.Add(new FavoriteWallEntry(id, ownerFolder, f, t));
+                        }
+                        if (protectedKeys.Count > 0)
+                            notices.Children.Add(csj.Choice("Unlock protected favorites · " + csj.NameOf(id), () =>
+                            { if (!ct.IsCancellationRequested && csj.FavoriteSectionAllowed(id, kind) && csj.Access(id) && csj.AskPin()) { csj.GrantParentKeys(protectedKeys); csj.ShowHome(); } }, "PIN"));
+                    }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+                    catch (Exception ex) { csj.FavoriteRouteError(notices, ex); }
+                }
+                ct.ThrowIfCancellationRequested();
+                grid.Show(entries.Select(csu).ToArray(), false, false);
+                state.Text = entries.Count == 0 ? "This folder has no visible favorites. Use Add to choose a title." : entries.Count + " saved titles";
+                // Restoring focus waits for Input priority, or for Loaded, so the grid has been
+                // laid out before focus moves.
+                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, (Action)csq);
+                else root.Loaded += (_, _) => csq();
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        }
+        internal void css()
+        {
+            if (csj.FavoriteDisplayAccess(kind, slot, false)) csj.ShowHome();
+        }
+        internal bool cst(object p) => page.Id == "" || Txt(p, "Id") == page.Id;
+        internal SearchListItem csu(FavoriteWallEntry e) => new(e, e.Saved.Title + " · " + csj.NameOf(e.Owner));
+        internal void csv(object a, RoutedEventArgs b) => csq();
+    }
+    sealed class dh
+    {
+        public FavoriteWallEntry @entry;
+        internal bool csw(FavoriteWallEntry x) => x.Identity == @entry.Identity;
+    }
+    sealed class dj
+    {
+        public string id;
+        public dg csy;
+        internal void csz()
+        { if (csy.csj.FavoriteSectionAllowed(id, csy.kind) && csy.csj.Access(id)) csy.csj.ShowHome(); }
+    }
+    sealed class dk
+    {
+        public FavoriteSlot ownerFolder;
+        public HashSet<string> protectedKeys;
+        public dj cta;
+        internal void ctb() { if (cta.csy.csj.FavoriteSectionAllowed(cta.id, cta.csy.kind) && cta.csy.csj.FavoriteAccess(cta.id, ownerFolder, false)) cta.csy.csj.ShowHome(); }
+        internal void ctc()
+        { if (cta.csy.ct.IsCancellationRequested || !cta.csy.csj.FavoriteSectionAllowed(cta.id, cta.csy.kind) || !cta.csy.csj.Access(cta.id) || !cta.csy.csj.AskPin()) return; cta.csy.csj.GrantParentKeys(protectedKeys); cta.csy.csj.ShowHome(); }
+    }
+    sealed partial class dn
+    {
+        public Skin cti;
+        public Place page;
+        public TextBox name;
+        public FavoriteSlot folder;
+        public string kind;
+        public int index;
+        public StackPanel p;
+        public Action ctj;
+        internal void ctk()
+        {
+            string value = name.Text.Trim();
+            // The name is trimmed first, so a name made only of spaces is rejected. Longer names
+            // are refused, not cut short.
+            if (value.Length is < 1 or > 32) { cti.Message("Use a folder name of 1–32 characters."); return; }
+            cti.ChangeSetting(() => folder.Name = value);
+        }
+        internal void ctl() => cti.ClearFavoriteDisplayFolder(kind, index);
+        /// <summary>
+        /// The toggle delegate is created once and then reused for each call.
+        /// </summary>
+        internal void ctm() => cti.ChangeSetting(ctj ??= ctn);
+        internal void ctn() => folder.Hidden = !folder.Hidden;
+    }
+}

@@ -1,0 +1,428 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+
+namespace PrilaTra;
+
+internal sealed partial class Skin
+{
+    private sealed partial class kc
+    {
+        internal void dkv()
+        {
+            // Cancelling the previous source stops artwork loads still running for the cards this
+            // rebuild discards; linking to ct also stops them when the owner is torn down.
+            pictures?.Cancel(); pictures?.Dispose();
+            pictures = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var token = pictures.Token;
+            for (int b = 0; b < 3; b++)
+            {
+                buttons[b].Tag = b == dkp.recentTab ? "selected" : null;
+                AutomationProperties.SetHelpText(buttons[b], b == dkp.recentTab ? "Selected" : "");
+            }
+            wall.Children.Clear();
+            var rows = pages[dkp.recentTab];
+            var artwork = dkp.HistoryArtResolver(rows);
+            hint.Visibility = rows.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            hint.Text = all.Length == 0 ? "Nothing has been played in the visible playlists."
+                : "No recently played " + new[] { "movies", "series", "live channels" }[dkp.recentTab] + ".";
+            foreach (var e in rows)
+            {
+                var g = new Grid { Background = Brush("#090D17"), ClipToBounds = true };
+                Grid baseArt = Home.HistoryPlate(e.Title, e.Kind); g.Children.Add(baseArt);
+                if (!dkp.options.Lite)
+                {
+                    // Live channels (tab 2) use Uniform with a margin so logos are not cropped;
+                    // other tabs fill and crop.
+                    var img = new Image { Stretch = dkp.recentTab == 2 ? Stretch.Uniform : Stretch.UniformToFill, Margin = new Thickness(dkp.recentTab == 2 ? 10 : 0) };
+                    g.Children.Add(img); _ = LoadArtwork();
+                    async System.Threading.Tasks.Task LoadArtwork()
+                    {
+                        var a = await artwork(e, token);
+                        // A stale load must not touch an image whose card was already replaced.
+                        if (token.IsCancellationRequested || a == null) return;
+                        await Home.LoadArt(img, a.Address, token, null, 320, a.File, true, false);
+                        // The plate stays visible unless the image actually loaded and this build
+                        // is still current.
+                        if (!token.IsCancellationRequested && img.Source != null) baseArt.Visibility = Visibility.Hidden;
+                    }
+                }
+                var el = new Border { Height = 52, VerticalAlignment = VerticalAlignment.Bottom, Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(235, 0, 0, 0), 90) };
+                Border h = el; g.Children.Add(h);
+                var i = Caption(e.Title, 12, "#FFFFFF");
+                i.VerticalAlignment = VerticalAlignment.Bottom;
+                i.TextWrapping = TextWrapping.Wrap;
+                i.TextTrimming = TextTrimming.CharacterEllipsis;
+                i.MaxHeight = 35;
+                i.Margin = new Thickness(7);
+                g.Children.Add(i);
+                if (e.Progress is { } j)
+                {
+                    var m = new StackPanel { Margin = new Thickness(6), Width = 112, Background = Brush("#DD121018"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+                    TextBlock n = Caption($"{(int)(j * 100)}%", 15, "#FFFFFF", true);
+                    n.TextAlignment = TextAlignment.Right;
+                    m.Children.Add(n);
+                    Grid o = new Grid { Height = 8, Margin = new Thickness(0, 4, 0, 0), Background = Brush("#D908070B") };
+                    o.Children.Add(new Border { Width = 112 * Math.Clamp(j, 0, 1), Background = new LinearGradientBrush(Color.FromRgb(255, 94, 141), Color.FromRgb(222, 50, 100), 0), HorizontalAlignment = HorizontalAlignment.Left });
+                    m.Children.Add(o); g.Children.Add(m);
+                }
+                // The index is captured once per card; navigation and cursor memory depend on rows
+                // keeping this order.
+                var entryIndex = Array.IndexOf(rows, e);
+                var b = dkp.FeatureButton(e.Title, "RecentWallCard", () =>
+                {
+                    // The tab is recorded with the entry so the pick can be matched after browsing
+                    // switches to that account.
+                    pendingRecent = (e.Account, e.Key, dkp.recentTab);
+                    dkp.Browse("recent-play", e.Account, "");
+                }, g);
+                b.Tag = e; b.ToolTip = e.Title + " · " + dkp.NameOf(e.Account);
+                AutomationProperties.SetHelpText(b, e.Kind + " · " + dkp.NameOf(e.Account));
+                void remember()
+                {
+                    dkp.recentCursor[dkp.recentTab] = (e.Account, e.Key, entryIndex);
+                }
+                b.GotKeyboardFocus += (_, _) => remember();
+                b.MouseEnter += (_, _) => remember();
+                // Arrow keys move inside the six-column grid; Down past the
+                // last row leaves the wall.
+                b.PreviewKeyDown += (_, key) =>
+                {
+                    var target = key.Key switch
+                    {
+                        Key.Left => entryIndex % 6 > 0 ? entryIndex - 1 : entryIndex,
+                        Key.Right => entryIndex % 6 < 5 ? Math.Min(rows.Length - 1, entryIndex + 1) : entryIndex,
+                        Key.Up => entryIndex - 6,
+                        Key.Down => entryIndex + 6,
+                        _ => -999
+                    };
+                    // -999 marks keys this handler ignores; they pass through unhandled.
+                    if (target == -999) return;
+                    key.Handled = true;
+                    // Down from any row with nothing below leaves the wall instead of clamping
+                    // onto the last card.
+                    if (target >= rows.Length && key.Key == Key.Down) { dku(); return; }
+                    // Up from the first row clamps to index 0; filler borders are not Buttons, so
+                    // the index maps directly onto cards.
+                    wall.Children.OfType<Button>().ElementAtOrDefault(Math.Clamp(target, 0, rows.Length - 1))?.Focus();
+                };
+                var armed = false;
+                // Return is swallowed on key-down so the button's own press handling never fires;
+                // activation is deferred to key-up.
+                b.PreviewKeyDown += (_, ke) => { if (ke.Key == Key.Return) { if (!ke.IsRepeat) armed = true; ke.Handled = true; } };
+                // Losing focus disarms, so releasing Return on another control never clicks this
+                // card.
+                b.LostKeyboardFocus += (_, _) => armed = false;
+                // Click fires only on a key-up that follows a fresh, non-repeat Return press while
+                // focused, so a held key or focus arriving mid-press does not activate the card.
+                b.PreviewKeyUp += (_, ke) => { if (ke.Key == Key.Return) { ke.Handled = true; if (armed) { armed = false; b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent, b)); } } };
+                b.ContextMenuOpening += (_, _) =>
+                {
+                    // Favorite actions are offered only when not in login mode, the entry belongs
+                    // to the selected account, and it is not protected; otherwise a plain menu is
+                    // built.
+                    var favorites = !dkp.login && dkp.Selected == e.Account && e.Item is not ProtectedRecent
+                        ? dkp.FavoriteActions(dkp.HistoryChannel(e), "recent") : dkp.home.NewSelectorMenu();
+                    var remove = new MenuItem { Header = "Remove from Recently Played" };
+                    remove.Click += (_, _) => dkp.RemoveHistory(e);
+                    favorites.Items.Add(remove); b.ContextMenu = favorites;
+                };
+                // A placeholder menu must exist or ContextMenuOpening would never fire; the real
+                // menu is rebuilt on every opening.
+                b.ContextMenu = dkp.home.NewSelectorMenu();
+                wall.Children.Add(b);
+            }
+            // Empty cells pad the wall to at least 12 slots so card size stays fixed with few
+            // entries; they take no clicks.
+            for (var p = rows.Length; p < 12; p++) wall.Children.Add(new Border { IsHitTestVisible = false });
+        }
+
+        internal void dkw(object a, RoutedEventArgs b)
+        {
+            // Focus is deferred to Input priority so the wall has generated its buttons first; the
+            // delegate is cached in dkq so repeated calls reuse it.
+            dkp.window.Dispatcher.BeginInvoke(DispatcherPriority.Input, dkq ??= dkx);
+        }
+
+        internal void dkx()
+        {
+            if (ct.IsCancellationRequested) return;
+            var cards = wall.Children.OfType<Button>().ToArray();
+            var last = dkp.recentCursor.GetValueOrDefault(dkp.recentTab);
+            // Focus returns to the remembered entry by account and key; failing that, to the
+            // remembered index clamped to the current cards.
+            var selected = cards.FirstOrDefault(b => b.Tag is HistoryEntry h && h.Account == last.Account && h.Key == last.Key)
+                ?? cards.ElementAtOrDefault(Math.Clamp(last.Index, 0, Math.Max(0, cards.Length - 1)));
+            // With no cards, focus leaves the wall.
+            if (selected != null) selected.Focus(); else dku();
+        }
+    }
+
+    private sealed class kd
+    {
+        public int tab;
+        public kc dky;
+
+        internal void dkz()
+        {
+            if (dky.dkp.recentTab != tab)
+            {
+                dky.dkp.recentTab = tab;
+                dky.dkv();
+            }
+        }
+
+        internal void dla(object a, KeyEventArgs e)
+        {
+            if (e.Key == Key.Up)
+            {
+                e.Handled = true;
+                var cards = dky.wall.Children.OfType<Button>().ToArray();
+                // Up from a tab button goes to the second row, column equal to the tab index (e.g.
+                // tab 1 -> card 7), falling back to the last card for short walls.
+                if (cards.Length > 0) cards[Math.Min(cards.Length - 1, 6 + tab)].Focus();
+            }
+        }
+    }
+
+    private sealed class ko
+    {
+        public Action closeLog;
+        public UniformGrid metrics;
+        public Skin dmb;
+        public DockPanel footer;
+        public CancellationToken ct;
+        public Func<RelayCore> current;
+        public TextBlock badge;
+        public TextBlock route;
+        public Func<string> selected;
+        public TextBlock ping;
+        public TextBlock lists;
+        public DiagnosticTerminal terminal;
+        public Button cancel;
+        public Button retry;
+        public bool reveal;
+        public string displayed;
+        public TextBox term;
+        public Button close;
+        public HorizontalRailBorder surround;
+        public DispatcherTimer timer;
+
+        internal void dmc(object a, RoutedEventArgs b)
+        {
+            closeLog.Invoke();
+        }
+
+        internal TextBlock dmd(string title)
+        {
+            var a = RouteText("—", 13, color: "#FFFFFF", bold: true);
+            var b = RouteBox(new StackPanel { Children = { RouteText(title, 10, color: "#8EA99B", bold: true), a } }, "#09140F", "#233A2C");
+            b.Margin = new Thickness(1, 0, 3, 6);
+            metrics.Children.Add(b);
+            return a;
+        }
+
+        internal Button dme(string label, Action act)
+        {
+            var c = new Button
+            {
+                Style = dmb.RouteStyle,
+                Content = label,
+                MinWidth = 68,
+                MinHeight = 34,
+                Padding = new Thickness(7, 2, 7, 2),
+                HorizontalContentAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(5, 0, 0, 0),
+                Background = Brush("#10271A")
+            };
+            c.Click += (_, _) => act();
+            DockPanel.SetDock(c, Dock.Right);
+            footer.Children.Add(c);
+            return c;
+        }
+
+        internal void dmf()
+        {
+            if (ct.IsCancellationRequested) return;
+            // The resolved core wins outright; without one the last
+            // attempt supplies the state.
+            var core = current();
+            // The last attempt is consulted only when no core is running.
+            var report = core == null ? dmb.lastVpnAttempt : null;
+            var readout = core?.Read() ?? report?.Readout;
+            var view = RouteView.From(readout, core?.InactiveSubscription ?? report?.Inactive ?? false, RelayHost.Core != null);
+            // INACTIVE keeps its own badge even when failed; VERIFYING is shown as COMPARING.
+            badge.Text = view.Failed && view.Badge != "INACTIVE" ? "CONNECTION FAILED" : view.Badge == "VERIFYING" ? "COMPARING" : view.Badge;
+            badge.Foreground = Brush(view.Color);
+            // The null-forgiving reads of readout assume Connected is only true when a readout
+            // exists.
+            route.Text = view.Connected ? readout!.Node : selected();
+            ping.Text = view.Connected && readout!.Ping > 0 ? $"{readout.Ping} ms" : view.Busy ? "Checking" : "Not measured";
+            lists.Text = view.Connected ? readout!.Accepted + " accepted" : (readout?.Reports.Count(x => x.StartsWith("Server: ", StringComparison.Ordinal)) ?? 0) + " route reports";
+            var tail = core?.ConsoleText ?? report?.Console ?? "Approximate diagnosis only\n< GALRETO / VPN CONNECTION CHECK\n< Direct connection. GALRETO VPN is off.";
+            // The console of an older check is labelled so it is not read as the live state.
+            if (report != null) tail += "\n< This is the previous VPN check. Your direct connection remains in use.";
+            terminal.Set(tail, Environment.TickCount64);
+            cancel.Visibility = view.Busy ? Visibility.Visible : Visibility.Collapsed;
+            retry.Visibility = view.Failed ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        internal void dmg()
+        {
+            var display = terminal.Advance(Environment.TickCount64, reveal);
+            if (display == displayed) return;
+            // The one-pixel slack lets a view counted as scrolled to the bottom keep following new
+            // output.
+            bool atEnd = term.VerticalOffset + term.ViewportHeight >= term.ExtentHeight - 1;
+            // When the new text extends the old, only the suffix is appended so the caret and
+            // scroll are kept; otherwise the whole text is replaced.
+            if (display.StartsWith(displayed, StringComparison.Ordinal)) term.AppendText(display.Substring(displayed.Length));
+            else term.Text = display;
+            displayed = display;
+            if (atEnd) term.ScrollToEnd();
+        }
+
+        internal void dmh()
+        {
+            // Once set, reveal stays on for this view; later ticks pass it to Advance too.
+            reveal = true;
+            dmg();
+        }
+
+        internal void dmi(object a, EventArgs b)
+        {
+            dmg();
+        }
+
+        internal void dmj(object a, MouseButtonEventArgs b)
+        {
+            dmh();
+        }
+
+        internal void dmk(object a, KeyEventArgs e)
+        {
+            if (e.Key == Key.Return || e.Key == Key.Space)
+            {
+                dmh(); e.Handled = true; return;
+            }
+            // Down only leaves the console once it is scrolled to the end, so it still scrolls
+            // otherwise.
+            if (e.Key == Key.Right || e.Key == Key.Down && term.VerticalOffset + term.ViewportHeight >= term.ExtentHeight - 1)
+            {
+                close.Focus(); e.Handled = true;
+            }
+        }
+
+        internal void dml(object sender, SizeChangedEventArgs e)
+        {
+            // Height follows the host minus 100, kept within 360..760 (e.g. 1000 high gives 760,
+            // 400 gives 360).
+            surround.Height = Math.Clamp(dmb.home.ActualHeight - 100, 360, 760);
+        }
+
+        internal void dmm(object a, RoutedEventArgs b)
+        {
+            surround.Height = Math.Clamp(dmb.home.ActualHeight - 100, 360, 760);
+            // Unsubscribing first keeps a repeated Loaded from attaching the handler twice.
+            dmb.home.SizeChanged -= dml;
+            dmb.home.SizeChanged += dml;
+            dmf(); dmg(); timer.Start();
+        }
+
+        internal void dmn(object a, RoutedEventArgs b)
+        {
+            // The timer and size handler are released on unload so a hidden panel does no work.
+            timer.Stop(); dmb.home.SizeChanged -= dml;
+        }
+    }
+
+    private sealed class kp
+    {
+        public Action act;
+
+        internal void dmo(object a, RoutedEventArgs b)
+        {
+            act();
+        }
+    }
+
+    private sealed partial class ks
+    {
+        public Skin dmu;
+        public System.Collections.Generic.Dictionary<string, string> locations;
+        public CancellationToken ct;
+        public RelayCore core;
+        public TextBlock badge;
+        public HorizontalRailBorder chip;
+        public TextBlock state;
+        public Skin.RouteRow connect;
+        public bool lastConnected;
+        public Skin.RouteRow auto;
+        public DateTimeOffset? speedSession;
+        public string speedError;
+        public bool measuring;
+        public Skin.RouteRow speed;
+        public DateTime cooldown;
+        public Skin.RouteRow picker;
+        public string selected;
+        public string shownLocation;
+        public StackPanel choices;
+        public string shownArrow;
+        public Skin.RouteRow off;
+        public TextBlock locValue;
+        public TextBlock ping;
+        public TextBlock measured;
+        public TextBlock duration;
+        public TextBlock reports;
+        public ScrollViewer reportView;
+        public TextBlock note;
+        public Border notice;
+        public Action redrawConsole;
+        public string locationError;
+        public bool fetching;
+        public bool loaded;
+        public ContentControl logPane;
+        public Skin.RouteRow log;
+        public DispatcherTimer timer;
+
+        internal void dmv()
+        {
+            RelayHost.AutoConnect = !RelayHost.AutoConnect;
+            dmz();
+        }
+
+        internal void dmw()
+        {
+            dne();
+        }
+
+        internal void dmx()
+        {
+            if (dmu.VpnFixture) return;
+            // A check in progress is cancelled rather than disconnecting.
+            if (dmu.pendingVpn != null) { dmu.CancelVpnCheck(); dmz(); return; }
+            // State is reset only when the switch to direct actually succeeds.
+            if (RelayHost.Core != null && dmu.ChangeProtection(false, null)) { dmu.lastVpnAttempt = null; dmu.directVpnNote = "GALRETO is using your direct connection."; dnf(); dmu.ShowHome(); }
+        }
+
+        internal string dmy(string id)
+        {
+            // Unknown ids are shown as they are.
+            return (locations.GetValueOrDefault(id) ?? id);
+        }
+    }
+}

@@ -1,0 +1,333 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+
+
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using LibVLCSharp.Shared;
+
+namespace PrilaTra;
+
+internal sealed partial class Skin
+{
+    private sealed partial class ks
+    {
+        internal void dmz()
+        {
+            if (ct.IsCancellationRequested) return;
+            RelayCore w = RelayHost.Core ?? dmu.pendingVpn?.Core;
+            core = w; Dictionary<string, string> d = locations;
+            System.Collections.Generic.IReadOnlyList<System.ValueTuple<string, string>> wl = core?.DiscoveredLocations;
+            // Locations found by the core replace the whole list, while "auto" is always added
+            // back first so the automatic choice stays at the top.
+            if (wl != null)
+            {
+                d.Clear();
+                d["auto"] = "Auto - Best";
+                foreach ((string id, string label) in wl) d[id] = label;
+            }
+            // A stored attempt report is used only when there is no live or pending core, so the
+            // panel can still show how the last attempt ended.
+            RelayAttemptReport l = core == null ? dmu.lastVpnAttempt : null;
+            RelayCore.Readout r = core?.Read() ?? l?.Readout;
+            RouteView s = RouteView.From(r, core?.InactiveSubscription ?? l?.Inactive ?? false, RelayHost.Core != null);
+            SolidColorBrush b = Skin.Brush(s.Color);
+            badge.Text = s.Badge;
+            badge.Foreground = b;
+            // Colors are expected as "#RRGGBB"; dropping the '#' and prefixing an alpha byte gives
+            // a translucent variant, e.g. "#F079A2" becomes "#70F079A2" for the border and
+            // "#20F079A2" for the fill.
+            chip.BorderBrush = Skin.Brush("#70" + s.Color!.Substring(1));
+            chip.Background = Skin.Brush("#20" + s.Color.Substring(1));
+            state.Text = s.State; state.Foreground = b;
+            connect.Title.Text = s.Connected ? "Disconnect" : s.Busy ? "Cancel checks" : s.Failed ? "Retry" : "Connect";
+            connect.Help.Text = s.Connected ? "Stop the protected GALRETO route" : s.Busy ? "Stop the current route comparison" : "Open live route and playlist checks";
+            connect.Value.Text = s.Connected ? "ON" : s.Busy ? "TEST" : "OFF";
+            AutomationProperties.SetName(connect.Button, connect.Title.Text);
+            // The icon is rebuilt only when the connected state flips, because dmz runs on every
+            // timer tick.
+            if (s.Connected != lastConnected)
+            {
+                lastConnected = s.Connected;
+                connect.Icon.Content = Skin.SettingSymbol(s.Connected ? "unlink" : "vpn", 22, "#DED2D4");
+            }
+            auto.Value.Text = RelayHost.AutoConnect ? "ON" : "OFF";
+            // A new Since value marks a new session, so a speed error left over from the previous
+            // session is cleared and not shown against this one.
+            if (r?.Since != speedSession) { speedSession = r?.Since; speedError = ""; }
+            string t = r?.Speed is double v ? v.ToString("0.0") + " Mbps" : "";
+            bool o = measuring || r?.SpeedRunning == true;
+            speed.Button.IsEnabled = s.Connected && !o && DateTime.UtcNow >= cooldown;
+            speed.Value.Text = o ? "Testing…" : t == "" ? "RUN" : t;
+            picker.Title.Text = dmy(selected);
+            picker.Help.Text = selected!.Equals("auto", StringComparison.OrdinalIgnoreCase) ? "Best available location" : "Country selected";
+            string n = selected + ":" + picker.Title.Text;
+            // The key joins the id and the shown label, so the mark is redrawn when either
+            // changes, such as when a fetched label replaces the default one.
+            if (shownLocation != n) { shownLocation = n; picker.Icon.Content = Skin.LocationMark(selected, picker.Title.Text!); }
+            string m = choices.Visibility == Visibility.Visible ? "up" : "down";
+            if (shownArrow != m)
+            {
+                shownArrow = m;
+                Grid g = (Grid)picker.Button.Content;
+                // The arrow is always the child added last, at index 3, so removing it before
+                // adding the new one keeps exactly one arrow in the button grid.
+                if (g.Children.Count > 3) g.Children.RemoveAt(3);
+                Viewbox x = Skin.SettingSymbol(m, 18, "#DED2D4");
+                Grid.SetColumn(x, 2);
+                g.Children.Add(x);
+            }
+            picker.Button.IsEnabled = !s.Busy;
+            off.Button.Visibility = RelayHost.Core == null ? Visibility.Collapsed : Visibility.Visible;
+            // Only dereferenced when s.Connected; a connected RouteView implies a readout exists,
+            // so r is non-null here. An empty Location falls back to Node, then to "Not reported".
+            locValue.Text = s.Connected ? (r!.Location.Length > 0 ? dmy(r.Location) : r.Node.Length > 0 ? r.Node : "Not reported") : "—";
+            ping.Text = s.Connected && r!.Ping > 0 ? r.Ping + " ms" : "—";
+            measured.Text = !s.Connected ? "—" : o ? "Testing…" : t != "" ? t : speedError != "" ? speedError : r!.SpeedFailed ? "Unavailable" : "Not tested";
+            duration.Text = RouteView.Duration(r?.Since, DateTimeOffset.UtcNow);
+            reports.Text = r?.Reports is { Length: > 0 } h ? string.Join("\n", h) : ""; reportView.Visibility = reports.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            note.Text = RelayHost.Core == null && dmu.pendingVpn == null ? dmu.directVpnNote! : s.Message!;
+            notice.Visibility = note.Text == "" ? Visibility.Collapsed : Visibility.Visible;
+            redrawConsole?.Invoke(); dmu.UpdateRelayBadge();
+        }
+
+        internal void dna()
+        {
+            if (dmu.VpnFixture) return;
+            // While a check is still pending, the button acts as Cancel, and the view is refreshed
+            // right away so it no longer shows the busy state.
+            if (dmu.pendingVpn != null) { dmu.CancelVpnCheck(); dmz(); return; }
+            RelayCore r = RelayHost.Core;
+            if (r != null)
+            {
+                // A connected core, or one still checking, is turned off by dmx; any other core is
+                // reconnected to the selected country.
+                if (r.Connected || r.Read().Checking) { dmx(); return; }
+                r.ConnectShared(selected, false);
+            }
+            else dmu.EnableVpn(selected!);
+            dmz();
+        }
+
+        internal void dnb()
+        {
+            if (choices.Visibility == Visibility.Visible)
+            {
+                choices.Visibility = Visibility.Collapsed; picker.Button.Focus(); dmz(); return;
+            }
+            choices.Visibility = Visibility.Visible; dnc();
+#pragma warning disable CS4014
+            dnd(); dmz();
+#pragma warning restore CS4014
+        }
+
+        internal void dnc()
+        {
+            // Focus is read before the rows are cleared, because clearing them removes the focused
+            // button and focus would be lost.
+            bool keep = choices.IsKeyboardFocusWithin;
+            choices.Children.Clear(); Button first = null;
+            foreach (KeyValuePair<string, string> p in locations)
+            {
+                string id = p.Key; string location = p.Value;
+                bool on = selected!.Equals(id, StringComparison.OrdinalIgnoreCase);
+                RouteRow r = dmu.RouteAction(choices, "Location: " + location, location, "", id == "auto" ? "globe" : "pin", () =>
+                {
+                    bool changed = !selected!.Equals(id, StringComparison.OrdinalIgnoreCase);
+                    RelayHost.Country = id; selected = id;
+                    choices.Visibility = Visibility.Collapsed; picker.Button.Focus(); dmz();
+                    // A live route is moved to the new country only when the choice really
+                    // changed, so picking the current entry again does not reconnect.
+                    if (changed && core?.Connected == true) { core.ConnectShared(id, true); dmz(); }
+                }, on ? "#17131D" : "#080808");
+                r.Icon.Content = Skin.LocationMark(id, location);
+                r.Button.MinHeight = 42;
+                if (on) { r.Value.Text = "Selected"; r.Value.Foreground = Skin.Brush("#F079A2"); }
+                first ??= r.Button;
+            }
+            if (locationError != "") choices.Children.Add(Skin.RouteText(locationError, 12, "#E2A7B9", false, false));
+            if (keep || picker.Button.IsKeyboardFocusWithin) first?.Focus();
+        }
+
+        internal async Task dnd()
+        {
+            // The fetching and loaded flags make repeated opens start at most one request, and no
+            // new request is made after a successful load until dnj clears loaded.
+            if ((!dmu.VpnFixture && !fetching && !loaded))
+            {
+                fetching = true; locationError = ""; dmz();
+                try
+                {
+                    using HttpClient c = RelayCore.Client();
+                    // With no core, a temporary one with no accounts is built only to fetch the
+                    // location list.
+                    RelayCore f = core ?? new RelayCore(c, Skin.DeviceMac(), () => Array.Empty<RelayAccount>(), null);
+                    List<(string, string)> x = await f.Locations(ct);
+                    // If the panel is cancelled while the request is in flight, the result is
+                    // dropped instead of being merged into the list.
+                    ct.ThrowIfCancellationRequested();
+                    foreach ((string id, string label) in x) locations[id] = label;
+                    loaded = true;
+                }
+                catch (Exception)
+                {
+                    // Errors caused by cancellation are not shown, since the panel is closing
+                    // anyway.
+                    if (!ct.IsCancellationRequested) locationError = "Locations unavailable. Reopen this list to retry.";
+                }
+                finally
+                {
+                    fetching = false; if (!ct.IsCancellationRequested) { if (choices.Visibility == Visibility.Visible) dnc(); dmz(); }
+                }
+            }
+        }
+
+        internal async Task dne()
+        {
+            RelayCore r = core;
+            if (r == null || !r.Connected || measuring || DateTime.UtcNow < cooldown) return; measuring = true; speedError = "";
+            // The cooldown is set before the test starts, so the button stays disabled for at
+            // least 3 seconds even when the measurement returns at once.
+            DateTimeOffset? before = r.Read().Since; cooldown = DateTime.UtcNow.AddSeconds(3); dmz();
+            try { await r.MeasureSpeed(ct); }
+            catch (Exception)
+            {
+                // The error is kept only if the same core is still current and its session did not
+                // restart during the test; otherwise the failure belongs to a route that is no
+                // longer shown.
+                if (!ct.IsCancellationRequested && r == core && before == r.Read().Since) speedError = "Could not measure";
+            }
+            finally { measuring = false; dmz(); }
+        }
+
+        internal void dnf()
+        {
+            if (logPane.Content == null) return;
+            redrawConsole = null; logPane.Content = null; logPane.Visibility = Visibility.Collapsed; dmu.dismissVpnLog = null;
+            log.Title.Text = "VIEW CONNECTION LOG"; AutomationProperties.SetName(log.Button, "Connection console");
+            // Focus goes back to the button only while the panel is alive, not during teardown.
+            if (!ct.IsCancellationRequested) log.Button.Focus();
+        }
+
+        internal void dng()
+        {
+            // Pressing it again while the log is open closes it instead, so the same button
+            // toggles the log.
+            if (logPane.Content != null) { dnf(); return; }
+            if (ct.IsCancellationRequested) return;
+            FrameworkElement console = dmu.VpnConsole(dnh, dni, ct, dnf, dna, out Action redraw);
+            logPane.Content = console; logPane.Visibility = Visibility.Visible; dmu.dismissVpnLog = dnf; redrawConsole = redraw; redraw();
+            log.Title.Text = "HIDE CONNECTION LOG"; logPane.BringIntoView();
+        }
+
+        internal RelayCore dnh()
+        {
+            RelayCore r = RelayHost.Core;
+            if (r == null) { RelayHost.Candidate p = dmu.pendingVpn; if (p == null) return null; r = p.Core; }
+            return r;
+        }
+
+        internal string dni()
+        {
+            return dmy(selected);
+        }
+
+        internal void dnj()
+        {
+            loaded = false;
+            dmz(); dnd();
+        }
+
+        internal void dnk(object a, EventArgs b)
+        {
+            dmz();
+        }
+
+        internal void dnl()
+        {
+            timer.Stop();
+            dnf();
+        }
+    }
+
+    private sealed class ku
+    {
+        public AccentOrbit[] orbits;
+        public Skin dno;
+
+        internal async Task dnp(int active)
+        {
+            kv k = new()
+            {
+                dnr = this, active = active
+            };
+            // The check is tried up to 50 times with a 20 ms wait, about one second, before it
+            // fails.
+            for (int i = 0; i < 50 && !k.dns(); i++)
+            {
+                await Task.Delay(20); await dno.RepairLayout();
+            }
+            if (!k.dns()) throw new Exception("Favorites orbit did not follow the last input device.");
+        }
+
+        internal async Task dnq(Point point)
+        {
+            dno.RequireRepairForeground(null);
+            // Screen coordinates are cut to whole pixels by the int cast.
+            if (!SetCursorPos((int)point.X, (int)point.Y)) throw new Exception("Could not move the Favorites fixture pointer.");
+            await Task.Delay(40); await dno.RepairLayout();
+        }
+    }
+
+    private sealed class kv
+    {
+        public int active;
+        public Skin.ku dnr;
+
+        internal bool dns()
+        {
+            return dnr.orbits.Select((AccentOrbit o, int i) =>
+            {
+                Visual v = o;
+                // An orbit counts as drawn when it has drawing children; the check holds only when
+                // the active orbit is drawn and every other orbit is not.
+                return VisualTreeHelper.GetDrawing(v)?.Children.Count > 0 == (i == active);
+            }).All((bool value) => value);
+        }
+    }
+
+    private sealed partial class kw
+    {
+        public M3uArchive template;
+        public object c;
+        public Skin dnu;
+        public System.Windows.Controls.TextBlock status;
+        public Place p;
+        public System.Threading.CancellationToken ct;
+        public System.Windows.Controls.StackPanel panel;
+        public bool opening;
+        public Tile channel;
+
+        internal void dnx()
+        {
+            Skin.Call(dnu.window, "CancelPendingCatchup", Array.Empty<object>());
+        }
+    }
+}
