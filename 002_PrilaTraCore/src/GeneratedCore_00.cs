@@ -105,7 +105,7 @@ public sealed class ConfigStore {
     /// Gzip is recognised by its two magic bytes, so caches written uncompressed still load. The
     /// 128 MiB limit applies to the encrypted file before decryption.
     /// </summary>
-    public List<Channel> LoadChannelCache(string id,object unused){lock(Gate){var p=CacheFile(id);if(!File.Exists(p))return new();byte[] b=Read(p,CachePurpose,128*1024*1024);try{using MemoryStream plain=new(b,false); if(b.AsSpan().StartsWith(new byte[]{0x1f,0x8b})){using var g=new GZipStream(plain,CompressionMode.Decompress);return JsonSerializer.Deserialize<List<Channel>>(g,Json)??throw new InvalidDataException("Invalid catalog cache.");} return JsonSerializer.Deserialize<List<Channel>>(plain,Json)??throw new InvalidDataException("Invalid catalog cache.");}finally{CryptographicOperations.ZeroMemory(b);}}}
+    public List<Channel> LoadChannelCache(string id,object? unused=null){lock(Gate){var p=CacheFile(id);if(!File.Exists(p))return new();byte[] b=Read(p,CachePurpose,128*1024*1024);try{using MemoryStream plain=new(b,false); if(b.AsSpan().StartsWith(new byte[]{0x1f,0x8b})){using var g=new GZipStream(plain,CompressionMode.Decompress);return JsonSerializer.Deserialize<List<Channel>>(g,Json)??throw new InvalidDataException("Invalid catalog cache.");} return JsonSerializer.Deserialize<List<Channel>>(plain,Json)??throw new InvalidDataException("Invalid catalog cache.");}finally{CryptographicOperations.ZeroMemory(b);}}}
     /// <summary>
     /// The 120 MiB check is on compressed size and runs before encryption, keeping the protected
     /// file under the 128 MiB read limit in LoadChannelCache.

@@ -27,7 +27,7 @@ public static partial class LegacyProfileMigration
     };
 
     static bool IsSideFile(string name) => Singles.Contains(name) ||
-        System.Text.RegularExpressions.Regex.IsMatch(name, @"\Azigma-device-access-[a-fA-F0-9]{12}\.bin\z");
+        System.Text.RegularExpressions.Regex.IsMatch(name, @"\Agalreto-device-access-[a-fA-F0-9]{12}\.bin\z");
 
     static bool Included(string relative)
     {
