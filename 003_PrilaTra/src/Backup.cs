@@ -70,7 +70,7 @@ static class ProfileRestore
  /// Only these relative paths may be written into the stage; the anchors and fixed hex lengths keep
  /// out separators and "..".
  /// </summary>
- static readonly Regex BackupPath=new Regex("\\Azigma-(?:favorite-shelves/[0-9A-Fa-f]{64}(?:-[0-9A-Fa-f]{64})?|protected-history/[0-9A-Fa-f]{64}-[0-9A-Fa-f]{64}|(?:favorites|history)/[0-9A-Fa-f]{64})\\.bin\\z");
+ static readonly Regex BackupPath=new Regex("\\Agalreto-(?:favorite-shelves/[0-9A-Fa-f]{64}(?:-[0-9A-Fa-f]{64})?|protected-history/[0-9A-Fa-f]{64}-[0-9A-Fa-f]{64}|(?:favorites|history)/[0-9A-Fa-f]{64})\\.bin\\z");
  internal static void Put(string file,byte[] data)
  {
   Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
@@ -101,7 +101,6 @@ static class ProfileRestore
    if(f==null||f.Path==null||!BackupPath.IsMatch(f.Path)||!paths.Add(f.Path))throw new InvalidDataException();
    if(f.Data==null)throw new InvalidDataException();
    using var j=JsonDocument.Parse(f.Data);
-   // The prefix here differs from the galreto- prefix that BackupPath requires.
    var expected=f.Path.StartsWith("galreto-protected-history/",StringComparison.Ordinal)?JsonValueKind.Array:JsonValueKind.Object;
    if(j.RootElement.ValueKind!=expected)throw new InvalidDataException("Invalid saved library");
   }

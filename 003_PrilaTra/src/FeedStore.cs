@@ -18,7 +18,7 @@ internal static class FeedStore
     // Charts are keyed by tab; match weeks by the Monday of the requested week.
     static string Key(string page, string tab, DateTime day) => page switch
     {
-        "boxoffice" when Metadata.BoxTabs.Any(t => t.key == tab)
+        "boxoffice" when Metadata.BoxTabs.Any(t => t.Id == tab)
             => $"box-{tab}",
         "boxoffice" => throw new ArgumentException("Unknown chart"),
         "matchday" when tab is "this" or "last" or "next"

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using PrilaTra.Core.Stbemu;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Resources;

@@ -39,7 +39,7 @@ using PrilaTra.Core;
 
 namespace PrilaTra {
     sealed partial class Skin {
-        Grid CinemaWall(Place p, CancellationToken ct) {
+        Grid CinemaWallPage(Place p, CancellationToken ct) {
             // An empty tab falls back to "shows" so that exactly one tab button can be marked
             // active.
             string tab = p.Tab == "" ? "shows" : p.Tab;
@@ -60,7 +60,7 @@ namespace PrilaTra {
                 tt.TextAlignment = TextAlignment.Center;
                 // Each tab rebuilds the whole wall with a new Place that keeps the current search,
                 // sort and name, and reuses the same cancellation token.
-                Button b = FeatureButton(t.Item2, "CinemaTab", () => CinemaWall(Place.Feed(t.Item1, "", "boxoffice", p.Search, p.Sort, p.Name), ct), tt);
+                Button b = FeatureButton(t.Item2, "CinemaTab", () => CinemaWallPage(Place.Feed(t.Item1, "", "boxoffice", p.Search, p.Sort, p.Name), ct), tt);
                 // The "active" tag is what the CinemaTab style keys on; only the tab whose id
                 // matches the current tab gets it.
                 b.Tag = t.Item1 == tab ? "active" : null;
@@ -107,7 +107,7 @@ namespace PrilaTra {
             return stage;
         }
 
-        Grid CinemaDetail(Place p) {
+        Grid CinemaDetailPage(Place p) {
             Grid stage = Stage("#100D12");
             // A title missing from the details cache produces a one-line placeholder page and
             // starts no network work.
@@ -395,11 +395,11 @@ namespace PrilaTra {
         }
 
         Grid FeedPage(Place pos, CancellationToken ct) {
-            return pos.Page == "boxoffice" ? CinemaWall(pos, ct) : FootballGuide(ct);
+            return pos.Page == "boxoffice" ? CinemaWallPage(pos, ct) : FootballGuide(ct);
         }
 
         Grid Detail(Place pos) {
-            return CinemaDetail(pos);
+            return CinemaDetailPage(pos);
         }
 
         string ActiveHomeId {

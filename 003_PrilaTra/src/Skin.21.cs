@@ -7,8 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using static PrilaTra.GalretoControls;
-using static PrilaTra.GalretoModels;
 using Drawing = System.Drawing;
 
 namespace PrilaTra;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;using System.ComponentModel;using System.Collections.Specialized;using System.Threading;using System.Diagnostics;
 using System.Windows.Threading;
-using RelayCore;
 
 namespace PrilaTra;
 

@@ -6,7 +6,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using static PrilaTra.Theme;
 using System.Windows.Media.Effects;
 namespace PrilaTra;
 internal sealed partial class Skin

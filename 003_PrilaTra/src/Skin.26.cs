@@ -37,7 +37,7 @@ private void RevealPlayer(){if(onHome){pageRequest?.Cancel();snapshotRefresh.Sto
 // Enters full screen only when native video full screen is off, then collapses home and clears
 // onHome so a repeated call skips the restore block.
 fromPlayer=true;StartTools();if(playerBack!=null)playerBack.Visibility=Visibility.Visible;if(!NativeVideoFullscreen)Call(window,"EnterFullScreen");home.Visibility=Visibility.Collapsed;onHome=false;}
-internal static void Button(Button button,string value){button.Content=new TextBlock{Text=value,TextWrapping=TextWrapping.NoWrap,TextTrimming=TextTrimming.CharacterEllipsis,TextAlignment=TextAlignment.Center};button.ToolTip=value;}
+internal static void ButtonLabel(Button button,string value){button.Content=new TextBlock{Text=value,TextWrapping=TextWrapping.NoWrap,TextTrimming=TextTrimming.CharacterEllipsis,TextAlignment=TextAlignment.Center};button.ToolTip=value;}
 bool TuneArmed()=>Volatile.Read(ref activeTune)!=null;
 private string ResultState()=>Logical(home.Deck).OfType<TextBlock>().Single(t=>AutomationProperties.GetName(t)=="Catalog page").Text;
 /// <summary>
@@ -70,7 +70,7 @@ private ValueTuple<double,double>Extent(FrameworkElement el){double top=el.Trans
 /// Allows 1.1 units of tolerance for layout rounding.
 /// </summary>
 internal static bool NearOrigin(double left,double origin)=>Math.Abs(left-origin)<=1.1;
-private double State(FrameworkElement el)
+private double Left(FrameworkElement el)
 {var point=el.TranslatePoint(new Point(),home);return point.X;}
 private Rect Bounds(FrameworkElement element)
 {
@@ -107,7 +107,7 @@ private void Fit()
     // gives 66.5.
     galretoActions.Height=Math.Clamp(window.ActualHeight*0.095,57,78);
 }
-private void APrefs(bool audio,TrackChoice? pref,ref bool set,LibVLCSharp.MediaPlayer player)
+private void APrefs(bool audio,TrackChoice? pref,ref bool set,LibVLCSharp.Shared.MediaPlayer player)
 {
     if(pref==null||set)return;var tracks=Tracks(player,audio);if(tracks.Count==0)return;
     var match=PlayerPrefs.Resolve(pref,tracks,!audio);if(match is not int chosen)return;
@@ -123,7 +123,7 @@ private void APrefs(bool audio,TrackChoice? pref,ref bool set,LibVLCSharp.MediaP
 internal static string Time(long ms){var value=TimeSpan.FromMilliseconds(Math.Max(0,ms));return value.ToString(ms>=3600000?@"h\:mm\:ss":@"m\:ss");}
 private void Bounds(object s,EventArgs e){PlaceTools();}
 private void Resize(object s,SizeChangedEventArgs e){PlaceTools();}
-private Button Control(string id,FrameworkElement detail)
+private Button ToolsButton(FrameworkElement detail,string id)
 {
     detail.UpdateLayout();
     return Logical(detail).OfType<Button>().First(b=>AutomationProperties.GetAutomationId(b)==id);
@@ -168,7 +168,7 @@ internal static string Duration(long? n)=>n is {}v?v+" ms":"Not measured";
 /// decimal separator.
 /// </summary>
 internal static string FriendlyBytes(long bytes)=>(bytes/1048576.0).ToString("0.00")+" MiB";
-private ListBox Panel(string name)=>Logical(home.Deck).OfType<ListBox>().Single(x=>AutomationProperties.GetName(x)==name);
+private ListBox NamedList(string name)=>Logical(home.Deck).OfType<ListBox>().Single(x=>AutomationProperties.GetName(x)==name);
 internal static void Send(ListBox from,SKey key,ListBox to)
 {
     var item=(ListBoxItem)from.ItemContainerGenerator.ContainerFromItem(from.SelectedItem);item.Focus();
@@ -192,5 +192,4 @@ private sealed class BrowsePublication
         Rows=rows;Ready.TrySetResult();
     }
 }
-private sealed partial record PlaylistRead(DateTime At,Task<PlaylistRows>Job,IEnumerable Previous,int Strength,BrowsePublication Browse,RelayCore.Session Session);
 }

@@ -28,7 +28,6 @@ using DataFormats = System.Windows.DataFormats;
 using DpiScale = System.Windows.DpiScale;
 using Point = System.Windows.Point;
 using WpfSize = System.Windows.Size;
-using ContinueButton = PrilaTra.TizenContinueButton;
 using Font = System.Windows.Media.FontFamily;
 using PrilaTra.Core;
 using SysNet = System.Net;

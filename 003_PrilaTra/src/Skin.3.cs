@@ -7,9 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using PrilaTra.PlayerCore.Audio;
-using PrilaTra.PlayerCore.DeviceState;
-using PrilaTra.PlayerCore.Security;
 
 namespace PrilaTra;
 

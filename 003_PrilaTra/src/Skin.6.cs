@@ -20,7 +20,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using PrilaTra.Catalog;
 using PrilaTra.Core;
 
 namespace PrilaTra;

@@ -8,7 +8,7 @@ static class VlcCapability
     internal static void Validate(string dir, string? media, Action verifyLoaded, Action<string> log)
     {
         // Windows supplies an absolute native directory; elsewhere LibVLCSharp's default load order applies.
-        Core.Initialize(OperatingSystem.IsWindows() ? dir : null);
+        LibVLCSharp.Shared.Core.Initialize(OperatingSystem.IsWindows() ? dir : null);
         verifyLoaded();
         // Dummy outputs and no hardware decoding let the check run without a window or sound
         // device.
