@@ -395,14 +395,14 @@ public Action changed;
 
 internal void AddItem(string label,Action run)
 {
-fj click = new fj();
-click.cyo = this;
+FavoriteGuard click = new FavoriteGuard();
+click.favorite = this;
 click.run = run;
 MenuItem item = new MenuItem
 {
 Header = label
 };
-item.Click+=click.cyp;
+item.Click+=click.Click;
 menu.Items.Add(item);
 }
 

@@ -267,7 +267,7 @@ internal static class PlainCatalog {
         string end=info.Substring(0,AttributeEnd(info));
         string header=SeriesParent.Header(end);
         if(header!="")Remember(parents,Index.Get(row,"Url").ToString(),header);
-      }})],ct,null);
+      }}),ct,null]);
     await job.ConfigureAwait(false);
     var rows=(System.Collections.IEnumerable)job.GetType().GetProperty("Result").GetValue(job);
     if(archives.Count==0&&parents.Count==0)return rows;

@@ -46,6 +46,8 @@ internal sealed partial class RelayCore
         internal CancellationTokenSource? AutomaticSpeed;
         internal bool AutomaticSpeedDue = true;
         internal DateTimeOffset Since;
+        // Only what the relay reported; a session without one keeps playlist status routes paused.
+        internal DateTimeOffset? Expiry;
         internal double? Speed;
         internal JsonArray? Panel;
         internal Dictionary<RelayAccount, long> Passed = new();
@@ -528,9 +530,9 @@ internal sealed partial class RelayCore
         get { lock (attemptGate) return attempt is { IsCompleted: false } pending ? attempt : null; }
     }
 
-    internal (string Node, long ClientMs, DateTimeOffset? Since) Metrics
+    internal (string Node, long ClientMs, DateTimeOffset? Since, DateTimeOffset? Expiry) Metrics
     {
-        get { lock (sync) return active is { } s ? (s.Node.Name, s.ClientMs, s.Since) : ("", 0, default(DateTimeOffset?)); }
+        get { lock (sync) return active is { } s ? (s.Node.Name, s.ClientMs, s.Since, s.Expiry) : ("", 0, default(DateTimeOffset?), default(DateTimeOffset?)); }
     }
 
     internal void SetPlaybackActive(bool playing)

@@ -76,7 +76,7 @@ internal sealed partial class Skin
 					{
 						Browse("favorites", IdOf(TryAccount(Txt(identity, "Owner"))!), PreferredCursor(Txt(identity, "Owner")).Query,
 							"Add", Txt(identity, "Group"));
-					}, AccountName((ProfileSettings)Prop(identity, "Owner"))));
+					}, AccountName((AccountProfile)Prop(identity, "Owner"))));
 			}
 			// The read runs on a pool thread, so UI changes are posted to the current
 			// synchronization context when one exists and otherwise sent through ToolDispatch.

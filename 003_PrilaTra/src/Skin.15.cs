@@ -594,16 +594,6 @@ namespace PrilaTra
             BindParentNames(id, section, cats);
         }
 
-        internal static FlowDirection NameDirection(string name)
-        {
-            // Only the first letter decides. Hebrew, Arabic and the presentation-form ranges mean
-            // right-to-left; names without letters are left-to-right.
-            foreach (char c in name.Where(char.IsLetter))
-                return c >= '\u0590' && c <= '\u08ff' || c >= 0xfb1d && c <= 0xfefc
-                    ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-            return FlowDirection.LeftToRight;
-        }
-
         private Button ParentalPlaylistRow(string name, Action open)
         {
             var content = new Grid();

@@ -219,7 +219,7 @@ sealed partial class Skin
         var saved = home.AccountRoute; var incoming = ReadFixtureRequest(fixture, timeout.Token);
         try
         {
-            home.AccountRoute = id => new PrilaTra.Core.ProviderRouting(origin, null, 0, null, false);
+            home.AccountRoute = id => PlaylistStatusRoute.Resolve(id, null, null, () => new LiveLogin(origin, id, id));
             home.Fill(sample, [], null); await incoming;
             var want = new (string Stripe, string Text)[] { ("#FF3EE57B", "Expires: 2099-11-08"), ("#FFFFC247", "Expiry: unavailable"), ("#FFFF4D5E", "Expires: 2020-04-18") };
             while (!System.Linq.Enumerable.All(System.Linq.Enumerable.Range(0,3), slot => AccountCardState(home.Accounts.Children[slot], want[slot].Stripe, want[slot].Text)))

@@ -75,30 +75,25 @@ sealed partial class Skin
 
     void VpnContent(StackPanel panel)
     {
-        RelayCore core = RelayHost.Core ?? pendingVpn?.Core;
-        CancellationToken ct = pageRequest.Token;
-        Dictionary<string, string> locations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "auto", "Auto - Best" } };
-        string selected = RelayHost.Country;
-        bool fetching = false, loaded = false, measuring = false, lastConnected = false;
-        string locationError = "", speedError = "", shownLocation = "", shownArrow = "";
-        DateTimeOffset? speedSession = null;
-        DateTime cooldown = DateTime.MinValue;
-        ContentControl logPane = new ContentControl { Visibility = Visibility.Collapsed, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        HorizontalRailBorder chip = null;
-        RouteRow connect = null, auto = null, speed = null, picker = null, off = null, log = null;
-        StackPanel choices = null;
-        TextBlock badge = null, state = null, locValue = null, ping = null, measured = null, duration = null;
-        TextBlock reports = null, note = null;
-        ScrollViewer reportView = null;
-        HorizontalRailBorder notice = null;
-        Action redrawConsole = null;
-        DispatcherTimer timer = null;
+        // The page's state and handlers live in ks (Skin.36.cs, Skin.37.cs); this only lays out
+        // the rows and binds each one to its handler there.
+        ks vpn = new ks
+        {
+            dmu = this,
+            ct = pageRequest.Token,
+            core = RelayHost.Core ?? pendingVpn?.Core,
+            locations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "auto", "Auto - Best" } },
+            selected = RelayHost.Country,
+            locationError = "",
+            speedError = "",
+            logPane = new ContentControl { Visibility = Visibility.Collapsed, HorizontalContentAlignment = HorizontalAlignment.Stretch }
+        };
 
         DockPanel head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
-        badge = RouteText("", 11, "#BABABA", true);
-        chip = new HorizontalRailBorder { Child = badge, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(11, 6, 11, 6) };
-        DockPanel.SetDock(chip, Dock.Right);
-        head.Children.Add(chip);
+        vpn.badge = RouteText("", 11, "#BABABA", true);
+        vpn.chip = new HorizontalRailBorder { Child = vpn.badge, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(11, 6, 11, 6) };
+        DockPanel.SetDock(vpn.chip, Dock.Right);
+        head.Children.Add(vpn.chip);
         StackPanel heading = new StackPanel();
         heading.Children.Add(RouteText("GALRETO VPN", 24, "#FFFFFF", true));
         heading.Children.Add(RouteText("PRIVATE ROUTE / VERIFIED PLAYLIST ACCESS", 11, "#8EA99B", false, true));
@@ -106,256 +101,48 @@ sealed partial class Skin
         panel.Children.Add(head);
         StackPanel actions = new StackPanel { Background = Brush("#050505") };
         panel.Children.Add(actions);
-        connect = RouteAction(actions, "Connect", "Connect", "Open live route and playlist checks", "vpn", connectNow);
-        auto = RouteAction(actions, "Auto-connect", "Auto connect", "Connect automatically when GALRETO starts in protected mode", "sync", toggleAuto);
-        speed = RouteAction(actions, "Speed test", "Speed test", "Measure the active VPN connection", "speed", runSpeedTest);
+        vpn.connect = RouteAction(actions, "Connect", "Connect", "Open live route and playlist checks", "vpn", vpn.dna);
+        vpn.auto = RouteAction(actions, "Auto-connect", "Auto connect", "Connect automatically when GALRETO starts in protected mode", "sync", vpn.dmv);
+        vpn.speed = RouteAction(actions, "Speed test", "Speed test", "Measure the active VPN connection", "speed", vpn.dmw);
         StackPanel place = new StackPanel();
         panel.Children.Add(RouteBox(place, "#080808", "#1D1D1D", 10));
         place.Children.Add(RouteText("LOCATION", 12, "#FFFFFF", true));
-        picker = RouteAction(place, "Server location", "Auto - Best", "Best available location", "globe", togglePicker, "#0D0D0F");
-        choices = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4, 1, 4, 2) };
-        place.Children.Add(choices);
-        off = RouteAction(panel, "Use direct connection", "Turn VPN off — use direct connection", "", "unlink", turnOff);
+        vpn.picker = RouteAction(place, "Server location", "Auto - Best", "Best available location", "globe", vpn.dnb, "#0D0D0F");
+        vpn.choices = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4, 1, 4, 2) };
+        place.Children.Add(vpn.choices);
+        vpn.off = RouteAction(panel, "Use direct connection", "Turn VPN off — use direct connection", "", "unlink", vpn.dmx);
         StackPanel route = new StackPanel();
         panel.Children.Add(RouteBox(route, "#050808", "#204532", 10));
         route.Children.Add(RouteText(">_  ROUTE STATUS", 13, "#46E978", true, true));
-        state = RouteStat(route, "Status");
-        locValue = RouteStat(route, "Active location");
-        ping = RouteStat(route, "Device → VPN");
-        measured = RouteStat(route, "Speed");
-        duration = RouteStat(route, "Connected");
-        reports = RouteText("", 12, "#B5C9BE", false, true);
-        reportView = Scroll(reports);
-        reportView.MaxHeight = 165;
-        reportView.Focusable = true;
-        AutomationProperties.SetName(reportView, "Playlist verification details");
-        route.Children.Add(reportView);
-        note = RouteText("", 12, "#B5C9BE", false, true);
-        notice = RouteBox(note, "#050808", "#204532", 10);
-        panel.Children.Add(notice);
-        log = RouteAction(panel, "Connection console", "VIEW CONNECTION LOG", "", "terminal", showLog, "#0B1710");
-        log.Title.Foreground = Brush("#46E978");
-        log.Title.FontSize = 12;
-        panel.Children.Add(logPane);
+        vpn.state = RouteStat(route, "Status");
+        vpn.locValue = RouteStat(route, "Active location");
+        vpn.ping = RouteStat(route, "Device → VPN");
+        vpn.measured = RouteStat(route, "Speed");
+        vpn.duration = RouteStat(route, "Connected");
+        vpn.reports = RouteText("", 12, "#B5C9BE", false, true);
+        vpn.reportView = Scroll(vpn.reports);
+        vpn.reportView.MaxHeight = 165;
+        vpn.reportView.Focusable = true;
+        AutomationProperties.SetName(vpn.reportView, "Playlist verification details");
+        route.Children.Add(vpn.reportView);
+        vpn.note = RouteText("", 12, "#B5C9BE", false, true);
+        vpn.notice = RouteBox(vpn.note, "#050808", "#204532", 10);
+        panel.Children.Add(vpn.notice);
+        vpn.log = RouteAction(panel, "Connection console", "VIEW CONNECTION LOG", "", "terminal", vpn.dng, "#0B1710");
+        vpn.log.Title.Foreground = Brush("#46E978");
+        vpn.log.Title.FontSize = 12;
+        panel.Children.Add(vpn.logPane);
         VpnGuide(panel);
         panel.Children.Add(Text("This switch routes GALRETO provider and playback traffic only. It does not change Windows VPN settings or other apps.", 13, "#A5AAA7", false));
-        // Lets relay state changes elsewhere refresh this page through the same path as the timer.
-        refreshVpnHere = changed;
+        // A refresh asked for elsewhere also reloads the location list, not just the status.
+        refreshVpnHere = vpn.dnj;
         // Status text such as the connection duration is refreshed once per second. Leaving the
-        // page cancels the token, which stops the timer.
-        timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        timer.Tick += (_, _) => changed();
-        timer.Start();
-        ct.Register(() => timer.Stop());
-        changed();
-        repeat();
-
-        void redrawWhenRevealed()
-        {
-            if (logPane.Visibility == Visibility.Visible) redrawConsole?.Invoke();
-        }
-        void changed()
-        {
-            // Rebuilding the rows can move keyboard focus. When focus is inside the panel, the
-            // pointer position is captured first and restored afterwards.
-            TestPoint before = pointer();
-            bool update = focusIn(panel);
-            mode(connect, L("CONNECT", "اتصال"), "vpn");
-            mode(off, L("TURN VPN OFF — USE DIRECT", "خاموش کردن VPN — مستقیم"), "unlink");
-            location();
-            redrawWhenRevealed();
-            if (update) restoreFocus(before);
-        }
-        void measure(Action run)
-        {
-            // The measuring flag and the refresh happen before run starts, so the page shows the
-            // busy state even if run finishes synchronously.
-            measuring = true;
-            changed();
-            run();
-        }
-        void showLog()
-        {
-            // The log button toggles the pane: a second press closes it.
-            if (logPane.Visibility == Visibility.Visible) { close(); return; }
-            // The log collections are read under the relay's log lock, and the lines are copied
-            // into a new list, so the panel starts from a consistent snapshot.
-            lock (RelayHost.LogLock)
-            {
-                redrawConsole = new LogPanel(logPane, RelayHost.Lines, new List<string>(RelayHost.Log), RelayHost.Delta, true).Show;
-                log.Title.Text = L("HIDE CONNECTION LOG", "پنهان کردن گزارش اتصال");
-                logPane.Visibility = Visibility.Visible;
-                redrawConsole();
-            }
-            logPane.BringIntoView();
-            changed();
-        }
-        void close()
-        {
-            // The same lock is taken when the pane is hidden, so clearing the redraw callback
-            // cannot interleave with code that holds the log lock.
-            lock (RelayHost.LogLock)
-            {
-                redrawConsole = null;
-                logPane.Content = null;
-                logPane.Visibility = Visibility.Collapsed;
-                log.Title.Text = L("VIEW CONNECTION LOG", "مشاهدۀ گزارش اتصال");
-            }
-            changed();
-        }
-        void location()
-        {
-            if (chip == null) return;
-            // The lookup assumes that selected is always a key of locations; repeat() resets the
-            // country whenever it is missing from a fresh list.
-            string now = Txt(Get(selected, locations[selected]));
-            bool connected = RelayHost.Connected;
-            badge.Text = L("ACTIVE LOCATION", "مکان فعال");
-            locValue.Text = now + (connected ? "" : L("  (selected)", "  (انتخاب شده)"));
-            // An arrow appears only after a first location has been shown and the name then
-            // changes: ⇄ while connected (rerouting), → while disconnected (chosen but not
-            // applied).
-            string arrow = (!string.IsNullOrEmpty(shownLocation) && now != shownLocation) ? (connected ? "⇄" : "→") : "";
-            // The tooltip is rebuilt only when the name or arrow changes, because the one-second
-            // timer calls this on every tick.
-            if (now != shownLocation || arrow != shownArrow)
-            {
-                // shownLocation is overwritten before the tooltip text is built, so the → tooltip
-                // shows the new name on both of its lines.
-                shownLocation = now;
-                shownArrow = arrow;
-                chip.ToolTip = arrow == "⇄" ? L($"Active location: {now}\nRouting to: {now}\nThis may take a few moments.", $"مکان فعال: {now}\nدر حال هدایت به: {now}\nممکن است چند لحظه طول بکشد.") : arrow == "→" ? L($"Active location: {shownLocation}\nSelected: {now}\nConnect to update the route.", $"مکان فعال: {shownLocation}\nانتخاب شده: {now}\nبرای به\u200Cروزرسانی مسیر متصل شوید.") : L($"Active location: {now}", $"مکان فعال: {now}");
-            }
-        }
-        void repeat()
-        {
-            // Only one status fetch is in flight at a time; the flag is cleared when the reply is
-            // applied. A cancelled page token stops new fetches.
-            if (fetching || ct.IsCancellationRequested) return;
-            fetching = true;
-            // The fetch runs off the UI thread; every result, including a failed call turned into
-            // a 503 reply, is applied back on the dispatcher so that the shared locals are only
-            // written from the UI thread.
-            Task.Run(async () =>
-            {
-                BackendReply reply;
-                try { reply = await Backend.Reply("system_status", null, null, 30000); }
-                catch (Exception ex) { Hook.Log("VPN_BACKEND_FAILED " + ex.GetBaseException().GetType().Name); reply = new BackendReply { Status = 503, Text = "" }; }
-                window.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    // The page may have been left while the request ran; after cancellation
-                    // nothing on the old page is touched, and the fetching flag stays set.
-                    if (ct.IsCancellationRequested) return;
-                    string text = Backend.Text(reply.Text);
-                    // Only a 2xx reply whose text passes the structural check is parsed; any other
-                    // reply leaves just the "auto" entry, so the picker always offers Auto.
-                    bool ok = reply.Status >= 200 && reply.Status < 300 && Backend.StructurallyValid(text);
-                    Dictionary<string, string> parsed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "auto", "Auto - Best" } };
-                    if (ok)
-                        foreach (string line in Some(text))
-                        {
-                            int i = line.IndexOf('=');
-                            // Each line is read as key=value split at the first '='. A line with
-                            // no key (the '=' at position 0, or no '=') is skipped, and a value is
-                            // kept only if the key passes the country-code check and the value is
-                            // 1 to 128 characters long. A later duplicate key replaces an earlier
-                            // one.
-                            if (i > 0) { string k = line.Substring(0, i).Trim().ToLowerInvariant(), v = Backend.Text(line.Substring(i + 1).Trim()); if (CountryCode(k) && v.Length > 0 && v.Length <= 128) parsed[k] = v; }
-                        }
-                    fetching = false;
-                    locations = parsed;
-                    // If the saved country is no longer offered, the choice falls back to "auto"
-                    // and is written back to storage, so the next start does not ask for a missing
-                    // location.
-                    if (!locations.ContainsKey(RelayHost.Country)) { RelayHost.Country = "auto"; IceStorage.WriteRelayPreferences(RelayHost.Country); }
-                    selected = RelayHost.Country;
-                    locationError = ""; loaded = true;
-                    if (picker != null) fillChoices();
-                    changed();
-                }));
-            });
-        }
-        void fillChoices()
-        {
-            choices.Children.Clear();
-            Style style = null;
-            // Falls back to the route row style if the toolbar style resource is missing.
-            try { style = (Style)FindResource(ToolBarButton); } catch { style = RouteStyle; }
-            // Auto is always listed first, then the countries sorted by display name, ignoring
-            // case.
-            foreach (KeyValuePair<string, string> option in locations.OrderByDescending(x => x.Key == "auto").ThenBy(x => x.Value, StringComparer.OrdinalIgnoreCase))
-            {
-                Button b = new Button { Style = style, Content = option.Value + (option.Key == selected ? "  ✓" : ""), Tag = option.Key, Height = 44, Width = double.NaN };
-                AutomationProperties.SetName(b, option.Value);
-                // Picking a location only applies it at once while connecting or connected.
-                // Otherwise it is saved on the next Connect.
-                b.Click += (_, _) => { selected = option.Key; changed(); mode(picker);
-                if (RelayHost.Connecting || RelayHost.Connected) RelayHost.Run(RelayHost.Mode, () => { RelayHost.Country = selected; IceStorage.WriteRelayPreferences(selected); }, changed, L("ICE CONNECT OR OFF — LOCATION", "اتصال ICE یا خاموشی — مکان"), true); };
-                choices.Children.Add(b);
-            }
-        }
-        void togglePicker()
-        {
-            choices.Visibility = choices.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
-            changed();
-        }
-        void connectNow()
-        {
-            RelayHost.Run(RelayHost.Mode, () => { RelayHost.Country = selected; IceStorage.WriteRelayPreferences(selected); }, changed, L("ICE CONNECT OR OFF — CONNECT", "اتصال ICE یا خاموشی — اتصال"));
-        }
-        void toggleAuto()
-        {
-            RelayHost.Mode = RelayHost.Mode == RelayHost.AutoMode.Disabled ? RelayHost.AutoMode.Automatic : RelayHost.AutoMode.Disabled;
-            RelayHost.WriteValue("ICE Auto Connect", (int)RelayHost.Mode, L("ICE CONNECT OR OFF — AUTO", "اتصال ICE یا خاموشی — خودکار"));
-            mode(auto); system(undo: true);
-        }
-        void runSpeedTest()
-        {
-            // The speed test's finished callback may come from a worker thread, so clearing the
-            // measuring flag is marshalled back to the dispatcher.
-            measure(() => RelayHost.SpeedTest(updated: redraw, finished: () => window.Dispatcher.BeginInvoke(new Action(() => { measuring = false; changed(); }))));
-        }
-        void turnOff()
-        {
-            RelayHost.TurnOff(redraw);
-            measuring = false;
-        }
-        bool system(Status status = null, bool undo = false)
-        {
-            // An explicit status object decides the connected state; only without one does the
-            // relay's live flag count.
-            bool now = status?.VpnConnected == true || (status == null && RelayHost.Connected);
-            // Work is done only on a connect/disconnect edge. On the first connect before any
-            // probe (Probed below zero), the relay candidates are probed and auto-selected once.
-            if (now != lastConnected)
-            {
-                speedSession = null; speedError = "";
-                // A finished measurement is kept only while connected; an idle result is cleared
-                // on disconnect.
-                if (!now && RelayHost.Speed == RelayHost.SpeedState.Idle) RelayHost.Measured = null;
-                if (now && RelayHost.Probed < 0) { Task.Run(RelayHost.ProbeCandidates); measure(RelayHost.AutoSelect); }
-                lastConnected = now;
-            }
-            if (status?.MeasurementState == "cancelled")
-            {
-                measuring = false;
-                // A cancelled location check keeps any earlier location error and only sets the
-                // message if none is shown.
-                if (status.MeasurementTarget == "location") { if (string.IsNullOrEmpty(locationError)) locationError = L("Playlist verification was cancelled. The VPN connection is unchanged.", "بررسی پلی\u200Cلیست لغو شد. اتصال VPN تغییر نکرده است."); }
-                else if (status.MeasurementTarget == "speed")
-                {
-                    speedError = L("Speed test was cancelled before finishing.", "تست سرعت پیش از پایان لغو شد.");
-                    speedSession = null;
-                    if (RelayHost.Speed == RelayHost.SpeedState.Running) RelayHost.Speed = RelayHost.SpeedState.Idle;
-                    // A cancelled speed test resets the run counters, so the next test starts from
-                    // zero bytes.
-                    RelayHost.RunBytes = 0; RelayHost.StartedAt = null; RelayHost.Measuring = false;
-                }
-                else speedError = locationError = L("Measurement was cancelled before finishing.", "اندازه\u200Cگیری پیش از پایان لغو شد.");
-            }
-            // With undo set, true is returned only when no measurement or speed test is running.
-            return !undo || (!measuring && RelayHost.Speed != RelayHost.SpeedState.Running);
-        }
+        // page cancels the token, which stops the timer and closes the log.
+        vpn.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        vpn.timer.Tick += vpn.dnk;
+        vpn.timer.Start();
+        vpn.ct.Register(vpn.dnl);
+        vpn.dmz();
     }
 
     void VpnGuide(Panel panel)
@@ -584,117 +371,19 @@ sealed partial class Skin
     }
     Grid ReplayGuide(Place p, CancellationToken ct)
     {
-        Tile channel = replayChannel;
-        var page = Page("REPLAYS", channel?.Name ?? "Replay", out Grid frame);
-        var panel = ListIn(frame);
-        // Checked both when the page is built and again when results arrive: the page must still
-        // be for the remembered channel and the active selection, otherwise nothing loads.
-        if (channel == null || p.Id != Selected || Txt(channel.Item, "Id") != p.Tab) return page;
-        Dictionary<string, string> c = channel.Item;
-        M3uTemplate template = M3uArchive.For(c);
-        TextBlock status = Text(L("Loading recorded programmes…", "در حال بارگذاری برنامه\u200Cهای ضبط\u200Cشده…"), 15, "#F3EDEE", false);
-        panel.Children.Add(status);
-        bool opening = false;
-        async void load()
-        {
-            string archive = Txt(c, "TvArchive");
-            int days = 0;
-            if (replayChannel == null || !int.TryParse(Txt(c, "TvArchiveDuration"), out days) || days <= 0)
-            {
-                panel.Children.Clear();
-                panel.Children.Add(Text("This stream does not advertise catch-up history.", 16, "#F3EDEE", false));
-                return;
-            }
-            string id = Txt(c, "Id");
-            // For an EnigmaRaw template the window is clamped to 1–14 days. Others fetch one extra
-            // day, capped at 15: with 7 advertised days, 7 and 8 days are fetched.
-            int fetchDays = template == M3uTemplate.EnigmaRaw ? Math.Min(Math.Max(days, 1), 14) : Math.Min(days + 1, 15);
-            // The cutoff is midnight at the start of the first fetched day: with fetchDays 8, it
-            // is the date seven days ago.
-            DateTime cutoff = IceClock.Now.AddDays(1 - fetchDays).Date;
-            try
-            {
-                Action<ChannelGuide> apply = guide =>
-                {
-                    // The callback may run after navigation or cancellation, so the page identity
-                    // is checked before work is queued to the UI thread.
-                    if (guide == null || ct.IsCancellationRequested || replayChannel == null || p.Id != Selected || Txt(replayChannel.Item, "Id") != p.Tab) return;
-                    window.Dispatcher.InvokeAsync(() =>
-                    {
-                        if (ct.IsCancellationRequested) return;
-                        ReplayProgram[] replayPrograms = guide.Programs
-                            .Where(program => program.End > cutoff)
-                            .OrderBy(program => program.Start).ToArray();
-                        panel.Children.Clear();
-                        AlertManager.Apply(p.Id, new[] { replayChannel.Name ?? id }, replayPrograms);
-                        if (replayPrograms.Length == 0) panel.Children.Add(Text("No recorded programmes in this replay window.", 16, "#F3EDEE", false));
-                        else panel.Children.Add(OrganizedGuideSection(replayPrograms, new TimeSpan(365 * 24, 0, 0, 0), p.Id, replayHistory: true));
-                    });
-                };
-                if (template == M3uTemplate.EnigmaRaw)
-                {
-                    // Each fetch is bounded to 30 seconds through a linked token, which also
-                    // cancels when the page token does.
-                    using (CancellationTokenSource bounded = CancellationTokenSource.CreateLinkedTokenSource(ct))
-                    using (new System.Threading.Timer(_ => bounded.Cancel(), null, TimeSpan.FromSeconds(30), System.Threading.Timeout.InfiniteTimeSpan))
-                        await ProviderGuideSearch.GetRangeAsync(Selected, new HashSet<string>(new[] { id }, StringComparer.Ordinal), cutoff, IceClock.Now, apply, bounded.Token);
-                }
-                else
-                {
-                    // The archive URL is Base64-encoded inside the cache key, so its characters
-                    // cannot clash with the "|" separator.
-                    string cacheKey = "replay|" + Convert.ToBase64String(Encoding.UTF8.GetBytes(archive));
-                    if (ChannelGuideCache.TryGetFresh(cacheKey, out ChannelGuide cached))
-                        apply(cached);
-                    else
-                    {
-                        using (IceOpenIptvClient client = new IceOpenIptvClient(Selected))
-                        using (CancellationTokenSource bounded = CancellationTokenSource.CreateLinkedTokenSource(ct))
-                        using (new System.Threading.Timer(_ => bounded.Cancel(), null, TimeSpan.FromSeconds(30), System.Threading.Timeout.InfiniteTimeSpan))
-                        {
-                            ChannelGuideCache.Entry loaded = await client.LoadEpgEntryFromArchiveUrlAsync(archive);
-                            ChannelGuideCache.Store(cacheKey, loaded);
-                            apply(loaded.Guide);
-                        }
-                    }
-                }
-            }
-            catch (OperationCanceledException) { }
-            catch { if (replayChannel != null && !ct.IsCancellationRequested) window.Dispatcher.InvokeAsync(() => { if (!ct.IsCancellationRequested && replayChannel != null && p.Id == Selected && Txt(replayChannel.Item, "Id") == p.Tab) { panel.Children.Clear(); panel.Children.Add(Text("Recorded programmes are temporarily unavailable.", 16, "#F3EDEE", false)); } }); }
-        }
-        void open(ReplayProgram program)
-        {
-            // The opening flag ignores repeat presses while a programme is being opened, and the
-            // same page checks apply as for loading.
-            if (opening || ct.IsCancellationRequested || replayChannel == null || p.Id != Selected || Txt(replayChannel.Item, "Id") != p.Tab) return;
-            opening = true;
-            string replayStreamId = Txt(program.Raw, "ch_id");
-            string url = "";
-            if (template == M3uTemplate.EnigmaRaw)
-            {
-                // A direct HTTPS catch-up URL is built only for a trusted origin. Otherwise the
-                // stream id is URL-encoded for the archive builder.
-                if (IceStorage.TrustedOrigin(Selected) && Uri.TryCreate(replayStreamId, UriKind.Absolute, out Uri direct) && direct.Scheme == Uri.UriSchemeHttps)
-                {
-                    // The start time is written in UTC in the yyyy-MM-dd:HH-mm form, and the
-                    // length is rounded to whole minutes: a 44.6-minute programme gives "45min".
-                    string epoch = program.Start.ToUniversalTime().ToString("yyyy-MM-dd:HH-mm");
-                    string duration = (int)Math.Round((program.End - program.Start).TotalMinutes) + "min";
-                    url = new UriBuilder(direct) { Fragment = "catchup-type=flussonic&catchup-start=" + epoch + "&catchup-duration=" + duration + "&catchup-source=" + Uri.EscapeDataString("archive:" + Selected + ":" + program.CatchupId) }.Uri.AbsoluteUri;
-                }
-                else replayStreamId = HttpUtility.UrlEncode(replayStreamId);
-            }
-            // When no direct URL was built, access is checked again before the archive URL is
-            // built; if access is denied, it returns without a message and clears the flag.
-            if (url.Length == 0 && ContentAccess(p.Id, replayChannel.Item, replayChannel.Group) && M3uArchive.Replay(p.Id, Txt(c, "TvArchive"), replayStreamId, program.Start, program.End, out url)) Play(url, program.Title);
-            else if (!ContentAccess(p.Id, replayChannel.Item, replayChannel.Group)) { opening = false; return; }
-            else Message("Recorded programme is unavailable.");
-            // The guide message is cleared once the dispatcher is idle, after playback has started
-            // or the error has been shown.
-            window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => TvGuide.Message((string)null)));
-            opening = false;
-        }
-        load();
+        // Loading and opening the programmes is ReplayBrowser's work (Skin.38.cs); this builds
+        // the page it fills.
+        ReplayBrowser replay = new ReplayBrowser { dnu = this, p = p, ct = ct, channel = replayChannel };
+        var page = Page("REPLAYS", replay.channel?.Name ?? "Replay", out Grid frame);
+        replay.panel = ListIn(frame);
+        // The page must still be for the remembered channel and the active selection, otherwise
+        // nothing loads.
+        if (replay.channel == null || p.Id != Selected || Txt(replay.channel.Item, "Id") != p.Tab) return page;
+        replay.c = replay.channel.Item;
+        replay.template = M3uArchive.For(replay.c);
+        replay.status = Text(L("Loading recorded programmes…", "در حال بارگذاری برنامه\u200Cهای ضبط\u200Cشده…"), 15, "#F3EDEE", false);
+        replay.panel.Children.Add(replay.status);
+        _ = replay.KeepRecentReplayFreshAsync();
         return page;
     }
     static void Bind(Window window, object store, string selected)

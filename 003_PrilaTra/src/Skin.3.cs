@@ -168,7 +168,7 @@ internal sealed partial class Skin
         Action<Tile>? enterLiveGroup = null;
         Action<string>? enterPosterGroup = null;
         var render = 0;
-        Art? art = null; CancellationTokenSource? work = null;
+        CancellationTokenSource? art = null; CancellationTokenSource? work = null;
         var init = true;
         bool loading = true, opening = false;
         var restoreFocus = pos.FocusItem is not null;
@@ -180,8 +180,8 @@ internal sealed partial class Skin
         }
         var liveFolderNames = new List<string>();
         var livePinIds = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-        SectionDirectory? directory = null; IReadOnlyList<ResidencyArchive>? archives = null;
-        RestorableSnapshot? folderRead = null;
+        SectionDirectory? directory = null; IReadOnlyList<ProviderTitle>? archives = null;
+        CancellationTokenSource? folderRead = null;
         var forceRead = false;
         var scopedExport = false;
         // The load runs off the UI thread, so every visual change in it goes through
@@ -372,7 +372,7 @@ internal sealed partial class Skin
         {
             left.PreviewKeyDown += (_, e) => { if (e.Key == Key.Space) { e.Handled = false; } if (e.Key == Key.Escape) { left.Focus(); } if (e.Key == Key.Left) { var on = ShowingWallRoot(); var into = on ? ClosestInFolderColumn(cards, server) : channels?.LeftAnchor(); if (into?.IsKeyboardFocusWithin == true) return; if (into?.Focus() == true) e.Handled = true; } };
             left.ContextMenu = home.NewSelectorMenu();
-            left.ContextMenuOpening += (_, e) => { if (Like<SelectorItem>(e.OriginalSource) == null) { e.Handled = true; return; } if (!left.IsKeyboardFocusWithin) left.Focus(); };
+            left.ContextMenuOpening += (_, e) => { if (Like<ListBoxItem>(e.OriginalSource) == null) { e.Handled = true; return; } if (!left.IsKeyboardFocusWithin) left.Focus(); };
         }
         left.SelectionChanged += (_, _) =>
         {
@@ -420,7 +420,7 @@ internal sealed partial class Skin
             ((UIElement)left).AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.ExtentHeightChange == 0 && e.ViewportHeightChange == 0 && left.IsKeyboardFocusWithin && $"{left.Background}" == "#FF252633" && wheel.IsConstructed && !wheel.Busy) wheel.ShowAnimated(true); }));
             ((UIElement)root).PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.Unpredict("selector_page_or_tab"); };
         }
-        left.PreviewMouseLeftButtonDown += (s, e) => { if (Like<SelectorItem>(e.OriginalSource) == null) e.Handled = true; else { RecordBeat(); wheel.ShowAnimated(true); } };
+        left.PreviewMouseLeftButtonDown += (s, e) => { if (Like<ListBoxItem>(e.OriginalSource) == null) e.Handled = true; else { RecordBeat(); wheel.ShowAnimated(true); } };
         left.PreviewKeyDown += (_, e) =>
         {
             // Background brushes print as #AARRGGBB, so this string compare is the test for the

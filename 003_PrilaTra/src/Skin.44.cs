@@ -16,7 +16,7 @@ internal sealed partial class Skin
  /// </summary>
  private async Task ProveSearchAsync(string title, string kind)
  {
-  var scope = new bm();
+  var scope = new SearchProbe();
   scope.title = title;
   scope.kind = kind;
   Place origin = trail.Now;
@@ -28,7 +28,7 @@ internal sealed partial class Skin
   TextBox query = fields.Item1;
   scope.list = fields.Item2;
   query.Text = scope.kind == "Movie" ? "Extra movie" : "Extra show";
-  await ExpectSearchHit(scope.list, scope.clh);
+  await ExpectSearchHit(scope.list, scope.MatchesTitle);
   window.UpdateLayout();
   CatalogScrollViewer scroll = scope.list.Scroll;
   if (scope.list.Columns != 4 || scope.list.Matches.Count < 18 || scroll == null || scroll.PanningMode != PanningMode.VerticalOnly)
@@ -73,7 +73,7 @@ internal sealed partial class Skin
   Button[] posters = WalkVisual(scope.list).OfType<Button>().Where(b => b.Tag is SearchListItem).ToArray();
   // Distinct horizontal positions of the rendered poster buttons, so the column count comes from
   // the real layout rather than the Columns property.
-  if (posters.Select<Button, double>(scope.cli).Distinct().Count() != 4)
+  if (posters.Select<Button, double>(scope.OffsetX).Distinct().Count() != 4)
   {
    throw new Exception("Search results did not render four actual poster columns");
   }
@@ -101,7 +101,7 @@ internal sealed partial class Skin
   }
   ProofImage("search-results-" + scope.kind, false);
   query.Text = scope.title;
-  SearchListItem hit = await ExpectSearchHit(scope.list, scope.clj);
+  SearchListItem hit = await ExpectSearchHit(scope.list, scope.MatchesSection);
   Click(NamedButton("Clear"));
   // Clearing must leave the page and group captured before search opened unchanged.
   if (query.Text != "" || scope.list.Matches.Count != 0 || cursor.Page != page || cursor.Group != group)
@@ -138,7 +138,7 @@ internal sealed partial class Skin
   // A series is searched by episode code so that the detail page must preselect season 2, episode
   // 2.
   query.Text = scope.kind == "Movie" ? scope.title : "S02E02";
-  hit = await ExpectSearchHit(scope.list, scope.clk);
+  hit = await ExpectSearchHit(scope.list, scope.MatchesEpisode);
   ChooseSearchResult(scope.list, hit);
   if (trail.Now.Page != (scope.kind == "Movie" ? "movie-detail" : "series-detail") || activeTune != null)
   {
@@ -177,7 +177,7 @@ internal sealed partial class Skin
    await Task.Delay(25);
   }
   var restored = SearchFields();
-  await ExpectSearchHit(restored.Item2, scope.cll);
+  await ExpectSearchHit(restored.Item2, scope.MatchesLabel);
   if (restored.Item1.Text != restoredQuery)
   {
    throw new Exception("Back from detail erased the search query");

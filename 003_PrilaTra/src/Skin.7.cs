@@ -209,7 +209,7 @@ namespace PrilaTra
             Button button = new()
             {
                 Style = WallStyle("Orb"),
-                Content = new Path { Data = Geometry.Parse(data), Stroke = Brush("#F5CD84"), StrokeThickness = 1.7, Stretch = Stretch.Uniform, Width = 18, Height = 18 }
+                Content = new System.Windows.Shapes.Path { Data = Geometry.Parse(data), Stroke = Brush("#F5CD84"), StrokeThickness = 1.7, Stretch = Stretch.Uniform, Width = 18, Height = 18 }
             };
             button.ToolTip = name == "Search" ? "Search this folder or the entire playlist" : name == "Filter" ? "Filter this folder" : "Choose a page";
             AutomationProperties.SetName(button, name); return button;

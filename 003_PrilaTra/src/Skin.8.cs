@@ -349,7 +349,7 @@ internal sealed partial class Skin
                 var season = Normalise(Txt(seasons.SelectedItem, "NativeSeasonId"));
                 // Switching season first clears the list with an empty episode map, then requests
                 // episodes so the new season fills in when they arrive.
-                LoadEpisodes(season, new Dictionary<string, Episode>());
+                LoadEpisodes(season, new Dictionary<string, Tile>());
                 RequestEpisodes();
             }
             catch (Exception failure)
