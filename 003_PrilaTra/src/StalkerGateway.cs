@@ -76,7 +76,7 @@ internal sealed class StalkerGateway : IDisposable
             life.CancelAfter(TimeSpan.FromMinutes(2));
             try
             {
-                using var stream = client.GetStream();
+                var stream = client.GetStream();
                 using var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, leaveOpen: true);
                 string? request = await reader.ReadLineAsync(life.Token);
                 string[]? requestLine = request?.Split(' ');

@@ -1,0 +1,117 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Web;
+using PrilaTra.Core;
+
+namespace PrilaTra.Tests.Providers;
+
+public class StalkerGatewayTests
+{
+    const string Mac = "00:1a:79:aa:bb:cc";
+    const string Channels = """[{"id":"10","title":"World News","cmd":"ffrt http://tv.local/ch/10"},{"id":"11","title":"Sport","cmd":"ffrt http://tv.local/ch/11"}]""";
+
+    // A Stalker portal as the gateway reads it; each call is noted as "action bearer cookie".
+    static Loopback Portal(List<string> seen, Func<string, string, string?>? other = null) => new(r =>
+    {
+        var q = HttpUtility.ParseQueryString(r.Url!.Query);
+        var bearer = r.Headers["Authorization"] ?? "";
+        lock (seen) seen.Add($"{q["action"]} {bearer} {r.Headers["Cookie"]}");
+        var js = other?.Invoke(q["action"]!, bearer + "|" + q["p"]) ?? q["action"] switch
+        {
+            "handshake" => """{"token":"T1"}""",
+            "get_profile" => """{"id":"7"}""",
+            "get_genres" => """[{"id":"3","title":"News"}]""",
+            "get_all_channels" => """{"total_items":2,"data":""" + Channels + "}",
+            "create_link" => "{\"cmd\":\"ffrt http://tv.local/play?c=" + Uri.EscapeDataString(q["cmd"]!) + "\"}",
+            _ => null
+        };
+        return js is null or "refused" ? (500, "") : (200, "{\"js\":" + js + "}");
+    });
+
+    [Fact]
+    public async Task A_portal_is_read_as_an_xtream_catalog_and_its_streams_redirect_to_portal_links()
+    {
+        var seen = new List<string>();
+        using var portal = Portal(seen);
+        using var root = new TempFolder();
+        using var gateway = new StalkerGateway(portal.Root + "c/", Mac);
+        var directory = new SectionDirectory(root.Path, "stalker\nportal", gateway.Read);
+
+        Assert.Equal([new ProviderFolder("3", "News")], await directory.Folders("live", false, CancellationToken.None));
+        var titles = await directory.Titles("live", CancellationToken.None);
+        Assert.Equal(["World News", "Sport"], titles.Select(t => t.Name));
+        Assert.Equal("handshake  mac=00%3A1A%3A79%3AAA%3ABB%3ACC; stb_lang=en; timezone=Europe/London", seen[0]);
+        Assert.StartsWith("get_profile Bearer T1 ", seen[1]);
+        Assert.All(portal.Requests, u => Assert.StartsWith("/portal.php?type=", u));
+
+        var row = (Channel)SectionDirectory.Native(typeof(Channel), titles[0], "live", "News", gateway.Login);
+        using var player = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var reply = await player.GetAsync(row.Url);
+        Assert.Equal(HttpStatusCode.Found, reply.StatusCode);
+        Assert.Equal("http://tv.local/play?c=ffrt%20http%3A%2F%2Ftv.local%2Fch%2F10", reply.Headers.Location!.AbsoluteUri);
+        Assert.Single(seen, s => s.StartsWith("handshake"));
+    }
+
+    [Fact]
+    public async Task A_refused_token_is_replaced_by_one_new_handshake_and_the_call_retried()
+    {
+        var seen = new List<string>();
+        var shakes = 0;
+        using var portal = Portal(seen, (action, call) => action switch
+        {
+            "handshake" => $$"""{"token":"T{{++shakes}}"}""",
+            "get_genres" when call.StartsWith("Bearer T1") => "refused",
+            _ => null
+        });
+        using var gateway = new StalkerGateway(portal.Root, Mac);
+
+        Assert.Equal("""[{"id":"3","name":"News"}]""", await gateway.Read("get_live_categories", null!, CancellationToken.None));
+        Assert.Equal(["handshake", "get_profile Bearer T1", "get_genres Bearer T1", "handshake", "get_profile Bearer T2", "get_genres Bearer T2"],
+            seen.Select(s => s[..s.IndexOf(" mac=")].TrimEnd()));
+    }
+
+    [Fact]
+    public async Task A_channel_list_short_of_its_total_is_read_again_page_by_page()
+    {
+        var seen = new List<string>();
+        using var portal = Portal(seen, (action, call) => action switch
+        {
+            "get_all_channels" => """{"total_items":3,"data":""" + Channels + "}",
+            // The portal ignores page 1 and repeats page 0, then sends the rest.
+            "get_ordered_list" => """{"total_items":3,"data":""" + (call.EndsWith("|2") ? """[{"id":"12","title":"Kids","cmd":"c"}]""" : Channels) + "}",
+            _ => null
+        });
+        using var gateway = new StalkerGateway(portal.Root, Mac);
+
+        var text = await gateway.Read("get_live_streams", null!, CancellationToken.None);
+        Assert.Equal(["10", "11", "12"], System.Text.Json.JsonDocument.Parse(text).RootElement.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
+        Assert.Contains(portal.Requests, u => u.Contains("action=get_ordered_list&JsHttpRequest=1-xml&genre=*&p=2"));
+    }
+
+    [Theory]
+    [InlineData("GET /player_api.php?username=portal&password={secret}&action=get_live_categories", true, "HTTP/1.1 200 OK")]
+    [InlineData("HEAD /player_api.php?username=portal&password={secret}&action=get_live_categories", true, "HTTP/1.1 200 OK")]
+    [InlineData("GET /player_api.php?username=portal&password={secret}&action=get_live_categories", false, "")]
+    [InlineData("GET /player_api.php?username=portal&password=guess&action=get_live_categories", true, "")]
+    [InlineData("POST /player_api.php?username=portal&password={secret}&action=get_live_categories", true, "")]
+    [InlineData("GET /live/portal/guess/10.ts", true, "")]
+    [InlineData("GET /live/portal/{secret}/1e3.ts", true, "")]
+    [InlineData("GET /player_api.php?username=portal&password={secret}&action=get_epg", true, "HTTP/1.1 502 Bad Gateway")]
+    public async Task The_gateway_answers_only_its_own_host_and_secret(string request, bool ownHost, string status)
+    {
+        using var portal = Portal([]);
+        using var gateway = new StalkerGateway(portal.Root, Mac);
+        var host = ownHost ? gateway.Login.Server.Authority : "attacker.test";
+
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, gateway.Login.Server.Port);
+        var stream = tcp.GetStream();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(request.Replace("{secret}", gateway.Login.Pass) + $" HTTP/1.1\r\nHost: {host}\r\n\r\n"));
+        var reply = await new StreamReader(stream).ReadToEndAsync();
+
+        Assert.StartsWith(status, reply);
+        if (request.StartsWith("HEAD")) Assert.EndsWith("Content-Length: 26\r\n\r\n", reply);
+        else if (status.Contains("200")) Assert.EndsWith("\r\n\r\n[{\"id\":\"3\",\"name\":\"News\"}]", reply);
+    }
+}
