@@ -9,6 +9,8 @@ sealed class Loopback : IDisposable
     readonly HttpListener listener = new();
     public string Root { get; }
     public List<string> Requests { get; } = new();
+    /// <summary>Sets reply headers (such as ETag) before the body is written.</summary>
+    public Action<HttpListenerRequest, HttpListenerResponse>? Headers { get; set; }
 
     public Loopback(Func<HttpListenerRequest, (int Status, string Body)> reply)
     {
@@ -30,6 +32,7 @@ sealed class Loopback : IDisposable
                 var (status, body) = reply(context.Request);
                 var bytes = Encoding.UTF8.GetBytes(body);
                 context.Response.StatusCode = status;
+                Headers?.Invoke(context.Request, context.Response);
                 context.Response.ContentLength64 = bytes.Length;
                 await context.Response.OutputStream.WriteAsync(bytes);
                 context.Response.Close();
