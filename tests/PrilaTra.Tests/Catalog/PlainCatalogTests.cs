@@ -156,6 +156,18 @@ public class PlainCatalogTests
     }
 
     [Fact]
+    public async Task A_failing_provider_leaves_the_playlist_index_but_a_refusal_is_raised()
+    {
+        var rows = await Parse("#EXTM3U\n#EXTINF:-1,Film\nhttp://h/movie/u/p/6.mp4\n");
+        using var root = new TempFolder();
+        SectionDirectory Failing(HttpStatusCode code) => new(root.Path, code.ToString(), (_, _, _) => throw new HttpRequestException("no", null, code));
+
+        var section = await PlainCatalog.IndexFor(rows, "movies", Failing(HttpStatusCode.BadGateway), All, false, CancellationToken.None, null!);
+        Assert.Equal(("Playlist · folder data unavailable: HTTP 502", "Film"), (section.Note, Assert.Single(section.Index.Rows).Name));
+        await Assert.ThrowsAsync<HttpRequestException>(() => PlainCatalog.IndexFor(rows, "movies", Failing(HttpStatusCode.Forbidden), All, false, CancellationToken.None, null!));
+    }
+
+    [Fact]
     public async Task Series_episodes_without_a_folder_join_the_one_provider_show_of_their_name()
     {
         var rows = await Parse("#EXTM3U\n#EXTINF:-1,Dark S01E01\nhttp://h/series/1.mkv\n#EXTINF:-1,dark  S01E02\nhttp://h/series/2.mkv\n#EXTINF:-1,Twin S01E01\nhttp://h/series/3.mkv\n");
