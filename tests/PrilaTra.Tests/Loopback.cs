@@ -39,6 +39,22 @@ sealed class Loopback : IDisposable
 
     public Loopback(string body) : this(_ => (200, body)) { }
 
+    /// <summary>
+    /// A client that carries https requests to this listener, for code whose service address is a
+    /// fixed https one but which takes its HttpClient from the caller.
+    /// </summary>
+    public HttpClient Https() => new(new ToRoot(new Uri(Root))) { Timeout = Timeout.InfiniteTimeSpan };
+
+    sealed class ToRoot(Uri root) : DelegatingHandler(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.RequestUri!.Scheme == "https")
+                request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = "http", Host = root.Host, Port = root.Port }.Uri;
+            return base.SendAsync(request, ct);
+        }
+    }
+
     public void Dispose() { listener.Stop(); listener.Close(); }
 }
 
