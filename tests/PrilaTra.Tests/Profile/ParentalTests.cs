@@ -1,0 +1,86 @@
+namespace PrilaTra.Tests.Profile;
+
+/// <summary>Options reads and writes galreto-settings.json under GALRETO_DATA_ROOT, set here to a temp folder.</summary>
+[Collection("GALRETO_DATA_ROOT")]
+public class ParentalPinTests : IDisposable
+{
+    readonly TempFolder temp = new();
+    readonly string? saved = Environment.GetEnvironmentVariable("GALRETO_DATA_ROOT");
+    public ParentalPinTests() => Environment.SetEnvironmentVariable("GALRETO_DATA_ROOT", temp.Path);
+    public void Dispose() { Environment.SetEnvironmentVariable("GALRETO_DATA_ROOT", saved); temp.Dispose(); }
+
+    [Fact]
+    public void A_PIN_set_and_saved_is_checked_after_reading_back_and_a_wrong_one_refused()
+    {
+        var options = Options.Read();
+        // The PIN pad hands over Persian and Arabic digits as typed; the entry turns them to ASCII first.
+        options.SetPin(ParentalPolicy.Digits("۴٢1۹"));
+        options.Locked.Add("home");
+        options.LockedFolders.Add(ParentalPolicy.Folder("home", "movies", "Kids"));
+        options.Save();
+
+        var read = Options.Read();
+        Assert.True(read.CheckPin("4219"));
+        Assert.False(read.CheckPin("4218"));
+        Assert.Equal(options.LockedFolders, read.LockedFolders);
+        Assert.Equal(["home"], read.Locked);
+        var hash = read.PinHash;
+        read.SetPin("4219");
+        Assert.NotEqual(hash, read.PinHash);
+        // Without a PIN nothing opens, and no lock is left that nothing could open.
+        read.ClearPin();
+        Assert.False(read.CheckPin("4219"));
+        Assert.Empty(read.Locked.Concat(read.LockedFolders));
+    }
+
+    [Theory]
+    [InlineData("12345")]
+    [InlineData("١٢٣٤")]
+    public void A_PIN_other_than_four_ASCII_digits_is_refused(string pin) =>
+        Assert.Throws<ArgumentException>(() => new Options().SetPin(pin));
+
+    [Fact]
+    public void Settings_older_than_version_35_are_backed_up_and_reset_for_the_new_layout()
+    {
+        var old = """{"DesktopUiVersion":20,"DisplayOrder":"Provider","MenuLanguage":"Farsi","Compact":true,"ShowSamples":true,"Lite":true}""";
+        var path = temp.File("galreto-settings.json", old);
+        var read = Options.Read();
+        Assert.Equal((35, "Newest", "English", false, false, true), (read.DesktopUiVersion, read.DisplayOrder, read.MenuLanguage, read.Compact, read.ShowSamples, read.Lite));
+        Assert.Equal(old, File.ReadAllText(path + ".pre-1.1.35"));
+        // Saved at the new version, so a later choice is kept.
+        read.Compact = true; read.Save();
+        Assert.True(Options.Read().Compact);
+    }
+}
+
+public class ParentalPolicyTests
+{
+    [Fact]
+    public void A_locked_folder_blocks_only_its_account_and_section_until_granted()
+    {
+        var key = ParentalPolicy.Folder("home", "Movie", " kids ");
+        var rules = new ParentalSnapshot(true, [key], []);
+        Assert.Equal(key, rules.Required("home", "movies", "KIDS"));
+        Assert.Null(rules.Required("other", "movies", "KIDS"));
+        Assert.Null(rules.Required("home", "series", "KIDS"));
+        Assert.Null(rules.Required("home", "movies", "Drama"));
+        Assert.Null(rules.Required("home", "radio", "KIDS"));
+        // An item without a group waits while its section holds a lock.
+        Assert.NotNull(rules.Required("home", "movies", "", true));
+        Assert.Null(rules.Required("home", "series", "", true));
+        Assert.Null(new ParentalSnapshot(true, [key], [key]).Required("home", "movies", "Kids"));
+        Assert.Null(new ParentalSnapshot(false, [key], []).Required("home", "movies", "Kids"));
+    }
+
+    [Theory]
+    [InlineData("Late XXX", true)]
+    [InlineData("18+ Cinema", true)]
+    [InlineData("Erotica", true)]
+    [InlineData("أفلام للكبار", true)]
+    [InlineData("Heroes", false)]
+    public void Adult_folder_names_are_blocked_without_a_lock_until_that_folder_is_granted(string name, bool adult)
+    {
+        Assert.Equal(adult, new ParentalSnapshot(true, [], []).Required("home", "live", name) != null);
+        Assert.Null(new ParentalSnapshot(true, [], [ParentalPolicy.Folder("home", "live", name)]).Required("home", "live", name));
+    }
+}
