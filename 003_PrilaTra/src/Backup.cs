@@ -20,7 +20,7 @@ sealed record PlayerPreferences(int PlaybackBufferMs,int ReconnectAttempts,int V
 static class BackupEnvelope
 {
  /// <summary>
- /// 96 MiB cap on plaintext; a sealed file may be up to 100 bytes larger, which covers the 64-byte
+ /// 96 MiB cap on plaintext; a sealed file may be up to 100 bytes larger, which covers the 65-byte
  /// header.
  /// </summary>
  internal const int Limit=96*1048576;
@@ -28,7 +28,7 @@ static class BackupEnvelope
  internal static byte[] Transform(byte[] input,string password,bool encrypt)
  {
   if(password.Length==0||input.Length>Limit+100){throw new InvalidDataException();}
-  // Header is magic, 16-byte salt, 12-byte nonce, 16-byte tag; with the 20-byte magic that is 64
+  // Header is magic, 16-byte salt, 12-byte nonce, 16-byte tag; with the 21-byte magic that is 65
   // bytes before the ciphertext.
   int min=Magic.Length+28+16;
   // A decrypt input must hold at least one body byte past the header, so an empty payload never

@@ -56,6 +56,7 @@ public class VideoFitTests
     [InlineData(3000, 2000, 300)] // at most 300
     [InlineData(1000, 300, 144)]  // at least 144 on a short stage
     [InlineData(800, 2000, 176)]  // 22 % of the width when the height allows it
+    [InlineData(2000, 600, 248)]  // the stage height less the header and two action rows of 38
     public void The_detail_rail_width_is_bounded(double width, double height, double rail) =>
         Assert.Equal(rail, VodDetailSizing.RailWidth(width, height), 6);
 }
