@@ -25,26 +25,12 @@ public class RelayCoreTests
          "relay":{"protocol_version":"2","token":"t1","base_url":"{{relayBase}}","node_id":"n1","node_name":"Frankfurt"} } }
         """;
 
-    /// <summary>
-    /// Relay nodes must be https, which a loopback listener is not: the test's client carries
-    /// https requests to the listener, so the code under test still sees only https nodes.
-    /// </summary>
-    sealed class ToLoopback(Uri root) : DelegatingHandler(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            if (request.RequestUri!.Scheme == "https")
-                request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = "http", Host = root.Host, Port = root.Port }.Uri;
-            return base.SendAsync(request, ct);
-        }
-    }
-
     [Fact]
     public async Task Connecting_opens_a_session_compares_the_visible_playlists_and_shows_connected()
     {
         using var server = new Loopback(Relay(Entitlement("https://relay.test")));
         var root = new Uri(server.Root);
-        var core = new RelayCore(new HttpClient(new ToLoopback(root)) { Timeout = Timeout.InfiniteTimeSpan }, Mac, () => Accounts, root);
+        var core = new RelayCore(server.Https(), Mac, () => Accounts, root);
 
         await core.ConnectShared("auto");
 
