@@ -9,7 +9,7 @@ namespace PrilaTra.Tests.Providers;
 public class StalkerGatewayTests
 {
     const string Mac = "00:1a:79:aa:bb:cc";
-    const string Channels = """[{"id":"10","title":"World News","cmd":"ffrt http://tv.local/ch/10"},{"id":"11","title":"Sport","cmd":"ffrt http://tv.local/ch/11"}]""";
+    const string Channels = """[{"id":"10","title":"World News","tv_genre_id":"3","logo":"http://img.local/10.png","cmd":"ffrt http://tv.local/ch/10"},{"id":"11","title":"Sport","cmd":"ffrt http://tv.local/ch/11"}]""";
 
     // A Stalker portal as the gateway reads it; each call is noted as "action bearer cookie".
     static Loopback Portal(List<string> seen, Func<string, string, string?>? other = null) => new(r =>
@@ -41,6 +41,8 @@ public class StalkerGatewayTests
         Assert.Equal([new ProviderFolder("3", "News")], await directory.Folders("live", false, CancellationToken.None));
         var titles = await directory.Titles("live", CancellationToken.None);
         Assert.Equal(["World News", "Sport"], titles.Select(t => t.Name));
+        // A channel sits in the genre the portal files it under, with its own logo.
+        Assert.Equal(("3", "http://img.local/10.png"), (titles[0].Category, titles[0].Art));
         Assert.Equal("handshake  mac=00%3A1A%3A79%3AAA%3ABB%3ACC; stb_lang=en; timezone=Europe/London", seen[0]);
         Assert.StartsWith("get_profile Bearer T1 ", seen[1]);
         Assert.All(portal.Requests, u => Assert.StartsWith("/portal.php?type=", u));
