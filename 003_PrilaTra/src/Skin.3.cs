@@ -174,7 +174,7 @@ internal sealed partial class Skin
         var restoreFocus = pos.FocusItem is not null;
         if (livePane is not null)
         {
-            livePane.SelectedTile = PlayLive;
+            livePane.SelectedTile = PlayTile;
             livePane.ChangedTile = channels!.Changed;
             livePane.FocusRow = channels.FocusGroup;
         }
@@ -184,6 +184,9 @@ internal sealed partial class Skin
         CancellationTokenSource? folderRead = null;
         var forceRead = false;
         var scopedExport = false;
+        bool stayed = false, restored = false, restoringChildFocus = false;
+        long indexNoticeUntil = 0; Key indexNoticeTrigger = Key.None;
+        LoadedCatalog? renderStore = null; UiDeliveryBurst? sideEntryBurst = null;
         // The load runs off the UI thread, so every visual change in it goes through
         // Dispatcher.Invoke.
         root.Loaded += (_, _) => Task.Run(async () =>
@@ -199,7 +202,7 @@ internal sealed partial class Skin
                     else if (wall && ShowingWallRoot()) { drawerHost.Opacity = Math.Max(.68, drawerHost.Opacity); WallDrawer(); }
                 }
             };
-            found = ToDataWithRevision(p.Id, out real);
+            found = ToDataWithRevision(p.Id, out bool real);
             // A cached catalog for another tab or episode mode is discarded rather than reused.
             if (found is null || found.Catalog.Tab != kind || found.Catalog.Ep != ep) found = null;
             if (found is not null)
@@ -299,7 +302,7 @@ internal sealed partial class Skin
         searchBtn.Click += (_, _) =>
         {
             tool = tool == "Search" ? "" : "Search";
-            if (tool == "Search" && link.Visibility == Visibility.Visible) { drawerHost.Visibility = Visibility.Visible; drawer.Children.Clear(); drawer.Children.Add(Text("Press Search to return to the home ribbon.", 12, "#BBB0C8")); drawer.Children.Add(Pill("Done", () => { tool = ""; drawerHost.Visibility = Visibility.Collapsed; searchBtn.Focus(); })); return; }
+            if (tool == "Search" && link.Visibility == Visibility.Visible) { drawerHost.Visibility = Visibility.Visible; drawer.Children.Clear(); drawer.Children.Add(Text("Press Search to return to the home ribbon.", 12, "#BBB0C8")); drawer.Children.Add(CatalogButton("Done", () => { tool = ""; drawerHost.Visibility = Visibility.Collapsed; searchBtn.Focus(); })); return; }
             if (tool == "Search") Search(); else RenderBody();
         };
         if (!live)

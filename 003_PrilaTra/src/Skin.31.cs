@@ -16,49 +16,49 @@ internal sealed partial class Skin {
         /// A run stays current only while its version matches the shared generation and its token
         /// has not been cancelled.
         /// </summary>
-        internal bool IsCurrent() => version == cnk.generation && !token.IsCancellationRequested;
+        internal bool IsCurrent() => version == editor.generation && !token.IsCancellationRequested;
 
         internal async Task Run() {
             try {
                 // Typed queries wait 300 ms so each keystroke cancels the previous run through the
                 // token; a submitted query skips the pause and reads at once.
                 if (!submit) await Task.Delay(300, token);
-                SearchMatches matches = await cnk.read(isWhole, query, submit, Report, token);
+                SearchMatches matches = await editor.read(isWhole, query, submit, Report, token);
                 // A newer search may have started while the read was awaited; only the run whose
                 // version still matches the generation may touch the list or status line.
                 if (!IsCurrent()) return;
-                cnk.list.ActivationEnabled = true;
-                cnk.list.Show(matches.Items, refresh, false);
+                editor.list.ActivationEnabled = true;
+                editor.list.Show(matches.Items, refresh, false);
                 int count = matches.Items.Count;
                 // Focus is restored once, and only when the box still holds the remembered query;
                 // the flag is cleared before the lookup so later runs never jump back.
-                if (cnk.restoreResult && cnk.box.Text == cnk.rememberedQuery) {
-                    cnk.restoreResult = false;
-                    int restored = Core.UiParityPolicy.RestoreIndex(matches.Items.Select(ResultsGrid.MemoryKey).ToArray(), cnk.rememberedKey, cnk.rememberedIndex);
+                if (editor.restoreResult && editor.box.Text == editor.rememberedQuery) {
+                    editor.restoreResult = false;
+                    int restored = Core.UiParityPolicy.RestoreIndex(matches.Items.Select(ResultsGrid.MemoryKey).ToArray(), editor.rememberedKey, editor.rememberedIndex);
                     // Focus is posted at Input priority so the grid has laid out the new items
                     // first, and the run is checked again because another search may begin in
                     // between.
                     if (restored >= 0)
-                        cnk.body.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => { if (IsCurrent()) cnk.list.FocusAt(restored); }));
+                        editor.body.Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => { if (IsCurrent()) editor.list.FocusAt(restored); }));
                 }
                 IReadOnlyList<string> unavailable = matches.Unavailable;
                 // The status line joins the count, the scope label and any unavailable sources;
                 // zero results shows a message instead of "0 results".
-                cnk.state.Text = (count == 0 ? cnk.owner.L("No matches", "نتیجه\u200Cای پیدا نشد") : count.ToString("N0") + " " + cnk.owner.L("results", "نتیجه"))
-                    + "   ·   " + (isWhole ? cnk.wideLabel : cnk.narrowCaption())
-                    + (unavailable != null && unavailable.Count > 0 ? "   ·   " + cnk.owner.L("Unavailable: ", "در دسترس نیست: ") + string.Join("، ", unavailable) : "");
+                editor.state.Text = (count == 0 ? editor.owner.L("No matches", "نتیجه\u200Cای پیدا نشد") : count.ToString("N0") + " " + editor.owner.L("results", "نتیجه"))
+                    + "   ·   " + (isWhole ? editor.wideLabel : editor.narrowCaption())
+                    + (unavailable != null && unavailable.Count > 0 ? "   ·   " + editor.owner.L("Unavailable: ", "در دسترس نیست: ") + string.Join("، ", unavailable) : "");
             } catch (OperationCanceledException) when (token.IsCancellationRequested) {
             } catch (Exception error) {
                 // A failure in a run that has been superseded is dropped so it cannot clear
                 // results from the newer search.
                 if (IsCurrent()) {
-                    cnk.list.Show(null, false, false);
-                    cnk.state.Text = cnk.owner.L("Search unavailable: ", "جستجو در دسترس نیست: ") + SectionDirectory.Summary(error.GetBaseException());
+                    editor.list.Show(null, false, false);
+                    editor.state.Text = editor.owner.L("Search unavailable: ", "جستجو در دسترس نیست: ") + SectionDirectory.Summary(error.GetBaseException());
                 }
             } finally {
                 // The running slot is cleared only if it still points to this job, because a newer
                 // search may already have replaced it; the job is disposed either way.
-                if (ReferenceEquals(cnk.running, job)) cnk.running = null;
+                if (ReferenceEquals(editor.running, job)) editor.running = null;
                 job.Dispose();
             }
         }
@@ -68,7 +68,7 @@ internal sealed partial class Skin {
         /// current search.
         /// </summary>
         internal void Report(string s) {
-            if (IsCurrent()) cnk.state.Text = cnk.owner.L("Reading ", "در حال خواندن ") + s + "…";
+            if (IsCurrent()) editor.state.Text = editor.owner.L("Reading ", "در حال خواندن ") + s + "…";
         }
     }
 
@@ -344,7 +344,7 @@ internal sealed partial class Skin {
             Skin.Row(lower, box, 1, col);
         }
 
-        internal void OnRetry(object sender, RoutedEventArgs e) => LoadEpisodes();
+        internal void OnRetry(object sender, RoutedEventArgs e) => LoadEpisodesAsync();
 
         internal void OnSeasonChanged(object sender, SelectionChangedEventArgs e) {
             // Ignores changes until the shelf exists.

@@ -85,7 +85,7 @@ internal sealed partial class Skin
                 left.ScrollIntoView(current);
                 init = false;
             }
-            else if (!drg(choice))
+            else if (!pickFolder(choice))
                 return;
             // While a load is running, entry is queued against the current group and is acted on
             // once the load completes; posters are only focused when nothing is loading.
@@ -120,7 +120,7 @@ internal sealed partial class Skin
             if (e.Key == WinKey.F && WinKeyboard.Modifiers == WinModifier.Control)
             {
                 if (!e.IsRepeat)
-                    dqa();
+                    showSearch();
                 e.Handled = true;
                 return;
             }
@@ -137,7 +137,7 @@ internal sealed partial class Skin
                 }
                 // The page is clamped to 0 .. page count − 1; with 5 pages, PageDown on page 4
                 // stays on page 4.
-                dqx(Math.Clamp(pos.Page + (e.Key == WinKey.PageDown ? 1 : -1), 0, dqw() - 1), false);
+                showPage(Math.Clamp(pos.Page + (e.Key == WinKey.PageDown ? 1 : -1), 0, pageCount() - 1), false);
                 e.Handled = true;
             }
         }
@@ -162,12 +162,12 @@ internal sealed partial class Skin
             string key = p.Id + "|" + kind;
             // Heavy refreshes are throttled per profile and kind: a second refresh within 30000 ms
             // of the last one returns true without reloading, so callers treat it as handled.
-            if (dpm.heavyRefresh.TryGetValue(key, out long last) && Environment.TickCount64 - last < 30000L)
+            if (owner.heavyRefresh.TryGetValue(key, out long last) && Environment.TickCount64 - last < 30000L)
                 return true;
-            dpm.heavyRefresh[key] = Environment.TickCount64;
+            owner.heavyRefresh[key] = Environment.TickCount64;
             // Set before the cooldown check so a refresh started on a Place that never fires still
             // counts, and the index is dropped even when the request is throttled.
-            dpm.index = null;
+            owner.index = null;
             // The folder read in flight is cancelled before the scroll offsets are captured, so
             // the reload restores the place the user was actually looking at.
             folderRead?.Cancel();
@@ -186,27 +186,27 @@ internal sealed partial class Skin
             // visibility, restriction or lock sends the user home instead of continuing a stale
             // load.
             ct.ThrowIfCancellationRequested();
-            if (p.Id == dpm.Selected
-                && dpm.SyncIdentity(p.Id) == identity
-                && dpm.Account(p.Id) != null
-                && !dpm.options.HiddenProfiles.Contains(p.Id)
-                && !dpm.KnownRestricted(p.Id)
-                && (!dpm.options.Locked.Contains(p.Id) || dpm.unlocked.Contains(p.Id) || dpm.options.PinHash == ""))
+            if (p.Id == owner.Selected
+                && owner.SyncIdentity(p.Id) == identity
+                && owner.Account(p.Id) != null
+                && !owner.options.HiddenProfiles.Contains(p.Id)
+                && !owner.KnownRestricted(p.Id)
+                && (!owner.options.Locked.Contains(p.Id) || owner.unlocked.Contains(p.Id) || owner.options.PinHash == ""))
             {
-                if (dpm.StatusRoute(p.Id).Route == route)
+                if (owner.StatusRoute(p.Id).Route == route)
                     return true;
-                dpm.ShowHome();
+                owner.ShowHome();
                 return false;
             }
             // Only a lost profile also resets the trail to home; a changed route keeps the trail.
-            dpm.trail.Set(new Place("home", "", ""));
-            dpm.ShowHome();
+            owner.trail.Set(new Place("home", "", ""));
+            owner.ShowHome();
             return false;
         }
 
         internal void OnAccountSynced(string id)
         {
-            if (ct.IsCancellationRequested || id != p.Id || dpm.Selected != id)
+            if (ct.IsCancellationRequested || id != p.Id || owner.Selected != id)
                 return;
             commitPending = true;
             // The commit waits while publishing or while the live pane is suspended;
@@ -222,7 +222,7 @@ internal sealed partial class Skin
         }
 
         internal bool AutoPickFolder() =>
-            live && !pos.Picked && pos.Query.Length == 0 && returning == null && dpm.returningPreview == null;
+            live && !pos.Picked && pos.Query.Length == 0 && returning == null && owner.returningPreview == null;
 
         /// <summary>
         /// Without provider ids a folder is keyed by its upper-cased name, so pins survive case
@@ -234,18 +234,18 @@ internal sealed partial class Skin
                 .ToArray();
 
         internal bool IsPinned(string name) =>
-            live && dpm.options.PinnedLiveFolders.Count != 0
-                && LivePinKeys(name).Any(key => dpm.options.PinnedLiveFolders.Contains(key));
+            live && owner.options.PinnedLiveFolders.Count != 0
+                && LivePinKeys(name).Any(key => owner.options.PinnedLiveFolders.Contains(key));
 
         internal FolderChoice FolderEntry(string name, ParentalSnapshot privacy)
         {
             string label = privacy.Required(p.Id, kind, name, false) == null ? name : name + "   ·   PIN";
-            return new FolderChoice(name, IsPinned(name) ? dpm.L("Pinned · ", "سنجاق\u200Cشده · ") + label : label);
+            return new FolderChoice(name, IsPinned(name) ? owner.L("Pinned · ", "سنجاق\u200Cشده · ") + label : label);
         }
 
         internal bool ShowLockedFolder()
         {
-            if (pos.Group == "" || dpm.ParentRules().Required(p.Id, kind, pos.Group, false) == null)
+            if (pos.Group == "" || owner.ParentRules().Required(p.Id, kind, pos.Group, false) == null)
                 return false;
             info?.Show(null, null, false);
             art?.Cancel();
@@ -254,16 +254,16 @@ internal sealed partial class Skin
             empty.Children.Clear();
             found = new List<Tile>();
             loading = false;
-            status.Text = wall ? "" : dpm.L("Locked folder", "پوشهٔ قفل\u200Cشده");
+            status.Text = wall ? "" : owner.L("Locked folder", "پوشهٔ قفل\u200Cشده");
             if (wall)
-                empty.Children.Add(Skin.Text(dpm.L("Locked folder", "پوشهٔ قفل\u200Cشده"), 15d, "#F3EDEE", false));
-            empty.Children.Add(dpm.CatalogButton(dpm.L("Unlock folder", "باز کردن پوشه"), UnlockFolder));
+                empty.Children.Add(Skin.Text(owner.L("Locked folder", "پوشهٔ قفل\u200Cشده"), 15d, "#F3EDEE", false));
+            empty.Children.Add(owner.CatalogButton(owner.L("Unlock folder", "باز کردن پوشه"), UnlockFolder));
             return true;
         }
 
         internal void UnlockFolder()
         {
-            if (!dpm.FolderAccess(p.Id, kind, pos.Group))
+            if (!owner.FolderAccess(p.Id, kind, pos.Group))
                 return;
             if (directory != null)
             {
@@ -279,7 +279,7 @@ internal sealed partial class Skin
             // Duplicate names are dropped ignoring case, and later lookups also ignore case, so
             // "News" and "NEWS" give one entry.
             List<string> distinct = names.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            IEnumerable<string> ordered = dpm.FolderOrder(p.Id, kind == "replays" ? "live" : kind, distinct);
+            IEnumerable<string> ordered = owner.FolderOrder(p.Id, kind == "replays" ? "live" : kind, distinct);
             if (live)
             {
                 liveFolderNames = distinct;
@@ -289,10 +289,10 @@ internal sealed partial class Skin
                     foreach (IGrouping<string, ProviderFolder> group in directory.GroupBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
                         livePinIds[group.Key] = group.Select(f => "id:" + f.Id).Distinct().ToArray();
                 }
-                if (dpm.options.PinnedLiveFolders.Count != 0)
+                if (owner.options.PinnedLiveFolders.Count != 0)
                     ordered = ordered.OrderByDescending(name => IsPinned(name));
             }
-            ParentalSnapshot privacy = dpm.ParentRules();
+            ParentalSnapshot privacy = owner.ParentRules();
             List<FolderChoice> choices = new[] { new FolderChoice("", "All folders") }
                 .Concat(ordered.Select(g => FolderEntry(g, privacy)))
                 .ToList();
@@ -314,7 +314,7 @@ internal sealed partial class Skin
             left.SelectedIndex = index;
             left.ScrollIntoView(choices[index]);
             init = false;
-            dri();
+            updateFilterCounter();
         }
 
         internal void ShowFolderError(Exception ex, Action retry, bool keepFolders = false)
@@ -329,7 +329,7 @@ internal sealed partial class Skin
                 left.ItemsSource = null;
                 directory = null;
                 init = false;
-                dri();
+                updateFilterCounter();
             }
             info?.Show(null, null, false);
             cards.Children.Clear();
@@ -352,10 +352,10 @@ internal sealed partial class Skin
                 status.Text = wall ? "" : "VPN: " + relay.Status + " · saved catalog unavailable";
                 empty.Children.Clear();
                 empty.Children.Add(Skin.Text("The protected connection is not ready. Connect to load this folder.", 15d, "#F3EDEE", false));
-                empty.Children.Add(dpm.CatalogButton("Open GALRETO VPN", () => dpm.Enter(new Place("settings", "", "vpn"))));
+                empty.Children.Add(owner.CatalogButton("Open GALRETO VPN", () => owner.Enter(new Place("settings", "", "vpn"))));
             }
-            empty.Children.Add(dpm.CatalogButton("Retry folder", retry));
-            dpm.FolderTrace(kind, "failed-" + reason, 0);
+            empty.Children.Add(owner.CatalogButton("Retry folder", retry));
+            owner.FolderTrace(kind, "failed-" + reason, 0);
         }
 
         internal void ShowMessage(string message)
@@ -383,8 +383,8 @@ internal sealed partial class Skin
 
         internal void LeaveCatalog()
         {
-            dpm.index = null;
-            dpm.ShowHome();
+            owner.index = null;
+            owner.ShowHome();
         }
 
         internal void FillFolders()
@@ -396,8 +396,8 @@ internal sealed partial class Skin
             }
             init = true;
             List<FolderChoice> choices = new List<FolderChoice> { new FolderChoice("", ep ? "All seasons" : "All folders") };
-            ParentalSnapshot privacy = dpm.ParentRules();
-            choices.AddRange(dpm.FolderOrder(p.Id, kind == "replays" ? "live" : kind, loaded.Groups).Select(g => FolderEntry(g, privacy)));
+            ParentalSnapshot privacy = owner.ParentRules();
+            choices.AddRange(owner.FolderOrder(p.Id, kind == "replays" ? "live" : kind, loaded.Groups).Select(g => FolderEntry(g, privacy)));
             // Typing in the folder list matches on the visible label, so pinned and PIN suffixes
             // are part of the matched text.
             TextSearch.SetTextPath(left, "Label");
@@ -411,7 +411,7 @@ internal sealed partial class Skin
             left.SelectedIndex = index;
             left.ScrollIntoView(choices[index]);
             init = false;
-            dri();
+            updateFilterCounter();
         }
     }
 }

@@ -169,7 +169,7 @@ namespace PrilaTra
             if (trail.Now.Page != (kind == "Movie" ? "movie-detail" : "series-detail") || activeTune != null) throw new Exception("Opening a last-page poster must show detail without playback");
             Click(NamedButton("Back")); await WaitVodFixture(lastPageCount);
             if (((Tile)Cards()[0].Tag).Name != lastPageName || Position(trail.Now).Page != 2) throw new Exception("Detail Back lost the wall page or selection");
-            await ProofVodSearch(kind, last); await WaitVodFixture(lastPageCount);
+            await ProveSearchAsync(last, kind); await WaitVodFixture(lastPageCount);
             if (((Tile)Cards()[0].Tag).Name != lastPageName) throw new Exception("Search Back lost the last page");
             // Polls for up to 120 × 35 ms, about 4.2 s, until the filter surface is ready.
             Click(NamedButton("Filter")); int attempts=0; while (attempts++<120 && !NamedButton("GENRE").IsEnabled) await Task.Delay(35);

@@ -425,7 +425,7 @@ internal sealed partial class Skin
 			}
 			ContextMenu menu = left.ContextMenu;
 			menu.Items.Clear();
-			MenuItem item = new() { Header = dsc(folder.Key) ? owner.L("Unpin folder", "برداشتن سنجاق پوشه") : owner.L("Pin folder", "سنجاق کردن پوشه") };
+			MenuItem item = new() { Header = IsPinned(folder.Key) ? owner.L("Unpin folder", "برداشتن سنجاق پوشه") : owner.L("Pin folder", "سنجاق کردن پوشه") };
 			item.Click += (_, _) => togglePin(folder);
 			menu.Items.Add(item);
 		}
@@ -433,7 +433,7 @@ internal sealed partial class Skin
 		internal void togglePin(FolderChoice folder)
 		{
 			if (ct.IsCancellationRequested || folder.Key == "" || !liveFolderNames.Contains(folder.Key, StringComparer.OrdinalIgnoreCase)) return;
-			string[] ids = dsa(folder.Key);
+			string[] ids = LivePinKeys(folder.Key);
 			// A folder counts as pinned if any of its ids is pinned; toggling then pins or unpins
 			// all of them together.
 			bool pinned = ids.Any(owner.options.PinnedLiveFolders.Contains);
@@ -444,7 +444,7 @@ internal sealed partial class Skin
 			}
 			owner.options.Save();
 			bool focused = left.IsKeyboardFocusWithin;
-			dsg(liveFolderNames);
+			ShowFolders(liveFolderNames);
 			if (!focused) return;
 			FolderChoice again = left.Items.OfType<FolderChoice>().FirstOrDefault(f => f.Key == folder.Key);
 			if (again == null) return;
@@ -472,7 +472,7 @@ internal sealed partial class Skin
 			info?.Show(null, null, false);
 			// Folder-specific filters are cleared on a folder change, while sort and the other
 			// rule fields are kept.
-			pos.Picked = true; pos.Group = f.Key; pos.Rule = pos.Rule with { Genre = "", Year = 0, Five = false, MinimumRating = 0 }; pos.Page = pos.HalfRow = 0; pos.FocusItem = null; restoreFocus = false;
+			pos.Picked = true; pos.Group = f.Key; pos.Rule = pos.Rule with { Genre = "", Year = 0, Active = false, Threshold = 0 }; pos.Page = pos.HalfRow = 0; pos.FocusItem = null; restoreFocus = false;
 			if (directory != null) dsl(false); else dsz(false);
 			if (tool == "filter") renderTool();
 			return true;

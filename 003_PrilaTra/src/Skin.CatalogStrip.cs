@@ -1,0 +1,95 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace PrilaTra;
+
+internal sealed partial class Skin
+{
+    /// <summary>
+    /// The page strip lm.renderPage builds: its host panel and page count, the buttons it adds,
+    /// and the previous and next steps, which wrap like the strip's arrow keys.
+    /// </summary>
+    private sealed class ls
+    {
+        public lm dtm;
+        public Panel host;
+        public int total;
+
+        internal Button dtn(string label, Action click)
+        {
+            Button button = dtm.owner.CatalogButton(label, click);
+            host.Children.Add(button);
+            return button;
+        }
+
+        /// <summary>Shows the page, remembers it as the candidate and redraws the strip around it.</summary>
+        internal void go(int page)
+        {
+            dtm.pageCandidate = page;
+            dtm.showPage(page, false);
+            dtm.renderTool();
+        }
+
+        internal void dtp() => go(CatalogQuery.Wrap(dtm.pos.Page - 1, total));
+
+        internal void dtq() => go(CatalogQuery.Wrap(dtm.pos.Page + 1, total));
+    }
+
+    /// <summary>One numbered button of the page strip.</summary>
+    private sealed class lt
+    {
+        public ls dtr;
+        public int n;
+
+        internal void dts() => dtr.go(n);
+    }
+
+    /// <summary>The direct page entry offered beside long strips; the box takes one-based numbers.</summary>
+    private sealed class lu
+    {
+        public ls dtt;
+        public TextBox box;
+
+        internal void dtu()
+        {
+            // Numbers outside 1 … total are left in the box for the user to correct.
+            if (int.TryParse(box.Text.Trim(), out int number) && number >= 1 && number <= dtt.total) dtt.go(number - 1);
+        }
+
+        internal void dtv(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter) return;
+            dtu();
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// The wall's folder filter as lm.showFolderFilter opens it: the folder it filters, the read
+    /// of that folder's titles, and the unload handler that hands focus back to the Filter button
+    /// once the filter surface closes.
+    /// </summary>
+    private sealed class nf
+    {
+        public lm dwx;
+        public string group;
+
+        internal Task<FilterFolderRows> dwy(CancellationToken ct)
+        {
+            ct.ThrowIfCancellationRequested();
+            // Titles come from the index already loaded for the page; before it loads the folder
+            // offers nothing to filter.
+            return Task.FromResult(new FilterFolderRows(dwx.loaded?.FolderRows(group) ?? Array.Empty<Tile>(), null, dwx.online?.Item1));
+        }
+
+        internal void dwz(object sender, RoutedEventArgs e)
+        {
+            ((FrameworkElement)sender).Unloaded -= dwz;
+            if (!dwx.ct.IsCancellationRequested) dwx.filterBtn.Focus();
+        }
+    }
+}
