@@ -150,6 +150,14 @@ internal static class SearchLayouts
         // touch gets ten.
         return touch && (width < 820 || height < 430) ? 8 : 10;
     }
+    /// <summary>
+    /// The on-screen keys of a layout: each distinct character once, then "X" for backspace and
+    /// "✓" for submit.
+    /// </summary>
+    internal static IEnumerable<string> Cells(SearchLayout layout)
+    {
+        return layout.Keys.Distinct().Select(c => c.ToString()).Append("X").Append("✓");
+    }
     internal static readonly SearchLayout[] All =
     [
         new("EN", "English", "ABCDEFGHIJKLMNOPQRSTUVWXYZ" + digits),

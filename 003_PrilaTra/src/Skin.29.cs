@@ -22,6 +22,15 @@ internal sealed partial class Skin
         internal bool RestoreFocus;
         internal string FocusKey;
         internal int FocusIndex;
+
+        /// <summary>Records the query, scope and focused result to restore when the surface is rebuilt.</summary>
+        internal void Remember(string query, string focusKey, int focusIndex, bool whole)
+        {
+            Query = query;
+            FocusKey = focusKey;
+            FocusIndex = focusIndex;
+            Whole = whole;
+        }
     }
 
     /// <summary>

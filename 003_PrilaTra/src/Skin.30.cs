@@ -18,6 +18,9 @@ namespace PrilaTra
     {
         private sealed partial class FolderList
         {
+            public ListBox list;
+            public int visible;
+
             internal bool CoversAllFolders()
             {
                 if (list.Items.Count - 1 == visible - 1)
@@ -715,7 +718,7 @@ namespace PrilaTra
                 run.token = run.job.Token;
                 run.isWhole = whole;
                 state.Text = owner.L("Searching…", "در حال جستجو…");
-                run.cnm();
+                run.Run();
             }
         }
 

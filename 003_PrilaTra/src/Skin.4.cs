@@ -12,7 +12,7 @@ sealed partial class Skin
  Action<CatalogRule> commit, Action<Tile> open)
  {
   Grid body=BeginSourceSurface(L("FILTER","فیلتر"),NameOf(origin.Id)+"   /   "+SectionLabel(origin.Tab)+"   /   "+label,
-   out System.Threading.CancellationTokenSource life);
+   out System.Threading.CancellationToken life);
   sourceSurface.Background=System.Windows.Media.Brushes.Black;
   Rows(body,System.Windows.GridLength.Auto,System.Windows.GridLength.Auto,System.Windows.GridLength.Auto,System.Windows.GridLength.Auto,Star(1));
   TextBlock coverage=Caption(L("Reading folder metadata…","در حال خواندن اطلاعات پوشه…"),13,"#BFBCC6");
@@ -134,7 +134,7 @@ sealed partial class Skin
    state.Text=L("Reading folder metadata…","در حال خواندن اطلاعات پوشه…");
    // The continuation runs on the default scheduler with no token so it always fires, then
    // marshals to the UI thread where the cancellation and ticket checks decide whether to use it.
-   _=read(life.Token).ContinueWith(job => SkinDeadline.RunUi(() =>
+   _=read(life).ContinueWith(job => SkinDeadline.RunUi(() =>
    {
     var first=job.Status==System.Threading.Tasks.TaskStatus.RanToCompletion?job.Result:null;
     // A stale or cancelled read must not overwrite newer state; the ticket check drops results

@@ -238,7 +238,7 @@ sealed partial class Skin {
       // never overwrites the view.
       if(token.IsCancellationRequested||selection.IsCancellationRequested)return;
       string text=DiagnosticTerminal.Report(new IEnumerable<string>[]{
-        new[]{"Content: "+caption,"Type: "+KindOf(tile),"Route: "+route,"Observed: "+FormatTime(observed)},
+        new[]{"Content: "+caption,"Type: "+KindOf(tile),"Route: "+route,"Observed: "+Time(observed)},
         readings.Append("Desktop at report time: "+owner.CurrentResources().Describe()+".").Concat(owner.HistoricalEvidence(content)).Concat(owner.Comparisons(content)),
         new[]{limit}});
       view.Set(text,summary,false);
@@ -248,10 +248,10 @@ sealed partial class Skin {
       string[] lines={
         cached?"Evidence: saved sample for this title and route":"Evidence: bounded source sample",
         "HTTP: "+(sample.Code!=0?sample.Code.ToString(CultureInfo.InvariantCulture):"No status received"),
-        "Response headers: "+FormatMs(sample.HeadersMs),
-        "First body byte: "+FormatMs(sample.FirstByteMs),
+        "Response headers: "+Duration(sample.HeadersMs),
+        "First body byte: "+Duration(sample.FirstByteMs),
         "Requests: "+sample.Requests+" · timed body reads: "+sample.Reads,
-        "Longest gap between reads: "+FormatMs(sample.LargestGapMs),
+        "Longest gap between reads: "+Duration(sample.LargestGapMs),
         "Evidence strength: "+sample.Strength,
         "Container: "+(sample.Container??"Not identified"),
         "Payload bytes: "+sample.Bytes.ToString("N0",CultureInfo.InvariantCulture),
@@ -277,7 +277,7 @@ sealed partial class Skin {
     internal bool Allowed(Uri u){return Current()&&PlaylistDiagnostics.Safe(u)&&(core==null||gateway.PlaybackBlock(account,u.AbsoluteUri)==null);}
     internal void Wait(int seconds){SetWait(account,seconds);}
     internal bool Waiting(){return DiagWait(account)>DateTimeOffset.UtcNow;}
-    internal void Retry(){Run(true);}
-    internal void OnRetry(object sender,RoutedEventArgs e){Run(true);}
+    internal void Retry(){CheckSource(true);}
+    internal void OnRetry(object sender,RoutedEventArgs e){CheckSource(true);}
   }
 }

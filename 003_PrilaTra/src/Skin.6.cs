@@ -64,7 +64,7 @@ internal sealed partial class Skin
             ((FrameworkElement)split).SizeChanged+=(_,_)=>layout();((FrameworkElement)split).Loaded+=(_,_)=>{layout();box.Focus();Keyboard.Focus(box);};
             var state=Text("",14,"#D4D5E9",false);state.TextWrapping=TextWrapping.Wrap;state.Margin=new Thickness(6,2,6,4);AutomationProperties.SetLiveSetting(state,AutomationLiveSetting.Polite);((Panel)results).Children.Add(state);
             ResultsGrid list=null!;
-            list=new ResultsGrid(this,Selected,4,"Search results",life,item=>{open(item.Value);Hide();},true){UpFromFirst=()=>list[0].Focus()};list.Highlight=(_,button)=>Select(button);
+            list=new ResultsGrid(this,Selected,4,"Search results",life,item=>{open(item.Link);Hide();},true){UpFromFirst=()=>list[0].Focus()};list.Highlight=(_,button)=>Select(button);
             Row(results,list,1,0);
             var scroll=new StackPanel();
             var keyboardScroll=new ScrollViewer{Content=scroll,Margin=new Thickness(4,2,4,2),VerticalScrollBarVisibility=ScrollBarVisibility.Hidden,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Visibility=Visibility.Visible};
@@ -73,7 +73,7 @@ internal sealed partial class Skin
             // language; an unknown code makes FindIndex return -1, which Math.Max turns into the
             // first layout.
             string? layoutId=searchLayoutCode??(options.MenuLanguage=="فارسی"?"FA":InputLanguageManager.Current.CurrentInputLanguage?.TwoLetterISOLanguageName.ToUpperInvariant());
-            int languageIndex=Math.Max(0,Array.FindIndex(SearchLayouts.All,candidate=>candidate.Id==layoutId));
+            int languageIndex=Math.Max(0,Array.FindIndex(SearchLayouts.All,candidate=>candidate.Code==layoutId));
             var language=CatalogButton(SearchLayouts.All[languageIndex].Label,null)!;
             language.HorizontalAlignment=HorizontalAlignment.Right;language.Margin=new Thickness(1,1,1,6);
             AutomationProperties.SetName(language,"Keyboard language");AutomationProperties.SetAutomationId(language,"SearchKeyboardLanguage");
@@ -129,6 +129,48 @@ internal sealed partial class Skin
             // into the results only from an element inside the results column and only when a
             // first result could take focus.
             box.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.System&&e.SystemKey==Key.Menu&&language.IsEnabled){e.Handled=true;language.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));}else if(IsDown(e.Key)&&results.Children.OfType<UIElement>().Contains(e.OriginalSource as UIElement)&&FocusFirstResult()){e.Handled=true;}};
+            // Each run bumps the generation and cancels the run before it, so only the newest run may
+            // fill the list or the status line; a typed query waits 300 ms so each keystroke replaces
+            // the last, while a submitted one reads at once.
+            async Task Run(bool submit=false,bool refresh=false){
+                long version=++generation;running?.Cancel();list.ActivationEnabled=false;
+                // A refresh keeps the current results on screen while it searches again.
+                if(!refresh)list.Show(null);
+                string query=box.Text.Trim();
+                if(life.IsCancellationRequested)return;
+                // A restored result position survives only while the query and scope are the remembered ones.
+                if(memory.Query!=box.Text||memory.Whole!=whole)restoreResult=false;
+                memory.Query=box.Text;memory.Whole=whole;
+                if(!refresh)submittedWhole=submit?whole:null;
+                if(query.Length<3){state.Text=L("Enter at least three letters or digits.","حداقل سه حرف یا عدد را وارد کنید.");return;}
+                // A whole-section search that cannot filter as the user types waits for OK or Enter.
+                if(whole&&!canFilterWhole()&&!submit){state.Text=L("Press OK or Enter to search all folders in this section.","برای جستجو در پوشه\u200Cهای همین بخش، تأیید را بزنید.");return;}
+                var job=running=CancellationTokenSource.CreateLinkedTokenSource(life);var token=job.Token;bool scope=whole;
+                bool Current()=>version==generation&&!token.IsCancellationRequested;
+                state.Text=L("Searching…","در حال جستجو…");
+                try{
+                    if(!submit)await Task.Delay(300,token);
+                    var matches=await read(scope,query,submit,progress=>{if(Current())state.Text=L("Reading ","در حال خواندن ")+progress+"…";},token);
+                    if(!Current())return;
+                    list.ActivationEnabled=true;list.Show(matches.Items,refresh);
+                    // Focus comes back once, and only while the box holds the remembered query.
+                    if(restoreResult&&box.Text==rememberedQuery){restoreResult=false;int restored=UiParityPolicy.RestoreIndex(matches.Items.Select(ResultsGrid.MemoryKey).ToArray(),rememberedKey,rememberedIndex);
+                        if(restored>=0)body.Dispatcher.BeginInvoke(DispatcherPriority.Input,new Action(()=>{if(Current())list.FocusAt(restored);}));}
+                    int count=matches.Items.Count;
+                    state.Text=(count==0?L("No matches","نتیجه\u200Cای پیدا نشد"):count.ToString("N0")+" "+L("results","نتیجه"))+"   ·   "+(scope?wideLabel:narrowCaption())
+                        +(matches.Unavailable is {Count:>0} unavailable?"   ·   "+L("Unavailable: ","در دسترس نیست: ")+string.Join("، ",unavailable):"");
+                }catch(OperationCanceledException) when(token.IsCancellationRequested){
+                }catch(Exception error){
+                    // A failure of a superseded run is dropped so it cannot clear the newer results.
+                    if(Current()){list.Show(null);state.Text=L("Search unavailable: ","جستجو در دسترس نیست: ")+SectionDirectory.Summary(error.GetBaseException());}
+                }finally{if(ReferenceEquals(running,job))running=null;job.Dispose();}
+            }
+            // Marks the active scope on the two scope buttons and keeps it for the next visit.
+            void Publish(bool scope){memory.Whole=scope;all.Tag=scope?"active":null;within.Tag=scope?null:"active";}
+            // The result under focus or the pointer is remembered, so coming back to this search
+            // lands on it again.
+            void Select(Button button){if(button.Tag is SearchListItem item)memory.Remember(box.Text,ResultsGrid.MemoryKey(item),list.Matches.ToList().IndexOf(item),whole);}
+            bool FocusFirstResult()=>list.FocusAt(0);
             submittedWhole=null;
             placeholder.Visibility=box.Text.Length==0?Visibility.Visible:Visibility.Collapsed;
             send.IsEnabled=box.Text.Trim().Length>=3;

@@ -4,6 +4,15 @@ using PrilaTra.Core;using System;using System.Collections.Generic;using System.C
 	using System.Windows;using System.Windows.Controls;using System.Windows.Controls.Primitives;using System.Windows.Input;using PrilaTra.Core;using MediaColor=System.Windows.Media.Color;using IOp=System.IO.Path;
 	sealed partial class Skin
 	{
+		sealed partial record SearchListItem
+		{
+			/// <summary>The title a result card shows for its link, as the result grid draws it.</summary>
+			internal string Title=>Link switch{FavoriteWallEntry saved=>saved.Saved.Title,SearchHit match=>match.Title,HistoryEntry previous=>previous.Title,Tile destination=>destination.SeriesKey==""?destination.Name:destination.Show,_=>Label};
+			/// <summary>The catalogue tile behind a filter result; null for any other link.</summary>
+			internal Tile? Resolved=>Link as Tile;
+			/// <summary>Favourite walls hand their items back as the saved entry they stand for.</summary>
+			public static explicit operator FavoriteWallEntry(SearchListItem item)=>(FavoriteWallEntry)item.Link;
+		}
 		/// <summary>Virtualized grid of results, built one row at a time.</summary>
 		sealed partial class ResultsGrid:ItemsControl
 			{
@@ -43,6 +52,15 @@ using PrilaTra.Core;using System;using System.Collections.Generic;using System.C
 					Tile destination=>(destination.SeriesKey,Txt(destination.Item,"Url"),destination.Group),
 					_=>("",result.Label,"")
 				};
+				/// <summary>Empties the grid and returns it to the top, as when no search has run.</summary>
+				internal void Reset()=>Show(null);
+				/// <summary>Shows the favourite wall's entries, keeping focus and scroll across a re-render.</summary>
+				internal void SetItems(IEnumerable<FavoriteWallEntry> entries)=>Show(entries.Select(entry=>new SearchListItem(entry,entry.Saved.Title)).ToList(),true);
+				/// <summary>
+				/// The button of one result, or null when the index is out of range or its row has no
+				/// container yet.
+				/// </summary>
+				internal Button? this[int index]=>index>=0&&index<Matches.Count&&ItemContainerGenerator.ContainerFromIndex(index/Columns) is UniformGrid row&&row.Children[index%Columns] is Button button?button:null;
 				internal static string MemoryKey(SearchListItem result){var(first,second,group)=ResultKey(result);return UiParityPolicy.FavoriteIdentity(first,second,group);}
 				/// <summary>
 				/// Returns false for an out-of-range index, after shutdown, or when the row's

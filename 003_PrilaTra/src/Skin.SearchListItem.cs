@@ -8,5 +8,5 @@ using PrilaTra.Core;using System;using System.Collections.Generic;using System.C
 		/// One result entry: Link is the underlying favourite, history entry, search hit or tile,
 		/// which sets how it is keyed and drawn; Label is the fallback text and accessible name.
 		/// </summary>
-		sealed record SearchListItem(object Link,string Label);
+		sealed partial record SearchListItem(object Link,string Label);
 	}
