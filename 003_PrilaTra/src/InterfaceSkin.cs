@@ -13,6 +13,20 @@ namespace PrilaTra
     {
 private sealed partial class eu
 {
+public Skin cwy;
+
+public string owner;
+
+public SavedFavorite saved;
+
+public FavoriteSlot folder;
+
+public System.Threading.CancellationToken ct;
+
+public Panel list;
+
+internal bool cxc((SavedFavorite, SavedFavorite, object) x) => cwy.FavoriteRowVisible(owner, x);
+
 internal async void Open()
 {
 try
@@ -125,7 +139,7 @@ foreach((object, FavoriteAvailability) item in results)
 {
 string id = Skin.Txt(item.Item1,"Id");
 // The section rule is tested again after the checks, since it may have changed while they ran.
-if (item.Item2 != FavoriteAvailability.Unavailable && this.skin.FavoriteSectionAllowed(id,this.page.Tab))
+if (item.Item2 != FavoriteAvailability.Blocked && this.skin.FavoriteSectionAllowed(id,this.page.Tab))
 {
 // The scope is captured when the button is built; the click compares it again so a button left
 // over from a changed shelf scope sends the user home instead of opening.
@@ -147,7 +161,7 @@ else if (this.skin.Access(id))
 {
 FavoriteAvailability availability = await this.skin.CheckFavoriteSource(id,this.page.Tab,true,ct);
 ct.ThrowIfCancellationRequested();
-if (availability == FavoriteAvailability.Unavailable || scope != this.skin.LegacyShelfScope(id))
+if (availability == FavoriteAvailability.Blocked || scope != this.skin.LegacyShelfScope(id))
 {
 skin.ShowHome();
 }
@@ -326,7 +340,7 @@ if (this.generation != this.skin.favoriteAddGeneration || this.page != this.skin
 {
 return;
 }
-if (availability == FavoriteAvailability.Unavailable)
+if (availability == FavoriteAvailability.Blocked)
 {
 this.skin.Message(this.skin.L("This playlist is no longer available.","این پلی‌لیست دیگر در دسترس نیست."));
 }

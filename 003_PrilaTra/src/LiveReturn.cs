@@ -20,6 +20,11 @@ internal sealed record LiveReturn(string Account,string Id,string Name,long Issu
         var last=(uri.AbsolutePath.Split('/').LastOrDefault()??"").Split('.')[0];
         return last.Length is >0 and <20&&last.All(char.IsAsciiDigit)?last:"";
     }
+    /// <summary>
+    /// A title's hash in the same per-process space as string.GetHashCode, so it can be set against
+    /// the hash of a saved remote id.
+    /// </summary>
+    internal static long Hash(string title)=>title.GetHashCode();
     public static LiveReturn? Parse(string json,long now)
     {
         if(string.IsNullOrEmpty(json)||json.Length>4096)return null;

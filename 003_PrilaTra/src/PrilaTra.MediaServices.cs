@@ -64,11 +64,17 @@ internal sealed class FavoriteCatalog {
     private readonly Dictionary<string, List<Entry>> byTitle = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<(string Kind, string Guide), HashSet<string>> guides = new();
     private static readonly string SealedMediaPath = FavoriteShelf.Hash("/v1/media");
+    private int count;
     internal sealed record Entry(SavedFavorite Mark, string Address, object Item, bool Published = false);
+    /// <summary>
+    /// Most entries the index takes; later ones are dropped. Unbounded unless a caller sets it.
+    /// </summary>
+    internal int Limit { get; set; } = int.MaxValue;
     internal void Add(Entry entry) {
+        if (count >= Limit) return;
         string key = entry.Mark.Title.Trim();
         if (!byTitle.TryGetValue(key, out List<Entry>? rows)) byTitle[key] = rows = [];
-        if (!rows.Any(r => r.Mark.Kind == entry.Mark.Kind && r.Mark.Key == entry.Mark.Key && r.Address == entry.Address)) rows.Add(entry);
+        if (!rows.Any(r => r.Mark.Kind == entry.Mark.Kind && r.Mark.Key == entry.Mark.Key && r.Address == entry.Address)) { rows.Add(entry); count++; }
         if (entry.Mark.Guide.Length > 0) {
             var guide = (entry.Mark.Kind, entry.Mark.Guide);
             if (!guides.TryGetValue(guide, out HashSet<string>? addresses)) guides[guide] = addresses = new(StringComparer.Ordinal);

@@ -70,7 +70,7 @@ namespace PrilaTra
             foreach (var raw in Items(Prop(legacy, "FavoriteIds")).Concat(folders.SelectMany(f => Items(Prop(f, "ChannelIds")))).Select(k => k.ToString()))
                 if (!book.Imported.Contains(FavoriteShelf.Hash(raw)) && !book.PendingLegacy.ContainsKey(raw))
                 {
-                    book.PendingLegacy[raw] = LegacyPending(id, folders, raw);
+                    book.PendingLegacy[raw] = LegacyFolderId(id, folders, raw);
                     changed = true;
                 }
             var pending = book.PendingLegacy.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -109,7 +109,7 @@ namespace PrilaTra
         }
 
         // ---- Favorites: Movies, Series, or Live shelf plus the same group rows and item grid as Search. ----------
-        async Task<List<(SavedFavorite Row, SavedFavorite Address, dynamic Item)>> FavoriteRows(string id, FavoriteSlot folder, CancellationToken ct, SavedFavorite displayed = null)
+        async Task<List<(SavedFavorite Row, SavedFavorite Saved, dynamic Media)>> FavoriteRows(string id, FavoriteSlot folder, CancellationToken ct, SavedFavorite displayed = null)
         {
             var route = StatusRoute(id);
             var originalConnection = LegacyShelfScope(id);
@@ -135,7 +135,7 @@ namespace PrilaTra
             var interest = entries.Select(r => r.Title.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var wantedGuides = entries.Select(r => r.Guide).Where(x => x.Length > 0).ToHashSet(StringComparer.Ordinal);
             var gateway = RelayHost.Gateway;
-            Func<string, bool> routed = gateway == null ? null : value => string.Equals(Source.Normal(value), Source.Normal(gateway.Address), StringComparison.Ordinal);
+            Func<string, bool> routed = gateway == null ? null : value => string.Equals(Source.Normal(value), Source.Normal(gateway.Origin), StringComparison.Ordinal);
             if (local != null) await Task.Run(() =>
             {
                 var oldLimit = index.Limit;

@@ -112,7 +112,7 @@ internal sealed partial class Skin
 		SavedFavorite reset = Shelf(owner).Items.FirstOrDefault(r=>r.Kind=="Movie" && r.Title=="Pattern Movie");
 		if (reset != null) {
 			Click(await Ask("New Folder " + reset.Slot));
-			InvokeMenuAction(await Ask("Pattern Movie"), "Remove from favorites");
+			WriteFavouriteAction(await Ask("Pattern Movie"), "Remove from favorites");
 			Click(home.FooterBack);
 		}
 		Click(await Ask("New Folder 1"));
@@ -154,7 +154,7 @@ internal sealed partial class Skin
 		if (sourceSurface == null || Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"))
 			throw new Exception("Destination selection must precede Add");
 		Click(folderChoice);
-		await WaitUntil(() => Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"),
+		await Completion(() => Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"),
 			"Destination did not save the favorite");
 		if (trail.Now.Page != "catalog" || fromPlayer || !onHome || !ReferenceEquals(activeTune, previousTune))
 			throw new Exception("Selecting Add content started playback or lost its origin");
@@ -162,7 +162,7 @@ internal sealed partial class Skin
 		// identity from its current shelf and closes the browser without altering
 		// playback.
 		Click(await Ask("Pattern Movie"));
-		await WaitUntil(() => !Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"),
+		await Completion(() => !Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"),
 			"Second OK did not remove the saved title");
 		if (sourceSurface != null || trail.Now.Page != "catalog" || fromPlayer)
 			throw new Exception("Removal left the Add browser");
@@ -170,7 +170,7 @@ internal sealed partial class Skin
 		// the subsequent assertions act on this normal saved favorite.
 		Click(await Ask("Pattern Movie"));
 		Click(await Ask("New Folder 1"));
-		await WaitUntil(() => Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"),
+		await Completion(() => Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Title == "Pattern Movie"),
 			"Explicit re-add failed");
 		Click(home.FooterBack);
 		if (trail.Now.Page != "favorite-add-profiles")
@@ -189,7 +189,7 @@ internal sealed partial class Skin
 			!WalkVisual(wall).OfType<Image>().Any())
 			throw new Exception("Favorites must render picture cards, not text-only choices");
 		ProofImage("favorite-after-add");
-		InvokeMenuAction(added, "Move to folder…");
+		WriteFavouriteAction(added, "Move to folder…");
 		Click(await Ask("New Folder 3"));
 		shelves.Remove(ShelfFile(owner));
 		if (Shelf(owner).In("Movie", 1).Any() ||
@@ -199,7 +199,7 @@ internal sealed partial class Skin
 		if (trail.Now.Page != "favorite-library")
 			throw new Exception("Folder Back lost the folder list");
 		Click(await Ask("New Folder 3"));
-		InvokeMenuAction(await Ask("Pattern Movie"), "Remove from favorites");
+		WriteFavouriteAction(await Ask("Pattern Movie"), "Remove from favorites");
 		// Reload before exercising empty-folder persistence and Back rather than
 		// inspecting the same live object in isolation.
 		shelves.Remove(ShelfFile(owner));
@@ -231,7 +231,7 @@ internal sealed partial class Skin
 			Selected != sibling)
 			throw new Exception("Remote ID 7 opened another playlist");
 		Click(home.FooterBack);
-		InvokeMenuAction(await Ask(shared.Name, "Second test playlist"), "Remove from favorites");
+		WriteFavouriteAction(await Ask(shared.Name, "Second test playlist"), "Remove from favorites");
 		shelves.Remove(ShelfFile(sibling));
 		shelves.Remove(ShelfFile(owner));
 		// The same remote id 7 is saved under both playlists; removing it from the sibling must
@@ -240,7 +240,7 @@ internal sealed partial class Skin
 		if (Shelf(sibling).Items.Any(r => r.Kind == "Movie" && IdentityKey(r.Owner, r.Key) == "Movie\u001F" + owner + "\u001F7") ||
 			!Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Owner == owner && r.Remote == "7"))
 			throw new Exception("Removing remote ID 7 changed another owner's shelf");
-		InvokeMenuAction(await Ask(shared.Name, NameOf(owner)), "Remove from favorites");
+		WriteFavouriteAction(await Ask(shared.Name, NameOf(owner)), "Remove from favorites");
 		if (Call(window, "SwitchAccount", owner) is not true)
 			throw new Exception("Could not restore fixture account");
 		session = NewSession();

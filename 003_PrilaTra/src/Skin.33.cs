@@ -21,19 +21,19 @@ namespace PrilaTra
 		{
 			internal void Pick()
 			{
-				cyk.OpenSavedPicker(id, row, changed);
+				skin.OpenSavedPicker(id, row, changed);
 			}
 
 			internal void Remove()
 			{
-				FavoriteShelf shelf = cyk.Shelf(id);
+				FavoriteShelf shelf = skin.Shelf(id);
 				SavedFavorite saved = shelf.Find(row.Kind, row.Key);
-				if (saved == null || !cyk.FavoriteGroupAllowed(id, saved.Kind, saved.Group) || !cyk.FavoriteAccess(id, shelf.Folder(row.Kind, saved.Slot), false) || !cyk.ContentAccess(id, cyk.Stub(row), row.Group))
+				if (saved == null || !skin.FavoriteGroupAllowed(id, saved.Kind, saved.Group) || !skin.FavoriteAccess(id, shelf.Folder(row.Kind, saved.Slot), false) || !skin.ContentAccess(id, skin.Stub(row), row.Group))
 				{
 					return;
 				}
 				shelf.Remove(row.Kind, row.Key);
-				cyk.SaveShelf(id, shelf);
+				skin.SaveShelf(id, shelf);
 				changed?.Invoke();
 			}
 		}
@@ -51,7 +51,7 @@ namespace PrilaTra
 				}
 				catch (Exception error)
 				{
-					favorite.cyk.Message(favorite.cyk.L("Could not update this favorite.", "به‌روزرسانی علاقه‌مندی ممکن نشد."));
+					favorite.skin.Message(favorite.skin.L("Could not update this favorite.", "به‌روزرسانی علاقه‌مندی ممکن نشد."));
 					Hook.Log("FAVORITE_CHANGE " + error.GetBaseException().GetType().Name);
 				}
 			}

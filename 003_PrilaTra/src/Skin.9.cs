@@ -284,7 +284,7 @@ internal sealed partial class Skin {
             // A blank name falls back to "New Folder" plus the slot number, for example "New
             // Folder 3". Names are capped at 32 characters by the input.
             folder.Name = title.Text.Trim().Length == 0 ? "New Folder " + slot : title.Text.Trim();
-            Persist(); Back(); FooterNote("Favorite folder saved"); ShowHome();
+            Persist(); Back(); home.FooterNote("Favorite folder saved"); ShowHome();
         });
         // Clearing a global Live/Movies/Series folder must aggregate qualifying
         // rows from every playlist's legacy endpoint shelf, not only the selected one.
@@ -293,7 +293,7 @@ internal sealed partial class Skin {
             // Dropping the session grant on a visibility change means a locked folder asks for the
             // PIN again the next time it is opened.
             if (favoriteGrants.Contains(GlobalFavoriteLockKey(kind, slot))) favoriteGrants.Remove(GlobalFavoriteLockKey(kind, slot));
-            folder.Hidden = !folder.Hidden; Persist(); Back(); FooterNote("Favorite display changed"); ShowHome();
+            folder.Hidden = !folder.Hidden; Persist(); Back(); home.FooterNote("Favorite display changed"); ShowHome();
         });
         SettingRow(p, FavoriteDisplayLocked(kind, slot) ? "Remove folder lock" : "Lock folder with PIN", "›", () => {
             if (!FavoriteDisplayAccess(kind, slot, true)) return;
@@ -371,14 +371,14 @@ internal sealed partial class Skin {
             SettingRow(p, L("Rename", "تغییر نام"), "›", () => {
                 if (FolderLocked(page.Id, f)) { Message("Unlock the folder before renaming it."); return; }
                 f.Name = title.Text.Trim().Length == 0 ? L("New Folder ", "پوشه جدید ") + slot : title.Text.Trim();
-                Persist(); Back(); FooterNote(L("Favorite folder saved", "پوشه علاقه‌مندی ذخیره شد")); ShowHome();
+                Persist(); Back(); home.FooterNote(L("Favorite folder saved", "پوشه علاقه‌مندی ذخیره شد")); ShowHome();
             });
             SettingRow(p, f.Hidden ? L("Show folder", "نمایش پوشه") : L("Hide folder", "مخفی کردن پوشه"), "›", () => {
                 var shelfForVisibility = Shelf(page.Id);
                 // The lock is read from a freshly fetched shelf, not from the folder captured when
                 // the page was built, because the lock may have changed since then.
                 if (shelfForVisibility.Folder(kind, slot).Locked && !favoriteGrants.Contains(lockKey)) { Message("Unlock the folder before changing its visibility."); return; }
-                shelfForVisibility.Folder(kind, slot).Hidden = !shelfForVisibility.Folder(kind, slot).Hidden; SaveShelf(page.Id, shelfForVisibility); Back(); FooterNote(L("Favorite folder visibility changed", "نمایش پوشه علاقه‌مندی تغییر کرد")); ShowHome();
+                shelfForVisibility.Folder(kind, slot).Hidden = !shelfForVisibility.Folder(kind, slot).Hidden; SaveShelf(page.Id, shelfForVisibility); Back(); home.FooterNote(L("Favorite folder visibility changed", "نمایش پوشه علاقه‌مندی تغییر کرد")); ShowHome();
             });
             SettingRow(p, FolderLocked(page.Id, f) ? L("Remove folder lock", "حذف قفل پوشه") : L("Lock folder with PIN", "قفل پوشه با رمز"), "›", () =>
                 Require(() => {
@@ -386,7 +386,7 @@ internal sealed partial class Skin {
                     var locked = shelfLock.Folder(kind, slot);
                     if (locked.Locked) { locked.Locked = false; favoriteGrants.Remove(lockKey); }
                     else { locked.Locked = true; favoriteGrants.Add(lockKey); }
-                    SaveShelf(page.Id, shelfLock); Back(); FooterNote(L("Favorite folder loss-protection changed", "حفاظت از نابودی پوشه تغییر کرد")); ShowHome();
+                    SaveShelf(page.Id, shelfLock); Back(); home.FooterNote(L("Favorite folder loss-protection changed", "حفاظت از نابودی پوشه تغییر کرد")); ShowHome();
                 }, "Favorite folder PIN"));
 	            SettingRow(p, L("Clear folder", "خالی کردن پوشه"), "›", () => {
 	                if (FolderLocked(page.Id, f)) { Message("Unlock the folder before removing favorites."); return; }
@@ -398,7 +398,7 @@ internal sealed partial class Skin {
 	                // The in-memory slot index only mirrors the selected playlist, so it is reset
 	                // only when that playlist is the one cleared.
 	                if (page.Id == Selected) { index.Slots[slot].Saved.Clear(); index.Slots[slot].Order.Clear(); }
-	                FooterNote(L("Favorite folder cleared", "پوشه علاقه‌مندی خالی شد")); ShowHome();
+	                home.FooterNote(L("Favorite folder cleared", "پوشه علاقه‌مندی خالی شد")); ShowHome();
 	            });
             if (!f.Hidden) SettingRow(p, L("Open folder", "باز کردن پوشه"), "›", () => Enter(new Place("favorite-folder", page.Id, page.Tab)));
         } catch (Exception error) {

@@ -86,7 +86,7 @@ namespace PrilaTra
             p.Children.Add(Text(folderText + "\u200e" + '\u200f' + ": " + folder.Name, 44, "#F7F1F3", true));
             var nameRow = new TextBox { Text = folder.Name, Foreground = Brushes.White, Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#120F13")), CaretBrush = Brushes.White, MinHeight = 40, Padding = new Thickness(8, 5, 8, 5), IsUndoEnabled = false, BorderThickness = new Thickness(0) };
             p.Children.Add(new Border { Height = 44, CornerRadius = new CornerRadius(6), Background = Brushes.Transparent, Child = nameRow });
-            string fk = FavoriteLockKey(page.Id, kind, index);
+            string fk = FolderPrivacyKey(page.Id, kind, index);
             var name = new Button { Width = 160, Height = 50, Content = L("Save name", "ذخیره نام"), Template = RoundedButtonTemplate() };
             var hide = new Button { Width = 230, Height = 50, Content = "", Template = RoundedButtonTemplate() };
             var pin = new Button { Width = 230, Height = 50, Content = "", Template = RoundedButtonTemplate() };
