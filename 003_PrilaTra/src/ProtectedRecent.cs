@@ -10,6 +10,11 @@ internal sealed record ProtectedRecent(
 {
     internal static string Hash(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
     internal string Key => Kind + "|" + Identity;
+    /// <summary>
+    /// Set once a catalog pass has matched this row to a title. It is not serialized, so a row read
+    /// back from disk starts unresolved.
+    /// </summary>
+    internal bool Resolved { get; set; }
     internal HistoryEntry Entry() => new(
         Account, Key, RemoteId is "" ? Identity : RemoteId, SeriesId, Name, Kind, PlayedAtUtc,
         Kind is not "Live" && DurationMs > 0 ? Math.Clamp((double)PositionMs / DurationMs, 0, 1) : null, this);
@@ -23,7 +28,7 @@ internal sealed record ProtectedRecent(
             ? "" : s[..Math.Min(s.Length, limit)].Trim();
     internal static ProtectedRecent? From(
         string account, object channel, Func<string, string?> permittedRemote,
-        DateTime time, long position, long duration)
+        DateTime time = default, long position = 0, long duration = 0)
     {
         var kind = Text(channel, "MediaKind");
         var url = Text(channel, "Url");

@@ -49,6 +49,13 @@ namespace PrilaTra
 		try { if (await RecoverPlain(id, ct, false) is { } fresh) await UpdatePage(fresh, want, true); }
 		catch (Exception exception) when (!ct.IsCancellationRequested && !(hardStops && SectionDirectory.HardRefusal(exception))) { }
 	    }
+	    // Matches one catalog source against the wanted rows off the UI thread. A later pass
+	    // overwrites an earlier match, since passes run from the cheapest to the freshest source.
+	    async Task UpdatePage(IEnumerable source, ProtectedRecent[] wanted, bool complete)
+	    {
+		var found = await Task.Run(() => ProtectedRecent.Match(source, wanted, id, url => gate != null ? gate.HistoryRemote(id, url) : RouteHistoryView.DirectRemote(url), visibility, ct, complete), ct);
+		foreach (var row in wanted) if (found.TryGetValue(row.Key, out var item)) { result[row.Key] = item; row.Resolved = true; }
+	    }
 	    // When opening with an export, the fresh export replaces the saved copy; otherwise saved
 	    // rows come first as a cheap pass.
 	    if (open && hasExport) await LoadPlain(true);
@@ -67,7 +74,7 @@ namespace PrilaTra
 		    {
 			// The cloned account clears M3uUrl and takes the provider server and credentials, so
 			// the episode fetch goes to the provider instead of the export.
-			var request = Call(Prop(State, "Account"), "Clone"); SetValue(request, "M3uUrl", ""); SetValue(request, "ServerUrl", provider.Remote.Server.AbsoluteUri); SetValue(request, "Username", provider.Remote.User); SetValue(request, "Password", provider.Remote.Pass);
+			var request = Call(Prop(State, "Account"), "Clone"); SetValue(request, "M3uUrl", ""); SetValue(request, "ServerUrl", provider.Item2.Server.AbsoluteUri); SetValue(request, "Username", provider.Item2.User); SetValue(request, "Password", provider.Item2.Pass);
 			// The task is awaited through WaitAsync so cancellation ends the wait even if the
 			// fetch does not watch the token.
 			var job = (Task)Call(playlist, "FetchSeriesEpisodesAsync", request, group.Key.SeriesId, ct); await job.WaitAsync(ct);
@@ -78,13 +85,13 @@ namespace PrilaTra
 		}
 		// Any kind other than Movie, Series or Episode is looked up in the live catalog.
 		var kind = group.Key.Kind == "Movie" ? "movies" : "live";
-		var folders = await provider.Session.Folders(kind, false, ct);
+		var folders = await provider.Item1.Folders(kind, false, ct);
 		// Folder names are matched without regard to case in the current culture, so a
 		// renamed-case folder still matches.
 		var folder = folders.FirstOrDefault(f => string.Equals(f.Name, group.Key.Group, StringComparison.CurrentCultureIgnoreCase));
 		if (folder != null)
 		{
-		    var titles = await provider.Session.Titles(kind, folder.Id, false, ct);
+		    var titles = await provider.Item1.Titles(kind, folder.Id, false, ct);
 		    await UpdatePage(titles.Select(static title => (object)title), group.ToArray(), false);
 		}
 		// Rows still resolved after the folder pass are looked up across the whole catalog, which
@@ -92,11 +99,11 @@ namespace PrilaTra
 		var moved = group.Where(static e => e.Resolved).ToArray(); if (moved.Length == 0) continue;
 		var movedIds = moved.Select(static e => e.RemoteId).ToHashSet(StringComparer.Ordinal);
 		// Folders are read again so only titles whose folder still exists are used.
-		var categories = (await provider.Session.Folders(kind, false, ct)).ToDictionary(static f => f.Id, static f => f.Name, StringComparer.Ordinal);
-		var catalog = await provider.Session.Titles(kind, null, false, ct);
+		var categories = (await provider.Item1.Folders(kind, false, ct)).ToDictionary(static f => f.Id, static f => f.Name, StringComparer.Ordinal);
+		var catalog = await provider.Item1.Titles(kind, null, false, ct);
 		// A title counts only when its folder is allowed by the visibility filter, still exists,
 		// and its remote id belongs to one of the moved rows.
-		await UpdatePage(catalog.Where(t => t.FolderId is { } folderId && (visibility.Allowed == null || visibility.Allowed(folderId)) && categories.ContainsKey(folderId) && movedIds.Contains(t.RemoteId)).Select(t => new { name = t.Name, folderId = t.FolderId }), moved, false);
+		await UpdatePage(catalog.Where(t => t.Category is { } folderId && (visibility.Allowed == null || visibility.Allowed(folderId)) && categories.ContainsKey(folderId) && movedIds.Contains(t.Id)).Select(t => new { name = t.Name, folderId = t.Category }), moved, false);
 	    }
 	    return result;
 	}
@@ -139,6 +146,7 @@ namespace PrilaTra
             nav.Children.Remove(folders); nav.Children.Remove(folderTitle); area.Children.Remove(nav);
             right.Children.Remove(gridHost); right.Children.Remove(drawer); right.Children.Remove(status);
             area.Children.Remove(right);
+            void Cat(System.Windows.FrameworkElement part, int row, int col, int span = 1) => Attach(part, row, col, area, span);
             folderTitle.Text = L("FOLDERS", "پوشه‌ها"); var channelsTitle = Text(L("CHANNELS", "کانال‌ها"), 12, "#DB99B3", true);
             foreach (var label in new[] { folderTitle, channelsTitle }) { label.VerticalAlignment = System.Windows.VerticalAlignment.Center; label.TextWrapping = System.Windows.TextWrapping.NoWrap; }
             Cat(folderTitle, 0, 0); Cat(channelsTitle, 0, 1);

@@ -65,14 +65,14 @@ private static string CachePath(string key,string legacyRoot)=>Path.Combine(lega
 internal static string HistoryKind(HistoryEntry r)=>r.Kind is "Episode"or"Series"?"series":r.Kind=="Movie"?"movies":"live";
 private static void Attach(FrameworkElement x,int row,int col,Panel area,int span=1)
 {x.Margin=new Thickness(0);Grid.SetRow(x,row);Grid.SetColumn(x,col);Grid.SetColumnSpan(x,span);area.Children.Add(x);}
-private ValueTuple<double,double>Extent(FrameworkElement el){double top=el.TranslatePoint(new Point(0,0),root).Y;return new(top,top+el.ActualHeight);}
+private ValueTuple<double,double>Span(FrameworkElement el){double top=el.TranslatePoint(new Point(0,0),root).Y;return new(top,top+el.ActualHeight);}
 /// <summary>
 /// Allows 1.1 units of tolerance for layout rounding.
 /// </summary>
-internal static bool NearOrigin(double left,double origin)=>Math.Abs(left-origin)<=1.1;
+internal static bool Near(double left,double origin)=>Math.Abs(left-origin)<=1.1;
 private double Left(FrameworkElement el)
 {var point=el.TranslatePoint(new Point(),home);return point.X;}
-private Rect Bounds(FrameworkElement element)
+private Rect Box(FrameworkElement element)
 {
     var point=element.TranslatePoint(new Point(),root);
     return new Rect(point,element.RenderSize);
@@ -82,7 +82,7 @@ private static string Member(string key,JsonElement obj)
     // Yields an empty string when the key is absent or not a string.
     JsonElement property;return obj.TryGetProperty(key,out property)&&property.ValueKind==JsonValueKind.String?property.GetString()??"":"";
 }
-private async Task<Button>Await(string text)
+private async Task<Button>WaitForTile(string text)
 {
     // Polls up to 450 times at 100 ms, about 45 seconds; a tile matches on Name or Show and must
     // be visible.
@@ -128,7 +128,7 @@ private Button ToolsButton(FrameworkElement detail,string id)
     detail.UpdateLayout();
     return Logical(detail).OfType<Button>().First(b=>AutomationProperties.GetAutomationId(b)==id);
 }
-private void Snapshot(string name,FrameworkElement detail)
+private void ToolsProof(FrameworkElement detail,string name)
 {
     // Screenshots are written only when GALRETO_UI_PROOF names a folder and the tools sheet exists.
     string? folder=Environment.GetEnvironmentVariable("GALRETO_UI_PROOF");
@@ -138,17 +138,17 @@ private void Snapshot(string name,FrameworkElement detail)
     bitmap.Render(toolsSheet);var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
     using var stream=File.Create(Path.Combine(folder,name+".png"));encoder.Save(stream);
 }
-internal static void Contrast(Button button,string color)
+internal static void CheckButtonColor(Button button,string color)
 {
     button.ApplyTemplate();var label=button.Template.FindName("Label",button) as TextBlock;
     if(label?.Foreground is SolidColorBrush brush&&brush.Color==(Color)ColorConverter.ConvertFromString(color))return;
     throw new Exception("Player option contrast: "+AutomationProperties.GetAutomationId(button));
 }
-private static void Arrange(FrameworkElement panel)
+private static void RenderFrame(FrameworkElement panel)
 {
     panel.Measure(new Size(64,24));panel.Arrange(new Rect(0,0,64,24));panel.UpdateLayout();
 }
-private static void Verify(bool rails,FrameworkElement panel)
+private static void CheckFrame(bool rails,FrameworkElement panel)
 {
     var rendered=new RenderTargetBitmap(64,24,96,96,PixelFormats.Pbgra32);rendered.Render(panel);
     // Stride is 64*4 bytes because Pbgra32 stores four bytes per pixel.

@@ -41,6 +41,16 @@ internal sealed partial class Skin
         public object? FocusItem;
         public string Folder = "";
         public CatalogRule Rule = new("", 0, false, false, false, "Default", 0);
+        // Folder pick and restore state of the catalog page: the picked folder's key, list index
+        // and title, the group and folder distance a cached render is sampled at, and the wall's
+        // remembered movie and closure, which a new folder pick clears.
+        public string? GroupId;
+        public int FolderDistance;
+        public string? FolderPath;
+        public int FolderIndex = -1;
+        public string FolderTitle = "";
+        public object? WallMovie;
+        public string[]? WallClosure;
     }
 
     private sealed record PagePicture(Tile Tile, ArtTarget Key, Image View, TextBlock? Badge,

@@ -69,7 +69,7 @@ namespace PrilaTra
 			internal void OnBackButton(object sender, MouseButtonEventArgs e) { if (e.ChangedButton == MouseButton.XButton1) { e.Handled = true; Close(); } }
 		}
 
-		private async Task SmokePlaybackOptions()
+		private async Task CheckPlayingOptions()
 		{
 			// This check runs only when the smoke variable selects playback and the skin was
 			// entered from the player, since it drives the live native player.

@@ -31,7 +31,14 @@ namespace PrilaTra
             IReadOnlyList<Tile> Titles,
             FilterMetadataQueue Queue,
             SectionDirectory Directory,
-            Func<CancellationToken, Task<FilterMetadataQueue>> LoadMore = null);
+            Func<CancellationToken, Task<FilterMetadataQueue>> LoadMore = null)
+        {
+            /// <summary>
+            /// The titles as filter result rows: a title with a series key is listed under its show
+            /// name, otherwise under its own name.
+            /// </summary>
+            internal IEnumerable<SearchListItem> Rows => Titles?.Select(t => new SearchListItem(t, t.SeriesKey != "" ? t.Show : t.Name));
+        }
 
         private sealed class FreezeObservation
         {
@@ -147,6 +154,24 @@ namespace PrilaTra
                     row.Focus();
                     row.BringIntoView();
                 }
+            }
+            /// <summary>
+            /// Focuses the row showing this tile's channel; a tile that is not in the list leaves
+            /// focus where it is.
+            /// </summary>
+            internal void FocusGroup(Tile tile)
+            {
+                if (tile != null && Items.OfType<NumberedChannel>().FirstOrDefault(c => SameLive(c.Tile, tile)) is { Tile: not null } row)
+                    FocusAt(row.Index);
+            }
+            /// <summary>
+            /// The row a sideways move lands on: the pane's selected channel when its row is
+            /// realized, otherwise the first realized row.
+            /// </summary>
+            internal UIElement LeftAnchor()
+            {
+                var rows = WalkVisual(this).OfType<ChannelRow>().Where(r => r.Tag is Tile).ToList();
+                return rows.FirstOrDefault(r => pane.IsSelected((Tile)r.Tag)) ?? rows.OrderBy(ItemContainerGenerator.IndexFromContainer).FirstOrDefault();
             }
             private sealed class ChannelRow : System.Windows.Controls.Button
             {
