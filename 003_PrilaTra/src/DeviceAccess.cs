@@ -7,6 +7,18 @@ namespace PrilaTra;
 internal sealed record DeviceAccessState(string State, DateTimeOffset? Expiry, DateTimeOffset Verified)
 {
     /// <summary>
+    /// Held until the first answer of this run: it blocks like any state the service did not
+    /// grant.
+    /// </summary>
+    internal static readonly DeviceAccessState PendingFirstPull = new("Awaiting verification", null, DateTimeOffset.MinValue);
+
+    /// <summary>
+    /// The service could not be reached or gave no usable answer. It blocks until a check
+    /// succeeds.
+    /// </summary>
+    internal static readonly DeviceAccessState Contact = new("Contact support", null, DateTimeOffset.MinValue);
+
+    /// <summary>
     /// Any state outside Active, Trial or Free blocks, and so does an expiry at or before now, even
     /// for Free.
     /// </summary>

@@ -45,14 +45,14 @@ namespace PrilaTra
             foreach (var pair in legalLinks)
             {
                 var stack = new StackPanel();
-                var image = AccountQr(pair.Url, pair.Label + " QR code", 96);
+                var image = AccountQr(pair.Link, pair.Title + " QR code", 96);
                 image.HorizontalAlignment = HorizontalAlignment.Center;
                 stack.Children.Add(image);
-                var title = Caption(pair.Label, 15, "#FFFFFF", true); title.TextAlignment = TextAlignment.Center;
+                var title = Caption(pair.Title, 15, "#FFFFFF", true); title.TextAlignment = TextAlignment.Center;
                 stack.Children.Add(title);
-                var note = Text(pair.Note, 11, "#B7B8C7", false); note.TextAlignment = TextAlignment.Center;
+                var note = Text(pair.Detail, 11, "#B7B8C7", false); note.TextAlignment = TextAlignment.Center;
                 stack.Children.Add(note);
-                var card = FeatureButton(pair.Label, "SettingsOption", () => LegalLink(pair.Url), stack);
+                var card = FeatureButton(pair.Title, "SettingsOption", () => LegalLink(pair.Link), stack);
                 grid.Children.Add(card);
             }
             Hint(p, L("GALRETO is a standalone media player. Your playlist provider supplies the channels and streams; you are responsible for permission to use them.", "elrenia یک پخش‌کنندهٔ مستقل است. شبکه‌ها و استریم‌ها از ارائه‌دهندهٔ پلی‌لیست می‌آیند و مجوز استفاده از محتوا بر عهدهٔ کاربر است."));
@@ -110,7 +110,7 @@ namespace PrilaTra
             redeem.IsEnabled = false;
             create.Click += async (_, _) =>
             {
-                busy = true; create.IsEnabled = false; output.Foreground = ChanelBrushes.Hex("#FFFFFF"); output.Text = "";
+                busy = true; create.IsEnabled = false; output.Foreground = Brush("#FFFFFF"); output.Text = "";
                 try
                 {
                     var json = await StoreTransfers.CreateAsync(RelayHost.AppIdentity, ct);
@@ -130,18 +130,18 @@ namespace PrilaTra
                 }
                 catch (Exception error)
                 {
-                    output.Foreground = ChanelBrushes.Hex("#FFC94F"); output.Text = error.Message;
+                    output.Foreground = Brush("#FFC94F"); output.Text = error.Message;
                 }
                 finally { create.IsEnabled = true; busy = false; }
             };
             redeem.Click += async (_, _) =>
             {
-                busy = true; redeem.IsEnabled = false; output.Foreground = ChanelBrushes.Hex("#FFFFFF"); output.Text = L("Transferring...", "در حال انتقال...");
+                busy = true; redeem.IsEnabled = false; output.Foreground = Brush("#FFFFFF"); output.Text = L("Transferring...", "در حال انتقال...");
                 try
                 {
                     await StoreTransfers.RedeemAsync(code.Text, DeviceMac(), DeviceProof(), ct);
                     ct.ThrowIfCancellationRequested();
-                    code.Clear(); output.Foreground = ChanelBrushes.Hex("#A7DEB7");
+                    code.Clear(); output.Foreground = Brush("#A7DEB7");
                     output.Text = L("Transfer completed. Restart GALRETO on this Windows device to finish activating the license and library.", "انتقال تکمیل شد. برای فعال‌سازی کامل مجوز و کتابخانه، elrenia را در همین ویندوز از نو اجرا کنید.");
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -150,7 +150,7 @@ namespace PrilaTra
                 }
                 catch (Exception error)
                 {
-                    output.Foreground = ChanelBrushes.Hex("#FFC94F"); output.Text = error.Message;
+                    output.Foreground = Brush("#FFC94F"); output.Text = error.Message;
                 }
                 finally { busy = false; redeem.IsEnabled = code.Text.Trim().Length >= 24; }
             };

@@ -45,7 +45,7 @@ sealed partial class Skin
     readonly DispatcherTimer trackClock = new() { Interval = TimeSpan.FromMilliseconds(450) };
     string soundKey = "", playerMessage = "", sessionSoundKey = "", keyedAccount = "";
     string itemKey = "", pictureScope = "content";
-    readonly Dictionary<int, (string Part, string Query, int Cursor)> recentCursor = new();
+    readonly Dictionary<int, (string Account, string Key, int Index)> recentCursor = new();
     string directVpnNote = "";
     readonly Dictionary<(Place Place, string Name), SearchSurfaceMemory> searchMemory = [];
     readonly Dictionary<Place, SearchReturnPoint> searchDetailReturns = [];

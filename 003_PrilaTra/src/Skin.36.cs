@@ -22,6 +22,19 @@ internal sealed partial class Skin
 {
     private sealed partial class kc
     {
+        public Skin dkp;
+        public CancellationToken ct;
+        public CancellationTokenSource? pictures;
+        public Button[] buttons;
+        public Panel wall;
+        public HistoryEntry[][] pages;
+        public HistoryEntry[] all;
+        public TextBlock hint;
+        public Action? dkq;
+
+        // Leaving the wall goes to the tab button of the tab on show, below the cards.
+        internal void dku() => buttons[dkp.recentTab].Focus();
+
         internal void dkv()
         {
             // Cancelling the previous source stops artwork loads still running for the cards this
