@@ -75,7 +75,7 @@ internal sealed partial class Skin
         }
         Task<DeviceConfig> refresh = deviceRefresh;
         try { return (await refresh.WaitAsync(page)).Decision; }
-        catch (Exception error) when (!page.IsCancellationRequested)
+        catch (Exception error) when (error is not OperationCanceledException || !page.IsCancellationRequested)
         {
             Hook.Log("DEVICE_ACCESS " + error.GetBaseException().GetType().Name);
             return DeviceAccessState.Contact;
