@@ -1166,6 +1166,16 @@ public partial class Home : UserControl
             row.Margin = new Thickness(inset, gap / 2, inset, gap / 2);
     }
 
+    /// <summary>The hero picture's button, where focus lands on home when nothing else holds it.</summary>
+    internal Button Image => OpenHero;
+
+    /// <summary>
+    /// The section rail of a settings region: the element in its first column, beside the content
+    /// column the settings frame fills.
+    /// </summary>
+    internal static FrameworkElement Side(Grid region) =>
+        region.Children.OfType<FrameworkElement>().FirstOrDefault(v => Grid.GetColumn(v) == 0);
+
     internal static BitmapImage Asset(string name) =>
         new(new Uri("pack://application:,,,/PrilaTra.Skin;component/Assets/" + name));
 

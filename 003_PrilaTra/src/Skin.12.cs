@@ -321,7 +321,7 @@ namespace PrilaTra {
                     content.Children.Add(Caption(l.Name, 16, "#FFFFFF", false));
                     // A league click forces a fresh feed and rebuilds the current page; the
                     // selection itself is read back through ProductLeagueMenuSelection in Refresh.
-                    Button b = FeatureButton(l.Name, "SportButton", () => { forceFeed = true; CurrentPage(); }, content);
+                    Button b = FeatureButton(l.Name, "SportButton", () => { forceFeed = true; ShowHome(); }, content);
                     b.Height = 44; b.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                     leagueButtons[l.Code] = b; leagueList.Children.Add(b);
                 }
@@ -335,7 +335,7 @@ namespace PrilaTra {
                 buttonContent.Children.Add(Caption(date.ToString("dd MMM", CultureInfo.InvariantCulture), 12, "#B7BCCC", false));
                 // The loop variable date is declared inside the loop, so each button's lambda
                 // captures its own day.
-                Button b = FeatureButton(date.ToString("dddd dd MMM", CultureInfo.InvariantCulture), "SportButton", () => { matchDay = date; CurrentPage(); }, buttonContent);
+                Button b = FeatureButton(date.ToString("dddd dd MMM", CultureInfo.InvariantCulture), "SportButton", () => { matchDay = date; ShowHome(); }, buttonContent);
                 b.Height = 56;
                 dates[date] = b;
                 row.Children.Add(b);

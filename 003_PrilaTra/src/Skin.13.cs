@@ -1,3 +1,4 @@
+using PrilaTra.Core;
 using System.IO;
 using System.Text.Json;
 using System.Windows.Input;
@@ -84,7 +85,7 @@ internal sealed partial class Skin
                 if(account!=null)
                 {
                     var legacyRoot=Path.Combine(RelayHost.SettingsRoot,"galreto-history-art",ProtectedRecent.Hash(e.Account)+"-"+Path.GetFileNameWithoutExtension(MarkPath(account)));
-                    var immediateAccount=AccountArt(e.Key,legacyRoot);if(BoxArtwork.Fresh(immediateAccount))return new HistoryImage("",immediateAccount);
+                    var immediateAccount=CachePath(e.Key,legacyRoot);if(BoxArtwork.Fresh(immediateAccount))return new HistoryImage("",immediateAccount);
                     if(e.Item is ProtectedRecent)
                     {
                         if(!nativeKeys.TryGetValue(e.Account,out var keys))
@@ -98,7 +99,7 @@ internal sealed partial class Skin
                         if(keys.TryGetValue(e.Key,out var key))
                         {
                             var nativeFile=HistoryImageFile(e.Account,key);if(BoxArtwork.Fresh(nativeFile))return new HistoryImage("",nativeFile);
-                            var nativeAccount=AccountArt(key,legacyRoot);if(BoxArtwork.Fresh(nativeAccount))return new HistoryImage("",nativeAccount);
+                            var nativeAccount=CachePath(key,legacyRoot);if(BoxArtwork.Fresh(nativeAccount))return new HistoryImage("",nativeAccount);
                         }
                     }
                 }
@@ -118,7 +119,7 @@ internal sealed partial class Skin
                 // is tried.
                 if(src is not{} source||RelayHost.Core?.Connected==false)return null;
                 var target=HistoryArtTarget(e);if(target==null)return null;
-                var section=HistorySection(e);var key2=(e.Account,section);
+                var section=HistoryKind(e);var key2=(e.Account,section);
                 var visible=VisibilityFilter(e.Account,false);
                 if(!posters.TryGetValue(key2,out var task)||task.IsCanceled)
                 {

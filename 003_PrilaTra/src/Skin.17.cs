@@ -220,7 +220,7 @@ internal sealed partial class Skin
             if (window.FindName("GoLiveButton") is Button goLive && goLive.Visibility == Visibility.Visible && goLive.IsEnabled) moreActions.Add(("GoLiveButton", L("Return to live", "بازگشت به پخش زنده")));
             if (window.FindName("RetryPlaybackButton") is Button retry && retry.Visibility == Visibility.Visible && retry.IsEnabled) moreActions.Add(("RetryPlaybackButton", L("Retry playback", "تلاش دوباره برای پخش")));
             var fp = string.Join("|", new object[] { toolsTab, key, audioTrack, subTrack, delay, saved, EffectiveSize(), pictureScope, playerMessage, info, volume,
-                string.Join(";", audio), string.Join(";", subs), more ? string.Join(",", moreActions.Select(ActionSignature)) : "" });
+                string.Join(";", audio), string.Join(";", subs), more ? string.Join(",", moreActions.Select(ToolState)) : "" });
             // The fingerprint covers everything the panel shows, so an unchanged state skips the
             // rebuild unless force is set; toolsSig "waiting" and "" never match a real
             // fingerprint.
@@ -234,30 +234,34 @@ internal sealed partial class Skin
                 .ToDictionary(b => b.Uid, StringComparer.Ordinal);
             var wanted = new List<FrameworkElement>();
             toolCommands.Clear();
+            var toolRows = new ToolRows { owner = this, old = old, wanted = wanted, p = player, currentMedia = currentMedia, key = key, audio = audio, subs = subs, saved = saved, volume = volume };
+            void Placeholder(string name) => toolRows.AddSection(name);
+            void ToolRow(string id, string label, Action run, bool active = false, bool enabled = true) => toolRows.AddCommand(id, label, run, active, enabled);
+            void Info(string id, string value, int size = 15, string color = "#F3EDEE") => toolRows.AddText(id, value, size, color);
             if (tracks)
             {
                 Placeholder(L("Audio", "صدا"));
                 if (audio.Count == 0) ToolRow("audio-none", L("Original / unavailable", "اصلی / در دسترس نیست"), null);
-                foreach (var t in audio) ToolRow("audio-" + t.Id, TrackLabel(t), () => SelectAudio(player, t.Id), active: t.Id == audioTrack);
+                foreach (var t in audio) ToolRow("audio-" + t.Id, TrackName(t), () => toolRows.PickTrack(true, t.Id), active: t.Id == audioTrack);
                 Placeholder(L("Audio delay", "تأخیر صدا"));
                 // The delay steps stop at ±5000 ms.
-                ToolRow("delay-minus", "−50 ms", () => SetDelay(player, delay - 50), enabled: delay > -5000);
+                ToolRow("delay-minus", "−50 ms", () => toolRows.SetDelay(delay - 50), enabled: delay > -5000);
                 string value = (delay > 0 ? "+" : "") + delay + " ms";
-                ToolRow("delay-reset", L("Reset to 0 ms (current ", "بازنشانی به صفر (فعلی: ") + value + ")", () => SetDelay(player, 0), active: delay == 0);
-                ToolRow("delay-plus", "+50 ms", () => SetDelay(player, delay + 50), enabled: delay < 5000);
-                ToolRow("remember", L("Remember for this channel: ", "ذخیره برای این کانال: ") + (saved ? L("On", "روشن") : L("Off", "خاموش")), () => ToggleSoundMemory(player, key), active: saved, enabled: key != "");
+                ToolRow("delay-reset", L("Reset to 0 ms (current ", "بازنشانی به صفر (فعلی: ") + value + ")", () => toolRows.SetDelay(0), active: delay == 0);
+                ToolRow("delay-plus", "+50 ms", () => toolRows.SetDelay(delay + 50), enabled: delay < 5000);
+                ToolRow("remember", L("Remember for this channel: ", "ذخیره برای این کانال: ") + (saved ? L("On", "روشن") : L("Off", "خاموش")), () => toolRows.ToggleSoundMemory(), active: saved, enabled: key != "");
                 Placeholder(L("Subtitles", "زیرنویس"));
-                ToolRow("sub-off", L("Off", "خاموش"), () => SelectSubtitle(player, -1), active: subTrack < 0);
-                foreach (var t in subs) ToolRow("sub-" + t.Id, TrackLabel(t), () => SelectSubtitle(player, t.Id), active: t.Id == subTrack);
-                ToolRow("sub-file", L("Open text subtitle file…", "باز کردن فایل زیرنویس متنی…"), () => OpenSubtitleFile(win, player));
+                ToolRow("sub-off", L("Off", "خاموش"), () => toolRows.PickTrack(false, -1), active: subTrack < 0);
+                foreach (var t in subs) ToolRow("sub-" + t.Id, TrackName(t), () => toolRows.PickTrack(false, t.Id), active: t.Id == subTrack);
+                ToolRow("sub-file", L("Open text subtitle file…", "باز کردن فایل زیرنویس متنی…"), () => toolRows.LoadCaption());
             }
             else if (toolsTab == "screen")
             {
                 Info("video-info", info);
                 Placeholder(L("Picture size", "اندازهٔ تصویر"));
-                ToolRow("scope-content", L("This content", "این محتوا"), () => ChooseScope("content"), active: pictureScope == "content");
-                if (SeriesSizeKey() != "") ToolRow("scope-series", L("This series", "این مجموعه"), () => ChooseScope("series"), active: pictureScope == "series");
-                ToolRow("scope-global", L("Global default", "پیش‌فرض همه"), () => ChooseScope("global"), active: pictureScope == "global");
+                ToolRow("scope-content", L("This content", "این محتوا"), () => SetPictureScope("content"), active: pictureScope == "content");
+                if (SeriesSizeKey() != "") ToolRow("scope-series", L("This series", "این مجموعه"), () => SetPictureScope("series"), active: pictureScope == "series");
+                ToolRow("scope-global", L("Global default", "پیش‌فرض همه"), () => SetPictureScope("global"), active: pictureScope == "global");
                 ToolRow("mode-inherit", pictureScope == "global" ? L("Reset global default to Auto", "بازنشانی پیش‌فرض به خودکار") : L("Inherit default", "استفاده از پیش‌فرض"), () => ChooseSize(null, player));
                 foreach (string m in VideoSizePolicy.Modes) ToolRow("mode-" + m, m, () => ChooseSize(m, player), active: m == EffectiveSize());
             }
@@ -265,12 +269,12 @@ internal sealed partial class Skin
             {
                 Placeholder(L("Volume", "میزان صدا"));
                 Info("volume", volume >= 0 ? volume + "%" : "—", size: 15, color: "#BBBBBB");
-                ToolRow("volume-down", L("Volume −5", "صدای کمتر"), () => ChangeVolume(-5), enabled: volume > 0);
+                ToolRow("volume-down", L("Volume −5", "صدای کمتر"), () => toolRows.VolumeDown(), enabled: volume > 0);
                 // A negative volume means unknown, so both buttons that need a known level are
                 // disabled.
-                ToolRow("volume-up", L("Volume +5", "صدای بیشتر"), () => ChangeVolume(5), enabled: volume >= 0 && volume < 150);
+                ToolRow("volume-up", L("Volume +5", "صدای بیشتر"), () => toolRows.VolumeUp(), enabled: volume >= 0 && volume < 150);
                 Placeholder(L("Playback", "پخش"));
-                foreach (var (id, label) in moreActions) ToolRow(id, label, () => RunPlayerAction(win, id), enabled: ActionEnabled(id));
+                foreach (var (id, label) in moreActions) ToolRow(id, label, () => RunPlayerAction(win, id), enabled: ToolEnabled(id));
             }
             if (playerMessage != "") Info("notice", playerMessage, size: 14, color: "#BBB2C1");
             // Rows no longer wanted are removed from the end backwards so indexes stay valid while

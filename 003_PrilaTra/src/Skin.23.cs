@@ -58,7 +58,7 @@ internal sealed partial class Skin
     void NativeButton(string name) { var b = window.FindName(name) as Button; if (b == null || !b.IsEnabled) throw new InvalidOperationException(name); b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent, b)); }
     MenuItem Menu(string caption) { return (window.FindName("AppMenu") as Menu)?.Items.OfType<MenuItem>().SelectMany(item => item.Items.OfType<MenuItem>()).FirstOrDefault(i => i.Header as string == caption); }
     void MenuClick(string name) { var item = Menu(name) ?? throw new InvalidOperationException("Menu"); item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent, item)); }
-    void OpenLogin(string id, string goal)
+    void OpenLogin(string id, string goal = null)
     {
         Library(false);
         var list = window.FindName("AccountsList") as ListBox;
@@ -188,7 +188,7 @@ internal sealed partial class Skin
             // If the trail cannot step back, live playback is restored instead of redispatching
             // the page.
             if (!trail.Set(back)) RestoreLive();
-            else Dispatch();
+            else ShowHome();
             (saved?.IsEnabled == true ? saved : home.Image.IsVisible && home.Image.IsEnabled ? home.Image : null)?.Focus();
         };
         if (pageRequest != null) pageReg = pageRequest.Token.Register(() => Trace.WriteLine("DIAGNOSTICS_PAGE_CANCELLED"));

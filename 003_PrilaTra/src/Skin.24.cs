@@ -178,7 +178,7 @@ internal sealed partial class Skin
             // Card bounds are converted into the connector's space, where trace start points are
             // expressed.
             var target = ((System.Windows.Media.Visual)card).TransformToVisual(flow).TransformBounds(new(card.RenderSize));
-            if (!target.Contains(new(path.Start.X, path.Start.Y))) throw new("Unattached gateway path");
+            if (!target.Contains(new System.Windows.Point(path.Start.X, path.Start.Y))) throw new("Unattached gateway path");
         }
         ProofImage("03-playlist", false);
         await CheckColdFolders();

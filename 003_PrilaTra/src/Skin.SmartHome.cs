@@ -247,7 +247,7 @@ sealed partial class Skin
             catch (IOException) { }
         }
         if (TestPlayback)
-            window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(PlaybackTest));
+            window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(RunPlaybackSmoke));
     }
 
     private void InstallPrivatePlaylist()

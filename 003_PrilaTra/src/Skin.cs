@@ -267,8 +267,8 @@ internal sealed partial class Skin
 
     async Task GuardCatalogPull(string id, string identity, CancellationToken ct)
     {
-        Func<Task> guard = () => CheckCatalogPull(id, identity, ct);
-        // CheckCatalogPull runs on the UI thread, dispatching to it from background pulls.
+        Func<Task> guard = () => RequireStreamStatus(id, identity, ct);
+        // RequireStreamStatus runs on the UI thread, dispatching to it from background pulls.
         if (window.Dispatcher.CheckAccess()) await guard();
         else await window.Dispatcher.InvokeAsync(guard, DispatcherPriority.Normal, ct).Task.Unwrap();
     }
@@ -540,7 +540,7 @@ internal sealed partial class Skin
         var store = Field(window, "_store");
         if (store == null) return null;
         var library = NativeHistory.Library(State, account);
-        var rows = await Task.Run(() => ReadSavedRows(store, library, account, ct), ct);
+        var rows = await Task.Run(() => OrganizedChannelCache(store, account, library, ct), ct);
         routeLife.ThrowIfCancellationRequested();
         // Saved rows read under a catalog session that has since changed are discarded.
         return ReferenceEquals(core?.CatalogSession, session) ? rows : null;
