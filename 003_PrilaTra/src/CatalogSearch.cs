@@ -436,7 +436,7 @@ internal sealed class ManagedCategory : INotifyPropertyChanged
     public bool CanMoveUp { get; private set; }
     public bool CanMoveDown { get; private set; }
     internal ManagedCategory(string name, bool visible,
-                             string visibleLabel, string hiddenLabel)
+                             string visibleLabel = "Visible", string hiddenLabel = "Hidden")
     {
         Name = name;
         Visible = visible;
@@ -470,6 +470,10 @@ internal sealed class ManagedCategory : INotifyPropertyChanged
         // Status depends on Visible, so it is announced along with it.
         PropertyChanged?.Invoke(this, new(nameof(Status)));
     }
+    // The names CategoryControls (Skin.8.cs) uses for the same state.
+    public bool IsVisible => Visible;
+    internal void SetVisible(bool value) => Show(value);
+    internal void Toggle() => Show(!Visible);
 }
 
 // We keep only identifiers with exactly one source and drop identifiers

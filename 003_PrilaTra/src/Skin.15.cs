@@ -255,7 +255,7 @@ namespace PrilaTra
                 if (busy) return;
                 var body = fields.Where(box => box.IsChecked == true)
                     .ToDictionary(box => reasons[(int)box.Tag],
-                        box => prop(box, "myk") as string ?? "NO", StringComparer.Ordinal);
+                        box => Prop(box, "myk") as string ?? "NO", StringComparer.Ordinal);
                 status.Text = "";
                 // The same rule as Sync, checked again at click time, because the notes may have
                 // changed without a checkbox event firing.
@@ -637,7 +637,7 @@ namespace PrilaTra
                 {
                     string id = Txt(a, "Id");
                     list.Children.Add(ParentalPlaylistRow(Txt(a, "Name"),
-                        () => Push(new Place("channel-locks", id, "live"))));
+                        () => Enter(new Place("channel-locks", id, "live"))));
                 }
                 list.Loaded += (_, _) => Rings(list, true);
                 if (allowed.Length == 0)

@@ -57,6 +57,66 @@ sealed partial class Skin
         // A relayout is queued on Loaded and again on each SizeChanged, so card sizes are worked
         // out against the real size of the root.
         var queued = false; root.SizeChanged += (_, _) => QueueLayout(); root.Loaded += (_, _) => QueueLayout(); return root;
+
+        // Browse checks access and switches to this playlist before it opens the section.
+        void Section(string key) => Browse(key, id);
+        void BringCardToFront(System.Windows.Controls.Grid card)
+        {
+            // The strip holds each card's button at the card's own index.
+            foreach (System.Windows.UIElement other in strip.Children) System.Windows.Controls.Panel.SetZIndex(other, 0);
+            System.Windows.Controls.Panel.SetZIndex(strip.Children[cards.IndexOf(card)], 1);
+        }
+        void RevealOnHover(System.Windows.Controls.Grid card) => RaiseCard(card);
+        void HeroLeave(System.Windows.Controls.Grid card)
+        {
+            // A card that still holds keyboard focus stays raised when the mouse leaves it.
+            if (!strip.Children[cards.IndexOf(card)].IsKeyboardFocusWithin) LowerCard(card);
+        }
+        void RaiseCard(System.Windows.Controls.Grid card)
+        {
+            Lift(card, 1.06);
+            flow.Light(cards.IndexOf(card));
+        }
+        void LowerCard(System.Windows.Controls.Grid card)
+        {
+            // A card still under the mouse stays raised when it loses keyboard focus.
+            if (strip.Children[cards.IndexOf(card)].IsMouseOver) return;
+            Lift(card, 1);
+            // The wires stay lit for a card that still has keyboard focus, if any.
+            var focused = -1;
+            for (var slot = 0; slot < strip.Children.Count; slot++) if (strip.Children[slot].IsKeyboardFocusWithin) focused = slot;
+            flow.Light(focused);
+        }
+        void Lift(System.Windows.Controls.Grid card, double scale)
+        {
+            if (card.RenderTransform is not System.Windows.Media.ScaleTransform size)
+            {
+                card.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+                card.RenderTransform = size = new System.Windows.Media.ScaleTransform();
+            }
+            // Lite mode sets the size at once; otherwise the card eases there.
+            var ease = options.Lite ? null : new System.Windows.Media.Animation.DoubleAnimation(scale, TimeSpan.FromMilliseconds(140));
+            size.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, ease);
+            size.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, ease);
+            if (ease == null) size.ScaleX = size.ScaleY = scale;
+        }
+        void QueueLayout()
+        {
+            // Size events arriving together give one relayout, after the pending layout pass.
+            if (queued) return;
+            queued = true;
+            root.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
+            {
+                queued = false;
+                if (root.ActualWidth < 1 || root.ActualHeight < 1) return;
+                // Cards take 40% of the hub's height, between 150 and 320 pixels, and the wires
+                // are measured again against the laid-out cards.
+                var height = Math.Clamp(root.ActualHeight * 0.4, 150, 320);
+                foreach (var card in cards) card.Height = height;
+                root.UpdateLayout();
+                flow.Rewire();
+            }));
+        }
     }
 
     /// <summary>
@@ -113,7 +173,7 @@ sealed partial class Skin
         foreach (var section in sections) await SyncParentNames(id, section, src?.Directory, ct);
         var visible = VisibilityFilter(id);
         var route = RelayHost.Gateway?.Origin;
-        IReadOnlyList<Tile>? plain = null, local = null;
+        System.Collections.IEnumerable? plain = null, local = null;
         var slices = new List<SearchSlice>(); var missing = new List<string>();
         // If reading the playlist file fails, plain stays null and the saved rows are used below.
         // Cancellation and hard refusals are not caught and still propagate.
@@ -296,6 +356,9 @@ sealed partial class Skin
     WindowsBackup CaptureBackup()
     {
         var accounts = Prop(State, "Accounts"); var libraries = Prop(State, "AccountLibraries"); var files = new List<BackupFile>();
+        // Saved libraries travel as JSON under their path below the settings root, the relative
+        // form ProfileRestore.Validate accepts and a restore writes back.
+        void AddJson(string path, object value) => files.Add(new BackupFile(System.IO.Path.GetRelativePath(RelayHost.SettingsRoot, path).Replace('\\', '/'), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(value)));
         foreach (var row in Profiles()) { var id = Txt(row, "Id"); MergeLegacy(id, OriginalRows(id)); AddJson(ShelfFile(id), Shelf(id)); AddJson(MarkPath(row, null), MarkRead(MarkPath(row, null))); AddJson(HistoryMarkPath(row), MarkRead(HistoryMarkPath(row))); var source = ProtectedPath(id); if (source != null && System.IO.File.Exists(source)) { var bytes = MarkCrypt("Unprotect", System.IO.File.ReadAllBytes(source)); files.Add(new BackupFile(System.IO.Path.GetRelativePath(RelayHost.SettingsRoot, source).Replace('\\', '/'), bytes)); } }
         var profiles = System.Text.Json.JsonSerializer.SerializeToElement(accounts, accounts.GetType());
         var ids = System.Linq.Enumerable.Select(profiles.EnumerateArray(), row => row.GetProperty("Id").GetString()).ToArray();

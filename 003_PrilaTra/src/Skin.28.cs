@@ -264,6 +264,11 @@ internal sealed partial class Skin
                 timer.Start();
         }
 
+        /// <summary>
+        /// A new run starts from an empty terminal and summary, typing again even after a reveal.
+        /// </summary>
+        internal void Start() => Set("", "", true);
+
         void Tick()
         {
             string next = buffer.Advance(Environment.TickCount64, lite || instant), old = Terminal.Text;

@@ -16,15 +16,15 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    private sealed partial class TitleDetail
+    private sealed partial class VodDetailPage
     {
         internal async Task LoadFactsAsync()
         {
             try
             {
-                var provider = com.ProviderFor(p.Id);
+                var provider = skin.ProviderFor(p.Id);
                 if (!provider.HasValue) return;
-                var visible = com.VisibilityFilter(p.Id, false);
+                var visible = skin.VisibilityFilter(p.Id, false);
                 var result = await CatalogTitleFacts.Detail(provider.Value.Item1, tile, series,
                     group => visible(series ? "Series" : "Movie", group), page, force);
                 // Results that arrive after the page is cancelled are neither cached nor merged.
@@ -33,7 +33,7 @@ internal sealed partial class Skin
                 // New facts are merged over the existing ones, so fields this fetch lacks keep
                 // their earlier values.
                 facts = result.Merge(facts);
-                cop();
+                ShowFacts();
             }
             catch (OperationCanceledException)
             {
@@ -51,20 +51,20 @@ internal sealed partial class Skin
             if (loadingEpisodes) return;
             loadingEpisodes = true;
             retry.Visibility = Visibility.Collapsed;
-            status.Text = com.L("Loading episodes…", "در حال بارگذاری قسمت\u200Cها…");
+            status.Text = skin.L("Loading episodes…", "در حال بارگذاری قسمت\u200Cها…");
             try
             {
-                shelf = await com.ReadEpisodes(data, page);
+                shelf = await skin.ReadEpisodes(data, page);
                 page.ThrowIfCancellationRequested();
                 if (shelf.Seasons.Length == 0)
                 {
-                    status.Text = com.L("No episodes were provided for this series.", "قسمتی برای این سریال ارائه نشده است.");
+                    status.Text = skin.L("No episodes were provided for this series.", "قسمتی برای این سریال ارائه نشده است.");
                     // Retry is offered on an empty list only for placeholder tiles; for a real
                     // tile an empty season list is final.
                     retry.Visibility = tile.Placeholder ? Visibility.Visible : Visibility.Collapsed;
                     return;
                 }
-                var choices = shelf.Seasons.Select(cpj).ToArray();
+                var choices = shelf.Seasons.Select(SeasonChoiceFor).ToArray();
                 seasons.ItemsSource = choices;
                 // Prefers the season stored on the title, then season 1, then the first listed;
                 // choices is non-empty here, so choices[0] cannot throw.
@@ -84,7 +84,7 @@ internal sealed partial class Skin
                         item.Focus();
                         return;
                     }
-                    amh(seasons);
+                    FocusSelected(seasons);
                 }));
             }
             catch (OperationCanceledException) when (page.IsCancellationRequested)

@@ -12,7 +12,7 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    private async Task PlaylistFavorites(Grid p, Place pos, TextBlock state, CancellationToken ct)
+    private async Task PlaylistFavorites(Panel p, Place pos, TextBlock state, CancellationToken ct)
     {
         try
         {

@@ -84,4 +84,17 @@ public class RelayCoreTests
         lock (server.Requests) Assert.DoesNotContain(server.Requests, x => x.StartsWith("/v1/session/", StringComparison.Ordinal));
         Assert.Equal([("de", "Germany")], await core.Locations(CancellationToken.None));
     }
+
+    [Fact]
+    public async Task Discovery_waits_for_idle_playback_and_then_refreshes_the_locations()
+    {
+        using var server = new Loopback(Relay(Entitlement("http://relay.test")));
+        var core = new RelayCore(RelayCore.Client(), Mac, () => Accounts, new Uri(server.Root));
+
+        Assert.False(await core.RefreshDiscoveryIfIdle(CancellationToken.None, () => true));
+        lock (server.Requests) Assert.Empty(server.Requests);
+
+        Assert.True(await core.RefreshDiscoveryIfIdle(CancellationToken.None, () => false));
+        Assert.Equal([("de", "Germany")], core.DiscoveredLocations);
+    }
 }

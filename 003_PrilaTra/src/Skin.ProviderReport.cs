@@ -1,0 +1,136 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Automation;
+using System.Windows.Controls;
+
+namespace PrilaTra;
+
+/// <summary>
+/// Problem reports sent to the provider panel: the addresses, the client PanelReportTools
+/// (Skin.15.cs) calls, the panel's playlists, and ReportState, the closure of the same screen in
+/// Skin.34.cs.
+/// </summary>
+internal sealed partial class Skin
+{
+    static class AppConfig
+    {
+        internal const string PlayReportUrl = "https://api.player-reports.example/v1/provider/reports";
+        internal const string PlayReportUpdateUrl = PlayReportUrl + "/update";
+    }
+
+    /// <summary>
+    /// The report calls, in the shape ReportState.Status uses: a JSON post of the problem, and a
+    /// status read where 204 or 404 means no report is on file.
+    /// </summary>
+    static class Report
+    {
+        /// <summary>The key a report on this item is filed and checked under.</summary>
+        internal static string Identifier(string account, Tile tile) => PlayerPrefs.Key(account, Txt(tile.Item, "Url"));
+
+        /// <summary>
+        /// Posts a new report, or an update of report id, and returns the id the panel gives it,
+        /// or the one it had when the reply names none.
+        /// </summary>
+        internal static async Task<string> Save(Tile tile, string account, Dictionary<string, string> issues, string owner,
+            string remote, string kind, string url, string note, string mac, string id, string? route)
+        {
+            var body = new
+            {
+                report_id = id, report_key = Identifier(account, tile), remote_config_id = owner, panel_mac = mac,
+                device_type = "WINDOWS", device_model = Environment.OSVersion.VersionString, app_version = "1.1.48",
+                content_kind = kind, content_remote_id = remote, title = tile.Name[..Math.Min(tile.Name.Length, 240)],
+                season = tile.Season, episode = tile.Episode, issue_codes = issues.Keys.ToArray(), issue_details = issues,
+                note, app_state_context = new { route = route ?? "direct" }, schema_version = 48,
+            };
+            using var request = new HttpRequestMessage(HttpMethod.Post, url)
+            { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+            using var reply = await Send(request);
+            reply.RootElement.TryGetProperty("id", out var given);
+            return given.ValueKind == JsonValueKind.String && given.GetString() is { Length: > 0 } saved ? saved : id;
+        }
+
+        /// <summary>True while the report is open: not read yet, read, or being checked.</summary>
+        internal static async Task<bool> Check(string account, string id, string? route)
+        {
+            if (id == "") return false;
+            using var request = new HttpRequestMessage(HttpMethod.Get, AppConfig.PlayReportUrl + "/status?report_id=" + Uri.EscapeDataString(id)
+                + "&route=" + (route ?? "direct"));
+            using var reply = await Send(request);
+            return reply.RootElement.ValueKind == JsonValueKind.Object && S(reply.RootElement, "status").ToUpperInvariant() is "NOT_READ" or "READ" or "CHECKING";
+        }
+
+        static async Task<JsonDocument> Send(HttpRequestMessage request)
+        {
+            using var client = RelayCore.Client();
+            // Each call is bounded at 20 seconds and buffers at most 64 KB of reply.
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            request.Headers.Accept.ParseAdd("application/json");
+            request.Headers.UserAgent.ParseAdd("GALRETO-Player-Windows/1.1.48");
+            using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return JsonDocument.Parse("null");
+            response.EnsureSuccessStatusCode();
+            await response.Content.LoadIntoBufferAsync(1024 * 64).WaitAsync(timeout.Token);
+            var read = await response.Content.ReadAsByteArrayAsync(timeout.Token);
+            return read.Length == 0 ? JsonDocument.Parse("null") : JsonDocument.Parse(read);
+        }
+    }
+
+    /// <summary>The send button's name, which says it goes to the provider panel.</summary>
+    string PanelLabel(string text) => L("Provider panel", "پنل ارائه‌دهنده") + ": " + text;
+
+    /// <summary>
+    /// The device is linked to a provider panel once the panel owns any of its playlists.
+    /// </summary>
+    static bool PanelSignedIn()
+    {
+        try { return ReadBindings().Managed.Count > 0; }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return false; }
+    }
+
+    /// <summary>The message for a failed panel call, with the panel's HTTP status when it gave one.</summary>
+    static string PanelErr(Exception error, string message) =>
+        error is HttpRequestException { StatusCode: { } code } ? message + " (HTTP " + (int)code + ")" : message;
+
+    /// <summary>The state's panel-owned playlists, as the panel lists them.</summary>
+    static IEnumerable<PanelAccount> PanelInventory(object? state) =>
+        Items(Prop(state, "Accounts")).Where(a => Prop(a, "PanelManaged") is true).Select(a =>
+        {
+            var settings = Prop(a, "Settings");
+            var m3u = Txt(settings, "M3uUrl");
+            var stalker = StalkerPortal.IsMarker(m3u);
+            return new PanelAccount(Txt(a, "Id"), Txt(a, "Name"), m3u == "" || stalker ? Txt(settings, "ServerUrl") : m3u,
+                Txt(settings, "Username"), Txt(settings, "Password"), m3u == "") { Stalker = stalker };
+        });
+
+    /// <summary>A JSON member as text; a missing or null member is empty.</summary>
+    static string S(JsonElement value, string key) =>
+        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var member) && member.ValueKind != JsonValueKind.Null ? member.ToString() : "";
+
+    private sealed partial class ReportState
+    {
+        public Skin skin;
+        public CancellationToken life;
+        public Tile tile;
+        public string account, owner, remote, kind, mac;
+        public CheckBox[] fields;
+        public string[] reasons;
+        public TextBox notes;
+        public TextBlock status;
+        public Button send, again;
+        public bool busy, hasOpenReport;
+        public int generation;
+
+        /// <summary>The screen is live until its lifetime ends.</summary>
+        internal bool Live() => !life.IsCancellationRequested;
+
+        /// <summary>
+        /// Sending needs an open report or a checked problem, and waits while a call runs.
+        /// </summary>
+        internal void Render()
+        {
+            send.IsEnabled = !busy && (hasOpenReport || fields.Any(box => box.IsChecked == true));
+            AutomationProperties.SetName(send, skin.PanelLabel(send.IsEnabled ? "Send report" : "Describe problem to enable"));
+        }
+    }
+}
