@@ -32,7 +32,7 @@ using PrilaTra.Core;
 namespace PrilaTra;
 sealed partial class Skin
 {
-    sealed partial class cv
+    sealed partial class DiagnosticsPanel
     {
         internal PlaylistDiagnostics.Sample cru(Uri uri)
         {
@@ -40,7 +40,7 @@ sealed partial class Skin
             // A cached stream sample is reused for only 30 seconds after it was taken. After that
             // this returns null and the sample is measured again. The key has an empty third part,
             // so it only matches entries stored under that same empty part.
-            return crh.mediaResults.TryGetValue(SourceKey(scope, uri, ""), out observation) && DateTimeOffset.Now - observation.At < TimeSpan.FromSeconds(30)
+            return owner.mediaResults.TryGetValue(SourceKey(scope, uri, ""), out observation) && DateTimeOffset.Now - observation.At < TimeSpan.FromSeconds(30)
                 ? observation.Sample
                 : null;
         }
@@ -48,42 +48,47 @@ sealed partial class Skin
         /// True while a wait period returned by the provider has not yet passed.
         /// </summary>
         internal bool crv() => DiagWait(id) > DateTimeOffset.UtcNow;
+        /// <summary>
+        /// Starts a check from a click, a load or a refresh; crz itself returns at once while one
+        /// is running or the page has closed.
+        /// </summary>
+        internal async void crq() => await crz();
         internal void crw() => crq();
         internal void crx(object a, RoutedEventArgs b) => crq();
         internal void cry(object a, RoutedEventArgs b)
         {
             // An automatic check on load runs only when there is no cached result, no fixture, and
             // no wait period pending.
-            if (!cached && !crh.VpnFixture && !page.IsCancellationRequested && crm() <= DateTimeOffset.UtcNow) crq();
+            if (!cached && !owner.VpnFixture && !page.IsCancellationRequested && NextRun() <= DateTimeOffset.UtcNow) crq();
         }
         public async Task crz()
         {
             // These early returns happen before busy is set, so the finally block never runs for
             // them.
             if (busy || page.IsCancellationRequested) return;
-            scope = crh.DiagnosticScope(id);
-            if (crm() > DateTimeOffset.UtcNow) return;
+            scope = owner.DiagnosticScope(id);
+            if (NextRun() > DateTimeOffset.UtcNow) return;
             core = RelayHost.Core;
             gate = RelayHost.Gateway;
             busy = true;
-            LocalRetry(crh.nextPlaylist, scope);
-            crn();
+            LocalRetry(owner.nextPlaylist, scope);
+            UpdateRetry();
             CancellationTokenSource linked = null;
             try
             {
                 cz route = new() { crz = this, initial = core?.Read() };
-                mode.Text = "PLAYLIST   " + crh.NameOf(id) + "     •     CONNECTION   " + RouteName(core).ToUpperInvariant();
+                mode.Text = "PLAYLIST   " + owner.NameOf(id) + "     •     CONNECTION   " + RouteName(core).ToUpperInvariant();
                 PlaylistCheckResult start = new()
                 {
                     Route = RouteName(core), Network = network, Catalog = "Reading saved items…"
                 };
-                crl(start);
+                Show(start);
                 Uri target = null; bool login = false; CancellationToken auth = default;
                 Func<CancellationToken, Task<int>> countProbe = null;
                 string blocked = null;
                 if (core == null)
                 {
-                    if (StalkerPortal.IsMarker(m3) && crh.PortalDirectory(id, cfg).HasValue)
+                    if (StalkerPortal.IsMarker(m3) && owner.PortalDirectory(id, cfg).HasValue)
                     {
                         Uri.TryCreate(server, UriKind.Absolute, out target);
                         StalkerGateway adapter = portals[id].Gateway;
@@ -117,7 +122,7 @@ sealed partial class Skin
                 var catalog = "No readable local catalog"; Uri selected = null; Uri bypass = null;
                 try
                 {
-                    (catalog, selected, bypass) = await crh.DiagnosticCatalog(id, linked.Token).WaitAsync(TimeSpan.FromSeconds(4), linked.Token);
+                    (catalog, selected, bypass) = await owner.DiagnosticCatalog(id, linked.Token).WaitAsync(TimeSpan.FromSeconds(4), linked.Token);
                 }
                 catch (Exception ex) when (!linked.IsCancellationRequested)
                 {
@@ -126,18 +131,18 @@ sealed partial class Skin
                 var result = await PlaylistDiagnostics.Run(new CheckTarget(target, login, core != null, RouteName(core), catalog, network, selected, bypass,
                     core?.Web ?? PlaylistDiagnostics.Direct, core == null ? PlaylistDiagnostics.Direct : PlaylistDiagnostics.Local,
                     route.csb,
-                    crr, route.csa, blocked,
+                    Playback, route.csa, blocked,
                     secs => SetWait(id, secs),
-                    crt,
+                    Remember,
                     cru,
-                    null, crv, countProbe, false), crl, linked.Token);
+                    null, crv, countProbe, false), Show, linked.Token);
                 // Results from a check whose page closed are never cached or shown.
                 if (page.IsCancellationRequested) return;
                 // The cache holds at most 16 entries. One enumerated key is dropped before the new
                 // one is stored, even when this scope is already present.
-                if (crh.lastCheck.Count >= 16) crh.lastCheck.Remove(crh.lastCheck.Keys.First());
-                crh.lastCheck[scope] = result;
-                crl(result);
+                if (owner.lastCheck.Count >= 16) owner.lastCheck.Remove(owner.lastCheck.Keys.First());
+                owner.lastCheck[scope] = result;
+                Show(result);
             }
             catch (OperationCanceledException)
             {
@@ -148,7 +153,7 @@ sealed partial class Skin
                     PlaylistCheckResult last = latest ?? idle;
                     last.Summary = "The route changed or the check timed out. No direct fallback or route switch was attempted.";
                     last.Cells[5] = new DiagnosticCell("Incomplete", last.Summary);
-                    crl(last);
+                    Show(last);
                 }
             }
             catch (Exception)
@@ -158,22 +163,22 @@ sealed partial class Skin
                     PlaylistCheckResult last = latest ?? idle;
                     last.Summary = "This check could not finish. No unmeasured result is inferred.";
                     last.Cells[5] = new DiagnosticCell("Incomplete", last.Summary);
-                    crl(last);
+                    Show(last);
                 }
             }
-            finally { linked?.Dispose(); busy = false; crn(); }
+            finally { linked?.Dispose(); busy = false; UpdateRetry(); }
         }
     }
     sealed class cz
     {
         public RelayCore.Readout initial;
-        public cv crz;
+        public DiagnosticsPanel crz;
         /// <summary>
         /// The route counts as unchanged only while three things hold: the diagnostic scope is the
         /// same, the relay core is the same instance, and on the protected route the connection is
         /// still up with the same Since value seen at the start.
         /// </summary>
-        internal bool csa() => crz.crh.DiagnosticScope(crz.id) == crz.scope
+        internal bool csa() => crz.owner.DiagnosticScope(crz.id) == crz.scope
             && ReferenceEquals(RelayHost.Core, crz.core)
             && (crz.core == null || (crz.core.Read().Since == initial?.Since && crz.core.Connected));
         /// <summary>

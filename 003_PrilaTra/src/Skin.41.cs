@@ -24,7 +24,7 @@ namespace PrilaTra
 {
 internal sealed partial class Skin
 {
-    private sealed partial class oi
+    private sealed partial class DiagnosticRun
     {
         /// <summary>
         /// Runs at most one check at a time; a cancelled token means the panel is gone, so nothing
@@ -36,24 +36,24 @@ internal sealed partial class Skin
             // The panel captured scope, account and core when it opened; if any no longer matches
             // the live state, a sample would describe a different route, so the check stops before
             // any request.
-            if (!string.Equals(scope, eav.DiagnosticScope(account), StringComparison.Ordinal) || account != eav.Selected || !ReferenceEquals(core, RelayHost.Core))
+            if (!string.Equals(scope, owner.DiagnosticScope(account), StringComparison.Ordinal) || account != owner.Selected || !ReferenceEquals(core, RelayHost.Core))
             {
-                eax("The connection changed. Reopen Analysis to inspect the current route.", new[] { "No request sent." }, "Evidence: limited.", DateTimeOffset.Now);
+                Report("The connection changed. Reopen Analysis to inspect the current route.", new[] { "No request sent." }, "Evidence: limited.", DateTimeOffset.Now);
                 return;
             }
-            TuneObservation active=eav.activeTune;
+            TuneObservation active=owner.activeTune;
             // When the player is already showing this same title, its live session counters answer
             // the question without opening a second stream to the source.
             if(active!=null && active.EvidenceKey==content && Matches(tile,active)){
-                eav.ObserveTune(eav.NativePlayer);
+                owner.ObserveTune(owner.NativePlayer);
                 uint width=0,height=0;
                 // Resolution is read only after the current session has been seen; a disposed
                 // player is treated as "not measured" rather than an error.
-                if(active.SeenCurrent && eav.NativePlayer is LibVLCSharp.Shared.MediaPlayer native){
+                if(active.SeenCurrent && owner.NativePlayer is LibVLCSharp.Shared.MediaPlayer native){
                     try{native.Size(0,ref width,ref height);}catch(ObjectDisposedException){}
                 }
                 string result=active.Failed?"The selected player session reported a playback failure.":active.First?"The player displayed video for this title.":"No displayed video frame has been observed yet.";
-                eax(result,new[]{
+                Report(result,new[]{
                     "Evidence: current player session",
                     "Decoded frames: "+active.Decoded,
                     "Displayed pictures: "+active.Displayed,
@@ -63,10 +63,10 @@ internal sealed partial class Skin
                 }.Concat(active.Freeze.Timeline.Latest?.Report() ?? new[]{"No eligible displayed-picture stall has been measured in this session."}),"No second stream was opened. Counts describe this session only.",DateTimeOffset.Now);
                 return;
             }
-            // Only absolute URIs that ebb accepts for the route are sampled; anything else ends
+            // Only absolute URIs that Allowed accepts for the route are sampled; anything else ends
             // here without a request.
-            if(!Uri.TryCreate(url,UriKind.Absolute,out Uri? uri) || !ebb(uri)){
-                eax("This title has no supported source on the selected route.",new[]{"No source request sent."},"Evidence: limited.",DateTimeOffset.Now);
+            if(!Uri.TryCreate(url,UriKind.Absolute,out Uri? uri) || !Allowed(uri)){
+                Report("This title has no supported source on the selected route.",new[]{"No source request sent."},"Evidence: limited.",DateTimeOffset.Now);
                 return;
             }
             // Episodes share the series URL scope, so the episode identity keeps their cached
@@ -74,63 +74,63 @@ internal sealed partial class Skin
             string key=SourceKey(scope,uri,episode?.Identity??"");
             // The hold lasts until the later of the account-wide diagnostic wait and this source's
             // own retry time.
-            DateTimeOffset until=Later(DiagWait(account),eav.nextSource.GetValueOrDefault(key));
+            DateTimeOffset until=Later(DiagWait(account),owner.nextSource.GetValueOrDefault(key));
             bool wait=until>DateTimeOffset.UtcNow;
             // A sample younger than five minutes is reused unless the user forces a new one, and
             // even a forced check reuses it while a hold is active.
-            if (eav.mediaResults.TryGetValue(key, out SourceObservation? previous) &&
+            if (owner.mediaResults.TryGetValue(key, out SourceObservation? previous) &&
                 DateTimeOffset.Now - previous.At < TimeSpan.FromMinutes(5) && (!force || wait))
             {
-                eay(previous,true);
+                ShowSample(previous,true);
                 return;
             }
             // Probing while another title plays could compete with that playback, so the check
             // backs off.
-            if (eav.DiagnosticsPlayback())
+            if (owner.DiagnosticsPlayback())
             {
-                eax("Another title is using the player. No media request was sent.",new[]{"The selected title has no recent sample on this route."},"Existing playback continues.",DateTimeOffset.Now);
+                Report("Another title is using the player. No media request was sent.",new[]{"The selected title has no recent sample on this route."},"Existing playback continues.",DateTimeOffset.Now);
                 return;
             }
             if (wait)
             {
-                eax("A diagnostic request is on hold until "+until.ToLocalTime().ToString("T")+".",new[]{"No new measurement for this title."},"Provider limits and this title’s retry interval apply.",DateTimeOffset.Now);
+                Report("A diagnostic request is on hold until "+until.ToLocalTime().ToString("T")+".",new[]{"No new measurement for this title."},"Provider limits and this title’s retry interval apply.",DateTimeOffset.Now);
                 return;
             }
             string network=ObservedNetwork();
             // The retry time is recorded before the request starts, so repeated or failed attempts
             // still count against this source's interval.
-            busy=true;retry.IsEnabled=false;orb.Working(true);LocalRetry(eav.nextSource,key);
+            busy=true;retry.IsEnabled=false;orb.Working(true);LocalRetry(owner.nextSource,key);
             try
             {
-                eax("Reading a bounded sample for this title…",new[]{"Stage: requesting media on the selected connection"}, "Up to 4 MiB across three requests, with a nine-second sampling limit.",DateTimeOffset.Now);
+                Report("Reading a bounded sample for this title…",new[]{"Stage: requesting media on the selected connection"}, "Up to 4 MiB across three requests, with a nine-second sampling limit.",DateTimeOffset.Now);
                 // The route is Local when a relay core exists and Direct otherwise; the same
                 // choice is passed for both route arguments.
                 CheckTarget diagnostic=new(null,false,core!=null,route,"","",null,null,
                     core==null?PlaylistDiagnostics.Direct:PlaylistDiagnostics.Local,
                     core==null?PlaylistDiagnostics.Direct:PlaylistDiagnostics.Local,
-                    ebb,eav.DiagnosticsPlayback,eba,null,seconds=>SetWait(account,seconds),
+                    Allowed,owner.DiagnosticsPlayback,Current,null,seconds=>SetWait(account,seconds),
                     null,null,null,()=>DiagWait(account)>DateTimeOffset.UtcNow,null,episode!=null);
                 PlaylistDiagnostics.Sample sample=await PlaylistDiagnostics.Probe(
                     diagnostic,uri,token);
                 // Cancellation of either the panel or the title selection drops the result
                 // silently, since the panel no longer shows this title.
                 if (token.IsCancellationRequested || selection.IsCancellationRequested) return;
-                // eba is asked again after the await; if the route moved during sampling, the
+                // Current is asked again after the await; if the route moved during sampling, the
                 // numbers are not stored against either route.
-                if(!eba()){
-                    eax("The route changed during this sample.",new[]{"Measurement discarded."},"No direct fallback was attempted.",DateTimeOffset.Now);
+                if(!Current()){
+                    Report("The route changed during this sample.",new[]{"Measurement discarded."},"No direct fallback was attempted.",DateTimeOffset.Now);
                     return;
                 }
                 // The sample is stored under this content and network before being shown, so other
                 // views can read it.
-                eav.RecordComparison(content,network,route,sample);
-                eav.RememberSample(scope,uri,sample,episode?.Identity??"");
-                eay(new SourceObservation(DateTimeOffset.Now,sample),false);
+                owner.RecordComparison(content,network,route,sample);
+                owner.RememberSample(scope,uri,sample,episode?.Identity??"");
+                ShowSample(new SourceObservation(DateTimeOffset.Now,sample),false);
             }
             catch (OperationCanceledException) { }
             catch(Exception)
             {
-                eax("The source check could not finish.",new[]{"No verified measurement."},"Evidence: limited.",DateTimeOffset.Now);
+                Report("The source check could not finish.",new[]{"No verified measurement."},"Evidence: limited.",DateTimeOffset.Now);
             }
             finally
             {
@@ -268,9 +268,9 @@ internal sealed partial class Skin
             // and the fallback is kept for later calls.
             long sections=new[]{"galreto-sections-v1","galreto-playlists","catalog"}.Sum(info.sectionSize??=info.SectionBytes);
             long art=new[]{"galreto-history-art",Path.Combine("galreto-feeds","art"),Path.Combine("galreto-feeds","catalog-art")}.Sum(info.artSize??=info.ArtBytes);
-            rows.Add(info.owner.L("Catalog and native cache files","فایل\u200Cهای فهرست و کش بومی")+" · "+aox(sections));
-            rows.Add(info.owner.L("Artwork on disk / in memory","تصاویر روی دیسک / در حافظه")+" · "+aox(art)+" / "+aox(ram));
-            rows.Add(info.owner.L("Temporary subtitle files","فایل\u200Cهای موقت زیرنویس")+" · "+aox(TreeBytes(info.owner.captionTemp)));
+            rows.Add(info.owner.L("Catalog and native cache files","فایل\u200Cهای فهرست و کش بومی")+" · "+FriendlyBytes(sections));
+            rows.Add(info.owner.L("Artwork on disk / in memory","تصاویر روی دیسک / در حافظه")+" · "+FriendlyBytes(art)+" / "+FriendlyBytes(ram));
+            rows.Add(info.owner.L("Temporary subtitle files","فایل\u200Cهای موقت زیرنویس")+" · "+FriendlyBytes(TreeBytes(info.owner.captionTemp)));
             return rows;
         }
     }
@@ -414,8 +414,8 @@ internal sealed partial class Skin
                 }
                 // Arrow keys must move focus between the season and episode lists in both
                 // directions.
-                aoz(seasons,Key.Right,episodes);
-                aoz(episodes,Key.Left,seasons);
+                Send(seasons,Key.Right,episodes);
+                Send(episodes,Key.Left,seasons);
             }
             // Every action, for both layouts, must stay hittable after scrolling into view.
             foreach(Button b in buttons){
