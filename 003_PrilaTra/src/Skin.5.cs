@@ -32,6 +32,16 @@ namespace PrilaTra
                 // The last item is treated as the "ALL" entry and left out of the count, so index
                 // `visible` is the last real folder row.
                 int visible = list.Items.Count - 1;
+                // The section's folder checks run through its closures: keys go to the list, and
+                // the waits and the folder header check put the section name in their failures.
+                var folders = new be { list = list, visible = visible, ckp = new bd { section = proof.section, ckn = this } };
+                Task Wait(Func<bool> condition, string failure) => folders.ckp.cko(condition, failure);
+                void Tap(Key key) => folders.ckq(key);
+                void WaitFolderRow(int index) => folders.ckr(index);
+                // Single throws unless exactly one folder has this key.
+                void ActivateOnlyFolder(string name) => list.SelectedItem = list.Items.OfType<FolderChoice>().Single(f => f.Key == name);
+                // The wall's page label, e.g. "Page 1 / 3".
+                string alt() => ResultState();
                 var dpi = VisualTreeHelper.GetDpi(window);
                 // The loopback fixture is expected to supply at least 30 folders; "Folder 30" is
                 // hidden further down, so fewer means the data never loaded.
