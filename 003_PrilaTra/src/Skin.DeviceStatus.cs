@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -28,8 +29,17 @@ internal sealed partial class Skin
     // Legal pages and the device status website open in the default browser.
     void LegalLink(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
-    // The public sample is a plain web video, so it plays without any playlist or account.
-    void OpenPublicSample() => LegalLink(PublicSample);
+    // The public sample is a plain web video, so it plays in the player without any playlist;
+    // the device and route checks of every other title still apply.
+    void OpenPublicSample()
+    {
+        object channel = Activator.CreateInstance(NativeChannel)!;
+        SetValue(channel, "Name", "Big Buck Bunny");
+        SetValue(channel, "Url", PublicSample);
+        PropertyInfo kind = NativeChannel.GetProperty("MediaKind")!;
+        kind.SetValue(channel, Enum.Parse(kind.PropertyType, "Movie"));
+        OpenPlayerTile(new Tile(channel, "Big Buck Bunny", "", "", "", "Big Buck Bunny"), null, null!);
+    }
 
     /// <summary>
     /// A QR code of the address, drawn with hard pixel edges so phones read it at any size.
