@@ -313,7 +313,7 @@ internal sealed partial class Skin
         }
     }
 
-    private sealed partial class kw
+    private sealed partial class ReplayBrowser
     {
         public M3uArchive template;
         public object c;
