@@ -37,6 +37,8 @@ internal sealed class FavoriteShelf
   }
   internal static string PathHash(string url) => Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && uri.Scheme is "http" or "https" && uri.AbsolutePath.Length > 1 ? Hash(uri.AbsolutePath) : "";
   internal static bool SameTitle(string stored, string current) => stored.Trim().Equals(current.Trim(), StringComparison.OrdinalIgnoreCase);
+  /// <summary>The colour a kind's tile is drawn in on the favourites hub.</summary>
+  internal static string AccentColor(string kind) => kind switch { "Live" => "#A8204D", "Movie" => "#762344", _ => "#7A2544" };
   internal static string Token(string kind, int slot) => kind + ":" + slot;
   internal static bool Parse(string? token, out string kind, out int slot)
   {
@@ -109,6 +111,12 @@ internal sealed class FavoriteShelf
     folder.Hidden |= hidden; folder.Locked |= locked;
     return reserved;
   }
+  /// <summary>
+  /// The old folder id behind a slot of a kind, as LegacySlot gave it out: the first one that
+  /// claimed the slot when several share slot 16; null when no old folder did.
+  /// </summary>
+  internal string? LegacyId(string kind, int slot) => OldFolders
+    .Where(o => o.Value == slot && o.Key.StartsWith(kind + "|", StringComparison.Ordinal)).Select(o => o.Key[(kind.Length + 1)..]).FirstOrDefault();
   internal void Import(string key, SavedFavorite row, int slot)
   { if (Imported.Add(Hash(key)) && Find(row.Kind, row.Key) is null) Put(row, slot); }
   public List<SavedFavorite> Items { get; set; } = [];

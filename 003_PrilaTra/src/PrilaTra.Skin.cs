@@ -247,7 +247,7 @@ sealed partial class Skin
             if (ct.IsCancellationRequested) return;
             var cursor = csj.favoriteItemCursor.GetValueOrDefault(page.Tab);
             // A negative index means nothing could be restored, so focus goes to Add instead.
-            int restored = PrilaTra.Core.UiParityPolicy.RestoreIndex(entries.Select(e => e.Identity).ToArray(), cursor.Identity, cursor.Ordinal);
+            int restored = PrilaTra.Core.UiParityPolicy.RestoreIndex(entries.Select(e => e.Identity).ToArray(), cursor.Item, cursor.Cursor);
             if (restored >= 0) grid.FocusAt(restored); else @add.Focus();
         }
         internal async Task csr()

@@ -89,19 +89,16 @@ namespace PrilaTra
                     // The scan stops as soon as every pending id is resolved.
                     foreach (object item in catalog) { Remember((string)idOf.Invoke(null, new object[] { item }), item); if (pending.Count == 0) break; }
                 }
-                void Remember(string raw, dynamic item)
+                void Remember(string raw, object item)
                 {
                     // Each id is handled once; later sources for an id that is already removed are
                     // ignored.
-                    if (!pending.Remove(raw)) return;
-                    book.PendingLegacy.Remove(raw);
-                    // A missing or blocked item still leaves the pending list, so it is not
-                    // retried on every load.
-                    if (item == null || RestrictedPlaybackSource(Account(id), item).Blocks) { changed = true; return; }
-                    // For ids of the form "a|b" the part before the bar is the remote id;
-                    // otherwise the numeric id is taken from the item's URL.
-                    book.Add(FavoriteShelf.Imported(FavoriteShelf.Type(item.MediaKind.ToString()), raw.Contains('|') ? raw.Split('|')[0] : LiveReturn.NumericId(item.Url), item.Name, item.GroupName, Txt(item, "LogoUrl"), Txt(item, "EpgId")));
-                    changed = true;
+                    if (!pending.Contains(raw)) return;
+                    // A missing item, or one of a kind no shelf keeps, still leaves the pending
+                    // list, so it is not retried on every load.
+                    if (item == null || FavoriteShelf.Type(Txt(item, "MediaKind")) == "") { pending.Remove(raw); book.PendingLegacy.Remove(raw); changed = true; return; }
+                    // The item is saved once, in the slot its old folder claimed.
+                    changed |= ImportLegacyFavorite(id, book, pending, raw, item);
                 }
             }
             if (relocked) Persist();
@@ -136,6 +133,8 @@ namespace PrilaTra
             var wantedGuides = entries.Select(r => r.Guide).Where(x => x.Length > 0).ToHashSet(StringComparer.Ordinal);
             var gateway = RelayHost.Gateway;
             Func<string, bool> routed = gateway == null ? null : value => string.Equals(Source.Normal(value), Source.Normal(gateway.Origin), StringComparison.Ordinal);
+            // The provider pass keeps its state in FavoriteResolution, the closure these locals describe.
+            var resolution = new FavoriteResolution { Owner = this, Id = id, Route = route, OriginalConnection = originalConnection, Gateway = gateway, Ct = ct, Folder = folder, Plain = plain, Provider = provider, Interest = interest, HasExport = hasExport, WantedGuides = wantedGuides, Routed = routed, Index = index, Local = local, Api = provider.GetValueOrDefault(), ResolvedGroups = resolvedGroups };
             if (local != null) await Task.Run(() =>
             {
                 var oldLimit = index.Limit;
@@ -176,14 +175,13 @@ namespace PrilaTra
                             await Charge(category.Id, category.Name);
                         // HLS rows have no category to match, so one pass over the unfiltered
                         // title list covers them under an empty group name.
-                        if (needed.Any(r => r.Source == PlaylistSource.Hls)) await Charge(null, "");
+                        if (needed.Any(r => r.Extension.Equals("m3u8", StringComparison.OrdinalIgnoreCase))) await Charge(null, "");
                         async Task Charge(string directoryId, string directoryName)
                         {
-                            // Address choice per title: plain numeric ids get a plain catalogue
-                            // address, HLS titles their HLS address, and the rest the native
-                            // portal address, falling back to the portal marker when none is
-                            // produced.
-                            foreach (var title in await Catalog.Native(native, (directoryId == null ? await api.Item1.Titles(kind, ct) : await api.Item1.Titles(kind, directoryId, ct)).Select(t => SectionDirectory.AsDirectory(t, kind, directoryName)).ToList(), kind, await api.Item2.Guide())) index.Add(new FavoriteCatalog.Entry(title, plain && title.Remote.All(char.IsAsciiDigit) ? PlainCatalog.Source(kind, title.Remote) : title.Source == PlaylistSource.Hls ? Catalog.Hls(native, title) : StalkerPortal.NativeAddress(Accounts.Active, title) ?? StalkerPortal.Marker, false));
+                            // Each wanted title becomes a native row under the login, and a fetch
+                            // marks its group (or, without a directory, every group) resolved.
+                            await resolution.Resolve(kind, folders, native, directoryId, directoryName);
+                            resolvedAll |= resolution.ResolvedAll;
                         }
                     }
                     catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -196,7 +194,7 @@ namespace PrilaTra
             // Resolution can be switched off while the awaits run; the check is repeated so no
             // stale matches are written to the shelf.
             if (!RemoteFolderResolution(id)) return entries.Select(r => (r, r, (object)null)).ToList();
-            var unique = index.UniqueMatches(book.Items.Where(RestrictedSelectionRow), plain);
+            var unique = index.UniqueMatches(book.Items.Where(resolution.InFolder), plain);
             var displayedMatch = displayed == null ? null : index.Match(displayed, plain);
             var rows = new List<(SavedFavorite, SavedFavorite, object)>();
             var changed = false;
@@ -376,25 +374,9 @@ namespace PrilaTra
         Button SavedFavoriteButton(string owner, FavoriteSlot folder, SavedFavorite saved, Panel list, CancellationToken ct)
         {
             // Playing waits for the favourite to be resolved; an unavailable playlist and a
-            // missing item show different deny pages, and a cancel shows nothing.
-            var button = Choice(saved.Title, () => _ = ResolveDelayed(async () => (await SelectFavorite(owner, folder, saved, list, ct), false), new[] { list }, result =>
-            {
-                if (result == null || ct.IsCancellationRequested) return;
-                if (!result.Available)
-                {
-                    ShowMessage(DenyPage(NameOf(owner), folder.Name, DenyReason.PlaylistUnavailable));
-                    return;
-                }
-                if (!result.Matched)
-                {
-                    ShowMessage(DenyPage(NameOf(owner), folder.Name, DenyReason.NotFound));
-                    return;
-                }
-                Play(new PlaybackRequest(owner, result.Channel, result.Row.Group, result.Group, result.Row.Title, result.List, result.Index, MediaType: result.Kind, Home: new Place("favorites", "", folder.Token), Preflight: result.Probe, Placeholder: result.Placeholder));
-            }, ex =>
-            {
-                if (ex is not OperationCanceledException && !ct.IsCancellationRequested) ShowMessage(DenyPage(NameOf(owner), folder.Name, DenyReason.PlaylistUnavailable));
-            }), NameOf(owner) + "   /   " + folder.Name)!;
+            // missing item show different messages, and a cancel shows nothing. The open runs in
+            // eu, the closure whose fields are these parameters.
+            var button = Choice(saved.Title, new eu { cwy = this, owner = owner, saved = saved, folder = folder, ct = ct, list = list }.Open, NameOf(owner) + "   /   " + folder.Name)!;
             button.ContextMenu = BookmarkActions(owner, saved, ShowHome);
             return button;
         }

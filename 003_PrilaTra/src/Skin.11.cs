@@ -22,69 +22,9 @@ internal sealed partial class Skin
 		Hint(list, L("Select a playlist, then a title and destination folder. Select a saved title again to remove it.", "پلی‌لیست و سپس عنوان را برای ذخیره انتخاب کنید. با «انتقال» پوشهٔ آن را تغییر دهید."));
 		var checking = Text(L("Checking available playlists…", "در حال بررسی پلی‌لیست‌های مجاز…"), 15, "#F3EDEE", false);
 		list.Children.Add(checking);
-		// Playlist reading blocks on the async filter call, so it runs on a pool thread and the
-		// page is returned at once with a placeholder line.
-		_ = Task.Run(() =>
-		{
-			System.Collections.IList ids = null;
-			Exception error = null;
-			try {
-				ReadAccounts(f => Task.Run(() =>
-					(System.Collections.IList)InvokeAsync(Accounts(), "Filtered", Core.Catalog.Kind(page.Tab), "", "",
-						"", 0, 3, false, false, false, "Default", 0, "", false, false, false, false).GetAwaiter()
-						.GetResult()
-				).GetAwaiter().GetResult(), out ids);
-			} catch (Exception ex) { error = ex; }
-			void Apply()
-			{
-				// Apply runs after a background read, so the user may have navigated away or
-				// cancelled meanwhile; building rows into a page that is no longer current is
-				// skipped.
-				if (ct.IsCancellationRequested || trail.Now != page) return;
-				list.Children.Remove(checking);
-				List<(object, string)> accounts = [];
-				// A failed or empty read is treated as no playlists, and the hint below tells the
-				// two cases apart by whether an error was captured.
-				var playlists = error == null && ids != null
-						? (System.Collections.IEnumerable)ids
-						: Array.Empty<object>();
-				foreach (object identity in playlists) {
-					string group = Txt(identity, "Group");
-					// A playlist is offered only when its owner resolves, the group is allowed for
-					// this kind, the owner is neither hidden nor locked, not in the unlocked set,
-					// content access passes and a saved row is found on the merged shelf.
-					if (TryAccount(Txt(identity, "Owner")) is { } account &&
-						FavoriteGroupAllowed(IdOf(account), page.Tab, group) &&
-						!options.HiddenProfiles.Contains(IdOf(account)) &&
-						!options.Locked.Contains(IdOf(account)) &&
-						!unlocked.Contains(IdOf(account)) &&
-						ContentAccess(IdOf(account), identity, group) &&
-						MergeLegacy(IdOf(account), OriginalRows(IdOf(account))).Find(
-							FavoriteShelf.Type(Txt(identity, "MediaKind")),
-							BookmarkKey(IdOf(account), identity)) is { } saved) {
-						accounts.Add((identity, saved.Title));
-					}
-				}
-				if (!accounts.Any()) {
-					Hint(list, error == null
-						? L("No available playlists contain this direction.", "هیچ پلی‌لیست مجازی این نوع را ندارد.")
-						: L("Playlists could not be read.", "خواندن پلی‌لیست‌ها به پایان نرسید."));
-					return;
-				}
-				foreach ((object identity, string title) in accounts)
-					list.Children.Add(Choice(title, () =>
-					{
-						Browse("favorites", IdOf(TryAccount(Txt(identity, "Owner"))!), PreferredCursor(Txt(identity, "Owner")).Query,
-							"Add", Txt(identity, "Group"));
-					}, AccountName((AccountProfile)Prop(identity, "Owner"))));
-			}
-			// The read runs on a pool thread, so UI changes are posted to the current
-			// synchronization context when one exists and otherwise sent through ToolDispatch.
-			if (System.Threading.SynchronizationContext.Current is { } sync)
-				sync.Post(_ => Apply(), null);
-			else
-				ToolDispatch(Apply);
-		});
+		// Each playlist allowed in this section is checked in FavoriteSources, the closure these
+		// locals describe; it lists the available ones in place of the placeholder line.
+		_ = new FavoriteSources { skin = this, page = page, ct = ct, list = list, checking = checking }.Load();
 		return g;
 	}
 
@@ -235,10 +175,9 @@ internal sealed partial class Skin
 		shelves.Remove(ShelfFile(sibling));
 		shelves.Remove(ShelfFile(owner));
 		// The same remote id 7 is saved under both playlists; removing it from the sibling must
-		// leave the owner's copy. The identity key joins kind, owner and remote id with
-		// unit-separator characters.
-		if (Shelf(sibling).Items.Any(r => r.Kind == "Movie" && IdentityKey(r.Owner, r.Key) == "Movie\u001F" + owner + "\u001F7") ||
-			!Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Owner == owner && r.Remote == "7"))
+		// leave the owner's copy. Each playlist has its own shelf, so a shelf's rows are its owner's.
+		if (Shelf(sibling).Items.Any(r => r.Kind == "Movie" && r.Remote == "7") ||
+			!Shelf(owner).Items.Any(r => r.Kind == "Movie" && r.Remote == "7"))
 			throw new Exception("Removing remote ID 7 changed another owner's shelf");
 		WriteFavouriteAction(await Ask(shared.Name, NameOf(owner)), "Remove from favorites");
 		if (Call(window, "SwitchAccount", owner) is not true)

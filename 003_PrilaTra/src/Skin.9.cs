@@ -138,7 +138,7 @@ internal sealed partial class Skin {
         var header = new DockPanel();
         Row(shell, header, 0);
         var add = Choice("+ ADD", () => {
-            Enter(new Place("favorite-editor", "", kind + ":" + slot + ":Items"));
+            Enter(new Place("favorite-add-profiles", "", kind));
         }, null);
         add.MinWidth = 110;
         AutomationProperties.SetName(add, "Add favorite");
@@ -163,8 +163,10 @@ internal sealed partial class Skin {
             });
         }, false) { UpFromFirst = () => Focus(add) };
         grid.UseFavoriteCards(kind == "Live");
-        grid.MenuFor = item => favoritePlayMount(((FavoriteWallEntry)item).Owner, folder, kind, favoriteContext);
-        grid.Highlight = (item, button) => SpotlightCaption(item.Title, button, 16);
+        // The wall keeps its cursor and menus in dg, the closure its locals describe.
+        var wall = new dg { csj = this, kind = kind, slot = slot, ct = ct, page = page, entries = entries, notices = notices, add = add, grid = grid, state = state, root = root };
+        grid.MenuFor = wall.cso;
+        grid.Highlight = wall.csp;
         Row(shell, grid, 2);
 
         void Render() {
@@ -181,7 +183,7 @@ internal sealed partial class Skin {
                 var profileName = NameOf(owner);
                 var shelf = Shelf(owner);
                 foreach (var saved in shelf.In(kind, slot)) {
-                    if (!FavoriteItemVisible(owner, saved)) { hidden++; continue; }
+                    if (!FavoriteItemVisible(owner, saved, Stub(saved))) { hidden++; continue; }
                     var stub = Stub(saved);
                     if (!ContentAccess(owner, stub, saved.Group)) { hidden++; continue; }
                     // A locked playlist folder the user has not unlocked is skipped without
@@ -192,17 +194,17 @@ internal sealed partial class Skin {
                         continue;
                     }
                     available++;
-                    rows.Add(new(owner, profileName, saved, FavoritePicture(owner, saved), shelf.Folder(kind, saved.Folder), folder));
+                    rows.Add(new(owner, shelf.Folder(kind, saved.Slot), saved, FavoritePicture(owner, saved)));
                 }
             }
             // Titles are sorted by name and then by playlist, so the same title saved in two
             // playlists appears side by side in a stable order.
-            entries = rows.OrderBy(row => row.Title, StringComparer.CurrentCultureIgnoreCase)
-                .ThenBy(row => row.OwnerName, StringComparer.CurrentCultureIgnoreCase).ToList();
+            entries = wall.entries = rows.OrderBy(row => row.Saved.Title, StringComparer.CurrentCultureIgnoreCase)
+                .ThenBy(row => NameOf(row.Owner), StringComparer.CurrentCultureIgnoreCase).ToList();
             grid.SetItems(entries);
-            back.Visibility = page.Carry == "" && entries.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            back?.Visibility = page.Carry == "" && entries.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             home.FooterNote(available + " visible favorites" + (hidden > 0 ? ", " + hidden + " withheld" : ""));
-            if (available == 0) state.Text = "No visible favorites were found in this folder.";
+            if (available == 0) state.Text = "This folder has no visible favorites. Use Add to choose a title.";
             else state.Text = string.Join(" ", notes.Distinct().DefaultIfEmpty(""));
         }
         void Refresh() {
@@ -269,7 +271,7 @@ internal sealed partial class Skin {
                 var token = FavoriteShelf.Token(f.Kind, captured);
                 SettingRow(p, f.Name, (f.Hidden ? "Hidden · " : "")
                     + (FavoriteDisplayLocked(f.Kind, captured) ? "PIN · " : "") + "›",
-                    () => Enter(new Place("favorite-editor", "", token)));
+                    () => Enter(new Place("settings-favorites", "", token)));
             }
             return root;
         }
@@ -321,7 +323,7 @@ internal sealed partial class Skin {
                 if (!legacy.Hidden && !FolderLocked(id, legacy)) continue;
                 if (!listedLegacy) { Group(p, "Existing playlist restrictions"); listedLegacy = true; }
                 SettingRow(p, NameOf(id), (legacy.Hidden ? "Hidden · " : "") +
-                    (FolderLocked(id, legacy) ? "PIN · " : "") + "›", () => Enter(new Place("favorite-editor", id, kind + ":" + slot)));
+                    (FolderLocked(id, legacy) ? "PIN · " : "") + "›", () => Enter(new Place("settings-favorites", id, kind + ":" + slot)));
             } catch (Exception error) { Hook.Log("FAVORITE_LEGACY_SETTINGS " + error.GetBaseException().GetType().Name); }
         }
         Hint(p, "Folder appearance is shared across playlists. Existing playlist and content PIN restrictions remain in force.");
@@ -332,13 +334,13 @@ internal sealed partial class Skin {
         var root = Page(L("Settings  /  Favorites", "تنظیمات  /  علاقه‌مندی"), NameOf(page.Id), out var body);
         var p = ListIn(body);
         if (options.Locked.Contains(page.Id) && !unlocked.Contains(page.Id)) {
-            p.Children.Add(Choice(L("Unlock playlist", "باز کردن پلی‌لیست"), () => Ask(() => Enter(page)), null));
+            p.Children.Add(Choice(L("Unlock playlist", "باز کردن پلی‌لیست"), () => { if (Access(page.Id)) Enter(page); }, null));
             return root;
         }
         if (page.Tab == "") {
             foreach (var k in FavoriteShelf.Kinds) {
                 var kind = k;
-                SettingRow(p, KindCaption(kind), "›", () => Enter(new Place("favorite-editor", page.Id, kind)));
+                SettingRow(p, KindCaption(kind), "›", () => Enter(new Place("settings-favorites", page.Id, kind)));
             }
             return root;
         }
@@ -353,7 +355,7 @@ internal sealed partial class Skin {
                     var token = FavoriteShelf.Token(folder.Kind, folder.Slot);
                     SettingRow(p, folder.Slot + ". " + folder.Name,
                         (folder.Hidden ? L("Hidden · ", "مخفی · ") : "") + (FolderLocked(page.Id, folder) ? "PIN  " : "") + "›",
-                        () => Enter(new Place("favorite-editor", page.Id, token)));
+                        () => Enter(new Place("settings-favorites", page.Id, token)));
                 }
                 return root;
             }
@@ -395,9 +397,8 @@ internal sealed partial class Skin {
 	                        L("Clear favorite folder", "خالی کردن پوشه علاقه‌مندی"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 	                Shelf(page.Id).Clear(kind, slot);
 	                SaveShelf(page.Id, Shelf(page.Id));
-	                // The in-memory slot index only mirrors the selected playlist, so it is reset
-	                // only when that playlist is the one cleared.
-	                if (page.Id == Selected) { index.Slots[slot].Saved.Clear(); index.Slots[slot].Order.Clear(); }
+	                // The folder wall's remembered cursor named titles that are gone now.
+	                favoriteItemCursor.Remove(page.Tab);
 	                home.FooterNote(L("Favorite folder cleared", "پوشه علاقه‌مندی خالی شد")); ShowHome();
 	            });
             if (!f.Hidden) SettingRow(p, L("Open folder", "باز کردن پوشه"), "›", () => Enter(new Place("favorite-folder", page.Id, page.Tab)));
@@ -459,13 +460,13 @@ internal sealed partial class Skin {
             iconAndLabel.Children.Add(Caption(KindCaption(FavoriteShelf.Kinds[index]).ToUpperInvariant(), 16, "#FFFFFF", true));
             visual.Children.Add(iconAndLabel);
             var button = FeatureButton(KindCaption(FavoriteShelf.Kinds[index]), "RailCard",
-                () => Enter(new Place("favorite-kind", "", FavoriteShelf.Kinds[captured])), visual);
+                () => Enter(new Place("favorite-library", "", FavoriteShelf.Kinds[captured])), visual);
             button.HorizontalAlignment = HorizontalAlignment.Center; button.VerticalAlignment = VerticalAlignment.Center; button.Padding = new Thickness(4);
             SelectorSpotlight.SetRound(button, true);
             SelectorSpotlight.SetHaloExcluded(button, true);
             visual.Children.Add(new AccentOrbit(button, ellipse, (Color)ColorConverter.ConvertFromString("#A8204D")));
             Grid.SetColumn(button, index); stage.Children.Add(button); buttons[index] = button;
-            button.GotKeyboardFocus += (_, e) => ScrollToItem(e.OriginalSource as UIElement ?? buttons[captured], false);
+            button.GotKeyboardFocus += (_, e) => (e.OriginalSource as FrameworkElement ?? buttons[captured]).BringIntoView();
         }
         // Keep the three sections within the remaining rail so the third row is
         // centred rather than touching the left overlay or bottom border.
@@ -480,10 +481,10 @@ internal sealed partial class Skin {
         };
         root.Loaded += (_, __) => Focus(buttons[0]);
         root.PreviewKeyDown += (_, k) => {
-            // Left moves to the rail only outside the kind and folder areas. Right moves into the
-            // content only from those areas. Both keys are marked handled so default navigation
-            // does not also move focus.
-            if (focus is not HomeContentFocus && focus?.Area is not ("FavoriteKinds" or "FavoriteFolders") && k.Key == Key.Left) { if (back.Visibility == Visibility.Visible) FocusRail(true, false, focus); k.Handled = true; }
+            // Left moves to the rail (the window's Back button) only outside the kind and folder
+            // areas. Right moves into the content only from those areas. Both keys are marked
+            // handled so default navigation does not also move focus.
+            if (focus is not HomeContentFocus && focus?.Area is not ("FavoriteKinds" or "FavoriteFolders") && k.Key == Key.Left) { if (back?.Visibility == Visibility.Visible) back.Focus(); k.Handled = true; }
             else if (focus is not HomeContentFocus && focus?.Area is "FavoriteKinds" or "FavoriteFolders" && k.Key == Key.Right) { Focus(HomeContent()); k.Handled = true; }
         };
         return root;

@@ -34,7 +34,7 @@ namespace PrilaTra
                 // 260, 395, 530.
                 var building = new Border { Width = 210, Height = 210, CornerRadius = new CornerRadius(24), Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(FavoriteShelf.AccentColor(target))), Opacity = .42, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, RenderTransform = new SkewTransform(-16, 0), Margin = new Thickness(260 - i * 75 + i * 210, 0, 0, 0) };
                 var button = new Button { Width = 210, Height = 210, Focusable = true, IsTabStop = true, Template = RoundedButtonTemplate(), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(260 - i * 75 + i * 210, 0, 0, 0) };
-                var label = Text(FavoriteShelf.Display(target), 24, "#F7F1F3", true);
+                var label = Text(KindCaption(target), 24, "#F7F1F3", true);
                 label.HorizontalAlignment = HorizontalAlignment.Center; label.VerticalAlignment = VerticalAlignment.Center;
                 button.Content = label;
                 int captured = i;
@@ -76,11 +76,11 @@ namespace PrilaTra
         {
             // Both the tab must parse to a kind and index and the folder's PIN grant must succeed
             // before any UI is built.
-            if (!FavoriteFolder(page.Tab, out string kind, out int index) || !FavoriteGrant("folder|" + kind + "|" + index, this is { window.IsLoaded: true })) return false;
+            if (!FavoriteShelf.Parse(page.Tab, out string kind, out int index) || !FavoriteGrant("folder|" + kind + "|" + index, this is { window.IsLoaded: true })) return false;
             var book = Shelf(page.Id);
-            FavoriteSlot folder = book.Folders(kind)[index];
+            FavoriteSlot folder = book.Folder(kind, index);
             var p = ScrollPage();
-            string folderText = FavoriteShelf.FolderName(L("Folder", "پوشه"), index).Replace(' ', '\u00a0');
+            string folderText = (L("Folder", "پوشه") + " " + index).Replace(' ', '\u00a0');
             // The folder label uses non-breaking spaces and an LRM/RLM pair so the name after the
             // colon lays out correctly in both the English and Persian scripts.
             p.Children.Add(Text(folderText + "\u200e" + '\u200f' + ": " + folder.Name, 44, "#F7F1F3", true));

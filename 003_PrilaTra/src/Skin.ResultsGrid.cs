@@ -57,6 +57,19 @@ using PrilaTra.Core;using System;using System.Collections.Generic;using System.C
 				/// <summary>Shows the favourite wall's entries, keeping focus and scroll across a re-render.</summary>
 				internal void SetItems(IEnumerable<FavoriteWallEntry> entries)=>Show(entries.Select(entry=>new SearchListItem(entry,entry.Saved.Title)).ToList(),true);
 				/// <summary>
+				/// While work runs the grid opens nothing and label, kept among notices, reads text; when
+				/// it ends, or with no work, the grid opens items again and label reads what it read before.
+				/// </summary>
+				internal async void SetBusyNotice(System.Windows.Controls.Panel notices,TextBlock label,string text,Task? work)
+				{
+					if(!notices.Children.Contains(label))notices.Children.Add(label);
+					if(work is null){ActivationEnabled=true;return;}
+					string before=label.Text;label.Text=text;ActivationEnabled=false;
+					// WhenAny never throws: the work's own caller reports its failure.
+					await Task.WhenAny(work);
+					label.Text=before;ActivationEnabled=true;
+				}
+				/// <summary>
 				/// The button of one result, or null when the index is out of range or its row has no
 				/// container yet.
 				/// </summary>
