@@ -30,7 +30,7 @@ internal static class FeedStore
 
     public static async Task<FeedBatch> Fetch(
         string root, string page, string tab, DateTime day, bool force,
-        Func<CancellationToken, Task<List<Listing>>> get, CancellationToken token)
+        Func<CancellationToken, Task<List<Listing>>> get, CancellationToken token = default)
     {
         string path = Path.Combine(root, "galreto-feeds", Key(page, tab, day) + ".json");
         FeedBatch? saved = null;

@@ -71,7 +71,8 @@ internal sealed class SectionDirectory
             await guard(life.Token);
             var address = login.Action(action).AbsoluteUri;
             if (argument != null)
-                address += "&" + (action == "get_series_info" ? "series_id" : action == "get_vod_info" ? "vod_id" : "category_id")
+                address += "&" + (action == "get_series_info" ? "series_id" : action == "get_vod_info" ? "vod_id"
+                    : action == "get_simple_data_table" ? "stream_id" : "category_id")
                     + "=" + Uri.EscapeDataString(argument);
             using var request = new HttpRequestMessage(HttpMethod.Get, address);
             request.Headers.UserAgent.ParseAdd("PrilaTraer/1.1.48");
@@ -108,6 +109,12 @@ internal sealed class SectionDirectory
     internal Task<List<ProviderTitle>> Titles(string section, CancellationToken ct) => Titles(section, null, false, ct);
 
     internal Task<List<ProviderTitle>> Titles(string section, string? category, CancellationToken ct) => Titles(section, category, false, ct);
+
+    /// <summary>
+    /// The provider's programme table of one live stream: its archived programmes, which
+    /// ReplaySlot.Read turns into replay slots. It is read fresh on every call.
+    /// </summary>
+    internal Task<string> ReplayTable(string streamId, CancellationToken ct) => read("get_simple_data_table", streamId, ct);
 
     /// <summary>
     /// Where the last copy of a list came from: "Provider", "Saved copy" (a recent copy from disk),

@@ -103,7 +103,7 @@ namespace PrilaTra
 		var catalog = await provider.Item1.Titles(kind, null, false, ct);
 		// A title counts only when its folder is allowed by the visibility filter, still exists,
 		// and its remote id belongs to one of the moved rows.
-		await UpdatePage(catalog.Where(t => t.Category is { } folderId && (visibility.Allowed == null || visibility.Allowed(folderId)) && categories.ContainsKey(folderId) && movedIds.Contains(t.Id)).Select(t => new { name = t.Name, folderId = t.Category }), moved, false);
+		await UpdatePage(catalog.Where(t => t.Category is { } folderId && categories.TryGetValue(folderId, out var folderName) && visibility(group.Key.Kind, folderName) && movedIds.Contains(t.Id)).Select(t => new { name = t.Name, folderId = t.Category }), moved, false);
 	    }
 	    return result;
 	}

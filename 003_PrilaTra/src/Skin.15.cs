@@ -671,33 +671,11 @@ namespace PrilaTra
                 tab.Margin = new Thickness(1);
                 tabs.Children.Add(tab);
             }
-            var rows = new StackPanel(); Row(area, rows, 2); Hint(rows,
-                L("Reading folders…", "در حال خواندن پوشه‌ها…"));
-            // async void: an exception, including the cancellation throw, escapes to the
-            // dispatcher rather than to the caller.
-            async void Load()
-            {
-                // The folder index is requested for the selected account, while the lock keys
-                // below use the page's playlist id.
-                var folders = await Task.Run(async () => (await Index(
-                    new CatalogRequest(Selected, section, null), ct)).Folders);
-                ct.ThrowIfCancellationRequested();
-                BindParentNames(p.Id, section, folders);
-                rows.Children.Clear();
-                foreach (var c in folders)
-                {
-                    string key = ParentalPolicy.Folder(p.Id, section, c.Id);
-                    Toggle(rows, c.Name, options.LockedFolders.Contains(key), value =>
-                    {
-                        if (value) options.LockedFolders.Add(key); else options.LockedFolders.Remove(key);
-                        options.Save();
-                    });
-                }
-                if (rows.Children.Count == 0)
-                    Hint(rows, L("No folders found.", "پوشه‌ای پیدا نشد."));
-                else Ring(rows.Children);
-            }
-            Load(); return page;
+            var rows = new StackPanel(); Row(area, rows, 2);
+            // The folder rows are FolderLocks' (Skin.34.cs): it reads the section's folders and
+            // keys each lock by folder name, the key the parental check reads.
+            new FolderLocks { skin = this, p = p, back = back, section = section, ct = ct, rows = rows, area = area }.Loader();
+            return page;
         }
 
         private bool AskPin() => options.PinHash == "" || PinEntry(false);

@@ -20,10 +20,10 @@ sealed partial class Skin
         heading.IsHitTestVisible = false;
         heading.Children.Add(Caption("PLAYLIST", 11, "#E295AC", true));
         heading.Children.Add(name); root.Children.Add(heading);
-        // Only sections that options.VisibleSection allows become cards. If every section is
-        // hidden, the hub shows a notice and returns before the strip, the card handlers or the
-        // layout hooks exist.
-        var items = Sections.Where(entry => options.VisibleSection(entry.Key)).ToArray();
+        // Only sections this playlist does not hide (SearchSection reads the same hidden list)
+        // become cards. If every section is hidden, the hub shows a notice and returns before the
+        // strip, the card handlers or the layout hooks exist.
+        var items = Sections.Where(entry => SearchSection(id, entry.Key)).ToArray();
         if (items.Length == 0) { var none = Text("All playlist sections are hidden in Settings.", 15, "#F3EDEE", false); none.VerticalAlignment = System.Windows.VerticalAlignment.Center; none.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; root.Children.Add(none); return root; }
         // One row with a column per visible section, so five visible sections give five columns of
         // equal width.
@@ -170,7 +170,7 @@ sealed partial class Skin
         var native = NativeChannel; var original = OriginalRows(id);
         // Parent names are synced for every section before any read, so the slices built below use
         // current folder names.
-        foreach (var section in sections) await SyncParentNames(id, section, src?.Directory, ct);
+        foreach (var section in sections) await SyncParentNames(id, section, src?.Item1, ct);
         var visible = VisibilityFilter(id);
         var route = RelayHost.Gateway?.Origin;
         System.Collections.IEnumerable? plain = null, local = null;
@@ -194,7 +194,7 @@ sealed partial class Skin
             {
                 if (plain != null)
                 {
-                    var snapshot = await Task.Run(() => ExportSection(plain, id, setup, visible, section, native, original), ct);
+                    var snapshot = await PlainCatalog.IndexFor(plain, section, src?.Item1, visible, false, ct);
                     // The export snapshot is used if it found the section, or if there is no
                     // provider to fall back to. The loop then stops for this section unless the
                     // snapshot has folders and a provider can fill them in.

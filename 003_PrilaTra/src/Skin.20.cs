@@ -322,9 +322,8 @@ private Grid SettingsFrame(string tab,out StackPanel body)
   var icon=SettingSymbol(entry.Tab=="setup"?"globe":entry.Tab=="player"?"play":entry.Tab=="fast"?"speed":entry.Tab=="parental"?"shield":entry.Tab,18,"#CB9AAB");icon.Margin=new Thickness(0,0,10,0);DockPanel.SetDock(icon,Dock.Left);grid.Children.Add(icon);
   var label=Text(entry.Name,15,"#F5EDF0",entry.Tab==tab);label.TextWrapping=TextWrapping.NoWrap;label.TextTrimming=TextTrimming.CharacterEllipsis;grid.Children.Add(label);
   var button=new Button{Content=grid,Tag=entry.Tab,Style=WallStyle("FolderAction"),MinHeight=42,Padding=new Thickness(12,3,12,3),Margin=new Thickness(0),HorizontalContentAlignment=HorizontalAlignment.Stretch,Background=entry.Tab==tab?(Brush)home.FindResource("ReferenceFocusBrush"):Brushes.Black,BorderThickness=new Thickness(0)};
-  // If focusing the reference side fails or Replace returns false, the current place is replayed
-  // instead.
-  AutomationProperties.SetName(button,entry.Name);button.Click+=delegate{if(!FocusReferenceSide(Home.Side(region))||!Replace(new Place("settings","",entry.Tab)))Replay();};buttons.Add(button);sectionList.Children.Add(button);
+  // If focusing the reference side fails, the current place is replayed instead of the tab.
+  AutomationProperties.SetName(button,entry.Name);button.Click+=delegate{if(!FocusReferenceSide(Home.Side(region)))Replay();else Replace(new Place("settings","",entry.Tab));};buttons.Add(button);sectionList.Children.Add(button);
  }
  var body1=new StackPanel{Margin=new Thickness(10,4,4,8)};body=body1;var content=Scroll(body1);Grid.SetColumn(content,1);region.Children.Add(content);
  parent.Tag=new Skin.SettingsFrameParts(region,content,buttons[selected]);

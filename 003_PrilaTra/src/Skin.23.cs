@@ -125,6 +125,8 @@ internal sealed partial class Skin
         // disabled-children record is restored before the new one is taken.
         sourceClose?.Invoke();
         var saved = Keyboard.FocusedElement as UIElement;
+        // The place the surface opens over, which its close puts back on the trail.
+        var back = trail.Now;
         var prior = ((System.Windows.Controls.Panel)home.Deck).Children.OfType<UIElement>().ToArray();
         var enabled = prior.Select(x => x.IsEnabled).ToArray();
         // SetCurrentValue disables the underlying home content without replacing any binding.
@@ -185,8 +187,8 @@ internal sealed partial class Skin
             if (pane?.HasAttachedVideo == true) pane.ReleaseAnalysisSlot();
             outer.ColumnDefinitions.Clear();
             ((System.Windows.Controls.Panel)home.Deck).Children.Remove(outer); for (var i = 0; i < prior.Length; i++) prior[i].IsEnabled = enabled[i];
-            // If the trail cannot step back, live playback is restored instead of redispatching
-            // the page.
+            // If the trail still stands on the place the surface opened over, live playback is
+            // restored instead of redispatching the page.
             if (!trail.Set(back)) RestoreLive();
             else ShowHome();
             (saved?.IsEnabled == true ? saved : home.Image.IsVisible && home.Image.IsEnabled ? home.Image : null)?.Focus();
@@ -249,22 +251,23 @@ internal sealed partial class Skin
         var retry = CatalogButton("Test again");
         var footer = DiagnosticFooter(retry);
         Row(body, footer, 1);
-        var busy = false;
+        // The run's state and its check are DiagnosticRun's (Skin.40.cs, Skin.41.cs).
+        var run = new DiagnosticRun { owner = this, view = view, token = token, selection = selection, caption = caption, tile = tile, route = route, content = content, scope = scope, account = account, core = core, initial = initial, gateway = gateway, url = url, episode = episode, retry = retry, orb = orb };
         void Start(bool manual)
         {
             // Automatic starts stop once the selection is cancelled. Manual retries still run.
             if (selection.IsCancellationRequested && !manual) return;
             // Prevents overlapping analyses from the Loaded event, the initial call and retry
-            // clicks.
-            if (busy) return;
-            busy = true; retry.IsEnabled = false; orb.Start(); view.Start();
-            // Analysis runs off the UI thread using values captured at open time. Later account or
-            // route changes do not affect it.
-            _ = Task.Run(() => Analyze(tile, account, core, gateway, initial, scope, route, url, content, token, view, out _, true, episode));
+            // clicks; the run holds busy while its check lasts.
+            if (run.busy) return;
+            view.Start();
+            // The analysis uses the values captured at open time; a later account or route change
+            // is reported by the run instead of being measured.
+            _ = run.CheckSource(true);
         }
         view.Terminal.Loaded += (_, _) => Start(false);
         // A refresh only starts a new run when none is in progress.
-        sourceRefresh = () => { if (!busy) { busy = false; retry.IsEnabled = true; Start(true); } };
+        sourceRefresh = () => { if (!run.busy) { retry.IsEnabled = true; Start(true); } };
         retry.Click += (_, _) => Start(true);
         Start(false);
     }

@@ -357,13 +357,14 @@ internal sealed partial class Skin
                 // StartAtMs is set on the tuner after StartTune and before PlayChannel, so the
                 // player opens at the resume point rather than seeking later.
                 if (position > 0 && !startOver) Field(window, "_tuner")!.GetType().GetField("StartAtMs")!.SetValue(Field(window, "_tuner"), position);
-                var styleGeneration = styleHook.Attach(Field(window, "_tuner"));
+                styleHook.Attach(Field(window, "_tuner"));
                 Host.PlayChannel((PrilaTra.Core.Channel)tile.Item, null);
                 // Start over also seeks to zero once the title is playing, in case the player kept
                 // its own saved position.
                 if (startOver && PlayingItem == tile.Item) NativePlayer?.GetType().GetMethod("Seek")!.Invoke(NativePlayer, new object[] { 0L });
-                if (styleHook.Apply(styleGeneration))
-                    Hook.Log("VIEW APPLY state=" + Txt(Field(window, "_viewState")!, "State")
+                // The hook styles each media the tuner opens; the view state is logged once the
+                // title was handed over.
+                Hook.Log("VIEW APPLY state=" + Txt(Field(window, "_viewState")!, "State")
                         + " live=" + Prop(Field(window, "_tuner")!, "IsAttached")
                         + " playing=" + Prop(Field(window, "_tuner"), "IsPlaying")
                         + " ai=" + Bool(Prop(Field(window, "_selectedChannel"), "OpenAiEnabled"))
@@ -376,7 +377,7 @@ internal sealed partial class Skin
             catch (Exception ex) { Hook.Log("SINGLE RESUME " + ex.GetBaseException().GetType().Name); if (activeTune != null) EndTune(); if (!onHome) { if (fromPlayer) LeavePlayer(); else ShowHome(); } Message(L("This title could not be opened.", "این عنوان قابل پخش نیست.")); }
         }
     }
-    void OpenPlayerTile(Tile tile, long? resume, ProtectedRecent stamp)
+    void OpenPlayerTile(Tile tile, long? resume = null, ProtectedRecent stamp = null)
     {
         // openingTile guards against re-entry. A second activation during a handoff is ignored.
         if (openingTile || KnownRestricted(Selected) || !DeviceAllowsPlayback()) return;

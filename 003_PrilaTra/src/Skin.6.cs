@@ -128,7 +128,7 @@ internal sealed partial class Skin
             // Alt toggles the keyboard layout while the language button is enabled; Down moves
             // into the results only from an element inside the results column and only when a
             // first result could take focus.
-            box.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.System&&e.SystemKey==Key.Menu&&language.IsEnabled){e.Handled=true;language.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));}else if(IsDown(e.Key)&&results.Children.OfType<UIElement>().Contains(e.OriginalSource as UIElement)&&FocusFirstResult()){e.Handled=true;}};
+            box.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.System&&e.SystemKey is Key.LeftAlt or Key.RightAlt&&language.IsEnabled){e.Handled=true;language.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));}else if(IsDown(e.Key)&&results.Children.OfType<UIElement>().Contains(e.OriginalSource as UIElement)&&FocusFirstResult()){e.Handled=true;}};
             // Each run bumps the generation and cancels the run before it, so only the newest run may
             // fill the list or the status line; a typed query waits 300 ms so each keystroke replaces
             // the last, while a submitted one reads at once.

@@ -105,7 +105,7 @@ internal sealed partial class Skin
             // folders are known.
             Toggle(p, L("Show this section on the playlist menu", "این بخش در منوی پلی‌لیست نمایش داده شود"),
                 !options.Hidden.TryGetValue(pos.Id, out List<string>? hiddenSections) || !hiddenSections.Contains(pos.Tab),
-                value => SetPartition(pos.Id, value ? false : true));
+                value => new TabVisibility { skin = this, pos = pos, ct = ct, state = state }.SetVisible(value));
 
             if (order.Count == 0)
             {

@@ -44,6 +44,17 @@ internal sealed partial class Skin
         return box;
     }
 
+    /// <summary>
+    /// An option button of a settings rail (ParentMenu's Option): it runs act when pressed and
+    /// hands itself to focus whenever it takes keyboard focus.
+    /// </summary>
+    Button Settings(string label, Action act, Action<Button> focus)
+    {
+        var button = FeatureButton(label, "SettingsOption", act);
+        button.GotKeyboardFocus += (_, _) => focus(button);
+        return button;
+    }
+
     // The login window edits through its own session; the main window starts one from State.
     object CurrentAccountSession() => Field(window, "_session") ?? NewSession();
 

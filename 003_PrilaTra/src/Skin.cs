@@ -169,7 +169,7 @@ internal sealed partial class Skin
     SearchReturnPoint? pendingSearchOpen;
     SearchReturnPoint? readySearchReturn;
 
-    static readonly (string, string)[] settingTabs;
+    static readonly (string Tab, string Name)[] settingTabs;
 
     static readonly Dictionary<string, string> SettingsPaths = new()
     {
@@ -187,7 +187,7 @@ internal sealed partial class Skin
     static Place[]? handoff;
     CancellationTokenSource? pageRequest;
 
-    static readonly (string Title, string Source)[] Sections =
+    static readonly (string Key, string Value)[] Sections =
     [
         ("Live", "/"),
         ("Movies", "/movies"),

@@ -15,7 +15,15 @@ internal sealed class Trail
     /// entries.
     /// </summary>
     public void Push(Place p) { if (Now != p) Items.Add(p); }
-    public void Set(Place p) => Items[^1] = p;
+    /// <summary>
+    /// Puts p in place of the current entry; true when that changed the current place.
+    /// </summary>
+    public bool Set(Place p)
+    {
+        var moved = Now != p;
+        Items[^1] = p;
+        return moved;
+    }
     public void Restore(IEnumerable<Place> s)
     {
         Items.Clear();
