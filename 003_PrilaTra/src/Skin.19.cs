@@ -330,12 +330,9 @@ sealed partial class Skin
         if (trail.Now.Page != "settings" || trail.Now.Tab != "playlists") Show("settings", "playlists", "settings");
         await RepairLayout();
         CheckRepairPlainList(NamedList("Category management list"));
-        string subscription = DefaultSubscriptionName;
         GoBack();
-        // A parental rule is saved so the parental list has at least one entry for the overflow
-        // and last-row checks.
-        if (!M3uArchive.Save(subscription, "Test gate parental rule", "regex", "^Test gate 0$", false, new string[0]))
-            throw new Exception("Could not create overflowing Parental fixture rules.");
+        // The parental list holds the playlist's folders, so it has rows without a saved rule;
+        // the program keeps no parental rules to seed it with.
         Show("settings", "parental", "settings");
         await RepairLayout();
         CheckRepairPlainList(NamedList("Parental rules list"));

@@ -334,6 +334,8 @@ internal sealed partial class Skin {
             box.BorderThickness = new Thickness(0);
             box.Background = Skin.Brush("#000000");
             box.Margin = new Thickness(0);
+            // Season and episode choices show their Label, the text that type-search reads too.
+            box.DisplayMemberPath = "Label";
             TextSearch.SetTextPath(box, "Label");
             ScrollViewer.SetHorizontalScrollBarVisibility(box, ScrollBarVisibility.Disabled);
             ScrollViewer.SetVerticalScrollBarVisibility(box, ScrollBarVisibility.Auto);

@@ -254,43 +254,38 @@ internal sealed partial class Skin
 
         var facts = CatalogTitleFacts.Local(tile);
         var backdrop = new Image { Stretch = Stretch.Fill, Opacity = .55, IsHitTestVisible = false };
-        var lastBackdrop = "";
-        object backdropJob = null;
-        Action fitMovie = () => { };
-        var lastPoster = "";
-        object artJob = null;
+        // The page keeps its state in VodDetailPage (Skin.31.cs, Skin.32.cs), the same page seen
+        // through its closure, and its methods do the page's work.
+        var view = new VodDetailPage { skin = this, p = p, data = data, tile = tile, series = series, force = force, page = page, stage = stage,
+            meta = meta, genre = genre, plot = plot, credits = credits, facts = facts, backdrop = backdrop, poster = poster, fitMovie = () => { } };
         // Artwork jobs are released when the page token is cancelled, so late image loads do not
         // land on a discarded page.
-        page.Register(ReleaseArtwork);
-        ApplyFacts();
-        Artwork();
+        page.Register(view.CancelArt);
+        view.ShowFacts();
 
         var actions = new StackPanel();
         rail.Children.Add(actions);
+        view.actions = actions;
         var episodeSelection = new EpisodeSelection();
         if (series)
         {
             page.Register(episodeSelection.Dispose);
         }
-        var providerScope = EvidenceAccountScope(p.Id);
+        view.episodeSelection = episodeSelection;
+        view.providerScope = EvidenceAccountScope(p.Id);
         // For a movie the tile itself is the playable selection; for a series nothing plays until
         // an episode is chosen.
-        Tile selected = series ? null : tile;
-        Button play = null;
-        Button analysis = null;
-        Button report = null;
-        play = Button(series ? L("Play episode", "پخش قسمت") : L("Play", "پخش"),
-            PrimaryMediaCommand);
-        BindVodEnter(play, PrimaryMediaCommand);
+        view.selected = series ? null : tile;
+        var play = view.play = view.AddAction(series ? L("Play episode", "پخش قسمت") : L("Play", "پخش"),
+            view.PlaySelected);
+        BindVodEnter(play, view.PlaySelected);
         Button favorite = null;
-        favorite = Button("", () =>
+        favorite = view.favorite = view.AddAction("", () =>
         {
             try
             {
-                // Series favorites are keyed by series key, movies by the selected tile.
-                ToggleFavorite(series ? tile.SeriesKey : selected);
-                Favorite();
-                home.RenderList();
+                // The picker saves the title (a series by its show tile) and relabels the button.
+                view.ToggleFavorite();
             }
             catch (Exception failure)
             {
@@ -299,17 +294,17 @@ internal sealed partial class Skin
                 Message("Favorites could not be saved.");
             }
         });
-        Favorite();
-        analysis = Button(L("AI Analysis", "تحلیل منبع"), AnalyzeCurrentCommand);
-        report = Button(L("Report", "گزارش"), () => OpenReport());
-        var chooseEpisode = L("Select an episode, then choose Play or AI Analysis.",
+        view.UpdateFavorite();
+        view.analysis = view.AddAction(L("AI Analysis", "تحلیل منبع"), view.OpenAnalysis);
+        view.report = view.AddAction(L("Report", "گزارش"), () => view.OpenReport());
+        view.chooseEpisode = L("Select an episode, then choose Play or AI Analysis.",
             "یک قسمت انتخاب کنید، سپس پخش یا تحلیل را بزنید.");
-        EpisodeCommands();
+        view.UpdateActions();
         if (!series)
         {
-            fitMovie = BuildMovieSurface(content, textScroll, copyScroll, posterCard,
+            view.fitMovie = BuildMovieSurface(content, textScroll, copyScroll, posterCard,
                 actions, backdrop, titleBlock, meta, genre, plot, credits);
-            stage.Loaded += (_, _) => fitMovie();
+            stage.Loaded += (_, _) => view.fitMovie();
             return stage;
         }
         var lower = new Grid { Margin = new Thickness(0, 6, 0, 0), Background = Brush("#000000") };
@@ -320,23 +315,22 @@ internal sealed partial class Skin
         });
         lower.ColumnDefinitions.Add(new ColumnDefinition { Width = Star(74) });
         Rows(lower, GridLength.Auto, Star(1), GridLength.Auto);
-        var seasons = new ListBox();
-        var episodes = new ListBox();
+        view.lower = lower;
+        var seasons = view.seasons = new ListBox();
+        var episodes = view.episodes = new ListBox();
         // The episode list keeps its own selection independent of any shared collection view, so
         // selecting does not move another view's current item.
         episodes.IsSynchronizedWithCurrentItem = false;
-        Pane(0, seasons, L("Seasons", "فصل‌ها"));
-        Pane(1, episodes, L("Episodes", "قسمت‌ها"));
+        view.AddList(0, seasons, L("Seasons", "فصل‌ها"));
+        view.AddList(1, episodes, L("Episodes", "قسمت‌ها"));
         var footer = new DockPanel { Margin = new Thickness(8, 2, 6, 1) };
         Grid.SetColumnSpan(footer, 2);
         Row(lower, footer, 2);
-        EpisodeShelf shelf = null;
-        var loadingEpisodes = false;
-        var status = Text(L("Loading episodes…", "در حال بارگذاری قسمت‌ها…"), 13, "#D7BDCA");
+        var status = view.status = Text(L("Loading episodes…", "در حال بارگذاری قسمت‌ها…"), 13, "#D7BDCA");
         status.TextWrapping = TextWrapping.NoWrap;
         status.TextTrimming = TextTrimming.CharacterEllipsis;
-        var retry = CatalogButton(L("Retry episodes", "تلاش دوباره"), null);
-        retry.Click += (_, _) => { if (shelf is null) { RequestEpisodes(); } };
+        var retry = view.retry = CatalogButton(L("Retry episodes", "تلاش دوباره"), null);
+        retry.Click += (_, _) => { if (view.shelf is null) { _ = view.LoadEpisodesAsync(); } };
         retry.Visibility = Visibility.Collapsed;
         DockPanel.SetDock(retry, Dock.Right);
         // The retry button is docked right before the status text is added, so the status fills
@@ -347,301 +341,42 @@ internal sealed partial class Skin
         {
             try
             {
-                var season = Normalise(Txt(seasons.SelectedItem, "NativeSeasonId"));
-                // Switching season first clears the list with an empty episode map, then requests
-                // episodes so the new season fills in when they arrive.
-                LoadEpisodes(season, new Dictionary<string, Tile>());
-                RequestEpisodes();
+                // The episodes of the chosen season come from the shelf already read.
+                view.OnSeasonChanged(seasons, null);
             }
             catch (Exception failure)
             {
                 Hook.Log("SEASON_FILTER " + failure.GetBaseException().GetType().Name);
             }
         };
-        episodes.SelectionChanged += (_, _) => ShowSelectedEpisode();
+        episodes.SelectionChanged += view.OnEpisodeChanged;
         rail.PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.Insert && Favorite())
+            // Insert works the favorite button.
+            if (e.Key == Key.Insert && favorite.IsEnabled)
             {
+                view.ToggleFavorite();
                 e.Handled = true;
             }
         };
         seasons.PreviewKeyDown += (_, e) =>
         {
-            try { EpisodeRailKeys(seasons, Session, e); } catch (Exception failure) { Hook.Log("SEASON_RAIL " + failure.GetBaseException().GetType().Name); }
+            try { view.OnSeasonsKey(seasons, e); } catch (Exception failure) { Hook.Log("SEASON_RAIL " + failure.GetBaseException().GetType().Name); }
         };
         episodes.PreviewKeyDown += (_, e) =>
         {
-            try { EpisodeRailKeys(episodes, Session, e); } catch (Exception failure) { Hook.Log("EPISODE_RAIL " + failure.GetBaseException().GetType().Name); }
+            try { view.OnEpisodesKey(episodes, e); } catch (Exception failure) { Hook.Log("EPISODE_RAIL " + failure.GetBaseException().GetType().Name); }
         };
-        BindVodEnter(episodes, PrimaryMediaCommand);
+        BindVodEnter(episodes, view.PlaySelected);
         SeriesLayout();
         return stage;
 
-        // The page's own helpers. VodDetailPage (Skin.31.cs, Skin.32.cs) is the same page seen
-        // through its closure, and these follow its methods.
-        Button Button(string name, Action fire)
-        {
-            var button = CatalogButton(name, fire);
-            button.MinHeight = 34;
-            button.Margin = new Thickness(0, 4, 0, 0);
-            button.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
-            actions.Children.Add(button);
-            return button;
-        }
-        void ReleaseArtwork()
-        {
-            (artJob as CancellationTokenSource)?.Cancel();
-            (artJob as CancellationTokenSource)?.Dispose();
-            artJob = null;
-            (backdropJob as CancellationTokenSource)?.Cancel();
-            (backdropJob as CancellationTokenSource)?.Dispose();
-            backdropJob = null;
-        }
-        void ApplyFacts()
-        {
-            // Released is preferred over year; empty parts and "0" are dropped, so a missing
-            // duration never leaves a stray separator.
-            meta.Text = string.Join("   •   ", new[] { facts.Released != "" ? facts.Released : facts.Year, facts.Duration, facts.Rating == "" ? "" : "★ " + facts.Rating }.Where(v => v != "" && v != "0"));
-            genre.Text = facts.Genre;
-            plot.Text = string.IsNullOrWhiteSpace(facts.Plot) ? L("No synopsis available.", "خلاصه\u200Cای موجود نیست.") : facts.Plot;
-            if (series) plot.MaxHeight = 56;
-            plot.TextTrimming = TextTrimming.CharacterEllipsis;
-            credits.Text = string.Join("   •   ", new[] { facts.Director == "" ? "" : "Director: " + facts.Director, facts.Cast == "" ? "" : "Cast: " + facts.Cast }.Where(v => v != ""));
-            credits.MaxHeight = series ? 40 : 20;
-            foreach (var line in new[] { meta, genre, credits })
-                line.Visibility = line.Text == "" ? Visibility.Collapsed : Visibility.Visible;
-            fitMovie();
-        }
-        void Artwork()
-        {
-            var server = ProviderFor(p.Id)?.Item2.Server;
-            var art = Home.CatalogAddress(facts.Poster, server, p.Id);
-            if (art == "") art = Home.CatalogAddress(tile.Logo, server, p.Id);
-            if (!series)
-            {
-                // A movie's backdrop comes from its poster art, and from the backdrop address
-                // only without one. It reloads only when the address changes.
-                var back = art.Length > 0 ? art : Home.CatalogAddress(facts.Backdrop, server, p.Id);
-                if (back == "" || back == lastBackdrop) return;
-                lastBackdrop = back;
-                (backdropJob as CancellationTokenSource)?.Cancel();
-                (backdropJob as CancellationTokenSource)?.Dispose();
-                var job = CancellationTokenSource.CreateLinkedTokenSource(page);
-                backdropJob = job;
-                _ = Home.LoadArt(backdrop, back, job.Token, poster, options.Lite ? 480 : 800, null, true, false);
-                return;
-            }
-            if (options.Lite || art == "" || art == lastPoster) return;
-            lastPoster = art;
-            (artJob as CancellationTokenSource)?.Cancel();
-            (artJob as CancellationTokenSource)?.Dispose();
-            var load = CancellationTokenSource.CreateLinkedTokenSource(page);
-            artJob = load;
-            _ = Home.LoadArt(poster, art, load.Token, null, 450, null, true, false);
-        }
-        void PrimaryMediaCommand()
-        {
-            // Plays nothing once the page is cancelled, the home view is gone, a close prompt is
-            // open, or nothing is selected.
-            if (!onHome || page.IsCancellationRequested || closeVodPrompt != null || selected == null) return;
-            IReadOnlyList<Tile> order = series ? data.Shelf?.All : data.Order;
-            playOrder = order ?? new[] { selected };
-            playIndex = playOrder.ToList().FindIndex(r => r.Item == selected.Item);
-            PlayTile(selected);
-        }
-        bool Favorite()
-        {
-            // The label follows the saved shelf; the result tells whether the title is saved.
-            var saved = VodFavorite(tile.Item);
-            var text = saved ? L("Manage favorite", "مدیریت علاقه\u200Cمندی") : L("Add favorite", "افزودن به علاقه\u200Cمندی\u200Cها");
-            favorite.Content = text;
-            AutomationProperties.SetName(favorite, text);
-            return saved;
-        }
-        void AnalyzeCurrentCommand()
-        {
-            if (selected == null || page.IsCancellationRequested || p.Id != Selected) return;
-            if (!series)
-            {
-                OpenSourceAnalysis(selected);
-                return;
-            }
-            var target = episodeSelection.Target;
-            if (target is null) return;
-            // A target chosen under another playlist scope is refused rather than analysed stale.
-            if (target.Provider != EvidenceAccountScope(p.Id))
-            {
-                Message(L("This playlist changed. Refresh the series details and select the episode again.", "پلی\u200Cلیست تغییر کرده است. صفحهٔ سریال را تازه\u200Cسازی کنید و قسمت را دوباره انتخاب کنید."));
-                return;
-            }
-            OpenSourceAnalysis(selected, target, episodeSelection.Lifetime);
-        }
-        void OpenReport()
-        {
-            if (selected != null) OpenSourceReport(selected);
-        }
-        void EpisodeCommands()
-        {
-            play.Tag = selected;
-            // Play and report need a selection with a non-blank Url; a series episode also needs a
-            // resolved target before it can be analysed.
-            play.IsEnabled = report.IsEnabled = selected != null && !string.IsNullOrWhiteSpace(Txt(selected.Item, "Url"));
-            analysis.IsEnabled = series ? episodeSelection.Target != null : play.IsEnabled;
-            var help = series && selected == null
-                ? chooseEpisode
-                : analysis.IsEnabled
-                    ? episodeSelection.Target?.Caption ?? selected?.Name ?? ""
-                    : L("No supported source for Analysis.", "این قسمت منبع قابل تحلیل ندارد.");
-            AutomationProperties.SetHelpText(analysis, help);
-            analysis.ToolTip = help;
-            ToolTipService.SetShowOnDisabled(analysis, true);
-        }
-        void Pane(int col, ListBox box, string name)
-        {
-            var heading = Text(name.ToUpperInvariant(), 12, "#EDABBE", true);
-            heading.Margin = new Thickness(9, 4, 1, 4);
-            Row(lower, heading, 0, col);
-            box.Style = WallStyle("CatalogFolderList");
-            box.ItemContainerStyle = WallStyle("FolderLine");
-            box.SelectionMode = SelectionMode.Single;
-            box.BorderThickness = new Thickness(0);
-            box.Background = Brush("#000000");
-            box.Margin = new Thickness(0);
-            box.DisplayMemberPath = "Label";
-            TextSearch.SetTextPath(box, "Label");
-            ScrollViewer.SetHorizontalScrollBarVisibility(box, ScrollBarVisibility.Disabled);
-            ScrollViewer.SetVerticalScrollBarVisibility(box, ScrollBarVisibility.Auto);
-            VirtualizingPanel.SetIsVirtualizing(box, true);
-            VirtualizingPanel.SetScrollUnit(box, ScrollUnit.Pixel);
-            VirtualizingPanel.SetVirtualizationMode(box, VirtualizationMode.Recycling);
-            AutomationProperties.SetName(box, name);
-            Row(lower, box, 1, col);
-        }
-        async void RequestEpisodes()
-        {
-            // Re-entry guard: a second call while loading returns at once; finally clears it.
-            if (loadingEpisodes) return;
-            loadingEpisodes = true;
-            retry.Visibility = Visibility.Collapsed;
-            status.Text = L("Loading episodes…", "در حال بارگذاری قسمت\u200Cها…");
-            try
-            {
-                if (shelf is null)
-                {
-                    var read = await ReadEpisodes(data, page);
-                    page.ThrowIfCancellationRequested();
-                    if (read.Seasons.Length == 0)
-                    {
-                        status.Text = L("No episodes were provided for this series.", "قسمتی برای این سریال ارائه نشده است.");
-                        // Only a placeholder may still gain episodes; for a real tile an empty
-                        // season list is final.
-                        retry.Visibility = tile.Placeholder ? Visibility.Visible : Visibility.Collapsed;
-                        return;
-                    }
-                    shelf = read;
-                    var choices = read.Seasons.Select(number => new
-                    {
-                        NativeSeasonId = number.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        Number = number,
-                        Label = number == 0 ? L("Season 0 / Unnumbered", "فصل صفر / بدون شماره") : L("Season ", "فصل ") + number,
-                    }).ToArray();
-                    seasons.ItemsSource = choices;
-                    // The season stored on the title wins, then season 1, then the first listed.
-                    seasons.SelectedItem = choices.FirstOrDefault(x => x.Number == data.Season)
-                        ?? choices.FirstOrDefault(x => x.Number == 1) ?? choices[0];
-                    seasons.ScrollIntoView(seasons.SelectedItem);
-                }
-                var season = Normalise(Txt(seasons.SelectedItem, "NativeSeasonId"));
-                var map = new Dictionary<string, Tile>();
-                foreach (var row in shelf.In(int.Parse(season, System.Globalization.CultureInfo.InvariantCulture)))
-                    map.TryAdd(Txt(row.Item, "Url"), row);
-                LoadEpisodes(season, map);
-                // Focus moves at Input priority, once the episode list has its containers.
-                _ = stage.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() =>
-                {
-                    if (!Session()) return;
-                    if (episodes.SelectedItem != null &&
-                        episodes.ItemContainerGenerator.ContainerFromItem(episodes.SelectedItem) is ListBoxItem item)
-                    {
-                        item.Focus();
-                        return;
-                    }
-                    FocusSelected(seasons);
-                }));
-            }
-            catch (OperationCanceledException) when (page.IsCancellationRequested)
-            {
-            }
-            catch (Exception cause)
-            {
-                if (!page.IsCancellationRequested)
-                {
-                    status.Text = "Episodes unavailable · " + SectionDirectory.Summary(cause.GetBaseException());
-                    retry.Visibility = Visibility.Visible;
-                }
-            }
-            finally
-            {
-                loadingEpisodes = false;
-            }
-        }
-        static string Normalise(string season) =>
-            int.TryParse(season, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var number)
-                ? number.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
-        void LoadEpisodes(string season, Dictionary<string, Tile> map)
-        {
-            var number = int.Parse(season, System.Globalization.CultureInfo.InvariantCulture);
-            // An earlier episode is selected again only when its own season comes back. An empty
-            // map only clears the list until the season's episodes arrive.
-            var wanted = map.Count > 0 && data.Season == number ? data.Episode : null;
-            // The selection is cleared before the list is replaced so actions never point at an
-            // episode from another season.
-            selected = null;
-            episodeSelection.Choose(null);
-            EpisodeCommands();
-            status.Text = chooseEpisode;
-            if (map.Count > 0)
-            {
-                data.Season = number;
-                data.Episode = null;
-            }
-            // Episode numbers above zero get an E-prefix padded to two digits, e.g. "E07".
-            var choices = map.Values.Select(t => new EpisodeChoice(t, (t.Episode > 0 ? "E" + t.Episode.ToString("00") + "    " : "") + t.Name)).ToArray();
-            episodes.ItemsSource = choices;
-            episodes.SelectedIndex = wanted == null ? -1 : Array.FindIndex(choices, r => r.Tile.Episode == wanted.Episode && EpisodeFor(p.Id, providerScope, r.Tile)?.Identity == wanted.Identity);
-            if (episodes.SelectedItem != null) episodes.ScrollIntoView(episodes.SelectedItem);
-        }
-        void ShowSelectedEpisode()
-        {
-            selected = (episodes.SelectedItem as EpisodeChoice)?.Tile;
-            data.Episode = selected == null ? null : EpisodeFor(p.Id, providerScope, selected);
-            episodeSelection.Choose(data.Episode);
-            EpisodeCommands();
-            status.Text = selected == null
-                ? chooseEpisode
-                : data.Episode == null ? AutomationProperties.GetHelpText(analysis) : L("Selected: ", "انتخاب\u200Cشده: ") + data.Episode.Caption;
-        }
-        // True while this page is still the one shown.
-        bool Session() => !page.IsCancellationRequested && stage.IsVisible;
-        void EpisodeRailKeys(ListBox list, Func<bool> live, KeyEventArgs e)
-        {
-            if (!live() || Keyboard.Modifiers != ModifierKeys.None) return;
-            // Right leaves the seasons for the episodes and Left comes back; Left from the seasons
-            // goes to Play when it is enabled, otherwise to Favorite.
-            if (list == seasons && e.Key == Key.Right) e.Handled = FocusSelected(episodes);
-            else if (list == seasons && e.Key == Key.Left) e.Handled = (play.IsEnabled ? play : favorite).Focus();
-            else if (list == episodes && e.Key == Key.Left) e.Handled = FocusSelected(seasons);
-        }
+        // Right from the action rail enters the seasons. The first episode read starts once the
+        // page is shown; a shelf already read is kept.
         void SeriesLayout()
         {
-            // Right from the action rail enters the seasons. The first episode read starts once
-            // the page is shown; a shelf already read is kept.
-            actions.PreviewKeyDown += (_, e) =>
-            {
-                if (e.Key == Key.Right && Keyboard.Modifiers == ModifierKeys.None) e.Handled = FocusSelected(seasons);
-            };
-            stage.Loaded += (_, _) => { if (shelf is null) RequestEpisodes(); };
+            actions.PreviewKeyDown += view.OnActionsKey;
+            stage.Loaded += (_, _) => { if (view.shelf is null) _ = view.LoadEpisodesAsync(); };
         }
     }
     ResourceDictionary SettingsResources => settingsStyles ??= new ResourceDictionary

@@ -294,44 +294,43 @@ sealed partial class Skin {
         foreach (double weight in new[] { 1.05, 1, 3.45 })
             table.ColumnDefinitions.Add(new() { Width = new(weight, GridUnitType.Star) });
         List<WpfTextBlock> statusValues = [], statusNotes = [];
+        // The panel's state and its steps are DiagnosticsPanel's (Skin.Providers.cs,
+        // PrilaTra.Skin.cs); this page builds the controls it works on.
+        var panel = new DiagnosticsPanel { owner = this, id = id, page = page, root = root, table = table, title = title, orb = orb, mode = mode,
+            values = values, subtitles = subtitles, rings = rings, accents = accents, faces = faces, statusValues = statusValues, statusNotes = statusNotes,
+            report = report, core = core, gate = gate, cfg = cfg, m3 = m3, server = server, user = user, pass = pass, scope = scope };
         table.RowDefinitions.Add(new() { Height = GridLength.Auto });
         foreach (var (value, col) in new[] { ("TEST", 0), ("RESULT", 1), ("MEANING", 2) }) {
-            Cell(0, col, value, 13, "#FFD978", true, out _);
+            panel.Cell(0, col, value, 13, "#FFD978", true, out _);
         }
         for (int i = 0; i < 6; i++) {
             table.RowDefinitions.Add(new() { Height = GridLength.Auto });
-            Cell(i + 1, 0, PlaylistCheckResult.Labels[i].ToUpperInvariant(), 14,
+            panel.Cell(i + 1, 0, PlaylistCheckResult.Labels[i].ToUpperInvariant(), 14,
                 "#F2D58A", true, out _);
-            Cell(i + 1, 1, "Waiting", 14, "#F6F3EE", true, out var v); statusValues.Add(v);
-            Cell(i + 1, 2, "Not measured", 14, "#D7D1C4", false, out var note);
+            panel.Cell(i + 1, 1, "Waiting", 14, "#F6F3EE", true, out var v); statusValues.Add(v);
+            panel.Cell(i + 1, 2, "Not measured", 14, "#D7D1C4", false, out var note);
             statusNotes.Add(note);
         }
         var liveTable = Scroll(table); liveTable.Background = Brush("#10100D");
-        centre.Children.Add(liveTable);
-        var final = false; var noMotion = options.Lite ||
+        centre.Children.Add(liveTable); panel.liveTable = liveTable;
+        panel.noMotion = options.Lite ||
             !SystemParameters.ClientAreaAnimation;
         root.SizeChanged += (_, e) => {
-            if (e.WidthChanged) Relayout(false);
-            if (e.HeightChanged) Relayout(true);
+            if (e.WidthChanged) panel.Resize(false);
+            if (e.HeightChanged) panel.Resize(true);
         };
         var retry = CatalogButton("TEST AGAIN");
         AutomationProperties.SetName(retry, "Test again");
         var footer = DiagnosticFooter(retry);
         footer.Margin = new(12, 2, 12, 0);
-        Row(root, footer, 3, 0);
-        PlaylistCheckResult? latest = null; var busy = false; var lastLabel = "";
+        Row(root, footer, 3, 0); panel.retry = retry;
         var tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-        tick.Tick += async (_, _) => {
-            // The || chain short-circuits, so PreparePlaylistChecks runs only when a snapshot
-            // exists, no check is busy, the page is not final, and the snapshot has timed out.
-            if (snapshot is null || final || busy ||
-                (snapshot.TimedOut() && (await PreparePlaylistChecks()).changed))
-                Relayout(false);
-        };
+        // Each tick counts the retry label down to the end of the provider's or the local wait.
+        tick.Tick += panel.Tick; panel.tick = tick;
         tick.Start();
-        // Stopping the timer and setting final on page cancellation stops any further relayouts
+        // Stopping the timer and setting final on page cancellation stops any further updates
         // from ticks that are already queued.
-        page.Register(() => { tick.Stop(); final = true; });
+        page.Register(() => { tick.Stop(); panel.final = true; });
         string network;
         // Network availability is read once, when the panel is built. Any failure becomes a
         // neutral text instead of breaking the page.
@@ -348,207 +347,20 @@ sealed partial class Skin {
             Network = network,
             Summary = "Ready to check the saved playlist on its current route."
         };
-        void Cell(int row, int col, string name, int size, string color, bool bold,
-            out WpfTextBlock t) {
-            t = RouteText(name, size, color, bold, false);
-            t.Margin = new(7, 3, 7, 3);
-            t.TextWrapping = TextWrapping.Wrap;
-            WpfGrid.SetColumn(t, col);
-            WpfGrid.SetRow(t, row);
-            table.Children.Add(t);
-        }
-        // Each face is a sixth of the usable width, capped by a height limit: 1000×600 gives
-        // (976×0.76−48)/6 ≈ 115.6. A final result shrinks them to 60%, held between 66 and 84.
-        void Relayout(bool animate) {
-            if (root.ActualWidth < 1 || root.ActualHeight < 1) return;
-            double size = Math.Min((Math.Max(1, (root.ActualWidth - 24) *
-                (root.ActualWidth < 720 ? 0.98 : 0.76)) - 48) / 6,
-                Math.Max(46, Math.Min(157, root.ActualHeight * 0.24)));
-            double target = Math.Max(1, final ? Math.Min(size, Math.Clamp(size * 0.6, 66, 84)) : size);
-            foreach (var face in faces) {
-                double from = face.ActualWidth;
-                face.BeginAnimation(FrameworkElement.WidthProperty, null);
-                face.BeginAnimation(FrameworkElement.HeightProperty, null);
-                face.Width = face.Height = target;
-                if (animate && !noMotion && from > 0 && Math.Abs(from - target) > 1) {
-                    var grow = new System.Windows.Media.Animation.DoubleAnimation(from, target,
-                        TimeSpan.FromMilliseconds(360)) { FillBehavior =
-                        System.Windows.Media.Animation.FillBehavior.Stop };
-                    face.BeginAnimation(FrameworkElement.WidthProperty, grow);
-                    face.BeginAnimation(FrameworkElement.HeightProperty, grow);
-                }
-            }
-            title.FontSize = root.ActualHeight < 400 ? 20 : 28;
-        }
-        // The result is final once the sixth cell has left its placeholder and a summary exists;
-        // only the first final result moves focus to the report.
-        void Show(PlaylistCheckResult r) {
-            if (page.IsCancellationRequested) return;
-            latest = r;
-            bool wasFinal = final;
-            final = r.Cells[5].Value != "—" && r.Summary != "";
-            orb.Working(busy && !final);
-            if (wasFinal != final) Relayout(true);
-            for (int i = 0; i < 6; i++) {
-                var cell = r.Cells[i];
-                bool working = cell.Value is "Checking" or "Testing";
-                values[i].Text = cell.Value switch {
-                    "—" => "WAIT", "Not measured" => "No rate", "Unavailable" => "No data",
-                    "Not tested" => "Skipped", _ => cell.Value };
-                values[i].Foreground = Brush(working ? "#FFE8A7"
-                    : cell.Value is "Received" or "Open" ? "#76E395"
-                    : cell.Value.StartsWith("HTTP") || cell.Value is "Rejected" or "No reply" ? "#FF9A88"
-                    : "#FFD978");
-                subtitles[i].Text = working ? "CHECKING" : i switch {
-                    0 => cell.Note.StartsWith("HTTP") ? string.Join(" ", cell.Note.Split(' ').Take(2)) : "SERVICE",
-                    1 => "TCP PORT", 2 => "LIVE SOURCE", 3 => "MOVIE SOURCE", 4 => "SAMPLE RATE",
-                    _ => "DIAGNOSIS" };
-                faces[i].ToolTip = cell.Note;
-                AutomationProperties.SetName(faces[i], PlaylistCheckResult.Labels[i] + ": " +
-                    cell.Value + " · " + cell.Note);
-                rings[i].Stroke = Brush(working ? "#FFF0A4" : "#94702D");
-                rings[i].StrokeThickness = working ? 3 : 1.3;
-                var accent = accents[i];
-                // The spinner starts and stops only on a visibility change, so repeated updates
-                // don't restart the rotation.
-                if (working && accent.Visibility != Visibility.Visible) {
-                    accent.Visibility = Visibility.Visible;
-                    if (!noMotion)
-                        ((System.Windows.Media.RotateTransform)accent.RenderTransform).BeginAnimation(
-                            System.Windows.Media.RotateTransform.AngleProperty,
-                            new System.Windows.Media.Animation.DoubleAnimation(0, 360,
-                                TimeSpan.FromMilliseconds(900)) { RepeatBehavior =
-                                System.Windows.Media.Animation.RepeatBehavior.Forever });
-                } else if (!working && accent.Visibility == Visibility.Visible) {
-                    accent.Visibility = Visibility.Hidden;
-                    ((System.Windows.Media.RotateTransform)accent.RenderTransform).BeginAnimation(
-                        System.Windows.Media.RotateTransform.AngleProperty, null);
-                }
-                statusValues[i].Text = cell.Value;
-                statusNotes[i].Text = cell.Note;
-            }
-            liveTable.Visibility = final ? Visibility.Collapsed : Visibility.Visible;
-            report.View.Visibility = final ? Visibility.Visible : Visibility.Collapsed;
-            if (final) {
-                report.Set(r.Transcript(DesktopCheckingEvidence(id)), r.Summary, !wasFinal);
-                if (!wasFinal && root.IsLoaded && window.IsActive) report.Terminal.Focus();
-            }
-        }
-        DateTimeOffset NextRun() => Later(DiagWait(id), nextPlaylist.GetValueOrDefault(scope));
-        // The retry label counts down the provider's or the local wait, rounded up so "1s" shows
-        // until it has fully passed; the button is restyled only when the label changes.
-        void Report() {
-            if (page.IsCancellationRequested) return;
-            int seconds = Math.Max(0, (int)Math.Ceiling((NextRun() - DateTimeOffset.UtcNow).TotalSeconds));
-            retry.IsEnabled = !busy && seconds == 0;
-            string label = busy ? "CHECKING…" : seconds > 0 ? "TEST AGAIN IN " + seconds + "s"
-                : latest?.Cells[5].Value == "—" ? "RUN CHECK" : "TEST AGAIN";
-            if (lastLabel == label) return;
-            retry.Content = label;
-            retry.FontSize = 13;
-            retry.Foreground = Brush(retry.IsEnabled ? "#FFE19C" : "#CFC7B8");
-            lastLabel = label;
-        }
-        // One check at a time, never inside a wait, and never in the offline test fixture. The
-        // check stops when the page closes, when the protected account token ends, or after 32
-        // seconds; a result is cached only for the page that asked.
-        async void Start() {
-            if (busy || page.IsCancellationRequested || VpnFixture) return;
-            scope = DiagnosticScope(id);
-            if (NextRun() > DateTimeOffset.UtcNow) return;
-            core = RelayHost.Core;
-            gate = RelayHost.Gateway;
-            busy = true;
-            LocalRetry(nextPlaylist, scope);
-            Report();
-            CancellationTokenSource? linked = null;
-            try {
-                var initial = core?.Read();
-                // The route counts as unchanged while the scope, the relay core and its session
-                // start stay the same.
-                bool current() => DiagnosticScope(id) == scope && ReferenceEquals(RelayHost.Core, core) &&
-                    (core == null || (core.Read().Since == initial?.Since && core.Connected));
-                bool allowed(Uri u) => PlaylistDiagnostics.Safe(u) &&
-                    (core == null || (current() && gate?.PlaybackBlock(id, u.AbsoluteUri) == null));
-                mode.Text = "PLAYLIST   " + NameOf(id) + "     •     CONNECTION   " +
-                    RouteName(core).ToUpperInvariant();
-                Show(new PlaylistCheckResult { Route = RouteName(core), Network = network,
-                    Catalog = "Reading saved items…" });
-                Uri? target = null; bool login = false; CancellationToken auth = default;
-                Func<CancellationToken, Task<int>>? countProbe = null;
-                string? blocked = null;
-                if (core == null) {
-                    if (StalkerPortal.IsMarker(m3) && PortalDirectory(id, cfg).HasValue) {
-                        Uri.TryCreate(server, UriKind.Absolute, out target);
-                        var adapter = portals[id].Gateway;
-                        countProbe = async token => {
-                            using var document = System.Text.Json.JsonDocument.Parse(
-                                await adapter.Read("get_live_categories", null, token));
-                            return document.RootElement.GetArrayLength();
-                        };
-                    } else if (m3 != "") Uri.TryCreate(m3, UriKind.Absolute, out target);
-                    else if (LiveLogin.From("", server, user, pass) is { } account) {
-                        target = new Uri(account.Server, "player_api.php?username=" +
-                            Uri.EscapeDataString(account.User) + "&password=" + Uri.EscapeDataString(account.Pass));
-                        login = true;
-                    }
-                } else if (initial?.Connected != true || gate == null)
-                    blocked = "The protected route is paused. No provider connection was attempted.";
-                else {
-                    try { (target, login, auth) = await core.DiagnosticAccountAsync(id, page); }
-                    catch (System.IO.IOException) {
-                        blocked = "This playlist has no registered session on the protected route. No direct request was attempted.";
-                    }
-                }
-                linked = CancellationTokenSource.CreateLinkedTokenSource(page, auth);
-                linked.CancelAfter(TimeSpan.FromSeconds(32));
-                var catalog = "No readable local catalog"; Uri? live = null, movie = null;
-                try {
-                    (catalog, live, movie) = await DiagnosticCatalog(id, linked.Token)
-                        .WaitAsync(TimeSpan.FromSeconds(4), linked.Token);
-                } catch (Exception ex) when (!linked.IsCancellationRequested) {
-                    catalog = ex is TimeoutException ? "Local catalog read timed out" : "Local catalog could not be read";
-                }
-                var sampleScope = scope;
-                var result = await PlaylistDiagnostics.Run(new CheckTarget(target!, login, core != null,
-                    RouteName(core), catalog, network, live, movie,
-                    core?.Web ?? PlaylistDiagnostics.Direct,
-                    core == null ? PlaylistDiagnostics.Direct : PlaylistDiagnostics.Local,
-                    allowed, DiagnosticsPlayback, current, blocked,
-                    secs => SetWait(id, secs),
-                    (uri, sample) => RememberSample(sampleScope, uri, sample, ""),
-                    uri => mediaResults.TryGetValue(SourceKey(sampleScope, uri, ""), out var seen) &&
-                        DateTimeOffset.Now - seen.At < TimeSpan.FromSeconds(30) ? seen.Sample : null!,
-                    null, () => DiagWait(id) > DateTimeOffset.UtcNow, countProbe, false), Show, linked.Token);
-                if (page.IsCancellationRequested) return;
-                if (lastCheck.Count >= 16) lastCheck.Remove(lastCheck.Keys.First());
-                lastCheck[scope] = result;
-                Show(result);
-            } catch (Exception error) when (!page.IsCancellationRequested) {
-                var last = latest ?? reportState;
-                last.Summary = error is OperationCanceledException
-                    ? "The route changed or the check timed out. No direct fallback or route switch was attempted."
-                    : "This check could not finish. No unmeasured result is inferred.";
-                last.Cells[5] = new DiagnosticCell("Incomplete", last.Summary);
-                Show(last);
-            } catch (Exception) {
-            } finally {
-                linked?.Dispose();
-                busy = false;
-                Report();
-            }
-        }
+        panel.network = network; panel.idle = reportState;
         // A stored result is shown only if it was observed within the last five minutes. Otherwise
         // the page starts from the "Not yet checked" state.
         var cached = lastCheck.TryGetValue(scope, out var retained) &&
             DateTimeOffset.Now - retained.Observed < TimeSpan.FromMinutes(5);
-        Show(cached ? retained : reportState);
-        // refreshChecking fires once and then clears itself. It skips Start while a check is
+        panel.cached = cached;
+        panel.Show(cached ? retained : reportState);
+        // refreshChecking fires once and then clears itself. It skips the check while one is
         // running, so an external refresh cannot overlap a check.
-        refreshChecking = () => { if (!busy) Start(); refreshChecking = null; };
-        retry.Click += (_, _) => Start();
-        Report();
-        root.Loaded += (_, _) => Start();
+        refreshChecking = () => { if (!panel.busy) panel.crq(); refreshChecking = null; };
+        retry.Click += (_, _) => panel.crq();
+        panel.UpdateRetry();
+        // On load a check starts by itself only without a recent result, a fixture or a wait.
+        root.Loaded += panel.cry;
         return root;
     }
     void CheckReportGeometry(FrameworkElement surface, string terminalName) {
@@ -561,8 +373,10 @@ sealed partial class Skin {
             AutomationProperties.GetAutomationId(t) == "DiagnosticSummary");
         var activity = Logical(surface).OfType<FrameworkElement>().Single(e =>
             AutomationProperties.GetName(e) == "Diagnostic activity");
-        var text = Bounds(reportText); var button = Bounds(retry);
-        var summary = Bounds(steady);
+        // Bounds are taken in the surface's space by the check's closure class dd (PrilaTra.Skin.cs).
+        var bounds = new dd { terminalName = terminalName, surface = surface };
+        var text = bounds.cse(reportText); var button = bounds.cse(retry);
+        var summary = bounds.cse(steady);
         var inside = new Point(
             text.Left + text.Width * 0.5, text.Top + text.Height * 0.45);
         var hit = surface.InputHitTest(inside) as DependencyObject;

@@ -29,9 +29,6 @@ internal sealed partial class Skin
             value.Any(char.IsControl) ? throw new ArgumentException("Control characters are not allowed.", nameof(value)) : value;
     }
 
-    // The favourites and history the default playlist holds belong to the selected playlist.
-    string DefaultSubscriptionName => NameOf(Selected);
-
     /// <summary>
     /// A labelled text box; the label doubles as the box's automation name.
     /// </summary>
