@@ -29,9 +29,6 @@ internal sealed partial class Skin
             value.Any(char.IsControl) ? throw new ArgumentException("Control characters are not allowed.", nameof(value)) : value;
     }
 
-    // The favourites and history the default playlist holds belong to the selected playlist.
-    string DefaultSubscriptionName => NameOf(Selected);
-
     /// <summary>
     /// A labelled text box; the label doubles as the box's automation name.
     /// </summary>
@@ -42,6 +39,17 @@ internal sealed partial class Skin
         AutomationProperties.SetName(box, label);
         panel.Children.Add(box);
         return box;
+    }
+
+    /// <summary>
+    /// An option button of a settings rail (ParentMenu's Option): it runs act when pressed and
+    /// hands itself to focus whenever it takes keyboard focus.
+    /// </summary>
+    Button Settings(string label, Action act, Action<Button> focus)
+    {
+        var button = FeatureButton(label, "SettingsOption", act);
+        button.GotKeyboardFocus += (_, _) => focus(button);
+        return button;
     }
 
     // The login window edits through its own session; the main window starts one from State.
