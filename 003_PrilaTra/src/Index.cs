@@ -69,14 +69,15 @@ internal sealed class Index
 
     /// <summary>
     /// The tiles of one folder, compared without case. The empty name is All folders, where a
-    /// row or show filed under several folders appears once.
+    /// row or show filed under several folders appears once, and only from the folders open
+    /// allows (all when null): a folder behind the PIN is shown on its own, never under All.
     /// </summary>
-    internal IReadOnlyList<Tile> FolderRows(string group)
+    internal IReadOnlyList<Tile> FolderRows(string group, Func<string, bool>? open = null)
     {
         if (group != "") return Rows.Where(t => t.Group.Equals(group, StringComparison.OrdinalIgnoreCase)).ToList();
         var shows = new HashSet<string>(StringComparer.Ordinal);
         var items = new HashSet<object>(ReferenceEqualityComparer.Instance);
-        return Rows.Where(t => t.SeriesKey != "" ? shows.Add(t.SeriesKey) : items.Add(t.Item)).ToList();
+        return Rows.Where(t => (open == null || open(t.Group)) && (t.SeriesKey != "" ? shows.Add(t.SeriesKey) : items.Add(t.Item))).ToList();
     }
 
     /// <summary>

@@ -21,6 +21,18 @@ internal static class CatalogQuery {
 	/// <summary>Positions used by the poster-width carousel around the current page.</summary>
 	internal static int[] Strip(int at, int pages)
 		=> pages <= 4 ? Enumerable.Range(0, pages).ToArray() : new[] { -2, -1, 0, 1 }.Select(o => Wrap(at + o, pages)).ToArray();
+	/// <summary>
+	/// The window of results a page shows: its page, its extra half page (the wall moves a row of
+	/// six at a time) and the first index. A page past the end, left when the results shrank,
+	/// becomes the last page and a row past the end is dropped; an item to bring back into view
+	/// (its index, -1 for none) outside the window moves the window to that item's page.
+	/// </summary>
+	internal static (int Page, int HalfRow, int Start) Window(int count, int page, int halfRow, int focus, int size = PageSize) {
+		page = Math.Clamp(page, 0, Pages(count, size) - 1);
+		int start = page * size + halfRow * (size / 2);
+		if (focus >= 0 && (focus < start || focus >= start + size)) return (focus / size, 0, focus / size * size);
+		return start >= count && halfRow != 0 ? (page, 0, page * size) : (page, halfRow, start);
+	}
 	/// <summary>How many categories fit across the given stage width.</summary>
 	internal static int ListColumns(double width) => width < 585 ? 4 : 6;
 	/// <summary>Genre, year, and rating facts of one stream.</summary>
