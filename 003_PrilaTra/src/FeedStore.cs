@@ -236,6 +236,50 @@ internal sealed class FilterMetadataQueue
             Replace(budgetPath, writer => writer.Write(JsonSerializer.Serialize(budget with { Hold = Math.Max(budget.Hold, until) })), ct);
         }
     }
+    /// <summary>
+    /// One bounded batch of at most limit lookups, while the shared budget allows. A title found
+    /// is published to its tiles and journaled for twelve hours; a title whose lookup fails is
+    /// journaled with the failure and asked again when the folder next opens, as Restore queues
+    /// it. A refused account holds the whole budget instead. Returns the wait before the next
+    /// batch: the budget's hold (Deferred), none while titles remain, Timeout.InfiniteTimeSpan
+    /// once the queue is empty.
+    /// </summary>
+    internal TimeSpan Process(int limit, Func<string, CancellationToken, Task<PosterFacts>> lookup, CancellationToken ct)
+    {
+        for (int done = 0; done < limit && pending.Count != 0; done++)
+        {
+            long now = clock().ToUnixTimeMilliseconds();
+            var hold = Reserve(now, ct);
+            Deferred = hold > TimeSpan.Zero;
+            if (Deferred) return hold;
+            var job = pending.Peek();
+            try
+            {
+                var facts = lookup(job.Id, ct).GetAwaiter().GetResult();
+                job = job with
+                {
+                    Until = now + (long)ttl.TotalMilliseconds, Failures = 0, Genre = facts.Genre,
+                    Year = int.TryParse(facts.Year, NumberStyles.Integer, CultureInfo.InvariantCulture, out var year) ? year : 0,
+                    Rating = double.TryParse(facts.Rating, NumberStyles.Float, CultureInfo.InvariantCulture, out var rating) ? rating : null,
+                };
+                Publish(job);
+                Revision++;
+            }
+            catch (Exception error) when (!ct.IsCancellationRequested && SectionDirectory.Backoff(error) > TimeSpan.Zero)
+            {
+                Hold(now + (long)SectionDirectory.Backoff(error).TotalMilliseconds, ct);
+                Deferred = true;
+                return SectionDirectory.Backoff(error);
+            }
+            catch (Exception) when (!ct.IsCancellationRequested)
+            {
+                job = job with { Failures = job.Failures + 1 };
+            }
+            pending.Dequeue();
+            Save(job, ct);
+        }
+        return pending.Count == 0 ? Timeout.InfiniteTimeSpan : TimeSpan.Zero;
+    }
     sealed record Job(string Id, long Until = 0, int Failures = 0,
         string Genre = "", int Year = 0, double? Rating = null);
     sealed record Budget(long[] Attempts, long Hold = 0);

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Text.RegularExpressions;
 
 namespace PrilaTra;
@@ -42,5 +43,24 @@ internal static class HistoryWallModel
         };
         // Twelve is the per-tab cap; fewer matching rows give a shorter array, never padding.
         return stream.Take(12).ToArray();
+    }
+
+    /// <summary>
+    /// Takes one entry out of the history it was read from, so that no other row of the same
+    /// title stands in for it: the library's recent rows read under its key or stamped with it,
+    /// and the account's saved protected rows under that key or those rows' stamps. Viewing
+    /// progress stays, so playing the title again still offers to resume. Returns the keys of the
+    /// library rows taken out, whose history marks go with them.
+    /// </summary>
+    internal static string[] Forget(object? state, List<ProtectedRecent> saved, HistoryEntry entry)
+    {
+        var native = state == null ? [] : NativeHistory.Rows(state, entry.Account)
+            .Select(e => (Row: e, Stamp: RouteHistoryView.HistoryStamp(e, state)?.Key))
+            .Where(x => x.Row.Key == entry.Key || x.Stamp == entry.Key).ToArray();
+        var keys = native.Select(x => x.Stamp).OfType<string>().Append(entry.Key).ToHashSet(StringComparer.Ordinal);
+        saved.RemoveAll(r => r.Account == entry.Account && keys.Contains(r.Key));
+        if (Index.Get(NativeHistory.Library(state, entry.Account), "Recent") is IList recent)
+            foreach (var x in native) recent.Remove(x.Row.Item);
+        return native.Select(x => x.Row.Key).ToArray();
     }
 }

@@ -267,6 +267,19 @@ static class RelayHost {
         store.GetType().GetMethod("Save").Invoke(store, [latest]);
         OriginalState = latest;
     }
+    /// <summary>
+    /// A change to the original profile while a protected run keeps its own: the latest original
+    /// state is loaded, changed and saved, and becomes the state the run reads, as
+    /// RememberSelection does.
+    /// </summary>
+    internal static T ChangeOriginal<T>(Func<object, T> change) {
+        var store = Activator.CreateInstance(ProtectedStore.GetType(), new object[] { Original });
+        var latest = store.GetType().GetMethod("Load").Invoke(store, null);
+        var result = change(latest);
+        store.GetType().GetMethod("Save").Invoke(store, [latest]);
+        OriginalState = latest;
+        return result;
+    }
     internal static void LeaveProtected() {
         if (Core is not { } core) return;
         // The flag is removed first, so a crash from here on starts the next run in direct mode.

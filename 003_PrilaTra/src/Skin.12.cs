@@ -58,9 +58,9 @@ namespace PrilaTra {
                 TextBlock tt = Caption(CultureInfo.InvariantCulture.TextInfo.ToTitleCase(t.Item2), 15, "#FFFFFF", false);
                 tt.TextWrapping = TextWrapping.Wrap;
                 tt.TextAlignment = TextAlignment.Center;
-                // Each tab rebuilds the whole wall with a new Place that keeps the current search,
-                // sort and name, and reuses the same cancellation token.
-                Button b = FeatureButton(t.Item2, "CinemaTab", () => CinemaWallPage(Place.Feed(t.Item1, "", "boxoffice", p.Search, p.Sort, p.Name), ct), tt);
+                // Each tab replaces the page with a new Place that keeps the current search, sort
+                // and name; the router then draws the wall for that tab.
+                Button b = FeatureButton(t.Item2, "CinemaTab", () => Replace(Place.Feed(t.Item1, "", "boxoffice", p.Search, p.Sort, p.Name)), tt);
                 // The "active" tag is what the CinemaTab style keys on; only the tab whose id
                 // matches the current tab gets it.
                 b.Tag = t.Item1 == tab ? "active" : null;
@@ -91,10 +91,10 @@ namespace PrilaTra {
                     // The page may have been replaced while awaiting; checking both the token and
                     // that the window still shows this stage keeps a stale load from drawing into
                     // a detached grid.
-                    if (ct.IsCancellationRequested || window.Content != stage) return;
+                    if (ct.IsCancellationRequested || Window.GetWindow(stage) != window) return;
                     if (primeMovies.Count != 0) RenderBox(wall, primeMovies, p, ct);
                     movies = await RelayHost.CinemaWallMoviesAsync("", 36, "chrome.html#/cinema/boxoffice", ct, force);
-                    if (ct.IsCancellationRequested || window.Content != stage) return;
+                    if (ct.IsCancellationRequested || Window.GetWindow(stage) != window) return;
                     loading.Visibility = Visibility.Collapsed;
                     RenderBox(wall, movies, p, ct);
                 } catch (OperationCanceledException) {
@@ -112,9 +112,10 @@ namespace PrilaTra {
             // A title missing from the details cache produces a one-line placeholder page and
             // starts no network work.
             if (!details.TryGetValue(p.Id, out Listing item)) { stage.Children.Add(Text("Title unavailable", 15, "#F3EDEE", false)); return stage; }
-            // The page request token is captured once, so navigating away cancels both the cast
-            // and the detail requests started below.
+            // The page request token is captured once, so navigating away cancels the story
+            // request started below.
             CancellationToken ct = pageRequest.Token;
+            CinemaDetail view = new CinemaDetail { owner = this, ct = ct, item = item };
             Action<Panel, string> Accent = delegate(Panel panel, string g) {
                 TextBlock b = Caption(g, 15, "#F593B6", true);
                 b.Margin = new Thickness(0, 10, 0, 4);
@@ -122,7 +123,7 @@ namespace PrilaTra {
             };
             Image bg = new Image { Stretch = Stretch.UniformToFill };
             stage.Children.Add(bg);
-            LoadFeedArt(bg, item.Backdrop, 1100);
+            view.Art(bg, item.Backdrop, 1100);
             stage.Children.Add(new Border { Background = Brush("#CB0A070B") });
             Grid side = new Grid();
             Rows(side, GridLength.Auto, Star(1), GridLength.Auto);
@@ -136,7 +137,7 @@ namespace PrilaTra {
             Row(side, content, 1);
             Image poster = new Image { Stretch = Stretch.UniformToFill };
             content.Children.Add(new Border { ClipToBounds = true, Background = Brush("#131016"), Child = poster });
-            LoadFeedArt(poster, item.Art, 500);
+            view.Art(poster, item.Art, 500);
             StackPanel info = new StackPanel { Margin = new Thickness(22, 2, 7, 0) };
             ScrollViewer scroll = Scroll(info);
             Grid.SetColumn(scroll, 1);
@@ -167,62 +168,12 @@ namespace PrilaTra {
             castPanel.Children.Add(castNote);
             UniformGrid cast = new UniformGrid { Columns = 6, Rows = 1 };
             castPanel.Children.Add(cast);
-            // The loop body always ends in a return, so this runs at most once; the while only
-            // re-checks cancellation before the first request. Any failure leaves the placeholders
-            // in place.
-            _ = ((Func<Task>)(async delegate {
-                IReadOnlyList<CinemaCast> items;
-                string start = null;
-                int shown = 0;
-                while (!ct.IsCancellationRequested) {
-                    try {
-                        items = await RelayHost.CinemaCastAsync("", p.Id, item.MediaType, start, 12, ct);
-                    } catch (OperationCanceledException) {
-                        return;
-                    } catch (Exception) {
-                        return;
-                    }
-                    if (ct.IsCancellationRequested) return;
-                    Run(delegate {
-                        // At most 12 tiles are ever added: with shown at 0 and 20 items returned,
-                        // Math.Min gives 12.
-                        for (int i = 0; i < Math.Min(items.Count, 12 - shown); i++) {
-                            CinemaCast person = items[i];
-                            cast.Children.Add(CreditTile(person.Name, person.Character, person.Image, person.DataUrl, () => Window_MouseDown(Place.Feed("cast", person.Id, item.MediaType, "", p.Sort, person.Name, Credit.Alter(p.Chain, "person", person.Id, person.Name, person.Character))), ct));
-                        }
-                        shown += Math.Min(items.Count, 12 - shown);
-                        // The note stays visible only when no tile was added, and its text then
-                        // changes from the loading message to "Cast unavailable".
-                        castNote.Visibility = cast.Children.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-                        SetText(castNote, cast.Children.Count == 0 ? "Cast unavailable" : "");
-                    });
-                    CinemaCastDetail detail;
-                    try {
-                        detail = await RelayHost.CinemaCastDetailAsync("", p.Id, item.MediaType, ct);
-                    } catch (OperationCanceledException) {
-                        return;
-                    } catch (Exception) {
-                        return;
-                    }
-                    if (ct.IsCancellationRequested) return;
-                    Run(delegate {
-                        SetText(heading, detail.Title);
-                        SetText(facts, detail.Meta);
-                        SetText(overview, detail.Detail);
-                        // For TV the line that began as "Creator: —" is replaced with the year;
-                        // for films it shows the director list.
-                        SetText(director, detail.MediaType == "tv" ? detail.Year : detail.Directors);
-                        // Released text can carry markup tags, which are stripped before display.
-                        SetText(released, detail.Released != "" ? "Released: " + Regex.Replace(detail.Released, @"<[^>]+>", "") : "");
-                        SetText(genres, detail.Genres.Count == 0 ? "" : "Genre: " + string.Join(", ", detail.Genres));
-                        // Detail art replaces the cached art only when a path exists, so an empty
-                        // path keeps the images loaded earlier.
-                        if (detail.BackdropPath != "") LoadPoster(bg, detail.BackdropPath, "tmdb:w1280", ct);
-                        if (detail.PosterPath != "") LoadPoster(poster, detail.PosterPath, "tmdb:w342", ct);
-                    });
-                    return;
-                }
-            }))();
+            // The page keeps its controls in its closure class, whose Load fills in the facts, the
+            // cast and the trailer from the title's story; any failure leaves a note in the cast row.
+            view.castNote = castNote; view.heading = heading; view.overview = overview; view.genres = genres;
+            view.facts = facts; view.director = director; view.released = released; view.poster = poster;
+            view.bg = bg; view.cast = cast; view.info = info;
+            _ = view.Load();
 
             return stage;
         }
@@ -297,8 +248,10 @@ namespace PrilaTra {
             var leagueButtons = new Dictionary<string, Button>();
             var dates = new Dictionary<DateTime, Button>();
             var emblems = new Dictionary<string, Image>();
-            string gid = null;
             string state = "Loading schedule…";
+            // The guide keeps its state in its closure class: Load reads the week and the crests,
+            // Render marks the picked league and day and draws the banner and the matches.
+            MatchBoard board = new MatchBoard { owner = this, ct = ct, lb = leagueButtons, db = dates, banner = banner, state = state, matches = matchStrip, sc = sc, today = today, emblems = emblems };
 
             foreach (var g in MatchGuide.Leagues.GroupBy(l => l.Country)) {
                 // Leagues are grouped by country, with a heading per group; the "Europe" group is
@@ -319,9 +272,9 @@ namespace PrilaTra {
                     content.Children.Add(emblem);
                     emblems[l.Code] = emblem;
                     content.Children.Add(Caption(l.Name, 16, "#FFFFFF", false));
-                    // A league click forces a fresh feed and rebuilds the current page; the
-                    // selection itself is read back through ProductLeagueMenuSelection in Refresh.
-                    Button b = FeatureButton(l.Name, "SportButton", () => { forceFeed = true; ShowHome(); }, content);
+                    // A league click records the league, forces a fresh feed and rebuilds the
+                    // current page, whose board then shows that league.
+                    Button b = FeatureButton(l.Name, "SportButton", () => { matchLeague = l.Code; forceFeed = true; ShowHome(); }, content);
                     b.Height = 44; b.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                     leagueButtons[l.Code] = b; leagueList.Children.Add(b);
                 }
@@ -341,56 +294,7 @@ namespace PrilaTra {
                 row.Children.Add(b);
             }
 
-            void Refresh() {
-                foreach (var q in leagueButtons) {
-                    // Both the active styling and the visibility of each league button come from
-                    // the menu state for the selected day, so leagues can be hidden per day.
-                    MatchLeagueMenu.LeagueMenuState league = MatchGuide.ProductLeagueMenuSelection("selected-containers/button/settings/flags", matchDay, q.Key);
-                    q.Value.SetClass("SportActive", league.Active);
-                    q.Value.Visibility = league.Visibility;
-                }
-                foreach (var q in dates) {
-                    MatchLeagueMenu.LeagueMenuState calendar = MatchGuide.ProductLeagueMenuSelection("selected-containers/button/settings/calendar/day", q.Key, "");
-                    q.Value.SetClass("SportActive", calendar.Active);
-                }
-            }
-            void Load(Task<MatchFeed> task, DateTime date) {
-                // The continuation is marshalled to the dispatcher at Background priority because
-                // it changes UI elements; cancelled results are dropped.
-                _ = task.ContinueWith(t => window.Dispatcher.BeginInvoke(new Action(() => {
-                    if (t.IsCanceled || ct.IsCancellationRequested) return;
-                    // A faulted feed clears the strip and shows a retry hint instead of keeping
-                    // the previous day's matches.
-                    if (t.IsFaulted || t.Exception != null) {
-                        matchStrip.Children.Clear();
-                        matchStrip.Children.Add(Empty("Try another calendar day"));
-                        return;
-                    }
-                    MatchFeed feed = t.Result;
-                    matchStrip.Children.Clear();
-                    string subtitle;
-                    string headline = MatchGuide.BannerHeadline(feed.Items, feed.Competition.Name, out subtitle);
-                    SetBanner(banner, headline, subtitle, TeamIndicesForHeadline(headline));
-                    // The swimlane is built against the current time, presumably to place live and
-                    // finished matches correctly.
-                    matchStrip.Children.Add(MatchGuideSwimlane(feed.Items, DateTime.Now));
-                    matchStrip.Children.Add(new Border { Margin = new Thickness(4, 8, 4, 8) });
-                }), DispatcherPriority.Background));
-            }
-            void Filter() {
-                DateTime date = matchDay;
-                // Emblems are loaded only for the teams ActiveTeams returns, looked up by league
-                // code; a code not in emblems would throw here.
-                foreach (var team in ActiveTeams()) emblems[team.Item1].Source = CatalogImageCache.Image(RelayHost.LocalOriginUri(team.Item2, new Uri(RelayHost.Api + "/football/media")), ct);
-                SetBanner(banner, "Footofy Guide Bar");
-                Task<MatchFeed> task;
-                // gid is never assigned in this method, so the feed request always passes null for
-                // it.
-                task = RelayHost.MatchFeedAsync(gid, date, today, false, ct);
-                Load(task, date);
-            }
-            Refresh();
-            Filter();
+            _ = board.Load();
             return stage;
         }
 
@@ -409,7 +313,7 @@ namespace PrilaTra {
         }
 
         async Task ObserveFilterMetadata(Place origin, string folder, FilterFolderRows data, Func<Task> changed, CancellationToken life) {
-            IFilterMetadataQueue queue = data.Queue;
+            FilterMetadataQueue queue = data.Queue;
             // Nothing to observe without a queue, a directory, or pending work.
             if (queue == null || data.Directory == null || queue.Pending == 0) return;
             // The linked source stops this loop when the page's lifetime, maintenance or relay
@@ -435,7 +339,7 @@ namespace PrilaTra {
                     TimeSpan wait;
                     try {
                         guard.Start();
-                        wait = await Task.Run(() => queue.Process(300), request.Token);
+                        wait = await Task.Run(() => queue.Process(300, (id, t) => data.Directory.Details(media == "Series" ? "series" : "movies", id, t, false, false), request.Token), request.Token);
                     } catch (OperationCanceledException) when (request.IsCancellationRequested && !ct.IsCancellationRequested) {
                         wait = TimeSpan.FromSeconds(2);
                     } finally {
@@ -496,7 +400,7 @@ namespace PrilaTra {
             long readingStart = capture.SampleAt;
             capture.SampleAt = now;
             RelayCore core = RelayHost.Core;
-            DateTimeOffset? tuneStarted = core?.Metrics.Tune;
+            DateTimeOffset? tuneStarted = core?.Metrics.Since;
             string route = RouteName(core);
             // The path key combines route, network scope and tune start ticks, so a retune or
             // route change yields a distinct key.

@@ -60,7 +60,7 @@ internal sealed partial class Skin
         try
         {
             var source=Successful(CurrentRead(id))??await SavedRows(id,ct);
-            if(source!=null)foreach(var x in await System.Threading.Tasks.Task.Run(()=>source.Cast<object>().Select(r=>new{Row=r,Item=RelayHost.Core!=null?RelayHost.Core.Native(r):FromObject(r,type)}).Where(v=>v.Item!=null).ToDictionary(v=>(string)v.Item!.GetType().Assembly.GetType("PrilaTra.Core.ItemIdentity")!.GetMethod("For",[v.Item.GetType()])!.Invoke(null,[v.Item])!,v=>(object)v.Item!,StringComparer.Ordinal),ct))
+            if(source!=null)foreach(var x in await System.Threading.Tasks.Task.Run(()=>source.Cast<object>().Select(r=>new{Row=r,Item=FromObject(r,type)}).Where(v=>v.Item!=null).ToDictionary(v=>(string)v.Item!.GetType().Assembly.GetType("PrilaTra.Core.ItemIdentity")!.GetMethod("For",[v.Item.GetType()])!.Invoke(null,[v.Item])!,v=>(object)v.Item!,StringComparer.Ordinal),ct))
                 if(!found.TryGetValue(x.Key,out var current)||Txt(current,nameof(Channel.Logo))==""||Txt(x.Value,nameof(Channel.Logo))!="")found[x.Key]=x.Value;
         }
         catch(OperationCanceledException) when(ct.IsCancellationRequested){throw;}
@@ -123,14 +123,15 @@ internal sealed partial class Skin
                 var visible=VisibilityFilter(e.Account,false);
                 if(!posters.TryGetValue(key2,out var task)||task.IsCanceled)
                 {
-                    var wanted=owned.Where(r=>visible(r))
+                    var wanted=owned.Where(r=>visible(r.Kind=="Episode"?"Series":r.Kind,Txt(r.Item,"Group")))
                         .Select(HistoryArtTarget).OfType<ArtTarget>().ToArray();
                     posters[key2]=task=System.Threading.Tasks.Task.Run(async()=>
                     {
                         // Built once per account and section, not per entry, so all visible rows
                         // of that section share one catalogue lookup; the token passed is the
-                        // first caller's, and a cancelled task is rebuilt on next use.
-                        return RelayHost.Core!=null?RouteProvider.EnrichedArt(RelayHost.OriginalState??RelayHost.Original,section,wanted,RelayHost.SettingsRoot,e.Account):await source.Item1.ResolvedPosters(source.Item2,RelayHost.Core==null?ProvidePosters(source.Item1,source.Item2.Root,section,wanted,RelayHost.Core?.Cache,e.Account,ct):GroupedProvider(section,wanted,e.Account)); },ct);
+                        // first caller's, and a cancelled task is rebuilt on next use. Through a
+                        // protected route the provider's directory already reads via the gateway.
+                        return await source.Item1.PagePosters(section,wanted,g=>visible(section=="series"?"Series":"Movie",g),ct); },ct);
                 }
                 var found=await task;ct.ThrowIfCancellationRequested();
                 if(found.TryGetValue(target,out var title))
@@ -154,10 +155,10 @@ internal sealed partial class Skin
         if(RelayHost.Gateway!=null)return RelayHost.Gateway.HistoryScope(id);
         var account=Account(id);
         var settings=Prop(account,nameof(Settings));if(settings==null)return null;
-        var remote=Txt(settings,nameof(Settings.M3uUrl));if(remote=="")remote=Txt(settings,nameof(Settings.ServerUrl));
+        var remote=Txt(settings,nameof(AccountSettings.M3uUrl));if(remote=="")remote=Txt(settings,nameof(AccountSettings.ServerUrl));
         // The scope hashes the id, remote address, user name and password, so changing any of them
         // points to a new history file and the old one is not read.
-        return ProtectedRecent.Hash(string.Join('\n',id,remote,Txt(settings,nameof(Settings.Username)),Txt(settings,nameof(Settings.Password))));
+        return ProtectedRecent.Hash(string.Join('\n',id,remote,Txt(settings,nameof(AccountSettings.Username)),Txt(settings,nameof(AccountSettings.Password))));
     }
     private string? ProtectedPath(string account)
     {

@@ -103,10 +103,14 @@ internal sealed partial class Skin
                     Image loaded = outer != null ? Logical(outer).OfType<Image>().FirstOrDefault() : null;
                     string address;
                     // Loads art only when the card's image is still empty and the facts give a
-                    // usable poster address; portrait images only, capped at 320 px wide.
+                    // usable poster address; portrait images only, decoded 320 px wide.
                     if (loaded != null && loaded.Source == null
                         && !string.IsNullOrEmpty(address = this.address(facts.Poster)))
-                        await Home.LoadArt(loaded, address, operation, maxWidth: 320, rejectLandscape: true);
+                    {
+                        await Home.LoadArt(loaded, address, operation, decodeWidth: 320);
+                        // A landscape picture is a backdrop, not a poster, so the card stays blank.
+                        if (loaded.Source is System.Windows.Media.Imaging.BitmapSource picture && picture.PixelWidth > picture.PixelHeight) loaded.Source = null;
+                    }
                 }
                 catch (OperationCanceledException)
                 {

@@ -145,19 +145,21 @@ namespace PrilaTra
                 // Stops once every cell was a favorite, so the recursive call's cells are not
                 // handled a second time here.
                 if(favorites.Length==cells.Count)return;
+                // The cells' art is loaded through the closures that hold this account's scope.
+                var art=new ArtSource{ct=ct,account=account};
                 var history=cells.Select(c=>c.Item.Link).OfType<HistoryEntry>().ToArray();
                 if(history.Length>0)
                 {
-                    var resolveHistory=HistoryArtResolver(history);
+                    var resolveHistory=new HistoryArt{resolve=HistoryArtResolver(history),scope=art};
                     await Task.WhenAll(cells.Where(c=>c.Item.Link is HistoryEntry).Select(async c=>
                     {
                         // Art is applied only when the history resolver reports a match.
-                        if(await resolveHistory(account,c.Item.Link))await ApplyArtAsync(account,c.Image,ct);
+                        await resolveHistory.LoadHistoryArtAsync((c.Item,c.Image));
                     }));
                 }
                 // Cells that were all history need no catalogue or provider lookup.
                 if(cells.All(c=>c.Item.Link is HistoryEntry))return;
-                var source=ProviderFor(account);
+                var source=art.source=ProviderFor(account);
                 var targets=new List<(Tile Tile,Image Image,string Kind,ArtTarget Target)>();
                 foreach(var cell in cells)
                 {
@@ -172,22 +174,20 @@ namespace PrilaTra
                     // items use their own name.
                     targets.Add((tile,cell.Image,kind,new ArtTarget(id,tile.SeriesKey==""?tile.Name:tile.Show,tile.Group)));
                 }
-                await Task.WhenAll(targets.Select(c=>ApplyArtAsync(account,c.Image,c.Target,ct)));
+                await Task.WhenAll(targets.Select(c=>art.LoadLogoAsync(c)));
                 if(!source.HasValue)return;
-                var provider=source.Value;
-                var visible=VisibilityFilter(account,false);
+                art.provider=source.Value;
+                art.visible=VisibilityFilter(account,false);
                 // Only cells still without an image after the catalogue pass reach the provider,
-                // grouped so each media kind costs a single Posters call.
+                // grouped so each media kind costs a single poster read.
                 foreach(var section in targets.Where(c=>c.Image.Source==null).GroupBy(c=>c.Kind))
                 {
                     ct.ThrowIfCancellationRequested();
                     var media=section.Key=="series"?"Series":section.Key=="movies"?"Movie":"Live";
-                    // Keys for which Identity yields null are dropped, and duplicates are
-                    // collapsed so each title is requested once.
-                    var keys=section.Select(c=>Identity(c.Target.Name, provider.Normalize(c.Tile.Group), media, c.Target.Id)).Where(k=>k != (ProviderTitle?)null).Cast<ProviderTitle>().Distinct().ToArray();
+                    var posters=new SectionPosters{section=section,media=media,scope=art};
                     // Runs on the thread pool so the provider lookup does not block the UI thread.
-                    var hits=await Task.Run(()=>provider.Posters(keys),ct);
-                    await Task.WhenAll(section.Select(c=>ApplyArtAsync(account,c.Image,c.Target,ct,hits.ContainsKey(c.Target))));
+                    posters.hits=await Task.Run(posters.ReadPostersAsync,ct);
+                    await Task.WhenAll(section.Select(c=>posters.LoadPosterAsync(c)));
                 }
             }
             catch(OperationCanceledException){}

@@ -7,7 +7,7 @@ using System.Windows.Threading;
 
 namespace PrilaTra;
 
-/// <summary>What the box-office wall, the detail page and the match guide draw with.</summary>
+/// <summary>What the box-office wall and the filter metadata observer draw with.</summary>
 internal sealed partial class Skin
 {
     /// <summary>
@@ -48,50 +48,6 @@ internal sealed partial class Skin
         }
         if (first != null)
             view.stage.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(new FirstFocus { view = view, target = first }.Apply));
-    }
-
-    /// <summary>Feed artwork for the page being shown; lite mode and empty addresses load nothing.</summary>
-    void LoadFeedArt(Image image, string address, int width)
-    {
-        if (!options.Lite && address != "") _ = Home.LoadArt(image, address, pageRequest!.Token, null, width, null, false, false);
-    }
-
-    /// <summary>The line a feed list shows in place of rows it does not have.</summary>
-    TextBlock Empty(string message) => Text(message, 15, "#ABB4C4", false);
-
-    /// <summary>
-    /// One competition's matches as rows of kickoff, teams, score and status, or the empty line
-    /// when the day has none.
-    /// </summary>
-    UIElement MatchGuideSwimlane(IReadOnlyList<Listing> items, DateTime now)
-    {
-        var lane = new StackPanel();
-        if (items.Count == 0)
-        {
-            lane.Children.Add(Empty("No matches for this league on the selected day."));
-            return lane;
-        }
-        foreach (Listing match in items)
-        {
-            var line = new Grid();
-            foreach (double share in new[] { 0.65, 2.2, 0.75, 2.2, 0.92 })
-                line.ColumnDefinitions.Add(new ColumnDefinition { Width = Star(share) });
-            int column = 0;
-            foreach (var (text, color) in new[] { (match.Kickoff, "#9DEA26"), (match.HomeTeam, "#FFFFFF"),
-                (match.Score != "" ? match.Score : "vs", "#BBC2D1"), (match.AwayTeam, "#FFFFFF"), (match.Status, "#9AA6B9") })
-            {
-                TextBlock cell = Caption(text, column == 4 ? 10 : 15, color, column == 0);
-                // The teams lean towards the score between them.
-                cell.TextAlignment = column switch { 1 or 4 => TextAlignment.Right, 0 or 3 => TextAlignment.Left, _ => TextAlignment.Center };
-                Grid.SetColumn(cell, column++);
-                line.Children.Add(cell);
-            }
-            var row = new ListBoxItem { Style = (Style)home.FindResource("MatchRow"), Content = line, Focusable = true };
-            AutomationProperties.SetName(row, match.Title);
-            row.MouseLeftButtonDown += (_, _) => row.Focus();
-            lane.Children.Add(row);
-        }
-        return lane;
     }
 
     /// <summary>

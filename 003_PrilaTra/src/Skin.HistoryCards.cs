@@ -31,6 +31,31 @@ internal sealed partial class Skin
         _ => null,
     };
 
+    /// <summary>
+    /// "Remove from Recently Played": the entry leaves the playlist's history and protected history
+    /// (HistoryWallModel.Forget) and its history marks go; the page is then drawn without it. A
+    /// protected run changes the original profile, whose history it shows.
+    /// </summary>
+    void RemoveHistory(HistoryEntry e)
+    {
+        try
+        {
+            var saved = ReadProtected(e.Account).ToList();
+            int before = saved.Count;
+            string[] removed;
+            if (RelayHost.OriginalState == null)
+            {
+                removed = HistoryWallModel.Forget(State, saved, e);
+                if (removed.Length > 0) SaveNative();
+            }
+            else removed = RelayHost.ChangeOriginal(original => HistoryWallModel.Forget(original, saved, e));
+            if (saved.Count != before) WriteProtected(e.Account, saved);
+            foreach (var key in removed) ForgetHistoryChannel(e.Account, key);
+        }
+        catch (Exception error) { Hook.Log("HISTORY_REMOVE " + error.GetBaseException().GetType().Name); }
+        ShowHome();
+    }
+
     /// <summary>A playlist row as the native channel type; a row of another type gives null.</summary>
     static object? FromObject(object row, Type type) => type.IsInstanceOfType(row) ? row : null;
 }
