@@ -106,7 +106,7 @@ public sealed class MainWindow : Window, IDesktopHost {
         status.Text = PlaybackRecoveryStatus;
     }
     private void CapturePlaybackPreferences() {
-        try { ShellCommand?.Invoke(DesktopCommand.SavePreferences); }
+        try { ShellCommand?.Invoke(DesktopCommand.CapturePlaybackPreferences); }
         catch (Exception ex) { DesktopBootstrap.LogFailure("RECOVERY_PREFERENCES", ex); }
     }
     private void CheckLiveHealth() {
@@ -333,7 +333,7 @@ public sealed class MainWindow : Window, IDesktopHost {
             item.Click += (_, _) => Safe(action); app.Items.Add(item);
         }
         Item("Retry provider / update playlist", () => LoadChannelsAsync(force: true, useFavoritesOnly: false, refreshVisible: true));
-        Item("Logout / Change account", () => ShellCommand?.Invoke(DesktopCommand.ChangeAccount));
+        Item("Logout / Change account", () => ShellCommand?.Invoke(DesktopCommand.Accounts));
         native = new(); native.ColumnDefinitions.Add(new() { Width = GridLength.Auto }); native.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         Grid.SetRow(native, 1); root.Children.Add(native);
         Border sidebar = Named(new Border { Visibility = Visibility.Collapsed, Width = 220 }, "Sidebar");
@@ -377,10 +377,10 @@ public sealed class MainWindow : Window, IDesktopHost {
         retry = DefaultButton("RetryPlaybackButton", "Retry", () => Restart(false)); retry.Visibility = Visibility.Collapsed;
         record = DefaultButton("RecordButton", "Record", StartRecording, false);
         stopRecording = DefaultButton("StopRecordingButton", "Stop recording", () => { _recordingService.StopAll(); UpdateRecordButtons(); }, false);
-        DefaultButton("FavoriteButton", "Favorite", () => ShellCommand?.Invoke(DesktopCommand.ToggleFavorite), false);
+        DefaultButton("FavoriteButton", "Favorite", () => ShellCommand?.Invoke(DesktopCommand.FavoriteFolders), false);
         DefaultButton("GuideGridButton", "Guide", ShowGuide, enabled: false);
         goLive = DefaultButton("GoLiveButton", "Go live", GoLive, enabled: false); goLive.Visibility = Visibility.Collapsed;
-        DefaultButton("FolderBackButton", "Back", () => ShellCommand?.Invoke(DesktopCommand.BackToCategories)).Visibility = Visibility.Collapsed;
+        DefaultButton("FolderBackButton", "Back", () => ShellCommand?.Invoke(DesktopCommand.Back)).Visibility = Visibility.Collapsed;
         status = Named(new TextBlock { Foreground = Brushes.White, Margin = new(8) }, "StatusText"); transport.Children.Add(status);
         Border accountLoading = Named(new Border { Visibility = Visibility.Collapsed, IsHitTestVisible = false }, "AccountLoadingOverlay");
         root.Children.Add(accountLoading);
@@ -451,13 +451,20 @@ public sealed class MainWindow : Window, IDesktopHost {
         // The account settings are cloned, so edits made during the load do not change which
         // playlist is fetched.
         var settings = _state.Account.Clone(); int revision = ++_libraryLoadGeneration;
+        // An Xtream login has no playlist address: its channels come from the server's own M3U
+        // export, as the guide comes from the xmltv.php beside it. A server without a scheme is
+        // read as http, as the login form takes it.
+        var address = settings.M3uUrl; var host = settings.ServerUrl.Trim();
+        if (host.Length > 0 && !host.Contains("://")) host = "http://" + host;
+        if (address.Length == 0 && settings.Username.Length > 0 && Uri.TryCreate(host.TrimEnd('/') + "/", UriKind.Absolute, out var server))
+            address = new Uri(server, $"get.php?username={Uri.EscapeDataString(settings.Username)}&password={Uri.EscapeDataString(settings.Password)}&type=m3u_plus&output=ts").AbsoluteUri;
         return _libraryLoadTask = LoadAsync(); async Task LoadAsync() {
             try {
                 List<Channel> rows;
                 if (!force && store.HasChannelCacheForAccount(account))
                     rows = await System.Threading.Tasks.Task.Run(() => store.LoadChannelCache(account), ct);
-                else if (settings.M3uUrl.Length > 0 && !settings.M3uUrl.StartsWith("http://127.0.0.1:1/", StringComparison.Ordinal)) {
-                    rows = await _playlistService.LoadM3uAsync(settings.M3uUrl, ct); ct.ThrowIfCancellationRequested();
+                else if (address.Length > 0 && !address.StartsWith("http://127.0.0.1:1/", StringComparison.Ordinal)) {
+                    rows = await _playlistService.LoadM3uAsync(address, ct); ct.ThrowIfCancellationRequested();
                     // The cache is written only if this load is still the latest one for the
                     // selected account. Otherwise a stale playlist would overwrite a newer one.
                     if (revision == _libraryLoadGeneration && account == _state.SelectedAccountId)
@@ -649,6 +656,7 @@ public sealed class MainWindow : Window, IDesktopHost {
         // Progress is recorded only for the request whose media actually started. This avoids
         // writing a position read from a previous media.
         if (_playbackState.PlayingChannel is not { } item || _playbackState._activeRequest is not PlaybackRequest request || request.Generation != Volatile.Read(ref startedGeneration)) return;
+        if (!final && request.Generation == progressSaveCancelled) return;
         bool liveProgressPending = item.MediaKind == MediaKind.Live &&
             liveHistoryGeneration == request.Generation && lastLiveHistorySave is { IsFaulted: false };
         // Periodic saves run at most every 15000 ms. For live items, no new save is queued while
@@ -669,6 +677,13 @@ public sealed class MainWindow : Window, IDesktopHost {
         }
         lastSaved = Environment.TickCount64;
     }
+    private long progressSaveCancelled = -1;
+    /// <summary>
+    /// The shell's resume prompt decides the bookmark, so the periodic saves of the request playing
+    /// when it answers stop and none lands over that choice. A final save (the handoff's own, a
+    /// retune's or a stop's) still records the position.
+    /// </summary>
+    internal void CancelSavePlaybackProgress() => progressSaveCancelled = _playbackState._activeRequest?.Generation ?? -1;
     private static async Task ObserveHistorySave(Task save) {
         try { await save.ConfigureAwait(false); }
         catch (Exception ex) { DesktopBootstrap.LogFailure("HISTORY_SAVE", ex); }
@@ -892,7 +907,7 @@ public sealed class MainWindow : Window, IDesktopHost {
         Window window = new() { Owner = this, Title = "GALRETO programme guide", Width = 650, Height = 480, Content = list, WindowStartupLocation = WindowStartupLocation.CenterOwner }; window.ShowDialog();
     }
     private Task CloseResources() {
-        try { ShellCommand?.Invoke(DesktopCommand.Shutdown); }
+        try { ShellCommand?.Invoke(DesktopCommand.Closing); }
         catch (Exception ex) { DesktopBootstrap.LogFailure("SHELL_CLOSING", ex); }
         try { SavePlaybackProgress(true); } catch (Exception ex) { DesktopBootstrap.LogFailure("PROFILE_SAVE", ex); }
         // disposed is set and the generation bumped before unsubscribing events, so in-flight

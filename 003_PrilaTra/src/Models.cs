@@ -24,7 +24,7 @@ public interface IDesktopHost
  bool IsRecording{get;}
  Task<bool> PrepareGuideAsync();
  bool SwitchAccount(string account);
- void PlayChannel(Channel channel,object context,long?resumeMs);
+ void PlayChannel(Channel channel,object? context=null,long?resumeMs=null);
  void StopPlayback();
  void StopLicensedPlayback();
  /// <summary>
