@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using PrilaTra.Desktop;
@@ -14,46 +15,43 @@ public class TimeshiftTests
     /// </summary>
     sealed class Source : IDisposable
     {
-        readonly HttpListener listener = new();
+        readonly TcpListener listener = new(IPAddress.Loopback, 0);
         readonly CancellationTokenSource stop = new();
         public string Root { get; }
 
         public Source()
         {
-            for (var attempt = 0; ; attempt++)
-            {
-                Root = $"http://127.0.0.1:{Random.Shared.Next(20000, 60000)}/";
-                listener.Prefixes.Clear(); listener.Prefixes.Add(Root);
-                try { listener.Start(); break; }
-                catch (HttpListenerException) when (attempt < 20) { }
-            }
+            listener.Start();
+            Root = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
             _ = Task.Run(async () =>
             {
-                while (listener.IsListening)
+                while (!stop.IsCancellationRequested)
                 {
-                    HttpListenerContext context;
-                    try { context = await listener.GetContextAsync(); } catch { return; }
-                    _ = Task.Run(() => Serve(context));
+                    TcpClient client;
+                    try { client = await listener.AcceptTcpClientAsync(stop.Token); } catch { return; }
+                    _ = Task.Run(() => Serve(client));
                 }
             });
         }
 
-        async Task Serve(HttpListenerContext context)
+        async Task Serve(TcpClient client)
         {
-            var output = context.Response.OutputStream;
+            using var _ = client;
             try
             {
-                if (context.Request.RawUrl == "/live/2.ts")
+                var net = client.GetStream();
+                var path = new StreamReader(net, Encoding.ASCII, false, 1024, true).ReadLine()?.Split(' ')[1];
+                async Task Send(string text) => await net.WriteAsync(Encoding.ASCII.GetBytes(text), stop.Token);
+                // No length: the body runs until the connection closes, as a live stream's does.
+                if (path == "/live/2.ts")
                 {
-                    context.Response.ContentType = "text/plain";
-                    await output.WriteAsync(Encoding.ASCII.GetBytes("#EXTM3U\n#EXTINF:-1,Channel\nhttp://127.0.0.1:1/a.ts\n"));
-                    context.Response.Close();
+                    await Send("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nConnection: close\r\n\r\n#EXTM3U\n#EXTINF:-1,Channel\nhttp://127.0.0.1:1/a.ts\n");
                     return;
                 }
-                context.Response.ContentType = "video/mp2t"; context.Response.SendChunked = true;
-                await output.WriteAsync(Packets(0, 100), stop.Token); await output.FlushAsync(stop.Token);
+                await Send("HTTP/1.1 200 OK\r\nContent-Type: video/mp2t\r\nConnection: close\r\n\r\n");
+                await net.WriteAsync(Packets(0, 100), stop.Token);
                 await Task.Delay(1300, stop.Token);
-                await output.WriteAsync(Packets(100, 100), stop.Token); await output.FlushAsync(stop.Token);
+                await net.WriteAsync(Packets(100, 100), stop.Token);
                 await Task.Delay(Timeout.Infinite, stop.Token);
             }
             catch (Exception) { }
@@ -66,7 +64,7 @@ public class TimeshiftTests
             return data;
         }
 
-        public void Dispose() { stop.Cancel(); listener.Stop(); listener.Close(); }
+        public void Dispose() { stop.Cancel(); listener.Stop(); }
     }
 
     static (int Read, byte Sync, int Packet) First(LiveTimeshift.Reader reader)
