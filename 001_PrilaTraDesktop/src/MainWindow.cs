@@ -456,7 +456,7 @@ public sealed class MainWindow : Window, IDesktopHost {
         // read as http, as the login form takes it.
         var address = settings.M3uUrl; var host = settings.ServerUrl.Trim();
         if (host.Length > 0 && !host.Contains("://")) host = "http://" + host;
-        if (address.Length == 0 && settings.Username.Length > 0 && Uri.TryCreate(host.TrimEnd('/') + "/", UriKind.Absolute, out var server))
+        if (address.Length == 0 && host.Length > 0 && settings.Username.Length > 0 && Uri.TryCreate(host.TrimEnd('/') + "/", UriKind.Absolute, out var server))
             address = new Uri(server, $"get.php?username={Uri.EscapeDataString(settings.Username)}&password={Uri.EscapeDataString(settings.Password)}&type=m3u_plus&output=ts").AbsoluteUri;
         return _libraryLoadTask = LoadAsync(); async Task LoadAsync() {
             try {
