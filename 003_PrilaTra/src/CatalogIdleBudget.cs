@@ -33,6 +33,9 @@ internal sealed class CatalogIdleBudget
         return !(CpuPercent >= CpuLimit) && MemoryPressure != true;
     }
 
+    /// <summary>The next check samples afresh instead of reusing a reading up to four seconds old.</summary>
+    internal void Reset() => SampledAt = 0;
+
     void Sample(long now)
     {
         process.Refresh();

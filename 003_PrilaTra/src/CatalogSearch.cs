@@ -400,6 +400,91 @@ internal sealed class PosterWheel
         TryMove(current, pages, delta, out var page);
         return page;
     }
+
+    // The folder list beside the wall steers with this wheel too: a folder pick holds the wheel
+    // while its read runs, the pointer predicts a direction, and the guide shows in the list's
+    // active colour.
+    internal const string ActiveColor = "#FF252633";
+    internal FolderReadLease MoveRead { get; } = new();
+    internal bool IsConstructed { get; private set; }
+    internal bool IsUserActivated { get; private set; }
+    internal bool GuideVisible { get; private set; }
+    internal bool Animated { get; private set; }
+    /// <summary>-1 or 1 while the pointer predicts a move up or down; 0 without a prediction.</summary>
+    internal int Prediction { get; private set; }
+    /// <summary>Why the wheel is held, while a pick plays out; also why the last prediction ended.</summary>
+    internal string? Hold { get; private set; }
+    internal string LastReason { get; private set; } = "";
+    /// <summary>A pick is playing out while its hold stands and the read it leased is still live.</summary>
+    internal bool Busy => Hold is not null && MoveRead.Active;
+    internal bool PointerBusy => Prediction != 0;
+    internal string Background => GuideVisible ? ActiveColor : "#00000000";
+
+    internal void Init() => IsConstructed = true;
+
+    /// <summary>Control has entered the content beside the list: the pick's hold is over.</summary>
+    internal void Booted()
+    {
+        IsConstructed = true;
+        Hold = null;
+    }
+
+    internal void BeginPlay(string reason) => Hold = reason;
+
+    /// <summary>The hold passes to the given wheel; handing it to itself keeps it.</summary>
+    internal void RollControlTo(PosterWheel next)
+    {
+        if (ReferenceEquals(next, this)) return;
+        next.Hold = Hold;
+        Hold = null;
+    }
+
+    internal void ResetPointerIntent(string reason) => Unpredict(reason);
+
+    internal void Unpredict(string reason)
+    {
+        Prediction = 0;
+        LastReason = reason;
+    }
+
+    internal void Mouse(int direction)
+    {
+        Prediction = Math.Sign(direction);
+        if (Prediction != 0) IsUserActivated = true;
+    }
+
+    /// <summary>The guide shows only once the list has been built; showing it counts as the user's own move.</summary>
+    internal void ShowAnimated(bool animate)
+    {
+        if (!IsConstructed) return;
+        GuideVisible = true;
+        Animated = animate;
+        IsUserActivated = true;
+    }
+
+    internal void HideGuide()
+    {
+        GuideVisible = false;
+        Prediction = 0;
+    }
+}
+
+/// <summary>
+/// Hands out the cancellation of the folder read a pick starts; a new lease cancels the previous
+/// one, so only the latest pick's read goes on.
+/// </summary>
+internal sealed class FolderReadLease
+{
+    CancellationTokenSource? current;
+
+    internal CancellationTokenSource Lease()
+    {
+        var next = new CancellationTokenSource();
+        Interlocked.Exchange(ref current, next)?.Cancel();
+        return next;
+    }
+
+    internal bool Active => Volatile.Read(ref current) is { IsCancellationRequested: false };
 }
 
 internal sealed class EpisodeShelf

@@ -81,6 +81,26 @@ internal sealed class PlainSnapshot
         return rows;
     }
 
+    /// <summary>
+    /// The sealed size of one section's rows in the file; 0 when there is no file, no such section
+    /// or the file cannot be read.
+    /// </summary>
+    internal long SectionBytes(string kind)
+    {
+        var slot = kind switch { "live" or "replays" => 0, "movies" => 1, "series" => 2, _ => -1 };
+        if (slot < 0) return 0;
+        try
+        {
+            using var file = Open();
+            return ReadHeader(file, (bytes, part) => Crypt("Unprotect", bytes, part))?.Sizes[slot] ?? 0;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException
+            or InvalidDataException or System.Reflection.TargetInvocationException)
+        {
+            return 0;
+        }
+    }
+
     internal SectionRows? LoadSection(string kind, SectionRows? previous,
         CancellationToken ct)
     {

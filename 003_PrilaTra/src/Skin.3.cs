@@ -15,18 +15,21 @@ internal sealed partial class Skin
     private Grid Catalog(Place p, System.Threading.CancellationToken ct)
     {
         string identity = SyncIdentity(p.Id), route = StatusRoute(p.Id).Route;
-        var opened = System.Diagnostics.Stopwatch.StartNew();
-        bool firstPaintQueued = false;
-        string openedFrom = "library";
-        string kind = p.Tab;
+        // The page keeps its state in lm, the closure its locals describe, and calls lm's methods.
+        var c = new lm { owner = this, p = p, ct = ct, identity = identity, route = route, tool = "" };
+        c.opened = System.Diagnostics.Stopwatch.StartNew();
+        c.firstPaintQueued = false;
+        c.openedFrom = "library";
+        string kind = c.kind = p.Tab;
         // Any tab not listed here is labelled as episodes.
         string label = kind == "live" ? "Live TV" : kind == "replays" ? "Replays" : kind == "movies" ? "Movies" : kind == "series" ? "Series" : kind == "favorites" ? "Favorite" : kind == "recent" ? "Recently Played" : "Episodes";
-        var ep = false;
-        var root = Page(NameOf(p.Id) + "  /  " + (ep ? "Series" : "Playlist"), label, out var area);
-        var pos = Position(p);
+        var ep = c.ep = false;
+        var root = c.root = Page(NameOf(p.Id) + "  /  " + (ep ? "Series" : "Playlist"), label, out var area);
+        c.area = area;
+        var pos = c.pos = Position(p);
         // ep is always false here, so wall means movies or series, live means the live tab, and
         // every other tab gets the scrolling list.
-        bool wall = kind is "movies" or "series" && !ep, live = kind is "live" && !ep;
+        bool wall = c.wall = kind is "movies" or "series" && !ep, live = c.live = kind is "live" && !ep;
         if (live) { root.Background = Brush("#000000"); ((FrameworkElement)root.Children[0]).Margin = new(8, 4, 0, 4); }
         if (wall)
         {
@@ -38,19 +41,19 @@ internal sealed partial class Skin
         if (live)
         {
             area.ColumnDefinitions.Add(new());
-            browserVideo = livePane = new(this, ct);
+            browserVideo = livePane = c.livePane = new(this, ct);
             Grid.SetColumn(livePane.View, 2);
             area.Children.Add(livePane.View);
-            EnterLivePane(window.ActualWidth);
+            c.sizeColumns(window.ActualWidth);
             // The live pane is refitted from the window width whenever the area is resized.
-            area.SizeChanged += (_, _) => EnterLivePane(window.ActualWidth);
+            area.SizeChanged += (_, _) => c.sizeColumns(window.ActualWidth);
         }
         var right = new DockPanel { Margin = wall || live ? new(0) : new(0, 0, 10, 0) };
         area.Children.Add(right);
-        var folderTitle = Text(ep ? "SEASONS" : wall ? label.ToUpperInvariant() + "   /   FOLDERS" : "FOLDERS", 12, "#DB99B3", true);
+        var folderTitle = c.folderTitle = Text(ep ? "SEASONS" : wall ? label.ToUpperInvariant() + "   /   FOLDERS" : "FOLDERS", 12, "#DB99B3", true);
         DockPanel.SetDock(folderTitle, Dock.Top);
         right.Children.Add(folderTitle);
-        var left = new ListBox
+        var left = c.left = new ListBox
         {
             Style = WallStyle("CatalogFolderList"),
             ItemContainerStyle = WallStyle("FolderLine"),
@@ -76,37 +79,37 @@ internal sealed partial class Skin
         {
             content.Margin = new(0); AutomationProperties.SetName(content, "Channels");
         }
-        var online = kind is "live" or "movies" or "series" or "replays" && !ep ? ProviderFor(p.Id) : null;
-        var info = wall ? new PosterInfo(kind, ct, online?.Directory, Exact, () => PosterPointer) : null;
+        var online = c.online = kind is "live" or "movies" or "series" or "replays" && !ep ? ProviderFor(p.Id) : null;
+        var info = c.info = wall ? new PosterInfo(kind, ct, online?.Item1, Exact, () => PosterPointer) : null;
         Panel row = wall
             ? new StackPanel { VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Right, Margin = new(0, 2, 2, 0) }
             : new WrapPanel { HorizontalAlignment = live ? HorizontalAlignment.Left : HorizontalAlignment.Right };
-        if (wall) { content.Children.Add(info!.View); content.SizeChanged += (_, _) => WallPresentation(wall); }
+        if (wall) { content.Children.Add(info!.View); content.SizeChanged += c.onInfoSizeChanged; }
         else content.Children.Add(row);
-        var folderNote = "";
+        c.folderNote = "";
         var tool = "";
-        var searchBtn = CatalogButton("Search");
-        var filterBtn = CatalogButton("Filter");
-        var pageBtn = CatalogButton("Page");
+        var searchBtn = c.searchBtn = CatalogButton("Search");
+        var filterBtn = c.filterBtn = CatalogButton("Filter");
+        var pageBtn = c.pageBtn = CatalogButton("Page");
         SelectorSpotlight.SetHaloExcluded(searchBtn, true);
         SelectorSpotlight.SetHaloExcluded(filterBtn, true);
         // The live page shows only Search, inside the live pane; Filter and Page never get click
         // handlers there.
         if (livePane is null) { row.Children.Add(searchBtn); row.Children.Add(filterBtn); row.Children.Add(pageBtn); }
         else livePane.InstallActions(searchBtn);
-        var drawerHost = new HorizontalRailBorder { Visibility = Visibility.Collapsed, Padding = new(5, 6, 5, 6), Background = Brush("#131019"), BorderBrush = Brush("#623749"), Margin = new(0, 2, 0, 3) };
+        var drawerHost = c.drawerHost = new HorizontalRailBorder { Visibility = Visibility.Collapsed, Padding = new(5, 6, 5, 6), Background = Brush("#131019"), BorderBrush = Brush("#623749"), Margin = new(0, 2, 0, 3) };
         Grid.SetRow(drawerHost, 1);
         content.Children.Add(drawerHost);
-        var drawer = new WrapPanel();
+        var drawer = c.drawer = new WrapPanel();
         drawerHost.Child = new ScrollViewer { Content = drawer, MaxHeight = 140, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        var gridHost = new Grid { ClipToBounds = true };
+        var gridHost = c.gridHost = new Grid { ClipToBounds = true };
         Grid.SetRow(gridHost, 2);
         content.Children.Add(gridHost);
         StackPanel? pageStrip = null;
-        var pageCandidate = pos.Page;
+        c.pageCandidate = pos.Page;
         if (wall)
         {
-            pageStrip = new StackPanel
+            pageStrip = c.pageStrip = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 FlowDirection = FlowDirection.LeftToRight
@@ -118,13 +121,13 @@ internal sealed partial class Skin
             Panel.SetZIndex(drawerHost, 20); drawerHost.Background = Brush("#000000"); drawerHost.BorderBrush = null;
             drawerHost.Padding = new(2); drawerHost.VerticalAlignment = VerticalAlignment.Top; drawerHost.HorizontalAlignment = HorizontalAlignment.Right;
             AutomationProperties.SetName(drawerHost, "Page strip");
-            drawerHost.SizeChanged += (_, _) => PoseWallPageStrip(drawerHost, drawer, wall, live);
+            drawerHost.SizeChanged += (_, _) => c.placeDrawer();
             // The strip is recentred on the page candidate on every layout pass of the Page
             // button.
-            pageBtn.LayoutUpdated += (_, _) => pageStrip.CenterOnSelectedIndex(pageCandidate, pageBtn.ActualHeight);
+            pageBtn.LayoutUpdated += (_, _) => pageStrip.CenterOnSelectedIndex(c.pageCandidate, pageBtn.ActualHeight);
         }
         // The wall holds 6 × 2 = 12 posters per page.
-        var cards = new UniformGrid { Columns = 6, Rows = 2 };
+        var cards = c.cards = new UniformGrid { Columns = 6, Rows = 2 };
         CatalogScrollViewer? listScroll = null;
         LiveChannelList? channels = null;
         if (wall)
@@ -137,7 +140,7 @@ internal sealed partial class Skin
         }
         else if (livePane is not null)
         {
-            channels = new(this, livePane, left, ct, PaintChannel);
+            channels = c.channels = new(this, livePane, left, ct, PaintChannel);
             gridHost.Children.Add(channels);
         }
         else
@@ -146,12 +149,12 @@ internal sealed partial class Skin
             // grows downward inside its scroll viewer.
             cards.Rows = 0;
             cards.VerticalAlignment = VerticalAlignment.Top;
-            listScroll = new() { Content = cards, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
+            listScroll = c.listScroll = new() { Content = cards, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
             gridHost.Children.Add(listScroll);
         }
-        var empty = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
+        var empty = c.empty = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         gridHost.Children.Add(empty);
-        var status = Text(wall ? "" : "Loading catalog…", 13, "#E6C6D1", false);
+        var status = c.status = Text(wall ? "" : "Loading catalog…", 13, "#E6C6D1", false);
         if (wall)
         {
             AutomationProperties.SetName(status, "Catalog page");
@@ -162,31 +165,64 @@ internal sealed partial class Skin
         content.Children.Add(status);
         if (livePane is not null) ArrangeLive(area, right, content, folderTitle, left, gridHost, channels!, drawerHost, status, livePane);
         var counterSource = (string?)null;
-        var counterCount = -1;
-        var folderPositions = new FolderPosition([]);
+        c.counterCount = -1;
+        c.folderPositions = new FolderPosition([]);
         LoadedCatalog? loaded = null, exportFallback = null; ResidencyIdentity? found = null;
         Action<Tile>? enterLiveGroup = null;
         Action<string>? enterPosterGroup = null;
-        var render = 0;
-        CancellationTokenSource? art = null; CancellationTokenSource? work = null;
-        var init = true;
-        bool loading = true, opening = false;
-        var restoreFocus = pos.FocusItem is not null;
+        c.render = 0;
+        c.art = null; c.work = null;
+        c.init = true;
+        c.loading = true; c.opening = false;
+        c.restoreFocus = pos.FocusItem is not null;
         if (livePane is not null)
         {
             livePane.SelectedTile = PlayTile;
             livePane.ChangedTile = channels!.Changed;
             livePane.FocusRow = channels.FocusGroup;
         }
-        var liveFolderNames = new List<string>();
-        var livePinIds = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        c.liveFolderNames = new List<string>();
+        c.livePinIds = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
         SectionDirectory? directory = null; IReadOnlyList<ProviderTitle>? archives = null;
-        CancellationTokenSource? folderRead = null;
-        var forceRead = false;
-        var scopedExport = false;
+        c.folderRead = null;
+        c.forceRead = false;
+        c.scopedExport = false;
         bool stayed = false, restored = false, restoringChildFocus = false;
         long indexNoticeUntil = 0; Key indexNoticeTrigger = Key.None;
         LoadedCatalog? renderStore = null; UiDeliveryBurst? sideEntryBurst = null;
+        // The page's first load and its failure, the focused element and card, the running wall
+        // command, the page command last committed, a queued repaint and the folder a pick reads.
+        Task? firstLoad = null; Exception? error = null;
+        UIElement? server = null; Button? selected = null; string? wallCommand = null;
+        int? observedPageCommand = null; Repaint? repaint = null; (FolderChoice? folder, long at) progress = default;
+        // A source is registered once the playlist was read this session or the account has a
+        // provider; the pass names the read the page's rows come from.
+        var registered = online is not null || CurrentRead(p.Id) is not null;
+        var pass = CatalogPass.For(kind, online is not null);
+        var visible = false;
+        revision++;
+        c.openFolder = c.pickFolder;
+        root.Loaded += (_, _) => visible = root.IsVisible;
+        root.IsVisibleChanged += (_, _) => visible = root.IsVisible;
+        root.GotKeyboardFocus += (_, e) => server = e.NewFocus as UIElement;
+        cards.GotKeyboardFocus += (_, e) => selected = Like<Button>(e.NewFocus);
+        left.SelectionChanged += (_, _) => progress = (left.SelectedItem as FolderChoice, Environment.TickCount64);
+        // lm's handlers do what no handler of the page does: picking and captioning folders, the
+        // folder and page keys, the page strip's keys and the return from a search.
+        left.SelectionChanged += c.onFolderSelectionChanged;
+        left.PreviewKeyDown += c.OnFolderKey;
+        left.KeyUp += c.onFolderKeyUp;
+        left.Loaded += c.onFolderLoaded;
+        left.MouseMove += c.onFolderMouseMove;
+        left.MouseLeave += c.onFolderMouseLeave;
+        left.PreviewMouseLeftButtonUp += c.onFolderMouseUp;
+        left.GotKeyboardFocus += c.onFolderFocusChanged;
+        left.LostKeyboardFocus += c.onFolderFocusChanged;
+        left.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(c.onFolderScrollChanged));
+        root.PreviewKeyDown += c.OnPageKey;
+        root.Loaded += c.onSearchReturn;
+        pageBtn.KeyDown += c.onPageButtonKeyDown;
+        if (pageStrip is not null) pageStrip.KeyDown += c.onPageStripKeyDown;
         // The load runs off the UI thread, so every visual change in it goes through
         // Dispatcher.Invoke.
         root.Loaded += (_, _) => Task.Run(async () =>
@@ -195,11 +231,11 @@ internal sealed partial class Skin
             {
                 if (!root.IsVisible || (wall && error is not null))
                 {
-                    opening = loading = stayed = forceRead = false;
-                    RenderBody();
+                    c.opening = c.loading = stayed = c.forceRead = false;
+                    c.renderTool();
                     HardenCommandChrome(root);
-                    if (link.Visibility == Visibility.Visible) { searchBtn.Visibility = Visibility.Collapsed; filterBtn.Visibility = Visibility.Collapsed; pageBtn.Visibility = Visibility.Collapsed; drawerHost.Visibility = Visibility.Collapsed; CommitPageCandidate(); left.Focus(); CommitBody(false); }
-                    else if (wall && ShowingWallRoot()) { drawerHost.Opacity = Math.Max(.68, drawerHost.Opacity); WallDrawer(); }
+                    if (link.Visibility == Visibility.Visible) { searchBtn.Visibility = Visibility.Collapsed; filterBtn.Visibility = Visibility.Collapsed; pageBtn.Visibility = Visibility.Collapsed; drawerHost.Visibility = Visibility.Collapsed; CommitPageCandidate(); left.Focus(); c.showPage(c.pageCandidate, false); }
+                    else if (wall && ShowingWallRoot()) { drawerHost.Opacity = Math.Max(.68, drawerHost.Opacity); c.renderPage(); }
                 }
             };
             found = ToDataWithRevision(p.Id, out bool real);
@@ -303,19 +339,19 @@ internal sealed partial class Skin
         {
             tool = tool == "Search" ? "" : "Search";
             if (tool == "Search" && link.Visibility == Visibility.Visible) { drawerHost.Visibility = Visibility.Visible; drawer.Children.Clear(); drawer.Children.Add(Text("Press Search to return to the home ribbon.", 12, "#BBB0C8")); drawer.Children.Add(CatalogButton("Done", () => { tool = ""; drawerHost.Visibility = Visibility.Collapsed; searchBtn.Focus(); })); return; }
-            if (tool == "Search") Search(); else RenderBody();
+            if (tool == "Search") c.showSearch(); else c.closeTool();
         };
         if (!live)
         {
-            filterBtn.Click += (_, _) => { tool = tool == "Filter" ? "" : "Filter"; Filter(); };
-            pageBtn.Click += (_, _) => { tool = tool == "Page" ? "" : "Page"; if (wall || live) { drawerHost.Visibility = tool != "" ? Visibility.Visible : Visibility.Collapsed; if (tool == "Page") Page(); else RenderBody(); } else Page(); };
+            filterBtn.Click += (_, _) => { tool = tool == "Filter" ? "" : "Filter"; c.onFilterClick(filterBtn, new()); };
+            pageBtn.Click += (_, _) => { tool = tool == "Page" ? "" : "Page"; if (wall || live) { drawerHost.Visibility = tool != "" ? Visibility.Visible : Visibility.Collapsed; if (tool == "Page") c.showTool("page"); else c.closeTool(); } else c.onPageClick(pageBtn, new()); };
         }
         gridHost.SizeChanged += (_, _) =>
         {
             // On the wall the page drawer is hidden when the content is narrower than 700 px; live
             // keeps it visible.
-            if (tool == "Page" && (wall || live)) { drawerHost.Visibility = content.ActualWidth < 700 && !live ? Visibility.Collapsed : Visibility.Visible; Page(); }
-            else { if (drawerHost.Visibility == Visibility.Visible && (wall || live)) PoseWallPageStrip(drawerHost, drawer, wall, live); ResizeTiles(); }
+            if (tool == "Page" && (wall || live)) { drawerHost.Visibility = content.ActualWidth < 700 && !live ? Visibility.Collapsed : Visibility.Visible; c.renderTool(); }
+            else { if (drawerHost.Visibility == Visibility.Visible && (wall || live)) c.placeDrawer(); c.layoutCards(); }
         };
         if (wall)
         {
@@ -349,9 +385,9 @@ internal sealed partial class Skin
             if (leaving) CommitCatalogState();
             tool = "";
             if (wall || live) { drawerHost.Visibility = Visibility.Collapsed; return leaving; }
-            drawerHost.Visibility = Visibility.Collapsed; RenderBody(); return leaving;
+            drawerHost.Visibility = Visibility.Collapsed; c.closeTool(); return leaving;
         };
-        var wheel = new PosterWheel();
+        var wheel = c.wheel = new PosterWheel();
         if (wall)
         {
             var posters = new Border { Background = Brush("#000000") };
@@ -369,13 +405,14 @@ internal sealed partial class Skin
         if (wall && pageStrip is not null)
         {
             pageBtn.PreviewKeyDown += (_, e) => { if (e.Key == Key.Space) { pageStrip.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); e.Handled = true; } else if (e.Key is Key.Enter or Key.Escape or Key.Left or Key.Right or Key.Down) CommitCatalogState(); };
-            pageStrip.PreviewKeyDown += (_, e) => { var pages = observedPageCommand ?? Provider.ObservedPageCommand; var skip = UiCatalogState.WallSkipMode(pages); var collapse = e.Key is Key.Space or Key.Escape || UiCatalogState.CollapseDurably(skip) || skip is 2 or 6 or 7 or 9; if ((e.Key == Key.Space || e.Key is Key.Escape or Key.Left or Key.Right or Key.Down) && collapse) CommitCatalogState(); if (e.Key == Key.Space) { pageBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); e.Handled = true; } else if (e.Key == Key.Escape) { if (link.Visibility == Visibility.Visible) { e.Handled = true; return; } tool = ""; drawerHost.Visibility = Visibility.Collapsed; left.Focus(); RenderBody(); e.Handled = true; } else if (e.Key is Key.Left or Key.Right && collapse && tool == "Page" && link.Visibility != Visibility.Visible) { if (e.Key == Key.Right) { PromoteFinalCatalogStore("page_strip_open", true, CancellationToken.None); FinishWallUp("page strip Right gesture", true); } tool = ""; drawerHost.Visibility = Visibility.Collapsed; (e.Key == Key.Left ? filterBtn : searchBtn).Focus(); RenderBody(); e.Handled = true; } };
+            pageStrip.PreviewKeyDown += (_, e) => { var pages = observedPageCommand ?? Provider.ObservedPageCommand; var skip = UiCatalogState.WallSkipMode(pages); var collapse = e.Key is Key.Space or Key.Escape || UiCatalogState.CollapseDurably(skip) || skip is 2 or 6 or 7 or 9; if ((e.Key == Key.Space || e.Key is Key.Escape or Key.Left or Key.Right or Key.Down) && collapse) CommitCatalogState(); if (e.Key == Key.Space) { pageBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); e.Handled = true; } else if (e.Key == Key.Escape) { if (link.Visibility == Visibility.Visible) { e.Handled = true; return; } tool = ""; drawerHost.Visibility = Visibility.Collapsed; left.Focus(); c.closeTool(); e.Handled = true; } else if (e.Key is Key.Left or Key.Right && collapse && tool == "Page" && link.Visibility != Visibility.Visible) { if (e.Key == Key.Right) { PromoteFinalCatalogStore("page_strip_open", true, CancellationToken.None); FinishWallUp("page strip Right gesture", true); } tool = ""; drawerHost.Visibility = Visibility.Collapsed; (e.Key == Key.Left ? filterBtn : searchBtn).Focus(); c.closeTool(); e.Handled = true; } };
         }
         if (live)
         {
             left.PreviewKeyDown += (_, e) => { if (e.Key == Key.Space) { e.Handled = false; } if (e.Key == Key.Escape) { left.Focus(); } if (e.Key == Key.Left) { var on = ShowingWallRoot(); var into = on ? ClosestInFolderColumn(cards, server) : channels?.LeftAnchor(); if (into?.IsKeyboardFocusWithin == true) return; if (into?.Focus() == true) e.Handled = true; } };
             left.ContextMenu = home.NewSelectorMenu();
             left.ContextMenuOpening += (_, e) => { if (Like<ListBoxItem>(e.OriginalSource) == null) { e.Handled = true; return; } if (!left.IsKeyboardFocusWithin) left.Focus(); };
+            left.ContextMenuOpening += c.onFolderContextMenu;
         }
         left.SelectionChanged += (_, _) =>
         {
@@ -392,19 +429,19 @@ internal sealed partial class Skin
                 {
                     // While a repaint is still running, a new folder pick waits and does nothing
                     // until a read lease exists; only then is the repaint cancelled.
-                    if (candidate is not null && folderRead is null) return;
+                    if (candidate is not null && c.folderRead is null) return;
                     repaint.Cancel(); repaint = null;
                 }
                 // Picks are ignored while the wheel is unbuilt or busy, while child focus is being
                 // restored, or while the list shows its active colour.
                 if (candidate is null || restoringChildFocus || !wheel.IsConstructed || wheel.Busy || wheel.PointerBusy || $"{wheel.Background}" == "#FF252633") return;
                 if (kind is not "live" && candidate == loaded?.Active) { Log(@"{""event"":""folder_click_ignored"",""reason"":""active_folder_media_open""}"); return; }
-                folderRead = wheel.MoveRead.Lease();
+                c.folderRead = wheel.MoveRead.Lease();
                 pos.FolderIndex = left.SelectedIndex; pos.FolderPath = candidate; pos.FolderTitle = $"{candidate} – {progress.folder?.Label}"; pos.WallMovie = null; pos.WallClosure = null;
-                wheel.BeginPlay("local-TV hold"); wheel.ResetPointerIntent("local_tv_hold"); wheel.RollControlTo(wheel); forceRead = true; scopedExport = true;
+                wheel.BeginPlay("local-TV hold"); wheel.ResetPointerIntent("local_tv_hold"); wheel.RollControlTo(wheel); c.forceRead = true; c.scopedExport = true;
             }
             restoringChildFocus = false;
-            RenderBody();
+            c.renderTool();
         };
         if (wall || live)
         {
@@ -434,7 +471,7 @@ internal sealed partial class Skin
             // pair identity exists or the last move beat is under 125 ms old; the unchecked
             // subtraction keeps the tick difference from throwing.
             if (e.Key is Key.Up or Key.Down or Key.PageUp or Key.PageDown) { indexNoticeUntil = Environment.TickCount64 + 1400; indexNoticeTrigger = e.Key; }
-            else if (e.Key is not (Key.Left or Key.Space)) { var fresh = pairIdentity is not null || moveBeatTick != 0 && unchecked(Environment.TickCount64 - moveBeatTick) < 125; if ((accepted is not null || activated is "down" && guideShowing) && Handoff("" + e.Key, !fresh)) { RecordBeat(); if (Accept("Catalog guide key")) { e.Handled = e.Key == Key.Space; RenderBody(CommitReason()); } else { e.Handled = TakeKey("Catalog key", e.Key == Key.Space); RearmColor(accepted is null); } } else if (e.Key != Key.Escape) e.Handled = TakeKey("Catalog key", e.Key == Key.Space); }
+            else if (e.Key is not (Key.Left or Key.Space)) { var fresh = pairIdentity is not null || moveBeatTick != 0 && unchecked(Environment.TickCount64 - moveBeatTick) < 125; if ((accepted is not null || activated is "down" && guideShowing) && Handoff("" + e.Key, !fresh)) { RecordBeat(); if (Accept("Catalog guide key")) { e.Handled = e.Key == Key.Space; c.dta(); } else { e.Handled = TakeKey("Catalog key", e.Key == Key.Space); RearmColor(accepted is null); } } else if (e.Key != Key.Escape) e.Handled = TakeKey("Catalog key", e.Key == Key.Space); }
         };
         if (live || wall)
         {
@@ -450,7 +487,7 @@ internal sealed partial class Skin
         {
             // Keys other than Left are never handled here; Back and BrowserBack also cancel the
             // page.
-            if (e.Key != Key.Left) { if (e.Key is Key.Back or Key.BrowserBack) { RecordBeat(); Cancel(); } return; }
+            if (e.Key != Key.Left) { if (e.Key is Key.Back or Key.BrowserBack) { RecordBeat(); c.LeaveCatalog(); } return; }
             var into = ShowingWallRoot() ? ClosestInFolderColumn(cards, server)
                 : channels?.LeftAnchor();
             // When focus is already in the target, Left stays unhandled so the inner control can
@@ -475,20 +512,122 @@ internal sealed partial class Skin
             else e.Handled = TakeKey("Side");
         };
         if (kind is "live" or "movies" or "series" or "replays")
-            refreshCatalogHere = RefreshCatalogInPlace;
-        var publishing = false;
-        var commitPending = false;
+            refreshCatalogHere = c.Refresh;
+        c.publishing = false;
+        c.commitPending = false;
         if (kind is "live" or "movies" or "series" or "replays")
         {
-            if (livePane is not null) livePane.Returned = ReturnFromPlayer;
-            Action<string> callback = OnCatalogCommitted;
+            if (livePane is not null) livePane.Returned = c.CommitIfPending;
+            Action<string> callback = c.OnAccountSynced;
             catalogCommitted = callback;
             // The registration clears the hook only if it still holds this page's callback, so
             // cancelling an old page cannot unhook a newer one.
             ct.Register(() => { if (catalogCommitted == callback) catalogCommitted = null; });
         }
-        RenderBody(false, false);
+        // The catalog a page leaves behind stays resident, so coming back restores it.
+        ct.Register(() => PromoteFinalCatalogStore("page_left", true, CancellationToken.None));
+        firstLoad = Settle(c.dsr(false, false));
         return root;
+
+        // A failure of the page's first load, other than the page closing, is kept as its error.
+        async Task Settle(Task load)
+        {
+            try { await load; error = null; }
+            catch (Exception x)
+            {
+                if (ct.IsCancellationRequested) return;
+                error = x;
+                Log($@"{{""event"":""catalog_load_failed"",""tab"":""{kind}"",""reason"":{JsonSerializer.Serialize(SectionDirectory.Summary(x))}}}");
+            }
+        }
+
+        // The wall's root shows while it holds posters and focus is not on one of them yet.
+        bool ShowingWallRoot() => wall && cards.Children.Count > 0 && !cards.IsKeyboardFocusWithin;
+
+        // A restored store fills the folder list while the page's first load has not answered; the
+        // folder it was sampled at is the one selected.
+        void HydrateDerivedDirectory(Grid page, LoadedCatalog store, string section, string? group, int distance) => page.Dispatcher.Invoke(() =>
+        {
+            if (ct.IsCancellationRequested || firstLoad is { IsCompleted: true } || store.Index is null || store.Tab != section) return;
+            c.loaded = store.Index;
+            if (group is not null && distance == 0) pos.Group = group;
+            c.FillFolders();
+        });
+
+        // Paints the restored store while the page's first load has not answered.
+        void RenderResult(LoadedCatalog store)
+        {
+            if (firstLoad is { IsCompleted: true } || store.Index is null) return;
+            c.loaded = store.Index;
+            c.found = [.. store.Found];
+            c.dta();
+        }
+
+        // On a wall with pages after the one shown, an open strip is drawn around it again so the
+        // next page is in reach; a direct reveal shows that page.
+        void TryRevealNextCatalogPage(bool direct) => Dispatcher.Invoke(() =>
+        {
+            if (!wall || ct.IsCancellationRequested || c.found is not { Count: > 0 } || pos.Page + 1 >= c.pageCount()) return;
+            if (direct) c.showPage(pos.Page + 1);
+            else if (c.tool == "page") c.renderPage();
+        });
+
+        // The restored title takes focus once the painted wall has been laid out.
+        void PerformWallPresentationPromotion(WallSample cached, string reason)
+        {
+            pos.WallMovie = cached.Movie; pos.WallClosure = cached.Closure;
+            repaint = new(Dispatcher.BeginInvoke(new Action(() => cards.Children.OfType<Button>().FirstOrDefault(card => card.Tag is Tile t && Equals(t.Item, cached.Movie))?.Focus()), System.Windows.Threading.DispatcherPriority.Loaded));
+            Log($@"{{""event"":""wall_presentation_promoted"",""reason"":""{reason}""}}");
+        }
+
+        // Entering a restored group puts focus on its remembered row, or on its first.
+        void PerformGroupEntry()
+        {
+            var tile = c.found?.FirstOrDefault(t => Equals(t.Item, pos.FocusItem));
+            if (channels is not null) { c.focusChannel(tile!); return; }
+            var buttons = cards.Children.OfType<Button>();
+            (buttons.FirstOrDefault(card => tile is not null && ReferenceEquals(card.Tag, tile)) ?? buttons.FirstOrDefault())?.Focus();
+        }
+
+        // A source with no read registered is fetched again, visibly, when the page's first load
+        // left it empty.
+        void StartVisibleCatalogRefetch() => Dispatcher.InvokeAsync(async () =>
+        {
+            if (firstLoad is not null) await firstLoad;
+            if (ct.IsCancellationRequested || c.loaded is not null || c.found is not null) return;
+            Log($@"{{""event"":""visible_catalog_refetch"",""tab"":""{kind}""}}");
+            c.RefreshCatalog();
+        });
+
+        // The page command about to be committed: how many pages the strip's candidate lies from
+        // the page shown.
+        void CommitPageCandidate() => observedPageCommand = Provider.ObservedPageCommand = Math.Abs(c.pageCandidate - pos.Page);
+
+        // Commits the strip's candidate page; wheel steps wait until that page has been laid out.
+        void CommitCatalogState()
+        {
+            CommitPageCandidate();
+            if (c.pageCandidate == pos.Page) return;
+            wallCommand = "page";
+            c.showPage(c.pageCandidate);
+            Dispatcher.BeginInvoke(new Action(() => wallCommand = null), System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+
+        // Keeps the page's catalog resident for the playlist, with the title in focus and, on a
+        // wall that held posters, the steps it had reached.
+        void PromoteFinalCatalogStore(string reason, bool final, CancellationToken token)
+        {
+            if (token.IsCancellationRequested || c.loaded is null || c.found is null) return;
+            var shown = wall ? c.found.Skip(pos.Page * 12).Take(12).ToList() : c.found;
+            pos.GroupId = pos.Group; pos.FolderDistance = 0;
+            Reside(p.Id, new LoadedCatalog
+            {
+                Account = p.Id, Tab = kind, Ep = ep, Index = c.loaded, Found = [.. c.found], Group = pos.Group, Page = pos.Page,
+                Digest = ScopedDigest(p.Id), Revision = final ? revision : 0, HlsRowsPerPage = wall ? 12 : 0, Active = pos.Group,
+                Movie = pos.FocusItem, Closure = wall && shown.Count > 0 ? LoadedCatalog.WallStages : []
+            }, shown.Select(t => Index.Get(t.Item, "Url")?.ToString() ?? "").Where(url => url != ""));
+            Log($@"{{""event"":""catalog_store_promoted"",""reason"":""{reason}"",""tab"":""{kind}"",""rows"":{c.found.Count}}}");
+        }
     }
     private Button CatalogButton(string title, Action? action = null)
     {
