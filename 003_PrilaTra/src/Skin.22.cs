@@ -163,6 +163,7 @@ sealed partial class Skin
         if (key == "library" && !login) { Enter(new("playlist", Selected)); return; }
         if (reload.Remove(Selected) && !login) MenuClick("Retry provider / update playlist");
         if (key == "replays") { Enter(new("catalog", Selected, "replays")); return; }
+        if (key == "check") { Enter(new("check", Selected)); return; }
         ShowHome();
     }
 

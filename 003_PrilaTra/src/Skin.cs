@@ -152,8 +152,10 @@ internal sealed partial class Skin
     object? sizedMedia;
     string sessionSize;
 
-    static readonly string[] hubPaths = ["/", "/movies/new", "/cinema", "/movies/ratings",
-        "/movies/altNew", "/movies/categories", "/series", "/recent", "/series/ratings", "/editions", "/categories", "/favorites/v2", "/settings"];
+    // Icons of the playlist sections, in the order of Sections (live, movies, series, replays,
+    // check); the favourites hub reads the first three for Live, Movie and Series.
+    static readonly string[] hubPaths = ["M3 7h18v12H3Z M8 3l4 4l4-4", "M4 4h16v16H4Z M8 4v16 M16 4v16 M4 9h4 M4 15h4 M16 9h4 M16 15h4",
+        "M6 8h14v12H6Z M3 5h14 M3 5v12", "M4 12a8 8 0 1 0 2.3-5.7 M4 4v4h4 M12 8v4l3 2", "M3 12h4l2-5l4 10l2-5h6"];
 
     static readonly SemaphoreSlim providerSync;
     int recentTab;
@@ -169,16 +171,22 @@ internal sealed partial class Skin
     SearchReturnPoint? pendingSearchOpen;
     SearchReturnPoint? readySearchReturn;
 
-    static readonly (string Tab, string Name)[] settingTabs;
+    // The Settings switch's tabs, in rail order; account and legal material come last.
+    static readonly (string Tab, string Name)[] settingTabs = [("setup", "Setup"), ("player", "Player"), ("parental", "Parental control"),
+        ("categories", "Categories"), ("favorite", "Favorites"), ("fast", "Lite mode"), ("cache", "Storage"), ("vpn", "GALRETO VPN"), ("accounts", "Account & Legal")];
 
+    // Stroke icons on a 24 × 24 canvas, by the keys SettingSymbol is given; "setup" is the fallback.
     static readonly Dictionary<string, string> SettingsPaths = new()
     {
-        ["账户"] = "/account",
-        ["本地播放"] = "/video_profiles", ["画中画"] = "/video_profiles/pip",
-        ["频道列表"] = "/video_profiles/list", ["本地播放器"] = "/video_profiles/settings",
-        ["远程控制"] = "/audio_preference", ["本地频道"] = "/preferred_languages",
-        ["关于"] = "/privacy_terms", ["出厂设置"] = "/menu", ["同步"] = "/tvkit_credentials",
-        ["模糊画面"] = "/updates", ["更新"] = "/cache/clear", ["外观"] = "/version", ["儿童安全"] = "/parent_controls",
+        ["setup"] = "M12 8a4 4 0 1 0 0 8a4 4 0 1 0 0-8Z M12 2v3 M12 19v3 M2 12h3 M19 12h3 M5 5l2 2 M17 17l2 2 M5 19l2-2 M17 7l2-2",
+        ["close"] = "M6 6L18 18 M18 6L6 18", ["globe"] = "M12 3a9 9 0 1 0 0 18a9 9 0 1 0 0-18Z M3 12h18 M12 3c3 3 3 15 0 18 M12 3c-3 3-3 15 0 18",
+        ["play"] = "M8 5L19 12L8 19Z", ["player"] = "M8 5L19 12L8 19Z", ["speed"] = "M4 17a8 8 0 1 1 16 0 M12 17l4-6",
+        ["shield"] = "M12 3L20 6v6c0 5-4 8-8 9c-4-1-8-4-8-9V6Z", ["parental"] = "M12 3L20 6v6c0 5-4 8-8 9c-4-1-8-4-8-9V6Z",
+        ["categories"] = "M4 5h16 M4 12h16 M4 19h16", ["favorite"] = "M12 20l-7-7a4.5 4.5 0 0 1 7-5.5a4.5 4.5 0 0 1 7 5.5Z",
+        ["cache"] = "M5 7h14 M9 7V4h6v3 M7 7l1 13h8l1-13", ["vpn"] = "M7 11V8a5 5 0 0 1 10 0v3 M5 11h14v10H5Z",
+        ["accounts"] = "M12 4a4 4 0 1 0 0 8a4 4 0 1 0 0-8Z M4 21c1-5 15-5 16 0", ["add"] = "M12 5v14 M5 12h14",
+        ["up"] = "M6 15l6-6l6 6", ["down"] = "M6 9l6 6l6-6", ["pin"] = "M12 21c0 0-6-6-6-11a6 6 0 0 1 12 0c0 5-6 11-6 11Z",
+        ["unlink"] = "M9 15l-2 2a3 3 0 0 1-4-4l2-2 M15 9l2-2a3 3 0 0 1 4 4l-2 2 M4 4l16 16",
     };
 
     static readonly string[] FarsiTabs = { "Audio Preference", "Local Playback", "Live Channels",
@@ -187,13 +195,14 @@ internal sealed partial class Skin
     static Place[]? handoff;
     CancellationTokenSource? pageRequest;
 
+    // The playlist hub's sections: the key Browse opens and the card's label.
     static readonly (string Key, string Value)[] Sections =
     [
-        ("Live", "/"),
-        ("Movies", "/movies"),
-        ("Series", "/series"),
-        ("Cinema", "/cinema"),
-        ("Settings", "/settings"),
+        ("live", "LIVE TV"),
+        ("movies", "MOVIES"),
+        ("series", "SERIES"),
+        ("replays", "REPLAYS"),
+        ("check", "AI CHECK"),
     ];
 
     static string? acceptedSwitch;
