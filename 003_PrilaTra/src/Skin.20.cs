@@ -132,79 +132,12 @@ private Grid AccountForm(string id)
  refresh();
  type.SelectionChanged+=delegate{refresh();};
  var epg=Input(existing,"EPG URL (optional)",Txt(cfg,"EpgUrl"));
- var result=Text("",14,"#F383A7",false);existing.Children.Add(result);bool saving=false;
- existing.Children.Add(Choice("Save playlist",delegate
- {
-  // Reentrancy guard: a second click while a save is running is ignored, and the finally block
-  // always clears the flag, including after a validation error.
-  if(saving)return;
-  saving=true;
-  result.Text="Saving...";
-  try
-  {
-   // A negative index is treated as M3U. An empty or blank name becomes "Playlist" before it is
-   // validated.
-   type.SelectedIndex=type.SelectedIndex<0?0:type.SelectedIndex;bool m=type.SelectedIndex==0,x=type.SelectedIndex==1;string s=name.Text.Trim().Length==0?"Playlist":name.Text.Trim();s=Firewall.Validate(s);
-   Uri url=null;if(m||!x&&!portalUrl.Text.Trim().ToLowerInvariant().StartsWith("mag://")){if(!Uri.TryCreate(m?m3u.Text:portalUrl.Text,UriKind.Absolute,out url)||url.Scheme!="http"&&url.Scheme!="https"||!string.IsNullOrWhiteSpace(url.UserInfo)||string.IsNullOrEmpty(url.Host))throw new Exception(m?"A valid HTTP or HTTPS M3U URL is required.":"A valid HTTP or HTTPS MAG portal URL is required.");Firewall.Validate(url.AbsoluteUri);}
-   object session=CurrentAccountSession();
-   if(x)
-   {
-    string dns=server.Text.Trim(),resolvedUrl="";
-    // A six-digit DNS code is passed as is; a server URL is passed separately.
-    if(dns.Length!=6||!dns.All(c=>c>='0'&&c<='9'))
-    {
-     if(!Uri.TryCreate(dns,UriKind.Absolute,out var xtreamUrl)||xtreamUrl.Scheme!="http"&&xtreamUrl.Scheme!="https"||!string.IsNullOrWhiteSpace(xtreamUrl.UserInfo)||string.IsNullOrEmpty(xtreamUrl.Host))throw new Exception("A valid Xtream server URL or six-digit DNS code is required.");
-     resolvedUrl=xtreamUrl.AbsoluteUri;dns="";
-    }
-    session = Call(session, "UpdateXtream", new object[] { a == null, s, dns, user.Text, pass.Password, resolvedUrl, Prop(session, "NewId") });
-   }
-   else if(m)
-   {
-    Uri epgUrl=null;
-    // The EPG field is optional. Blank text passes an empty string, and any non-blank text must
-    // pass the same absolute http/https check as the playlist URL.
-    if(epg.Text.Trim().Length>0&&(!Uri.TryCreate(epg.Text,UriKind.Absolute,out epgUrl)||epgUrl.Scheme!="http"&&epgUrl.Scheme!="https"||!string.IsNullOrWhiteSpace(epgUrl.UserInfo)||string.IsNullOrEmpty(epgUrl.Host)))throw new Exception("A valid HTTP or HTTPS XMLTV URL is required.");
-    session = Call(session, "UpdateM3u", new object[] { a == null, s, url.AbsoluteUri, epgUrl == null ? "" : epgUrl.AbsoluteUri, Prop(session, "NewId") });
-   }
-   else
-   {
-    if(string.IsNullOrWhiteSpace(mac.Text))throw new Exception("A MAG MAC address is required.");
-    if(portalUrl.Text.Trim().ToLowerInvariant().StartsWith("mag://")){
-      // The return value is not assigned back to session, unlike the other Call results here.
-      Call(session,"CreateOrUpdateMagProfile",new object[]{Prop(session,"NewId"),s,portalUrl.Text.Trim(),mac.Text.Trim()});
-      if (a!=null) {
-         session = Call(session, "UpdateM3u", new object[] { false, s, portalUrl.Text.Trim(), "", Prop(session, "NewId") });
-      }
-    }else{
-      session = Call(session, "AddM3u", new object[] { s, portalUrl.Text.Trim(), Prop(session, "NewId") });
-    }
-   }
-   // When the provider panel is waiting on this id, the refreshed account must still match the
-   // expected value, or the save fails before Commit and nothing is applied.
-   if(ProviderPanel.Pending.TryGetValue(id,out var expected)){
-    var refreshed=Items(Prop(Prop(session,"AccountsCache"),"Accounts")).FirstOrDefault(accountObj=>Txt(accountObj,"Id")==Prop(session,"NewId")?.ToString());
-    if(refreshed==null||!ProviderPanel.Trusted(id,Txt(refreshed,"M3uUrl"),expected))throw new Exception("MAG changed during setup; retry the panel session.");
-   }
-   // Commit runs before remember, Prime and Render, so a failed write reaches the catch blocks
-   // with the UI still showing the previous state.
-   Commit(session);remember=ManageableKey.Named(s,Prop(session,"NewId")?.ToString()??"");Prime();Render();
-   result.Text=Application.Current is Application app&&app.Resources["SetupOutcome"] is string outcome&&!string.IsNullOrEmpty(outcome)?outcome:"Saved. Playback will try the provider again from this computer if needed.";
-  }
-  catch(ArgumentException)
-  {
-   // SetupOutcome already contains the Persian or English message accepted for
-   // this setup step; a generic failure string is used only without it.
-   result.Text=Application.Current is Application app&&app.Resources["SetupOutcome"] is string outcome&&!string.IsNullOrEmpty(outcome)?outcome:"Saving did not finish. Try again.";
-  }
-  catch(Exception exception)
-  {
-   // A blank exception message is replaced with a generic hint, so the result line is never left
-   // empty.
-   result.Text=string.IsNullOrWhiteSpace(exception.Message)?"Could not save the playlist. Check the values and try again.":exception.Message;
-  }
-  finally{saving=false;}
- }));
- if(a!=null)existing.Children.Add(Choice("Remove playlist",()=>{Commit(Call(CurrentAccountSession(),"DeleteAccount",new object[]{id}));Replace(new Place("toppage","","home"));}));
+ var result=Text("",14,"#F383A7",false);existing.Children.Add(result);
+ // The form keeps its state in PlaylistEditor, the closure its locals describe: its save resolves a
+ // DNS code through the provider panel, writes the portal marker for MAG and commits the session.
+ var editor=new PlaylistEditor{id=id,owner=this,p=existing,result=result,type=type,m3=m3,xt=xt,mag=mag,server=server,user=user,pass=pass,m3u=m3u,portalUrl=portalUrl,mac=mac,epg=epg,name=name,account=a,cfg=cfg};
+ existing.Children.Add(Choice("Save playlist",editor.SavePlaylistAsync));
+ if(a!=null)existing.Children.Add(Choice("Remove playlist",editor.RemovePlaylist));
  return p;
 }
 private object NewSession()

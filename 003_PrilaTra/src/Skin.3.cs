@@ -331,7 +331,8 @@ internal sealed partial class Skin
             Log($@"{{""event"":""warm_catalog_skipped"",""portal"":""{Redact(p.Id).Replace(@"\",@"\\").Replace("\"","\\\"")}"",""reason"":""no_resident_{kind}_{(ep ? "episode_folder" : "page")}""}}");
             // Because && binds tighter than ||, this reads as (tab is movies/series/replays and
             // the first Border is collapsed with height at most 1) or the page is not visible.
-            if (p.Tab is "movies" or "series" or "replays" && root.Children.OfType<Border>().First() is { Visibility: Visibility.Collapsed } and var pl && pl.ActualHeight <= 1 || !visible) return;
+            // The page's children are read on the interface thread; a page without a Border seeds.
+            if (p.Tab is "movies" or "series" or "replays" && Dispatcher.Invoke(() => root.Children.OfType<Border>().FirstOrDefault() is { Visibility: Visibility.Collapsed } and var pl && pl.ActualHeight <= 1) || !visible) return;
             Log($@"{{""event"":""warm_catalog_queued"",""portal"":""{Redact(p.Id).Replace(@"\",@"\\").Replace("\"","\\\"")}"",""page"":{pass},""tab"":""{kind}"",""ep"":{Json(ep)}}}");
             Seed("TreeRoot", kind + (ep ? "/episode-folder" : ""), p.Id, pass, kind, revision, identity, ct);
         }, ct);

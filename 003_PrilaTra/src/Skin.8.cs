@@ -262,6 +262,8 @@ internal sealed partial class Skin
         // land on a discarded page.
         page.Register(view.CancelArt);
         view.ShowFacts();
+        // The local facts show at once; the provider's are read for the title and merged over them.
+        _ = view.LoadFactsAsync();
 
         var actions = new StackPanel();
         rail.Children.Add(actions);

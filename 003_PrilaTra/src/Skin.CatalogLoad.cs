@@ -255,6 +255,8 @@ internal sealed partial class Skin
                 channels.Show(found);
                 status.Text = total == 0 ? "No channels in this folder" + note : total + " channels" + note;
                 if (back != null) focusChannel(back);
+                // A channel handed back after a live return plays once its rows are shown.
+                if (found != null) owner.ResumeVisibleChannel(p, found, ct);
             }
             else
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -83,7 +84,18 @@ internal sealed partial class Skin
             ct.ThrowIfCancellationRequested();
             // Titles come from the index already loaded for the page; before it loads the folder
             // offers nothing to filter.
-            return Task.FromResult(new FilterFolderRows(dwx.loaded?.FolderRows(group) ?? Array.Empty<Tile>(), null, dwx.online?.Item1));
+            IReadOnlyList<Tile> titles = dwx.loaded?.FolderRows(group) ?? Array.Empty<Tile>();
+            SectionDirectory api = dwx.online?.Item1;
+            return Task.FromResult(new FilterFolderRows(titles, null, api, api == null ? null : More));
+
+            // The provider's lists of the folder fill in the facts the rows lack and confirm each
+            // title's id; the confirmed titles queue for the details that are still missing.
+            async Task<FilterMetadataQueue> More(CancellationToken token)
+            {
+                Dictionary<Tile, string> verified = new();
+                await CatalogTitleFacts.PrepareFolder(titles, group, dwx.kind == "series", api, dwx.folderVisibility(), token, dwx.catalogAddress, (tile, id) => verified[tile] = id);
+                return await Task.Run(() => FilterMetadataQueue.Open(BoxSource.ResolveRoot(), dwx.p.Id, dwx.kind, group, verified, () => DateTimeOffset.UtcNow, token), token);
+            }
         }
 
         internal void dwz(object sender, RoutedEventArgs e)
