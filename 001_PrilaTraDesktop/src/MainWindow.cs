@@ -708,7 +708,7 @@ public sealed class MainWindow : Window, IDesktopHost {
             SavePlaybackProgress(false); UpdateRecordButtons();
             if (item is not null && _epgGuide is not null) {
                 var current = _epgGuide.GetProgrammes(item, DateTimeOffset.Now.AddHours(-12), DateTimeOffset.Now.AddHours(12),
-                    null, _state.SelectedLibrary.GuideOffsetMinutes).OrderBy(x => x.Start).ToArray();
+                    _state.SelectedLibrary.GuideMappings.GetValueOrDefault(item.Id), _state.SelectedLibrary.GuideOffsetMinutes).OrderBy(x => x.Start).ToArray();
                 epgNow.Text = current.LastOrDefault(x => x.Start <= DateTimeOffset.Now && x.Stop > DateTimeOffset.Now)?.Title ?? "";
                 epgNext.Text = current.FirstOrDefault(x => x.Start > DateTimeOffset.Now)?.Title ?? "";
             }
@@ -869,7 +869,9 @@ public sealed class MainWindow : Window, IDesktopHost {
         var address = _state.Account.EpgUrl;
         // Without a guide address or a playlist address, the guide address is built from the
         // server URL and the account credentials.
-        if (address.Length == 0 && _state.Account.M3uUrl.Length == 0 && Uri.TryCreate(_state.Account.ServerUrl.TrimEnd('/') + "/", UriKind.Absolute, out var server))
+        // A server without a scheme is read as http, as the playlist load reads it.
+        var host = _state.Account.ServerUrl.Trim(); if (host.Length > 0 && !host.Contains("://")) host = "http://" + host;
+        if (address.Length == 0 && _state.Account.M3uUrl.Length == 0 && Uri.TryCreate(host.TrimEnd('/') + "/", UriKind.Absolute, out var server))
             address = new Uri(server, $"xmltv.php?username={Uri.EscapeDataString(_state.Account.Username)}&password={Uri.EscapeDataString(_state.Account.Password)}").AbsoluteUri;
         if (address.Length == 0) return;
         guideLoad = LoadGuideAsync();

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Security.Cryptography;
+using PrilaTra.Core;
 namespace PrilaTra;
 static class ProgrammeReminder {
  internal static string Name(string sid,string account,string channel,DateTimeOffset start)
@@ -22,6 +23,11 @@ static class ProgrammeReminder {
    var script="Add-Type -AssemblyName PresentationFramework; $s=[Text.Encoding]::UTF8.GetString([Convert]::FromBase64String('"+title64+"')); [void][Windows.MessageBox]::Show($s,'GALRETO')";
    return "-NoProfile -NonInteractive -WindowStyle Hidden -EncodedCommand "+Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
   }
+ /// <summary>
+ /// The guide rows a reminder can still be booked for: Set refuses a programme that has started,
+ /// so only those starting after now stay, soonest first.
+ /// </summary>
+ internal static List<EpgProgramme> Coming(IEnumerable<EpgProgramme> rows,DateTimeOffset now)=>rows.Where(p=>p.Start>now).OrderBy(p=>p.Start).ToList();
  internal static object Connect()
   {
    var t=Type.GetTypeFromProgID("Schedule.Service",true)!;var s=Activator.CreateInstance(t)!;dynamic d=s;d.Connect();return s;

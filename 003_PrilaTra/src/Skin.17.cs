@@ -220,7 +220,8 @@ internal sealed partial class Skin
             if (window.FindName("GoLiveButton") is Button goLive && goLive.Visibility == Visibility.Visible && goLive.IsEnabled) moreActions.Add(("GoLiveButton", L("Return to live", "بازگشت به پخش زنده")));
             if (window.FindName("RetryPlaybackButton") is Button retry && retry.Visibility == Visibility.Visible && retry.IsEnabled) moreActions.Add(("RetryPlaybackButton", L("Retry playback", "تلاش دوباره برای پخش")));
             var fp = string.Join("|", new object[] { toolsTab, key, audioTrack, subTrack, delay, saved, EffectiveSize(), pictureScope, playerMessage, info, volume,
-                string.Join(";", audio), string.Join(";", subs), more ? string.Join(",", moreActions.Select(ToolState)) : "" });
+                string.Join(";", audio), string.Join(";", subs), more ? string.Join(",", moreActions.Select(ToolState)) : "",
+                toolsTab == "reminders" ? string.Join(",", reminders.Select(r => r.Name + r.Booked)) + (reminderItem == PlayingItem) : "" });
             // The fingerprint covers everything the panel shows, so an unchanged state skips the
             // rebuild unless force is set; toolsSig "waiting" and "" never match a real
             // fingerprint.
@@ -264,6 +265,14 @@ internal sealed partial class Skin
                 ToolRow("scope-global", L("Global default", "پیش‌فرض همه"), () => SetPictureScope("global"), active: pictureScope == "global");
                 ToolRow("mode-inherit", pictureScope == "global" ? L("Reset global default to Auto", "بازنشانی پیش‌فرض به خودکار") : L("Inherit default", "استفاده از پیش‌فرض"), () => ChooseSize(null, player));
                 foreach (string m in VideoSizePolicy.Modes) ToolRow("mode-" + m, m, () => ChooseSize(m, player), active: m == EffectiveSize());
+            }
+            else if (toolsTab == "reminders")
+            {
+                // The rows belong to the channel they were read for; after another tune none is
+                // offered.
+                var rows = reminderItem == PlayingItem ? reminders : new List<ProgrammeBooking>();
+                if (rows.Count == 0) Info("reminders-none", L("No coming programmes in this channel's guide.", "برنامهٔ آینده‌ای در راهنمای این کانال نیست."));
+                foreach (var r in rows) ToolRow("reminder-" + r.Name, r.Label, () => ToggleReminder(r), active: r.Booked);
             }
             else
             {

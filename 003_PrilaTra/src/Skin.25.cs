@@ -361,7 +361,7 @@ internal sealed partial class Skin
                 Host.PlayChannel((PrilaTra.Core.Channel)tile.Item, null);
                 // Start over also seeks to zero once the title is playing, in case the player kept
                 // its own saved position.
-                if (startOver && PlayingItem == tile.Item) NativePlayer?.GetType().GetMethod("Seek")!.Invoke(NativePlayer, new object[] { 0L });
+                if (startOver && PlayingItem == tile.Item) NativePlayer?.GetType().GetMethod("SeekTo")!.Invoke(NativePlayer, new object[] { TimeSpan.Zero });
                 // The hook styles each media the tuner opens; the view state is logged once the
                 // title was handed over.
                 Hook.Log("VIEW APPLY state=" + Txt(Field(window, "_viewState")!, "State")

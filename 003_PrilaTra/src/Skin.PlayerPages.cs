@@ -68,6 +68,13 @@ internal sealed partial class Skin
         galretoActions.Children.Add(timeLabel);
         window.SizeChanged += (_, _) => Fit();
         Fit();
+        // The options sheet hides the window's transport bar while it is open.
+        controlsFrame = (Border)window.FindName("ControlsBar");
+        // The player's clock runs for the window's life and stops as the window closes, before
+        // the engine is let go.
+        trackClock.Tick += (_, _) => TrackPlayer();
+        Host.ShellCommand += command => { if (command == DesktopCommand.Closing) trackClock.Stop(); };
+        trackClock.Start();
     }
 
     // Opening the Recently Played pick is done once the playlist it belongs to is selected.

@@ -104,6 +104,37 @@ internal sealed partial class Skin
     }
 
     /// <summary>
+    /// The player's clock (trackClock): it follows the active tune, puts the item's session or
+    /// remembered sound and its picture size on each new media, and keeps the time label and an
+    /// open options sheet current. A new player, media or item key starts the sound afresh.
+    /// </summary>
+    private void TrackPlayer()
+    {
+        object? player = NativePlayer;
+        ObserveTune(player);
+        object? media = Field(Field(window, "_tuner"), "_activeMedia");
+        string key = CurrentKey();
+        if (player is not VlcPlayer mp || media == null || key == "") { timeLabel.Text = ""; return; }
+        if (observed != player || observedMedia != media || soundKey != key)
+        {
+            observed = player; observedMedia = media; soundKey = key;
+            audioSet = subtitleSet = delaySet = false; playbackSeen = DateTime.MaxValue;
+        }
+        // The engine may pick its own tracks as the media opens, so the choice is put back until
+        // it has played for a while (APrefs); playbackSeen is when it was first seen playing.
+        if (mp.IsPlaying && playbackSeen == DateTime.MaxValue) playbackSeen = DateTime.UtcNow;
+        if (mp.IsPlaying && PlayerPrefs.EffectiveSound(key, sessionSoundKey, sessionSound, options.SoundMemory.GetValueOrDefault(key)) is { } sound)
+        {
+            APrefs(true, sound.Audio, ref audioSet, mp);
+            APrefs(false, sound.Subtitle, ref subtitleSet, mp);
+            if (!delaySet) delaySet = mp.SetAudioDelay(PlayerPrefs.DelayUs(sound.DelayMs));
+        }
+        ApplyFit(mp);
+        timeLabel.Text = string.Join("  ·  ", new[] { mp.Length > 0 ? Time(mp.Time) + " / " + Time(mp.Length) : "", DetectedDefinition(mp) }.Where(s => s != ""));
+        if (toolsWindow?.IsVisible == true) DrawTools(false);
+    }
+
+    /// <summary>
     /// Steps through the stream: live goes through the host's timeshift rules, other media moves
     /// within its length.
     /// </summary>

@@ -12,6 +12,7 @@ internal sealed partial class Skin
     {
         "screen" => L("Picture", "تصویر"),
         "more" => L("More", "بیشتر"),
+        "reminders" => L("Programme reminders", "یادآوری برنامه‌ها"),
         _ => L("Audio & subtitles", "صدا و زیرنویس"),
     };
 
@@ -82,11 +83,13 @@ internal sealed partial class Skin
 
     /// <summary>
     /// A MORE row presses the player's own button of that name, so the player runs its usual
-    /// action; the sheet closes first so what the action opens is not covered.
+    /// action; the sheet closes first so what the action opens is not covered. Reminders have no
+    /// button: they open as the guide does, on the skin's own side.
     /// </summary>
     void RunPlayerAction(Window sheet, string id)
     {
         if (sheet == toolsWindow) CloseTools();
-        NativeButton(id);
+        if (id == "reminders") OpenReminders();
+        else NativeButton(id);
     }
 }

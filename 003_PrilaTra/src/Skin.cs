@@ -153,9 +153,10 @@ internal sealed partial class Skin
     string sessionSize;
 
     // Icons of the playlist sections, in the order of Sections (live, movies, series, replays,
-    // check); the favourites hub reads the first three for Live, Movie and Series.
+    // check, guide, recordings); the favourites hub reads the first three for Live, Movie and Series.
     static readonly string[] hubPaths = ["M3 7h18v12H3Z M8 3l4 4l4-4", "M4 4h16v16H4Z M8 4v16 M16 4v16 M4 9h4 M4 15h4 M16 9h4 M16 15h4",
-        "M6 8h14v12H6Z M3 5h14 M3 5v12", "M4 12a8 8 0 1 0 2.3-5.7 M4 4v4h4 M12 8v4l3 2", "M3 12h4l2-5l4 10l2-5h6"];
+        "M6 8h14v12H6Z M3 5h14 M3 5v12", "M4 12a8 8 0 1 0 2.3-5.7 M4 4v4h4 M12 8v4l3 2", "M3 12h4l2-5l4 10l2-5h6",
+        "M3 5h18v14H3Z M3 9h18 M9 9v10 M15 9v10", "M12 4a8 8 0 1 0 0 16a8 8 0 1 0 0-16Z M12 9a3 3 0 1 0 0 6a3 3 0 1 0 0-6Z"];
 
     static readonly SemaphoreSlim providerSync;
     int recentTab;
@@ -203,6 +204,9 @@ internal sealed partial class Skin
         ("series", "SERIES"),
         ("replays", "REPLAYS"),
         ("check", "AI CHECK"),
+        // ExitToFilter opens the guide window and the recordings page for these two keys.
+        ("guide", "GUIDE"),
+        ("recordings", "RECORDINGS"),
     ];
 
     static string? acceptedSwitch;
