@@ -16,7 +16,7 @@ namespace PrilaTra.Desktop;
 /// </summary>
 internal sealed class SampleMovieWindow : Window
 {
-    // The public web copy, the same film the home screen's sample button plays.
+    // The public web copy that Skin's "Play sample video" rows and the empty home open.
     private const string PublicCopy = "https://download.blender.org/peach/bigbuckbunny_movies/BigBuckBunny_320x180.mp4";
 
     internal SampleMovieWindow(Window owner, LibVLC engine, bool localOnly)

@@ -86,7 +86,7 @@ internal sealed partial class Skin
             Click(NamedButton(name)); window.UpdateLayout();
             if (!home.Deck.IsVisible) throw new("Settings section " + name);
         }
-        if (!NamedButton("MAC Address").IsVisible || !NamedButton("Terms").IsVisible) throw new("Account and legal content");
+        if (!NamedButton("MAC Address").IsVisible || !NamedButton("Terms of Use").IsVisible) throw new("Account and legal content");
         if (!NamedButton("Open device access website").IsVisible || !NamedButton("Play sample video").IsVisible) throw new("Direct device website or sample unavailable");
         Click(NamedButton("Setup Transfer")); if (trail.Now.Page != "account-transfer") throw new("Transfer dialog");
         GoBack();

@@ -255,6 +255,8 @@ internal sealed partial class Skin
                 channels.Show(found);
                 status.Text = total == 0 ? "No channels in this folder" + note : total + " channels" + note;
                 if (back != null) focusChannel(back);
+                // A GALRETO_DIRECT_CHANNEL hand-off plays its channel once the loaded rows are shown.
+                if (!loading && found != null) owner.ResumeVisibleChannel(p, found, ct);
             }
             else
             {

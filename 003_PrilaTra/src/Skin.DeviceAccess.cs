@@ -26,9 +26,11 @@ sealed partial class Skin {
         list.Children.Add(qr);
         Hint(list, "Scan to open device status on your phone. " +
             "Your GALRETO device address is filled in.");
-        SettingRow(list, "MAC Address", mac, () => { });
+        // The copy and website actions are the closure twin's (DeviceAccessPanel, Skin.Providers.cs).
+        var panel = new DeviceAccessPanel { owner = this, mac = mac, account = account, page = page };
+        SettingRow(list, "MAC Address", mac, panel.CopyAddress);
         AutomationProperties.SetAutomationId(SettingRow(list,
-            "Open device status website", "›", () => { }),
+            "Open device status website", "›", panel.OpenLegal),
             "Device.StatusWebsite");
         var reload = SettingRow(list, "Reload device status", "›", () => { });
         SettingRow(list, "Play sample video",

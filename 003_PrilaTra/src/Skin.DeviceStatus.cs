@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -11,8 +10,6 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    const string PublicSample = "https://download.blender.org/peach/bigbuckbunny_movies/BigBuckBunny_320x180.mp4";
-
     enum DeviceAccessCheckState { Idle, Checking }
 
     // Raised when deviceAccess changes, so an open device page shows the new decision.
@@ -29,17 +26,9 @@ internal sealed partial class Skin
     // Legal pages and the device status website open in the default browser.
     void LegalLink(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
-    // The public sample is a plain web video, so it plays in the player without any playlist;
-    // the device and route checks of every other title still apply.
-    void OpenPublicSample()
-    {
-        object channel = Activator.CreateInstance(NativeChannel)!;
-        SetValue(channel, "Name", "Big Buck Bunny");
-        SetValue(channel, "Url", PublicSample);
-        PropertyInfo kind = NativeChannel.GetProperty("MediaKind")!;
-        kind.SetValue(channel, Enum.Parse(kind.PropertyType, "Movie"));
-        OpenPlayerTile(new Tile(channel, "Big Buck Bunny", "", "", "", "Big Buck Bunny"), null, null!);
-    }
+    // The sample film opens in the window's own sample player: the public copy, with no playlist
+    // or account, so the empty home and the device page can offer it too.
+    void OpenPublicSample() => Call(window, "OpenSampleFilm", false);
 
     /// <summary>
     /// A QR code of the address, drawn with hard pixel edges so phones read it at any size.

@@ -171,9 +171,10 @@ internal sealed partial class Skin
     SearchReturnPoint? pendingSearchOpen;
     SearchReturnPoint? readySearchReturn;
 
-    // The Settings switch's tabs, in rail order; account and legal material come last.
-    static readonly (string Tab, string Name)[] settingTabs = [("setup", "Setup"), ("player", "Player"), ("parental", "Parental control"),
-        ("categories", "Categories"), ("favorite", "Favorites"), ("fast", "Lite mode"), ("cache", "Storage"), ("vpn", "GALRETO VPN"), ("accounts", "Account & Legal")];
+    // The Settings switch's tabs, in rail order; account and legal material come last. The names
+    // are the ones the self-test clicks (Skin.24) and the empty Categories row names (Skin.20).
+    static readonly (string Tab, string Name)[] settingTabs = [("setup", "Setup"), ("player", "Subtitle"), ("parental", "Parental Control"),
+        ("categories", "Category"), ("favorite", "Favorite"), ("fast", "App Faster"), ("cache", "Clear Cache"), ("vpn", "VPN"), ("accounts", "Account & Legal")];
 
     // Stroke icons on a 24 × 24 canvas, by the keys SettingSymbol is given; "setup" is the fallback.
     static readonly Dictionary<string, string> SettingsPaths = new()
