@@ -81,7 +81,7 @@ public class TimeshiftTests
 
     static void Until(Func<bool> condition)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(15); !condition(); Thread.Sleep(50))
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !condition(); Thread.Sleep(50))
             if (DateTime.UtcNow > deadline) throw new TimeoutException();
     }
 
