@@ -123,18 +123,17 @@ internal sealed partial class Skin {
 		panel.Children.Add(actions);
 		// PushFrame below runs a nested message loop, so this method blocks its caller until
 		// Finish sets Continue to false; finished makes only the first outcome count.
-		DispatcherFrame frame=new DispatcherFrame();bool accepted=false,finished=false;
-		string first=null;
-		void Finish(bool success) {
-			if(finished)return;
-			finished=true;accepted=success;frame.Continue=false;
-		}
+		DispatcherFrame frame=new DispatcherFrame();
+		// The prompt keeps its state in PinPrompt (Skin.35.cs), whose Submit checks an entry against
+		// the saved PIN hash and saves a new PIN on setup.
+		PinPrompt prompt=new PinPrompt{owner=this,frame=frame,box=box,setup=setup,error=error,title=title,hint=hint};
+		void Finish(bool success)=>prompt.Finish(success);
 		void Quit(object sender,EventArgs e) {
 			Finish(false);
 		}
 		void Add(string k) {
 			Button button=Choice(k,delegate{
-				if(k=="Clear"){box.Clear();first=null;error.Text="";}
+				if(k=="Clear"){box.Clear();prompt.first=null;error.Text="";}
 				else if(k=="⌫"){box.Password=box.Password.Length==0?box.Password:box.Password.Remove(box.Password.Length-1);error.Text="";}
 				else box.Password+=k;
 			});button.Margin=new Thickness(2);button.MinHeight=31;button.HorizontalContentAlignment=HorizontalAlignment.Center;numbers.Children.Add(button);
@@ -146,14 +145,12 @@ internal sealed partial class Skin {
 			if(setup){
 				// Setup takes two passes: the first exactly four digit entry is kept in first and
 				// the box cleared; only a second matching entry accepts.
-				if(first==null){if(box.Password.Length!=4){error.Text=L("Use exactly four digits.","دقیقاً چهار رقم وارد کنید.");box.Clear();return;}first=box.Password;box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";return;}
+				if(prompt.first==null){if(box.Password.Length!=4){error.Text=L("Use exactly four digits.","دقیقاً چهار رقم وارد کنید.");box.Clear();return;}prompt.first=box.Password;box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";return;}
 				// A mismatch throws away both entries so the user starts over from the first step.
-				if(box.Password!=first){error.Text=L("PINs do not match. Start again.","رمزها یکی نیستند. دوباره شروع کنید.");first=null;box.Clear();title.Text=L("Set parental PIN","تنظیم رمز والدین");return;}
-				Finish(true);return;
+				if(box.Password!=prompt.first){error.Text=L("PINs do not match. Start again.","رمزها یکی نیستند. دوباره شروع کنید.");prompt.first=null;box.Clear();title.Text=L("Set parental PIN","تنظیم رمز والدین");return;}
 			}
 			// An empty box never matches, even when the stored PIN is empty or missing.
-			if(box.Password.Length>0 && box.Password==Prop(Field(window,"_settings"),"ParentalPin")?.ToString()){Finish(true);return;}
-			error.Text=L("Incorrect PIN.","رمز اشتباه است.");box.Clear();
+			prompt.Submit();
 		}));
 		KeyboardNavigation.SetTabNavigation(overlay,KeyboardNavigationMode.Cycle);
 		KeyboardNavigation.SetDirectionalNavigation(overlay,KeyboardNavigationMode.Contained);
@@ -162,8 +159,8 @@ internal sealed partial class Skin {
 			if(e.Key==Key.Enter&&box.Password.Length>0){
 				// Enter on the first setup pass stores the entry directly; other cases press
 				// Continue so both paths share its checks.
-				if(setup&&first==null&&box.Password.Length==4){
-					first=box.Password;box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";e.Handled=true;
+				if(setup&&prompt.first==null&&box.Password.Length==4){
+					prompt.first=box.Password;box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";e.Handled=true;
 				}else if(!setup||box.Password.Length==4){
 					actions.Children.OfType<Button>().First(x=>Equals(x.Content,L("Continue","ادامه"))).RaisePressedEvent();e.Handled=true;
 				}
@@ -183,9 +180,9 @@ internal sealed partial class Skin {
 		// The finally block runs whether the frame ends by Finish, window close or an exception;
 		// it unhooks Closed, clears cancelPin so a new prompt can open, wipes the typed PIN and
 		// the first entry, and gives the analysis slot back before removing the overlay.
-		try{Dispatcher.PushFrame(frame);}finally{window.Closed-=Quit;cancelPin=null;box.Clear();first=null;pane?.SetAnalysisSlot(null);root.Children.Remove(overlay);
+		try{Dispatcher.PushFrame(frame);}finally{window.Closed-=Quit;cancelPin=null;box.Clear();prompt.first=null;pane?.SetAnalysisSlot(null);root.Children.Remove(overlay);
 			if(restoreFocus?.IsVisible==true)restoreFocus.Focus();}
-		return accepted;
+		return prompt.accepted;
 	}
 	/// <summary>
 	/// Any reason not listed, including "disconnected", gets the disconnected message.
