@@ -61,7 +61,7 @@ private Grid Settings(string tab)
  switch(tab)
  {
  case "setup":SetupRows(body);break;
- case "player":SubtitleRows(body);break;
+ case "player":SubtitleRows(body);SettingRow(body,L("Playback defaults","پیش‌فرض‌های پخش"),"›",()=>Enter(new Place("playdefaults")));break;
  case "parental":ParentMenu(body);break;
  case "categories":
   body.Children.Add(Text(L("Select Playlist","انتخاب پلی‌لیست"),24,"#FFFFFF",true));
@@ -84,7 +84,7 @@ private Grid Settings(string tab)
   Hint(body,options.Lite?L("ON — decorative animation and artwork are reduced.","روشن — انیمیشن‌های تزئینی و تصاویر کاهش یافته‌اند."):L("OFF — full visual effects are enabled.","خاموش — جلوه‌های بصری کامل فعال هستند."));
   Hint(body,L("Changes apply immediately. This setting does not measure device or internet speed.","تغییرات فوراً اعمال می‌شوند. این تنظیم سرعت دستگاه یا اینترنت را اندازه‌گیری نمی‌کند."));
   break;
- case "cache":MaintenancePanel(body);break;
+ case "cache":MaintenancePanel(body);SettingRow(body,L("Backup & restore","پشتیبان‌گیری و بازیابی"),"›",()=>Enter(new Place("backup")));break;
  // Returns early, so the VPN body keeps its own button styles instead of SettingsOption.
  case "vpn":VpnContent(body);return frame;
  case "accounts":AccountPanel(body);break; // After all feature entries; account and legal material are last.
@@ -270,7 +270,7 @@ private string L(string en,string fa)=>en;
 /// </summary>
 private static T Next<T>(T value,params T[] choices)
 {int i=Array.IndexOf(choices,value);return choices[(i+1)%choices.Length];}
-private static bool SettingsStage(string what)=>what is "manage-playlists" or "account-transfer" or "accountform" or "device-access" or "channel-locks" or "settings-favorites" or "setup-choice" or "folder-setup" or "playdefaults";
+private static bool SettingsStage(string what)=>what is "manage-playlists" or "account-transfer" or "accountform" or "device-access" or "channel-locks" or "settings-favorites" or "setup-choice" or "folder-setup" or "playdefaults" or "backup";
 private bool UnderSettings=>trail.Items.Any(t=>t.Page=="settings")&&(trail.Now.Page=="settings"||SettingsStage(trail.Now.Page));
 /// <summary>
 /// Pops back to the nearest settings page, pops that page too, then shows home. If no settings page

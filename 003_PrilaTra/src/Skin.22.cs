@@ -233,7 +233,7 @@ sealed partial class Skin
         // The settings tabs for accounts, categories and favourites are redrawn only when no
         // editable text box or password box is in the deck, so text the user is typing is not
         // thrown away.
-        if (UnderSettings) { home.RefreshIndicators(); UpdateRelayBadge(); if (p.Page == "settings" && (p.Tab is "accounts" or "category" or "favorite") && !Logical(home.Deck).Any(v => v is PasswordBox or TextBox { IsReadOnly: false })) ShowHome(); home.FooterNote(L("Settings status refreshed", "وضعیت تنظیمات به\u200Cروز شد")); return; }
+        if (UnderSettings) { home.RefreshIndicators(); UpdateRelayBadge(); if (p.Page == "settings" && (p.Tab is "accounts" or "categories" or "favorite") && !Logical(home.Deck).Any(v => v is PasswordBox or TextBox { IsReadOnly: false })) ShowHome(); home.FooterNote(L("Settings status refreshed", "وضعیت تنظیمات به\u200Cروز شد")); return; }
         if (p.Page is "boxoffice" or "matchday") forceFeed = true;
         if (p.Page == "detail") forceCinemaFacts = true;
         if (p.Page is "movie-detail" or "series-detail") forceTitleFacts = true;

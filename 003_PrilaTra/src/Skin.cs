@@ -172,8 +172,8 @@ internal sealed partial class Skin
     SearchReturnPoint? readySearchReturn;
 
     // The Settings switch's tabs, in rail order; account and legal material come last.
-    static readonly (string Tab, string Name)[] settingTabs = [("setup", "Setup"), ("player", "Player"), ("parental", "Parental control"),
-        ("categories", "Categories"), ("favorite", "Favorites"), ("fast", "Lite mode"), ("cache", "Storage"), ("vpn", "GALRETO VPN"), ("accounts", "Account & Legal")];
+    static readonly (string Tab, string Name)[] settingTabs = [("setup", "Setup"), ("player", "Subtitle"), ("parental", "Parental Control"),
+        ("categories", "Category"), ("favorite", "Favorite"), ("fast", "App Faster"), ("cache", "Clear Cache"), ("vpn", "VPN"), ("accounts", "Account & Legal")];
 
     // Stroke icons on a 24 × 24 canvas, by the keys SettingSymbol is given; "setup" is the fallback.
     static readonly Dictionary<string, string> SettingsPaths = new()
