@@ -386,8 +386,9 @@ internal sealed partial class Skin {
                 Require(() => {
                     var shelfLock = Shelf(page.Id);
                     var locked = shelfLock.Folder(kind, slot);
-                    if (locked.Locked) { locked.Locked = false; favoriteGrants.Remove(lockKey); }
-                    else { locked.Locked = true; favoriteGrants.Add(lockKey); }
+                    // The lock is kept twice, on the folder and in the options set FolderLocked reads.
+                    if (options.LockedFav.Remove(lockKey)) { locked.Locked = false; favoriteGrants.Remove(lockKey); }
+                    else { locked.Locked = true; options.LockedFav.Add(lockKey); favoriteGrants.Add(lockKey); }
                     SaveShelf(page.Id, shelfLock); Back(); home.FooterNote(L("Favorite folder loss-protection changed", "حفاظت از نابودی پوشه تغییر کرد")); ShowHome();
                 }, "Favorite folder PIN"));
 	            SettingRow(p, L("Clear folder", "خالی کردن پوشه"), "›", () => {
