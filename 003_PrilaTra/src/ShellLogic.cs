@@ -84,7 +84,7 @@ internal sealed record CinemaStory(string Facts, string Genres, string Director,
         if (!force && cache.TryGetValue(key, out var hit) && DateTime.UtcNow - hit.At < TimeSpan.FromHours(6)) return hit.Value;
         // Only the headers are awaited here, so the size cap below applies while the body streams.
         // The whole "/movie/123?..." path is escaped as one query value.
-        using var r = await web.GetAsync("https://api.prilatraer.com/v1/metadata/tmdb?path=" + Uri.EscapeDataString("/" + key + "?language=en-US&append_to_response=credits,videos"), HttpCompletionOption.ResponseHeadersRead, ct);
+        using var r = await web.GetAsync("https://api.prilatraer.example/v1/metadata/tmdb?path=" + Uri.EscapeDataString("/" + key + "?language=en-US&append_to_response=credits,videos"), HttpCompletionOption.ResponseHeadersRead, ct);
         r.EnsureSuccessStatusCode();
         await using var stream = await r.Content.ReadAsStreamAsync(ct);
         byte[] buf = new byte[16 * 1024]; int c;

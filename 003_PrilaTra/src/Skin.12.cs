@@ -87,13 +87,13 @@ namespace PrilaTra {
                     // Two-stage load: a 12-title request fills the 6x2 wall quickly, then a
                     // 36-title request replaces it; the first render is skipped when the short
                     // list is empty so the loading caption stays visible.
-                    List<CinemaWallMovie> primeMovies = await RelayHost.CinemaWallMoviesAsync("", 12, "chrome.html#/cinema/boxoffice", ct, force);
+                    List<CinemaWallMovie> primeMovies = await RelayHost.CinemaWallMoviesAsync(tab, 12, "chrome.html#/cinema/boxoffice", ct, force);
                     // The page may have been replaced while awaiting; checking both the token and
                     // that the window still shows this stage keeps a stale load from drawing into
                     // a detached grid.
                     if (ct.IsCancellationRequested || Window.GetWindow(stage) != window) return;
                     if (primeMovies.Count != 0) RenderBox(wall, primeMovies, p, ct);
-                    movies = await RelayHost.CinemaWallMoviesAsync("", 36, "chrome.html#/cinema/boxoffice", ct, force);
+                    movies = await RelayHost.CinemaWallMoviesAsync(tab, 36, "chrome.html#/cinema/boxoffice", ct, force);
                     if (ct.IsCancellationRequested || Window.GetWindow(stage) != window) return;
                     loading.Visibility = Visibility.Collapsed;
                     RenderBox(wall, movies, p, ct);
