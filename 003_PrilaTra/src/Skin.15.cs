@@ -337,11 +337,24 @@ namespace PrilaTra
                 if (busy) return;
                 busy = true; int request = ++generation; Sync();
                 status.Text = L("Checking…", "در حال بررسی…");
-                hasOpenReport = await Task.Run(() => Report.Check(account,
-                    Report.Identifier(account, tile), RelayHost.Core == null ? null : "relay"), life);
-                // If the page's lifetime is cancelled, this throws inside the async handler,
-                // skipping the busy reset and the status update.
-                life.ThrowIfCancellationRequested();
+                try
+                {
+                    hasOpenReport = await Task.Run(() => Report.Check(account,
+                        Report.Identifier(account, tile), RelayHost.Core == null ? null : "relay"), life);
+                    // If the page's lifetime is cancelled, the handler stops here without touching
+                    // the dead page's controls.
+                    life.ThrowIfCancellationRequested();
+                }
+                catch (OperationCanceledException) when (life.IsCancellationRequested) { return; }
+                catch (Exception ex)
+                {
+                    // An unreachable or refusing panel ends in a message, as a failed send does.
+                    if (request != generation) return;
+                    busy = false;
+                    status.Text = PanelErr(ex, L("Could not confirm the report status.", "تأیید وضعیت گزارش ممکن نشد."));
+                    Sync();
+                    return;
+                }
                 if (request != generation)
                     return;
                 busy = false;

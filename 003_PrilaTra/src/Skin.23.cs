@@ -299,7 +299,8 @@ internal sealed partial class Skin
         if (Txt(tile.Item, "MediaKind") == "Live") choices = choices.Append("No EPG").ToArray();
         var boxes = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new Thickness(0, 2, 0, 4) };
         ((System.Windows.Controls.Panel)panel).Children.Add(boxes);
-        var fields = choices.Select(choice => { var box = new CheckBox { Content = choice, Margin = new Thickness(0, 1, 8, 1), Foreground = (Brush)Brush("#F8F3E8"), Style = null }; boxes.Children.Add(box); return box; }).ToArray();
+        // Each box's Tag is its index, the reason code PanelReportTools sends for it.
+        var fields = choices.Select((choice, index) => { var box = new CheckBox { Content = choice, Tag = index, Margin = new Thickness(0, 1, 8, 1), Foreground = (Brush)Brush("#F8F3E8"), Style = null }; boxes.Children.Add(box); return box; }).ToArray();
         ((System.Windows.Controls.Panel)panel).Children.Add(Text("NOTES (OPTIONAL)", 14, "#FFFFFF", true));
         var notes = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxLength = 600, Height = 66, Padding = new Thickness(8, 4, 8, 4), Background = Brush("#0B1018"), Foreground = Brush("#FAFCFF"), CaretBrush = Brush("#FFD978"), VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
         AutomationProperties.SetName(notes, "Report notes");
