@@ -181,6 +181,9 @@ internal sealed partial class Skin {
             foreach (var profileValue in Profiles(false, true)) {
                 var owner = Txt(profileValue, "Id");
                 var profileName = NameOf(owner);
+                // Favourites saved by an older version join the shelf before it is listed, as the
+                // wall's closure dg does.
+                MergeLegacy(owner, OriginalRows(owner));
                 var shelf = Shelf(owner);
                 foreach (var saved in shelf.In(kind, slot)) {
                     if (!FavoriteItemVisible(owner, saved, Stub(saved))) { hidden++; continue; }
