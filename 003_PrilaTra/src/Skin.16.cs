@@ -143,11 +143,12 @@ internal sealed partial class Skin {
 		actions.Children.Add(Choice(L("Back","برگشت"),delegate{Finish(false);}));
 		actions.Children.Add(Choice(L("Continue","ادامه"),delegate{
 			if(setup){
-				// Setup takes two passes: the first exactly four digit entry is kept in first and
-				// the box cleared; only a second matching entry accepts.
-				if(prompt.first==null){if(box.Password.Length!=4){error.Text=L("Use exactly four digits.","دقیقاً چهار رقم وارد کنید.");box.Clear();return;}prompt.first=box.Password;box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";return;}
+				// Setup takes two passes: the first exactly four digit entry is kept in first, in
+				// the ASCII digits Submit compares, and the box cleared; only a second matching
+				// entry accepts.
+				if(prompt.first==null){if(box.Password.Length!=4){error.Text=L("Use exactly four digits.","دقیقاً چهار رقم وارد کنید.");box.Clear();return;}prompt.first=ParentalPolicy.Digits(box.Password);box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";return;}
 				// A mismatch throws away both entries so the user starts over from the first step.
-				if(box.Password!=prompt.first){error.Text=L("PINs do not match. Start again.","رمزها یکی نیستند. دوباره شروع کنید.");prompt.first=null;box.Clear();title.Text=L("Set parental PIN","تنظیم رمز والدین");return;}
+				if(ParentalPolicy.Digits(box.Password)!=prompt.first){error.Text=L("PINs do not match. Start again.","رمزها یکی نیستند. دوباره شروع کنید.");prompt.first=null;box.Clear();title.Text=L("Set parental PIN","تنظیم رمز والدین");return;}
 			}
 			// An empty box never matches, even when the stored PIN is empty or missing.
 			prompt.Submit();
@@ -160,7 +161,7 @@ internal sealed partial class Skin {
 				// Enter on the first setup pass stores the entry directly; other cases press
 				// Continue so both paths share its checks.
 				if(setup&&prompt.first==null&&box.Password.Length==4){
-					prompt.first=box.Password;box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";e.Handled=true;
+					prompt.first=ParentalPolicy.Digits(box.Password);box.Clear();title.Text=L("Confirm parental PIN","رمز والدین را تأیید کنید");error.Text="";e.Handled=true;
 				}else if(!setup||box.Password.Length==4){
 					actions.Children.OfType<Button>().First(x=>Equals(x.Content,L("Continue","ادامه"))).RaisePressedEvent();e.Handled=true;
 				}

@@ -204,7 +204,7 @@ private Grid AccountForm(string id)
   }
   finally{saving=false;}
  }));
- if(a!=null)existing.Children.Add(Choice("Remove playlist",()=>{Commit(Call(CurrentAccountSession(),"DeleteAccount",new object[]{id}));Replace(new Place("toppage","","home"));}));
+ if(a!=null)existing.Children.Add(Choice("Remove playlist",()=>{Commit(Call(CurrentAccountSession(),"DeleteAccount",new object[]{id}));Replace(new Place("settings","","setup"));}));
  return p;
 }
 private object NewSession()
