@@ -304,10 +304,10 @@ internal sealed partial class Skin {
             if (!FavoriteDisplayAccess(kind, slot, true)) return;
             var key = GlobalFavoriteLockKey(kind, slot);
             // With no PIN set, the user must first create one, and the lock is only added in that
-            // callback. Removing a lock always requires the existing PIN.
+            // callback. With a PIN, adding or removing the lock requires the existing PIN.
             _ = options.PinHash == ""
                 ? PromptNewPin(pin => { options.LockedFav.Add(key); favoriteGrants.Add(key); })
-                : Require(() => { options.LockedFav.Remove(key); favoriteGrants.Remove(key); }, "Favorite PIN");
+                : Require(() => { if (options.LockedFav.Remove(key)) favoriteGrants.Remove(key); else { options.LockedFav.Add(key); favoriteGrants.Add(key); } }, "Favorite PIN");
         });
         if (!folder.Hidden) SettingRow(p, "Open folder", "›", () => Enter(new Place("favorite-folder", "", kind + ":" + slot)));
         // Existing playlist-owned restrictions are not mass-rewritten. Surface
