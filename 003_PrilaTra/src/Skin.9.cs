@@ -181,6 +181,9 @@ internal sealed partial class Skin {
             foreach (var profileValue in Profiles(false, true)) {
                 var owner = Txt(profileValue, "Id");
                 var profileName = NameOf(owner);
+                // Favourites saved by an older version join the shelf before it is listed, as the
+                // wall's closure dg does.
+                MergeLegacy(owner, OriginalRows(owner));
                 var shelf = Shelf(owner);
                 foreach (var saved in shelf.In(kind, slot)) {
                     if (!FavoriteItemVisible(owner, saved, Stub(saved))) { hidden++; continue; }
@@ -301,10 +304,10 @@ internal sealed partial class Skin {
             if (!FavoriteDisplayAccess(kind, slot, true)) return;
             var key = GlobalFavoriteLockKey(kind, slot);
             // With no PIN set, the user must first create one, and the lock is only added in that
-            // callback. Removing a lock always requires the existing PIN.
+            // callback. With a PIN, adding or removing the lock requires the existing PIN.
             _ = options.PinHash == ""
                 ? PromptNewPin(pin => { options.LockedFav.Add(key); favoriteGrants.Add(key); })
-                : Require(() => { options.LockedFav.Remove(key); favoriteGrants.Remove(key); }, "Favorite PIN");
+                : Require(() => { if (options.LockedFav.Remove(key)) favoriteGrants.Remove(key); else { options.LockedFav.Add(key); favoriteGrants.Add(key); } }, "Favorite PIN");
         });
         if (!folder.Hidden) SettingRow(p, "Open folder", "›", () => Enter(new Place("favorite-folder", "", kind + ":" + slot)));
         // Existing playlist-owned restrictions are not mass-rewritten. Surface
@@ -386,8 +389,9 @@ internal sealed partial class Skin {
                 Require(() => {
                     var shelfLock = Shelf(page.Id);
                     var locked = shelfLock.Folder(kind, slot);
-                    if (locked.Locked) { locked.Locked = false; favoriteGrants.Remove(lockKey); }
-                    else { locked.Locked = true; favoriteGrants.Add(lockKey); }
+                    // The lock is kept twice, on the folder and in the options set FolderLocked reads.
+                    if (options.LockedFav.Remove(lockKey)) { locked.Locked = false; favoriteGrants.Remove(lockKey); }
+                    else { locked.Locked = true; options.LockedFav.Add(lockKey); favoriteGrants.Add(lockKey); }
                     SaveShelf(page.Id, shelfLock); Back(); home.FooterNote(L("Favorite folder loss-protection changed", "حفاظت از نابودی پوشه تغییر کرد")); ShowHome();
                 }, "Favorite folder PIN"));
 	            SettingRow(p, L("Clear folder", "خالی کردن پوشه"), "›", () => {
