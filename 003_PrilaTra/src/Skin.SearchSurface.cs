@@ -19,17 +19,8 @@ internal sealed partial class Skin
         if (sourceSurface != null) sourceSurface.Visibility = Visibility.Collapsed;
     }
 
-    /// <summary>One key of the on-screen search keyboard.</summary>
-    private Button KeyCap(string label, Action press)
-    {
-        Button key = CatalogButton(label, press);
-        key.FontSize = 14;
-        key.MinWidth = 20;
-        key.MinHeight = 30;
-        key.Padding = new Thickness(2, 0, 2, 0);
-        key.Margin = new Thickness(1);
-        return key;
-    }
+    /// <summary>One key of the on-screen search keyboard, as the surface's closure SearchEditor draws it.</summary>
+    private Button KeyCap(string label, Action press) => new SearchEditor { owner = this }.KeyButton(label, press);
 
     /// <summary>
     /// Moves the layout index to the next layout, wrapping, whose code is allowed; with none allowed
