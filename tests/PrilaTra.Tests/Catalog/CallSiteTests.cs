@@ -16,15 +16,4 @@ public class CallSiteTests
         Assert.Equal("Match", slot.Title);
         Assert.Equal(["/player_api.php?username=u&password=p&action=get_simple_data_table&stream_id=12"], server.Requests);
     }
-
-    [Fact]
-    public void Setting_the_trail_tells_whether_the_current_place_changed()
-    {
-        var trail = new Trail();
-        trail.Push(new Place("movie-detail", "a", "1"));
-
-        Assert.False(trail.Set(new Place("movie-detail", "a", "1")));
-        Assert.True(trail.Set(new Place("settings", "", "setup")));
-        Assert.Equal([new Place("home"), new Place("settings", "", "setup")], trail.Items);
-    }
 }

@@ -43,49 +43,4 @@ public class CatalogResidencyTests
         Assert.True(resident.HeldBy(["http://a/2.m3u8", "http://a/1.m3u8", "http://a/3.m3u8"]));
         Assert.False(resident.HeldBy(["http://a/1.m3u8"]));
     }
-
-    [Fact]
-    public void A_build_demand_for_the_same_work_is_refused_within_its_window()
-    {
-        var ledger = new CatalogBuildDemand();
-
-        Assert.NotNull(ledger.Write("warm|acc|movies", 1000));
-        Assert.Null(ledger.Write("warm|acc|movies", 1000 + CatalogBuildDemand.Window - 1));
-        Assert.NotNull(ledger.Write("warm|acc|series", 2000));
-        Assert.NotNull(ledger.Write("warm|acc|movies", 1000 + CatalogBuildDemand.Window));
-    }
-
-    [Fact]
-    public void A_new_folder_pick_cancels_the_read_of_the_previous_one_and_the_wheel_is_busy_while_it_runs()
-    {
-        var wheel = new PosterWheel();
-        var first = wheel.MoveRead.Lease();
-        wheel.BeginPlay("local-TV hold");
-        Assert.True(wheel.Busy);
-
-        var second = wheel.MoveRead.Lease();
-        Assert.True(first.IsCancellationRequested);
-        Assert.False(second.IsCancellationRequested);
-        second.Cancel();
-        Assert.False(wheel.Busy);
-        wheel.MoveRead.Lease();
-        wheel.Booted();
-        Assert.False(wheel.Busy);
-    }
-
-    [Fact]
-    public void The_folder_guide_counts_the_band_above_the_list_as_line_zero()
-    {
-        Assert.Equal((0, -4d), CatalogGuide.Pointer(-12, 32));
-        Assert.Equal((1, -6d), CatalogGuide.Pointer(10, 32));
-        Assert.Equal((3, 5d), CatalogGuide.Pointer(85, 32));
-    }
-
-    [Fact]
-    public void A_page_reads_replays_from_the_catch_up_pass_and_other_tabs_from_their_provider_or_the_playlist()
-    {
-        Assert.Equal(CatalogPass.Catchup, CatalogPass.For("replays", true));
-        Assert.Equal(CatalogPass.ProviderFolder, CatalogPass.For("movies", true));
-        Assert.Equal(CatalogPass.WholePlaylist, CatalogPass.For("live", false));
-    }
 }

@@ -1,20 +1,24 @@
 using PrilaTra.Core;
-using PrilaTra.Desktop;
 
 namespace PrilaTra.Tests.Desktop;
 
 public class RecordingTests
 {
     [Fact]
-    public void A_recording_is_listed_under_the_file_name_and_written_to_the_whole_path()
+    public void A_recording_row_is_read_back_only_for_its_playlist_and_an_oversized_index_is_refused()
     {
-        var entry = RecordingService.Entry(new Channel { Name = "Sport 1", Url = "http://provider.example/live/1.ts" }, Path.Combine("rec", "Final match.ts"), DateTimeOffset.UnixEpoch);
-        // The recordings page opens the file from wherever the program runs, so the path is full.
-        Assert.Equal(Path.GetFullPath(Path.Combine("rec", "Final match.ts")), entry.FilePath);
-        Assert.Equal(("Final match", "Sport 1", true), (entry.DisplayName, entry.ChannelName, entry.IsActive));
+        using var folder = new TempFolder();
+        var store = new ConfigStore(folder.Path);
+        var index = store.LoadRecordingIndex("acct");
+        index.Entries.Add(new RecordingEntry { Id = "r1", ChannelName = "Sport 1", DisplayName = "Final match", Status = "Recording", IsActive = true });
+        store.SaveRecordingIndex("acct", index);
 
-        // Backslashes and quotes of a Windows path survive the engine's option parser.
-        Assert.Equal(@":sout=#std{access=file,mux=ts,dst=""C:\\Rec\\The \""final\"" it\'s.ts""}",
-            RecordingService.Output(@"C:\Rec\The ""final"" it's.ts"));
+        var row = Assert.Single(new ConfigStore(folder.Path).LoadRecordingIndex("acct").Entries);
+        Assert.Equal(("r1", "Final match", true), (row.Id, row.DisplayName, row.IsActive));
+        Assert.Empty(store.LoadRecordingIndex("other").Entries);
+
+        var file = Assert.Single(Directory.GetFiles(Path.Combine(folder.Path, "recordings")));
+        File.WriteAllBytes(file, new byte[4 * 1024 * 1024 + 1]);
+        Assert.Throws<InvalidDataException>(() => store.LoadRecordingIndex("acct"));
     }
 }

@@ -30,7 +30,7 @@ public class PlaylistDiagnosticsTests
     }
 
     [Fact]
-    public async Task LiveTransportStreamIsReceivedWithARate()
+    public async Task A_live_transport_stream_is_received_with_a_rate()
     {
         using var server = new Loopback(req => Serve(req, 200));
         var r = await Check(server);
@@ -40,7 +40,7 @@ public class PlaylistDiagnosticsTests
     }
 
     [Fact]
-    public async Task RefusedLiveSourceStopsFurtherMediaRequests()
+    public async Task A_refused_live_source_stops_further_media_requests()
     {
         using var server = new Loopback(req => Serve(req, 403));
         var r = await Check(server);

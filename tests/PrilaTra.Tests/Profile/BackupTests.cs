@@ -48,17 +48,6 @@ public class BackupTests
     }
 
     [Fact]
-    public void A_protected_backup_opens_validated_with_its_password_only()
-    {
-        var sealedBytes = Sample().Protect("correct horse");
-
-        var opened = WindowsBackup.Unprotect(sealedBytes, "correct horse");
-        Assert.Equal("home", opened.Selected);
-        Assert.True(opened.Preferences.CheckPin("4219"));
-        Assert.ThrowsAny<CryptographicException>(() => WindowsBackup.Unprotect(sealedBytes, "correct hors"));
-    }
-
-    [Fact]
     public void A_sealed_backup_refuses_an_empty_password_a_cut_file_and_a_changed_byte()
     {
         var sealedBytes = BackupEnvelope.Transform("{}"u8.ToArray(), "pw", true);

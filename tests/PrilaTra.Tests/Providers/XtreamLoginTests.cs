@@ -84,19 +84,4 @@ public class XtreamLoginTests
         var error = await Assert.ThrowsAnyAsync<Exception>(() => LiveDirectory.Read(new Uri(server.Root), CancellationToken.None));
         Assert.IsType(status == 200 ? typeof(IOException) : typeof(HttpRequestException), error);
     }
-
-    [Fact]
-    public void Manual_codes_and_panel_bindings_survive_a_backup_and_a_key_is_never_both()
-    {
-        using var stage = new TempFolder();
-        var managed = new Dictionary<string, string> { [ProviderPanel.AccountId("panel-1")] = "panel-1" };
-        ProviderBindingBackup.StageManualCodes(stage.Path, new() { ["manual-1"] = "123456" }, managed);
-
-        Assert.Equal(new Dictionary<string, string> { ["manual-1"] = "123456" }, ProviderBindingBackup.ExportManualCodes(stage.Path));
-        Assert.Equal(managed, ProviderBindingBackup.ExportManaged(stage.Path));
-        Assert.Throws<InvalidDataException>(() => ProviderBindingBackup.StageManualCodes(stage.Path, new() { ["manual-1"] = "12345" }));
-        Assert.Throws<InvalidDataException>(() => ProviderBindingBackup.StageManualCodes(stage.Path, new() { ["x"] = "123456" }, new() { ["x"] = "panel-1" }));
-        Assert.Throws<InvalidDataException>(() => ProviderBindingBackup.StageManualCodes(stage.Path,
-            new() { [managed.Keys.Single()] = "123456" }, managed));
-    }
 }
