@@ -33,10 +33,16 @@ sealed partial class Skin{
 /// and puts back every visibility hidden for the home view before clearing that record, so a later
 /// return starts empty.
 /// </summary>
-private void RevealPlayer(){if(onHome){pageRequest?.Cancel();snapshotRefresh.Stop();root.Margin=margin;foreach(var x in hidden)x.Key.SetCurrentValue(UIElement.VisibilityProperty,x.Value);hidden.Clear();}
+private void RevealPlayer(){if(livePreview)return;if(onHome){pageRequest?.Cancel();snapshotRefresh.Stop();root.Margin=margin;foreach(var x in hidden)x.Key.SetCurrentValue(UIElement.VisibilityProperty,x.Value);hidden.Clear();}
 // Enters full screen only when native video full screen is off, then collapses home and clears
 // onHome so a repeated call skips the restore block.
 fromPlayer=true;StartTools();if(playerBack!=null)playerBack.Visibility=Visibility.Visible;if(!NativeVideoFullscreen)Call(window,"EnterFullScreen");home.Visibility=Visibility.Collapsed;onHome=false;}
+/// <summary>
+/// A pick in the live list plays in the live pane: PlayTile's gates and start, while the reveal is
+/// held back so the page, and the pane its cancellation would close, stay on home.
+/// </summary>
+private void PlayLive(Tile tile){livePreview=true;try{PlayTile(tile);}finally{livePreview=false;}}
+bool livePreview;
 internal static void ButtonLabel(Button button,string value){button.Content=new TextBlock{Text=value,TextWrapping=TextWrapping.NoWrap,TextTrimming=TextTrimming.CharacterEllipsis,TextAlignment=TextAlignment.Center};button.ToolTip=value;}
 bool TuneArmed()=>Volatile.Read(ref activeTune)!=null;
 private string ResultState()=>Logical(home.Deck).OfType<TextBlock>().Single(t=>AutomationProperties.GetName(t)=="Catalog page").Text;

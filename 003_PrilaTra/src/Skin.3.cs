@@ -177,7 +177,7 @@ internal sealed partial class Skin
         c.restoreFocus = pos.FocusItem is not null;
         if (livePane is not null)
         {
-            livePane.SelectedTile = PlayTile;
+            livePane.SelectedTile = PlayLive;
             livePane.ChangedTile = channels!.Changed;
             livePane.FocusRow = channels.FocusGroup;
         }
