@@ -25,11 +25,11 @@ internal sealed partial class Skin
                 // A template's day count wins over the channel's ArchiveDays.
                 int days = template?.Days ?? Convert.ToInt32(Prop(c, "ArchiveDays"));
                 List<(string, DateTimeOffset, DateTimeOffset, object)> slots = [];
-                object? service = Field(dnu.window, "_epgGuide");
                 object? state = Prop(dnu.State, "SelectedLibrary"), source = c;
                 // Windows outside 1 to 3650 days are rejected before any guide or provider call.
                 if (days is < 1 or > 3650) { status.Text = dnu.L("No archive window is available.", "بازهٔ بازپخش در دسترس نیست."); return; }
-                if (service != null)
+                // The window loads the playlist's guide on first use, so it is prepared before it is read.
+                if (await dnu.Host.PrepareGuideAsync() && Field(dnu.window, "_epgGuide") is { } service)
                 {
                     string id = Txt(source, "Id");
                     IDictionary<string, string>? mappings = Prop(state, "GuideMappings") as IDictionary<string, string>;
