@@ -70,17 +70,6 @@ static class RelayHost {
     internal static bool StartupProtected;
     /// <summary>This device's address, the identity the licence and its transfers are bound to.</summary>
     internal static string AppIdentity => Identity(SettingsRoot);
-    /// <summary>
-    /// Up to count titles of one box-office chart through the shared feed cache; an empty or
-    /// unknown tab reads Popular, as Metadata.Route does. force skips the 30-minute freshness.
-    /// </summary>
-    internal static async Task<List<CinemaWallMovie>> CinemaWallMoviesAsync(string tab, int count, string route,
-        CancellationToken ct, bool force)
-    {
-        if (!Metadata.BoxTabs.Any(t => t.Id == tab)) tab = Metadata.BoxTabs[0].Id;
-        var batch = await BoxSource.Chart(tab, force, ct);
-        return batch.Rows.Take(count).ToList();
-    }
     internal sealed class Candidate {
         RelayAccount[] rows;
         readonly object sync = new();

@@ -78,32 +78,9 @@ namespace PrilaTra {
             // action bypasses cached data; later rebuilds of this page read normally.
             bool force = forceFeed;
             forceFeed = false;
-            // Async void is acceptable only because every exception is caught inside; cancellation
-            // is swallowed silently, and any other failure is logged and shown in the loading
-            // caption.
-            async void Load() {
-                try {
-                    List<CinemaWallMovie> movies;
-                    // Two-stage load: a 12-title request fills the 6x2 wall quickly, then a
-                    // 36-title request replaces it; the first render is skipped when the short
-                    // list is empty so the loading caption stays visible.
-                    List<CinemaWallMovie> primeMovies = await RelayHost.CinemaWallMoviesAsync(tab, 12, "chrome.html#/cinema/boxoffice", ct, force);
-                    // The page may have been replaced while awaiting; checking both the token and
-                    // that the window still shows this stage keeps a stale load from drawing into
-                    // a detached grid.
-                    if (ct.IsCancellationRequested || Window.GetWindow(stage) != window) return;
-                    if (primeMovies.Count != 0) RenderBox(wall, primeMovies, p, ct);
-                    movies = await RelayHost.CinemaWallMoviesAsync(tab, 36, "chrome.html#/cinema/boxoffice", ct, force);
-                    if (ct.IsCancellationRequested || Window.GetWindow(stage) != window) return;
-                    loading.Visibility = Visibility.Collapsed;
-                    RenderBox(wall, movies, p, ct);
-                } catch (OperationCanceledException) {
-                } catch (Exception ex) {
-                    Hook.Log("CINEMAWALL " + SectionDirectory.Summary(ex));
-                    loading.Text = "Try another grid";
-                }
-            }
-            Load();
+            // The wall keeps its state in its closure class, whose Load draws the tab's chart and
+            // offers Retry when the chart cannot be read.
+            _ = new CinemaWall { tab = tab, owner = this, p = p, force = force, ct = ct, loading = loading, wall = wall, stage = stage }.Load();
             return stage;
         }
 

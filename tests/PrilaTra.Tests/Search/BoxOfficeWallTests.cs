@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace PrilaTra.Tests.Search;
 
-/// <summary>The box-office wall (Skin.CinemaWallPage) loads its chart through RelayHost.CinemaWallMoviesAsync.</summary>
+/// <summary>The box-office wall (Skin.CinemaWallPage → CinemaWall.Load) reads its tab's chart through BoxSource.Chart.</summary>
 public class BoxOfficeWallTests
 {
     [Fact]
@@ -18,9 +18,10 @@ public class BoxOfficeWallTests
         BoxSource.ResolveRoot = () => folder.Path;
         try
         {
-            Assert.Equal(["Show 1", "Show 2"], (await RelayHost.CinemaWallMoviesAsync("shows", 2, "", CancellationToken.None, false)).Select(l => l.Title));
-            // A tab the charts don't list reads Popular, never another tab's chart.
-            Assert.Equal(["Popular film"], (await RelayHost.CinemaWallMoviesAsync("nonsense", 12, "", CancellationToken.None, false)).Select(l => l.Title));
+            // A copy saved minutes ago serves the tab without asking the metadata host.
+            var batch = await BoxSource.Chart("shows", false, CancellationToken.None);
+            Assert.Equal(["Show 1", "Show 2", "Show 3"], batch.Rows.Select(l => l.Title));
+            Assert.True(batch.FromCache);
         }
         finally { BoxSource.ResolveRoot = root; }
     }
