@@ -185,6 +185,8 @@ internal sealed partial class Skin {
                 // wall's closure dg does.
                 MergeLegacy(owner, OriginalRows(owner));
                 var shelf = Shelf(owner);
+                // A folder this playlist hides is skipped with no notice, as dg does.
+                if (shelf.Folder(kind, slot).Hidden) continue;
                 foreach (var saved in shelf.In(kind, slot)) {
                     if (!FavoriteItemVisible(owner, saved, Stub(saved))) { hidden++; continue; }
                     var stub = Stub(saved);
