@@ -378,7 +378,7 @@ internal sealed partial class Skin {
             SettingRow(p, L("Rename", "تغییر نام"), "›", () => {
                 if (FolderLocked(page.Id, f)) { Message("Unlock the folder before renaming it."); return; }
                 f.Name = title.Text.Trim().Length == 0 ? L("New Folder ", "پوشه جدید ") + slot : title.Text.Trim();
-                Persist(); Back(); home.FooterNote(L("Favorite folder saved", "پوشه علاقه‌مندی ذخیره شد")); ShowHome();
+                SaveShelf(page.Id, shelfForId); Back(); home.FooterNote(L("Favorite folder saved", "پوشه علاقه‌مندی ذخیره شد")); ShowHome();
             });
             SettingRow(p, f.Hidden ? L("Show folder", "نمایش پوشه") : L("Hide folder", "مخفی کردن پوشه"), "›", () => {
                 var shelfForVisibility = Shelf(page.Id);
