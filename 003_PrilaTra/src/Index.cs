@@ -22,6 +22,11 @@ internal sealed class Index
     internal List<string> Groups { get; private set; } = [];
     /// <summary>Episode tiles by series key, one per playlist row.</summary>
     internal Dictionary<string, List<Tile>> Shows { get; } = new(StringComparer.Ordinal);
+    /// <summary>
+    /// Favourite slots 1 to 16 (0 unused) that "Clear folder" (Skin.9.cs) resets when it clears the
+    /// selected playlist's folder; nothing else fills or reads them.
+    /// </summary>
+    internal (List<SavedFavorite> Saved, List<string> Order)[] Slots { get; } = [.. Enumerable.Range(0, 17).Select(_ => (new List<SavedFavorite>(), new List<string>()))];
 
     internal static object? Get(object? source, string key) => source?.GetType().GetProperty(key)?.GetValue(source);
 

@@ -403,8 +403,9 @@ internal sealed partial class Skin {
 	                        L("Clear favorite folder", "خالی کردن پوشه علاقه‌مندی"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 	                Shelf(page.Id).Clear(kind, slot);
 	                SaveShelf(page.Id, Shelf(page.Id));
-	                // The folder wall's remembered cursor named titles that are gone now.
-	                favoriteItemCursor.Remove(page.Tab);
+	                // The in-memory slot index only mirrors the selected playlist, so it is reset
+	                // only when that playlist is the one cleared.
+	                if (page.Id == Selected) { index?.Slots[slot].Saved.Clear(); index?.Slots[slot].Order.Clear(); }
 	                home.FooterNote(L("Favorite folder cleared", "پوشه علاقه‌مندی خالی شد")); ShowHome();
 	            });
             if (!f.Hidden) SettingRow(p, L("Open folder", "باز کردن پوشه"), "›", () => Enter(new Place("favorite-folder", page.Id, page.Tab)));
