@@ -1,8 +1,5 @@
 using System;
-using System.Linq;
 using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
 using PrilaTra.Core;
 
 namespace PrilaTra;
@@ -38,47 +35,14 @@ internal sealed partial class Skin
     }
 
     /// <summary>
-    /// Creates the parental PIN in a small dialog, as the folder page does inline, and then runs
-    /// created with it. The PIN is set before created runs, so a lock added there is in force at
-    /// once. False when the dialog closes without a PIN.
+    /// Creates the parental PIN through the program's PIN setup (PinEntry, whose PinPrompt.Submit
+    /// saves it), then runs created with the PIN as stored, its hash. The PIN is set before created
+    /// runs, so a lock added there is in force at once. False when the setup closes without a PIN.
     /// </summary>
     private bool PromptNewPin(Action<string> created)
     {
-        var dialog = new Window
-        {
-            Owner = window,
-            Title = L("Create PIN", "ایجاد رمز"),
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            Background = Brush("#100D17"),
-            Foreground = Brush("#FDF5F3")
-        };
-        home.StyleSelectorDialog(dialog);
-        var body = new StackPanel { Margin = new Thickness(16) };
-        dialog.Content = body;
-        var first = Secret(body, L("Create a four-digit PIN", "ایجاد رمز چهاررقمی"));
-        var second = Secret(body, L("Confirm PIN", "تکرار رمز"));
-        first.MaxLength = second.MaxLength = 4;
-        var error = Text("", 14, "#FA9EB9");
-        body.Children.Add(error);
-        string pin = null;
-        body.Children.Add(Choice(L("Save PIN", "ذخیره رمز"), () =>
-        {
-            if (first.Password.Length != 4 || first.Password != second.Password || !first.Password.All(char.IsAsciiDigit))
-            {
-                error.Text = L("Enter the same four digits twice.", "رمز چهاررقمی را دو بار یکسان وارد کنید.");
-                return;
-            }
-            pin = first.Password;
-            options.SetPin(pin);
-            dialog.Close();
-        }));
-        body.Children.Add(Choice(L("Cancel", "لغو"), dialog.Close));
-        dialog.Loaded += (_, _) => first.Focus();
-        dialog.ShowDialog();
-        if (pin == null) return false;
-        ChangeSetting(() => created(pin));
+        if (!PinEntry(true)) return false;
+        ChangeSetting(() => created(options.PinHash));
         return true;
     }
 
