@@ -185,6 +185,8 @@ internal sealed partial class Skin {
                 // wall's closure dg does.
                 MergeLegacy(owner, OriginalRows(owner));
                 var shelf = Shelf(owner);
+                // A folder this playlist hides is skipped with no notice, as dg does.
+                if (shelf.Folder(kind, slot).Hidden) continue;
                 foreach (var saved in shelf.In(kind, slot)) {
                     if (!FavoriteItemVisible(owner, saved, Stub(saved))) { hidden++; continue; }
                     var stub = Stub(saved);
@@ -376,7 +378,7 @@ internal sealed partial class Skin {
             SettingRow(p, L("Rename", "تغییر نام"), "›", () => {
                 if (FolderLocked(page.Id, f)) { Message("Unlock the folder before renaming it."); return; }
                 f.Name = title.Text.Trim().Length == 0 ? L("New Folder ", "پوشه جدید ") + slot : title.Text.Trim();
-                Persist(); Back(); home.FooterNote(L("Favorite folder saved", "پوشه علاقه‌مندی ذخیره شد")); ShowHome();
+                SaveShelf(page.Id, shelfForId); Back(); home.FooterNote(L("Favorite folder saved", "پوشه علاقه‌مندی ذخیره شد")); ShowHome();
             });
             SettingRow(p, f.Hidden ? L("Show folder", "نمایش پوشه") : L("Hide folder", "مخفی کردن پوشه"), "›", () => {
                 var shelfForVisibility = Shelf(page.Id);
@@ -401,8 +403,9 @@ internal sealed partial class Skin {
 	                        L("Clear favorite folder", "خالی کردن پوشه علاقه‌مندی"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 	                Shelf(page.Id).Clear(kind, slot);
 	                SaveShelf(page.Id, Shelf(page.Id));
-	                // The folder wall's remembered cursor named titles that are gone now.
-	                favoriteItemCursor.Remove(page.Tab);
+	                // The in-memory slot index only mirrors the selected playlist, so it is reset
+	                // only when that playlist is the one cleared.
+	                if (page.Id == Selected) { index?.Slots[slot].Saved.Clear(); index?.Slots[slot].Order.Clear(); }
 	                home.FooterNote(L("Favorite folder cleared", "پوشه علاقه‌مندی خالی شد")); ShowHome();
 	            });
             if (!f.Hidden) SettingRow(p, L("Open folder", "باز کردن پوشه"), "›", () => Enter(new Place("favorite-folder", page.Id, page.Tab)));
