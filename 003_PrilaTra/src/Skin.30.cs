@@ -527,12 +527,18 @@ namespace PrilaTra
                 {
                     restoreResult = false;
                 }
+                Publish(full);
+                Run(false, false);
+                box.Focus();
+            }
+
+            /// <summary>Marks the active scope on the two scope buttons and keeps it for the next visit.</summary>
+            internal void Publish(bool full)
+            {
                 whole = full;
                 memory.Whole = full;
                 all.Tag = whole ? "active" : null;
                 within.Tag = whole ? null : "active";
-                Run(false, false);
-                box.Focus();
             }
 
             internal void OnWithinClick(object sender, RoutedEventArgs e)

@@ -37,7 +37,7 @@ internal sealed partial class Skin
             var editor=new Grid{Margin=new Thickness(3,0,8,0)};Rows(editor,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto);
             var editorScroll=new ScrollViewer{Content=editor,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};((Panel)split).Children.Add(editorScroll);
             var choices=new UniformGrid{Rows=1,Columns=2,Margin=new Thickness(3,3,3,8)};
-            bool whole=memory.Whole;TextBox box=null!;var running=default(CancellationTokenSource);long generation=0;bool? submittedWhole;
+            TextBox box=null!;var search=new SearchEditor{owner=this,memory=memory,whole=memory.Whole,restoreResult=restoreResult,rememberedQuery=rememberedQuery,rememberedKey=rememberedKey,rememberedIndex=rememberedIndex,life=life,body=body,read=read,canFilterWhole=canFilterWhole,wideLabel=wideLabel,narrowCaption=narrowCaption,invalidate=invalidate};
             var fieldSurface=new Grid{Height=52,MaxWidth=570,Margin=new Thickness(4,6,4,4),HorizontalAlignment=HorizontalAlignment.Stretch};
             var field=new HorizontalRailBorder{Background=Brush("#150A10"),IsHitTestVisible=false};((Panel)fieldSurface).Children.Add(field);
             var rail=new LinearGradientBrush{StartPoint=new(0,.5),EndPoint=new(1,.5)};rail.GradientStops.Add(new GradientStop(Color.FromRgb(96,23,47),0));rail.GradientStops.Add(new GradientStop(Color.FromRgb(171,47,91),.5));rail.GradientStops.Add(new GradientStop(Color.FromRgb(207,166,93),1));field.BorderBrush=rail;
@@ -64,8 +64,9 @@ internal sealed partial class Skin
             ((FrameworkElement)split).SizeChanged+=(_,_)=>layout();((FrameworkElement)split).Loaded+=(_,_)=>{layout();box.Focus();Keyboard.Focus(box);};
             var state=Text("",14,"#D4D5E9",false);state.TextWrapping=TextWrapping.Wrap;state.Margin=new Thickness(6,2,6,4);AutomationProperties.SetLiveSetting(state,AutomationLiveSetting.Polite);((Panel)results).Children.Add(state);
             ResultsGrid list=null!;
-            list=new ResultsGrid(this,Selected,4,"Search results",life,item=>{open(item.Link);Hide();},true){UpFromFirst=()=>list[0].Focus()};list.Highlight=(_,button)=>Select(button);
+            list=new ResultsGrid(this,Selected,4,"Search results",life,item=>{open(item.Link);Hide();},true){UpFromFirst=()=>list[0].Focus()};list.Highlight=search.RememberItem;
             Row(results,list,1,0);
+            search.box=box;search.state=state;search.list=list;search.all=all;search.within=within;
             var scroll=new StackPanel();
             var keyboardScroll=new ScrollViewer{Content=scroll,Margin=new Thickness(4,2,4,2),VerticalScrollBarVisibility=ScrollBarVisibility.Hidden,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Visibility=Visibility.Visible};
             Row(editor,keyboardScroll,2,0);
@@ -88,23 +89,23 @@ internal sealed partial class Skin
             void Backspace(){if(box.SelectionStart>0)box.Text=box.Text.Remove(box.SelectionStart-1,1);box.Focus();}
             var space=CatalogButton(L("Space","فاصله"),()=>{int start=box.SelectionStart;box.Text=box.Text.Insert(start,"​ ");box.Focus();});
             var delete=CatalogButton(L("Delete","حذف"),Backspace);
-            var clear=CatalogButton(L("Clear","پاک کردن"),()=>{box.Text="";submittedWhole=null;placeholder.Visibility=Visibility.Visible;invalidate?.Invoke();memory.Remember(box.Text,"",-1,whole);Publish(whole);box.Focus();});
-            var ok=CatalogButton(L("OK","تأیید"),()=>{box.Focus();_=Run(true);});
+            var clear=CatalogButton(L("Clear","پاک کردن"),()=>{box.Text="";search.submittedWhole=null;placeholder.Visibility=Visibility.Visible;invalidate?.Invoke();memory.Remember(box.Text,"",-1,search.whole);search.Publish(search.whole);box.Focus();});
+            var ok=CatalogButton(L("OK","تأیید"),()=>{box.Focus();search.Run(true);});
             // A 2-pixel gap column goes between buttons, so each button's column index is the
             // running count; Space gets twice the star width of the other actions.
             foreach(var action in new[]{space,delete,clear,ok}){if(actions.ColumnDefinitions.Count>0)actions.ColumnDefinitions.Add(new(){Width=new GridLength(2)});Grid.SetColumn(action,actions.ColumnDefinitions.Count);actions.ColumnDefinitions.Add(new(){Width=Star(action==space?4:2)});action.Margin=new Thickness(0);((Panel)actions).Children.Add(action);}
             // "X" and "✓" are special cells for backspace and submit; every other cell inserts its
             // text at the caret.
-            void FillKeyboard(){chars.Children.Clear();foreach(var key in SearchLayouts.Cells(SearchLayouts.All[languageIndex]))((Panel)chars).Children.Add(KeyCap(key,()=>{if(key=="X")Backspace();else if(key=="✓"){box.Focus();_=Run(true);}else{int start=box.SelectionStart;box.Text=box.Text.Insert(start,key);box.Focus();}}));}
+            void FillKeyboard(){chars.Children.Clear();foreach(var key in SearchLayouts.Cells(SearchLayouts.All[languageIndex]))((Panel)chars).Children.Add(KeyCap(key,()=>{if(key=="X")Backspace();else if(key=="✓"){box.Focus();search.Run(true);}else{int start=box.SelectionStart;box.Text=box.Text.Insert(start,key);box.Focus();}}));}
             FillKeyboard();
             language.Click+=(_,_)=>{languageIndex=(languageIndex+1)%SearchLayouts.All.Length;language.Content=SearchLayouts.All[languageIndex].Label;FillKeyboard();box.Focus();};
             // Narrowing the scope rotates the keyboard among the EN and FA layouts only when the
             // query has no Persian letters, so a Persian query keeps its layout.
-            within.Click+=(_,_)=>{if(!box.Text.Any(IsPersian)){Cycle(ref languageIndex,c=>c=="EN"||c=="FA");language.Content=SearchLayouts.All[languageIndex].Label;FillKeyboard();}whole=false;if(box.Text.Trim().Length>=3)_=Run();else{submittedWhole=false;Publish(whole);}Publish(whole);box.Focus();};
+            within.Click+=(_,_)=>{if(!box.Text.Any(IsPersian)){Cycle(ref languageIndex,c=>c=="EN"||c=="FA");language.Content=SearchLayouts.All[languageIndex].Label;FillKeyboard();}search.whole=false;if(box.Text.Trim().Length>=3)search.Run(false);else{search.submittedWhole=null;search.Publish(search.whole);}search.Publish(search.whole);box.Focus();};
             // When the whole set can be filtered locally, invalidating is enough; otherwise a
             // query of three characters or more has to be re-read from the source.
-            all.Click+=(_,_)=>{whole=true;if(!canFilterWhole()&&box.Text.Trim().Length>=3)_=Run();if(canFilterWhole())invalidate?.Invoke();Publish(whole);box.Focus();};
-            send.Click+=(_,_)=>_=Run(true);
+            all.Click+=(_,_)=>{search.whole=true;if(!canFilterWhole()&&box.Text.Trim().Length>=3)search.Run(false);if(canFilterWhole())invalidate?.Invoke();search.Publish(search.whole);box.Focus();};
+            send.Click+=search.OnSendClick;
             bool composing=false;
             // Marking the composition handled here keeps an IME from starting its own composition
             // on the box, and the flag tracks it until text arrives, focus leaves or the box
@@ -124,61 +125,19 @@ internal sealed partial class Skin
             // Every edit voids the last submitted scope, then runs a search only at three trimmed
             // characters or more; clearing to empty bumps the generation so a search still in
             // flight cannot publish stale results.
-            box.TextChanged+=(_,_)=>{submittedWhole=null;bool empty=box.Text.Length==0;placeholder.Visibility=empty?Visibility.Visible:Visibility.Collapsed;invalidate?.Invoke();send.IsEnabled=box.Text.Trim().Length>=3;if(Has(box.Text)&&language.Content is not "گزینه"){int index=Array.FindIndex(SearchLayouts.All,l=>l.Label=="فا");if(index>=0){languageIndex=index;language.Content=SearchLayouts.All[index].Label;}}if(!IsSearchFocus(Keyboard.FocusedElement as DependencyObject))list.Reset();state.Text=empty?L("Enter at least three letters or digits.","حداقل سه حرف یا عدد را وارد کنید."):box.Text.Trim().Length<3?L("Add one more letter or digit.","یک حرف یا عدد دیگر وارد کنید."):"";Publish(whole);if(empty||box.Text.Trim().Length>=3){if(box.Text.Trim().Length>=3)_=Run();else generation++;}};
+            box.TextChanged+=(_,_)=>{search.submittedWhole=null;bool empty=box.Text.Length==0;placeholder.Visibility=empty?Visibility.Visible:Visibility.Collapsed;invalidate?.Invoke();send.IsEnabled=box.Text.Trim().Length>=3;if(Has(box.Text)&&language.Content is not "گزینه"){int index=Array.FindIndex(SearchLayouts.All,l=>l.Label=="فا");if(index>=0){languageIndex=index;language.Content=SearchLayouts.All[index].Label;}}if(!IsSearchFocus(Keyboard.FocusedElement as DependencyObject))list.Reset();state.Text=empty?L("Enter at least three letters or digits.","حداقل سه حرف یا عدد را وارد کنید."):box.Text.Trim().Length<3?L("Add one more letter or digit.","یک حرف یا عدد دیگر وارد کنید."):"";search.Publish(search.whole);if(empty||box.Text.Trim().Length>=3){if(box.Text.Trim().Length>=3)search.Run(false);else search.generation++;}};
             // Alt toggles the keyboard layout while the language button is enabled; Down moves
             // into the results only from an element inside the results column and only when a
             // first result could take focus.
-            box.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.System&&e.SystemKey is Key.LeftAlt or Key.RightAlt&&language.IsEnabled){e.Handled=true;language.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));}else if(IsDown(e.Key)&&results.Children.OfType<UIElement>().Contains(e.OriginalSource as UIElement)&&FocusFirstResult()){e.Handled=true;}};
-            // Each run bumps the generation and cancels the run before it, so only the newest run may
-            // fill the list or the status line; a typed query waits 300 ms so each keystroke replaces
-            // the last, while a submitted one reads at once.
-            async Task Run(bool submit=false,bool refresh=false){
-                long version=++generation;running?.Cancel();list.ActivationEnabled=false;
-                // A refresh keeps the current results on screen while it searches again.
-                if(!refresh)list.Show(null);
-                string query=box.Text.Trim();
-                if(life.IsCancellationRequested)return;
-                // A restored result position survives only while the query and scope are the remembered ones.
-                if(memory.Query!=box.Text||memory.Whole!=whole)restoreResult=false;
-                memory.Query=box.Text;memory.Whole=whole;
-                if(!refresh)submittedWhole=submit?whole:null;
-                if(query.Length<3){state.Text=L("Enter at least three letters or digits.","حداقل سه حرف یا عدد را وارد کنید.");return;}
-                // A whole-section search that cannot filter as the user types waits for OK or Enter.
-                if(whole&&!canFilterWhole()&&!submit){state.Text=L("Press OK or Enter to search all folders in this section.","برای جستجو در پوشه\u200Cهای همین بخش، تأیید را بزنید.");return;}
-                var job=running=CancellationTokenSource.CreateLinkedTokenSource(life);var token=job.Token;bool scope=whole;
-                bool Current()=>version==generation&&!token.IsCancellationRequested;
-                state.Text=L("Searching…","در حال جستجو…");
-                try{
-                    if(!submit)await Task.Delay(300,token);
-                    var matches=await read(scope,query,submit,progress=>{if(Current())state.Text=L("Reading ","در حال خواندن ")+progress+"…";},token);
-                    if(!Current())return;
-                    list.ActivationEnabled=true;list.Show(matches.Items,refresh);
-                    // Focus comes back once, and only while the box holds the remembered query.
-                    if(restoreResult&&box.Text==rememberedQuery){restoreResult=false;int restored=UiParityPolicy.RestoreIndex(matches.Items.Select(ResultsGrid.MemoryKey).ToArray(),rememberedKey,rememberedIndex);
-                        if(restored>=0)body.Dispatcher.BeginInvoke(DispatcherPriority.Input,new Action(()=>{if(Current())list.FocusAt(restored);}));}
-                    int count=matches.Items.Count;
-                    state.Text=(count==0?L("No matches","نتیجه\u200Cای پیدا نشد"):count.ToString("N0")+" "+L("results","نتیجه"))+"   ·   "+(scope?wideLabel:narrowCaption())
-                        +(matches.Unavailable is {Count:>0} unavailable?"   ·   "+L("Unavailable: ","در دسترس نیست: ")+string.Join("، ",unavailable):"");
-                }catch(OperationCanceledException) when(token.IsCancellationRequested){
-                }catch(Exception error){
-                    // A failure of a superseded run is dropped so it cannot clear the newer results.
-                    if(Current()){list.Show(null);state.Text=L("Search unavailable: ","جستجو در دسترس نیست: ")+SectionDirectory.Summary(error.GetBaseException());}
-                }finally{if(ReferenceEquals(running,job))running=null;job.Dispose();}
-            }
-            // Marks the active scope on the two scope buttons and keeps it for the next visit.
-            void Publish(bool scope){memory.Whole=scope;all.Tag=scope?"active":null;within.Tag=scope?null:"active";}
-            // The result under focus or the pointer is remembered, so coming back to this search
-            // lands on it again.
-            void Select(Button button){if(button.Tag is SearchListItem item)memory.Remember(box.Text,ResultsGrid.MemoryKey(item),list.Matches.ToList().IndexOf(item),whole);}
-            bool FocusFirstResult()=>list.FocusAt(0);
-            submittedWhole=null;
+            box.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.System&&e.SystemKey is Key.LeftAlt or Key.RightAlt&&language.IsEnabled){e.Handled=true;language.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));}else if(IsDown(e.Key)&&results.Children.OfType<UIElement>().Contains(e.OriginalSource as UIElement)&&list.FocusAt(0)){e.Handled=true;}};
+            search.submittedWhole=null;
             placeholder.Visibility=box.Text.Length==0?Visibility.Visible:Visibility.Collapsed;
             send.IsEnabled=box.Text.Trim().Length>=3;
             // A remembered query of three or more characters reruns once on entry so the earlier
             // results and focus come back.
-            Publish(whole);if(restoreResult&&rememberedQuery.Trim().Length>=3)_=Run(true,false);
+            search.Publish(search.whole);if(restoreResult&&rememberedQuery.Trim().Length>=3)search.Run(true,false);
             ((FrameworkElement)box).Loaded+=(_,_)=>{box.Focus();Keyboard.Focus(box);};
-            sourceRefresh=()=>{
+            sourceRefresh=()=>{search.RefreshWhole();
             };
             // Making the surface visible can happen after the overlay closes, so the check for
             // null runs again on the dispatcher, and layout is updated before the refresh measures
