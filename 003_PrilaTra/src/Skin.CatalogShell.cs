@@ -53,17 +53,8 @@ internal sealed partial class Skin
 
     static string Json(bool value) => JsonSerializer.Serialize(value);
 
-    /// <summary>
-    /// Moves focus to the list's selected row, realising it first; with no selection, or when the
-    /// row cannot be realised, the list itself takes focus. True when focus moved.
-    /// </summary>
-    static bool FocusSelected(ListBox list)
-    {
-        if (list.SelectedItem == null) return list.Focus();
-        list.ScrollIntoView(list.SelectedItem);
-        list.UpdateLayout();
-        return list.ItemContainerGenerator.ContainerFromItem(list.SelectedItem) is ListBoxItem row ? row.Focus() : list.Focus();
-    }
+    /// <summary>The name the season and episode lists call Focus(ListBox) by (Skin.26).</summary>
+    static bool FocusSelected(ListBox list) => Focus(list);
 
     /// <summary>
     /// The element itself or its nearest ancestor of type T; visual parents are followed, and
