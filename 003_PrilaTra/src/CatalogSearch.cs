@@ -409,12 +409,10 @@ internal sealed class PosterWheel
     internal bool IsConstructed { get; private set; }
     internal bool IsUserActivated { get; private set; }
     internal bool GuideVisible { get; private set; }
-    internal bool Animated { get; private set; }
     /// <summary>-1 or 1 while the pointer predicts a move up or down; 0 without a prediction.</summary>
     internal int Prediction { get; private set; }
-    /// <summary>Why the wheel is held, while a pick plays out; also why the last prediction ended.</summary>
+    /// <summary>Why the wheel is held, while a pick plays out.</summary>
     internal string? Hold { get; private set; }
-    internal string LastReason { get; private set; } = "";
     /// <summary>A pick is playing out while its hold stands and the read it leased is still live.</summary>
     internal bool Busy => Hold is not null && MoveRead.Active;
     internal bool PointerBusy => Prediction != 0;
@@ -444,7 +442,6 @@ internal sealed class PosterWheel
     internal void Unpredict(string reason)
     {
         Prediction = 0;
-        LastReason = reason;
     }
 
     internal void Mouse(int direction)
@@ -458,7 +455,6 @@ internal sealed class PosterWheel
     {
         if (!IsConstructed) return;
         GuideVisible = true;
-        Animated = animate;
         IsUserActivated = true;
     }
 
