@@ -103,57 +103,9 @@ namespace PrilaTra
             var create = SettingRow(list, "Create transfer code", "›", () => { });
             var redeem = SettingRow(list, "Transfer to this device", "›", () => { });
             list.Children.Add(output);
-            bool busy = false;
-            // Redeem is enabled only when no request is running and the trimmed code has at least
-            // 24 characters. The input itself is capped at 32.
-            code.TextChanged += (_, _) => redeem.IsEnabled = !busy && code.Text.Trim().Length >= 24;
-            redeem.IsEnabled = false;
-            create.Click += async (_, _) =>
-            {
-                busy = true; create.IsEnabled = false; output.Foreground = Brush("#FFFFFF"); output.Text = "";
-                try
-                {
-                    var json = await StoreTransfers.CreateAsync(RelayHost.AppIdentity, ct);
-                    // The cancellation token is checked again after the await, so a cancelled view
-                    // does not show a code that arrived late.
-                    ct.ThrowIfCancellationRequested();
-                    using var doc = JsonDocument.Parse(json);
-                    var root = doc.RootElement;
-                    if (!root.TryGetProperty("code", out var value) || value.ValueKind != JsonValueKind.String)
-                        throw new StoreTransferException("The transfer service did not return a code.");
-                    output.Text = L("Code: ", "کد: ") + value.GetString() + "\n" + L("Expires: ", "انقضا: ") +
-                        (root.TryGetProperty("expires_at", out var expires) && expires.ValueKind == JsonValueKind.String ? expires.GetString() : L("unknown", "نامشخص"));
-                }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested)
-                {
-                    output.Text = L("Code request cancelled.", "ساخت کد لغو شد.");
-                }
-                catch (Exception error)
-                {
-                    output.Foreground = Brush("#FFC94F"); output.Text = error.Message;
-                }
-                finally { create.IsEnabled = true; busy = false; }
-            };
-            redeem.Click += async (_, _) =>
-            {
-                busy = true; redeem.IsEnabled = false; output.Foreground = Brush("#FFFFFF"); output.Text = L("Transferring...", "در حال انتقال...");
-                try
-                {
-                    await StoreTransfers.RedeemAsync(code.Text, DeviceMac(), DeviceProof(), ct);
-                    ct.ThrowIfCancellationRequested();
-                    code.Clear(); output.Foreground = Brush("#A7DEB7");
-                    output.Text = L("Transfer completed. Restart GALRETO on this Windows device to finish activating the license and library.", "انتقال تکمیل شد. برای فعال‌سازی کامل مجوز و کتابخانه، elrenia را در همین ویندوز از نو اجرا کنید.");
-                }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested)
-                {
-                    output.Text = L("Transfer cancelled.", "انتقال لغو شد.");
-                }
-                catch (Exception error)
-                {
-                    output.Foreground = Brush("#FFC94F"); output.Text = error.Message;
-                }
-                finally { busy = false; redeem.IsEnabled = code.Text.Trim().Length >= 24; }
-            };
+            // Both buttons run the device exchange of SetupTransfer (Skin.TransferClient.cs): register
+            // with the device proof, then create or redeem through TransferClient.Execute.
+            SetupTransfer(create, redeem, code, output, ct);
             return built;
         }
         private object EvidenceSettings(string account)

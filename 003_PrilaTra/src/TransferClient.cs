@@ -7,7 +7,7 @@ namespace PrilaTra;
 
 internal sealed class TransferClient(HttpClient web)
 {
-    internal async Task<JsonObject> Post(string path, object payload, CancellationToken ct)
+    private async Task<JsonObject> Post(string path, object payload, CancellationToken ct)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post,
             $"https://api.player-service.example/v1/device/{path}")

@@ -1,10 +1,29 @@
 using System.Net;
+using System.Text.Json.Nodes;
 
 namespace PrilaTra.Tests.Device;
 
 public class TransferClientTests
 {
     const string Mac = "02:00:00:00:00:01";
+
+    [Fact]
+    public async Task A_transfer_code_is_made_after_registering_with_the_device_proof()
+    {
+        var bodies = new List<JsonObject>();
+        using var service = new Loopback(r =>
+        {
+            bodies.Add((JsonObject)JsonNode.Parse(new StreamReader(r.InputStream).ReadToEnd())!);
+            return r.Url!.AbsolutePath == "/v1/device/register" ? (200, "{}") : (200, """{"code":"AB12-CD34","expires_at":"2030-01-01T00:00:00Z"}""");
+        });
+
+        var shown = await new TransferClient(service.Https()).Execute(Mac, "proof", null, default);
+
+        Assert.StartsWith("Transfer code: AB12-CD34", shown);
+        Assert.EndsWith("Expires: 2030-01-01T00:00:00Z", shown);
+        lock (service.Requests) Assert.Equal(["/v1/device/register", "/v1/device/transfer/create"], service.Requests);
+        Assert.All(bodies, body => Assert.Equal(("proof", Mac), (body["source_proof"]?.ToString(), body["mac_address"]?.ToString())));
+    }
 
     [Theory]
     [InlineData(410, """{"error":"transfer_code_expired"}""", "Invalid or expired code.")]
