@@ -27,7 +27,7 @@ sealed partial class Skin {
         Hint(list, "Scan to open device status on your phone. " +
             "Your GALRETO device address is filled in.");
         // The copy and website actions are the closure twin's (DeviceAccessPanel, Skin.Providers.cs).
-        var panel = new DeviceAccessPanel { owner = this, mac = mac, account = account, page = page };
+        var panel = new DeviceAccessPanel { owner = this, mac = mac, account = account, page = page, status = status, seen = seen };
         SettingRow(list, "MAC Address", mac, panel.CopyAddress);
         AutomationProperties.SetAutomationId(SettingRow(list,
             "Open device status website", "›", panel.OpenLegal),
@@ -38,12 +38,11 @@ sealed partial class Skin {
         var result = Text("", 14, "#EDD39D");
         list.Children.Add(result);
         AutomationProperties.SetLiveSetting(result, AutomationLiveSetting.Polite);
-        // Shows the held decision and the last check's text; Reload waits while a check runs.
+        // The held decision is shown by the twin's ShowAccess; the page adds the last check's text,
+        // and Reload waits while a check runs.
         void ApplyReload() {
             if (page.IsCancellationRequested) return;
-            status.Text = deviceAccess.Label(DateTimeOffset.UtcNow);
-            seen.Text = deviceAccess.Verified > DateTimeOffset.MinValue
-                ? "Last verified " + deviceAccess.Verified.ToLocalTime().ToString("g") : "";
+            panel.ShowAccess();
             result.Text = deviceStatusText;
             reload.IsEnabled = deviceCheckState != DeviceAccessCheckState.Checking;
         }
