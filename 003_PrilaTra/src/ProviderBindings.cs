@@ -36,15 +36,6 @@ internal sealed class ProviderPanel
 	}
 	internal static bool IsCode(string input) => input.Length == 6 && input.All(char.IsAsciiDigit);
 	/// <summary>
-	/// Playlist ids a panel session is setting up, with the address the saved account must carry.
-	/// </summary>
-	internal static readonly Dictionary<string, string> Pending = new();
-	/// <summary>
-	/// A saved address is trusted only while the panel still expects it for this id.
-	/// </summary>
-	internal static bool Trusted(string id, string address, string expected) =>
-		Pending.GetValueOrDefault(id) == expected && string.Equals(address, expected, StringComparison.Ordinal);
-	/// <summary>
 	/// Derives a 32-character lowercase hex ID from the first 16 bytes of a SHA-256 over a fixed
 	/// prefix and the panel ID; the same panel ID always gives the same account ID.
 	/// </summary>

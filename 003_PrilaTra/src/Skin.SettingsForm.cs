@@ -8,27 +8,6 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    // The playlist the account form saved last; Prime puts it first on home.
-    ManageableKey? remember;
-
-    /// <summary>
-    /// A playlist as the manage list knows it: the name it was saved under and its id.
-    /// </summary>
-    private sealed record ManageableKey(string Name, string Id)
-    {
-        internal static ManageableKey Named(string name, string id) => new(name, id);
-    }
-
-    /// <summary>
-    /// Text typed into a playlist form is stored in the profile and shown in lists, so control
-    /// characters are refused instead of saved.
-    /// </summary>
-    private static class Firewall
-    {
-        internal static string Validate(string value) =>
-            value.Any(char.IsControl) ? throw new ArgumentException("Control characters are not allowed.", nameof(value)) : value;
-    }
-
     /// <summary>
     /// A labelled text box; the label doubles as the box's automation name.
     /// </summary>
@@ -50,14 +29,6 @@ internal sealed partial class Skin
         var button = FeatureButton(label, "SettingsOption", act);
         button.GotKeyboardFocus += (_, _) => focus(button);
         return button;
-    }
-
-    // The login window edits through its own session; the main window starts one from State.
-    object CurrentAccountSession() => Field(window, "_session") ?? NewSession();
-
-    void Prime()
-    {
-        if (remember != null) featuredProfileId = remember.Id;
     }
 
     void DragHeader(object sender, MouseButtonEventArgs e)
