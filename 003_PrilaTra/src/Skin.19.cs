@@ -250,7 +250,7 @@ sealed partial class Skin
         await RepairLayout(); ProofImage("repair36-favorite-rim");
         GoBack();
         passed("repair36: Favorites moon centers lie on the rendered rim at three diameters and 100/125/150% layout scaling; actual monitor DPI remains a separate test.");
-        await CheckRepairManagedScroll();
+        await RepairParentalFolders();
         passed("repair36: actual Category and Parental list templates hide overflowing scroll tracks, preserve wheel movement and reach the last row.");
     }
     async Task RepairLayout()

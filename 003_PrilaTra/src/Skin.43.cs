@@ -25,7 +25,7 @@ sealed partial class Skin {
    // Setup runs only while no fixture server exists. It adds the test playlist once, opens its
    // account and lands on LIVE TV.
    if(pattern==null){pattern=new(Environment.GetEnvironmentVariable("GALRETO_SKIN_FIXTURES")??throw new InvalidOperationException("Fixtures"));
-    Click(home.FooterSettings);Click(NamedButton("Add Playlist with M3U Link"));window.UpdateLayout();Logical(home.Deck).OfType<TextBox>().ToArray()[0].Text="GALRETO test";Logical(home.Deck).OfType<PasswordBox>().First().Password=pattern.Base+"/catalog.m3u";Click(NamedButton("Save playlist"));var h=Profiles(false,false).Single(a=>Txt(a,"Name")=="GALRETO test");
+    Click(home.FooterSettings);Click(NamedButton("Add playlist"));window.UpdateLayout();Logical(home.Deck).OfType<TextBox>().ToArray()[0].Text="GALRETO test";Logical(home.Deck).OfType<TextBox>().First(t=>AutomationProperties.GetName(t)=="Playlist URL").Text=pattern.Base+"/catalog.m3u";Click(NamedButton("Save playlist"));var h=Profiles(false,false).Single(a=>Txt(a,"Name")=="GALRETO test");
     Click(home.FooterBack);
     string id=Txt(h,"Id");Click(((Panel)home.Accounts).Children.OfType<Button>().Single(b=>Equals(b.Tag,id)));Click(NamedButton("LIVE TV"));}
    var report=new List<string>();
