@@ -142,8 +142,7 @@ internal sealed partial class Skin
         deadline.CancelAfter(TimeSpan.FromSeconds(30));
         var rows = await new PlaylistService().FetchSeriesEpisodesAsync(settings, id,
             deadline.Token);
-        var built = await Task.Run(() => EpisodeShelf.Create(rows.Select(item => new Tile(item, item.Name,
-            data.Title.Group, item.Logo, "id:" + id, data.Title.Show, item.SeasonNumber, item.EpisodeNumber, false))), deadline.Token);
+        var built = await Task.Run(new SeriesEpisodes { rows = rows, deadline = deadline, data = data, id = id }.BuildShelf, deadline.Token);
         ct.ThrowIfCancellationRequested();
         // Only a non-empty shelf is cached on the selection, so an empty result is fetched again
         // the next time instead of sticking.
