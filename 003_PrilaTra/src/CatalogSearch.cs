@@ -563,10 +563,6 @@ internal sealed class ManagedCategory : INotifyPropertyChanged
         // Status depends on Visible, so it is announced along with it.
         PropertyChanged?.Invoke(this, new(nameof(Status)));
     }
-    // The names CategoryControls (Skin.8.cs) uses for the same state.
-    public bool IsVisible => Visible;
-    internal void SetVisible(bool value) => Show(value);
-    internal void Toggle() => Show(!Visible);
 }
 
 // We keep only identifiers with exactly one source and drop identifiers

@@ -392,45 +392,25 @@ internal sealed partial class Skin
         var hiddenGroups = new HashSet<string>(
             options.InvisibleGroups.GetValueOrDefault(key) ?? new List<string>(),
             StringComparer.OrdinalIgnoreCase);
-        var rows = new ObservableCollection<ManagedCategory>(ordered.Select(value =>
-            new ManagedCategory(value, !hiddenGroups.Contains(value))));
-        TextBlock? selectionSummary = null;
-        Button? all = null;
-        void countSelection()
-        {
-            var visible = rows.Count(row => row.IsVisible);
-            selectionSummary!.Text = visible == rows.Count
-                ? rows.Count + " folders visible"
-                : visible + " of " + rows.Count + " folders visible";
-            all!.Content = visible == rows.Count
-                ? L("Hide Everything", "مخفی کردن همه")
-                : L("Show Everything", "نمایش همه");
-        }
+        // The page keeps its state in CategoryManager (Skin.32.cs), which saves every change to the
+        // options the catalog reads.
+        var manager = new CategoryManager { skin = this, key = key, hidden = hiddenGroups };
+        var rows = manager.rows = new ObservableCollection<ManagedCategory>(ordered.Select(manager.Row));
         var panel = new DockPanel();
         p.Children.Add(panel);
-        selectionSummary = Caption("", 14, "#B7B8C7", false);
+        var selectionSummary = manager.summary = Caption("", 14, "#B7B8C7", false);
         selectionSummary.Margin = new Thickness(8, 0, 8, 0);
         DockPanel.SetDock(selectionSummary, Dock.Right);
         panel.Children.Add(selectionSummary);
-        all = new Button
+        var all = manager.all = new Button
         {
             Style = FlatStyle, HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
             MinWidth = 130
         };
-        all.Click += (_, _) =>
-        {
-            // If any folder is hidden the button shows everything; only when all are visible does
-            // it hide them all, matching the label set in countSelection.
-            var makeVisible = rows.Any(row => !row.IsVisible);
-            foreach (var row in rows)
-            {
-                row.SetVisible(makeVisible);
-            }
-            countSelection();
-        };
+        all.Click += manager.ToggleAll;
         panel.Children.Add(all);
-        countSelection();
-        var list = new ListBox
+        manager.UpdateSummary();
+        var list = manager.list = new ListBox
         {
             ItemsSource = rows,
             Background = Brush("#0C0D13"),
@@ -447,21 +427,10 @@ internal sealed partial class Skin
             VirtualizationMode.Recycling);
         AutomationProperties.SetName(list, "Category folders");
         p.Children.Add(list);
-        // One handler on the list catches button clicks from recycled item templates and walks up
-        // to the owning item, so no handler is attached per row.
-        list.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, eventArgs) =>
-        {
-            var origin = eventArgs.OriginalSource as DependencyObject;
-            while (origin != null && origin is not ListBoxItem)
-            {
-                origin = VisualTreeHelper.GetParent(origin);
-            }
-            if (origin is ListBoxItem { DataContext: ManagedCategory selected })
-            {
-                selected.Toggle();
-                countSelection();
-            }
-        }));
+        manager.UpdateEdges();
+        // One handler on the list catches the check box and move button clicks from recycled item
+        // templates, so no handler is attached per row.
+        list.AddHandler(Button.ClickEvent, new RoutedEventHandler(manager.RowClick));
     }
 
 
