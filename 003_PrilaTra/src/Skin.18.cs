@@ -302,6 +302,7 @@ sealed partial class Skin
     {
         SettingRow(p, "Clear cache", "›", () => Maintenance(false)); Hint(p, "Clears catalog data, images, recently played items and saved playback positions.");
         SettingRow(p, "Clear settings", "›", () => Maintenance(true)); Hint(p, "Resets local preferences, locks and favorites, and clears cache and playback positions. Your playlists stay on this device.");
+        StorageUse(p);
     }
     /// <summary>
     /// Clears the cache, or with reset true also clears preferences, locks and favorites. A PIN,
