@@ -542,6 +542,7 @@ namespace PrilaTra
                 19, "#FFFFFF", true));
             var rail = new WrapPanel { Margin = new Thickness(0, 7, 0, 5) };
             target.Children.Add(rail);
+            var parent = new ParentRail { skin = this, rail = rail, has = has };
             void Option(string label, Action act)
             {
                 var b = Settings(label, act, focus => { });
@@ -549,21 +550,16 @@ namespace PrilaTra
                 rail.Children.Add(b);
             }
             Option(has ? L("Change PIN", "تغییر رمز") : L("Set PIN", "تنظیم رمز"),
-                () => { CreatePin(); ApplyState(); });
+                parent.SetPin);
             if (!has)
             {
                 Hint(target, L("Set a four-digit PIN, then select what to lock.",
                     "ابتدا یک رمز چهاررقمی بسازید، سپس مواردی را که باید قفل شوند انتخاب کنید."));
                 return;
             }
-            Option(L("Manage", "مدیریت"), OpenLocks);
-            Option(L("Clear PIN", "حذف رمز"), () =>
-            {
-                if (RemovePinDialog())
-                { options.PinSalt = ""; options.PinHash = ""; options.Locked.Clear();
-                  options.LockedFolders.Clear(); options.LockedChannels.Clear(); options.Save(); folderGrants.Clear();
-                    channelGrants.Clear(); Forget(); Replace(new Place("settings")); }
-            });
+            Option(L("Manage", "مدیریت"), parent.EditLocks);
+            // Clearing lifts every lock, so it takes the PIN as changing it does.
+            Option(L("Clear PIN", "حذف رمز"), () => { if (AskPin()) parent.ClearPin(); });
             Hint(target, L("Manage locks by playlist and folder. Favorite folders have their own controls under Favorite.",
                 "قفل‌ها را برای هر پلی‌لیست و پوشه جدا انتخاب کنید. قفل پوشه‌های علاقه‌مندی در بخش Favorite است."));
         }

@@ -5,54 +5,11 @@ using System.Windows.Controls;
 namespace PrilaTra;
 
 /// <summary>
-/// The parental PIN menu and the lock pages (ParentMenu and ChannelLocks in Skin.15.cs), and the
-/// folder loader of FolderLocks (Skin.34.cs).
+/// Helpers of the parental lock pages (ChannelLocks in Skin.15.cs; the menu's actions are
+/// ParentRail's in Skin.34.cs), and the folder loader of FolderLocks (Skin.34.cs).
 /// </summary>
 internal sealed partial class Skin
 {
-    /// <summary>
-    /// Setting or changing the PIN. A change asks for the current PIN first, and a new PIN ends
-    /// every unlock made under the old one.
-    /// </summary>
-    void CreatePin()
-    {
-        if (options.PinHash != "" && !AskPin()) return;
-        if (!PinEntry(true)) return;
-        folderGrants.Clear(); channelGrants.Clear(); unlocked.Clear();
-    }
-
-    /// <summary>Redraws the page so the menu shows the PIN as it now is.</summary>
-    void ApplyState()
-    {
-        snapshot = "";
-        ShowHome();
-    }
-
-    /// <summary>Lock editing opens only after the PIN, and stays open until another page.</summary>
-    void OpenLocks()
-    {
-        if (!AskPin()) return;
-        parentAdmin = true;
-        Enter(new Place("channel-locks"));
-    }
-
-    /// <summary>
-    /// Removing the PIN lifts every lock, so it needs both a confirmation and the PIN itself.
-    /// </summary>
-    bool RemovePinDialog() =>
-        MessageBox.Show(window, L("Remove the PIN and its playlist, channel and favorite-folder locks?",
-            "رمز و قفل پلی‌لیست‌ها، پوشه‌ها، کانال‌ها و علاقه‌مندی‌ها برداشته شوند؟"),
-            "PrilaTra", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes && AskPin();
-
-    /// <summary>With the PIN gone, the session forgets its unlocks and the PIN retry delay.</summary>
-    void Forget()
-    {
-        unlocked.Clear(); favoriteGrants.Clear();
-        parentAdmin = false; parentVisit = "";
-        pinFails = 0; pinNext = 0;
-        snapshot = "";
-    }
-
     /// <summary>
     /// Answers the PIN prompt the next step opens, from the dispatcher queue (the self-test's
     /// keyboard). PinProbe fails the step if the prompt opens a window of its own.
