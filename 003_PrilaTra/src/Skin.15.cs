@@ -207,7 +207,7 @@ namespace PrilaTra
             return Fit;
         }
 
-        private string ManagedReportId(string account)
+        internal static string ManagedReportId(string account)
         {
             // Any failure reading bindings is treated as "no report yet", which sends a new report
             // rather than an update.

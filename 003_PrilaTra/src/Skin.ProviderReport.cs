@@ -7,73 +7,16 @@ using System.Windows.Controls;
 namespace PrilaTra;
 
 /// <summary>
-/// Problem reports sent to the provider panel: the addresses, the client PanelReportTools
-/// (Skin.15.cs) calls, the panel's playlists, and ReportState, the closure of the same screen in
-/// Skin.34.cs.
+/// Problem reports sent to the provider panel: the addresses, the panel's playlists, ReportState,
+/// the closure of the same screen in Skin.34.cs, and Report, the client PanelReportTools
+/// (Skin.15.cs) calls, which stands outside Skin so it runs without the interface.
 /// </summary>
 internal sealed partial class Skin
 {
-    static class AppConfig
+    internal static class AppConfig
     {
         internal const string PlayReportUrl = "https://api.player-reports.example/v1/provider/reports";
         internal const string PlayReportUpdateUrl = PlayReportUrl + "/update";
-    }
-
-    /// <summary>
-    /// The report calls, in the shape ReportState.Status uses: a JSON post of the problem, and a
-    /// status read where 204 or 404 means no report is on file.
-    /// </summary>
-    static class Report
-    {
-        /// <summary>The key a report on this item is filed and checked under.</summary>
-        internal static string Identifier(string account, Tile tile) => PlayerPrefs.Key(account, Txt(tile.Item, "Url"));
-
-        /// <summary>
-        /// Posts a new report, or an update of report id, and returns the id the panel gives it,
-        /// or the one it had when the reply names none.
-        /// </summary>
-        internal static async Task<string> Save(Tile tile, string account, Dictionary<string, string> issues, string owner,
-            string remote, string kind, string url, string note, string mac, string id, string? route)
-        {
-            var body = new
-            {
-                report_id = id, report_key = Identifier(account, tile), remote_config_id = owner, panel_mac = mac,
-                device_type = "WINDOWS", device_model = Environment.OSVersion.VersionString, app_version = "1.1.48",
-                content_kind = kind, content_remote_id = remote, title = tile.Name[..Math.Min(tile.Name.Length, 240)],
-                season = tile.Season, episode = tile.Episode, issue_codes = issues.Keys.ToArray(), issue_details = issues,
-                note, app_state_context = new { route = route ?? "direct" }, schema_version = 48,
-            };
-            using var request = new HttpRequestMessage(HttpMethod.Post, url)
-            { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
-            using var reply = await Send(request);
-            reply.RootElement.TryGetProperty("id", out var given);
-            return given.ValueKind == JsonValueKind.String && given.GetString() is { Length: > 0 } saved ? saved : id;
-        }
-
-        /// <summary>True while the report is open: not read yet, read, or being checked.</summary>
-        internal static async Task<bool> Check(string account, string id, string? route)
-        {
-            if (id == "") return false;
-            using var request = new HttpRequestMessage(HttpMethod.Get, AppConfig.PlayReportUrl + "/status?report_id=" + Uri.EscapeDataString(id)
-                + "&route=" + (route ?? "direct"));
-            using var reply = await Send(request);
-            return reply.RootElement.ValueKind == JsonValueKind.Object && S(reply.RootElement, "status").ToUpperInvariant() is "NOT_READ" or "READ" or "CHECKING";
-        }
-
-        static async Task<JsonDocument> Send(HttpRequestMessage request)
-        {
-            using var client = RelayCore.Client();
-            // Each call is bounded at 20 seconds and buffers at most 64 KB of reply.
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            request.Headers.Accept.ParseAdd("application/json");
-            request.Headers.UserAgent.ParseAdd("GALRETO-Player-Windows/1.1.48");
-            using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
-            if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return JsonDocument.Parse("null");
-            response.EnsureSuccessStatusCode();
-            await response.Content.LoadIntoBufferAsync(1024 * 64).WaitAsync(timeout.Token);
-            var read = await response.Content.ReadAsByteArrayAsync(timeout.Token);
-            return read.Length == 0 ? JsonDocument.Parse("null") : JsonDocument.Parse(read);
-        }
     }
 
     /// <summary>The send button's name, which says it goes to the provider panel.</summary>
@@ -132,5 +75,79 @@ internal sealed partial class Skin
             send.IsEnabled = !busy && (hasOpenReport || fields.Any(box => box.IsChecked == true));
             AutomationProperties.SetName(send, skin.PanelLabel(send.IsEnabled ? "Send report" : "Describe problem to enable"));
         }
+    }
+}
+
+/// <summary>
+/// The report calls, in the shape ReportState.Status uses: a JSON post of the problem, and a
+/// status read where 204 or 404 means no report is on file. The panel files a report under the
+/// device, its playlist and the item's kind and provider id, and reads its status by the same.
+/// </summary>
+internal static class Report
+{
+    /// <summary>
+    /// The name a report on this item is filed and read under, from the values
+    /// OpenSourceReport hands PanelReportTools: the device, the panel's playlist, and the item's
+    /// kind and provider id.
+    /// </summary>
+    internal static string Identifier(string account, Tile tile)
+    {
+        string media = Index.Get(tile.Item, "MediaKind")?.ToString() ?? "", url = Index.Get(tile.Item, "Url")?.ToString() ?? "";
+        var kind = tile.Episode > 0 || media == "Episode" ? "EPISODE" : media.ToUpperInvariant();
+        var remote = kind == "SERIES" ? PlainCatalog.NativeParent(tile.Item, url)
+            : LiveReturn.NumericId(RelayHost.Gateway?.FavoriteSourceAddress(account, url) ?? url);
+        return Name(RelayHost.AppIdentity.ToUpperInvariant(), Skin.ManagedReportId(account), kind, remote);
+    }
+
+    /// <summary>The panel's status query for a report (ReportState.Status).</summary>
+    static string Name(string mac, string owner, string kind, string remote) =>
+        "mac=" + Uri.EscapeDataString(mac) + "&remote_config_id=" + Uri.EscapeDataString(owner)
+        + "&content_kind=" + Uri.EscapeDataString(kind) + "&content_remote_id=" + Uri.EscapeDataString(remote);
+
+    /// <summary>
+    /// Posts a new report, or an update of report id, and returns the name it is filed under.
+    /// </summary>
+    internal static async Task<string> Save(Tile tile, string account, Dictionary<string, string> issues, string owner,
+        string remote, string kind, string url, string note, string mac, string id, string? route, HttpClient? client = null)
+    {
+        var body = new
+        {
+            report_id = id, remote_config_id = owner, panel_mac = mac,
+            device_type = "WINDOWS", device_model = Environment.OSVersion.VersionString, app_version = "1.1.48",
+            content_kind = kind, content_remote_id = remote, title = tile.Name[..Math.Min(tile.Name.Length, 240)],
+            season = tile.Season, episode = tile.Episode, issue_codes = issues.Keys.ToArray(), issue_details = issues,
+            note, app_state_context = new { route = route ?? "direct" }, schema_version = 48,
+        };
+        using var request = new HttpRequestMessage(HttpMethod.Post, url)
+        { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+        using var reply = await Send(request, client);
+        return Name(mac, owner, kind, remote);
+    }
+
+    /// <summary>True while the report is open: not read yet, read, or being checked.</summary>
+    internal static async Task<bool> Check(string account, string id, string? route, HttpClient? client = null)
+    {
+        if (id == "") return false;
+        using var request = new HttpRequestMessage(HttpMethod.Get, Skin.AppConfig.PlayReportUrl + "/status?" + id
+            + "&route=" + (route ?? "direct"));
+        using var reply = await Send(request, client);
+        return reply.RootElement.ValueKind == JsonValueKind.Object && reply.RootElement.TryGetProperty("status", out var state)
+            && state.ToString().ToUpperInvariant() is "NOT_READ" or "READ" or "CHECKING";
+    }
+
+    static async Task<JsonDocument> Send(HttpRequestMessage request, HttpClient? given)
+    {
+        using var own = given == null ? RelayCore.Client() : null;
+        var client = given ?? own!;
+        // Each call is bounded at 20 seconds and buffers at most 64 KB of reply.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.UserAgent.ParseAdd("GALRETO-Player-Windows/1.1.48");
+        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+        if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return JsonDocument.Parse("null");
+        response.EnsureSuccessStatusCode();
+        await response.Content.LoadIntoBufferAsync(1024 * 64).WaitAsync(timeout.Token);
+        var read = await response.Content.ReadAsByteArrayAsync(timeout.Token);
+        return read.Length == 0 ? JsonDocument.Parse("null") : JsonDocument.Parse(read);
     }
 }
