@@ -309,7 +309,7 @@ namespace PrilaTra
                             return;
                         }
                         checkedAgain = true;
-                        if (await Task.Run(() => Report.Check(account, id,
+                        if (!await Task.Run(() => Report.Check(account, id,
                             RelayHost.Core == null ? null : "relay"), life) && request == generation)
                             hasOpenReport = false;
                         if (request == generation)
