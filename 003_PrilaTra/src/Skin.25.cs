@@ -386,9 +386,9 @@ internal sealed partial class Skin
         // selected.
         if (Convert.ToInt32(Prop(Field(window, "_recordingService"), "ActiveCount") ?? 0) > 0)
         {
-            var ct = onHome ? pageRequest?.Token ?? default : default; string owner = Selected;
+            var ct = onHome ? pageRequest?.Token ?? default : default; string owner = Selected; bool pane = livePreview;
             openingTile = true; try { Host.QueueAfterRecordingStops(delegate
-            { openingTile = false; if (window.IsLoaded && !ct.IsCancellationRequested && Selected == owner && RequirePlaybackRoute(tile)) OpenPlayerTile(tile, resume, stamp); }); }
+            { openingTile = false; if (window.IsLoaded && !ct.IsCancellationRequested && Selected == owner && RequirePlaybackRoute(tile)) { livePreview = pane; try { OpenPlayerTile(tile, resume, stamp); } finally { livePreview = false; } } }); }
             finally { openingTile = false; }
             return;
         }
