@@ -17,6 +17,8 @@ public class ParentalPinTests : IDisposable
         options.SetPin(ParentalPolicy.Digits("۴٢1۹"));
         options.Locked.Add("home");
         options.LockedFolders.Add(ParentalPolicy.Folder("home", "movies", "Kids"));
+        options.LockedFav.Add("home|Movie:2");
+        options.FavoriteFolders["Movie:2"] = new FavoriteSlot("Movie", 2) { Locked = true };
         options.Save();
 
         var read = Options.Read();
@@ -30,7 +32,9 @@ public class ParentalPinTests : IDisposable
         // Without a PIN nothing opens, and no lock is left that nothing could open.
         read.ClearPin();
         Assert.False(read.CheckPin("4219"));
-        Assert.Empty(read.Locked.Concat(read.LockedFolders));
+        Assert.Empty(read.Locked.Concat(read.LockedFolders).Concat(read.LockedFav));
+        // Favourite folders too, so a new PIN does not find them locked again.
+        Assert.False(read.FavoriteFolders["Movie:2"].Locked);
     }
 
     [Theory]
