@@ -301,6 +301,7 @@ namespace PrilaTra
                     // one check runs, and the timer stops once a newer request supersedes this
                     // one.
                     var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+                    life.Register(timer.Stop);
                     timer.Tick += async (_, _) =>
                     {
                         if (checkedAgain || request != generation)
@@ -309,8 +310,11 @@ namespace PrilaTra
                             return;
                         }
                         checkedAgain = true;
-                        if (!await Task.Run(() => Report.Check(account, id,
-                            RelayHost.Core == null ? null : "relay"), life) && request == generation)
+                        bool open;
+                        // A failed poll leaves the status the screen showed, as a failed check does.
+                        try { open = await Task.Run(() => Report.Check(account, id, RelayHost.Core == null ? null : "relay"), life); }
+                        catch (Exception) { timer.Stop(); return; }
+                        if (!open && request == generation)
                             hasOpenReport = false;
                         if (request == generation)
                         {

@@ -382,9 +382,8 @@ internal sealed partial class Skin {
             });
             SettingRow(p, f.Hidden ? L("Show folder", "نمایش پوشه") : L("Hide folder", "مخفی کردن پوشه"), "›", () => {
                 var shelfForVisibility = Shelf(page.Id);
-                // The lock is read from a freshly fetched shelf, not from the folder captured when
-                // the page was built, because the lock may have changed since then.
-                if (shelfForVisibility.Folder(kind, slot).Locked && !favoriteGrants.Contains(lockKey)) { Message("Unlock the folder before changing its visibility."); return; }
+                // The lock is read as the page's other rows read it, from the set Clear PIN empties.
+                if (FolderLocked(page.Id, f) && !favoriteGrants.Contains(lockKey)) { Message("Unlock the folder before changing its visibility."); return; }
                 shelfForVisibility.Folder(kind, slot).Hidden = !shelfForVisibility.Folder(kind, slot).Hidden; SaveShelf(page.Id, shelfForVisibility); Back(); home.FooterNote(L("Favorite folder visibility changed", "نمایش پوشه علاقه‌مندی تغییر کرد")); ShowHome();
             });
             SettingRow(p, FolderLocked(page.Id, f) ? L("Remove folder lock", "حذف قفل پوشه") : L("Lock folder with PIN", "قفل پوشه با رمز"), "›", () =>

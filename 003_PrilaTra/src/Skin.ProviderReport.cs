@@ -94,8 +94,11 @@ internal static class Report
     {
         string media = Index.Get(tile.Item, "MediaKind")?.ToString() ?? "", url = Index.Get(tile.Item, "Url")?.ToString() ?? "";
         var kind = tile.Episode > 0 || media == "Episode" ? "EPISODE" : media.ToUpperInvariant();
-        var remote = kind == "SERIES" ? PlainCatalog.NativeParent(tile.Item, url)
-            : LiveReturn.NumericId(RelayHost.Gateway?.FavoriteSourceAddress(account, url) ?? url);
+        // A series goes by its parent id as Bookmark (Skin.10.cs) takes it: the "series:" suffix,
+        // else the native parent, else SeriesId.
+        var remote = kind != "SERIES" ? LiveReturn.NumericId(RelayHost.Gateway?.FavoriteSourceAddress(account, url) ?? url)
+            : url.StartsWith("series:", StringComparison.OrdinalIgnoreCase) ? url[7..]
+            : PlainCatalog.NativeParent(tile.Item, url) is { Length: > 0 } parent ? parent : Index.Get(tile.Item, "SeriesId")?.ToString() ?? "";
         return Name(RelayHost.AppIdentity.ToUpperInvariant(), Skin.ManagedReportId(account), kind, remote);
     }
 
@@ -144,7 +147,8 @@ internal static class Report
         request.Headers.Accept.ParseAdd("application/json");
         request.Headers.UserAgent.ParseAdd("GALRETO-Player-Windows/1.1.48");
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
-        if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return JsonDocument.Parse("null");
+        // Only for a status read do 204 and 404 mean no report; a refused send is an error.
+        if (request.Method == HttpMethod.Get && response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return JsonDocument.Parse("null");
         response.EnsureSuccessStatusCode();
         await response.Content.LoadIntoBufferAsync(1024 * 64).WaitAsync(timeout.Token);
         var read = await response.Content.ReadAsByteArrayAsync(timeout.Token);

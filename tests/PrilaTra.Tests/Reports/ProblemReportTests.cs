@@ -10,11 +10,13 @@ namespace PrilaTra.Tests.Reports;
 public class ProblemReportTests
 {
     [Fact]
-    public async Task A_sent_report_is_found_by_the_status_check_until_the_panel_holds_none()
+    public async Task A_sent_report_is_found_by_the_status_check_until_the_panel_holds_none_and_a_refused_send_fails()
     {
         var filed = new Dictionary<string, string>();
+        bool refuse = false;
         using var panel = new Loopback(r =>
         {
+            if (r.HttpMethod == "POST" && refuse) return (404, "");
             if (r.HttpMethod == "POST")
             {
                 using var body = JsonDocument.Parse(new StreamReader(r.InputStream).ReadToEnd());
@@ -37,5 +39,9 @@ public class ProblemReportTests
         // Once the panel holds no report for the item it answers 404, which reads as no open report.
         lock (filed) filed.Clear();
         Assert.False(await Report.Check("home", id, null, client));
+        // A send the panel refuses is an error, not a report filed under a name.
+        refuse = true;
+        await Assert.ThrowsAsync<HttpRequestException>(() => Report.Save(film, "home", new() { ["NOT_WORKING"] = "NO" }, "cfg-9", "1234",
+            "MOVIE", Skin.AppConfig.PlayReportUrl, "", "02:1A:2B:3C:4D:5E", "", null, client));
     }
 }
