@@ -57,37 +57,29 @@ sealed partial class Skin
   Row(body,summary,2);
   summary.Visibility=System.Windows.Visibility.Collapsed;
   System.Windows.Automation.AutomationProperties.SetName(detailTitle,"Filter result title");
-  results.Highlight=(item,button) => { summary.Visibility=item==null?System.Windows.Visibility.Collapsed:System.Windows.Visibility.Visible; detailTitle.Text=item?.Title??""; };
   // The selector sheet shrinks with the body but never below 160 or above 500 pixels, keeping a 40
   // pixel margin; a 300 pixel body gives a 260 pixel sheet.
   body.SizeChanged+=(s,a) => sheet.MaxHeight=Math.Max(160,Math.Min(500,a.NewSize.Height-40));
   // The draft always starts with Year cleared, Logo off and Sort limited to Newest or Oldest,
-  // because the panel offers no control for year or logo and only those two sort values.
+  // because the panel offers no control for year or logo and only those two sort values; it is
+  // active, since APPLY commits it as the wall's rule.
   CatalogRule draft=(original.Active?original:new CatalogRule("",0,false,false,false,"Newest",5))
-   with{Year=0,Logo=false,Sort=original.Sort=="Oldest"?"Oldest":"Newest"};
+   with{Year=0,Logo=false,Active=true,Sort=original.Sort=="Oldest"?"Oldest":"Newest"};
   // Genres are stored joined by the unit separator character; empty segments are dropped and
   // matching ignores case, so a stored list with duplicates differing only in case collapses to
   // one entry.
   System.Collections.Generic.HashSet<string> selected=draft.Genre.Split(new[]{'\u001F'},StringSplitOptions.RemoveEmptyEntries)
    .ToHashSet(StringComparer.OrdinalIgnoreCase);
-  System.Collections.Generic.List<SearchListItem> rows=null;
-  FilterFacets facets=null;
-  string selector="";
-  int revision=0;
-  int preparation=0;
-  bool applied=original.Active;
+  // The page keeps its state in the panel, which reads the folder, fills the chooser and applies
+  // the draft.
+  var panel=new FilterPanel{owner=this,origin=origin,folder=folder,label=label,life=life,read=read,commit=commit,coverage=coverage,state=state,results=results,
+   summary=summary,detailTitle=detailTitle,meta=meta,plot=plot,picture=picture,chooser=chooser,draft=draft,selected=selected,applied=original.Active};
+  results.Highlight=(item,button) => { if(item?.Resolved is Tile tile) panel.Preview(tile,button); else summary.Visibility=System.Windows.Visibility.Collapsed; };
   System.Windows.Controls.Button genre=null,rating=null,sortButton=null;
-  genre=CatalogButton("GENRE",() => { selector="genre"; RedrawSelector(true); });
-  rating=CatalogButton("RATING",() => { selector="rating"; RedrawSelector(true); });
-  sortButton=CatalogButton("NEWEST",() => { selector="sort"; RedrawSelector(true); });
-  System.Windows.Controls.Button apply=CatalogButton("APPLY",() =>
-  {
-   // Genres are joined in upper-invariant order so the same selection always produces the same
-   // rule string regardless of click order.
-   CatalogRule rule=draft with{Active=true,Genre=string.Join("\u001F",selected.OrderBy(candidate => candidate.ToUpperInvariant()))};
-   applied=true;
-   commit(rule);
-  });
+  genre=CatalogButton("GENRE",() => { panel.selector="genre"; RedrawSelector(true); });
+  rating=CatalogButton("RATING",() => { panel.selector="rating"; RedrawSelector(true); });
+  sortButton=CatalogButton("NEWEST",() => { panel.selector="sort"; RedrawSelector(true); });
+  System.Windows.Controls.Button apply=CatalogButton("APPLY",() => _=panel.Apply(false));
   foreach(System.Windows.Controls.Button button in new[]{genre,rating,sortButton,apply})
   {button.Style=(System.Windows.Style)((System.Windows.FrameworkElement)home).FindResource("ReferenceCategoryTab");
    button.Margin=new System.Windows.Thickness(3);button.MinHeight=42;button.FontSize=14;
@@ -95,13 +87,14 @@ sealed partial class Skin
   results.UpFromFirst=() => { foreach(System.Windows.UIElement option in controls.Children) if(option.IsEnabled){option.Focus();return;} };
   var options=new System.Windows.Controls.Button[]{genre,rating,sortButton,apply};
   foreach(var option in options) option.IsEnabled=false;
-  TuneObservation observation=null;
+  panel.genre=genre;panel.rating=rating;panel.sortButton=sortButton;panel.options=options;
+  // The panel closes its chooser after a rating or sort pick, on APPLY and from the sheet's Done,
+  // Escape and backdrop; the overlay closes with it.
+  panel.closed=() => RedrawSelector(true);
   void RedrawSelector(bool focus)
   {
-   genre.Content=selected.Count==0?"GENRE":"GENRE\n"+string.Join(", ",selected);
-   sortButton.Content=draft.Sort=="Oldest"?"OLDEST":"NEWEST";
-   chooser.Children.Clear();
-   if(selector=="")
+   panel.UpdateOptions();
+   if(panel.selector=="")
    {
     if(modal.Visibility==System.Windows.Visibility.Visible)
     {modal.Visibility=System.Windows.Visibility.Collapsed;body.IsEnabled=bodyWasEnabled;if(focus) selectorOwner?.Focus();}
@@ -113,53 +106,22 @@ sealed partial class Skin
    // one to restore.
    if(modal.Visibility!=System.Windows.Visibility.Visible) bodyWasEnabled=body.IsEnabled;
    body.IsEnabled=false;
-   selectorOwner=selector=="genre"?genre:selector=="rating"?rating:sortButton;
-   selectorTitle.Text=selector.ToUpperInvariant();
-   if(selector=="genre"&&facets!=null)
-    foreach(var name in facets.Genres)
-    {string value=name.ToString();
-     // Clicking a genre toggles it in or out of the selection and marks the rule unapplied; the
-     // overlay stays open so several genres can be picked in one pass.
-     chooser.Children.Add(CatalogButton((selected.Contains(value)?"✓ ":"")+value,() => {selected.SymmetricExceptWith(new[]{value});applied=false;RedrawSelector(false);}));}
-   else if(selector=="sort")
-    foreach(string value in new[]{"Newest","Oldest"})
-     chooser.Children.Add(CatalogButton(value,() => {draft=draft with{Sort=value};applied=false;selector="";RedrawSelector(true);}));
+   selectorOwner=panel.selector=="genre"?genre:panel.selector=="rating"?rating:sortButton;
+   selectorTitle.Text=panel.selector.ToUpperInvariant();
+   panel.FillChooser();
    choices.ScrollToTop();
    modal.Visibility=System.Windows.Visibility.Visible;
    if(focus) modal.Focus();
   }
-  void run()
-  {
-   int ticket=++revision;
-   state.Text=L("Reading folder metadata…","در حال خواندن اطلاعات پوشه…");
-   // The continuation runs on the default scheduler with no token so it always fires, then
-   // marshals to the UI thread where the cancellation and ticket checks decide whether to use it.
-   _=read(life).ContinueWith(job => SkinDeadline.RunUi(() =>
-   {
-    var first=job.Status==System.Threading.Tasks.TaskStatus.RanToCompletion?job.Result:null;
-    // A stale or cancelled read must not overwrite newer state; the ticket check drops results
-    // from any run superseded by a later refresh, and the faulted-task result is taken first so a
-    // failed read still reaches this check without throwing.
-    if(life.IsCancellationRequested||revision!=ticket||sourceSurface==null) return;
-    rows=first?.Rows?.ToList();
-    facets=rows==null?null:FilterPresenter.Collect(rows);
-    coverage.Visibility=rows==null?System.Windows.Visibility.Visible:System.Windows.Visibility.Collapsed;
-    state.Text="";
-    // Controls stay disabled until a read succeeds; a failed read leaves them disabled and keeps
-    // the coverage caption visible.
-    foreach(var option in options) option.IsEnabled=rows!=null;
-    RedrawSelector(false);
-   }),System.Threading.CancellationToken.None,System.Threading.Tasks.TaskContinuationOptions.None,System.Threading.Tasks.TaskScheduler.Default);
-  }
-  sourceDismissChild=() => { if(selector=="") return false; selector=""; RedrawSelector(true); return true; };
-  ((System.Windows.Controls.Primitives.ButtonBase)done).Click+=(s,a)=>{selector="";RedrawSelector(true);};
-  modal.PreviewKeyDown+=(s,a)=>{if(a.Key==System.Windows.Input.Key.Escape||a.Key==System.Windows.Input.Key.Back){a.Handled=true;selector="";RedrawSelector(true);}};
+  sourceDismissChild=() => { if(panel.selector=="") return false; panel.CloseChooser(); return true; };
+  ((System.Windows.Controls.Primitives.ButtonBase)done).Click+=(s,a)=>panel.CloseChooser();
+  modal.PreviewKeyDown+=(s,a)=>{if(a.Key==System.Windows.Input.Key.Escape||a.Key==System.Windows.Input.Key.Back){a.Handled=true;panel.CloseChooser();}};
   // Only a click on the dim backdrop itself closes the overlay; clicks inside the sheet have a
   // different original source.
-  modal.MouseDown+=(s,a)=>{if(ReferenceEquals(a.OriginalSource,modal)){selector="";RedrawSelector(true);}};
-  sourceRefresh=() => run();
-  WatchCatalogOverlay(() => {selector="";RedrawSelector(false);apply.Focus();},() => RedrawSelector(false));
-  run();
+  modal.MouseDown+=(s,a)=>{if(ReferenceEquals(a.OriginalSource,modal))panel.CloseChooser();};
+  sourceRefresh=() => _=panel.Load(true);
+  WatchCatalogOverlay(() => {panel.CloseChooser();apply.Focus();},() => RedrawSelector(false));
+  _=panel.Load(false);
   RedrawSelector(false);
  }
  private void CancelCatalogWork(string id){if(syncAccount==id)currentCatalogWork?.Cancel();}

@@ -40,7 +40,7 @@ using PrilaTra.Core;
 namespace PrilaTra;
 sealed partial class Skin {
   private sealed partial class FilterPanel {
-    async Task Apply(bool preserveFocus){
+    internal async Task Apply(bool preserveFocus){
       if(rows==null)return;
       if(!preserveFocus)CloseChooser();
       int run=++revision;
@@ -78,7 +78,7 @@ sealed partial class Skin {
         if(!life.IsCancellationRequested)state.Text=SectionDirectory.Summary(ex);
       }
     }
-    async Task Load(bool refresh){
+    internal async Task Load(bool refresh){
       // Each Load takes a new preparation id; Publish and the later steps bail out when a newer
       // Load has started, so only the latest read updates the panel.
       int readId=++preparation;

@@ -48,9 +48,11 @@ internal sealed partial class Skin
         public int preparation;
         public bool applied;
         public CancellationTokenSource observation;
+        /// <summary>Tells the page the chooser closed, so the sheet around it closes too.</summary>
+        public Action closed;
 
         /// <summary>Shows the draft on the selector buttons, so a change is visible before Apply.</summary>
-        void UpdateOptions()
+        internal void UpdateOptions()
         {
             genre.Content = selected.Count == 0 ? "GENRE" : "GENRE\n" + string.Join(", ", selected.Order(StringComparer.OrdinalIgnoreCase));
             rating.Content = draft.Threshold > 0 ? "RATING\n≥ " + draft.Threshold : "RATING";
@@ -61,7 +63,7 @@ internal sealed partial class Skin
         /// Rebuilds the chooser for the open selector. Each button is named by its plain value, not
         /// its caption with the tick, so Choose finds it again after the rebuild.
         /// </summary>
-        void FillChooser()
+        internal void FillChooser()
         {
             chooser.Children.Clear();
             void Add(string value, string caption, bool chosen, bool stay, Action change)
@@ -96,12 +98,14 @@ internal sealed partial class Skin
         /// Closes the chooser; focus that was inside it goes back to the selector button that opened
         /// it, since the chooser's buttons are removed.
         /// </summary>
-        void CloseChooser()
+        internal void CloseChooser()
         {
             Button opener = selector switch { "genre" => genre, "rating" => rating, "sort" => sortButton, _ => null };
             bool refocus = chooser.IsKeyboardFocusWithin;
             selector = "";
             chooser.Children.Clear();
+            // The page closes its sheet first, so the opener is enabled again when it takes focus.
+            closed?.Invoke();
             if (refocus) opener?.Focus();
         }
 
@@ -109,7 +113,7 @@ internal sealed partial class Skin
         /// Fills the summary with the title's name, year, genres, rating and plot. The poster already
         /// drawn on the focused result is reused; without a focused result there is no picture.
         /// </summary>
-        void Preview(Tile tile, Button? focused)
+        internal void Preview(Tile tile, Button? focused)
         {
             CatalogQuery.Attributes facts = CatalogQuery.Metadata(tile);
             summary.Visibility = Visibility.Visible;

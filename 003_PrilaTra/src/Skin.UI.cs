@@ -31,14 +31,7 @@ namespace PrilaTra
             IReadOnlyList<Tile> Titles,
             FilterMetadataQueue Queue,
             SectionDirectory Directory,
-            Func<CancellationToken, Task<FilterMetadataQueue>> LoadMore = null)
-        {
-            /// <summary>
-            /// The titles as filter result rows: a title with a series key is listed under its show
-            /// name, otherwise under its own name.
-            /// </summary>
-            internal IEnumerable<SearchListItem> Rows => Titles?.Select(t => new SearchListItem(t, t.SeriesKey != "" ? t.Show : t.Name));
-        }
+            Func<CancellationToken, Task<FilterMetadataQueue>> LoadMore = null);
 
         private sealed class FreezeObservation
         {
