@@ -75,7 +75,10 @@ internal sealed partial class Skin
             switch (selector)
             {
                 case "genre":
-                    // Several genres can be picked in one pass, so the chooser stays open.
+                    // Several genres can be picked in one pass, so the chooser stays open; "All genres"
+                    // clears the picked ones.
+                    string all = owner.L("All genres", "همه ژانرها");
+                    Add(all, all, selected.Count == 0, true, () => { selected.Clear(); applied = false; });
                     foreach (string name in facets?.Genres ?? [])
                         Add(name, name, selected.Contains(name), true, () => { if (!selected.Remove(name)) selected.Add(name); applied = false; });
                     break;
@@ -83,7 +86,7 @@ internal sealed partial class Skin
                     // Threshold 0 is no rating limit.
                     foreach (int threshold in new[] { 0, 5, 6, 7, 8, 9 })
                     {
-                        string value = threshold == 0 ? owner.L("Any rating", "هر امتیازی") : "≥ " + threshold.ToString(CultureInfo.InvariantCulture);
+                        string value = threshold == 0 ? owner.L("All ratings", "همه امتیازها") : "≥ " + threshold.ToString(CultureInfo.InvariantCulture);
                         Add(value, value, draft.Threshold == threshold, false, () => { draft = draft with { Threshold = threshold }; applied = false; });
                     }
                     break;
