@@ -273,6 +273,11 @@ internal sealed partial class Skin
                 string page = CatalogPageLabel.Format(pos.Page, pageCount(), total);
                 if (total == 0)
                     empty.Children.Add(Text(pos.Query != "" || pos.Rule.Active ? "No titles match" : "No titles in this folder", 15, "#F3EDEE", false));
+                // A search or an active rule can leave the folder empty: the button clears both, the
+                // rule as Reset filters does, and reads the folder again itself when only the search
+                // text changes, since apply ignores an unchanged rule.
+                if (total == 0 && (pos.Query != "" || pos.Rule.Active))
+                    empty.Children.Add(owner.CatalogButton("Clear search & filters", () => { CatalogRule reset = new("", 0, false, false, false, "Default", 0); pos.Query = ""; if (pos.Rule == reset) _ = dsz(false); else apply(reset); }));
                 status.Text = wall ? page : total + " titles   ·   " + page + note;
                 // On the wall the status line is the page label the self-test reads by this id.
                 if (wall) AutomationProperties.SetAutomationId(status, "CatalogPageLabel");
