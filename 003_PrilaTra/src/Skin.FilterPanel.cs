@@ -48,9 +48,11 @@ internal sealed partial class Skin
         public int preparation;
         public bool applied;
         public CancellationTokenSource observation;
+        /// <summary>Tells the page the chooser closed, so the sheet around it closes too.</summary>
+        public Action closed;
 
         /// <summary>Shows the draft on the selector buttons, so a change is visible before Apply.</summary>
-        void UpdateOptions()
+        internal void UpdateOptions()
         {
             genre.Content = selected.Count == 0 ? "GENRE" : "GENRE\n" + string.Join(", ", selected.Order(StringComparer.OrdinalIgnoreCase));
             rating.Content = draft.Threshold > 0 ? "RATING\n≥ " + draft.Threshold : "RATING";
@@ -61,7 +63,7 @@ internal sealed partial class Skin
         /// Rebuilds the chooser for the open selector. Each button is named by its plain value, not
         /// its caption with the tick, so Choose finds it again after the rebuild.
         /// </summary>
-        void FillChooser()
+        internal void FillChooser()
         {
             chooser.Children.Clear();
             void Add(string value, string caption, bool chosen, bool stay, Action change)
@@ -73,7 +75,10 @@ internal sealed partial class Skin
             switch (selector)
             {
                 case "genre":
-                    // Several genres can be picked in one pass, so the chooser stays open.
+                    // Several genres can be picked in one pass, so the chooser stays open; "All genres"
+                    // clears the picked ones.
+                    string all = owner.L("All genres", "همه ژانرها");
+                    Add(all, all, selected.Count == 0, true, () => { selected.Clear(); applied = false; });
                     foreach (string name in facets?.Genres ?? [])
                         Add(name, name, selected.Contains(name), true, () => { if (!selected.Remove(name)) selected.Add(name); applied = false; });
                     break;
@@ -81,7 +86,7 @@ internal sealed partial class Skin
                     // Threshold 0 is no rating limit.
                     foreach (int threshold in new[] { 0, 5, 6, 7, 8, 9 })
                     {
-                        string value = threshold == 0 ? owner.L("Any rating", "هر امتیازی") : "≥ " + threshold.ToString(CultureInfo.InvariantCulture);
+                        string value = threshold == 0 ? owner.L("All ratings", "همه امتیازها") : "≥ " + threshold.ToString(CultureInfo.InvariantCulture);
                         Add(value, value, draft.Threshold == threshold, false, () => { draft = draft with { Threshold = threshold }; applied = false; });
                     }
                     break;
@@ -96,12 +101,14 @@ internal sealed partial class Skin
         /// Closes the chooser; focus that was inside it goes back to the selector button that opened
         /// it, since the chooser's buttons are removed.
         /// </summary>
-        void CloseChooser()
+        internal void CloseChooser()
         {
             Button opener = selector switch { "genre" => genre, "rating" => rating, "sort" => sortButton, _ => null };
             bool refocus = chooser.IsKeyboardFocusWithin;
             selector = "";
             chooser.Children.Clear();
+            // The page closes its sheet first, so the opener is enabled again when it takes focus.
+            closed?.Invoke();
             if (refocus) opener?.Focus();
         }
 
@@ -109,7 +116,7 @@ internal sealed partial class Skin
         /// Fills the summary with the title's name, year, genres, rating and plot. The poster already
         /// drawn on the focused result is reused; without a focused result there is no picture.
         /// </summary>
-        void Preview(Tile tile, Button? focused)
+        internal void Preview(Tile tile, Button? focused)
         {
             CatalogQuery.Attributes facts = CatalogQuery.Metadata(tile);
             summary.Visibility = Visibility.Visible;
