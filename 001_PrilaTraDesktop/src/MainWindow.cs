@@ -82,12 +82,12 @@ public sealed class MainWindow : Window, IDesktopHost {
     /// <summary>
     /// Recovery is suppressed whenever a stall could be caused by the user or the window. That
     /// covers pause, an active seek, catch-up, non-live media, a minimized or hidden surface, an
-    /// open owned window, an ended player and deliberate playback behind the live edge.
+    /// open owned window and deliberate playback behind the live edge.
     /// </summary>
     private bool LiveRecoveryEligible() => !disposed && !userPaused && !_isSeeking && !_isSeekingLiveTimeshift &&
         _catchupPlayback is null && _playbackState.PlayingChannel?.MediaKind == MediaKind.Live &&
         WindowState != WindowState.Minimized && surface.IsVisible && !PlayerMenuOpen &&
-        _mediaPlayer.State != VLCState.Ended && !userBehindLive;
+        !userBehindLive;
     private void TogglePlaybackPause() {
         if (_playbackState.PlayingChannel is null) return;
         // Either the user flag or the engine state counts as paused. This lets a toggle made while
