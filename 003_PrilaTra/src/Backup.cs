@@ -90,7 +90,7 @@ static class ProfileRestore
   var ids=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   // Ids are compared without regard to case, so two accounts differing only in case count as
   // duplicates.
-  foreach(var a in b.Accounts.EnumerateArray()){var id=a.GetProperty("Id").GetString()??"";if(!a.TryGetProperty("Settings",out var settings)||settings.ValueKind!=JsonValueKind.Object||!Regex.IsMatch(id,"\\A[a-zA-Z0-9_-]{1,128}\\z")||!ids.Add(id))throw new InvalidDataException();}
+  foreach(var a in b.Accounts.EnumerateArray()){var id=a.TryGetProperty("Id",out var idValue)&&idValue.ValueKind==JsonValueKind.String?idValue.GetString()??"":"";if(!a.TryGetProperty("Settings",out var settings)||settings.ValueKind!=JsonValueKind.Object||!Regex.IsMatch(id,"\\A[a-zA-Z0-9_-]{1,128}\\z")||!ids.Add(id))throw new InvalidDataException();}
   // An account may have a manual code or a managed binding but never both.
   if(!ids.Contains(b.Selected)||b.Libraries.EnumerateObject().Any(x=>!ids.Contains(x.Name))||b.ManualCodes.Any(x=>!ids.Contains(x.Key)||!Regex.IsMatch(x.Value,"\\A[0-9]{6}\\z"))||(b.Managed!=null&&b.Managed.Any(row=>!ids.Contains(row.Key)||string.IsNullOrEmpty(row.Value)||row.Value.Length>250||ProviderPanel.AccountId(row.Value)!=row.Key||b.ManualCodes.ContainsKey(row.Key))))throw new InvalidDataException();
   if(b.Preferences is{}prefs)foreach(var prop in typeof(Options).GetProperties())if(prop.GetValue(prefs)==null)throw new InvalidDataException("Invalid preferences");

@@ -88,6 +88,7 @@ public class BackupTests
     [InlineData("id twice in other case")]
     [InlineData("id with a slash")]
     [InlineData("account without settings")]
+    [InlineData("account without an id")]
     [InlineData("selected unknown")]
     [InlineData("library of unknown account")]
     [InlineData("code of five digits")]
@@ -112,6 +113,7 @@ public class BackupTests
             "id twice in other case" => b with { Accounts = WithAccount(b.Accounts, """{"Id":"HOME","Settings":{}}""") },
             "id with a slash" => b with { Accounts = WithAccount(b.Accounts, """{"Id":"a/b","Settings":{}}""") },
             "account without settings" => b with { Accounts = WithAccount(b.Accounts, """{"Id":"other"}""") },
+            "account without an id" => b with { Accounts = WithAccount(b.Accounts, """{"Settings":{}}""") },
             "selected unknown" => b with { Selected = "other" },
             "library of unknown account" => b with { Libraries = Json("""{"other":{}}""") },
             "code of five digits" => b with { ManualCodes = new() { ["home"] = "12345" } },
