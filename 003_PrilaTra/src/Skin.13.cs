@@ -187,6 +187,9 @@ internal sealed partial class Skin
         }
         catch(Exception e){Hook.Log("HISTORY_PROTECTED_READ "+e.GetBaseException().GetType().Name);return[];}
     }
+    // An existing file that the cache does not hold at its write time was not read, so an empty
+    // list from ReadProtected stands for a failed read and must not be written back over it.
+    private bool ProtectedUnread(string account)=>ProtectedPath(account) is{} path&&File.Exists(path)&&!(protectedBooks.TryGetValue(path,out var book)&&book.Item1==File.GetLastWriteTimeUtc(path));
     private void WriteProtected(string account,List<ProtectedRecent> rows)
     {
         var path=ProtectedPath(account);if(path==null)return;
@@ -223,6 +226,7 @@ internal sealed partial class Skin
             // every tick.
             if(record==null){tune.HistoryTick=now;return;}
             var rows=ReadProtected(Selected);
+            if(rows.Count==0&&ProtectedUnread(Selected))throw new InvalidDataException();
             if(tune.HistoryTime==null)RememberPlayedArt(Selected,record.Key,tune.Row);
             var existing=rows.FirstOrDefault(x=>x.Key==record.Key);
             if(existing!=null)

@@ -126,7 +126,8 @@ namespace PrilaTra
             // A null stamp or one already at zero needs no write, which avoids touching protected
             // storage for nothing.
             if (stamp == null || stamp.PositionMs == 0) return;
-            var records = ReadProtected(Selected); WriteProtected(Selected, ProtectedRecent.Merge(records, stamp with { PositionMs = 0, PlayedAtUtc = DateTime.UtcNow }));
+            var records = ReadProtected(Selected); if (records.Count == 0 && ProtectedUnread(Selected)) return;
+            WriteProtected(Selected, ProtectedRecent.Merge(records, stamp with { PositionMs = 0, PlayedAtUtc = DateTime.UtcNow }));
         }
         // Status route for a playlist, with the account login as fallback.
         private PlaylistStatusRoute StatusRoute(string id) => PlaylistStatusRoute.Resolve(id, RelayHost.Core, RelayHost.Gateway, () => { var settings = Prop(Account(id), "Settings"); return LiveLogin.From(Txt(settings, "M3uUrl"), Txt(settings, "ServerUrl"), Txt(settings, "Username"), Txt(settings, "Password")); });

@@ -40,8 +40,8 @@ internal sealed partial class Skin
                 ViewingHistory.RecordPosition(library, item, position, mark?.DurationMs ?? stamp?.DurationMs ?? 0, DateTime.UtcNow);
                 SaveNative();
             }
-            if (stamp != null)
-                WriteProtected(account, ProtectedRecent.Merge(ReadProtected(account), stamp with { PositionMs = position, PlayedAtUtc = DateTime.UtcNow }));
+            if (stamp != null && ReadProtected(account) is var rows && (rows.Count > 0 || !ProtectedUnread(account)))
+                WriteProtected(account, ProtectedRecent.Merge(rows, stamp with { PositionMs = position, PlayedAtUtc = DateTime.UtcNow }));
         }));
     }
 
