@@ -66,7 +66,7 @@ namespace PrilaTra
 	    if (!open || ProviderFor(id) is not { } provider) return result;
 	    // Grouping by kind, group and series means each provider folder or series is fetched once
 	    // per group, not once per row.
-	    foreach (var group in want.Where(static e => e.Resolved && e.SeriesId != "").GroupBy(static e => (e.Kind, e.Group, e.SeriesId)))
+	    foreach (var group in want.Where(static e => e.Resolved).GroupBy(static e => (e.Kind, e.Group, e.SeriesId)))
 	    {
 		if (group.Key.Kind is "Series" or "Episode")
 		{
