@@ -338,6 +338,9 @@ sealed partial class Skin
     {
         StopDeviceAccess();
         StopCatalogMaintenance();
+        Host.ShellCommand -= HandleDesktopCommand;
+        if (RelayHost.Core != null) RelayHost.Core.Changed -= RelayNotify;
+        styleHook.Dispose();
         try
         {
             ExitShellFullscreen();
