@@ -48,7 +48,9 @@ internal sealed class FreezeCapture
 	internal FreezeCapture(long freezeAt, long detectedAt, IEnumerable<VideoSample> context)
 	{
 		FreezeAt = freezeAt; DetectedAt = detectedAt;
-		foreach (var x in context.Where(x => x.At >= freezeAt - BeforeMs)) Append(x);
+		var points = context.ToArray();
+		var first = Array.FindLastIndex(points, x => x.At <= freezeAt - BeforeMs);
+		foreach (var x in points.Skip(Math.Max(first, 0))) Append(x);
 	}
 	internal void Append(VideoSample point)
 	{

@@ -50,6 +50,8 @@ public class FreezeTimelineTests
         var timeline = Play(at => Sample(at, 1_000 + at * 100, (int)at / 40, 1_000), 74_000, steady: 40_000);
         var capture = Assert.Single(timeline.PinnedCaptures());
         Assert.Equal("onsetMs=40000 detectedMs=44000 preComplete=True postComplete=True stop=complete samples=33", capture.Dump().First());
+        // Samples off the window's exact edge: the last one before it opens the capture.
+        Assert.True(new FreezeCapture(40_000, 44_000, [Sample(9_000, 0, 0, 0), Sample(11_000, 0, 0, 0)]).HasFullPreWindow);
 
         // A different route is another session: the open capture stops, counters are not combined.
         timeline = Play(at => Sample(at, 1_000 + at * 100, (int)at / 40, 250, route: at < 16_000 ? "direct" : "relay"), 18_000);
