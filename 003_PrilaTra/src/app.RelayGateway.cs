@@ -425,6 +425,12 @@ internal sealed class RelayGateway : IDisposable
         if (!head) await dest.WriteAsync(b, ct);
     }
     private static string Clean(string s) => s.Replace("\r", "").Replace("\n", "").Replace("\"", "'");
+    private static bool LooksLikeText(ReadOnlySpan<byte> b)
+    {
+        // Binary payloads almost always carry control bytes other than tab, CR and LF.
+        foreach (var x in b) if (x < 32 && x is not (9 or 10 or 13)) return false;
+        return true;
+    }
     /// <summary>
     /// A repeated query argument keeps its first value; a key without '=' maps to an empty string.
     /// </summary>
@@ -596,7 +602,7 @@ internal sealed class RelayGateway : IDisposable
                 sent = true; await TextOut(io, string.Join("\n", output), "application/vnd.apple.mpegurl", head, initial.Token); return;
             }
             // Never forward/transcode arbitrary bytes to the external decoder.
-            if (!head && !art && (sniff.StartsWith('<') || sniff.StartsWith('{') || sniff.StartsWith('[') || sniff.StartsWith('#') || sniff.StartsWith("http", StringComparison.OrdinalIgnoreCase) || type.Contains("mpegurl", StringComparison.OrdinalIgnoreCase) || type.StartsWith("text/"))) throw new IOException();
+            if (!head && !art && ((LooksLikeText(prefix.AsSpan(0, read)) && (sniff.StartsWith('<') || sniff.StartsWith('{') || sniff.StartsWith('[') || sniff.StartsWith('#') || sniff.StartsWith("http", StringComparison.OrdinalIgnoreCase))) || type.Contains("mpegurl", StringComparison.OrdinalIgnoreCase) || type.StartsWith("text/"))) throw new IOException();
             if (art && !head && !type.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
             { type = ArtworkMetadata.RasterType(prefix.AsSpan(0, read)); if (type == "") throw new IOException(); }
             var fields = "Content-Type: " + type + "\r\n" + (res.Headers.ETag is { } etag ? "ETag: " + etag + "\r\n" : "") + (res.Content.Headers.LastModified is { } modified ? "Last-Modified: " + modified.ToString("r") + "\r\n" : "") + (res.Content.Headers.ContentLength is { } len ? "Content-Length: " + len + "\r\n" : ""); if (res.Content.Headers.ContentRange is { } crange) fields += "Content-Range: " + crange + "\r\n"; if (res.Headers.AcceptRanges.Contains("bytes")) fields += "Accept-Ranges: bytes\r\n";

@@ -69,6 +69,25 @@ public class RelayGatewayTests
     }
 
     [Theory]
+    // An encrypted segment starts with a random byte, which can be '[' or '<'.
+    [InlineData("[\u0001\u0002 segment", HttpStatusCode.OK)]
+    [InlineData("<html>sign in</html>", HttpStatusCode.ServiceUnavailable)]
+    public async Task A_stream_passes_as_bytes_unless_it_reads_as_a_text_document(string body, HttpStatusCode status)
+    {
+        using var server = new Loopback(r => r.Url!.AbsolutePath == "/v1/m3u/m1/stream" ? (200, body) : Relay(r));
+        var (core, gateway) = await Open(server);
+        using var _ = gateway;
+        using var web = new HttpClient();
+        var row = (await web.GetStringAsync(gateway.ImportUrl(Account))).Split('\n').First(l => l.StartsWith(gateway.Origin));
+
+        var reply = await web.GetAsync(row);
+
+        Assert.Equal(status, reply.StatusCode);
+        if (status == HttpStatusCode.OK) Assert.Equal(body, await reply.Content.ReadAsStringAsync());
+        await core.Stop();
+    }
+
+    [Theory]
     [InlineData("password")]
     [InlineData("host")]
     [InlineData("account")]
