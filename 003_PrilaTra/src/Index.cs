@@ -23,7 +23,7 @@ internal sealed class Index
     /// <summary>Episode tiles by series key, one per playlist row.</summary>
     internal Dictionary<string, List<Tile>> Shows { get; } = new(StringComparer.Ordinal);
     /// <summary>
-    /// Favourite slots 1 to 16 (0 unused) that "Clear folder" (Skin.9.cs) resets when it clears the
+    /// Favourite slots 1 to 16 (0 unused) that "Clear folder" (Skin.FavoriteFoldersAndShelves.cs) resets when it clears the
     /// selected playlist's folder; nothing else fills or reads them.
     /// </summary>
     internal (List<SavedFavorite> Saved, List<string> Order)[] Slots { get; } = [.. Enumerable.Range(0, 17).Select(_ => (new List<SavedFavorite>(), new List<string>()))];

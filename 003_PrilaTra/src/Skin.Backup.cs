@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace PrilaTra;
 
 /// <summary>
-/// Backup and restore helpers for BackupPage and CaptureBackup (Skin.18.cs), and the provider
+/// Backup and restore helpers for BackupPage and CaptureBackup (Skin.PlaylistHubSearchAndBackup.cs), and the provider
 /// bindings file the playlist editor reads and writes.
 /// </summary>
 internal sealed partial class Skin

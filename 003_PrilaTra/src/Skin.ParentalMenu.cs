@@ -5,7 +5,7 @@ using System.Windows.Controls;
 namespace PrilaTra;
 
 /// <summary>
-/// Helpers of the parental lock pages (ChannelLocks in Skin.15.cs; the menu's actions are
+/// Helpers of the parental lock pages (ChannelLocks in Skin.ParentalAccessAndReportTools.cs; the menu's actions are
 /// ParentRail's in Skin.34.cs), and the folder loader of FolderLocks (Skin.34.cs).
 /// </summary>
 internal sealed partial class Skin

@@ -9,7 +9,7 @@ namespace PrilaTra;
 /// <summary>
 /// Problem reports sent to the provider panel: the addresses, the panel's playlists, ReportState,
 /// the closure of the same screen in Skin.34.cs, and Report, the client PanelReportTools
-/// (Skin.15.cs) calls, which stands outside Skin so it runs without the interface.
+/// (Skin.ParentalAccessAndReportTools.cs) calls, which stands outside Skin so it runs without the interface.
 /// </summary>
 internal sealed partial class Skin
 {
@@ -94,7 +94,7 @@ internal static class Report
     {
         string media = Index.Get(tile.Item, "MediaKind")?.ToString() ?? "", url = Index.Get(tile.Item, "Url")?.ToString() ?? "";
         var kind = tile.Episode > 0 || media == "Episode" ? "EPISODE" : media.ToUpperInvariant();
-        // A series goes by its parent id as Bookmark (Skin.10.cs) takes it: the "series:" suffix,
+        // A series goes by its parent id as Bookmark (Skin.FavoriteRowsAndSources.cs) takes it: the "series:" suffix,
         // else the native parent, else SeriesId.
         var remote = kind != "SERIES" ? LiveReturn.NumericId(RelayHost.Gateway?.FavoriteSourceAddress(account, url) ?? url)
             : url.StartsWith("series:", StringComparison.OrdinalIgnoreCase) ? url[7..]

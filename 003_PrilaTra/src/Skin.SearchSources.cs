@@ -3,7 +3,7 @@ using System.Collections;
 namespace PrilaTra;
 
 /// <summary>
-/// The three places ReadSearchInventory (Skin.18.cs) builds a section's search slice from when the
+/// The three places ReadSearchInventory (Skin.PlaylistHubSearchAndBackup.cs) builds a section's search slice from when the
 /// playlist file has no export: the provider's folder browser, or the saved rows.
 /// </summary>
 internal sealed partial class Skin
