@@ -685,7 +685,7 @@ namespace PrilaTra
                 tabs.Children.Add(tab);
             }
             var rows = new StackPanel(); Row(area, rows, 2);
-            // The folder rows are FolderLocks' (Skin.34.cs): it reads the section's folders and
+            // The folder rows are FolderLocks' (Skin.ReportStatusAndParentalLocks.cs): it reads the section's folders and
             // keys each lock by folder name, the key the parental check reads.
             new FolderLocks { skin = this, p = p, back = back, section = section, ct = ct, rows = rows, area = area }.Loader();
             return page;

@@ -124,7 +124,7 @@ internal sealed partial class Skin {
 		// PushFrame below runs a nested message loop, so this method blocks its caller until
 		// Finish sets Continue to false; finished makes only the first outcome count.
 		DispatcherFrame frame=new DispatcherFrame();
-		// The prompt keeps its state in PinPrompt (Skin.35.cs), whose Submit checks an entry against
+		// The prompt keeps its state in PinPrompt (Skin.PinPromptAndToolRows.cs), whose Submit checks an entry against
 		// the saved PIN hash and saves a new PIN on setup.
 		PinPrompt prompt=new PinPrompt{owner=this,frame=frame,box=box,setup=setup,error=error,title=title,hint=hint};
 		void Finish(bool success)=>prompt.Finish(success);

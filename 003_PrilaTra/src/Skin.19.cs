@@ -75,7 +75,7 @@ sealed partial class Skin
 
     void VpnContent(StackPanel panel)
     {
-        // The page's state and handlers live in ks (Skin.36.cs, Skin.37.cs); this only lays out
+        // The page's state and handlers live in ks (Skin.RecentPagesAndVpnCheck.cs, Skin.VpnRoutePanel.cs); this only lays out
         // the rows and binds each one to its handler there.
         ks vpn = new ks
         {
@@ -368,7 +368,7 @@ sealed partial class Skin
     }
     Grid ReplayGuide(Place p, CancellationToken ct)
     {
-        // Loading and opening the programmes is ReplayBrowser's work (Skin.38.cs); this builds
+        // Loading and opening the programmes is ReplayBrowser's work (Skin.ReplayAndPlaylistEditor.cs); this builds
         // the page it fills.
         ReplayBrowser replay = new ReplayBrowser { dnu = this, p = p, ct = ct, channel = replayChannel };
         var page = Page("REPLAYS", replay.channel?.Name ?? "Replay", out Grid frame);

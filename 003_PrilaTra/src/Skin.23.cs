@@ -251,7 +251,7 @@ internal sealed partial class Skin
         var retry = CatalogButton("Test again");
         var footer = DiagnosticFooter(retry);
         Row(body, footer, 1);
-        // The run's state and its check are DiagnosticRun's (Skin.40.cs, Skin.41.cs).
+        // The run's state and its check are DiagnosticRun's (Skin.FilterAndSourceOverlay.cs, Skin.SourceCheck.cs).
         var run = new DiagnosticRun { owner = this, view = view, token = token, selection = selection, caption = caption, tile = tile, route = route, content = content, scope = scope, account = account, core = core, initial = initial, gateway = gateway, url = url, episode = episode, retry = retry, orb = orb };
         void Start(bool manual)
         {

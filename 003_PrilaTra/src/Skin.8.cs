@@ -253,7 +253,7 @@ internal sealed partial class Skin
 
         var facts = CatalogTitleFacts.Local(tile);
         var backdrop = new Image { Stretch = Stretch.Fill, Opacity = .55, IsHitTestVisible = false };
-        // The page keeps its state in VodDetailPage (Skin.31.cs, Skin.32.cs), the same page seen
+        // The page keeps its state in VodDetailPage (Skin.VodDetailPage.cs, Skin.VodLoadAndCategories.cs), the same page seen
         // through its closure, and its methods do the page's work.
         var view = new VodDetailPage { skin = this, p = p, data = data, tile = tile, series = series, force = force, page = page, stage = stage,
             meta = meta, genre = genre, plot = plot, credits = credits, facts = facts, backdrop = backdrop, poster = poster, fitMovie = () => { } };
@@ -392,7 +392,7 @@ internal sealed partial class Skin
         var hiddenGroups = new HashSet<string>(
             options.InvisibleGroups.GetValueOrDefault(key) ?? new List<string>(),
             StringComparer.OrdinalIgnoreCase);
-        // The page keeps its state in CategoryManager (Skin.32.cs), which saves every change to the
+        // The page keeps its state in CategoryManager (Skin.VodLoadAndCategories.cs), which saves every change to the
         // options the catalog reads.
         var manager = new CategoryManager { skin = this, key = key, hidden = hiddenGroups };
         var rows = manager.rows = new ObservableCollection<ManagedCategory>(ordered.Select(manager.Row));

@@ -9,7 +9,7 @@ internal sealed partial class Skin
     private void RunCatalogMaintenance() => _ = Maintain();
 
     /// <summary>
-    /// The storage use on the Clear Cache tab (StorageRows, Skin.41.cs): the selected playlist's
+    /// The storage use on the Clear Cache tab (StorageRows, Skin.SourceCheck.cs): the selected playlist's
     /// stored copy per section, the cache folders under the data root, and the artwork in memory.
     /// </summary>
     private void StorageUse(System.Windows.Controls.Panel p)

@@ -53,7 +53,7 @@ internal sealed partial class Skin
 
     static string Json(bool value) => JsonSerializer.Serialize(value);
 
-    /// <summary>The name the season and episode lists call Focus(ListBox) by (Skin.26).</summary>
+    /// <summary>The name the season and episode lists call Focus(ListBox) by (Skin.SmallHelpers).</summary>
     static bool FocusSelected(ListBox list) => Focus(list);
 
     /// <summary>

@@ -296,7 +296,7 @@ sealed partial class Skin {
             table.ColumnDefinitions.Add(new() { Width = new(weight, GridUnitType.Star) });
         List<WpfTextBlock> statusValues = [], statusNotes = [];
         // The panel's state and its steps are DiagnosticsPanel's (Skin.Providers.cs,
-        // PrilaTra.Skin.cs); this page builds the controls it works on.
+        // Skin.DiagnosticsAndFavoritePage.cs); this page builds the controls it works on.
         var panel = new DiagnosticsPanel { owner = this, id = id, page = page, root = root, table = table, title = title, orb = orb, mode = mode,
             values = values, subtitles = subtitles, rings = rings, accents = accents, faces = faces, statusValues = statusValues, statusNotes = statusNotes,
             report = report, core = core, gate = gate, cfg = cfg, m3 = m3, server = server, user = user, pass = pass, scope = scope };
@@ -374,7 +374,7 @@ sealed partial class Skin {
             AutomationProperties.GetAutomationId(t) == "DiagnosticSummary");
         var activity = Logical(surface).OfType<FrameworkElement>().Single(e =>
             AutomationProperties.GetName(e) == "Diagnostic activity");
-        // Bounds are taken in the surface's space by the check's closure class dd (PrilaTra.Skin.cs).
+        // Bounds are taken in the surface's space by the check's closure class dd (Skin.DiagnosticsAndFavoritePage.cs).
         var bounds = new dd { terminalName = terminalName, surface = surface };
         var text = bounds.cse(reportText); var button = bounds.cse(retry);
         var summary = bounds.cse(steady);

@@ -6,7 +6,7 @@ namespace PrilaTra;
 
 /// <summary>
 /// Helpers of the parental lock pages (ChannelLocks in Skin.15.cs; the menu's actions are
-/// ParentRail's in Skin.34.cs), and the folder loader of FolderLocks (Skin.34.cs).
+/// ParentRail's in Skin.ReportStatusAndParentalLocks.cs), and the folder loader of FolderLocks (Skin.ReportStatusAndParentalLocks.cs).
 /// </summary>
 internal sealed partial class Skin
 {
@@ -57,7 +57,7 @@ internal sealed partial class Skin
     private sealed partial class FolderLocks
     {
         /// <summary>
-        /// Reads the section's folders through FillPlaylistFolders (Skin.35.cs). A failure shows
+        /// Reads the section's folders through FillPlaylistFolders (Skin.PinPromptAndToolRows.cs). A failure shows
         /// its notice and Retry in a panel inside the rows.
         /// </summary>
         internal void Loader()

@@ -8,7 +8,7 @@ namespace PrilaTra;
 
 /// <summary>
 /// Problem reports sent to the provider panel: the addresses, the panel's playlists, ReportState,
-/// the closure of the same screen in Skin.34.cs, and Report, the client PanelReportTools
+/// the closure of the same screen in Skin.ReportStatusAndParentalLocks.cs, and Report, the client PanelReportTools
 /// (Skin.15.cs) calls, which stands outside Skin so it runs without the interface.
 /// </summary>
 internal sealed partial class Skin

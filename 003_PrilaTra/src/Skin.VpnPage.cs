@@ -116,7 +116,7 @@ internal sealed partial class Skin
 
     /// <summary>
     /// The inline connection log: route metrics, the typed-out console of the current (or last)
-    /// check, and Cancel, Retry and Close. Its state and handlers live in ko (Skin.36.cs).
+    /// check, and Cancel, Retry and Close. Its state and handlers live in ko (Skin.RecentPagesAndVpnCheck.cs).
     /// </summary>
     FrameworkElement VpnConsole(Func<RelayCore> current, Func<string> selected, CancellationToken ct, Action closeLog, Action retry, out Action redraw)
     {

@@ -173,7 +173,7 @@ internal sealed partial class Skin
     SearchReturnPoint? readySearchReturn;
 
     // The Settings switch's tabs, in rail order; account and legal material come last. The names
-    // are the ones the self-test clicks (Skin.24) and the empty Categories row names (Skin.20).
+    // are the ones the self-test clicks (Skin.ShellRouteChecks) and the empty Categories row names (Skin.20).
     static readonly (string Tab, string Name)[] settingTabs = [("setup", "Setup"), ("player", "Subtitle"), ("parental", "Parental Control"),
         ("categories", "Category"), ("favorite", "Favorite"), ("fast", "App Faster"), ("cache", "Clear Cache"), ("vpn", "VPN"), ("accounts", "Account & Legal")];
 

@@ -194,7 +194,7 @@ internal sealed partial class Skin
     /// <summary>
     /// The cold folder step of CheckShellRoutes: the seed playlist's Live section opened with
     /// nothing saved for its provider, so its folders and titles come from the provider alone.
-    /// FixtureSource (Skin.41.cs) answers as that provider, through the proof directory
+    /// FixtureSource (Skin.SourceCheck.cs) answers as that provider, through the proof directory
     /// ProviderFor hands out to the smoke run.
     /// </summary>
     async Task CheckColdFolders()
