@@ -15,8 +15,8 @@ internal sealed partial class Skin
     private Grid Catalog(Place p, System.Threading.CancellationToken ct)
     {
         string identity = SyncIdentity(p.Id), route = StatusRoute(p.Id).Route;
-        // The page keeps its state in lm, the closure its locals describe, and calls lm's methods.
-        var c = new lm { owner = this, p = p, ct = ct, identity = identity, route = route, tool = "" };
+        // The page keeps its state in CatalogPage, the closure its locals describe, and calls CatalogPage's methods.
+        var c = new CatalogPage { owner = this, p = p, ct = ct, identity = identity, route = route, tool = "" };
         c.opened = System.Diagnostics.Stopwatch.StartNew();
         c.firstPaintQueued = false;
         c.openedFrom = "library";
@@ -207,7 +207,7 @@ internal sealed partial class Skin
         root.GotKeyboardFocus += (_, e) => server = e.NewFocus as UIElement;
         cards.GotKeyboardFocus += (_, e) => selected = Like<Button>(e.NewFocus);
         left.SelectionChanged += (_, _) => progress = (left.SelectedItem as FolderChoice, Environment.TickCount64);
-        // lm's handlers do what no handler of the page does: picking and captioning folders, the
+        // CatalogPage's handlers do what no handler of the page does: picking and captioning folders, the
         // folder and page keys, the page strip's keys and the return from a search.
         left.SelectionChanged += c.onFolderSelectionChanged;
         left.PreviewKeyDown += c.OnFolderKey;
@@ -472,7 +472,7 @@ internal sealed partial class Skin
             // pair identity exists or the last move beat is under 125 ms old; the unchecked
             // subtraction keeps the tick difference from throwing.
             if (e.Key is Key.Up or Key.Down or Key.PageUp or Key.PageDown) { indexNoticeUntil = Environment.TickCount64 + 1400; indexNoticeTrigger = e.Key; }
-            else if (e.Key is not (Key.Left or Key.Space)) { var fresh = pairIdentity is not null || moveBeatTick != 0 && unchecked(Environment.TickCount64 - moveBeatTick) < 125; if ((accepted is not null || activated is "down" && guideShowing) && Handoff("" + e.Key, !fresh)) { RecordBeat(); if (Accept("Catalog guide key")) { e.Handled = e.Key == Key.Space; c.dta(); } else { e.Handled = TakeKey("Catalog key", e.Key == Key.Space); RearmColor(accepted is null); } } else if (e.Key != Key.Escape) e.Handled = TakeKey("Catalog key", e.Key == Key.Space); }
+            else if (e.Key is not (Key.Left or Key.Space)) { var fresh = pairIdentity is not null || moveBeatTick != 0 && unchecked(Environment.TickCount64 - moveBeatTick) < 125; if ((accepted is not null || activated is "down" && guideShowing) && Handoff("" + e.Key, !fresh)) { RecordBeat(); if (Accept("Catalog guide key")) { e.Handled = e.Key == Key.Space; c.ShowResults(); } else { e.Handled = TakeKey("Catalog key", e.Key == Key.Space); RearmColor(accepted is null); } } else if (e.Key != Key.Escape) e.Handled = TakeKey("Catalog key", e.Key == Key.Space); }
         };
         if (live || wall)
         {
@@ -527,7 +527,7 @@ internal sealed partial class Skin
         }
         // The catalog a page leaves behind stays resident, so coming back restores it.
         ct.Register(() => PromoteFinalCatalogStore("page_left", true, CancellationToken.None));
-        firstLoad = Settle(c.dsr(false, false));
+        firstLoad = Settle(c.LoadCatalog(false, false));
         return root;
 
         // A failure of the page's first load, other than the page closing, is kept as its error.
@@ -561,7 +561,7 @@ internal sealed partial class Skin
             if (firstLoad is { IsCompleted: true } || store.Index is null) return;
             c.loaded = store.Index;
             c.found = [.. store.Found];
-            c.dta();
+            c.ShowResults();
         }
 
         // On a wall with pages after the one shown, an open strip is drawn around it again so the

@@ -32,7 +32,7 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    private sealed partial class lm
+    private sealed partial class CatalogPage
     {
         internal void OnFolderKey(object sender, WinKeyEventArgs e)
         {
@@ -212,13 +212,13 @@ internal sealed partial class Skin
             // The commit waits while publishing or while the live pane is suspended;
             // CommitIfPending runs it later.
             if (!publishing && livePane?.Suspended != true)
-                _ = drx();
+                _ = CommitSync();
         }
 
         internal void CommitIfPending()
         {
             if (commitPending && !publishing)
-                _ = drx();
+                _ = CommitSync();
         }
 
         internal bool AutoPickFolder() =>
@@ -267,10 +267,10 @@ internal sealed partial class Skin
                 return;
             if (directory != null)
             {
-                _ = dsl(false);
+                _ = ReadFolderTitles(false);
                 return;
             }
-            _ = dsz(false);
+            _ = IndexPlaylist(false);
         }
 
         internal void ShowFolders(IEnumerable<string> names)
@@ -374,12 +374,12 @@ internal sealed partial class Skin
         internal void ForceFolderRead()
         {
             forceRead = true;
-            _ = dsl(false);
+            _ = ReadFolderTitles(false);
         }
 
-        internal void RefreshSections() => _ = dso(true, false);
+        internal void RefreshSections() => _ = ReadFolders(true, false);
 
-        internal void RefreshCatalog() => _ = dsr(true, false);
+        internal void RefreshCatalog() => _ = LoadCatalog(true, false);
 
         internal void LeaveCatalog()
         {

@@ -14,22 +14,22 @@ using System.Windows.Threading;
 namespace PrilaTra;
 
 /// <summary>
-/// How the catalog page (lm) gets its titles and shows them: a playlist's own rows indexed whole,
+/// How the catalog page (CatalogPage) gets its titles and shows them: a playlist's own rows indexed whole,
 /// or the provider's folder lists for accounts read through the player API; then one page of the
 /// results on the poster wall, the live channel list or the plain list. Everything here runs on
 /// the UI thread; the reads and the indexing await off it.
 /// </summary>
 internal sealed partial class Skin
 {
-    private sealed partial class lm
+    private sealed partial class CatalogPage
     {
         /// <summary>
-        /// Loads the page's whole catalog: a playlist with rows of its own is indexed (dsz), an
-        /// account known only through the provider's lists is read folder by folder (dso). force
-        /// reads past every recent copy. second marks the re-read of a page already shown (drx,
+        /// Loads the page's whole catalog: a playlist with rows of its own is indexed (IndexPlaylist), an
+        /// account known only through the provider's lists is read folder by folder (ReadFolders). force
+        /// reads past every recent copy. second marks the re-read of a page already shown (CommitSync,
         /// after a sync): its tiles stay in place until the new ones are in.
         /// </summary>
-        internal async Task dsr(bool force, bool second)
+        internal async Task LoadCatalog(bool force, bool second)
         {
             // The footer's refresh on a catalog page rebuilds the page with this flag set.
             if (owner.refreshSection) { owner.refreshSection = false; force = true; }
@@ -41,11 +41,11 @@ internal sealed partial class Skin
                 // The provider's own export that was never read opens from the provider's folder
                 // lists, so the page does not wait for the whole file.
                 scopedExport = plain && online != null && owner.TryScopedExport(p.Id, url);
-                if (online != null && (!plain || scopedExport)) await dso(force, second);
+                if (online != null && (!plain || scopedExport)) await ReadFolders(force, second);
                 else
                 {
                     directory = null;
-                    await dsz(force);
+                    await IndexPlaylist(force);
                 }
             }
             finally { opening = false; }
@@ -53,15 +53,15 @@ internal sealed partial class Skin
 
         /// <summary>
         /// Reads the provider's folders of this section into directory, lists them and reads the
-        /// picked one (dsl). Without a provider the playlist is indexed (dsz); an export opened
+        /// picked one (ReadFolderTitles). Without a provider the playlist is indexed (IndexPlaylist); an export opened
         /// through the provider's lists falls back to the export when those lists fail.
         /// </summary>
-        internal async Task dso(bool force, bool second)
+        internal async Task ReadFolders(bool force, bool second)
         {
             if (online is not { } provider)
             {
                 directory = null;
-                await dsz(force);
+                await IndexPlaylist(force);
                 return;
             }
             work?.Cancel();
@@ -84,7 +84,7 @@ internal sealed partial class Skin
             {
                 scopedExport = false;
                 directory = null;
-                await dsz(force);
+                await IndexPlaylist(force);
                 return;
             }
             catch (Exception ex)
@@ -92,20 +92,20 @@ internal sealed partial class Skin
                 ShowFolderError(ex, RefreshSections);
                 return;
             }
-            await dsl(force);
+            await ReadFolderTitles(force);
         }
 
         /// <summary>
         /// Reads the picked provider folder's titles (every visible folder's under All) and shows
         /// them. force, or a pending forceRead, asks the provider past its recent copy.
         /// </summary>
-        internal async Task dsl(bool force)
+        internal async Task ReadFolderTitles(bool force)
         {
             force |= forceRead;
             forceRead = false;
             if (directory == null || online is not { } provider)
             {
-                await dsz(force);
+                await IndexPlaylist(force);
                 return;
             }
             folderRead?.Cancel();
@@ -144,12 +144,12 @@ internal sealed partial class Skin
         /// already built for this playlist and section, lists its folders and shows the picked one.
         /// On a provider directory the folder read last is filtered again instead.
         /// </summary>
-        internal async Task dsz(bool force)
+        internal async Task IndexPlaylist(bool force)
         {
             bool folders = directory != null && online != null;
             if (folders && loaded == null)
             {
-                await dsl(force);
+                await ReadFolderTitles(force);
                 return;
             }
             work?.Cancel();
@@ -165,7 +165,7 @@ internal sealed partial class Skin
                     SectionDirectory api = online?.Item1;
                     List<string> hidden = owner.options.InvisibleGroups.GetValueOrDefault(GroupKey(p.Id, kind == "replays" ? "live" : kind)) ?? new();
                     // Rows are offered as soon as a saved copy is there; the finished read commits
-                    // its rows to the page later (drx).
+                    // its rows to the page later (CommitSync).
                     IEnumerable rows = await owner.RecoverPlain(p.Id, token, force, false, owner.maintenanceLife.Token, true)
                         ?? await owner.SavedRows(p.Id, token);
                     token.ThrowIfCancellationRequested();
@@ -192,7 +192,7 @@ internal sealed partial class Skin
                     {
                         directory = provided;
                         ShowFolders(provided.Select(f => f.Name));
-                        await dsl(force);
+                        await ReadFolderTitles(force);
                         return;
                     }
                     index = section.Index;
@@ -227,7 +227,7 @@ internal sealed partial class Skin
             token.ThrowIfCancellationRequested();
             if (!StillCurrent()) return;
             loading = false;
-            dta();
+            ShowResults();
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ internal sealed partial class Skin
         /// the page returns to. Posters open their detail page; other cards play, and replays open
         /// their programmes.
         /// </summary>
-        internal void dta()
+        internal void ShowResults()
         {
             art?.Cancel();
             art = null;
@@ -277,7 +277,7 @@ internal sealed partial class Skin
                 // rule as Reset filters does, and reads the folder again itself when only the search
                 // text changes, since apply ignores an unchanged rule.
                 if (total == 0 && (pos.Query != "" || pos.Rule.Active))
-                    empty.Children.Add(owner.CatalogButton("Clear search & filters", () => { CatalogRule reset = new("", 0, false, false, false, "Default", 0); pos.Query = ""; if (pos.Rule == reset) _ = dsz(false); else apply(reset); }));
+                    empty.Children.Add(owner.CatalogButton("Clear search & filters", () => { CatalogRule reset = new("", 0, false, false, false, "Default", 0); pos.Query = ""; if (pos.Rule == reset) _ = IndexPlaylist(false); else apply(reset); }));
                 status.Text = wall ? page : total + " titles   ·   " + page + note;
                 // On the wall the status line is the page label the self-test reads by this id.
                 if (wall) AutomationProperties.SetAutomationId(status, "CatalogPageLabel");
@@ -366,7 +366,7 @@ internal sealed partial class Skin
         /// Commits a finished account sync to the page: its catalog is read again in place, keeping
         /// the folder, page and focused title; a sync that arrived meanwhile is committed after.
         /// </summary>
-        internal async Task drx()
+        internal async Task CommitSync()
         {
             commitPending = false;
             publishing = true;
@@ -375,7 +375,7 @@ internal sealed partial class Skin
                 pos.FocusItem = tile.Item;
                 restoreFocus = true;
             }
-            try { await dsr(false, true); }
+            try { await LoadCatalog(false, true); }
             finally { publishing = false; }
             if (!ct.IsCancellationRequested) CommitIfPending();
         }

@@ -6,13 +6,13 @@ namespace PrilaTra;
 internal sealed partial class Skin
 {
     /// <summary>
-    /// The heavy catalog refresh started by lm.Refresh, which captures the folder list offset, the
+    /// The heavy catalog refresh started by CatalogPage.Refresh, which captures the folder list offset, the
     /// list offset, the open folder and whether the folder list had focus, so the reload lands
     /// where the user was.
     /// </summary>
     private sealed class lx
     {
-        public lm dtz;
+        public CatalogPage dtz;
         public string before;
         public CatalogScrollViewer leftViewer;
         public double? leftOffset;
@@ -23,7 +23,7 @@ internal sealed partial class Skin
         {
             try
             {
-                await dtz.dsr(true, false);
+                await dtz.LoadCatalog(true, false);
             }
             // Leaving the page cancels the reload, and then there is no place left to restore.
             catch (OperationCanceledException) when (dtz.ct.IsCancellationRequested)

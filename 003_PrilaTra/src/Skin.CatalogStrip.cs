@@ -11,12 +11,12 @@ namespace PrilaTra;
 internal sealed partial class Skin
 {
     /// <summary>
-    /// The page strip lm.renderPage builds: its host panel and page count, the buttons it adds,
+    /// The page strip CatalogPage.renderPage builds: its host panel and page count, the buttons it adds,
     /// and the previous and next steps, which wrap like the strip's arrow keys.
     /// </summary>
     private sealed class ls
     {
-        public lm dtm;
+        public CatalogPage dtm;
         public Panel host;
         public int total;
 
@@ -70,13 +70,13 @@ internal sealed partial class Skin
     }
 
     /// <summary>
-    /// The wall's folder filter as lm.showFolderFilter opens it: the folder it filters, the read
+    /// The wall's folder filter as CatalogPage.showFolderFilter opens it: the folder it filters, the read
     /// of that folder's titles, and the unload handler that hands focus back to the Filter button
     /// once the filter surface closes.
     /// </summary>
     private sealed class nf
     {
-        public lm dwx;
+        public CatalogPage dwx;
         public string group;
 
         internal Task<FilterFolderRows> dwy(CancellationToken ct)

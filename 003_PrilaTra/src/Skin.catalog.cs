@@ -15,7 +15,7 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-	private sealed partial class lm
+	private sealed partial class CatalogPage
 	{
 		public Grid area;
 		public (SectionDirectory, LiveLogin)? online;
@@ -257,7 +257,7 @@ internal sealed partial class Skin
 			// Any rule change starts again at page 0 with no remembered focus, since old positions
 			// may not exist in the new results.
 			pos.Rule = r; pos.FocusItem = null; pos.Page = pos.HalfRow = 0; restoreFocus = false; updateTools();
-			dsz(false);
+			IndexPlaylist(false);
 		}
 
 		internal void renderTool()
@@ -290,7 +290,7 @@ internal sealed partial class Skin
 			pos.Page = target;
 			pos.FocusItem = null;
 			restoreFocus = false;
-			dta();
+			ShowResults();
 			if (returnToPageButton) pageBtn.Focus();
 		}
 
@@ -473,7 +473,7 @@ internal sealed partial class Skin
 			// Folder-specific filters are cleared on a folder change, while sort and the other
 			// rule fields are kept.
 			pos.Picked = true; pos.Group = f.Key; pos.Rule = pos.Rule with { Genre = "", Year = 0, Active = false, Threshold = 0 }; pos.Page = pos.HalfRow = 0; pos.FocusItem = null; restoreFocus = false;
-			if (directory != null) dsl(false); else dsz(false);
+			if (directory != null) ReadFolderTitles(false); else IndexPlaylist(false);
 			if (tool == "filter") renderTool();
 			return true;
 		}
