@@ -14,15 +14,15 @@ internal sealed partial class Skin
     /// The page strip CatalogPage.renderPage builds: its host panel and page count, the buttons it adds,
     /// and the previous and next steps, which wrap like the strip's arrow keys.
     /// </summary>
-    private sealed class ls
+    private sealed class PageStrip
     {
-        public CatalogPage dtm;
+        public CatalogPage catalog;
         public Panel host;
         public int total;
 
-        internal Button dtn(string label, Action click)
+        internal Button AddButton(string label, Action click)
         {
-            Button button = dtm.owner.CatalogButton(label, click);
+            Button button = catalog.owner.CatalogButton(label, click);
             host.Children.Add(button);
             return button;
         }
@@ -30,41 +30,41 @@ internal sealed partial class Skin
         /// <summary>Shows the page, remembers it as the candidate and redraws the strip around it.</summary>
         internal void go(int page)
         {
-            dtm.pageCandidate = page;
-            dtm.showPage(page, false);
-            dtm.renderTool();
+            catalog.pageCandidate = page;
+            catalog.showPage(page, false);
+            catalog.renderTool();
         }
 
-        internal void dtp() => go(CatalogQuery.Wrap(dtm.pos.Page - 1, total));
+        internal void Previous() => go(CatalogQuery.Wrap(catalog.pos.Page - 1, total));
 
-        internal void dtq() => go(CatalogQuery.Wrap(dtm.pos.Page + 1, total));
+        internal void Next() => go(CatalogQuery.Wrap(catalog.pos.Page + 1, total));
     }
 
     /// <summary>One numbered button of the page strip.</summary>
-    private sealed class lt
+    private sealed class PageButton
     {
-        public ls dtr;
+        public PageStrip pages;
         public int n;
 
-        internal void dts() => dtr.go(n);
+        internal void Go() => pages.go(n);
     }
 
     /// <summary>The direct page entry offered beside long strips; the box takes one-based numbers.</summary>
-    private sealed class lu
+    private sealed class PageEntry
     {
-        public ls dtt;
+        public PageStrip pages;
         public TextBox box;
 
-        internal void dtu()
+        internal void Go()
         {
             // Numbers outside 1 … total are left in the box for the user to correct.
-            if (int.TryParse(box.Text.Trim(), out int number) && number >= 1 && number <= dtt.total) dtt.go(number - 1);
+            if (int.TryParse(box.Text.Trim(), out int number) && number >= 1 && number <= pages.total) pages.go(number - 1);
         }
 
-        internal void dtv(object sender, KeyEventArgs e)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Enter) return;
-            dtu();
+            Go();
             e.Handled = true;
         }
     }

@@ -315,8 +315,8 @@ internal sealed partial class Skin
 
 		internal void renderPage()
 		{
-			Skin.ls pages = new();
-			pages.dtm = this;
+			Skin.PageStrip pages = new();
+			pages.catalog = this;
 			pages.host = pageStrip ?? (Panel)drawer;
 			pages.host.Children.Clear();
 			if (loading || found == null || found.Count == 0)
@@ -328,7 +328,7 @@ internal sealed partial class Skin
 			// pageCandidate can be stale after the result count shrinks, so it is clamped into the
 			// current range.
 			pageCandidate = Math.Clamp(pageCandidate, 0, pages.total - 1);
-			Button previous = pages.dtn("‹", pages.dtp);
+			Button previous = pages.AddButton("‹", pages.Previous);
 			previous.ToolTip = "Previous page"; AutomationProperties.SetName(previous, "Previous page"); previous.IsEnabled = pages.total > 1;
 			// On the wall the strip follows the candidate page being browsed; elsewhere it follows
 			// the shown page.
@@ -336,10 +336,10 @@ internal sealed partial class Skin
 			int[] strip = CatalogQuery.Strip(active, pages.total);
 			for (int i = 0; i < strip.Length; i++)
 			{
-				Skin.lt number = new();
-				number.dtr = pages;
+				Skin.PageButton number = new();
+				number.pages = pages;
 				number.n = strip[i];
-				Button btn = pages.dtn((number.n + 1).ToString(), number.dts);
+				Button btn = pages.AddButton((number.n + 1).ToString(), number.Go);
 				btn.Tag = number.n == active ? "active" : null;
 				if (wall)
 				{
@@ -349,18 +349,18 @@ internal sealed partial class Skin
 					btn.MinWidth = number.n == active ? 42 : 36; btn.MinHeight = 36; btn.Margin = new(2, 0, 2, 0);
 				}
 			}
-			Button next = pages.dtn("›", pages.dtq);
+			Button next = pages.AddButton("›", pages.Next);
 			next.ToolTip = "Next page"; AutomationProperties.SetName(next, "Next page"); next.IsEnabled = pages.total > 1;
 			// Direct page entry is offered only outside the wall and only beyond four pages.
 			if (!wall && pages.total > 4)
 			{
-				Skin.lu entry = new();
-				entry.dtt = pages;
+				Skin.PageEntry entry = new();
+				entry.pages = pages;
 				entry.box = owner.CatalogInput("Page number", "", 62);
 				entry.box.ToolTip = $"1 – {pages.total}";
 				pages.host.Children.Add(entry.box);
-				pages.dtn("Go", entry.dtu);
-				entry.box.KeyDown += entry.dtv;
+				pages.AddButton("Go", entry.Go);
+				entry.box.KeyDown += entry.OnKeyDown;
 			}
 		}
 
