@@ -74,18 +74,18 @@ internal sealed partial class Skin
     /// of that folder's titles, and the unload handler that hands focus back to the Filter button
     /// once the filter surface closes.
     /// </summary>
-    private sealed class nf
+    private sealed class FolderFilter
     {
-        public CatalogPage dwx;
+        public CatalogPage catalog;
         public string group;
 
-        internal Task<FilterFolderRows> dwy(CancellationToken ct)
+        internal Task<FilterFolderRows> ReadTitles(CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
             // Titles come from the index already loaded for the page; before it loads the folder
             // offers nothing to filter.
-            IReadOnlyList<Tile> titles = dwx.loaded?.FolderRows(group) ?? Array.Empty<Tile>();
-            SectionDirectory api = dwx.online?.Item1;
+            IReadOnlyList<Tile> titles = catalog.loaded?.FolderRows(group) ?? Array.Empty<Tile>();
+            SectionDirectory api = catalog.online?.Item1;
             return Task.FromResult(new FilterFolderRows(titles, null, api, api == null ? null : More));
 
             // The provider's lists of the folder fill in the facts the rows lack and confirm each
@@ -93,15 +93,15 @@ internal sealed partial class Skin
             async Task<FilterMetadataQueue> More(CancellationToken token)
             {
                 Dictionary<Tile, string> verified = new();
-                await CatalogTitleFacts.PrepareFolder(titles, group, dwx.kind == "series", api, dwx.folderVisibility(), token, dwx.catalogAddress, (tile, id) => verified[tile] = id);
-                return await Task.Run(() => FilterMetadataQueue.Open(BoxSource.ResolveRoot(), dwx.p.Id, dwx.kind, group, verified, () => DateTimeOffset.UtcNow, token), token);
+                await CatalogTitleFacts.PrepareFolder(titles, group, catalog.kind == "series", api, catalog.folderVisibility(), token, catalog.catalogAddress, (tile, id) => verified[tile] = id);
+                return await Task.Run(() => FilterMetadataQueue.Open(BoxSource.ResolveRoot(), catalog.p.Id, catalog.kind, group, verified, () => DateTimeOffset.UtcNow, token), token);
             }
         }
 
-        internal void dwz(object sender, RoutedEventArgs e)
+        internal void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            ((FrameworkElement)sender).Unloaded -= dwz;
-            if (!dwx.ct.IsCancellationRequested) dwx.filterBtn.Focus();
+            ((FrameworkElement)sender).Unloaded -= OnUnloaded;
+            if (!catalog.ct.IsCancellationRequested) catalog.filterBtn.Focus();
         }
     }
 }

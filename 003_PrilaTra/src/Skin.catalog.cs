@@ -192,15 +192,15 @@ internal sealed partial class Skin
 
 		internal void showFolderFilter()
 		{
-			Skin.nf scope = new();
-			scope.dwx = this;
+			Skin.FolderFilter scope = new();
+			scope.catalog = this;
 			if (tool != "") closeTool();
 			info?.Pause();
 			scope.group = pos.Group;
 			// The unload handler is hooked after the filter opens so the captured scope lives as
 			// long as the source surface.
-			owner.ShowFolderFilter(p, scope.group, groupCaption(), pos.Rule, scope.dwy, rule => apply(rule), openTile);
-			owner.sourceSurface.Unloaded += scope.dwz;
+			owner.ShowFolderFilter(p, scope.group, groupCaption(), pos.Rule, scope.ReadTitles, rule => apply(rule), openTile);
+			owner.sourceSurface.Unloaded += scope.OnUnloaded;
 		}
 
 		internal void openTile(Tile tile)
