@@ -144,8 +144,8 @@ internal sealed partial class Skin
 
         internal bool Refresh()
         {
-            lx reload = new lx();
-            reload.dtz = this;
+            CatalogReload reload = new CatalogReload();
+            reload.catalog = this;
             if (ct.IsCancellationRequested)
                 return false;
             if (opening | loading)
@@ -176,7 +176,7 @@ internal sealed partial class Skin
             reload.leftOffset = reload.leftViewer?.VerticalOffset;
             reload.listOffset = (channels?.Scroll ?? listScroll)?.VerticalOffset;
             reload.folderFocused = left.IsKeyboardFocusWithin;
-            reload.dua();
+            reload.Run();
             return true;
         }
 

@@ -10,39 +10,39 @@ internal sealed partial class Skin
     /// list offset, the open folder and whether the folder list had focus, so the reload lands
     /// where the user was.
     /// </summary>
-    private sealed class lx
+    private sealed class CatalogReload
     {
-        public CatalogPage dtz;
+        public CatalogPage catalog;
         public string before;
         public CatalogScrollViewer leftViewer;
         public double? leftOffset;
         public double? listOffset;
         public bool folderFocused;
 
-        internal async void dua()
+        internal async void Run()
         {
             try
             {
-                await dtz.LoadCatalog(true, false);
+                await catalog.LoadCatalog(true, false);
             }
             // Leaving the page cancels the reload, and then there is no place left to restore.
-            catch (OperationCanceledException) when (dtz.ct.IsCancellationRequested)
+            catch (OperationCanceledException) when (catalog.ct.IsCancellationRequested)
             {
                 return;
             }
-            if (dtz.ct.IsCancellationRequested)
+            if (catalog.ct.IsCancellationRequested)
                 return;
             // Waits for the rebuilt lists to be laid out; before that the offsets would be clamped
             // to the old extents.
-            await dtz.left.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Loaded);
+            await catalog.left.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Loaded);
             if (leftOffset is double folders)
                 leftViewer?.ScrollToVerticalOffset(folders);
             // The list offset belongs to the folder it was taken in; a reload that fell back to
             // another folder starts that list at the top.
-            if (listOffset is double list && dtz.pos.Group == before)
-                (dtz.channels?.Scroll ?? dtz.listScroll)?.ScrollToVerticalOffset(list);
-            if (folderFocused && !dtz.left.IsKeyboardFocusWithin)
-                (dtz.left.ItemContainerGenerator.ContainerFromItem(dtz.left.SelectedItem) as ListBoxItem)?.Focus();
+            if (listOffset is double list && catalog.pos.Group == before)
+                (catalog.channels?.Scroll ?? catalog.listScroll)?.ScrollToVerticalOffset(list);
+            if (folderFocused && !catalog.left.IsKeyboardFocusWithin)
+                (catalog.left.ItemContainerGenerator.ContainerFromItem(catalog.left.SelectedItem) as ListBoxItem)?.Focus();
         }
     }
 }
