@@ -11,9 +11,9 @@ namespace PrilaTra
 {
     internal sealed partial class Skin
     {
-private sealed partial class eu
+private sealed partial class SavedFavoriteOpen
 {
-public Skin cwy;
+public Skin skin;
 
 public string owner;
 
@@ -25,7 +25,7 @@ public System.Threading.CancellationToken ct;
 
 public Panel list;
 
-internal bool cxc((SavedFavorite, SavedFavorite, object) x) => cwy.FavoriteRowVisible(owner, x);
+internal bool RowVisible((SavedFavorite, SavedFavorite, object) x) => skin.FavoriteRowVisible(owner, x);
 
 internal async void Open()
 {
@@ -34,30 +34,30 @@ try
 // Re-checks visibility and access on entry, because the saved entry or its playlist's permissions
 // may have changed since the row was drawn.
 ct.ThrowIfCancellationRequested();
-if (!cwy.FavoriteItemVisible(owner, saved, cwy.Stub(saved)) || !cwy.FavoriteAccess(owner, folder))
+if (!skin.FavoriteItemVisible(owner, saved, skin.Stub(saved)) || !skin.FavoriteAccess(owner, folder))
 {
 return;
 }
 // Rows can only be fetched and played for the selected playlist, so a saved entry from another
 // playlist first switches to its owner; anything but a true result stops the open.
-if (owner != cwy.Selected)
+if (owner != skin.Selected)
 {
-object switched = Skin.Call(cwy.window, "SwitchAccount", owner);
+object switched = Skin.Call(skin.window, "SwitchAccount", owner);
 if (!(switched is bool) || !(bool)switched)
 {
-cwy.Message(cwy.L("Playlist unavailable.","پلی‌لیست در دسترس نیست."));
+skin.Message(skin.L("Playlist unavailable.","پلی‌لیست در دسترس نیست."));
 return;
 }
 }
-List<(SavedFavorite, SavedFavorite, object)> result = await cwy.FavoriteRows(owner, folder, ct, saved);
+List<(SavedFavorite, SavedFavorite, object)> result = await skin.FavoriteRows(owner, folder, ct, saved);
 ct.ThrowIfCancellationRequested();
 // The await above can outlast a playlist switch or a permission change, so owner, section and
 // access are all checked again before anything is shown or played.
-if (owner != cwy.Selected || !cwy.FavoriteSectionAllowed(owner, folder.Kind) || !cwy.FavoriteAccess(owner, folder))
+if (owner != skin.Selected || !skin.FavoriteSectionAllowed(owner, folder.Kind) || !skin.FavoriteAccess(owner, folder))
 {
 return;
 }
-List<(SavedFavorite, SavedFavorite, object)> rows = result.Where(cxc).ToList();
+List<(SavedFavorite, SavedFavorite, object)> rows = result.Where(RowVisible).ToList();
 // A match needs both the key and the title to agree, so an entry whose key now points at a
 // different title is reported as unavailable rather than opening the wrong item.
 int index = rows.FindIndex((x) => {
@@ -65,7 +65,7 @@ return x.Item1.Key == saved.Key && FavoriteShelf.SameTitle(saved.Title, x.Item1.
 } );
 if (index < 0)
 {
-cwy.Message(cwy.L("This saved title is unavailable in its playlist.","این عنوان در پلی‌لیست خودش در دسترس نیست."));
+skin.Message(skin.L("This saved title is unavailable in its playlist.","این عنوان در پلی‌لیست خودش در دسترس نیست."));
 return;
 }
 // Tiles are built from the same filtered rows, so index still addresses the matched entry in
@@ -74,7 +74,7 @@ List<Tile> tiles = rows.Select((x) => {
 return new Tile(x.Item3, x.Item2.Title, x.Item2.Group, Skin.Txt(x.Item3, "Logo"), "", x.Item2.Title, 0, 0, false);
 } ).ToList();
 Tile tile = tiles[index];
-if (!cwy.ContentAccess(owner, tile.Item, tile.Group))
+if (!skin.ContentAccess(owner, tile.Item, tile.Group))
 {
 return;
 }
@@ -82,13 +82,13 @@ return;
 // step through the saved rows; other kinds open through the on-demand path.
 if (folder.Kind == "Live")
 {
-cwy.playOrder = tiles;
-cwy.playIndex = index;
-cwy.PlayTile(tile);
+skin.playOrder = tiles;
+skin.playIndex = index;
+skin.PlayTile(tile);
 }
 else
 {
-await cwy.OpenSavedVod(owner, tile, tiles, ct);
+await skin.OpenSavedVod(owner, tile, tiles, ct);
 }
 }
 catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -98,7 +98,7 @@ catch (Exception error)
 {
 if (!ct.IsCancellationRequested)
 {
-cwy.FavoriteRouteError(list, error);
+skin.FavoriteRouteError(list, error);
 }
 }
 }

@@ -375,8 +375,8 @@ namespace PrilaTra
         {
             // Playing waits for the favourite to be resolved; an unavailable playlist and a
             // missing item show different messages, and a cancel shows nothing. The open runs in
-            // eu, the closure whose fields are these parameters.
-            var button = Choice(saved.Title, new eu { cwy = this, owner = owner, saved = saved, folder = folder, ct = ct, list = list }.Open, NameOf(owner) + "   /   " + folder.Name)!;
+            // SavedFavoriteOpen, the closure whose fields are these parameters.
+            var button = Choice(saved.Title, new SavedFavoriteOpen { skin = this, owner = owner, saved = saved, folder = folder, ct = ct, list = list }.Open, NameOf(owner) + "   /   " + folder.Name)!;
             button.ContextMenu = BookmarkActions(owner, saved, ShowHome);
             return button;
         }
