@@ -431,10 +431,10 @@ internal sealed partial class Skin
         }
     }
 
-    private sealed partial class pa
+    private sealed partial class VodResumePrompt
     {
         public bool pending;
-        public Skin ecs;
+        public Skin owner;
         public CancellationTokenRegistration registration;
         public Grid shade;
         public Grid body;

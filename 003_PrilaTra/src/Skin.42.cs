@@ -25,16 +25,16 @@ namespace PrilaTra
 {
 	internal sealed partial class Skin
 	{
-		sealed partial class pa
+		sealed partial class VodResumePrompt
 		{
 			internal void Close()
 			{
 				// The pending flag makes Close idempotent; clearing closeVodPrompt and
 				// unregistering first stops a second close request from re-entering while the
 				// controls are restored.
-				if (!pending) return; pending = false; ecs.closeVodPrompt = null; registration.Unregister();
-				((Panel)ecs.home.Layout).Children.Remove(shade); body.IsEnabled = enabled[0]; deck.IsEnabled = enabled[1]; ecs.home.FooterBack.IsEnabled = enabled[2];
-				ecs.home.FooterSettings.IsEnabled = enabled[3]; ecs.home.FooterRefresh.IsEnabled = enabled[4];
+				if (!pending) return; pending = false; owner.closeVodPrompt = null; registration.Unregister();
+				((Panel)owner.home.Layout).Children.Remove(shade); body.IsEnabled = enabled[0]; deck.IsEnabled = enabled[1]; owner.home.FooterBack.IsEnabled = enabled[2];
+				owner.home.FooterSettings.IsEnabled = enabled[3]; owner.home.FooterRefresh.IsEnabled = enabled[4];
 				// Focus returns to the element that had it before the prompt only if it is still
 				// visible and enabled, because focusing a hidden or disabled element would leave
 				// keyboard navigation stranded.
@@ -42,7 +42,7 @@ namespace PrilaTra
 			}
 			internal Button AddButton(string title, Action act)
 			{
-				var b = ecs.CatalogButton(title, act); b.Margin = new Thickness(0, 2, 5, 2); b.MinHeight = 35; buttons.Children.Add(b); BindVodEnter(b, act);
+				var b = owner.CatalogButton(title, act); b.Margin = new Thickness(0, 2, 5, 2); b.MinHeight = 35; buttons.Children.Add(b); BindVodEnter(b, act);
 				// Extra clicks of a double click are swallowed so a fast double click cannot run
 				// the action twice.
 				b.PreviewMouseDown += (_, e) => { if (e.ClickCount > 1) e.Handled = true; };
@@ -54,7 +54,7 @@ namespace PrilaTra
 			/// is dropped without closing the prompt. Access and route checks run after Close so a
 			/// refusal still dismisses it.
 			/// </summary>
-			internal void Open(long? resume) { if (pending && ecs.Selected == account && ecs.trail.Now == @where && ecs.onHome) { Close(); if (ecs.ContentAccess(ecs.Selected, tile.Item, tile.Group) && ecs.RequirePlaybackRoute(tile)) ecs.OpenPlayerTile(tile, resume, stamp); } }
+			internal void Open(long? resume) { if (pending && owner.Selected == account && owner.trail.Now == @where && owner.onHome) { Close(); if (owner.ContentAccess(owner.Selected, tile.Item, tile.Group) && owner.RequirePlaybackRoute(tile)) owner.OpenPlayerTile(tile, resume, stamp); } }
 			/// <summary>
 			/// A null resume position means playback starts from the beginning, which is why
 			/// PlayFromStart and Play share the same call.
