@@ -395,7 +395,7 @@ this.skin.home.FooterNote("Added to favorites");
 
 }
 
-private sealed partial class fi
+private sealed partial class FavoriteMenu
 {
 public Skin skin;
 

@@ -17,7 +17,7 @@ namespace PrilaTra
 {
 	internal sealed partial class Skin
 	{
-		private sealed partial class fi
+		private sealed partial class FavoriteMenu
 		{
 			internal void Pick()
 			{
@@ -41,7 +41,7 @@ namespace PrilaTra
 		private sealed class FavoriteGuard
 		{
 			public Action run;
-			public fi favorite;
+			public FavoriteMenu favorite;
 
 			internal void Click(object sender, RoutedEventArgs e)
 			{
