@@ -562,16 +562,16 @@ namespace PrilaTra
 			}
 		}
 
-		private sealed partial class ga
+		private sealed partial class FilterMetadataWatch
 		{
 			public CancellationToken ct;
-			public Skin daa;
+			public Skin owner;
 			public Place origin;
 			public string media;
 			public string folder;
 			public SectionDirectory api;
 			public FilterMetadataQueue queue;
-			public Func<string, CancellationToken, Task<PosterFacts>> dab;
+			public Func<string, CancellationToken, Task<PosterFacts>> lookup;
 		}
 	}
 }
