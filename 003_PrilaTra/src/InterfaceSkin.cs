@@ -273,7 +273,7 @@ return b.IsVisible && AutomationProperties.GetName(b) == name;
 
 internal bool PatternMovieAdded()
 {
-if ((object)this.skin.sourceSurface == null)
+if (this.skin.sourceSurface == null)
 {
 return this.skin.Shelf(this.owner).Items.Any((SavedFavorite r) => {
 return r.Kind == "Movie" && r.Title == "Pattern Movie";
@@ -291,7 +291,7 @@ return r.Kind == "Movie" && r.Title == "Pattern Movie";
 
 internal bool PatternMovieRestored()
 {
-if ((object)this.skin.sourceSurface == null)
+if (this.skin.sourceSurface == null)
 {
 return this.skin.Shelf(this.owner).Items.Any((SavedFavorite r) => {
 return r.Kind == "Movie" && r.Title == "Pattern Movie";

@@ -33,7 +33,7 @@ namespace PrilaTra
 				// unregistering first stops a second close request from re-entering while the
 				// controls are restored.
 				if (!pending) return; pending = false; owner.closeVodPrompt = null; registration.Unregister();
-				((Panel)owner.home.Layout).Children.Remove(shade); body.IsEnabled = enabled[0]; deck.IsEnabled = enabled[1]; owner.home.FooterBack.IsEnabled = enabled[2];
+				owner.home.Layout.Children.Remove(shade); body.IsEnabled = enabled[0]; deck.IsEnabled = enabled[1]; owner.home.FooterBack.IsEnabled = enabled[2];
 				owner.home.FooterSettings.IsEnabled = enabled[3]; owner.home.FooterRefresh.IsEnabled = enabled[4];
 				// Focus returns to the element that had it before the prompt only if it is still
 				// visible and enabled, because focusing a hidden or disabled element would leave
@@ -142,7 +142,7 @@ namespace PrilaTra
 			foreach (var button in toolsBody.Children.OfType<Button>().Where(b => !b.IsEnabled)) CheckButtonColor(button, "#777777");
 			ToolsProof(sheet, "player-more");
 			Click(ToolsButton(sheet, "tools-back"));
-			if (toolsWindow != null || player != (object)NativePlayer || !fromPlayer) throw new Exception("Player changed during options");
+			if (toolsWindow != null || player != NativePlayer || !fromPlayer) throw new Exception("Player changed during options");
 		}
 
 		private async Task RepairParentalFolders()

@@ -278,7 +278,7 @@ internal sealed partial class Skin
 			drawer.Children.Add(owner.CatalogButton("Reset filters", () => { apply(new CatalogRule("", 0, false, false, false, "Default", 0)); renderTool(); }));
 		}
 
-		internal int pageCount() => CatalogQuery.Pages(found?.Count ?? 0, 12);
+		internal int pageCount() => CatalogQuery.Pages(found?.Count ?? 0, CatalogQuery.PageSize);
 
 		internal void showPage(int page, bool returnToPageButton = false)
 		{
