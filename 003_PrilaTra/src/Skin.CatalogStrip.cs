@@ -11,18 +11,18 @@ namespace PrilaTra;
 internal sealed partial class Skin
 {
     /// <summary>
-    /// The page strip lm.renderPage builds: its host panel and page count, the buttons it adds,
+    /// The page strip CatalogPage.renderPage builds: its host panel and page count, the buttons it adds,
     /// and the previous and next steps, which wrap like the strip's arrow keys.
     /// </summary>
-    private sealed class ls
+    private sealed class PageStrip
     {
-        public lm dtm;
+        public CatalogPage catalog;
         public Panel host;
         public int total;
 
-        internal Button dtn(string label, Action click)
+        internal Button AddButton(string label, Action click)
         {
-            Button button = dtm.owner.CatalogButton(label, click);
+            Button button = catalog.owner.CatalogButton(label, click);
             host.Children.Add(button);
             return button;
         }
@@ -30,62 +30,62 @@ internal sealed partial class Skin
         /// <summary>Shows the page, remembers it as the candidate and redraws the strip around it.</summary>
         internal void go(int page)
         {
-            dtm.pageCandidate = page;
-            dtm.showPage(page, false);
-            dtm.renderTool();
+            catalog.pageCandidate = page;
+            catalog.showPage(page, false);
+            catalog.renderTool();
         }
 
-        internal void dtp() => go(CatalogQuery.Wrap(dtm.pos.Page - 1, total));
+        internal void Previous() => go(CatalogQuery.Wrap(catalog.pos.Page - 1, total));
 
-        internal void dtq() => go(CatalogQuery.Wrap(dtm.pos.Page + 1, total));
+        internal void Next() => go(CatalogQuery.Wrap(catalog.pos.Page + 1, total));
     }
 
     /// <summary>One numbered button of the page strip.</summary>
-    private sealed class lt
+    private sealed class PageButton
     {
-        public ls dtr;
+        public PageStrip pages;
         public int n;
 
-        internal void dts() => dtr.go(n);
+        internal void Go() => pages.go(n);
     }
 
     /// <summary>The direct page entry offered beside long strips; the box takes one-based numbers.</summary>
-    private sealed class lu
+    private sealed class PageEntry
     {
-        public ls dtt;
+        public PageStrip pages;
         public TextBox box;
 
-        internal void dtu()
+        internal void Go()
         {
             // Numbers outside 1 … total are left in the box for the user to correct.
-            if (int.TryParse(box.Text.Trim(), out int number) && number >= 1 && number <= dtt.total) dtt.go(number - 1);
+            if (int.TryParse(box.Text.Trim(), out int number) && number >= 1 && number <= pages.total) pages.go(number - 1);
         }
 
-        internal void dtv(object sender, KeyEventArgs e)
+        internal void OnKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Enter) return;
-            dtu();
+            Go();
             e.Handled = true;
         }
     }
 
     /// <summary>
-    /// The wall's folder filter as lm.showFolderFilter opens it: the folder it filters, the read
+    /// The wall's folder filter as CatalogPage.showFolderFilter opens it: the folder it filters, the read
     /// of that folder's titles, and the unload handler that hands focus back to the Filter button
     /// once the filter surface closes.
     /// </summary>
-    private sealed class nf
+    private sealed class FolderFilter
     {
-        public lm dwx;
+        public CatalogPage catalog;
         public string group;
 
-        internal Task<FilterFolderRows> dwy(CancellationToken ct)
+        internal Task<FilterFolderRows> ReadTitles(CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
             // Titles come from the index already loaded for the page; before it loads the folder
             // offers nothing to filter.
-            IReadOnlyList<Tile> titles = dwx.loaded?.FolderRows(group) ?? Array.Empty<Tile>();
-            SectionDirectory api = dwx.online?.Item1;
+            IReadOnlyList<Tile> titles = catalog.loaded?.FolderRows(group) ?? Array.Empty<Tile>();
+            SectionDirectory api = catalog.online?.Item1;
             return Task.FromResult(new FilterFolderRows(titles, null, api, api == null ? null : More));
 
             // The provider's lists of the folder fill in the facts the rows lack and confirm each
@@ -93,15 +93,15 @@ internal sealed partial class Skin
             async Task<FilterMetadataQueue> More(CancellationToken token)
             {
                 Dictionary<Tile, string> verified = new();
-                await CatalogTitleFacts.PrepareFolder(titles, group, dwx.kind == "series", api, dwx.folderVisibility(), token, dwx.catalogAddress, (tile, id) => verified[tile] = id);
-                return await Task.Run(() => FilterMetadataQueue.Open(BoxSource.ResolveRoot(), dwx.p.Id, dwx.kind, group, verified, () => DateTimeOffset.UtcNow, token), token);
+                await CatalogTitleFacts.PrepareFolder(titles, group, catalog.kind == "series", api, catalog.folderVisibility(), token, catalog.catalogAddress, (tile, id) => verified[tile] = id);
+                return await Task.Run(() => FilterMetadataQueue.Open(BoxSource.ResolveRoot(), catalog.p.Id, catalog.kind, group, verified, () => DateTimeOffset.UtcNow, token), token);
             }
         }
 
-        internal void dwz(object sender, RoutedEventArgs e)
+        internal void OnUnloaded(object sender, RoutedEventArgs e)
         {
-            ((FrameworkElement)sender).Unloaded -= dwz;
-            if (!dwx.ct.IsCancellationRequested) dwx.filterBtn.Focus();
+            ((FrameworkElement)sender).Unloaded -= OnUnloaded;
+            if (!catalog.ct.IsCancellationRequested) catalog.filterBtn.Focus();
         }
     }
 }

@@ -17,7 +17,7 @@ namespace PrilaTra
 {
 	internal sealed partial class Skin
 	{
-		private sealed partial class fi
+		private sealed partial class FavoriteMenu
 		{
 			internal void Pick()
 			{
@@ -41,7 +41,7 @@ namespace PrilaTra
 		private sealed class FavoriteGuard
 		{
 			public Action run;
-			public fi favorite;
+			public FavoriteMenu favorite;
 
 			internal void Click(object sender, RoutedEventArgs e)
 			{
@@ -562,16 +562,16 @@ namespace PrilaTra
 			}
 		}
 
-		private sealed partial class ga
+		private sealed partial class FilterMetadataWatch
 		{
 			public CancellationToken ct;
-			public Skin daa;
+			public Skin owner;
 			public Place origin;
 			public string media;
 			public string folder;
 			public SectionDirectory api;
 			public FilterMetadataQueue queue;
-			public Func<string, CancellationToken, Task<PosterFacts>> dab;
+			public Func<string, CancellationToken, Task<PosterFacts>> lookup;
 		}
 	}
 }
