@@ -195,8 +195,8 @@ internal sealed partial class Skin
  /// </summary>
  private async Task OpenPendingRecentAsync()
  {
-  var scope = new ka();
-  scope.dke = this;
+  var scope = new RecentRequest();
+  scope.owner = this;
   scope.request = pendingRecent;
   pendingRecent = null;
   if (!scope.request.HasValue || scope.request.Value.Item1 != Selected || !Access(Selected))
@@ -211,17 +211,17 @@ internal sealed partial class Skin
   CancellationToken token = pageRequest?.Token ?? CancellationToken.None;
   // Newest first, then paged by the current recent tab; the requested entry is prepended if paging
   // dropped it.
-  HistoryEntry[] ordered = HistoryEntries().Where(scope.dkf).OrderByDescending(e => e.At).ToArray();
+  HistoryEntry[] ordered = HistoryEntries().Where(scope.IsPickedAccount).OrderByDescending(e => e.At).ToArray();
   HistoryEntry[] entries = HistoryWallModel.Page(ordered, recentTab);
-  if (!entries.Any(scope.dkg))
+  if (!entries.Any(scope.IsPickedInPage))
   {
-   HistoryEntry wanted = ordered.FirstOrDefault(scope.dkh);
+   HistoryEntry wanted = ordered.FirstOrDefault(scope.IsPickedInHistory);
    if (wanted != null)
    {
     entries = [wanted, .. entries];
    }
   }
-  int index = Array.FindIndex(entries, scope.dki);
+  int index = Array.FindIndex(entries, scope.IsPickedInEntries);
   if (index < 0)
   {
    Message("This entry is no longer in the selected playlist’s history.");
@@ -229,8 +229,8 @@ internal sealed partial class Skin
   }
   try
   {
-   var lookup = new kb();
-   lookup.dkl = scope;
+   var lookup = new RecentLookup();
+   lookup.request = scope;
    // Any later browse increments the serial; a mismatch after an await means this request is stale
    // and is dropped silently.
    int serial = ++browseSerial;
@@ -266,14 +266,14 @@ internal sealed partial class Skin
      Message("The current playlist has no unique match for this saved item.");
      return;
     }
-    entries = entries.Where(lookup.dkm).ToArray();
-    index = Array.FindIndex(entries, scope.dkj);
+    entries = entries.Where(lookup.IsResolved).ToArray();
+    index = Array.FindIndex(entries, scope.IsPickedInResolved);
    }
    // The filters shrink the array, so the index is searched again each time to keep it aligned
    // with tiles.
-   entries = entries.Where(lookup.dkn).ToArray();
-   index = Array.FindIndex(entries, scope.dkk);
-   Tile[] tiles = entries.Select<HistoryEntry, Tile>(lookup.dko).ToArray();
+   entries = entries.Where(lookup.IsPlayable).ToArray();
+   index = Array.FindIndex(entries, scope.IsPickedInPlayable);
+   Tile[] tiles = entries.Select<HistoryEntry, Tile>(lookup.ToTile).ToArray();
    if (string.IsNullOrWhiteSpace(Txt(tiles[index].Item, "Url")))
    {
     Message("This playlist no longer has a stream for this entry.");
