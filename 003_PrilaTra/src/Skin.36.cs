@@ -20,9 +20,9 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    private sealed partial class kc
+    private sealed partial class RecentWallView
     {
-        public Skin dkp;
+        public Skin owner;
         public CancellationToken ct;
         public CancellationTokenSource? pictures;
         public Button[] buttons;
@@ -30,12 +30,12 @@ internal sealed partial class Skin
         public HistoryEntry[][] pages;
         public HistoryEntry[] all;
         public TextBlock hint;
-        public Action? dkq;
+        public Action? cachedFocus;
 
         // Leaving the wall goes to the tab button of the tab on show, below the cards.
-        internal void dku() => buttons[dkp.recentTab].Focus();
+        internal void LeaveWall() => buttons[owner.recentTab].Focus();
 
-        internal void dkv()
+        internal void ShowTab()
         {
             // Cancelling the previous source stops artwork loads still running for the cards this
             // rebuild discards; linking to ct also stops them when the owner is torn down.
@@ -44,24 +44,24 @@ internal sealed partial class Skin
             var token = pictures.Token;
             for (int b = 0; b < 3; b++)
             {
-                buttons[b].Tag = b == dkp.recentTab ? "selected" : null;
-                AutomationProperties.SetHelpText(buttons[b], b == dkp.recentTab ? "Selected" : "");
+                buttons[b].Tag = b == owner.recentTab ? "selected" : null;
+                AutomationProperties.SetHelpText(buttons[b], b == owner.recentTab ? "Selected" : "");
             }
             wall.Children.Clear();
-            var rows = pages[dkp.recentTab];
-            var artwork = dkp.HistoryArtResolver(rows);
+            var rows = pages[owner.recentTab];
+            var artwork = owner.HistoryArtResolver(rows);
             hint.Visibility = rows.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             hint.Text = all.Length == 0 ? "Nothing has been played in the visible playlists."
-                : "No recently played " + new[] { "movies", "series", "live channels" }[dkp.recentTab] + ".";
+                : "No recently played " + new[] { "movies", "series", "live channels" }[owner.recentTab] + ".";
             foreach (var e in rows)
             {
                 var g = new Grid { Background = Brush("#090D17"), ClipToBounds = true };
                 Grid baseArt = Home.HistoryPlate(e.Title, e.Kind); g.Children.Add(baseArt);
-                if (!dkp.options.Lite)
+                if (!owner.options.Lite)
                 {
                     // Live channels (tab 2) use Uniform with a margin so logos are not cropped;
                     // other tabs fill and crop.
-                    var img = new Image { Stretch = dkp.recentTab == 2 ? Stretch.Uniform : Stretch.UniformToFill, Margin = new Thickness(dkp.recentTab == 2 ? 10 : 0) };
+                    var img = new Image { Stretch = owner.recentTab == 2 ? Stretch.Uniform : Stretch.UniformToFill, Margin = new Thickness(owner.recentTab == 2 ? 10 : 0) };
                     g.Children.Add(img); _ = LoadArtwork();
                     async System.Threading.Tasks.Task LoadArtwork()
                     {
@@ -96,18 +96,18 @@ internal sealed partial class Skin
                 // The index is captured once per card; navigation and cursor memory depend on rows
                 // keeping this order.
                 var entryIndex = Array.IndexOf(rows, e);
-                var b = dkp.FeatureButton(e.Title, "RecentWallCard", () =>
+                var b = owner.FeatureButton(e.Title, "RecentWallCard", () =>
                 {
                     // The tab is recorded with the entry so the pick can be matched after browsing
                     // switches to that account.
-                    pendingRecent = (e.Account, e.Key, dkp.recentTab);
-                    dkp.Browse("recent-play", e.Account, "");
+                    pendingRecent = (e.Account, e.Key, owner.recentTab);
+                    owner.Browse("recent-play", e.Account, "");
                 }, g);
-                b.Tag = e; b.ToolTip = e.Title + " · " + dkp.NameOf(e.Account);
-                AutomationProperties.SetHelpText(b, e.Kind + " · " + dkp.NameOf(e.Account));
+                b.Tag = e; b.ToolTip = e.Title + " · " + owner.NameOf(e.Account);
+                AutomationProperties.SetHelpText(b, e.Kind + " · " + owner.NameOf(e.Account));
                 void remember()
                 {
-                    dkp.recentCursor[dkp.recentTab] = (e.Account, e.Key, entryIndex);
+                    owner.recentCursor[owner.recentTab] = (e.Account, e.Key, entryIndex);
                 }
                 b.GotKeyboardFocus += (_, _) => remember();
                 b.MouseEnter += (_, _) => remember();
@@ -128,7 +128,7 @@ internal sealed partial class Skin
                     key.Handled = true;
                     // Down from any row with nothing below leaves the wall instead of clamping
                     // onto the last card.
-                    if (target >= rows.Length && key.Key == Key.Down) { dku(); return; }
+                    if (target >= rows.Length && key.Key == Key.Down) { LeaveWall(); return; }
                     // Up from the first row clamps to index 0; filler borders are not Buttons, so
                     // the index maps directly onto cards.
                     wall.Children.OfType<Button>().ElementAtOrDefault(Math.Clamp(target, 0, rows.Length - 1))?.Focus();
@@ -148,15 +148,15 @@ internal sealed partial class Skin
                     // Favorite actions are offered only when not in login mode, the entry belongs
                     // to the selected account, and it is not protected; otherwise a plain menu is
                     // built.
-                    var favorites = !dkp.login && dkp.Selected == e.Account && e.Item is not ProtectedRecent
-                        ? dkp.FavoriteActions(dkp.HistoryChannel(e), "recent") : dkp.home.NewSelectorMenu();
+                    var favorites = !owner.login && owner.Selected == e.Account && e.Item is not ProtectedRecent
+                        ? owner.FavoriteActions(owner.HistoryChannel(e), "recent") : owner.home.NewSelectorMenu();
                     var remove = new MenuItem { Header = "Remove from Recently Played" };
-                    remove.Click += (_, _) => dkp.RemoveHistory(e);
+                    remove.Click += (_, _) => owner.RemoveHistory(e);
                     favorites.Items.Add(remove); b.ContextMenu = favorites;
                 };
                 // A placeholder menu must exist or ContextMenuOpening would never fire; the real
                 // menu is rebuilt on every opening.
-                b.ContextMenu = dkp.home.NewSelectorMenu();
+                b.ContextMenu = owner.home.NewSelectorMenu();
                 wall.Children.Add(b);
             }
             // Empty cells pad the wall to at least 12 slots so card size stays fixed with few
@@ -164,47 +164,47 @@ internal sealed partial class Skin
             for (var p = rows.Length; p < 12; p++) wall.Children.Add(new Border { IsHitTestVisible = false });
         }
 
-        internal void dkw(object a, RoutedEventArgs b)
+        internal void OnLoaded(object a, RoutedEventArgs b)
         {
             // Focus is deferred to Input priority so the wall has generated its buttons first; the
-            // delegate is cached in dkq so repeated calls reuse it.
-            dkp.window.Dispatcher.BeginInvoke(DispatcherPriority.Input, dkq ??= dkx);
+            // delegate is cached in cachedFocus so repeated calls reuse it.
+            owner.window.Dispatcher.BeginInvoke(DispatcherPriority.Input, cachedFocus ??= FocusRememberedCard);
         }
 
-        internal void dkx()
+        internal void FocusRememberedCard()
         {
             if (ct.IsCancellationRequested) return;
             var cards = wall.Children.OfType<Button>().ToArray();
-            var last = dkp.recentCursor.GetValueOrDefault(dkp.recentTab);
+            var last = owner.recentCursor.GetValueOrDefault(owner.recentTab);
             // Focus returns to the remembered entry by account and key; failing that, to the
             // remembered index clamped to the current cards.
             var selected = cards.FirstOrDefault(b => b.Tag is HistoryEntry h && h.Account == last.Account && h.Key == last.Key)
                 ?? cards.ElementAtOrDefault(Math.Clamp(last.Index, 0, Math.Max(0, cards.Length - 1)));
             // With no cards, focus leaves the wall.
-            if (selected != null) selected.Focus(); else dku();
+            if (selected != null) selected.Focus(); else LeaveWall();
         }
     }
 
-    private sealed class kd
+    private sealed class RecentTabChoice
     {
         public int tab;
-        public kc dky;
+        public RecentWallView view;
 
-        internal void dkz()
+        internal void Select()
         {
-            if (dky.dkp.recentTab != tab)
+            if (view.owner.recentTab != tab)
             {
-                dky.dkp.recentTab = tab;
-                dky.dkv();
+                view.owner.recentTab = tab;
+                view.ShowTab();
             }
         }
 
-        internal void dla(object a, KeyEventArgs e)
+        internal void OnPreviewKeyDown(object a, KeyEventArgs e)
         {
             if (e.Key == Key.Up)
             {
                 e.Handled = true;
-                var cards = dky.wall.Children.OfType<Button>().ToArray();
+                var cards = view.wall.Children.OfType<Button>().ToArray();
                 // Up from a tab button goes to the second row, column equal to the tab index (e.g.
                 // tab 1 -> card 7), falling back to the last card for short walls.
                 if (cards.Length > 0) cards[Math.Min(cards.Length - 1, 6 + tab)].Focus();

@@ -11,12 +11,12 @@ internal sealed partial class Skin
 {
     /// <summary>
     /// The Recently Played wall: the visible playlists' history as a six-column card wall with the
-    /// Movies, Series and Live tabs below it. kc draws the cards of the current tab and kd switches
+    /// Movies, Series and Live tabs below it. RecentWallView draws the cards of the current tab and RecentTabChoice switches
     /// tabs; the wall opens on the remembered tab while it still has rows.
     /// </summary>
     private Grid RecentWall(CancellationToken ct)
     {
-        var view = new kc { dkp = this, ct = ct };
+        var view = new RecentWallView { owner = this, ct = ct };
         view.all = HistoryEntries().ToArray();
         view.pages = Enumerable.Range(0, 3).Select(tab => HistoryWallModel.Page(view.all, tab)).ToArray();
         recentTab = NativeHistory.InitialTab(view.all, recentTab);
@@ -40,14 +40,14 @@ internal sealed partial class Skin
         string[] kinds = ["Movie", "Series", "Live"];
         for (var tab = 0; tab < 3; tab++)
         {
-            var choice = new kd { tab = tab, dky = view };
-            var button = FeatureButton(KindCaption(kinds[tab]), "RecentCategoryTab", choice.dkz);
-            button.PreviewKeyDown += choice.dla;
+            var choice = new RecentTabChoice { tab = tab, view = view };
+            var button = FeatureButton(KindCaption(kinds[tab]), "RecentCategoryTab", choice.Select);
+            button.PreviewKeyDown += choice.OnPreviewKeyDown;
             view.buttons[tab] = button;
             tabs.Children.Add(button);
         }
-        root.Loaded += view.dkw;
-        view.dkv();
+        root.Loaded += view.OnLoaded;
+        view.ShowTab();
         return root;
     }
 }
