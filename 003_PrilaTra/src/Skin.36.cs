@@ -212,11 +212,11 @@ internal sealed partial class Skin
         }
     }
 
-    private sealed class ko
+    private sealed class ConnectionLog
     {
         public Action closeLog;
         public UniformGrid metrics;
-        public Skin dmb;
+        public Skin owner;
         public DockPanel footer;
         public CancellationToken ct;
         public Func<RelayCore> current;
@@ -235,12 +235,12 @@ internal sealed partial class Skin
         public HorizontalRailBorder surround;
         public DispatcherTimer timer;
 
-        internal void dmc(object a, RoutedEventArgs b)
+        internal void OnClose(object a, RoutedEventArgs b)
         {
             closeLog.Invoke();
         }
 
-        internal TextBlock dmd(string title)
+        internal TextBlock AddMetric(string title)
         {
             var a = RouteText("—", 13, color: "#FFFFFF", bold: true);
             var b = RouteBox(new StackPanel { Children = { RouteText(title, 10, color: "#8EA99B", bold: true), a } }, "#09140F", "#233A2C");
@@ -249,11 +249,11 @@ internal sealed partial class Skin
             return a;
         }
 
-        internal Button dme(string label, Action act)
+        internal Button AddButton(string label, Action act)
         {
             var c = new Button
             {
-                Style = dmb.RouteStyle,
+                Style = owner.RouteStyle,
                 Content = label,
                 MinWidth = 68,
                 MinHeight = 34,
@@ -268,14 +268,14 @@ internal sealed partial class Skin
             return c;
         }
 
-        internal void dmf()
+        internal void Redraw()
         {
             if (ct.IsCancellationRequested) return;
             // The resolved core wins outright; without one the last
             // attempt supplies the state.
             var core = current();
             // The last attempt is consulted only when no core is running.
-            var report = core == null ? dmb.lastVpnAttempt : null;
+            var report = core == null ? owner.lastVpnAttempt : null;
             var readout = core?.Read() ?? report?.Readout;
             var view = RouteView.From(readout, core?.InactiveSubscription ?? report?.Inactive ?? false, RelayHost.Core != null);
             // INACTIVE keeps its own badge even when failed; VERIFYING is shown as COMPARING.
@@ -294,7 +294,7 @@ internal sealed partial class Skin
             retry.Visibility = view.Failed ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        internal void dmg()
+        internal void TypeOut()
         {
             var display = terminal.Advance(Environment.TickCount64, reveal);
             if (display == displayed) return;
@@ -309,28 +309,28 @@ internal sealed partial class Skin
             if (atEnd) term.ScrollToEnd();
         }
 
-        internal void dmh()
+        internal void RevealAll()
         {
             // Once set, reveal stays on for this view; later ticks pass it to Advance too.
             reveal = true;
-            dmg();
+            TypeOut();
         }
 
-        internal void dmi(object a, EventArgs b)
+        internal void OnTick(object a, EventArgs b)
         {
-            dmg();
+            TypeOut();
         }
 
-        internal void dmj(object a, MouseButtonEventArgs b)
+        internal void OnConsoleMouseDown(object a, MouseButtonEventArgs b)
         {
-            dmh();
+            RevealAll();
         }
 
-        internal void dmk(object a, KeyEventArgs e)
+        internal void OnConsoleKeyDown(object a, KeyEventArgs e)
         {
             if (e.Key == Key.Return || e.Key == Key.Space)
             {
-                dmh(); e.Handled = true; return;
+                RevealAll(); e.Handled = true; return;
             }
             // Down only leaves the console once it is scrolled to the end, so it still scrolls
             // otherwise.
@@ -340,34 +340,34 @@ internal sealed partial class Skin
             }
         }
 
-        internal void dml(object sender, SizeChangedEventArgs e)
+        internal void OnHostSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Height follows the host minus 100, kept within 360..760 (e.g. 1000 high gives 760,
             // 400 gives 360).
-            surround.Height = Math.Clamp(dmb.home.ActualHeight - 100, 360, 760);
+            surround.Height = Math.Clamp(owner.home.ActualHeight - 100, 360, 760);
         }
 
-        internal void dmm(object a, RoutedEventArgs b)
+        internal void OnLoaded(object a, RoutedEventArgs b)
         {
-            surround.Height = Math.Clamp(dmb.home.ActualHeight - 100, 360, 760);
+            surround.Height = Math.Clamp(owner.home.ActualHeight - 100, 360, 760);
             // Unsubscribing first keeps a repeated Loaded from attaching the handler twice.
-            dmb.home.SizeChanged -= dml;
-            dmb.home.SizeChanged += dml;
-            dmf(); dmg(); timer.Start();
+            owner.home.SizeChanged -= OnHostSizeChanged;
+            owner.home.SizeChanged += OnHostSizeChanged;
+            Redraw(); TypeOut(); timer.Start();
         }
 
-        internal void dmn(object a, RoutedEventArgs b)
+        internal void OnUnloaded(object a, RoutedEventArgs b)
         {
             // The timer and size handler are released on unload so a hidden panel does no work.
-            timer.Stop(); dmb.home.SizeChanged -= dml;
+            timer.Stop(); owner.home.SizeChanged -= OnHostSizeChanged;
         }
     }
 
-    private sealed class kp
+    private sealed class ClickHandler
     {
         public Action act;
 
-        internal void dmo(object a, RoutedEventArgs b)
+        internal void OnClick(object a, RoutedEventArgs b)
         {
             act();
         }

@@ -116,13 +116,13 @@ internal sealed partial class Skin
 
     /// <summary>
     /// The inline connection log: route metrics, the typed-out console of the current (or last)
-    /// check, and Cancel, Retry and Close. Its state and handlers live in ko (Skin.36.cs).
+    /// check, and Cancel, Retry and Close. Its state and handlers live in ConnectionLog (Skin.36.cs).
     /// </summary>
     FrameworkElement VpnConsole(Func<RelayCore> current, Func<string> selected, CancellationToken ct, Action closeLog, Action retry, out Action redraw)
     {
-        var log = new ko
+        var log = new ConnectionLog
         {
-            dmb = this, ct = ct, current = current, selected = selected, closeLog = closeLog,
+            owner = this, ct = ct, current = current, selected = selected, closeLog = closeLog,
             terminal = new DiagnosticTerminal(), displayed = "",
             metrics = new UniformGrid { Columns = 3, Rows = 1, Margin = new Thickness(0, 6, 0, 0) },
             footer = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 6, 0, 0) },
@@ -136,9 +136,9 @@ internal sealed partial class Skin
         head.Children.Add(log.badge);
         head.Children.Add(RouteText(">_  CONNECTION LOG", 13, "#46E978", true, true));
         Row(grid, head, 0);
-        log.route = log.dmd("ROUTE");
-        log.ping = log.dmd("DEVICE → VPN");
-        log.lists = log.dmd("PLAYLISTS");
+        log.route = log.AddMetric("ROUTE");
+        log.ping = log.AddMetric("DEVICE → VPN");
+        log.lists = log.AddMetric("PLAYLISTS");
         Row(grid, log.metrics, 1);
         log.term = new TextBox
         {
@@ -150,26 +150,26 @@ internal sealed partial class Skin
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
         AutomationProperties.SetName(log.term, "VPN diagnostics");
-        log.term.PreviewMouseLeftButtonDown += log.dmj;
-        log.term.PreviewKeyDown += log.dmk;
+        log.term.PreviewMouseLeftButtonDown += log.OnConsoleMouseDown;
+        log.term.PreviewKeyDown += log.OnConsoleKeyDown;
         Row(grid, log.term, 2);
-        log.close = log.dme("Close", closeLog);
+        log.close = log.AddButton("Close", closeLog);
         AutomationProperties.SetName(log.close, "Close VPN console");
-        log.retry = log.dme("Retry", retry);
-        log.cancel = log.dme("Cancel", () =>
+        log.retry = log.AddButton("Retry", retry);
+        log.cancel = log.AddButton("Cancel", () =>
         {
             // A pending check is abandoned; on the protected route only the running comparison
             // stops.
             if (pendingVpn != null) CancelVpnCheck(); else current()?.CancelChecks();
-            log.dmf();
+            log.Redraw();
         });
         Row(grid, log.footer, 3);
         log.surround = RouteBox(grid, "#050808", "#204532", 10);
         AutomationProperties.SetName(log.surround, "Inline VPN connection log");
-        log.timer.Tick += log.dmi;
-        log.surround.Loaded += log.dmm;
-        log.surround.Unloaded += log.dmn;
-        redraw = log.dmf;
+        log.timer.Tick += log.OnTick;
+        log.surround.Loaded += log.OnLoaded;
+        log.surround.Unloaded += log.OnUnloaded;
+        redraw = log.Redraw;
         return log.surround;
     }
 }
