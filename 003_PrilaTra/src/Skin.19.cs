@@ -75,11 +75,11 @@ sealed partial class Skin
 
     void VpnContent(StackPanel panel)
     {
-        // The page's state and handlers live in ks (Skin.36.cs, Skin.37.cs); this only lays out
+        // The page's state and handlers live in VpnPanel (Skin.36.cs, Skin.37.cs); this only lays out
         // the rows and binds each one to its handler there.
-        ks vpn = new ks
+        VpnPanel vpn = new VpnPanel
         {
-            dmu = this,
+            owner = this,
             ct = pageRequest.Token,
             core = RelayHost.Core ?? pendingVpn?.Core,
             locations = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "auto", "Auto - Best" } },
@@ -101,16 +101,16 @@ sealed partial class Skin
         panel.Children.Add(head);
         StackPanel actions = new StackPanel { Background = Brush("#050505") };
         panel.Children.Add(actions);
-        vpn.connect = RouteAction(actions, "Connect", "Connect", "Open live route and playlist checks", "vpn", vpn.dna);
-        vpn.auto = RouteAction(actions, "Auto-connect", "Auto connect", "Connect automatically when GALRETO starts in protected mode", "sync", vpn.dmv);
-        vpn.speed = RouteAction(actions, "Speed test", "Speed test", "Measure the active VPN connection", "speed", vpn.dmw);
+        vpn.connect = RouteAction(actions, "Connect", "Connect", "Open live route and playlist checks", "vpn", vpn.ToggleConnection);
+        vpn.auto = RouteAction(actions, "Auto-connect", "Auto connect", "Connect automatically when GALRETO starts in protected mode", "sync", vpn.ToggleAutoConnect);
+        vpn.speed = RouteAction(actions, "Speed test", "Speed test", "Measure the active VPN connection", "speed", vpn.StartSpeedTest);
         StackPanel place = new StackPanel();
         panel.Children.Add(RouteBox(place, "#080808", "#1D1D1D", 10));
         place.Children.Add(RouteText("LOCATION", 12, "#FFFFFF", true));
-        vpn.picker = RouteAction(place, "Server location", "Auto - Best", "Best available location", "globe", vpn.dnb, "#0D0D0F");
+        vpn.picker = RouteAction(place, "Server location", "Auto - Best", "Best available location", "globe", vpn.TogglePicker, "#0D0D0F");
         vpn.choices = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4, 1, 4, 2) };
         place.Children.Add(vpn.choices);
-        vpn.off = RouteAction(panel, "Use direct connection", "Turn VPN off — use direct connection", "", "unlink", vpn.dmx);
+        vpn.off = RouteAction(panel, "Use direct connection", "Turn VPN off — use direct connection", "", "unlink", vpn.UseDirectConnection);
         StackPanel route = new StackPanel();
         panel.Children.Add(RouteBox(route, "#050808", "#204532", 10));
         route.Children.Add(RouteText(">_  ROUTE STATUS", 13, "#46E978", true, true));
@@ -128,21 +128,21 @@ sealed partial class Skin
         vpn.note = RouteText("", 12, "#B5C9BE", false, true);
         vpn.notice = RouteBox(vpn.note, "#050808", "#204532", 10);
         panel.Children.Add(vpn.notice);
-        vpn.log = RouteAction(panel, "Connection console", "VIEW CONNECTION LOG", "", "terminal", vpn.dng, "#0B1710");
+        vpn.log = RouteAction(panel, "Connection console", "VIEW CONNECTION LOG", "", "terminal", vpn.ToggleLog, "#0B1710");
         vpn.log.Title.Foreground = Brush("#46E978");
         vpn.log.Title.FontSize = 12;
         panel.Children.Add(vpn.logPane);
         VpnGuide(panel);
         panel.Children.Add(Text("This switch routes GALRETO provider and playback traffic only. It does not change Windows VPN settings or other apps.", 13, "#A5AAA7", false));
         // A refresh asked for elsewhere also reloads the location list, not just the status.
-        refreshVpnHere = vpn.dnj;
+        refreshVpnHere = vpn.ReloadLocations;
         // Status text such as the connection duration is refreshed once per second. Leaving the
         // page cancels the token, which stops the timer and closes the log.
         vpn.timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        vpn.timer.Tick += vpn.dnk;
+        vpn.timer.Tick += vpn.OnTick;
         vpn.timer.Start();
-        vpn.ct.Register(vpn.dnl);
-        vpn.dmz();
+        vpn.ct.Register(vpn.Stop);
+        vpn.Refresh();
     }
 
     void VpnGuide(Panel panel)

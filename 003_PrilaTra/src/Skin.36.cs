@@ -373,9 +373,9 @@ internal sealed partial class Skin
         }
     }
 
-    private sealed partial class ks
+    private sealed partial class VpnPanel
     {
-        public Skin dmu;
+        public Skin owner;
         public System.Collections.Generic.Dictionary<string, string> locations;
         public CancellationToken ct;
         public RelayCore core;
@@ -412,27 +412,27 @@ internal sealed partial class Skin
         public Skin.RouteRow log;
         public DispatcherTimer timer;
 
-        internal void dmv()
+        internal void ToggleAutoConnect()
         {
             RelayHost.AutoConnect = !RelayHost.AutoConnect;
-            dmz();
+            Refresh();
         }
 
-        internal void dmw()
+        internal void StartSpeedTest()
         {
-            dne();
+            MeasureSpeedAsync();
         }
 
-        internal void dmx()
+        internal void UseDirectConnection()
         {
-            if (dmu.VpnFixture) return;
+            if (owner.VpnFixture) return;
             // A check in progress is cancelled rather than disconnecting.
-            if (dmu.pendingVpn != null) { dmu.CancelVpnCheck(); dmz(); return; }
+            if (owner.pendingVpn != null) { owner.CancelVpnCheck(); Refresh(); return; }
             // State is reset only when the switch to direct actually succeeds.
-            if (RelayHost.Core != null && dmu.ChangeProtection(false, null)) { dmu.lastVpnAttempt = null; dmu.directVpnNote = "GALRETO is using your direct connection."; dnf(); dmu.ShowHome(); }
+            if (RelayHost.Core != null && owner.ChangeProtection(false, null)) { owner.lastVpnAttempt = null; owner.directVpnNote = "GALRETO is using your direct connection."; CloseLog(); owner.ShowHome(); }
         }
 
-        internal string dmy(string id)
+        internal string LocationName(string id)
         {
             // Unknown ids are shown as they are.
             return (locations.GetValueOrDefault(id) ?? id);

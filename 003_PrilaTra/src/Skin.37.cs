@@ -27,12 +27,12 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    private sealed partial class ks
+    private sealed partial class VpnPanel
     {
-        internal void dmz()
+        internal void Refresh()
         {
             if (ct.IsCancellationRequested) return;
-            RelayCore w = RelayHost.Core ?? dmu.pendingVpn?.Core;
+            RelayCore w = RelayHost.Core ?? owner.pendingVpn?.Core;
             core = w; Dictionary<string, string> d = locations;
             System.Collections.Generic.IReadOnlyList<System.ValueTuple<string, string>> wl = core?.DiscoveredLocations;
             // Locations found by the core replace the whole list, while "auto" is always added
@@ -45,7 +45,7 @@ internal sealed partial class Skin
             }
             // A stored attempt report is used only when there is no live or pending core, so the
             // panel can still show how the last attempt ended.
-            RelayAttemptReport l = core == null ? dmu.lastVpnAttempt : null;
+            RelayAttemptReport l = core == null ? owner.lastVpnAttempt : null;
             RelayCore.Readout r = core?.Read() ?? l?.Readout;
             RouteView s = RouteView.From(r, core?.InactiveSubscription ?? l?.Inactive ?? false, RelayHost.Core != null);
             SolidColorBrush b = Skin.Brush(s.Color);
@@ -61,7 +61,7 @@ internal sealed partial class Skin
             connect.Help.Text = s.Connected ? "Stop the protected GALRETO route" : s.Busy ? "Stop the current route comparison" : "Open live route and playlist checks";
             connect.Value.Text = s.Connected ? "ON" : s.Busy ? "TEST" : "OFF";
             AutomationProperties.SetName(connect.Button, connect.Title.Text);
-            // The icon is rebuilt only when the connected state flips, because dmz runs on every
+            // The icon is rebuilt only when the connected state flips, because Refresh runs on every
             // timer tick.
             if (s.Connected != lastConnected)
             {
@@ -76,7 +76,7 @@ internal sealed partial class Skin
             bool o = measuring || r?.SpeedRunning == true;
             speed.Button.IsEnabled = s.Connected && !o && DateTime.UtcNow >= cooldown;
             speed.Value.Text = o ? "Testing…" : t == "" ? "RUN" : t;
-            picker.Title.Text = dmy(selected);
+            picker.Title.Text = LocationName(selected);
             picker.Help.Text = selected!.Equals("auto", StringComparison.OrdinalIgnoreCase) ? "Best available location" : "Country selected";
             string n = selected + ":" + picker.Title.Text;
             // The key joins the id and the shown label, so the mark is redrawn when either
@@ -98,47 +98,47 @@ internal sealed partial class Skin
             off.Button.Visibility = RelayHost.Core == null ? Visibility.Collapsed : Visibility.Visible;
             // Only dereferenced when s.Connected; a connected RouteView implies a readout exists,
             // so r is non-null here. An empty Location falls back to Node, then to "Not reported".
-            locValue.Text = s.Connected ? (r!.Location.Length > 0 ? dmy(r.Location) : r.Node.Length > 0 ? r.Node : "Not reported") : "—";
+            locValue.Text = s.Connected ? (r!.Location.Length > 0 ? LocationName(r.Location) : r.Node.Length > 0 ? r.Node : "Not reported") : "—";
             ping.Text = s.Connected && r!.Ping > 0 ? r.Ping + " ms" : "—";
             measured.Text = !s.Connected ? "—" : o ? "Testing…" : t != "" ? t : speedError != "" ? speedError : r!.SpeedFailed ? "Unavailable" : "Not tested";
             duration.Text = RouteView.Duration(r?.Since, DateTimeOffset.UtcNow);
             reports.Text = r?.Reports is { Length: > 0 } h ? string.Join("\n", h) : ""; reportView.Visibility = reports.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            note.Text = RelayHost.Core == null && dmu.pendingVpn == null ? dmu.directVpnNote! : s.Message!;
+            note.Text = RelayHost.Core == null && owner.pendingVpn == null ? owner.directVpnNote! : s.Message!;
             notice.Visibility = note.Text == "" ? Visibility.Collapsed : Visibility.Visible;
-            redrawConsole?.Invoke(); dmu.UpdateRelayBadge();
+            redrawConsole?.Invoke(); owner.UpdateRelayBadge();
         }
 
-        internal void dna()
+        internal void ToggleConnection()
         {
-            if (dmu.VpnFixture) return;
+            if (owner.VpnFixture) return;
             // While a check is still pending, the button acts as Cancel, and the view is refreshed
             // right away so it no longer shows the busy state.
-            if (dmu.pendingVpn != null) { dmu.CancelVpnCheck(); dmz(); return; }
+            if (owner.pendingVpn != null) { owner.CancelVpnCheck(); Refresh(); return; }
             RelayCore r = RelayHost.Core;
             if (r != null)
             {
-                // A connected core, or one still checking, is turned off by dmx; any other core is
+                // A connected core, or one still checking, is turned off by UseDirectConnection; any other core is
                 // reconnected to the selected country.
-                if (r.Connected || r.Read().Checking) { dmx(); return; }
+                if (r.Connected || r.Read().Checking) { UseDirectConnection(); return; }
                 r.ConnectShared(selected, false);
             }
-            else dmu.EnableVpn(selected!);
-            dmz();
+            else owner.EnableVpn(selected!);
+            Refresh();
         }
 
-        internal void dnb()
+        internal void TogglePicker()
         {
             if (choices.Visibility == Visibility.Visible)
             {
-                choices.Visibility = Visibility.Collapsed; picker.Button.Focus(); dmz(); return;
+                choices.Visibility = Visibility.Collapsed; picker.Button.Focus(); Refresh(); return;
             }
-            choices.Visibility = Visibility.Visible; dnc();
+            choices.Visibility = Visibility.Visible; ShowChoices();
 #pragma warning disable CS4014
-            dnd(); dmz();
+            LoadLocationsAsync(); Refresh();
 #pragma warning restore CS4014
         }
 
-        internal void dnc()
+        internal void ShowChoices()
         {
             // Focus is read before the rows are cleared, because clearing them removes the focused
             // button and focus would be lost.
@@ -148,14 +148,14 @@ internal sealed partial class Skin
             {
                 string id = p.Key; string location = p.Value;
                 bool on = selected!.Equals(id, StringComparison.OrdinalIgnoreCase);
-                RouteRow r = dmu.RouteAction(choices, "Location: " + location, location, "", id == "auto" ? "globe" : "pin", () =>
+                RouteRow r = owner.RouteAction(choices, "Location: " + location, location, "", id == "auto" ? "globe" : "pin", () =>
                 {
                     bool changed = !selected!.Equals(id, StringComparison.OrdinalIgnoreCase);
                     RelayHost.Country = id; selected = id;
-                    choices.Visibility = Visibility.Collapsed; picker.Button.Focus(); dmz();
+                    choices.Visibility = Visibility.Collapsed; picker.Button.Focus(); Refresh();
                     // A live route is moved to the new country only when the choice really
                     // changed, so picking the current entry again does not reconnect.
-                    if (changed && core?.Connected == true) { core.ConnectShared(id, true); dmz(); }
+                    if (changed && core?.Connected == true) { core.ConnectShared(id, true); Refresh(); }
                 }, on ? "#17131D" : "#080808");
                 r.Icon.Content = Skin.LocationMark(id, location);
                 r.Button.MinHeight = 42;
@@ -166,13 +166,13 @@ internal sealed partial class Skin
             if (keep || picker.Button.IsKeyboardFocusWithin) first?.Focus();
         }
 
-        internal async Task dnd()
+        internal async Task LoadLocationsAsync()
         {
             // The fetching and loaded flags make repeated opens start at most one request, and no
-            // new request is made after a successful load until dnj clears loaded.
-            if ((!dmu.VpnFixture && !fetching && !loaded))
+            // new request is made after a successful load until ReloadLocations clears loaded.
+            if ((!owner.VpnFixture && !fetching && !loaded))
             {
-                fetching = true; locationError = ""; dmz();
+                fetching = true; locationError = ""; Refresh();
                 try
                 {
                     using HttpClient c = RelayCore.Client();
@@ -194,18 +194,18 @@ internal sealed partial class Skin
                 }
                 finally
                 {
-                    fetching = false; if (!ct.IsCancellationRequested) { if (choices.Visibility == Visibility.Visible) dnc(); dmz(); }
+                    fetching = false; if (!ct.IsCancellationRequested) { if (choices.Visibility == Visibility.Visible) ShowChoices(); Refresh(); }
                 }
             }
         }
 
-        internal async Task dne()
+        internal async Task MeasureSpeedAsync()
         {
             RelayCore r = core;
             if (r == null || !r.Connected || measuring || DateTime.UtcNow < cooldown) return; measuring = true; speedError = "";
             // The cooldown is set before the test starts, so the button stays disabled for at
             // least 3 seconds even when the measurement returns at once.
-            DateTimeOffset? before = r.Read().Since; cooldown = DateTime.UtcNow.AddSeconds(3); dmz();
+            DateTimeOffset? before = r.Read().Since; cooldown = DateTime.UtcNow.AddSeconds(3); Refresh();
             try { await r.MeasureSpeed(ct); }
             catch (Exception)
             {
@@ -214,56 +214,56 @@ internal sealed partial class Skin
                 // longer shown.
                 if (!ct.IsCancellationRequested && r == core && before == r.Read().Since) speedError = "Could not measure";
             }
-            finally { measuring = false; dmz(); }
+            finally { measuring = false; Refresh(); }
         }
 
-        internal void dnf()
+        internal void CloseLog()
         {
             if (logPane.Content == null) return;
-            redrawConsole = null; logPane.Content = null; logPane.Visibility = Visibility.Collapsed; dmu.dismissVpnLog = null;
+            redrawConsole = null; logPane.Content = null; logPane.Visibility = Visibility.Collapsed; owner.dismissVpnLog = null;
             log.Title.Text = "VIEW CONNECTION LOG"; AutomationProperties.SetName(log.Button, "Connection console");
             // Focus goes back to the button only while the panel is alive, not during teardown.
             if (!ct.IsCancellationRequested) log.Button.Focus();
         }
 
-        internal void dng()
+        internal void ToggleLog()
         {
             // Pressing it again while the log is open closes it instead, so the same button
             // toggles the log.
-            if (logPane.Content != null) { dnf(); return; }
+            if (logPane.Content != null) { CloseLog(); return; }
             if (ct.IsCancellationRequested) return;
-            FrameworkElement console = dmu.VpnConsole(dnh, dni, ct, dnf, dna, out Action redraw);
-            logPane.Content = console; logPane.Visibility = Visibility.Visible; dmu.dismissVpnLog = dnf; redrawConsole = redraw; redraw();
+            FrameworkElement console = owner.VpnConsole(CurrentCore, SelectedLocation, ct, CloseLog, ToggleConnection, out Action redraw);
+            logPane.Content = console; logPane.Visibility = Visibility.Visible; owner.dismissVpnLog = CloseLog; redrawConsole = redraw; redraw();
             log.Title.Text = "HIDE CONNECTION LOG"; logPane.BringIntoView();
         }
 
-        internal RelayCore dnh()
+        internal RelayCore CurrentCore()
         {
             RelayCore r = RelayHost.Core;
-            if (r == null) { RelayHost.Candidate p = dmu.pendingVpn; if (p == null) return null; r = p.Core; }
+            if (r == null) { RelayHost.Candidate p = owner.pendingVpn; if (p == null) return null; r = p.Core; }
             return r;
         }
 
-        internal string dni()
+        internal string SelectedLocation()
         {
-            return dmy(selected);
+            return LocationName(selected);
         }
 
-        internal void dnj()
+        internal void ReloadLocations()
         {
             loaded = false;
-            dmz(); dnd();
+            Refresh(); LoadLocationsAsync();
         }
 
-        internal void dnk(object a, EventArgs b)
+        internal void OnTick(object a, EventArgs b)
         {
-            dmz();
+            Refresh();
         }
 
-        internal void dnl()
+        internal void Stop()
         {
             timer.Stop();
-            dnf();
+            CloseLog();
         }
     }
 
