@@ -267,43 +267,43 @@ internal sealed partial class Skin
         }
     }
 
-    private sealed class ku
+    private sealed class FavoriteOrbitCheck
     {
         public AccentOrbit[] orbits;
-        public Skin dno;
+        public Skin owner;
 
-        internal async Task dnp(int active)
+        internal async Task ExpectDrawnAsync(int active)
         {
-            kv k = new()
+            ActiveOrbitCheck k = new()
             {
-                dnr = this, active = active
+                check = this, active = active
             };
             // The check is tried up to 50 times with a 20 ms wait, about one second, before it
             // fails.
-            for (int i = 0; i < 50 && !k.dns(); i++)
+            for (int i = 0; i < 50 && !k.OnlyActiveDrawn(); i++)
             {
-                await Task.Delay(20); await dno.RepairLayout();
+                await Task.Delay(20); await owner.RepairLayout();
             }
-            if (!k.dns()) throw new Exception("Favorites orbit did not follow the last input device.");
+            if (!k.OnlyActiveDrawn()) throw new Exception("Favorites orbit did not follow the last input device.");
         }
 
-        internal async Task dnq(Point point)
+        internal async Task MovePointerAsync(Point point)
         {
-            dno.RequireRepairForeground(null);
+            owner.RequireRepairForeground(null);
             // Screen coordinates are cut to whole pixels by the int cast.
             if (!SetCursorPos((int)point.X, (int)point.Y)) throw new Exception("Could not move the Favorites fixture pointer.");
-            await Task.Delay(40); await dno.RepairLayout();
+            await Task.Delay(40); await owner.RepairLayout();
         }
     }
 
-    private sealed class kv
+    private sealed class ActiveOrbitCheck
     {
         public int active;
-        public Skin.ku dnr;
+        public Skin.FavoriteOrbitCheck check;
 
-        internal bool dns()
+        internal bool OnlyActiveDrawn()
         {
-            return dnr.orbits.Select((AccentOrbit o, int i) =>
+            return check.orbits.Select((AccentOrbit o, int i) =>
             {
                 Visual v = o;
                 // An orbit counts as drawn when it has drawing children; the check holds only when
