@@ -370,14 +370,14 @@ sealed partial class Skin
     {
         // Loading and opening the programmes is ReplayBrowser's work (Skin.38.cs); this builds
         // the page it fills.
-        ReplayBrowser replay = new ReplayBrowser { dnu = this, p = p, ct = ct, channel = replayChannel };
+        ReplayBrowser replay = new ReplayBrowser { owner = this, p = p, ct = ct, channel = replayChannel };
         var page = Page("REPLAYS", replay.channel?.Name ?? "Replay", out Grid frame);
         replay.panel = ListIn(frame);
         // The page must still be for the remembered channel and the active selection, otherwise
         // nothing loads.
         if (replay.channel == null || p.Id != Selected || Txt(replay.channel.Item, "Id") != p.Tab) return page;
-        replay.c = replay.channel.Item;
-        replay.template = M3uArchive.For(replay.c);
+        replay.channelItem = replay.channel.Item;
+        replay.template = M3uArchive.For(replay.channelItem);
         replay.status = Text(L("Loading recorded programmes…", "در حال بارگذاری برنامه\u200Cهای ضبط\u200Cشده…"), 15, "#F3EDEE", false);
         replay.panel.Children.Add(replay.status);
         _ = replay.KeepRecentReplayFreshAsync();

@@ -316,8 +316,8 @@ internal sealed partial class Skin
     private sealed partial class ReplayBrowser
     {
         public M3uArchive template;
-        public object c;
-        public Skin dnu;
+        public object channelItem;
+        public Skin owner;
         public System.Windows.Controls.TextBlock status;
         public Place p;
         public System.Threading.CancellationToken ct;
@@ -325,9 +325,9 @@ internal sealed partial class Skin
         public bool opening;
         public Tile channel;
 
-        internal void dnx()
+        internal void CancelCatchup()
         {
-            Skin.Call(dnu.window, "CancelPendingCatchup", Array.Empty<object>());
+            Skin.Call(owner.window, "CancelPendingCatchup", Array.Empty<object>());
         }
     }
 }

@@ -23,13 +23,13 @@ internal sealed partial class Skin
             {
                 DateTimeOffset now = DateTimeOffset.UtcNow;
                 // A template's day count wins over the channel's ArchiveDays.
-                int days = template?.Days ?? Convert.ToInt32(Prop(c, "ArchiveDays"));
+                int days = template?.Days ?? Convert.ToInt32(Prop(channelItem, "ArchiveDays"));
                 List<(string, DateTimeOffset, DateTimeOffset, object)> slots = [];
-                object? state = Prop(dnu.State, "SelectedLibrary"), source = c;
+                object? state = Prop(owner.State, "SelectedLibrary"), source = channelItem;
                 // Windows outside 1 to 3650 days are rejected before any guide or provider call.
-                if (days is < 1 or > 3650) { status.Text = dnu.L("No archive window is available.", "بازهٔ بازپخش در دسترس نیست."); return; }
+                if (days is < 1 or > 3650) { status.Text = owner.L("No archive window is available.", "بازهٔ بازپخش در دسترس نیست."); return; }
                 // The window loads the playlist's guide on first use, so it is prepared before it is read.
-                if (await dnu.Host.PrepareGuideAsync() && Field(dnu.window, "_epgGuide") is { } service)
+                if (await owner.Host.PrepareGuideAsync() && Field(owner.window, "_epgGuide") is { } service)
                 {
                     string id = Txt(source, "Id");
                     IDictionary<string, string>? mappings = Prop(state, "GuideMappings") as IDictionary<string, string>;
@@ -45,18 +45,18 @@ internal sealed partial class Skin
                 if (streamId == "") streamId = LiveMap.Id(Txt(source, "Url"));
                 // The provider replay table is consulted only when the guide produced no eligible
                 // slots, so the two sources are never mixed.
-                if (slots.Count == 0 && streamId != "" && dnu.ProviderFor(p.Id) is { } provider)
+                if (slots.Count == 0 && streamId != "" && owner.ProviderFor(p.Id) is { } provider)
                 {
                     List<ReplaySlot> table = ReplaySlot.Read(await provider.Item1.ReplayTable(streamId, ct), now, days);
-                    Type programme = dnu.NativeChannel.Assembly.GetType("PrilaTra.Core.EpgProgramme", true)!;
+                    Type programme = owner.NativeChannel.Assembly.GetType("PrilaTra.Core.EpgProgramme", true)!;
                     foreach (ReplaySlot slot in table)
                         slots.Add((slot.Title, slot.Start, slot.Stop, Activator.CreateInstance(programme, Txt(source, "EpgId"), slot.Title, "", "", slot.Start, slot.Stop)!));
                 }
                 // Checked before the UI is touched, so a cancelled page never writes its status or
                 // list.
-                ct.ThrowIfCancellationRequested(); status.Text = slots.Count == 0 ? dnu.L("No archived programmes in the advertised replay window.", "در بازهٔ بازپخش، برنامه\u200Cای پیدا نشد.") : slots.Count + " " + dnu.L("recorded programmes", "برنامهٔ ضبط\u200Cشده");
+                ct.ThrowIfCancellationRequested(); status.Text = slots.Count == 0 ? owner.L("No archived programmes in the advertised replay window.", "در بازهٔ بازپخش، برنامه\u200Cای پیدا نشد.") : slots.Count + " " + owner.L("recorded programmes", "برنامهٔ ضبط\u200Cشده");
                 // Newest programme first.
-                foreach (var slot in slots.OrderByDescending(x => x.Item2)) panel.Children.Add(dnu.Choice(slot.Item2.ToLocalTime().ToString("dd MMM · HH:mm") + "   " + slot.Item1, () => OpenReplayAsync(slot)));
+                foreach (var slot in slots.OrderByDescending(x => x.Item2)) panel.Children.Add(owner.Choice(slot.Item2.ToLocalTime().ToString("dd MMM · HH:mm") + "   " + slot.Item1, () => OpenReplayAsync(slot)));
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
             catch (Exception error)
@@ -65,7 +65,7 @@ internal sealed partial class Skin
                 if (!ct.IsCancellationRequested)
                 {
                     status.Text = "Programme guide unavailable · " + SectionDirectory.Summary(error);
-                    panel.Children.Add(dnu.Choice("Retry guide", dnu.ShowHome));
+                    panel.Children.Add(owner.Choice("Retry guide", owner.ShowHome));
                 }
             }
         }
@@ -74,33 +74,33 @@ internal sealed partial class Skin
         {
             // This ignores a second open while one runs, and stops if the page was cancelled or
             // another playlist became selected. Access and playback-route checks must also pass.
-            if (opening || ct.IsCancellationRequested || p.Id != dnu.Selected || !dnu.ContentAccess(p.Id, c, channel.Group) || !dnu.RequirePlaybackRoute(channel)) return;
+            if (opening || ct.IsCancellationRequested || p.Id != owner.Selected || !owner.ContentAccess(p.Id, channelItem, channel.Group) || !owner.RequirePlaybackRoute(channel)) return;
             // On a protected route, a blocked URL, a missing gateway or a template archive all
             // refuse playback.
-            if (RelayHost.Core != null && (RelayHost.Gateway?.PlaybackBlock(p.Id, Txt(c, "Url")) != null || RelayHost.Gateway == null || template != null)) { status.Text = dnu.L("This archive is unavailable on the current protected route.", "این بازپخش در اتصال محافظت\u200Cشدهٔ جاری در دسترس نیست."); return; }
+            if (RelayHost.Core != null && (RelayHost.Gateway?.PlaybackBlock(p.Id, Txt(channelItem, "Url")) != null || RelayHost.Gateway == null || template != null)) { status.Text = owner.L("This archive is unavailable on the current protected route.", "این بازپخش در اتصال محافظت\u200Cشدهٔ جاری در دسترس نیست."); return; }
             opening = true;
             try
             {
-                status.Text = dnu.L("Opening archive…", "در حال باز کردن بازپخش…");
+                status.Text = owner.L("Opening archive…", "در حال باز کردن بازپخش…");
                 // Template archives open as a synthetic movie channel. Its Id combines the
                 // playlist, channel id and start in Unix seconds, for example channel "7" starting
                 // at 1000 gives a key built from "7|1000".
-                if (template != null) { string? url = template.Address(slot.Start, slot.Stop, DateTimeOffset.UtcNow, Txt(c, "Url")); if (url == null) { status.Text = dnu.L("Archive address or replay window is unavailable.", "نشانی یا بازهٔ بازپخش در دسترس نیست."); return; } object next = Activator.CreateInstance(dnu.NativeChannel)!; SetValue(next, "Name", channel.Name + " — " + slot.Title); SetValue(next, "Group", channel.Group); SetValue(next, "Url", url); SetValue(next, "Id", PlayerPrefs.Key(p.Id, Txt(c, "Id") + "|" + slot.Start.ToUnixTimeSeconds().ToString())); SetValue(next, "MediaKind", Enum.Parse(dnu.NativeChannel.GetProperty("MediaKind")!.PropertyType, "Movie")); SetValue(next, "Logo", channel.Logo); dnu.playOrder = null; dnu.playIndex = -1; dnu.OpenPlayerTile(channel with { Item = next, Name = Txt(next, "Name") }); return; }
-                dnu.styleHook.Attach(Field(dnu.window, "_tuner"));
+                if (template != null) { string? url = template.Address(slot.Start, slot.Stop, DateTimeOffset.UtcNow, Txt(channelItem, "Url")); if (url == null) { status.Text = owner.L("Archive address or replay window is unavailable.", "نشانی یا بازهٔ بازپخش در دسترس نیست."); return; } object next = Activator.CreateInstance(owner.NativeChannel)!; SetValue(next, "Name", channel.Name + " — " + slot.Title); SetValue(next, "Group", channel.Group); SetValue(next, "Url", url); SetValue(next, "Id", PlayerPrefs.Key(p.Id, Txt(channelItem, "Id") + "|" + slot.Start.ToUnixTimeSeconds().ToString())); SetValue(next, "MediaKind", Enum.Parse(owner.NativeChannel.GetProperty("MediaKind")!.PropertyType, "Movie")); SetValue(next, "Logo", channel.Logo); owner.playOrder = null; owner.playIndex = -1; owner.OpenPlayerTile(channel with { Item = next, Name = Txt(next, "Name") }); return; }
+                owner.styleHook.Attach(Field(owner.window, "_tuner"));
                 // Cancelling the page also cancels a catch-up still pending in the window. The
                 // registration ends with the await.
-                using (ct.Register(() => Call(dnu.window, "CancelPendingCatchup")))
-                    await dnu.Host.StartCatchupAsync((Channel)c, (EpgProgramme)slot.Programme);
+                using (ct.Register(() => Call(owner.window, "CancelPendingCatchup")))
+                    await owner.Host.StartCatchupAsync((Channel)channelItem, (EpgProgramme)slot.Programme);
                 ct.ThrowIfCancellationRequested();
-                object? target = dnu.ReplayContext;
+                object? target = owner.ReplayContext;
                 // The open counts only if the window's replay context is this channel and
                 // programme. Otherwise the window's own status text is shown.
-                if (target == null || Prop(target, "Source") != c || Prop(target, "Programme") != slot.Programme) { status.Text = (dnu.window.FindName("StatusText") as TextBlock)?.Text ?? "Archive unavailable."; return; }
+                if (target == null || Prop(target, "Source") != channelItem || Prop(target, "Programme") != slot.Programme) { status.Text = (owner.window.FindName("StatusText") as TextBlock)?.Text ?? "Archive unavailable."; return; }
                 // Clearing the play order stops next and previous from walking the previous list.
-                dnu.playOrder = null; dnu.playIndex = -1; dnu.RevealPlayer();
+                owner.playOrder = null; owner.playIndex = -1; owner.RevealPlayer();
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception error) { if (!ct.IsCancellationRequested) { status.Text = dnu.L("Archive could not open.", "بازپخش باز نشد."); Hook.Log("REPLAY_OPEN " + error.GetBaseException().GetType().Name); } }
+            catch (Exception error) { if (!ct.IsCancellationRequested) { status.Text = owner.L("Archive could not open.", "بازپخش باز نشد."); Hook.Log("REPLAY_OPEN " + error.GetBaseException().GetType().Name); } }
             finally { opening = false; }
         }
     }
