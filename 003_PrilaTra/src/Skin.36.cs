@@ -75,7 +75,7 @@ internal sealed partial class Skin
                     }
                 }
                 var el = new Border { Height = 52, VerticalAlignment = VerticalAlignment.Bottom, Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(235, 0, 0, 0), 90) };
-                Border h = el; g.Children.Add(h);
+                g.Children.Add(el);
                 var i = Caption(e.Title, 12, "#FFFFFF");
                 i.VerticalAlignment = VerticalAlignment.Bottom;
                 i.TextWrapping = TextWrapping.Wrap;

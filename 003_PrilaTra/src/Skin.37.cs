@@ -32,16 +32,15 @@ internal sealed partial class Skin
         internal void Refresh()
         {
             if (ct.IsCancellationRequested) return;
-            RelayCore w = RelayHost.Core ?? owner.pendingVpn?.Core;
-            core = w; Dictionary<string, string> d = locations;
+            core = RelayHost.Core ?? owner.pendingVpn?.Core;
             System.Collections.Generic.IReadOnlyList<System.ValueTuple<string, string>> wl = core?.DiscoveredLocations;
             // Locations found by the core replace the whole list, while "auto" is always added
             // back first so the automatic choice stays at the top.
             if (wl != null)
             {
-                d.Clear();
-                d["auto"] = "Auto - Best";
-                foreach ((string id, string label) in wl) d[id] = label;
+                locations.Clear();
+                locations["auto"] = "Auto - Best";
+                foreach ((string id, string label) in wl) locations[id] = label;
             }
             // A stored attempt report is used only when there is no live or pending core, so the
             // panel can still show how the last attempt ended.
@@ -305,10 +304,9 @@ internal sealed partial class Skin
         {
             return check.orbits.Select((AccentOrbit o, int i) =>
             {
-                Visual v = o;
                 // An orbit counts as drawn when it has drawing children; the check holds only when
                 // the active orbit is drawn and every other orbit is not.
-                return VisualTreeHelper.GetDrawing(v)?.Children.Count > 0 == (i == active);
+                return VisualTreeHelper.GetDrawing(o)?.Children.Count > 0 == (i == active);
             }).All((bool value) => value);
         }
     }
