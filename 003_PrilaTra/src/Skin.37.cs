@@ -33,76 +33,76 @@ internal sealed partial class Skin
         {
             if (ct.IsCancellationRequested) return;
             core = RelayHost.Core ?? owner.pendingVpn?.Core;
-            System.Collections.Generic.IReadOnlyList<System.ValueTuple<string, string>> wl = core?.DiscoveredLocations;
+            System.Collections.Generic.IReadOnlyList<System.ValueTuple<string, string>> discovered = core?.DiscoveredLocations;
             // Locations found by the core replace the whole list, while "auto" is always added
             // back first so the automatic choice stays at the top.
-            if (wl != null)
+            if (discovered != null)
             {
                 locations.Clear();
                 locations["auto"] = "Auto - Best";
-                foreach ((string id, string label) in wl) locations[id] = label;
+                foreach ((string id, string label) in discovered) locations[id] = label;
             }
             // A stored attempt report is used only when there is no live or pending core, so the
             // panel can still show how the last attempt ended.
-            RelayAttemptReport l = core == null ? owner.lastVpnAttempt : null;
-            RelayCore.Readout r = core?.Read() ?? l?.Readout;
-            RouteView s = RouteView.From(r, core?.InactiveSubscription ?? l?.Inactive ?? false, RelayHost.Core != null);
-            SolidColorBrush b = Skin.Brush(s.Color);
-            badge.Text = s.Badge;
-            badge.Foreground = b;
+            RelayAttemptReport report = core == null ? owner.lastVpnAttempt : null;
+            RelayCore.Readout readout = core?.Read() ?? report?.Readout;
+            RouteView view = RouteView.From(readout, core?.InactiveSubscription ?? report?.Inactive ?? false, RelayHost.Core != null);
+            SolidColorBrush brush = Skin.Brush(view.Color);
+            badge.Text = view.Badge;
+            badge.Foreground = brush;
             // Colors are expected as "#RRGGBB"; dropping the '#' and prefixing an alpha byte gives
             // a translucent variant, e.g. "#F079A2" becomes "#70F079A2" for the border and
             // "#20F079A2" for the fill.
-            chip.BorderBrush = Skin.Brush("#70" + s.Color!.Substring(1));
-            chip.Background = Skin.Brush("#20" + s.Color.Substring(1));
-            state.Text = s.State; state.Foreground = b;
-            connect.Title.Text = s.Connected ? "Disconnect" : s.Busy ? "Cancel checks" : s.Failed ? "Retry" : "Connect";
-            connect.Help.Text = s.Connected ? "Stop the protected GALRETO route" : s.Busy ? "Stop the current route comparison" : "Open live route and playlist checks";
-            connect.Value.Text = s.Connected ? "ON" : s.Busy ? "TEST" : "OFF";
+            chip.BorderBrush = Skin.Brush("#70" + view.Color!.Substring(1));
+            chip.Background = Skin.Brush("#20" + view.Color.Substring(1));
+            state.Text = view.State; state.Foreground = brush;
+            connect.Title.Text = view.Connected ? "Disconnect" : view.Busy ? "Cancel checks" : view.Failed ? "Retry" : "Connect";
+            connect.Help.Text = view.Connected ? "Stop the protected GALRETO route" : view.Busy ? "Stop the current route comparison" : "Open live route and playlist checks";
+            connect.Value.Text = view.Connected ? "ON" : view.Busy ? "TEST" : "OFF";
             AutomationProperties.SetName(connect.Button, connect.Title.Text);
             // The icon is rebuilt only when the connected state flips, because Refresh runs on every
             // timer tick.
-            if (s.Connected != lastConnected)
+            if (view.Connected != lastConnected)
             {
-                lastConnected = s.Connected;
-                connect.Icon.Content = Skin.SettingSymbol(s.Connected ? "unlink" : "vpn", 22, "#DED2D4");
+                lastConnected = view.Connected;
+                connect.Icon.Content = Skin.SettingSymbol(view.Connected ? "unlink" : "vpn", 22, "#DED2D4");
             }
             auto.Value.Text = RelayHost.AutoConnect ? "ON" : "OFF";
             // A new Since value marks a new session, so a speed error left over from the previous
             // session is cleared and not shown against this one.
-            if (r?.Since != speedSession) { speedSession = r?.Since; speedError = ""; }
-            string t = r?.Speed is double v ? v.ToString("0.0") + " Mbps" : "";
-            bool o = measuring || r?.SpeedRunning == true;
-            speed.Button.IsEnabled = s.Connected && !o && DateTime.UtcNow >= cooldown;
-            speed.Value.Text = o ? "Testing…" : t == "" ? "RUN" : t;
+            if (readout?.Since != speedSession) { speedSession = readout?.Since; speedError = ""; }
+            string speedText = readout?.Speed is double v ? v.ToString("0.0") + " Mbps" : "";
+            bool testing = measuring || readout?.SpeedRunning == true;
+            speed.Button.IsEnabled = view.Connected && !testing && DateTime.UtcNow >= cooldown;
+            speed.Value.Text = testing ? "Testing…" : speedText == "" ? "RUN" : speedText;
             picker.Title.Text = LocationName(selected);
             picker.Help.Text = selected!.Equals("auto", StringComparison.OrdinalIgnoreCase) ? "Best available location" : "Country selected";
-            string n = selected + ":" + picker.Title.Text;
+            string locationKey = selected + ":" + picker.Title.Text;
             // The key joins the id and the shown label, so the mark is redrawn when either
             // changes, such as when a fetched label replaces the default one.
-            if (shownLocation != n) { shownLocation = n; picker.Icon.Content = Skin.LocationMark(selected, picker.Title.Text!); }
-            string m = choices.Visibility == Visibility.Visible ? "up" : "down";
-            if (shownArrow != m)
+            if (shownLocation != locationKey) { shownLocation = locationKey; picker.Icon.Content = Skin.LocationMark(selected, picker.Title.Text!); }
+            string arrow = choices.Visibility == Visibility.Visible ? "up" : "down";
+            if (shownArrow != arrow)
             {
-                shownArrow = m;
-                Grid g = (Grid)picker.Button.Content;
+                shownArrow = arrow;
+                Grid grid = (Grid)picker.Button.Content;
                 // The arrow is always the child added last, at index 3, so removing it before
                 // adding the new one keeps exactly one arrow in the button grid.
-                if (g.Children.Count > 3) g.Children.RemoveAt(3);
-                Viewbox x = Skin.SettingSymbol(m, 18, "#DED2D4");
-                Grid.SetColumn(x, 2);
-                g.Children.Add(x);
+                if (grid.Children.Count > 3) grid.Children.RemoveAt(3);
+                Viewbox arrowIcon = Skin.SettingSymbol(arrow, 18, "#DED2D4");
+                Grid.SetColumn(arrowIcon, 2);
+                grid.Children.Add(arrowIcon);
             }
-            picker.Button.IsEnabled = !s.Busy;
+            picker.Button.IsEnabled = !view.Busy;
             off.Button.Visibility = RelayHost.Core == null ? Visibility.Collapsed : Visibility.Visible;
-            // Only dereferenced when s.Connected; a connected RouteView implies a readout exists,
-            // so r is non-null here. An empty Location falls back to Node, then to "Not reported".
-            locValue.Text = s.Connected ? (r!.Location.Length > 0 ? LocationName(r.Location) : r.Node.Length > 0 ? r.Node : "Not reported") : "—";
-            ping.Text = s.Connected && r!.Ping > 0 ? r.Ping + " ms" : "—";
-            measured.Text = !s.Connected ? "—" : o ? "Testing…" : t != "" ? t : speedError != "" ? speedError : r!.SpeedFailed ? "Unavailable" : "Not tested";
-            duration.Text = RouteView.Duration(r?.Since, DateTimeOffset.UtcNow);
-            reports.Text = r?.Reports is { Length: > 0 } h ? string.Join("\n", h) : ""; reportView.Visibility = reports.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            note.Text = RelayHost.Core == null && owner.pendingVpn == null ? owner.directVpnNote! : s.Message!;
+            // Only dereferenced when view.Connected; a connected RouteView implies a readout exists,
+            // so readout is non-null here. An empty Location falls back to Node, then to "Not reported".
+            locValue.Text = view.Connected ? (readout!.Location.Length > 0 ? LocationName(readout.Location) : readout.Node.Length > 0 ? readout.Node : "Not reported") : "—";
+            ping.Text = view.Connected && readout!.Ping > 0 ? readout.Ping + " ms" : "—";
+            measured.Text = !view.Connected ? "—" : testing ? "Testing…" : speedText != "" ? speedText : speedError != "" ? speedError : readout!.SpeedFailed ? "Unavailable" : "Not tested";
+            duration.Text = RouteView.Duration(readout?.Since, DateTimeOffset.UtcNow);
+            reports.Text = readout?.Reports is { Length: > 0 } lines ? string.Join("\n", lines) : ""; reportView.Visibility = reports.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            note.Text = RelayHost.Core == null && owner.pendingVpn == null ? owner.directVpnNote! : view.Message!;
             notice.Visibility = note.Text == "" ? Visibility.Collapsed : Visibility.Visible;
             redrawConsole?.Invoke(); owner.UpdateRelayBadge();
         }
@@ -174,15 +174,15 @@ internal sealed partial class Skin
                 fetching = true; locationError = ""; Refresh();
                 try
                 {
-                    using HttpClient c = RelayCore.Client();
+                    using HttpClient client = RelayCore.Client();
                     // With no core, a temporary one with no accounts is built only to fetch the
                     // location list.
-                    RelayCore f = core ?? new RelayCore(c, Skin.DeviceMac(), () => Array.Empty<RelayAccount>(), null);
-                    List<(string, string)> x = await f.Locations(ct);
+                    RelayCore fetcher = core ?? new RelayCore(client, Skin.DeviceMac(), () => Array.Empty<RelayAccount>(), null);
+                    List<(string, string)> found = await fetcher.Locations(ct);
                     // If the panel is cancelled while the request is in flight, the result is
                     // dropped instead of being merged into the list.
                     ct.ThrowIfCancellationRequested();
-                    foreach ((string id, string label) in x) locations[id] = label;
+                    foreach ((string id, string label) in found) locations[id] = label;
                     loaded = true;
                 }
                 catch (Exception)
