@@ -55,43 +55,43 @@ internal sealed partial class Skin
                 : "No recently played " + new[] { "movies", "series", "live channels" }[owner.recentTab] + ".";
             foreach (var e in rows)
             {
-                var g = new Grid { Background = Brush("#090D17"), ClipToBounds = true };
-                Grid baseArt = Home.HistoryPlate(e.Title, e.Kind); g.Children.Add(baseArt);
+                var card = new Grid { Background = Brush("#090D17"), ClipToBounds = true };
+                Grid baseArt = Home.HistoryPlate(e.Title, e.Kind); card.Children.Add(baseArt);
                 if (!owner.options.Lite)
                 {
                     // Live channels (tab 2) use Uniform with a margin so logos are not cropped;
                     // other tabs fill and crop.
                     var img = new Image { Stretch = owner.recentTab == 2 ? Stretch.Uniform : Stretch.UniformToFill, Margin = new Thickness(owner.recentTab == 2 ? 10 : 0) };
-                    g.Children.Add(img); _ = LoadArtwork();
+                    card.Children.Add(img); _ = LoadArtwork();
                     async System.Threading.Tasks.Task LoadArtwork()
                     {
-                        var a = await artwork(e, token);
+                        var art = await artwork(e, token);
                         // A stale load must not touch an image whose card was already replaced.
-                        if (token.IsCancellationRequested || a == null) return;
-                        await Home.LoadArt(img, a.Address, token, null, 320, a.File, true, false);
+                        if (token.IsCancellationRequested || art == null) return;
+                        await Home.LoadArt(img, art.Address, token, null, 320, art.File, true, false);
                         // The plate stays visible unless the image actually loaded and this build
                         // is still current.
                         if (!token.IsCancellationRequested && img.Source != null) baseArt.Visibility = Visibility.Hidden;
                     }
                 }
-                var el = new Border { Height = 52, VerticalAlignment = VerticalAlignment.Bottom, Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(235, 0, 0, 0), 90) };
-                g.Children.Add(el);
-                var i = Caption(e.Title, 12, "#FFFFFF");
-                i.VerticalAlignment = VerticalAlignment.Bottom;
-                i.TextWrapping = TextWrapping.Wrap;
-                i.TextTrimming = TextTrimming.CharacterEllipsis;
-                i.MaxHeight = 35;
-                i.Margin = new Thickness(7);
-                g.Children.Add(i);
-                if (e.Progress is { } j)
+                var shade = new Border { Height = 52, VerticalAlignment = VerticalAlignment.Bottom, Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(235, 0, 0, 0), 90) };
+                card.Children.Add(shade);
+                var caption = Caption(e.Title, 12, "#FFFFFF");
+                caption.VerticalAlignment = VerticalAlignment.Bottom;
+                caption.TextWrapping = TextWrapping.Wrap;
+                caption.TextTrimming = TextTrimming.CharacterEllipsis;
+                caption.MaxHeight = 35;
+                caption.Margin = new Thickness(7);
+                card.Children.Add(caption);
+                if (e.Progress is { } progress)
                 {
-                    var m = new StackPanel { Margin = new Thickness(6), Width = 112, Background = Brush("#DD121018"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
-                    TextBlock n = Caption($"{(int)(j * 100)}%", 15, "#FFFFFF", true);
-                    n.TextAlignment = TextAlignment.Right;
-                    m.Children.Add(n);
-                    Grid o = new Grid { Height = 8, Margin = new Thickness(0, 4, 0, 0), Background = Brush("#D908070B") };
-                    o.Children.Add(new Border { Width = 112 * Math.Clamp(j, 0, 1), Background = new LinearGradientBrush(Color.FromRgb(255, 94, 141), Color.FromRgb(222, 50, 100), 0), HorizontalAlignment = HorizontalAlignment.Left });
-                    m.Children.Add(o); g.Children.Add(m);
+                    var badge = new StackPanel { Margin = new Thickness(6), Width = 112, Background = Brush("#DD121018"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+                    TextBlock percent = Caption($"{(int)(progress * 100)}%", 15, "#FFFFFF", true);
+                    percent.TextAlignment = TextAlignment.Right;
+                    badge.Children.Add(percent);
+                    Grid bar = new Grid { Height = 8, Margin = new Thickness(0, 4, 0, 0), Background = Brush("#D908070B") };
+                    bar.Children.Add(new Border { Width = 112 * Math.Clamp(progress, 0, 1), Background = new LinearGradientBrush(Color.FromRgb(255, 94, 141), Color.FromRgb(222, 50, 100), 0), HorizontalAlignment = HorizontalAlignment.Left });
+                    badge.Children.Add(bar); card.Children.Add(badge);
                 }
                 // The index is captured once per card; navigation and cursor memory depend on rows
                 // keeping this order.
@@ -102,7 +102,7 @@ internal sealed partial class Skin
                     // switches to that account.
                     pendingRecent = (e.Account, e.Key, owner.recentTab);
                     owner.Browse("recent-play", e.Account, "");
-                }, g);
+                }, card);
                 b.Tag = e; b.ToolTip = e.Title + " · " + owner.NameOf(e.Account);
                 AutomationProperties.SetHelpText(b, e.Kind + " · " + owner.NameOf(e.Account));
                 void remember()
@@ -242,16 +242,16 @@ internal sealed partial class Skin
 
         internal TextBlock AddMetric(string title)
         {
-            var a = RouteText("—", 13, color: "#FFFFFF", bold: true);
-            var b = RouteBox(new StackPanel { Children = { RouteText(title, 10, color: "#8EA99B", bold: true), a } }, "#09140F", "#233A2C");
-            b.Margin = new Thickness(1, 0, 3, 6);
-            metrics.Children.Add(b);
-            return a;
+            var value = RouteText("—", 13, color: "#FFFFFF", bold: true);
+            var box = RouteBox(new StackPanel { Children = { RouteText(title, 10, color: "#8EA99B", bold: true), value } }, "#09140F", "#233A2C");
+            box.Margin = new Thickness(1, 0, 3, 6);
+            metrics.Children.Add(box);
+            return value;
         }
 
         internal Button AddButton(string label, Action act)
         {
-            var c = new Button
+            var button = new Button
             {
                 Style = owner.RouteStyle,
                 Content = label,
@@ -262,10 +262,10 @@ internal sealed partial class Skin
                 Margin = new Thickness(5, 0, 0, 0),
                 Background = Brush("#10271A")
             };
-            c.Click += (_, _) => act();
-            DockPanel.SetDock(c, Dock.Right);
-            footer.Children.Add(c);
-            return c;
+            button.Click += (_, _) => act();
+            DockPanel.SetDock(button, Dock.Right);
+            footer.Children.Add(button);
+            return button;
         }
 
         internal void Redraw()
