@@ -147,7 +147,7 @@ internal sealed partial class Skin
             {
                 string id = p.Key; string location = p.Value;
                 bool on = selected!.Equals(id, StringComparison.OrdinalIgnoreCase);
-                RouteRow r = owner.RouteAction(choices, "Location: " + location, location, "", id == "auto" ? "globe" : "pin", () =>
+                RouteRow row = owner.RouteAction(choices, "Location: " + location, location, "", id == "auto" ? "globe" : "pin", () =>
                 {
                     bool changed = !selected!.Equals(id, StringComparison.OrdinalIgnoreCase);
                     RelayHost.Country = id; selected = id;
@@ -156,10 +156,10 @@ internal sealed partial class Skin
                     // changed, so picking the current entry again does not reconnect.
                     if (changed && core?.Connected == true) { core.ConnectShared(id, true); Refresh(); }
                 }, on ? "#17131D" : "#080808");
-                r.Icon.Content = Skin.LocationMark(id, location);
-                r.Button.MinHeight = 42;
-                if (on) { r.Value.Text = "Selected"; r.Value.Foreground = Skin.Brush("#F079A2"); }
-                first ??= r.Button;
+                row.Icon.Content = Skin.LocationMark(id, location);
+                row.Button.MinHeight = 42;
+                if (on) { row.Value.Text = "Selected"; row.Value.Foreground = Skin.Brush("#F079A2"); }
+                first ??= row.Button;
             }
             if (locationError != "") choices.Children.Add(Skin.RouteText(locationError, 12, "#E2A7B9", false, false));
             if (keep || picker.Button.IsKeyboardFocusWithin) first?.Focus();
@@ -273,17 +273,17 @@ internal sealed partial class Skin
 
         internal async Task ExpectDrawnAsync(int active)
         {
-            ActiveOrbitCheck k = new()
+            ActiveOrbitCheck drawn = new()
             {
                 check = this, active = active
             };
             // The check is tried up to 50 times with a 20 ms wait, about one second, before it
             // fails.
-            for (int i = 0; i < 50 && !k.OnlyActiveDrawn(); i++)
+            for (int i = 0; i < 50 && !drawn.OnlyActiveDrawn(); i++)
             {
                 await Task.Delay(20); await owner.RepairLayout();
             }
-            if (!k.OnlyActiveDrawn()) throw new Exception("Favorites orbit did not follow the last input device.");
+            if (!drawn.OnlyActiveDrawn()) throw new Exception("Favorites orbit did not follow the last input device.");
         }
 
         internal async Task MovePointerAsync(Point point)
