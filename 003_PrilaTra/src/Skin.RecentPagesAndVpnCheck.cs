@@ -20,9 +20,9 @@ namespace PrilaTra;
 
 internal sealed partial class Skin
 {
-    private sealed partial class kc
+    private sealed partial class RecentWallView
     {
-        public Skin dkp;
+        public Skin owner;
         public CancellationToken ct;
         public CancellationTokenSource? pictures;
         public Button[] buttons;
@@ -30,12 +30,12 @@ internal sealed partial class Skin
         public HistoryEntry[][] pages;
         public HistoryEntry[] all;
         public TextBlock hint;
-        public Action? dkq;
+        public Action? cachedFocus;
 
         // Leaving the wall goes to the tab button of the tab on show, below the cards.
-        internal void dku() => buttons[dkp.recentTab].Focus();
+        internal void LeaveWall() => buttons[owner.recentTab].Focus();
 
-        internal void dkv()
+        internal void ShowTab()
         {
             // Cancelling the previous source stops artwork loads still running for the cards this
             // rebuild discards; linking to ct also stops them when the owner is torn down.
@@ -44,70 +44,70 @@ internal sealed partial class Skin
             var token = pictures.Token;
             for (int b = 0; b < 3; b++)
             {
-                buttons[b].Tag = b == dkp.recentTab ? "selected" : null;
-                AutomationProperties.SetHelpText(buttons[b], b == dkp.recentTab ? "Selected" : "");
+                buttons[b].Tag = b == owner.recentTab ? "selected" : null;
+                AutomationProperties.SetHelpText(buttons[b], b == owner.recentTab ? "Selected" : "");
             }
             wall.Children.Clear();
-            var rows = pages[dkp.recentTab];
-            var artwork = dkp.HistoryArtResolver(rows);
+            var rows = pages[owner.recentTab];
+            var artwork = owner.HistoryArtResolver(rows);
             hint.Visibility = rows.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             hint.Text = all.Length == 0 ? "Nothing has been played in the visible playlists."
-                : "No recently played " + new[] { "movies", "series", "live channels" }[dkp.recentTab] + ".";
+                : "No recently played " + new[] { "movies", "series", "live channels" }[owner.recentTab] + ".";
             foreach (var e in rows)
             {
-                var g = new Grid { Background = Brush("#090D17"), ClipToBounds = true };
-                Grid baseArt = Home.HistoryPlate(e.Title, e.Kind); g.Children.Add(baseArt);
-                if (!dkp.options.Lite)
+                var card = new Grid { Background = Brush("#090D17"), ClipToBounds = true };
+                Grid baseArt = Home.HistoryPlate(e.Title, e.Kind); card.Children.Add(baseArt);
+                if (!owner.options.Lite)
                 {
                     // Live channels (tab 2) use Uniform with a margin so logos are not cropped;
                     // other tabs fill and crop.
-                    var img = new Image { Stretch = dkp.recentTab == 2 ? Stretch.Uniform : Stretch.UniformToFill, Margin = new Thickness(dkp.recentTab == 2 ? 10 : 0) };
-                    g.Children.Add(img); _ = LoadArtwork();
+                    var img = new Image { Stretch = owner.recentTab == 2 ? Stretch.Uniform : Stretch.UniformToFill, Margin = new Thickness(owner.recentTab == 2 ? 10 : 0) };
+                    card.Children.Add(img); _ = LoadArtwork();
                     async System.Threading.Tasks.Task LoadArtwork()
                     {
-                        var a = await artwork(e, token);
+                        var art = await artwork(e, token);
                         // A stale load must not touch an image whose card was already replaced.
-                        if (token.IsCancellationRequested || a == null) return;
-                        await Home.LoadArt(img, a.Address, token, null, 320, a.File, true, false);
+                        if (token.IsCancellationRequested || art == null) return;
+                        await Home.LoadArt(img, art.Address, token, null, 320, art.File, true, false);
                         // The plate stays visible unless the image actually loaded and this build
                         // is still current.
                         if (!token.IsCancellationRequested && img.Source != null) baseArt.Visibility = Visibility.Hidden;
                     }
                 }
-                var el = new Border { Height = 52, VerticalAlignment = VerticalAlignment.Bottom, Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(235, 0, 0, 0), 90) };
-                Border h = el; g.Children.Add(h);
-                var i = Caption(e.Title, 12, "#FFFFFF");
-                i.VerticalAlignment = VerticalAlignment.Bottom;
-                i.TextWrapping = TextWrapping.Wrap;
-                i.TextTrimming = TextTrimming.CharacterEllipsis;
-                i.MaxHeight = 35;
-                i.Margin = new Thickness(7);
-                g.Children.Add(i);
-                if (e.Progress is { } j)
+                var shade = new Border { Height = 52, VerticalAlignment = VerticalAlignment.Bottom, Background = new LinearGradientBrush(Colors.Transparent, Color.FromArgb(235, 0, 0, 0), 90) };
+                card.Children.Add(shade);
+                var caption = Caption(e.Title, 12, "#FFFFFF");
+                caption.VerticalAlignment = VerticalAlignment.Bottom;
+                caption.TextWrapping = TextWrapping.Wrap;
+                caption.TextTrimming = TextTrimming.CharacterEllipsis;
+                caption.MaxHeight = 35;
+                caption.Margin = new Thickness(7);
+                card.Children.Add(caption);
+                if (e.Progress is { } progress)
                 {
-                    var m = new StackPanel { Margin = new Thickness(6), Width = 112, Background = Brush("#DD121018"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
-                    TextBlock n = Caption($"{(int)(j * 100)}%", 15, "#FFFFFF", true);
-                    n.TextAlignment = TextAlignment.Right;
-                    m.Children.Add(n);
-                    Grid o = new Grid { Height = 8, Margin = new Thickness(0, 4, 0, 0), Background = Brush("#D908070B") };
-                    o.Children.Add(new Border { Width = 112 * Math.Clamp(j, 0, 1), Background = new LinearGradientBrush(Color.FromRgb(255, 94, 141), Color.FromRgb(222, 50, 100), 0), HorizontalAlignment = HorizontalAlignment.Left });
-                    m.Children.Add(o); g.Children.Add(m);
+                    var badge = new StackPanel { Margin = new Thickness(6), Width = 112, Background = Brush("#DD121018"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
+                    TextBlock percent = Caption($"{(int)(progress * 100)}%", 15, "#FFFFFF", true);
+                    percent.TextAlignment = TextAlignment.Right;
+                    badge.Children.Add(percent);
+                    Grid bar = new Grid { Height = 8, Margin = new Thickness(0, 4, 0, 0), Background = Brush("#D908070B") };
+                    bar.Children.Add(new Border { Width = 112 * Math.Clamp(progress, 0, 1), Background = new LinearGradientBrush(Color.FromRgb(255, 94, 141), Color.FromRgb(222, 50, 100), 0), HorizontalAlignment = HorizontalAlignment.Left });
+                    badge.Children.Add(bar); card.Children.Add(badge);
                 }
                 // The index is captured once per card; navigation and cursor memory depend on rows
                 // keeping this order.
                 var entryIndex = Array.IndexOf(rows, e);
-                var b = dkp.FeatureButton(e.Title, "RecentWallCard", () =>
+                var b = owner.FeatureButton(e.Title, "RecentWallCard", () =>
                 {
                     // The tab is recorded with the entry so the pick can be matched after browsing
                     // switches to that account.
-                    pendingRecent = (e.Account, e.Key, dkp.recentTab);
-                    dkp.Browse("recent-play", e.Account, "");
-                }, g);
-                b.Tag = e; b.ToolTip = e.Title + " · " + dkp.NameOf(e.Account);
-                AutomationProperties.SetHelpText(b, e.Kind + " · " + dkp.NameOf(e.Account));
+                    pendingRecent = (e.Account, e.Key, owner.recentTab);
+                    owner.Browse("recent-play", e.Account, "");
+                }, card);
+                b.Tag = e; b.ToolTip = e.Title + " · " + owner.NameOf(e.Account);
+                AutomationProperties.SetHelpText(b, e.Kind + " · " + owner.NameOf(e.Account));
                 void remember()
                 {
-                    dkp.recentCursor[dkp.recentTab] = (e.Account, e.Key, entryIndex);
+                    owner.recentCursor[owner.recentTab] = (e.Account, e.Key, entryIndex);
                 }
                 b.GotKeyboardFocus += (_, _) => remember();
                 b.MouseEnter += (_, _) => remember();
@@ -128,7 +128,7 @@ internal sealed partial class Skin
                     key.Handled = true;
                     // Down from any row with nothing below leaves the wall instead of clamping
                     // onto the last card.
-                    if (target >= rows.Length && key.Key == Key.Down) { dku(); return; }
+                    if (target >= rows.Length && key.Key == Key.Down) { LeaveWall(); return; }
                     // Up from the first row clamps to index 0; filler borders are not Buttons, so
                     // the index maps directly onto cards.
                     wall.Children.OfType<Button>().ElementAtOrDefault(Math.Clamp(target, 0, rows.Length - 1))?.Focus();
@@ -148,15 +148,15 @@ internal sealed partial class Skin
                     // Favorite actions are offered only when not in login mode, the entry belongs
                     // to the selected account, and it is not protected; otherwise a plain menu is
                     // built.
-                    var favorites = !dkp.login && dkp.Selected == e.Account && e.Item is not ProtectedRecent
-                        ? dkp.FavoriteActions(dkp.HistoryChannel(e), "recent") : dkp.home.NewSelectorMenu();
+                    var favorites = !owner.login && owner.Selected == e.Account && e.Item is not ProtectedRecent
+                        ? owner.FavoriteActions(owner.HistoryChannel(e), "recent") : owner.home.NewSelectorMenu();
                     var remove = new MenuItem { Header = "Remove from Recently Played" };
-                    remove.Click += (_, _) => dkp.RemoveHistory(e);
+                    remove.Click += (_, _) => owner.RemoveHistory(e);
                     favorites.Items.Add(remove); b.ContextMenu = favorites;
                 };
                 // A placeholder menu must exist or ContextMenuOpening would never fire; the real
                 // menu is rebuilt on every opening.
-                b.ContextMenu = dkp.home.NewSelectorMenu();
+                b.ContextMenu = owner.home.NewSelectorMenu();
                 wall.Children.Add(b);
             }
             // Empty cells pad the wall to at least 12 slots so card size stays fixed with few
@@ -164,47 +164,47 @@ internal sealed partial class Skin
             for (var p = rows.Length; p < 12; p++) wall.Children.Add(new Border { IsHitTestVisible = false });
         }
 
-        internal void dkw(object a, RoutedEventArgs b)
+        internal void OnLoaded(object a, RoutedEventArgs b)
         {
             // Focus is deferred to Input priority so the wall has generated its buttons first; the
-            // delegate is cached in dkq so repeated calls reuse it.
-            dkp.window.Dispatcher.BeginInvoke(DispatcherPriority.Input, dkq ??= dkx);
+            // delegate is cached in cachedFocus so repeated calls reuse it.
+            owner.window.Dispatcher.BeginInvoke(DispatcherPriority.Input, cachedFocus ??= FocusRememberedCard);
         }
 
-        internal void dkx()
+        internal void FocusRememberedCard()
         {
             if (ct.IsCancellationRequested) return;
             var cards = wall.Children.OfType<Button>().ToArray();
-            var last = dkp.recentCursor.GetValueOrDefault(dkp.recentTab);
+            var last = owner.recentCursor.GetValueOrDefault(owner.recentTab);
             // Focus returns to the remembered entry by account and key; failing that, to the
             // remembered index clamped to the current cards.
             var selected = cards.FirstOrDefault(b => b.Tag is HistoryEntry h && h.Account == last.Account && h.Key == last.Key)
                 ?? cards.ElementAtOrDefault(Math.Clamp(last.Index, 0, Math.Max(0, cards.Length - 1)));
             // With no cards, focus leaves the wall.
-            if (selected != null) selected.Focus(); else dku();
+            if (selected != null) selected.Focus(); else LeaveWall();
         }
     }
 
-    private sealed class kd
+    private sealed class RecentTabChoice
     {
         public int tab;
-        public kc dky;
+        public RecentWallView view;
 
-        internal void dkz()
+        internal void Select()
         {
-            if (dky.dkp.recentTab != tab)
+            if (view.owner.recentTab != tab)
             {
-                dky.dkp.recentTab = tab;
-                dky.dkv();
+                view.owner.recentTab = tab;
+                view.ShowTab();
             }
         }
 
-        internal void dla(object a, KeyEventArgs e)
+        internal void OnPreviewKeyDown(object a, KeyEventArgs e)
         {
             if (e.Key == Key.Up)
             {
                 e.Handled = true;
-                var cards = dky.wall.Children.OfType<Button>().ToArray();
+                var cards = view.wall.Children.OfType<Button>().ToArray();
                 // Up from a tab button goes to the second row, column equal to the tab index (e.g.
                 // tab 1 -> card 7), falling back to the last card for short walls.
                 if (cards.Length > 0) cards[Math.Min(cards.Length - 1, 6 + tab)].Focus();
@@ -212,11 +212,11 @@ internal sealed partial class Skin
         }
     }
 
-    private sealed class ko
+    private sealed class ConnectionLog
     {
         public Action closeLog;
         public UniformGrid metrics;
-        public Skin dmb;
+        public Skin owner;
         public DockPanel footer;
         public CancellationToken ct;
         public Func<RelayCore> current;
@@ -235,25 +235,25 @@ internal sealed partial class Skin
         public HorizontalRailBorder surround;
         public DispatcherTimer timer;
 
-        internal void dmc(object a, RoutedEventArgs b)
+        internal void OnClose(object a, RoutedEventArgs b)
         {
             closeLog.Invoke();
         }
 
-        internal TextBlock dmd(string title)
+        internal TextBlock AddMetric(string title)
         {
-            var a = RouteText("—", 13, color: "#FFFFFF", bold: true);
-            var b = RouteBox(new StackPanel { Children = { RouteText(title, 10, color: "#8EA99B", bold: true), a } }, "#09140F", "#233A2C");
-            b.Margin = new Thickness(1, 0, 3, 6);
-            metrics.Children.Add(b);
-            return a;
+            var value = RouteText("—", 13, color: "#FFFFFF", bold: true);
+            var box = RouteBox(new StackPanel { Children = { RouteText(title, 10, color: "#8EA99B", bold: true), value } }, "#09140F", "#233A2C");
+            box.Margin = new Thickness(1, 0, 3, 6);
+            metrics.Children.Add(box);
+            return value;
         }
 
-        internal Button dme(string label, Action act)
+        internal Button AddButton(string label, Action act)
         {
-            var c = new Button
+            var button = new Button
             {
-                Style = dmb.RouteStyle,
+                Style = owner.RouteStyle,
                 Content = label,
                 MinWidth = 68,
                 MinHeight = 34,
@@ -262,20 +262,20 @@ internal sealed partial class Skin
                 Margin = new Thickness(5, 0, 0, 0),
                 Background = Brush("#10271A")
             };
-            c.Click += (_, _) => act();
-            DockPanel.SetDock(c, Dock.Right);
-            footer.Children.Add(c);
-            return c;
+            button.Click += (_, _) => act();
+            DockPanel.SetDock(button, Dock.Right);
+            footer.Children.Add(button);
+            return button;
         }
 
-        internal void dmf()
+        internal void Redraw()
         {
             if (ct.IsCancellationRequested) return;
             // The resolved core wins outright; without one the last
             // attempt supplies the state.
             var core = current();
             // The last attempt is consulted only when no core is running.
-            var report = core == null ? dmb.lastVpnAttempt : null;
+            var report = core == null ? owner.lastVpnAttempt : null;
             var readout = core?.Read() ?? report?.Readout;
             var view = RouteView.From(readout, core?.InactiveSubscription ?? report?.Inactive ?? false, RelayHost.Core != null);
             // INACTIVE keeps its own badge even when failed; VERIFYING is shown as COMPARING.
@@ -294,7 +294,7 @@ internal sealed partial class Skin
             retry.Visibility = view.Failed ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        internal void dmg()
+        internal void TypeOut()
         {
             var display = terminal.Advance(Environment.TickCount64, reveal);
             if (display == displayed) return;
@@ -309,28 +309,28 @@ internal sealed partial class Skin
             if (atEnd) term.ScrollToEnd();
         }
 
-        internal void dmh()
+        internal void RevealAll()
         {
             // Once set, reveal stays on for this view; later ticks pass it to Advance too.
             reveal = true;
-            dmg();
+            TypeOut();
         }
 
-        internal void dmi(object a, EventArgs b)
+        internal void OnTick(object a, EventArgs b)
         {
-            dmg();
+            TypeOut();
         }
 
-        internal void dmj(object a, MouseButtonEventArgs b)
+        internal void OnConsoleMouseDown(object a, MouseButtonEventArgs b)
         {
-            dmh();
+            RevealAll();
         }
 
-        internal void dmk(object a, KeyEventArgs e)
+        internal void OnConsoleKeyDown(object a, KeyEventArgs e)
         {
             if (e.Key == Key.Return || e.Key == Key.Space)
             {
-                dmh(); e.Handled = true; return;
+                RevealAll(); e.Handled = true; return;
             }
             // Down only leaves the console once it is scrolled to the end, so it still scrolls
             // otherwise.
@@ -340,42 +340,42 @@ internal sealed partial class Skin
             }
         }
 
-        internal void dml(object sender, SizeChangedEventArgs e)
+        internal void OnHostSizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Height follows the host minus 100, kept within 360..760 (e.g. 1000 high gives 760,
             // 400 gives 360).
-            surround.Height = Math.Clamp(dmb.home.ActualHeight - 100, 360, 760);
+            surround.Height = Math.Clamp(owner.home.ActualHeight - 100, 360, 760);
         }
 
-        internal void dmm(object a, RoutedEventArgs b)
+        internal void OnLoaded(object a, RoutedEventArgs b)
         {
-            surround.Height = Math.Clamp(dmb.home.ActualHeight - 100, 360, 760);
+            surround.Height = Math.Clamp(owner.home.ActualHeight - 100, 360, 760);
             // Unsubscribing first keeps a repeated Loaded from attaching the handler twice.
-            dmb.home.SizeChanged -= dml;
-            dmb.home.SizeChanged += dml;
-            dmf(); dmg(); timer.Start();
+            owner.home.SizeChanged -= OnHostSizeChanged;
+            owner.home.SizeChanged += OnHostSizeChanged;
+            Redraw(); TypeOut(); timer.Start();
         }
 
-        internal void dmn(object a, RoutedEventArgs b)
+        internal void OnUnloaded(object a, RoutedEventArgs b)
         {
             // The timer and size handler are released on unload so a hidden panel does no work.
-            timer.Stop(); dmb.home.SizeChanged -= dml;
+            timer.Stop(); owner.home.SizeChanged -= OnHostSizeChanged;
         }
     }
 
-    private sealed class kp
+    private sealed class ClickHandler
     {
         public Action act;
 
-        internal void dmo(object a, RoutedEventArgs b)
+        internal void OnClick(object a, RoutedEventArgs b)
         {
             act();
         }
     }
 
-    private sealed partial class ks
+    private sealed partial class VpnPanel
     {
-        public Skin dmu;
+        public Skin owner;
         public System.Collections.Generic.Dictionary<string, string> locations;
         public CancellationToken ct;
         public RelayCore core;
@@ -412,27 +412,27 @@ internal sealed partial class Skin
         public Skin.RouteRow log;
         public DispatcherTimer timer;
 
-        internal void dmv()
+        internal void ToggleAutoConnect()
         {
             RelayHost.AutoConnect = !RelayHost.AutoConnect;
-            dmz();
+            Refresh();
         }
 
-        internal void dmw()
+        internal void StartSpeedTest()
         {
-            dne();
+            MeasureSpeedAsync();
         }
 
-        internal void dmx()
+        internal void UseDirectConnection()
         {
-            if (dmu.VpnFixture) return;
+            if (owner.VpnFixture) return;
             // A check in progress is cancelled rather than disconnecting.
-            if (dmu.pendingVpn != null) { dmu.CancelVpnCheck(); dmz(); return; }
+            if (owner.pendingVpn != null) { owner.CancelVpnCheck(); Refresh(); return; }
             // State is reset only when the switch to direct actually succeeds.
-            if (RelayHost.Core != null && dmu.ChangeProtection(false, null)) { dmu.lastVpnAttempt = null; dmu.directVpnNote = "GALRETO is using your direct connection."; dnf(); dmu.ShowHome(); }
+            if (RelayHost.Core != null && owner.ChangeProtection(false, null)) { owner.lastVpnAttempt = null; owner.directVpnNote = "GALRETO is using your direct connection."; CloseLog(); owner.ShowHome(); }
         }
 
-        internal string dmy(string id)
+        internal string LocationName(string id)
         {
             // Unknown ids are shown as they are.
             return (locations.GetValueOrDefault(id) ?? id);
