@@ -11,9 +11,9 @@ internal sealed partial class Skin
     /// then reused.
     /// </summary>
     [System.Serializable]
-    private sealed class aw
+    private sealed class SharedCallbacks
     {
-        public static readonly aw bnh = new aw();
+        public static readonly SharedCallbacks instance = new SharedCallbacks();
 
         public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, bool> bni;
 
@@ -782,18 +782,18 @@ internal sealed partial class Skin
     /// Shared state for sync operations: whether the run is forced, and the Skin whose sync state
     /// is consulted.
     /// </summary>
-    private sealed class ax
+    private sealed class SyncRun
     {
         public bool force;
 
-        public Skin cjw;
+        public Skin owner;
     }
 
     /// <summary>
     /// State captured for one sync operation: the id, the key it started with, its token, and the
     /// source used to stop it.
     /// </summary>
-    private sealed class ay
+    private sealed class SyncOperation
     {
         public string id;
 
@@ -803,24 +803,24 @@ internal sealed partial class Skin
 
         public System.Threading.CancellationTokenSource operation;
 
-        public ax cjx;
+        public SyncRun run;
 
         /// <summary>
         /// An operation stays current only while its token is not cancelled, its id is still among
         /// the sync ids, and that id's identity still equals the key captured at the start. A
         /// changed key means the entry was replaced.
         /// </summary>
-        internal bool cjy() => !token.IsCancellationRequested && cjx.cjw.SyncIds().Contains(id) &&
-                                  cjx.cjw.SyncIdentity(id) == key;
+        internal bool IsCurrent() => !token.IsCancellationRequested && run.owner.SyncIds().Contains(id) &&
+                                  run.owner.SyncIdentity(id) == key;
 
-        internal void cjz(object a, System.EventArgs b)
+        internal void CancelWhenLost(object a, System.EventArgs b)
         {
             // Because && binds tighter than ||, this cancels when the operation is no longer
             // current. Otherwise it cancels only when not forced and either playback is busy or
             // the catalog budget has no room. A forced run ignores the busy and budget checks but
             // still stops when stale.
-            if (!cjy() || !cjx.force && (cjx.cjw.CatalogPlaybackBusy() ||
-                                         !cjx.cjw.catalogBudget.Available()))
+            if (!IsCurrent() || !run.force && (run.owner.CatalogPlaybackBusy() ||
+                                         !run.owner.catalogBudget.Available()))
             {
                 // Cancels the shared source, which ends the operation, not just this one check.
                 // This handler has the shape of an event or timer callback, so it can run many
@@ -834,7 +834,7 @@ internal sealed partial class Skin
     /// Inputs shared by one section sync pass: the active section, the section and login sources,
     /// whether the sync is full, and the cancellation token.
     /// </summary>
-    private sealed class bb
+    private sealed class SectionSyncPass
     {
         public string active;
 
@@ -844,42 +844,42 @@ internal sealed partial class Skin
 
         public System.Threading.CancellationToken ct;
 
-        public System.Func<string, bool> ckj;
+        public System.Func<string, bool> matchesActive;
 
         /// <summary>
         /// "replays" is treated as the "live" section, so a replays view matches and syncs live.
         /// Any other active value must match exactly.
         /// </summary>
-        internal bool ckk(string s) => s == (active == "replays" ? "live" : active);
+        internal bool MatchesActive(string s) => s == (active == "replays" ? "live" : active);
     }
 
     /// <summary>
     /// Syncs one section kind using the shared pass settings.
     /// </summary>
-    private sealed class bc
+    private sealed class SectionKindSync
     {
         public string kind;
 
-        public bb ckl;
+        public SectionSyncPass pass;
 
         /// <summary>
         /// Passes the inverse of the full flag, so a full sync asks the section for the
         /// non-incremental form. Cancellation comes from the shared token.
         /// </summary>
-        internal System.Threading.Tasks.Task<bool> ckm() => ckl.source.sections.SyncSection(kind, !ckl.full, ckl.ct);
+        internal System.Threading.Tasks.Task<bool> SyncKind() => pass.source.sections.SyncSection(kind, !pass.full, pass.ct);
     }
 
     /// <summary>
     /// Waits for the screen to settle for one named section. The section name is put in front of
     /// every failure message thrown by this helper and by the folder header check.
     /// </summary>
-    private sealed class bd
+    private sealed class SectionWaiter
     {
         public string section;
 
-        public Skin ckn;
+        public Skin owner;
 
-        internal async System.Threading.Tasks.Task cko(
+        internal async System.Threading.Tasks.Task WaitUntil(
             System.Func<bool> condition,
             string failure)
         {
@@ -889,7 +889,7 @@ internal sealed partial class Skin
             {
                 // Forces a layout pass before each check, so the condition reads sizes, visibility
                 // and text as they are now rather than waiting for the dispatcher to catch up.
-                ckn.window.UpdateLayout();
+                owner.window.UpdateLayout();
                 // The condition is checked before the first delay, so a screen that is already
                 // settled returns at once without waiting.
                 if (condition())
@@ -910,20 +910,20 @@ internal sealed partial class Skin
     /// Drives and checks the folder list for one section, using the shared wait helper for the
     /// section name and the Skin.
     /// </summary>
-    private sealed class be
+    private sealed class FolderListProbe
     {
         public System.Windows.Controls.ListBox list;
 
         public int visible;
 
-        public bd ckp;
+        public SectionWaiter waiter;
 
         /// <summary>
         /// Sends a key to the list as a PreviewKeyDown event from the primary keyboard. Handlers on
         /// the tunnelling preview route see it as if it were typed, without the list needing real
         /// keyboard focus.
         /// </summary>
-        internal void ckq(System.Windows.Input.Key key) =>
+        internal void SendKey(System.Windows.Input.Key key) =>
             list.RaiseEvent(new System.Windows.Input.KeyEventArgs(
                 System.Windows.Input.Keyboard.PrimaryDevice,
                 System.Windows.PresentationSource.FromVisual(list),
@@ -934,7 +934,7 @@ internal sealed partial class Skin
         /// Confirms that the folder header matches the selected index. It throws instead of
         /// returning false, so a caller cannot ignore a mismatch.
         /// </summary>
-        internal void ckr(int index)
+        internal void CheckFolderHeader(int index)
         {
             // Index 0 is shown as "ALL". Every other index is shown as its number.
             var b = index == 0 ? "ALL" : index.ToString();
@@ -946,10 +946,10 @@ internal sealed partial class Skin
             // must show the exact same string. If either one is stale, hidden or missing, the
             // check fails.
             if (System.Windows.Automation.AutomationProperties.GetHelpText(list) != want ||
-                !Logical(ckp.ckn.home.Deck).OfType<System.Windows.Controls.TextBlock>().Any(
+                !Logical(waiter.owner.home.Deck).OfType<System.Windows.Controls.TextBlock>().Any(
                     t => t.IsVisible && t.Text == want))
             {
-                throw new System.Exception(ckp.section + ": wrong folder header, expected " + want);
+                throw new System.Exception(waiter.section + ": wrong folder header, expected " + want);
             }
         }
     }

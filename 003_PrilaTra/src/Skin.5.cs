@@ -34,10 +34,10 @@ namespace PrilaTra
                 int visible = list.Items.Count - 1;
                 // The section's folder checks run through its closures: keys go to the list, and
                 // the waits and the folder header check put the section name in their failures.
-                var folders = new be { list = list, visible = visible, ckp = new bd { section = proof.section, ckn = this } };
-                Task Wait(Func<bool> condition, string failure) => folders.ckp.cko(condition, failure);
-                void Tap(Key key) => folders.ckq(key);
-                void WaitFolderRow(int index) => folders.ckr(index);
+                var folders = new FolderListProbe { list = list, visible = visible, waiter = new SectionWaiter { section = proof.section, owner = this } };
+                Task Wait(Func<bool> condition, string failure) => folders.waiter.WaitUntil(condition, failure);
+                void Tap(Key key) => folders.SendKey(key);
+                void WaitFolderRow(int index) => folders.CheckFolderHeader(index);
                 // Single throws unless exactly one folder has this key.
                 void ActivateOnlyFolder(string name) => list.SelectedItem = list.Items.OfType<FolderChoice>().Single(f => f.Key == name);
                 // The wall's page label, e.g. "Page 1 / 3".
