@@ -39,7 +39,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.DateTimeOffset> bnt;
 
-        public static System.Func<Button, bool> bnu;
+        public static System.Func<Button, bool> isActivePage;
 
         public static System.Func<Button, bool> bnv;
 
@@ -47,23 +47,23 @@ internal sealed partial class Skin
 
         public static System.Func<Button, bool> bnx;
 
-        public static System.Func<FolderChoice, string> bny;
+        public static System.Func<FolderChoice, string> folderKey;
 
         public static System.Windows.Input.KeyEventHandler bnz;
 
-        public static System.Func<ProviderFolder, string> boa;
+        public static System.Func<ProviderFolder, string> pinFolderName;
 
-        public static System.Func<ProviderFolder, string> bob;
+        public static System.Func<ProviderFolder, string> pinFolderId;
 
-        public static System.Func<ProviderTitle, string> boc;
+        public static System.Func<ProviderTitle, string> titleCategory;
 
-        public static System.Func<ProviderFolder, string> bod;
+        public static System.Func<ProviderFolder, string> directoryFolderName;
 
-        public static System.Func<ProviderFolder, string> boe;
+        public static System.Func<ProviderFolder, string> shownFolderName;
 
-        public static System.Func<FolderChoice, string> bof;
+        public static System.Func<FolderChoice, string> chosenFolderKey;
 
-        public static System.Func<Tile, bool> bog;
+        public static System.Func<Tile, bool> hasMissingGroup;
 
         public static System.Func<PagePicture, bool> boh;
 
@@ -75,13 +75,13 @@ internal sealed partial class Skin
 
         public static System.Func<PagePicture, ArtTarget> bol;
 
-        public static System.Func<Button, bool> bom;
+        public static System.Func<Button, bool> isHoveredOrFocused;
 
         public static System.Func<string, bool> bon;
 
-        public static System.Func<Button, bool> boo;
+        public static System.Func<Button, bool> isActiveTag;
 
-        public static System.Func<Tile, SearchListItem> bop;
+        public static System.Func<Tile, SearchListItem> toSearchListItem;
 
         public static System.Func<object, string> boq;
 
@@ -113,7 +113,7 @@ internal sealed partial class Skin
 
         public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), string> bpf;
 
-        public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), ArtTarget> bpg;
+        public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), ArtTarget> artPosition;
 
         public static System.Func<System.Windows.Controls.TextBox, bool> bph;
 
@@ -127,11 +127,11 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Input.TabletDevice, bool> bpm;
 
-        public static System.Func<Button, bool> bpn;
+        public static System.Func<Button, bool> showsSearchItem;
 
         public static System.Func<bool> bpo;
 
-        public static System.Func<Place, bool> bpp;
+        public static System.Func<Place, bool> isFavoriteAddPage;
 
         public static System.Func<System.Windows.Input.TabletDevice, bool> bpq;
 
@@ -169,39 +169,39 @@ internal sealed partial class Skin
 
         public static System.Action bqh;
 
-        public static System.Func<string, bool> bqi;
+        public static System.Func<string, bool> isSetAndNotZero;
 
-        public static System.Func<string, bool> bqj;
+        public static System.Func<string, bool> isNotEmpty;
 
         public static System.Func<Tile, EpisodeChoice> bqk;
 
-        public static System.Func<SeasonChoice, bool> bql;
+        public static System.Func<SeasonChoice, bool> isFirstSeason;
 
-        public static System.Func<ManagedCategory, bool> bqm;
+        public static System.Func<ManagedCategory, bool> isVisibleCategory;
 
-        public static System.Func<ManagedCategory, bool> bqn;
+        public static System.Func<ManagedCategory, bool> isCategoryShown;
 
         public static System.Func<ManagedCategory, bool> bqo;
 
-        public static System.Func<ManagedCategory, string> bqp;
+        public static System.Func<ManagedCategory, string> categoryName;
 
-        public static System.Func<Button, bool> bqq;
+        public static System.Func<Button, bool> isEnabledButton;
 
         public static System.Func<(string From, string To), bool> bqr;
 
-        public static System.Func<(string From, string To, string Name), string> bqs;
+        public static System.Func<(string From, string To, string Name), string> renamedFrom;
 
-        public static System.Func<string, bool> bqt;
+        public static System.Func<string, bool> isKnownGroup;
 
-        public static System.Func<string, string, bool> bqu;
+        public static System.Func<string, string, bool> allowAll;
 
-        public static System.Func<ProviderFolder, string> bqv;
+        public static System.Func<ProviderFolder, string> plainFolderName;
 
-        public static System.Func<ProviderFolder, string> bqw;
+        public static System.Func<ProviderFolder, string> providerFolderName;
 
-        public static System.Func<ProviderFolder, string> bqx;
+        public static System.Func<ProviderFolder, string> mergedProviderFolderName;
 
-        public static System.Func<string, bool> bqy;
+        public static System.Func<string, bool> isKnownScannedGroup;
 
         public static System.Action bqz;
 
@@ -239,7 +239,7 @@ internal sealed partial class Skin
 
         public static System.Func<string, bool> brq;
 
-        public static System.Func<(SavedFavorite Item, SavedFavorite Favorite, object Raw), Tile> brr;
+        public static System.Func<(SavedFavorite Item, SavedFavorite Favorite, object Raw), Tile> favoriteTile;
 
         public static System.Func<Button, bool> brs;
 
@@ -249,21 +249,21 @@ internal sealed partial class Skin
 
         public static System.Func<SavedFavorite, bool> brv;
 
-        public static System.Func<SavedFavorite, bool> brw;
+        public static System.Func<SavedFavorite, bool> matchesAddedPatternMovie;
 
-        public static System.Func<SavedFavorite, bool> brx;
+        public static System.Func<SavedFavorite, bool> matchesRemovedPatternMovie;
 
-        public static System.Func<SavedFavorite, bool> bry;
+        public static System.Func<SavedFavorite, bool> matchesReaddedPatternMovie;
 
-        public static System.Func<string, bool> brz;
+        public static System.Func<string, bool> hasText;
 
         public static System.Func<League, string> bsa;
 
-        public static System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>>> bsb;
+        public static System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>>> loadThisMatchday;
 
-        public static System.Func<Listing, bool> bsc;
+        public static System.Func<Listing, bool> hasCrest;
 
-        public static System.Func<Listing, string> bsd;
+        public static System.Func<Listing, string> competitionName;
 
         public static System.Func<object, string> bse;
 
@@ -271,7 +271,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.Collections.Generic.KeyValuePair<string, System.Text.Json.JsonElement>, System.Text.Json.JsonElement> bsg;
 
-        public static System.Func<HistoryEntry, string> bsh;
+        public static System.Func<HistoryEntry, string> historyKey;
 
         public static System.Func<(string Key, string Status), bool> bsi;
 
@@ -307,7 +307,7 @@ internal sealed partial class Skin
 
         public static System.Func<SearchListItem, bool> bsy;
 
-        public static System.Action bsz;
+        public static System.Action doNothing;
 
         public static System.Func<System.Windows.Controls.Grid, bool> bta;
 
@@ -317,7 +317,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.CheckBox, bool> btd;
 
-        public static System.Func<string, bool> bte;
+        public static System.Func<string, bool> isNotNull;
 
         public static System.Func<System.Windows.Controls.PasswordBox, bool> btf;
 
@@ -325,31 +325,31 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.TextBlock, bool> bth;
 
-        public static System.Func<ProviderFolder, string> bti;
+        public static System.Func<ProviderFolder, string> liveFolderName;
 
-        public static System.Func<string, bool> btj;
+        public static System.Func<string, bool> isNotBlank;
 
-        public static System.Func<ProviderFolder, string> btk;
+        public static System.Func<ProviderFolder, string> lookupFolderName;
 
-        public static System.Func<ParentFolderRow, bool> btl;
+        public static System.Func<ParentFolderRow, bool> isEditable;
 
         public static System.Func<ParentFolderRow, bool> btm;
 
-        public static System.Func<object, bool> btn;
+        public static System.Func<object, bool> isGalretoTestAccount;
 
-        public static System.Func<Button, bool> bto;
+        public static System.Func<Button, bool> isMoreButton;
 
-        public static System.Func<System.Windows.Controls.Grid, bool> btp;
+        public static System.Func<System.Windows.Controls.Grid, bool> isLiveViewport;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> btq;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isFolderList;
 
-        public static System.Action btr;
+        public static System.Action noOp;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> bts;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isFolderListToSelect;
 
-        public static System.Func<FolderChoice, bool> btt;
+        public static System.Func<FolderChoice, bool> isSportFolderLoaded;
 
-        public static System.Func<FolderChoice, bool> btu;
+        public static System.Func<FolderChoice, bool> isSportFolderToSelect;
 
         public static System.Func<string, string> btv;
 
@@ -373,11 +373,11 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.FrameworkElement, string> buf;
 
-        public static System.Func<Button, bool> bug;
+        public static System.Func<Button, bool> isPageButton;
 
-        public static System.Func<Button, bool> buh;
+        public static System.Func<Button, bool> hasTooltipOrFocusVisual;
 
-        public static System.Func<Button, bool> bui;
+        public static System.Func<Button, bool> isDisabled;
 
         public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> buj;
 
@@ -399,11 +399,11 @@ internal sealed partial class Skin
 
         public static System.Func<object, bool> bus;
 
-        public static System.Func<HistoryEntry, System.DateTime> but;
+        public static System.Func<HistoryEntry, System.DateTime> entryTime;
 
-        public static System.Func<HistoryEntry, bool> buu;
+        public static System.Func<HistoryEntry, bool> isProtectedRecent;
 
-        public static System.Func<HistoryEntry, bool> buv;
+        public static System.Func<HistoryEntry, bool> holdsProtectedRecent;
 
         public static System.Func<System.Windows.Controls.Primitives.UniformGrid, bool> buw;
 
@@ -417,9 +417,9 @@ internal sealed partial class Skin
 
         public static System.Func<object, object> bvb;
 
-        public static System.Func<string, bool> bvc;
+        public static System.Func<string, bool> isServerReport;
 
-        public static System.Func<System.Collections.Generic.IReadOnlyList<RelayAccount>> bvd;
+        public static System.Func<System.Collections.Generic.IReadOnlyList<RelayAccount>> noRelayAccounts;
 
         public static System.Func<System.Windows.Controls.Grid, bool> bve;
 
@@ -433,15 +433,15 @@ internal sealed partial class Skin
 
         public static System.Func<bool, bool> bvj;
 
-        public static System.Func<int, string> bvk;
+        public static System.Func<int, string> folderLabel;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> bvl;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isParentalFolderList;
 
-        public static System.Func<System.Windows.Controls.TextBlock, bool> bvm;
+        public static System.Func<System.Windows.Controls.TextBlock, bool> showsText;
 
-        public static System.Func<System.Windows.Controls.TextBlock, string> bvn;
+        public static System.Func<System.Windows.Controls.TextBlock, string> blockText;
 
-        public static System.Func<(string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u), System.DateTimeOffset> bvo;
+        public static System.Func<(string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u), System.DateTimeOffset> requestedAt;
 
         public static System.Func<Button, bool> bvp;
 
@@ -491,7 +491,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.MenuItem, System.Collections.Generic.IEnumerable<System.Windows.Controls.MenuItem>> bwm;
 
-        public static System.Func<Button, bool> bwn;
+        public static System.Func<Button, bool> isOpenAccountButton;
 
         public static System.Func<int, Profile> bwo;
 
@@ -505,9 +505,9 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.CheckBox, bool> bwt;
 
-        public static System.Func<System.Windows.Controls.CheckBox, bool> bwu;
+        public static System.Func<System.Windows.Controls.CheckBox, bool> isTicked;
 
-        public static System.Func<System.Windows.Controls.CheckBox, string> bwv;
+        public static System.Func<System.Windows.Controls.CheckBox, string> checkBoxTag;
 
         public static System.Func<System.Windows.Controls.ListBox, bool> bww;
 
@@ -593,7 +593,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.TextBlock, bool> byl;
 
-        public static System.Windows.Input.MouseButtonEventHandler bym;
+        public static System.Windows.Input.MouseButtonEventHandler swallowDoubleClick;
 
         public static System.Func<Tile, object> byn;
 
@@ -601,173 +601,173 @@ internal sealed partial class Skin
         /// Object equality against the string "active", so a tag that is not a string never
         /// matches.
         /// </summary>
-        internal bool bza(Button b) => Equals(b.Tag, "active");
+        internal bool IsActivePage(Button b) => Equals(b.Tag, "active");
 
-        internal string bze(FolderChoice f) => f.Key;
+        internal string FolderKey(FolderChoice f) => f.Key;
 
-        internal string bzg(ProviderFolder f) => f.Name;
+        internal string PinFolderName(ProviderFolder f) => f.Name;
 
-        internal string bzh(ProviderFolder f) => "id:" + f.Id;
+        internal string PinFolderId(ProviderFolder f) => "id:" + f.Id;
 
-        internal string bzi(ProviderTitle x) => x.Category;
+        internal string TitleCategory(ProviderTitle x) => x.Category;
 
-        internal string bzj(ProviderFolder f) => f.Name;
+        internal string DirectoryFolderName(ProviderFolder f) => f.Name;
 
-        internal string bzk(ProviderFolder f) => f.Name;
+        internal string ShownFolderName(ProviderFolder f) => f.Name;
 
-        internal string bzl(FolderChoice f) => f.Key;
+        internal string ChosenFolderKey(FolderChoice f) => f.Key;
 
-        internal bool bzm(Tile x) => LiveMap.Missing(x.Group);
+        internal bool HasMissingGroup(Tile x) => LiveMap.Missing(x.Group);
 
-        internal bool bzs(Button b) => b.IsMouseOver || b.IsKeyboardFocused;
+        internal bool IsHoveredOrFocused(Button b) => b.IsMouseOver || b.IsKeyboardFocused;
 
-        internal bool bzu(Button b) => Equals(b.Tag, "active");
+        internal bool IsActiveTag(Button b) => Equals(b.Tag, "active");
 
         /// <summary>
         /// A tile with a non-empty series key is listed under its show name, otherwise under its
         /// own name. The check is against the empty string, so a null key also counts as non-empty.
         /// </summary>
-        internal SearchListItem bzv(Tile t) =>
+        internal SearchListItem ToSearchListItem(Tile t) =>
             new SearchListItem(t, t.SeriesKey != "" ? t.Show : t.Name);
 
-        internal ArtTarget cal((Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position) c) => c.Position;
+        internal ArtTarget ArtPosition((Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position) c) => c.Position;
 
-        internal bool cau(Button b) => b.Tag is SearchListItem;
+        internal bool ShowsSearchItem(Button b) => b.Tag is SearchListItem;
 
-        internal bool caw(Place p) =>
+        internal bool IsFavoriteAddPage(Place p) =>
             p.Page == "favorite-add-profiles";
 
         /// <summary>
         /// Rejects both the empty string and "0". Any other text, including whitespace, passes.
         /// </summary>
-        internal bool cbp(string v) => v != "" && v != "0";
-        internal bool cbq(string v) => v != "";
+        internal bool IsSetAndNotZero(string v) => v != "" && v != "0";
+        internal bool IsNotEmpty(string v) => v != "";
 
-        internal bool cbs(SeasonChoice x) => x.Number == 1;
-        internal bool cbt(ManagedCategory f) => f.Visible;
-        internal bool cbu(ManagedCategory f) => f.Visible;
-        internal string cbw(ManagedCategory s) => s.Name;
-        internal bool cbx(Button b) => b.IsEnabled;
+        internal bool IsFirstSeason(SeasonChoice x) => x.Number == 1;
+        internal bool IsVisibleCategory(ManagedCategory f) => f.Visible;
+        internal bool IsCategoryShown(ManagedCategory f) => f.Visible;
+        internal string CategoryName(ManagedCategory s) => s.Name;
+        internal bool IsEnabledButton(Button b) => b.IsEnabled;
 
-        internal string cbz((string From, string To, string Name) x) => x.From;
+        internal string RenamedFrom((string From, string To, string Name) x) => x.From;
 
-        internal bool cca(string g) => !LiveMap.Missing(g);
-        internal bool ccb(string a, string b) => true;
+        internal bool IsKnownGroup(string g) => !LiveMap.Missing(g);
+        internal bool AllowAll(string a, string b) => true;
 
-        internal string ccc(ProviderFolder f) => f.Name;
-        internal string ccd(ProviderFolder c) => c.Name;
-        internal string cce(ProviderFolder c) => c.Name;
-        internal bool ccf(string g) => !LiveMap.Missing(g);
+        internal string PlainFolderName(ProviderFolder f) => f.Name;
+        internal string ProviderFolderName(ProviderFolder c) => c.Name;
+        internal string MergedProviderFolderName(ProviderFolder c) => c.Name;
+        internal bool IsKnownScannedGroup(string g) => !LiveMap.Missing(g);
 
         /// <summary>
         /// Builds a tile whose title is used for both name fields and whose group comes from the
         /// saved favourite. The logo is read from the raw object, and the numeric fields start at
         /// zero with the flag false.
         /// </summary>
-        internal Tile ccy((SavedFavorite Item, SavedFavorite Favorite, object Raw) x) => new(x.Raw, x.Favorite.Title, x.Favorite.Group, Txt(x.Raw, "Logo"), "", x.Favorite.Title, 0, 0, false);
+        internal Tile FavoriteTile((SavedFavorite Item, SavedFavorite Favorite, object Raw) x) => new(x.Raw, x.Favorite.Title, x.Favorite.Group, Txt(x.Raw, "Logo"), "", x.Favorite.Title, 0, 0, false);
 
         /// <summary>
         /// Exact, case-sensitive match on both the kind and the title.
         /// </summary>
-        internal bool cdd(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
-        internal bool cde(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
-        internal bool cdf(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
-        internal bool cdg(string s) => s != "";
-        internal System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>> cdi(System.Threading.CancellationToken t) => Metadata.Get("matchday", "this", t);
+        internal bool MatchesAddedPatternMovie(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
+        internal bool MatchesRemovedPatternMovie(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
+        internal bool MatchesReaddedPatternMovie(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
+        internal bool HasText(string s) => s != "";
+        internal System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>> LoadThisMatchday(System.Threading.CancellationToken t) => Metadata.Get("matchday", "this", t);
 
-        internal bool cdj(Listing r) => r.Crest != "";
+        internal bool HasCrest(Listing r) => r.Crest != "";
 
-        internal string cdk(Listing r) => r.Competition;
-        internal string cdo(HistoryEntry e) => e.Key;
+        internal string CompetitionName(Listing r) => r.Competition;
+        internal string HistoryKey(HistoryEntry e) => e.Key;
 
-        internal void ceg() { }
+        internal void DoNothing() { }
 
-        internal bool cel(string x) => x != null;
+        internal bool IsNotNull(string x) => x != null;
 
-        internal string cep(ProviderFolder x) => x.Name;
+        internal string LiveFolderName(ProviderFolder x) => x.Name;
         /// <summary>
         /// Trims before comparing, so whitespace-only text is rejected. A null value throws here,
-        /// unlike cel, which only tests for null.
+        /// unlike IsNotNull, which only tests for null.
         /// </summary>
-        internal bool ceq(string x) => x.Trim() != "";
+        internal bool IsNotBlank(string x) => x.Trim() != "";
 
-        internal string cer(ProviderFolder c) => c.Name;
+        internal string LookupFolderName(ProviderFolder c) => c.Name;
 
-        internal bool ces(ParentFolderRow f) => f.Editable;
+        internal bool IsEditable(ParentFolderRow f) => f.Editable;
 
-        internal bool ceu(object a) => Txt(a, "Name") == "GALRETO test";
+        internal bool IsGalretoTestAccount(object a) => Txt(a, "Name") == "GALRETO test";
 
         /// <summary>
         /// Finds controls by automation name, so renaming that label in the view breaks these
         /// lookups.
         /// </summary>
-        internal bool cev(Button b) => System.Windows.Automation.AutomationProperties.GetName(b) == "More";
+        internal bool IsMoreButton(Button b) => System.Windows.Automation.AutomationProperties.GetName(b) == "More";
 
-        internal bool cew(Grid g) => System.Windows.Automation.AutomationProperties.GetName(g) == "Live video viewport";
+        internal bool IsLiveViewport(Grid g) => System.Windows.Automation.AutomationProperties.GetName(g) == "Live video viewport";
 
-        internal bool cex(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
+        internal bool IsFolderList(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
 
-        internal void cey() { }
+        internal void NoOp() { }
 
-        internal bool cez(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
+        internal bool IsFolderListToSelect(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
 
-        internal bool cfa(FolderChoice f) => f.Key == "Sport";
+        internal bool IsSportFolderLoaded(FolderChoice f) => f.Key == "Sport";
 
-        internal bool cfb(FolderChoice f) => f.Key == "Sport";
+        internal bool IsSportFolderToSelect(FolderChoice f) => f.Key == "Sport";
 
         /// <summary>
         /// Ordinal, case-sensitive prefix test on the automation id.
         /// </summary>
-        internal bool cfo(Button b) =>
+        internal bool IsPageButton(Button b) =>
             System.Windows.Automation.AutomationProperties.GetAutomationId(b).StartsWith("page-", System.StringComparison.Ordinal);
         /// <summary>
         /// True if the tooltip service is enabled, a tooltip is set, or a focus visual style is
         /// set. Any one of them is enough.
         /// </summary>
-        internal bool cfp(Button b) =>
+        internal bool HasTooltipOrFocusVisual(Button b) =>
             ToolTipService.GetIsEnabled(b) || b.ToolTip != null || b.FocusVisualStyle != null;
-        internal bool cfq(Button b) => !b.IsEnabled;
+        internal bool IsDisabled(Button b) => !b.IsEnabled;
 
-        internal System.DateTime cgb(HistoryEntry e) => e.At;
-        internal bool cgc(HistoryEntry e) => e.Item is ProtectedRecent;
-        internal bool cgd(HistoryEntry e) => e.Item is ProtectedRecent;
+        internal System.DateTime EntryTime(HistoryEntry e) => e.At;
+        internal bool IsProtectedRecent(HistoryEntry e) => e.Item is ProtectedRecent;
+        internal bool HoldsProtectedRecent(HistoryEntry e) => e.Item is ProtectedRecent;
 
         /// <summary>
         /// Ordinal prefix test that includes the trailing space, so "Server:x" does not match.
         /// </summary>
-        internal bool cgk(string x) => x.StartsWith("Server: ", System.StringComparison.Ordinal);
+        internal bool IsServerReport(string x) => x.StartsWith("Server: ", System.StringComparison.Ordinal);
 
         /// <summary>
         /// Always returns a shared empty list, never null.
         /// </summary>
-        internal System.Collections.Generic.IReadOnlyList<RelayAccount> cgl() => System.Array.Empty<RelayAccount>();
+        internal System.Collections.Generic.IReadOnlyList<RelayAccount> NoRelayAccounts() => System.Array.Empty<RelayAccount>();
 
         /// <summary>
         /// Makes a numbered folder label, for example 3 gives "Folder 3".
         /// </summary>
-        internal string cgs(int i) => "Folder " + i;
-        internal bool cgt(System.Windows.Controls.ListBox x) =>
+        internal string FolderLabel(int i) => "Folder " + i;
+        internal bool IsParentalFolderList(System.Windows.Controls.ListBox x) =>
             System.Windows.Automation.AutomationProperties.GetName(x) == "Parental folders";
         /// <summary>
         /// Needs the block to be visible on screen and to have text. Empty text does not count.
         /// </summary>
-        internal bool cgu(System.Windows.Controls.TextBlock t) => t.IsVisible && !string.IsNullOrEmpty(t.Text);
-        internal string cgv(System.Windows.Controls.TextBlock t) => t.Text;
-        internal System.DateTimeOffset cgw((string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u) x) => x.req;
+        internal bool ShowsText(System.Windows.Controls.TextBlock t) => t.IsVisible && !string.IsNullOrEmpty(t.Text);
+        internal string BlockText(System.Windows.Controls.TextBlock t) => t.Text;
+        internal System.DateTimeOffset RequestedAt((string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u) x) => x.req;
 
-        internal bool chv(Button b) => Equals(b.Content, "Open Account");
+        internal bool IsOpenAccountButton(Button b) => Equals(b.Content, "Open Account");
         /// <summary>
         /// An indeterminate (null) check state counts as unchecked.
         /// </summary>
-        internal bool cic(System.Windows.Controls.CheckBox f) =>
+        internal bool IsTicked(System.Windows.Controls.CheckBox f) =>
             f.IsChecked.GetValueOrDefault();
         /// <summary>
         /// A direct cast, so a non-string tag throws. A null tag gives null.
         /// </summary>
-        internal string cid(System.Windows.Controls.CheckBox f) =>
+        internal string CheckBoxTag(System.Windows.Controls.CheckBox f) =>
             (string)f.Tag;
 
-        internal void cju(object a, System.Windows.Input.MouseButtonEventArgs e)
+        internal void SwallowDoubleClick(object a, System.Windows.Input.MouseButtonEventArgs e)
         {
             // Swallows the second and later clicks of a double click. Single clicks are left
             // unhandled and pass on to other handlers.
