@@ -15,25 +15,25 @@ internal sealed partial class Skin
     {
         public static readonly SharedCallbacks instance = new SharedCallbacks();
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, bool> bni;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, bool> isFinishedRead;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, System.DateTime> bnj;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, System.DateTime> readTime;
 
-        public static System.Action<System.Threading.Tasks.Task<PlaylistRows>> bnk;
+        public static System.Action<System.Threading.Tasks.Task<PlaylistRows>> observeFault;
 
-        public static System.Action bnl;
+        public static System.Action createTransferAction;
 
-        public static System.Action bnm;
+        public static System.Action redeemTransferAction;
 
-        public static System.Func<char, bool> bnn;
+        public static System.Func<char, bool> isTransferCodeChar;
 
-        public static System.Func<System.Net.NetworkInformation.NetworkInterface, bool> bno;
+        public static System.Func<System.Net.NetworkInformation.NetworkInterface, bool> isActiveInterface;
 
-        public static System.Func<System.Net.NetworkInformation.NetworkInterface, System.Net.NetworkInformation.NetworkInterfaceType> bnp;
+        public static System.Func<System.Net.NetworkInformation.NetworkInterface, System.Net.NetworkInformation.NetworkInterfaceType> interfaceType;
 
-        public static System.Func<NetworkSample, System.ValueTuple<string, string>> bnq;
+        public static System.Func<NetworkSample, System.ValueTuple<string, string>> networkRoute;
 
-        public static System.Func<PlaybackReading, bool> bnr;
+        public static System.Func<PlaybackReading, bool> hasFreeze;
 
         public static System.Func<Button, bool> bns;
 
@@ -115,17 +115,17 @@ internal sealed partial class Skin
 
         public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), ArtTarget> artPosition;
 
-        public static System.Func<System.Windows.Controls.TextBox, bool> bph;
+        public static System.Func<System.Windows.Controls.TextBox, bool> isSearchQueryBox;
 
-        public static System.Func<ResultsGrid, bool> bpi;
+        public static System.Func<ResultsGrid, bool> isSearchResultsGrid;
 
-        public static System.Func<Button, bool> bpj;
+        public static System.Func<Button, bool> isKeyboardLanguagePicker;
 
-        public static System.Func<System.Windows.Controls.Primitives.UniformGrid, bool> bpk;
+        public static System.Func<System.Windows.Controls.Primitives.UniformGrid, bool> isKeyboardCharacters;
 
-        public static System.Func<System.Windows.Controls.Grid, bool> bpl;
+        public static System.Func<System.Windows.Controls.Grid, bool> isKeyboardActions;
 
-        public static System.Func<System.Windows.Input.TabletDevice, bool> bpm;
+        public static System.Func<System.Windows.Input.TabletDevice, bool> isTouchDevice;
 
         public static System.Func<Button, bool> showsSearchItem;
 
@@ -133,7 +133,7 @@ internal sealed partial class Skin
 
         public static System.Func<Place, bool> isFavoriteAddPage;
 
-        public static System.Func<System.Windows.Input.TabletDevice, bool> bpq;
+        public static System.Func<System.Windows.Input.TabletDevice, bool> isTouchKeyboardDevice;
 
         public static System.Func<System.Windows.Controls.TextBox, bool> bpr;
 
@@ -173,7 +173,7 @@ internal sealed partial class Skin
 
         public static System.Func<string, bool> isNotEmpty;
 
-        public static System.Func<Tile, EpisodeChoice> bqk;
+        public static System.Func<Tile, EpisodeChoice> toEpisodeChoice;
 
         public static System.Func<SeasonChoice, bool> isFirstSeason;
 
@@ -243,11 +243,11 @@ internal sealed partial class Skin
 
         public static System.Func<Button, bool> brs;
 
-        public static System.Func<SavedFavorite, bool> brt;
+        public static System.Func<SavedFavorite, bool> isLeftoverPatternMovie;
 
-        public static System.Func<System.Windows.Controls.TextBlock, bool> bru;
+        public static System.Func<System.Windows.Controls.TextBlock, bool> explainsEmptyFolder;
 
-        public static System.Func<SavedFavorite, bool> brv;
+        public static System.Func<SavedFavorite, bool> matchesPatternMovieBeforeAdd;
 
         public static System.Func<SavedFavorite, bool> matchesAddedPatternMovie;
 
@@ -257,7 +257,7 @@ internal sealed partial class Skin
 
         public static System.Func<string, bool> hasText;
 
-        public static System.Func<League, string> bsa;
+        public static System.Func<League, string> leagueCountry;
 
         public static System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>>> loadThisMatchday;
 
@@ -293,27 +293,27 @@ internal sealed partial class Skin
 
         public static System.Func<ProviderFolder, string> bsr;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> bss;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isLiveFoldersList;
 
-        public static System.Func<Button, bool> bst;
+        public static System.Func<Button, bool> isPageOrFilterButton;
 
-        public static System.Func<System.Windows.Controls.Border, bool> bsu;
+        public static System.Func<System.Windows.Controls.Border, bool> isFolderDivider;
 
-        public static System.Predicate<NumberedChannel> bsv;
+        public static System.Predicate<NumberedChannel> isLongLiveChannel;
 
-        public static System.Func<SearchListItem, bool> bsw;
+        public static System.Func<SearchListItem, bool> isWheelStationHit;
 
-        public static System.Func<System.Windows.Controls.TextBlock, bool> bsx;
+        public static System.Func<System.Windows.Controls.TextBlock, bool> showsNoMatches;
 
-        public static System.Func<SearchListItem, bool> bsy;
+        public static System.Func<SearchListItem, bool> isPatternLiveTwoHit;
 
         public static System.Action doNothing;
 
-        public static System.Func<System.Windows.Controls.Grid, bool> bta;
+        public static System.Func<System.Windows.Controls.Grid, bool> isDiagnosticsViewport;
 
-        public static System.Action btb;
+        public static System.Action contextIdleNoOp;
 
-        public static System.Func<System.Windows.Controls.TextBox, bool> btc;
+        public static System.Func<System.Windows.Controls.TextBox, bool> isReadOnlyBox;
 
         public static System.Func<System.Windows.Controls.CheckBox, bool> btd;
 
@@ -363,11 +363,11 @@ internal sealed partial class Skin
 
         public static System.Func<Button, bool> bua;
 
-        public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> bub;
+        public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> isVideoTrack;
 
-        public static System.Func<byte, bool> buc;
+        public static System.Func<byte, bool> isPrintableByte;
 
-        public static System.Func<byte, char> bud;
+        public static System.Func<byte, char> byteToChar;
 
         public static System.Func<System.Windows.FrameworkElement, bool> bue;
 
@@ -381,19 +381,19 @@ internal sealed partial class Skin
 
         public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> buj;
 
-        public static System.Func<System.Text.Json.JsonElement, string> buk;
+        public static System.Func<System.Text.Json.JsonElement, string> profileId;
 
-        public static System.Func<System.Text.Json.JsonProperty, string> bul;
+        public static System.Func<System.Text.Json.JsonProperty, string> libraryName;
 
-        public static System.Func<System.Text.Json.JsonProperty, System.Text.Json.JsonElement> bum;
+        public static System.Func<System.Text.Json.JsonProperty, System.Text.Json.JsonElement> libraryValue;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> bun;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> manualCodeKey;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> buo;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> manualCodeValue;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> bup;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> managedCodeKey;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> buq;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> managedCodeValue;
 
         public static System.Func<object, PanelAccount> bur;
 
@@ -423,13 +423,13 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.Grid, bool> bve;
 
-        public static System.Func<Button, bool> bvf;
+        public static System.Func<Button, bool> isFavoritesAction;
 
-        public static System.Func<Button, bool> bvg;
+        public static System.Func<Button, bool> hasOrbit;
 
-        public static System.Action bvh;
+        public static System.Action applicationIdleNoOp;
 
-        public static System.Func<Button, AccentOrbit> bvi;
+        public static System.Func<Button, AccentOrbit> orbitOf;
 
         public static System.Func<bool, bool> bvj;
 
@@ -447,7 +447,7 @@ internal sealed partial class Skin
 
         public static System.Func<Button, bool> bvq;
 
-        public static System.Func<SelectorSpotlight, bool> bvr;
+        public static System.Func<SelectorSpotlight, bool> isVisibleSpotlight;
 
         public static System.Action bvs;
 
@@ -489,7 +489,7 @@ internal sealed partial class Skin
 
         public static System.Func<HistoryEntry, string> bwl;
 
-        public static System.Func<System.Windows.Controls.MenuItem, System.Collections.Generic.IEnumerable<System.Windows.Controls.MenuItem>> bwm;
+        public static System.Func<System.Windows.Controls.MenuItem, System.Collections.Generic.IEnumerable<System.Windows.Controls.MenuItem>> subMenuItems;
 
         public static System.Func<Button, bool> isOpenAccountButton;
 
@@ -573,11 +573,11 @@ internal sealed partial class Skin
 
         public static System.Action byb;
 
-        public static System.Func<SeasonChoice, bool> byc;
+        public static System.Func<SeasonChoice, bool> isSecondSeason;
 
-        public static System.Func<EpisodeChoice, bool> byd;
+        public static System.Func<EpisodeChoice, bool> isSecondEpisode;
 
-        public static System.Func<EpisodeChoice, bool> bye;
+        public static System.Func<EpisodeChoice, bool> isThirdEpisode;
 
         public static System.Func<System.Windows.Controls.TextBox, bool> byf;
 
