@@ -937,10 +937,9 @@ internal sealed partial class Skin
         internal void CheckFolderHeader(int index)
         {
             // Index 0 is shown as "ALL". Every other index is shown as its number.
-            var b = index == 0 ? "ALL" : index.ToString();
             // The total leaves out one item, so a list of 5 items at index 2 expects "FOLDERS   2
             // / 4", with three spaces after the word. At index 0 it expects "FOLDERS   ALL / 4".
-            var want = "FOLDERS   " + b + " / " +
+            var want = "FOLDERS   " + (index == 0 ? "ALL" : index.ToString()) + " / " +
                        (list.Items.Count - 1);
             // Both the list's automation help text and a visible text block under the home deck
             // must show the exact same string. If either one is stale, hidden or missing, the
