@@ -11,35 +11,35 @@ internal sealed partial class Skin
     /// then reused.
     /// </summary>
     [System.Serializable]
-    private sealed class aw
+    private sealed class SharedCallbacks
     {
-        public static readonly aw bnh = new aw();
+        public static readonly SharedCallbacks instance = new SharedCallbacks();
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, bool> bni;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, bool> isFinishedRead;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, System.DateTime> bnj;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, PlaylistRead>, System.DateTime> readTime;
 
-        public static System.Action<System.Threading.Tasks.Task<PlaylistRows>> bnk;
+        public static System.Action<System.Threading.Tasks.Task<PlaylistRows>> observeFault;
 
-        public static System.Action bnl;
+        public static System.Action createTransferAction;
 
-        public static System.Action bnm;
+        public static System.Action redeemTransferAction;
 
-        public static System.Func<char, bool> bnn;
+        public static System.Func<char, bool> isTransferCodeChar;
 
-        public static System.Func<System.Net.NetworkInformation.NetworkInterface, bool> bno;
+        public static System.Func<System.Net.NetworkInformation.NetworkInterface, bool> isActiveInterface;
 
-        public static System.Func<System.Net.NetworkInformation.NetworkInterface, System.Net.NetworkInformation.NetworkInterfaceType> bnp;
+        public static System.Func<System.Net.NetworkInformation.NetworkInterface, System.Net.NetworkInformation.NetworkInterfaceType> interfaceType;
 
-        public static System.Func<NetworkSample, System.ValueTuple<string, string>> bnq;
+        public static System.Func<NetworkSample, System.ValueTuple<string, string>> networkRoute;
 
-        public static System.Func<PlaybackReading, bool> bnr;
+        public static System.Func<PlaybackReading, bool> hasFreeze;
 
         public static System.Func<Button, bool> bns;
 
         public static System.Func<System.DateTimeOffset> bnt;
 
-        public static System.Func<Button, bool> bnu;
+        public static System.Func<Button, bool> isActivePage;
 
         public static System.Func<Button, bool> bnv;
 
@@ -47,23 +47,23 @@ internal sealed partial class Skin
 
         public static System.Func<Button, bool> bnx;
 
-        public static System.Func<FolderChoice, string> bny;
+        public static System.Func<FolderChoice, string> folderKey;
 
         public static System.Windows.Input.KeyEventHandler bnz;
 
-        public static System.Func<ProviderFolder, string> boa;
+        public static System.Func<ProviderFolder, string> pinFolderName;
 
-        public static System.Func<ProviderFolder, string> bob;
+        public static System.Func<ProviderFolder, string> pinFolderId;
 
-        public static System.Func<ProviderTitle, string> boc;
+        public static System.Func<ProviderTitle, string> titleCategory;
 
-        public static System.Func<ProviderFolder, string> bod;
+        public static System.Func<ProviderFolder, string> directoryFolderName;
 
-        public static System.Func<ProviderFolder, string> boe;
+        public static System.Func<ProviderFolder, string> shownFolderName;
 
-        public static System.Func<FolderChoice, string> bof;
+        public static System.Func<FolderChoice, string> chosenFolderKey;
 
-        public static System.Func<Tile, bool> bog;
+        public static System.Func<Tile, bool> hasMissingGroup;
 
         public static System.Func<PagePicture, bool> boh;
 
@@ -75,13 +75,13 @@ internal sealed partial class Skin
 
         public static System.Func<PagePicture, ArtTarget> bol;
 
-        public static System.Func<Button, bool> bom;
+        public static System.Func<Button, bool> isHoveredOrFocused;
 
         public static System.Func<string, bool> bon;
 
-        public static System.Func<Button, bool> boo;
+        public static System.Func<Button, bool> isActiveTag;
 
-        public static System.Func<Tile, SearchListItem> bop;
+        public static System.Func<Tile, SearchListItem> toSearchListItem;
 
         public static System.Func<object, string> boq;
 
@@ -113,27 +113,27 @@ internal sealed partial class Skin
 
         public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), string> bpf;
 
-        public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), ArtTarget> bpg;
+        public static System.Func<(Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position), ArtTarget> artPosition;
 
-        public static System.Func<System.Windows.Controls.TextBox, bool> bph;
+        public static System.Func<System.Windows.Controls.TextBox, bool> isSearchQueryBox;
 
-        public static System.Func<ResultsGrid, bool> bpi;
+        public static System.Func<ResultsGrid, bool> isSearchResultsGrid;
 
-        public static System.Func<Button, bool> bpj;
+        public static System.Func<Button, bool> isKeyboardLanguagePicker;
 
-        public static System.Func<System.Windows.Controls.Primitives.UniformGrid, bool> bpk;
+        public static System.Func<System.Windows.Controls.Primitives.UniformGrid, bool> isKeyboardCharacters;
 
-        public static System.Func<System.Windows.Controls.Grid, bool> bpl;
+        public static System.Func<System.Windows.Controls.Grid, bool> isKeyboardActions;
 
-        public static System.Func<System.Windows.Input.TabletDevice, bool> bpm;
+        public static System.Func<System.Windows.Input.TabletDevice, bool> isTouchDevice;
 
-        public static System.Func<Button, bool> bpn;
+        public static System.Func<Button, bool> showsSearchItem;
 
         public static System.Func<bool> bpo;
 
-        public static System.Func<Place, bool> bpp;
+        public static System.Func<Place, bool> isFavoriteAddPage;
 
-        public static System.Func<System.Windows.Input.TabletDevice, bool> bpq;
+        public static System.Func<System.Windows.Input.TabletDevice, bool> isTouchKeyboardDevice;
 
         public static System.Func<System.Windows.Controls.TextBox, bool> bpr;
 
@@ -169,39 +169,39 @@ internal sealed partial class Skin
 
         public static System.Action bqh;
 
-        public static System.Func<string, bool> bqi;
+        public static System.Func<string, bool> isSetAndNotZero;
 
-        public static System.Func<string, bool> bqj;
+        public static System.Func<string, bool> isNotEmpty;
 
-        public static System.Func<Tile, EpisodeChoice> bqk;
+        public static System.Func<Tile, EpisodeChoice> toEpisodeChoice;
 
-        public static System.Func<SeasonChoice, bool> bql;
+        public static System.Func<SeasonChoice, bool> isFirstSeason;
 
-        public static System.Func<ManagedCategory, bool> bqm;
+        public static System.Func<ManagedCategory, bool> isVisibleCategory;
 
-        public static System.Func<ManagedCategory, bool> bqn;
+        public static System.Func<ManagedCategory, bool> isCategoryShown;
 
         public static System.Func<ManagedCategory, bool> bqo;
 
-        public static System.Func<ManagedCategory, string> bqp;
+        public static System.Func<ManagedCategory, string> categoryName;
 
-        public static System.Func<Button, bool> bqq;
+        public static System.Func<Button, bool> isEnabledButton;
 
         public static System.Func<(string From, string To), bool> bqr;
 
-        public static System.Func<(string From, string To, string Name), string> bqs;
+        public static System.Func<(string From, string To, string Name), string> renamedFrom;
 
-        public static System.Func<string, bool> bqt;
+        public static System.Func<string, bool> isKnownGroup;
 
-        public static System.Func<string, string, bool> bqu;
+        public static System.Func<string, string, bool> allowAll;
 
-        public static System.Func<ProviderFolder, string> bqv;
+        public static System.Func<ProviderFolder, string> plainFolderName;
 
-        public static System.Func<ProviderFolder, string> bqw;
+        public static System.Func<ProviderFolder, string> providerFolderName;
 
-        public static System.Func<ProviderFolder, string> bqx;
+        public static System.Func<ProviderFolder, string> mergedProviderFolderName;
 
-        public static System.Func<string, bool> bqy;
+        public static System.Func<string, bool> isKnownScannedGroup;
 
         public static System.Action bqz;
 
@@ -239,31 +239,31 @@ internal sealed partial class Skin
 
         public static System.Func<string, bool> brq;
 
-        public static System.Func<(SavedFavorite Item, SavedFavorite Favorite, object Raw), Tile> brr;
+        public static System.Func<(SavedFavorite Item, SavedFavorite Favorite, object Raw), Tile> favoriteTile;
 
         public static System.Func<Button, bool> brs;
 
-        public static System.Func<SavedFavorite, bool> brt;
+        public static System.Func<SavedFavorite, bool> isLeftoverPatternMovie;
 
-        public static System.Func<System.Windows.Controls.TextBlock, bool> bru;
+        public static System.Func<System.Windows.Controls.TextBlock, bool> explainsEmptyFolder;
 
-        public static System.Func<SavedFavorite, bool> brv;
+        public static System.Func<SavedFavorite, bool> matchesPatternMovieBeforeAdd;
 
-        public static System.Func<SavedFavorite, bool> brw;
+        public static System.Func<SavedFavorite, bool> matchesAddedPatternMovie;
 
-        public static System.Func<SavedFavorite, bool> brx;
+        public static System.Func<SavedFavorite, bool> matchesRemovedPatternMovie;
 
-        public static System.Func<SavedFavorite, bool> bry;
+        public static System.Func<SavedFavorite, bool> matchesReaddedPatternMovie;
 
-        public static System.Func<string, bool> brz;
+        public static System.Func<string, bool> hasText;
 
-        public static System.Func<League, string> bsa;
+        public static System.Func<League, string> leagueCountry;
 
-        public static System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>>> bsb;
+        public static System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>>> loadThisMatchday;
 
-        public static System.Func<Listing, bool> bsc;
+        public static System.Func<Listing, bool> hasCrest;
 
-        public static System.Func<Listing, string> bsd;
+        public static System.Func<Listing, string> competitionName;
 
         public static System.Func<object, string> bse;
 
@@ -271,7 +271,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.Collections.Generic.KeyValuePair<string, System.Text.Json.JsonElement>, System.Text.Json.JsonElement> bsg;
 
-        public static System.Func<HistoryEntry, string> bsh;
+        public static System.Func<HistoryEntry, string> historyKey;
 
         public static System.Func<(string Key, string Status), bool> bsi;
 
@@ -293,31 +293,31 @@ internal sealed partial class Skin
 
         public static System.Func<ProviderFolder, string> bsr;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> bss;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isLiveFoldersList;
 
-        public static System.Func<Button, bool> bst;
+        public static System.Func<Button, bool> isPageOrFilterButton;
 
-        public static System.Func<System.Windows.Controls.Border, bool> bsu;
+        public static System.Func<System.Windows.Controls.Border, bool> isFolderDivider;
 
-        public static System.Predicate<NumberedChannel> bsv;
+        public static System.Predicate<NumberedChannel> isLongLiveChannel;
 
-        public static System.Func<SearchListItem, bool> bsw;
+        public static System.Func<SearchListItem, bool> isWheelStationHit;
 
-        public static System.Func<System.Windows.Controls.TextBlock, bool> bsx;
+        public static System.Func<System.Windows.Controls.TextBlock, bool> showsNoMatches;
 
-        public static System.Func<SearchListItem, bool> bsy;
+        public static System.Func<SearchListItem, bool> isPatternLiveTwoHit;
 
-        public static System.Action bsz;
+        public static System.Action doNothing;
 
-        public static System.Func<System.Windows.Controls.Grid, bool> bta;
+        public static System.Func<System.Windows.Controls.Grid, bool> isDiagnosticsViewport;
 
-        public static System.Action btb;
+        public static System.Action contextIdleNoOp;
 
-        public static System.Func<System.Windows.Controls.TextBox, bool> btc;
+        public static System.Func<System.Windows.Controls.TextBox, bool> isReadOnlyBox;
 
         public static System.Func<System.Windows.Controls.CheckBox, bool> btd;
 
-        public static System.Func<string, bool> bte;
+        public static System.Func<string, bool> isNotNull;
 
         public static System.Func<System.Windows.Controls.PasswordBox, bool> btf;
 
@@ -325,31 +325,31 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.TextBlock, bool> bth;
 
-        public static System.Func<ProviderFolder, string> bti;
+        public static System.Func<ProviderFolder, string> liveFolderName;
 
-        public static System.Func<string, bool> btj;
+        public static System.Func<string, bool> isNotBlank;
 
-        public static System.Func<ProviderFolder, string> btk;
+        public static System.Func<ProviderFolder, string> lookupFolderName;
 
-        public static System.Func<ParentFolderRow, bool> btl;
+        public static System.Func<ParentFolderRow, bool> isEditable;
 
         public static System.Func<ParentFolderRow, bool> btm;
 
-        public static System.Func<object, bool> btn;
+        public static System.Func<object, bool> isGalretoTestAccount;
 
-        public static System.Func<Button, bool> bto;
+        public static System.Func<Button, bool> isMoreButton;
 
-        public static System.Func<System.Windows.Controls.Grid, bool> btp;
+        public static System.Func<System.Windows.Controls.Grid, bool> isLiveViewport;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> btq;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isFolderList;
 
-        public static System.Action btr;
+        public static System.Action noOp;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> bts;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isFolderListToSelect;
 
-        public static System.Func<FolderChoice, bool> btt;
+        public static System.Func<FolderChoice, bool> isSportFolderLoaded;
 
-        public static System.Func<FolderChoice, bool> btu;
+        public static System.Func<FolderChoice, bool> isSportFolderToSelect;
 
         public static System.Func<string, string> btv;
 
@@ -363,47 +363,47 @@ internal sealed partial class Skin
 
         public static System.Func<Button, bool> bua;
 
-        public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> bub;
+        public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> isVideoTrack;
 
-        public static System.Func<byte, bool> buc;
+        public static System.Func<byte, bool> isPrintableByte;
 
-        public static System.Func<byte, char> bud;
+        public static System.Func<byte, char> byteToChar;
 
         public static System.Func<System.Windows.FrameworkElement, bool> bue;
 
         public static System.Func<System.Windows.FrameworkElement, string> buf;
 
-        public static System.Func<Button, bool> bug;
+        public static System.Func<Button, bool> isPageButton;
 
-        public static System.Func<Button, bool> buh;
+        public static System.Func<Button, bool> hasTooltipOrFocusVisual;
 
-        public static System.Func<Button, bool> bui;
+        public static System.Func<Button, bool> isDisabled;
 
         public static System.Func<LibVLCSharp.Shared.MediaTrack, bool> buj;
 
-        public static System.Func<System.Text.Json.JsonElement, string> buk;
+        public static System.Func<System.Text.Json.JsonElement, string> profileId;
 
-        public static System.Func<System.Text.Json.JsonProperty, string> bul;
+        public static System.Func<System.Text.Json.JsonProperty, string> libraryName;
 
-        public static System.Func<System.Text.Json.JsonProperty, System.Text.Json.JsonElement> bum;
+        public static System.Func<System.Text.Json.JsonProperty, System.Text.Json.JsonElement> libraryValue;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> bun;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> manualCodeKey;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> buo;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> manualCodeValue;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> bup;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> managedCodeKey;
 
-        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> buq;
+        public static System.Func<System.Collections.Generic.KeyValuePair<string, string>, string> managedCodeValue;
 
         public static System.Func<object, PanelAccount> bur;
 
         public static System.Func<object, bool> bus;
 
-        public static System.Func<HistoryEntry, System.DateTime> but;
+        public static System.Func<HistoryEntry, System.DateTime> entryTime;
 
-        public static System.Func<HistoryEntry, bool> buu;
+        public static System.Func<HistoryEntry, bool> isProtectedRecent;
 
-        public static System.Func<HistoryEntry, bool> buv;
+        public static System.Func<HistoryEntry, bool> holdsProtectedRecent;
 
         public static System.Func<System.Windows.Controls.Primitives.UniformGrid, bool> buw;
 
@@ -417,37 +417,37 @@ internal sealed partial class Skin
 
         public static System.Func<object, object> bvb;
 
-        public static System.Func<string, bool> bvc;
+        public static System.Func<string, bool> isServerReport;
 
-        public static System.Func<System.Collections.Generic.IReadOnlyList<RelayAccount>> bvd;
+        public static System.Func<System.Collections.Generic.IReadOnlyList<RelayAccount>> noRelayAccounts;
 
         public static System.Func<System.Windows.Controls.Grid, bool> bve;
 
-        public static System.Func<Button, bool> bvf;
+        public static System.Func<Button, bool> isFavoritesAction;
 
-        public static System.Func<Button, bool> bvg;
+        public static System.Func<Button, bool> hasOrbit;
 
-        public static System.Action bvh;
+        public static System.Action applicationIdleNoOp;
 
-        public static System.Func<Button, AccentOrbit> bvi;
+        public static System.Func<Button, AccentOrbit> orbitOf;
 
         public static System.Func<bool, bool> bvj;
 
-        public static System.Func<int, string> bvk;
+        public static System.Func<int, string> folderLabel;
 
-        public static System.Func<System.Windows.Controls.ListBox, bool> bvl;
+        public static System.Func<System.Windows.Controls.ListBox, bool> isParentalFolderList;
 
-        public static System.Func<System.Windows.Controls.TextBlock, bool> bvm;
+        public static System.Func<System.Windows.Controls.TextBlock, bool> showsText;
 
-        public static System.Func<System.Windows.Controls.TextBlock, string> bvn;
+        public static System.Func<System.Windows.Controls.TextBlock, string> blockText;
 
-        public static System.Func<(string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u), System.DateTimeOffset> bvo;
+        public static System.Func<(string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u), System.DateTimeOffset> requestedAt;
 
         public static System.Func<Button, bool> bvp;
 
         public static System.Func<Button, bool> bvq;
 
-        public static System.Func<SelectorSpotlight, bool> bvr;
+        public static System.Func<SelectorSpotlight, bool> isVisibleSpotlight;
 
         public static System.Action bvs;
 
@@ -489,9 +489,9 @@ internal sealed partial class Skin
 
         public static System.Func<HistoryEntry, string> bwl;
 
-        public static System.Func<System.Windows.Controls.MenuItem, System.Collections.Generic.IEnumerable<System.Windows.Controls.MenuItem>> bwm;
+        public static System.Func<System.Windows.Controls.MenuItem, System.Collections.Generic.IEnumerable<System.Windows.Controls.MenuItem>> subMenuItems;
 
-        public static System.Func<Button, bool> bwn;
+        public static System.Func<Button, bool> isOpenAccountButton;
 
         public static System.Func<int, Profile> bwo;
 
@@ -505,9 +505,9 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.CheckBox, bool> bwt;
 
-        public static System.Func<System.Windows.Controls.CheckBox, bool> bwu;
+        public static System.Func<System.Windows.Controls.CheckBox, bool> isTicked;
 
-        public static System.Func<System.Windows.Controls.CheckBox, string> bwv;
+        public static System.Func<System.Windows.Controls.CheckBox, string> checkBoxTag;
 
         public static System.Func<System.Windows.Controls.ListBox, bool> bww;
 
@@ -573,11 +573,11 @@ internal sealed partial class Skin
 
         public static System.Action byb;
 
-        public static System.Func<SeasonChoice, bool> byc;
+        public static System.Func<SeasonChoice, bool> isSecondSeason;
 
-        public static System.Func<EpisodeChoice, bool> byd;
+        public static System.Func<EpisodeChoice, bool> isSecondEpisode;
 
-        public static System.Func<EpisodeChoice, bool> bye;
+        public static System.Func<EpisodeChoice, bool> isThirdEpisode;
 
         public static System.Func<System.Windows.Controls.TextBox, bool> byf;
 
@@ -593,7 +593,7 @@ internal sealed partial class Skin
 
         public static System.Func<System.Windows.Controls.TextBlock, bool> byl;
 
-        public static System.Windows.Input.MouseButtonEventHandler bym;
+        public static System.Windows.Input.MouseButtonEventHandler swallowDoubleClick;
 
         public static System.Func<Tile, object> byn;
 
@@ -601,173 +601,173 @@ internal sealed partial class Skin
         /// Object equality against the string "active", so a tag that is not a string never
         /// matches.
         /// </summary>
-        internal bool bza(Button b) => Equals(b.Tag, "active");
+        internal bool IsActivePage(Button b) => Equals(b.Tag, "active");
 
-        internal string bze(FolderChoice f) => f.Key;
+        internal string FolderKey(FolderChoice f) => f.Key;
 
-        internal string bzg(ProviderFolder f) => f.Name;
+        internal string PinFolderName(ProviderFolder f) => f.Name;
 
-        internal string bzh(ProviderFolder f) => "id:" + f.Id;
+        internal string PinFolderId(ProviderFolder f) => "id:" + f.Id;
 
-        internal string bzi(ProviderTitle x) => x.Category;
+        internal string TitleCategory(ProviderTitle x) => x.Category;
 
-        internal string bzj(ProviderFolder f) => f.Name;
+        internal string DirectoryFolderName(ProviderFolder f) => f.Name;
 
-        internal string bzk(ProviderFolder f) => f.Name;
+        internal string ShownFolderName(ProviderFolder f) => f.Name;
 
-        internal string bzl(FolderChoice f) => f.Key;
+        internal string ChosenFolderKey(FolderChoice f) => f.Key;
 
-        internal bool bzm(Tile x) => LiveMap.Missing(x.Group);
+        internal bool HasMissingGroup(Tile x) => LiveMap.Missing(x.Group);
 
-        internal bool bzs(Button b) => b.IsMouseOver || b.IsKeyboardFocused;
+        internal bool IsHoveredOrFocused(Button b) => b.IsMouseOver || b.IsKeyboardFocused;
 
-        internal bool bzu(Button b) => Equals(b.Tag, "active");
+        internal bool IsActiveTag(Button b) => Equals(b.Tag, "active");
 
         /// <summary>
         /// A tile with a non-empty series key is listed under its show name, otherwise under its
         /// own name. The check is against the empty string, so a null key also counts as non-empty.
         /// </summary>
-        internal SearchListItem bzv(Tile t) =>
+        internal SearchListItem ToSearchListItem(Tile t) =>
             new SearchListItem(t, t.SeriesKey != "" ? t.Show : t.Name);
 
-        internal ArtTarget cal((Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position) c) => c.Position;
+        internal ArtTarget ArtPosition((Tile Item, System.Windows.Controls.Image Image, string Group, ArtTarget Position) c) => c.Position;
 
-        internal bool cau(Button b) => b.Tag is SearchListItem;
+        internal bool ShowsSearchItem(Button b) => b.Tag is SearchListItem;
 
-        internal bool caw(Place p) =>
+        internal bool IsFavoriteAddPage(Place p) =>
             p.Page == "favorite-add-profiles";
 
         /// <summary>
         /// Rejects both the empty string and "0". Any other text, including whitespace, passes.
         /// </summary>
-        internal bool cbp(string v) => v != "" && v != "0";
-        internal bool cbq(string v) => v != "";
+        internal bool IsSetAndNotZero(string v) => v != "" && v != "0";
+        internal bool IsNotEmpty(string v) => v != "";
 
-        internal bool cbs(SeasonChoice x) => x.Number == 1;
-        internal bool cbt(ManagedCategory f) => f.Visible;
-        internal bool cbu(ManagedCategory f) => f.Visible;
-        internal string cbw(ManagedCategory s) => s.Name;
-        internal bool cbx(Button b) => b.IsEnabled;
+        internal bool IsFirstSeason(SeasonChoice x) => x.Number == 1;
+        internal bool IsVisibleCategory(ManagedCategory f) => f.Visible;
+        internal bool IsCategoryShown(ManagedCategory f) => f.Visible;
+        internal string CategoryName(ManagedCategory s) => s.Name;
+        internal bool IsEnabledButton(Button b) => b.IsEnabled;
 
-        internal string cbz((string From, string To, string Name) x) => x.From;
+        internal string RenamedFrom((string From, string To, string Name) x) => x.From;
 
-        internal bool cca(string g) => !LiveMap.Missing(g);
-        internal bool ccb(string a, string b) => true;
+        internal bool IsKnownGroup(string g) => !LiveMap.Missing(g);
+        internal bool AllowAll(string a, string b) => true;
 
-        internal string ccc(ProviderFolder f) => f.Name;
-        internal string ccd(ProviderFolder c) => c.Name;
-        internal string cce(ProviderFolder c) => c.Name;
-        internal bool ccf(string g) => !LiveMap.Missing(g);
+        internal string PlainFolderName(ProviderFolder f) => f.Name;
+        internal string ProviderFolderName(ProviderFolder c) => c.Name;
+        internal string MergedProviderFolderName(ProviderFolder c) => c.Name;
+        internal bool IsKnownScannedGroup(string g) => !LiveMap.Missing(g);
 
         /// <summary>
         /// Builds a tile whose title is used for both name fields and whose group comes from the
         /// saved favourite. The logo is read from the raw object, and the numeric fields start at
         /// zero with the flag false.
         /// </summary>
-        internal Tile ccy((SavedFavorite Item, SavedFavorite Favorite, object Raw) x) => new(x.Raw, x.Favorite.Title, x.Favorite.Group, Txt(x.Raw, "Logo"), "", x.Favorite.Title, 0, 0, false);
+        internal Tile FavoriteTile((SavedFavorite Item, SavedFavorite Favorite, object Raw) x) => new(x.Raw, x.Favorite.Title, x.Favorite.Group, Txt(x.Raw, "Logo"), "", x.Favorite.Title, 0, 0, false);
 
         /// <summary>
         /// Exact, case-sensitive match on both the kind and the title.
         /// </summary>
-        internal bool cdd(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
-        internal bool cde(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
-        internal bool cdf(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
-        internal bool cdg(string s) => s != "";
-        internal System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>> cdi(System.Threading.CancellationToken t) => Metadata.Get("matchday", "this", t);
+        internal bool MatchesAddedPatternMovie(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
+        internal bool MatchesRemovedPatternMovie(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
+        internal bool MatchesReaddedPatternMovie(SavedFavorite r) => r.Kind == "Movie" && r.Title == "Pattern Movie";
+        internal bool HasText(string s) => s != "";
+        internal System.Threading.Tasks.Task<System.Collections.Generic.List<Listing>> LoadThisMatchday(System.Threading.CancellationToken t) => Metadata.Get("matchday", "this", t);
 
-        internal bool cdj(Listing r) => r.Crest != "";
+        internal bool HasCrest(Listing r) => r.Crest != "";
 
-        internal string cdk(Listing r) => r.Competition;
-        internal string cdo(HistoryEntry e) => e.Key;
+        internal string CompetitionName(Listing r) => r.Competition;
+        internal string HistoryKey(HistoryEntry e) => e.Key;
 
-        internal void ceg() { }
+        internal void DoNothing() { }
 
-        internal bool cel(string x) => x != null;
+        internal bool IsNotNull(string x) => x != null;
 
-        internal string cep(ProviderFolder x) => x.Name;
+        internal string LiveFolderName(ProviderFolder x) => x.Name;
         /// <summary>
         /// Trims before comparing, so whitespace-only text is rejected. A null value throws here,
-        /// unlike cel, which only tests for null.
+        /// unlike IsNotNull, which only tests for null.
         /// </summary>
-        internal bool ceq(string x) => x.Trim() != "";
+        internal bool IsNotBlank(string x) => x.Trim() != "";
 
-        internal string cer(ProviderFolder c) => c.Name;
+        internal string LookupFolderName(ProviderFolder c) => c.Name;
 
-        internal bool ces(ParentFolderRow f) => f.Editable;
+        internal bool IsEditable(ParentFolderRow f) => f.Editable;
 
-        internal bool ceu(object a) => Txt(a, "Name") == "GALRETO test";
+        internal bool IsGalretoTestAccount(object a) => Txt(a, "Name") == "GALRETO test";
 
         /// <summary>
         /// Finds controls by automation name, so renaming that label in the view breaks these
         /// lookups.
         /// </summary>
-        internal bool cev(Button b) => System.Windows.Automation.AutomationProperties.GetName(b) == "More";
+        internal bool IsMoreButton(Button b) => System.Windows.Automation.AutomationProperties.GetName(b) == "More";
 
-        internal bool cew(Grid g) => System.Windows.Automation.AutomationProperties.GetName(g) == "Live video viewport";
+        internal bool IsLiveViewport(Grid g) => System.Windows.Automation.AutomationProperties.GetName(g) == "Live video viewport";
 
-        internal bool cex(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
+        internal bool IsFolderList(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
 
-        internal void cey() { }
+        internal void NoOp() { }
 
-        internal bool cez(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
+        internal bool IsFolderListToSelect(System.Windows.Controls.ListBox x) => System.Windows.Automation.AutomationProperties.GetName(x) == "Folders";
 
-        internal bool cfa(FolderChoice f) => f.Key == "Sport";
+        internal bool IsSportFolderLoaded(FolderChoice f) => f.Key == "Sport";
 
-        internal bool cfb(FolderChoice f) => f.Key == "Sport";
+        internal bool IsSportFolderToSelect(FolderChoice f) => f.Key == "Sport";
 
         /// <summary>
         /// Ordinal, case-sensitive prefix test on the automation id.
         /// </summary>
-        internal bool cfo(Button b) =>
+        internal bool IsPageButton(Button b) =>
             System.Windows.Automation.AutomationProperties.GetAutomationId(b).StartsWith("page-", System.StringComparison.Ordinal);
         /// <summary>
         /// True if the tooltip service is enabled, a tooltip is set, or a focus visual style is
         /// set. Any one of them is enough.
         /// </summary>
-        internal bool cfp(Button b) =>
+        internal bool HasTooltipOrFocusVisual(Button b) =>
             ToolTipService.GetIsEnabled(b) || b.ToolTip != null || b.FocusVisualStyle != null;
-        internal bool cfq(Button b) => !b.IsEnabled;
+        internal bool IsDisabled(Button b) => !b.IsEnabled;
 
-        internal System.DateTime cgb(HistoryEntry e) => e.At;
-        internal bool cgc(HistoryEntry e) => e.Item is ProtectedRecent;
-        internal bool cgd(HistoryEntry e) => e.Item is ProtectedRecent;
+        internal System.DateTime EntryTime(HistoryEntry e) => e.At;
+        internal bool IsProtectedRecent(HistoryEntry e) => e.Item is ProtectedRecent;
+        internal bool HoldsProtectedRecent(HistoryEntry e) => e.Item is ProtectedRecent;
 
         /// <summary>
         /// Ordinal prefix test that includes the trailing space, so "Server:x" does not match.
         /// </summary>
-        internal bool cgk(string x) => x.StartsWith("Server: ", System.StringComparison.Ordinal);
+        internal bool IsServerReport(string x) => x.StartsWith("Server: ", System.StringComparison.Ordinal);
 
         /// <summary>
         /// Always returns a shared empty list, never null.
         /// </summary>
-        internal System.Collections.Generic.IReadOnlyList<RelayAccount> cgl() => System.Array.Empty<RelayAccount>();
+        internal System.Collections.Generic.IReadOnlyList<RelayAccount> NoRelayAccounts() => System.Array.Empty<RelayAccount>();
 
         /// <summary>
         /// Makes a numbered folder label, for example 3 gives "Folder 3".
         /// </summary>
-        internal string cgs(int i) => "Folder " + i;
-        internal bool cgt(System.Windows.Controls.ListBox x) =>
+        internal string FolderLabel(int i) => "Folder " + i;
+        internal bool IsParentalFolderList(System.Windows.Controls.ListBox x) =>
             System.Windows.Automation.AutomationProperties.GetName(x) == "Parental folders";
         /// <summary>
         /// Needs the block to be visible on screen and to have text. Empty text does not count.
         /// </summary>
-        internal bool cgu(System.Windows.Controls.TextBlock t) => t.IsVisible && !string.IsNullOrEmpty(t.Text);
-        internal string cgv(System.Windows.Controls.TextBlock t) => t.Text;
-        internal System.DateTimeOffset cgw((string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u) x) => x.req;
+        internal bool ShowsText(System.Windows.Controls.TextBlock t) => t.IsVisible && !string.IsNullOrEmpty(t.Text);
+        internal string BlockText(System.Windows.Controls.TextBlock t) => t.Text;
+        internal System.DateTimeOffset RequestedAt((string kind, System.DateTimeOffset req, System.DateTimeOffset done, object u) x) => x.req;
 
-        internal bool chv(Button b) => Equals(b.Content, "Open Account");
+        internal bool IsOpenAccountButton(Button b) => Equals(b.Content, "Open Account");
         /// <summary>
         /// An indeterminate (null) check state counts as unchecked.
         /// </summary>
-        internal bool cic(System.Windows.Controls.CheckBox f) =>
+        internal bool IsTicked(System.Windows.Controls.CheckBox f) =>
             f.IsChecked.GetValueOrDefault();
         /// <summary>
         /// A direct cast, so a non-string tag throws. A null tag gives null.
         /// </summary>
-        internal string cid(System.Windows.Controls.CheckBox f) =>
+        internal string CheckBoxTag(System.Windows.Controls.CheckBox f) =>
             (string)f.Tag;
 
-        internal void cju(object a, System.Windows.Input.MouseButtonEventArgs e)
+        internal void SwallowDoubleClick(object a, System.Windows.Input.MouseButtonEventArgs e)
         {
             // Swallows the second and later clicks of a double click. Single clicks are left
             // unhandled and pass on to other handlers.
@@ -782,18 +782,18 @@ internal sealed partial class Skin
     /// Shared state for sync operations: whether the run is forced, and the Skin whose sync state
     /// is consulted.
     /// </summary>
-    private sealed class ax
+    private sealed class SyncRun
     {
         public bool force;
 
-        public Skin cjw;
+        public Skin owner;
     }
 
     /// <summary>
     /// State captured for one sync operation: the id, the key it started with, its token, and the
     /// source used to stop it.
     /// </summary>
-    private sealed class ay
+    private sealed class SyncOperation
     {
         public string id;
 
@@ -803,24 +803,24 @@ internal sealed partial class Skin
 
         public System.Threading.CancellationTokenSource operation;
 
-        public ax cjx;
+        public SyncRun run;
 
         /// <summary>
         /// An operation stays current only while its token is not cancelled, its id is still among
         /// the sync ids, and that id's identity still equals the key captured at the start. A
         /// changed key means the entry was replaced.
         /// </summary>
-        internal bool cjy() => !token.IsCancellationRequested && cjx.cjw.SyncIds().Contains(id) &&
-                                  cjx.cjw.SyncIdentity(id) == key;
+        internal bool IsCurrent() => !token.IsCancellationRequested && run.owner.SyncIds().Contains(id) &&
+                                  run.owner.SyncIdentity(id) == key;
 
-        internal void cjz(object a, System.EventArgs b)
+        internal void CancelWhenLost(object a, System.EventArgs b)
         {
             // Because && binds tighter than ||, this cancels when the operation is no longer
             // current. Otherwise it cancels only when not forced and either playback is busy or
             // the catalog budget has no room. A forced run ignores the busy and budget checks but
             // still stops when stale.
-            if (!cjy() || !cjx.force && (cjx.cjw.CatalogPlaybackBusy() ||
-                                         !cjx.cjw.catalogBudget.Available()))
+            if (!IsCurrent() || !run.force && (run.owner.CatalogPlaybackBusy() ||
+                                         !run.owner.catalogBudget.Available()))
             {
                 // Cancels the shared source, which ends the operation, not just this one check.
                 // This handler has the shape of an event or timer callback, so it can run many
@@ -834,7 +834,7 @@ internal sealed partial class Skin
     /// Inputs shared by one section sync pass: the active section, the section and login sources,
     /// whether the sync is full, and the cancellation token.
     /// </summary>
-    private sealed class bb
+    private sealed class SectionSyncPass
     {
         public string active;
 
@@ -844,42 +844,42 @@ internal sealed partial class Skin
 
         public System.Threading.CancellationToken ct;
 
-        public System.Func<string, bool> ckj;
+        public System.Func<string, bool> matchesActive;
 
         /// <summary>
         /// "replays" is treated as the "live" section, so a replays view matches and syncs live.
         /// Any other active value must match exactly.
         /// </summary>
-        internal bool ckk(string s) => s == (active == "replays" ? "live" : active);
+        internal bool MatchesActive(string s) => s == (active == "replays" ? "live" : active);
     }
 
     /// <summary>
     /// Syncs one section kind using the shared pass settings.
     /// </summary>
-    private sealed class bc
+    private sealed class SectionKindSync
     {
         public string kind;
 
-        public bb ckl;
+        public SectionSyncPass pass;
 
         /// <summary>
         /// Passes the inverse of the full flag, so a full sync asks the section for the
         /// non-incremental form. Cancellation comes from the shared token.
         /// </summary>
-        internal System.Threading.Tasks.Task<bool> ckm() => ckl.source.sections.SyncSection(kind, !ckl.full, ckl.ct);
+        internal System.Threading.Tasks.Task<bool> SyncKind() => pass.source.sections.SyncSection(kind, !pass.full, pass.ct);
     }
 
     /// <summary>
     /// Waits for the screen to settle for one named section. The section name is put in front of
     /// every failure message thrown by this helper and by the folder header check.
     /// </summary>
-    private sealed class bd
+    private sealed class SectionWaiter
     {
         public string section;
 
-        public Skin ckn;
+        public Skin owner;
 
-        internal async System.Threading.Tasks.Task cko(
+        internal async System.Threading.Tasks.Task WaitUntil(
             System.Func<bool> condition,
             string failure)
         {
@@ -889,7 +889,7 @@ internal sealed partial class Skin
             {
                 // Forces a layout pass before each check, so the condition reads sizes, visibility
                 // and text as they are now rather than waiting for the dispatcher to catch up.
-                ckn.window.UpdateLayout();
+                owner.window.UpdateLayout();
                 // The condition is checked before the first delay, so a screen that is already
                 // settled returns at once without waiting.
                 if (condition())
@@ -910,20 +910,20 @@ internal sealed partial class Skin
     /// Drives and checks the folder list for one section, using the shared wait helper for the
     /// section name and the Skin.
     /// </summary>
-    private sealed class be
+    private sealed class FolderListProbe
     {
         public System.Windows.Controls.ListBox list;
 
         public int visible;
 
-        public bd ckp;
+        public SectionWaiter waiter;
 
         /// <summary>
         /// Sends a key to the list as a PreviewKeyDown event from the primary keyboard. Handlers on
         /// the tunnelling preview route see it as if it were typed, without the list needing real
         /// keyboard focus.
         /// </summary>
-        internal void ckq(System.Windows.Input.Key key) =>
+        internal void SendKey(System.Windows.Input.Key key) =>
             list.RaiseEvent(new System.Windows.Input.KeyEventArgs(
                 System.Windows.Input.Keyboard.PrimaryDevice,
                 System.Windows.PresentationSource.FromVisual(list),
@@ -934,22 +934,21 @@ internal sealed partial class Skin
         /// Confirms that the folder header matches the selected index. It throws instead of
         /// returning false, so a caller cannot ignore a mismatch.
         /// </summary>
-        internal void ckr(int index)
+        internal void CheckFolderHeader(int index)
         {
             // Index 0 is shown as "ALL". Every other index is shown as its number.
-            var b = index == 0 ? "ALL" : index.ToString();
             // The total leaves out one item, so a list of 5 items at index 2 expects "FOLDERS   2
             // / 4", with three spaces after the word. At index 0 it expects "FOLDERS   ALL / 4".
-            var want = "FOLDERS   " + b + " / " +
+            var want = "FOLDERS   " + (index == 0 ? "ALL" : index.ToString()) + " / " +
                        (list.Items.Count - 1);
             // Both the list's automation help text and a visible text block under the home deck
             // must show the exact same string. If either one is stale, hidden or missing, the
             // check fails.
             if (System.Windows.Automation.AutomationProperties.GetHelpText(list) != want ||
-                !Logical(ckp.ckn.home.Deck).OfType<System.Windows.Controls.TextBlock>().Any(
+                !Logical(waiter.owner.home.Deck).OfType<System.Windows.Controls.TextBlock>().Any(
                     t => t.IsVisible && t.Text == want))
             {
-                throw new System.Exception(ckp.section + ": wrong folder header, expected " + want);
+                throw new System.Exception(waiter.section + ": wrong folder header, expected " + want);
             }
         }
     }
