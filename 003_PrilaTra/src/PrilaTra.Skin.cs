@@ -34,7 +34,7 @@ sealed partial class Skin
 {
     sealed partial class DiagnosticsPanel
     {
-        internal PlaylistDiagnostics.Sample cru(Uri uri)
+        internal PlaylistDiagnostics.Sample CachedSample(Uri uri)
         {
             SourceObservation observation;
             // A cached stream sample is reused for only 30 seconds after it was taken. After that
@@ -47,21 +47,21 @@ sealed partial class Skin
         /// <summary>
         /// True while a wait period returned by the provider has not yet passed.
         /// </summary>
-        internal bool crv() => DiagWait(id) > DateTimeOffset.UtcNow;
+        internal bool ProviderWaitPending() => DiagWait(id) > DateTimeOffset.UtcNow;
         /// <summary>
-        /// Starts a check from a click, a load or a refresh; crz itself returns at once while one
+        /// Starts a check from a click, a load or a refresh; RunCheck itself returns at once while one
         /// is running or the page has closed.
         /// </summary>
-        internal async void crq() => await crz();
-        internal void crw() => crq();
-        internal void crx(object a, RoutedEventArgs b) => crq();
-        internal void cry(object a, RoutedEventArgs b)
+        internal async void StartCheck() => await RunCheck();
+        internal void CheckOnRefresh() => StartCheck();
+        internal void CheckOnClick(object a, RoutedEventArgs b) => StartCheck();
+        internal void CheckOnLoad(object a, RoutedEventArgs b)
         {
             // An automatic check on load runs only when there is no cached result, no fixture, and
             // no wait period pending.
-            if (!cached && !owner.VpnFixture && !page.IsCancellationRequested && NextRun() <= DateTimeOffset.UtcNow) crq();
+            if (!cached && !owner.VpnFixture && !page.IsCancellationRequested && NextRun() <= DateTimeOffset.UtcNow) StartCheck();
         }
-        public async Task crz()
+        public async Task RunCheck()
         {
             // These early returns happen before busy is set, so the finally block never runs for
             // them.
@@ -134,8 +134,8 @@ sealed partial class Skin
                     Playback, route.csa, blocked,
                     secs => SetWait(id, secs),
                     Remember,
-                    cru,
-                    null, crv, countProbe, false), Show, linked.Token);
+                    CachedSample,
+                    null, ProviderWaitPending, countProbe, false), Show, linked.Token);
                 // Results from a check whose page closed are never cached or shown.
                 if (page.IsCancellationRequested) return;
                 // The cache holds at most 16 entries. One enumerated key is dropped before the new

@@ -357,11 +357,11 @@ sealed partial class Skin {
         panel.Show(cached ? retained : reportState);
         // refreshChecking fires once and then clears itself. It skips the check while one is
         // running, so an external refresh cannot overlap a check.
-        refreshChecking = () => { if (!panel.busy) panel.crq(); refreshChecking = null; };
-        retry.Click += (_, _) => panel.crq();
+        refreshChecking = () => { if (!panel.busy) panel.StartCheck(); refreshChecking = null; };
+        retry.Click += (_, _) => panel.StartCheck();
         panel.UpdateRetry();
         // On load a check starts by itself only without a recent result, a fixture or a wait.
-        root.Loaded += panel.cry;
+        root.Loaded += panel.CheckOnLoad;
         return root;
     }
     void CheckReportGeometry(FrameworkElement surface, string terminalName) {
