@@ -76,7 +76,7 @@ sealed partial class Skin
             CancellationTokenSource linked = null;
             try
             {
-                cz route = new() { crz = this, initial = core?.Read() };
+                DiagnosticRoute route = new() { panel = this, initial = core?.Read() };
                 mode.Text = "PLAYLIST   " + owner.NameOf(id) + "     •     CONNECTION   " + RouteName(core).ToUpperInvariant();
                 PlaylistCheckResult start = new()
                 {
@@ -130,8 +130,8 @@ sealed partial class Skin
                 }
                 var result = await PlaylistDiagnostics.Run(new CheckTarget(target, login, core != null, RouteName(core), catalog, network, selected, bypass,
                     core?.Web ?? PlaylistDiagnostics.Direct, core == null ? PlaylistDiagnostics.Direct : PlaylistDiagnostics.Local,
-                    route.csb,
-                    Playback, route.csa, blocked,
+                    route.MediaAllowed,
+                    Playback, route.Unchanged, blocked,
                     secs => SetWait(id, secs),
                     Remember,
                     CachedSample,
@@ -169,24 +169,24 @@ sealed partial class Skin
             finally { linked?.Dispose(); busy = false; UpdateRetry(); }
         }
     }
-    sealed class cz
+    sealed class DiagnosticRoute
     {
         public RelayCore.Readout initial;
-        public DiagnosticsPanel crz;
+        public DiagnosticsPanel panel;
         /// <summary>
         /// The route counts as unchanged only while three things hold: the diagnostic scope is the
         /// same, the relay core is the same instance, and on the protected route the connection is
         /// still up with the same Since value seen at the start.
         /// </summary>
-        internal bool csa() => crz.owner.DiagnosticScope(crz.id) == crz.scope
-            && ReferenceEquals(RelayHost.Core, crz.core)
-            && (crz.core == null || (crz.core.Read().Since == initial?.Since && crz.core.Connected));
+        internal bool Unchanged() => panel.owner.DiagnosticScope(panel.id) == panel.scope
+            && ReferenceEquals(RelayHost.Core, panel.core)
+            && (panel.core == null || (panel.core.Read().Since == initial?.Since && panel.core.Connected));
         /// <summary>
         /// On the protected route, a URL may be probed only while the route is unchanged and the
         /// gateway reports no playback block for this playlist. Every URL must also pass Safe.
         /// </summary>
-        internal bool csb(Uri u) => PlaylistDiagnostics.Safe(u)
-                        && (crz.core == null || (csa() && crz.gate?.PlaybackBlock(crz.id, u.AbsoluteUri) == null));
+        internal bool MediaAllowed(Uri u) => PlaylistDiagnostics.Safe(u)
+                        && (panel.core == null || (Unchanged() && panel.gate?.PlaybackBlock(panel.id, u.AbsoluteUri) == null));
     }
     sealed class da
     {
