@@ -188,10 +188,10 @@ sealed partial class Skin
         internal bool MediaAllowed(Uri u) => PlaylistDiagnostics.Safe(u)
                         && (panel.core == null || (Unchanged() && panel.gate?.PlaybackBlock(panel.id, u.AbsoluteUri) == null));
     }
-    sealed class da
+    sealed class PortalCategoryProbe
     {
         public StalkerGateway adapter;
-        public async Task<int> csc(CancellationToken token)
+        public async Task<int> CountCategories(CancellationToken token)
         {
             using JsonDocument document = JsonDocument.Parse(await adapter.Read("get_live_categories", null, token));
             return document.RootElement.GetArrayLength();
