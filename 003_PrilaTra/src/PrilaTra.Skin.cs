@@ -197,12 +197,12 @@ sealed partial class Skin
             return document.RootElement.GetArrayLength();
         }
     }
-    sealed class dd
+    sealed class ReportBounds
     {
         public string terminalName;
         public FrameworkElement surface;
-        internal bool csd(TextBox t) => AutomationProperties.GetName(t) == terminalName;
-        internal Rect cse(FrameworkElement e) => e.TransformToAncestor(surface).TransformBounds(new Rect(e.RenderSize));
+        internal bool IsTerminal(TextBox t) => AutomationProperties.GetName(t) == terminalName;
+        internal Rect BoundsOf(FrameworkElement e) => e.TransformToAncestor(surface).TransformBounds(new Rect(e.RenderSize));
     }
     sealed class dg
     {

@@ -374,10 +374,10 @@ sealed partial class Skin {
             AutomationProperties.GetAutomationId(t) == "DiagnosticSummary");
         var activity = Logical(surface).OfType<FrameworkElement>().Single(e =>
             AutomationProperties.GetName(e) == "Diagnostic activity");
-        // Bounds are taken in the surface's space by the check's closure class dd (PrilaTra.Skin.cs).
-        var bounds = new dd { terminalName = terminalName, surface = surface };
-        var text = bounds.cse(reportText); var button = bounds.cse(retry);
-        var summary = bounds.cse(steady);
+        // Bounds are taken in the surface's space by the check's closure class ReportBounds (PrilaTra.Skin.cs).
+        var bounds = new ReportBounds { terminalName = terminalName, surface = surface };
+        var text = bounds.BoundsOf(reportText); var button = bounds.BoundsOf(retry);
+        var summary = bounds.BoundsOf(steady);
         var inside = new Point(
             text.Left + text.Width * 0.5, text.Top + text.Height * 0.45);
         var hit = surface.InputHitTest(inside) as DependencyObject;
