@@ -204,9 +204,9 @@ sealed partial class Skin
         internal bool IsTerminal(TextBox t) => AutomationProperties.GetName(t) == terminalName;
         internal Rect BoundsOf(FrameworkElement e) => e.TransformToAncestor(surface).TransformBounds(new Rect(e.RenderSize));
     }
-    sealed class dg
+    sealed class FavoriteWall
     {
-        public Skin csj;
+        public Skin owner;
         public string kind;
         public bool opening;
         public CancellationToken ct;
@@ -218,112 +218,112 @@ sealed partial class Skin
         public int slot;
         public TextBlock state;
         public Grid root;
-        public Func<object, bool> csk;
-        internal void csl() => csj.Enter(new Place("favorite-add-profiles", "", kind));
-        internal async void csm(SearchListItem result)
+        public Func<object, bool> profileFilter;
+        internal void AddFavorite() => owner.Enter(new Place("favorite-add-profiles", "", kind));
+        internal async void OpenEntry(SearchListItem result)
         {
             // opening stops a second activation while an entry is still opening.
             if (opening || ct.IsCancellationRequested || result.Link is not FavoriteWallEntry entry) return;
             opening = true;
             // Both identity and position are remembered. This lets focus come back to the same
             // title, or near its old position if the title has gone.
-            csj.favoriteItemCursor[page.Tab] = (entry.Identity, entries.FindIndex(x => x.Identity == entry.Identity));
-            try { await csj.OpenFavoriteEntry(entry, ct); }
+            owner.favoriteItemCursor[page.Tab] = (entry.Identity, entries.FindIndex(x => x.Identity == entry.Identity));
+            try { await owner.OpenFavoriteEntry(entry, ct); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception ex) { if (!ct.IsCancellationRequested) csj.FavoriteRouteError(notices, ex); }
+            catch (Exception ex) { if (!ct.IsCancellationRequested) owner.FavoriteRouteError(notices, ex); }
             finally { opening = false; }
         }
-        internal void csn() => @add.Focus();
-        internal ContextMenu cso(SearchListItem result) => result.Link is not FavoriteWallEntry e ? null
-            : csj.BookmarkActions(e.Owner, e.Saved, csj.ShowHome);
-        internal void csp(SearchListItem result, Button button)
+        internal void FocusAdd() => @add.Focus();
+        internal ContextMenu EntryMenu(SearchListItem result) => result.Link is not FavoriteWallEntry e ? null
+            : owner.BookmarkActions(e.Owner, e.Saved, owner.ShowHome);
+        internal void RememberCursor(SearchListItem result, Button button)
         {
             object data = result.Link;
             if (data is FavoriteWallEntry e)
-                csj.favoriteItemCursor[page.Tab] = (e.Identity, entries.FindIndex(x => x.Identity == e.Identity));
+                owner.favoriteItemCursor[page.Tab] = (e.Identity, entries.FindIndex(x => x.Identity == e.Identity));
         }
-        internal void csq()
+        internal void RestoreFocus()
         {
             if (ct.IsCancellationRequested) return;
-            var cursor = csj.favoriteItemCursor.GetValueOrDefault(page.Tab);
+            var cursor = owner.favoriteItemCursor.GetValueOrDefault(page.Tab);
             // A negative index means nothing could be restored, so focus goes to Add instead.
             int restored = PrilaTra.Core.UiParityPolicy.RestoreIndex(entries.Select(e => e.Identity).ToArray(), cursor.Item, cursor.Cursor);
             if (restored >= 0) grid.FocusAt(restored); else @add.Focus();
         }
-        internal async Task csr()
+        internal async Task LoadEntries()
         {
             try
             {
-                if (!csj.FavoriteDisplayAccess(kind, slot, false))
+                if (!owner.FavoriteDisplayAccess(kind, slot, false))
                 {
                     state.Text = "This folder is locked.";
-                    notices.Children.Add(csj.Choice("Unlock folder", css, "PIN"));
+                    notices.Children.Add(owner.Choice("Unlock folder", UnlockFolder, "PIN"));
                     return;
                 }
                 // The profile filter is created once and reused. With an empty page id every
                 // profile is included.
-                foreach (object p in csj.Profiles(false, false).Where(csk ??= cst).ToArray())
+                foreach (object p in owner.Profiles(false, false).Where(profileFilter ??= ProfileShown).ToArray())
                 {
                     ct.ThrowIfCancellationRequested();
                     string id = Txt(p, "Id");
-                    if (!csj.FavoriteSectionAllowed(id, kind)) continue;
+                    if (!owner.FavoriteSectionAllowed(id, kind)) continue;
                     // A locked playlist that has not been unlocked adds only a PIN notice. Its
                     // favorites are never read.
-                    if (csj.options.PinHash != "" && csj.options.Locked.Contains(id) && !csj.unlocked.Contains(id))
-                    { notices.Children.Add(csj.Choice("Unlock playlist · " + csj.NameOf(id), () => { if (csj.FavoriteSectionAllowed(id, kind) && csj.Access(id)) csj.ShowHome(); }, "PIN")); continue; }
+                    if (owner.options.PinHash != "" && owner.options.Locked.Contains(id) && !owner.unlocked.Contains(id))
+                    { notices.Children.Add(owner.Choice("Unlock playlist · " + owner.NameOf(id), () => { if (owner.FavoriteSectionAllowed(id, kind) && owner.Access(id)) owner.ShowHome(); }, "PIN")); continue; }
                     try
                     {
                         // Legacy rows are merged first from the original rows. Saved rows are
                         // loaded only while legacy items are still pending.
-                        csj.MergeLegacy(id, csj.OriginalRows(id));
-                        var shelf = csj.Shelf(id);
+                        owner.MergeLegacy(id, owner.OriginalRows(id));
+                        var shelf = owner.Shelf(id);
                         if (shelf.PendingLegacy.Count > 0)
                         {
-                            IEnumerable r = await csj.SavedRows(id, ct);
+                            IEnumerable r = await owner.SavedRows(id, ct);
                             ct.ThrowIfCancellationRequested();
-                            if (r != null) csj.MergeLegacy(id, r);
+                            if (r != null) owner.MergeLegacy(id, r);
                         }
                         FavoriteSlot ownerFolder = shelf.Folder(kind, slot);
                         // Hidden folders are skipped with no notice.
                         if (ownerFolder.Hidden) continue;
                         // A locked folder needs a grant for this exact profile, kind and slot.
                         // Without it, only an unlock notice is shown.
-                        if (csj.FolderLocked(id, ownerFolder) && !csj.favoriteGrants.Contains(csj.FolderPrivacyKey(id, kind, slot)))
-                        { notices.Children.Add(csj.Choice("Unlock folder · " + csj.NameOf(id), () => { if (csj.FavoriteSectionAllowed(id, kind) && csj.FavoriteAccess(id, ownerFolder, false)) csj.ShowHome(); }, "PIN")); continue; }
+                        if (owner.FolderLocked(id, ownerFolder) && !owner.favoriteGrants.Contains(owner.FolderPrivacyKey(id, kind, slot)))
+                        { notices.Children.Add(owner.Choice("Unlock folder · " + owner.NameOf(id), () => { if (owner.FavoriteSectionAllowed(id, kind) && owner.FavoriteAccess(id, ownerFolder, false)) owner.ShowHome(); }, "PIN")); continue; }
                         HashSet<string> protectedKeys = new();
                         foreach (SavedFavorite f in shelf.In(kind, slot))
                         {
-                            if (!csj.FavoriteGroupAllowed(id, f.Kind, f.Group)) continue;
-                            Tile t = csj.FavoritePicture(id, f);
+                            if (!owner.FavoriteGroupAllowed(id, f.Kind, f.Group)) continue;
+                            Tile t = owner.FavoritePicture(id, f);
                             // Hidden titles are left out, and the keys they need are collected so
                             // that one PIN can reveal them all.
-                            if (!csj.ContentVisible(id, t.Item, f.Group)) { protectedKeys.UnionWith(csj.Needed(id, t.Item, f.Group)); continue; }
+                            if (!owner.ContentVisible(id, t.Item, f.Group)) { protectedKeys.UnionWith(owner.Needed(id, t.Item, f.Group)); continue; }
                             entries.Add(new FavoriteWallEntry(id, ownerFolder, f, t));
                         }
                         if (protectedKeys.Count > 0)
-                            notices.Children.Add(csj.Choice("Unlock protected favorites · " + csj.NameOf(id), () =>
-                            { if (!ct.IsCancellationRequested && csj.FavoriteSectionAllowed(id, kind) && csj.Access(id) && csj.AskPin()) { csj.GrantParentKeys(protectedKeys); csj.ShowHome(); } }, "PIN"));
+                            notices.Children.Add(owner.Choice("Unlock protected favorites · " + owner.NameOf(id), () =>
+                            { if (!ct.IsCancellationRequested && owner.FavoriteSectionAllowed(id, kind) && owner.Access(id) && owner.AskPin()) { owner.GrantParentKeys(protectedKeys); owner.ShowHome(); } }, "PIN"));
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                    catch (Exception ex) { csj.FavoriteRouteError(notices, ex); }
+                    catch (Exception ex) { owner.FavoriteRouteError(notices, ex); }
                 }
                 ct.ThrowIfCancellationRequested();
-                grid.Show(entries.Select(csu).ToArray(), false, false);
+                grid.Show(entries.Select(ToItem).ToArray(), false, false);
                 state.Text = entries.Count == 0 ? "This folder has no visible favorites. Use Add to choose a title." : entries.Count + " saved titles";
                 // Restoring focus waits for Input priority, or for Loaded, so the grid has been
                 // laid out before focus moves.
-                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, (Action)csq);
-                else root.Loaded += (_, _) => csq();
+                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, (Action)RestoreFocus);
+                else root.Loaded += (_, _) => RestoreFocus();
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         }
-        internal void css()
+        internal void UnlockFolder()
         {
-            if (csj.FavoriteDisplayAccess(kind, slot, false)) csj.ShowHome();
+            if (owner.FavoriteDisplayAccess(kind, slot, false)) owner.ShowHome();
         }
-        internal bool cst(object p) => page.Id == "" || Txt(p, "Id") == page.Id;
-        internal SearchListItem csu(FavoriteWallEntry e) => new(e, e.Saved.Title + " · " + csj.NameOf(e.Owner));
-        internal void csv(object a, RoutedEventArgs b) => csq();
+        internal bool ProfileShown(object p) => page.Id == "" || Txt(p, "Id") == page.Id;
+        internal SearchListItem ToItem(FavoriteWallEntry e) => new(e, e.Saved.Title + " · " + owner.NameOf(e.Owner));
+        internal void RestoreFocusOnLoad(object a, RoutedEventArgs b) => RestoreFocus();
     }
     sealed class dh
     {
@@ -333,18 +333,18 @@ sealed partial class Skin
     sealed class dj
     {
         public string id;
-        public dg csy;
+        public FavoriteWall csy;
         internal void csz()
-        { if (csy.csj.FavoriteSectionAllowed(id, csy.kind) && csy.csj.Access(id)) csy.csj.ShowHome(); }
+        { if (csy.owner.FavoriteSectionAllowed(id, csy.kind) && csy.owner.Access(id)) csy.owner.ShowHome(); }
     }
     sealed class dk
     {
         public FavoriteSlot ownerFolder;
         public HashSet<string> protectedKeys;
         public dj cta;
-        internal void ctb() { if (cta.csy.csj.FavoriteSectionAllowed(cta.id, cta.csy.kind) && cta.csy.csj.FavoriteAccess(cta.id, ownerFolder, false)) cta.csy.csj.ShowHome(); }
+        internal void ctb() { if (cta.csy.owner.FavoriteSectionAllowed(cta.id, cta.csy.kind) && cta.csy.owner.FavoriteAccess(cta.id, ownerFolder, false)) cta.csy.owner.ShowHome(); }
         internal void ctc()
-        { if (cta.csy.ct.IsCancellationRequested || !cta.csy.csj.FavoriteSectionAllowed(cta.id, cta.csy.kind) || !cta.csy.csj.Access(cta.id) || !cta.csy.csj.AskPin()) return; cta.csy.csj.GrantParentKeys(protectedKeys); cta.csy.csj.ShowHome(); }
+        { if (cta.csy.ct.IsCancellationRequested || !cta.csy.owner.FavoriteSectionAllowed(cta.id, cta.csy.kind) || !cta.csy.owner.Access(cta.id) || !cta.csy.owner.AskPin()) return; cta.csy.owner.GrantParentKeys(protectedKeys); cta.csy.owner.ShowHome(); }
     }
     sealed partial class dn
     {

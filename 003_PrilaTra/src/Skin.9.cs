@@ -163,10 +163,10 @@ internal sealed partial class Skin {
             });
         }, false) { UpFromFirst = () => Focus(add) };
         grid.UseFavoriteCards(kind == "Live");
-        // The wall keeps its cursor and menus in dg, the closure its locals describe.
-        var wall = new dg { csj = this, kind = kind, slot = slot, ct = ct, page = page, entries = entries, notices = notices, add = add, grid = grid, state = state, root = root };
-        grid.MenuFor = wall.cso;
-        grid.Highlight = wall.csp;
+        // The wall keeps its cursor and menus in FavoriteWall, the closure its locals describe.
+        var wall = new FavoriteWall { owner = this, kind = kind, slot = slot, ct = ct, page = page, entries = entries, notices = notices, add = add, grid = grid, state = state, root = root };
+        grid.MenuFor = wall.EntryMenu;
+        grid.Highlight = wall.RememberCursor;
         Row(shell, grid, 2);
 
         void Render() {
@@ -182,10 +182,10 @@ internal sealed partial class Skin {
                 var owner = Txt(profileValue, "Id");
                 var profileName = NameOf(owner);
                 // Favourites saved by an older version join the shelf before it is listed, as the
-                // wall's closure dg does.
+                // wall's closure FavoriteWall does.
                 MergeLegacy(owner, OriginalRows(owner));
                 var shelf = Shelf(owner);
-                // A folder this playlist hides is skipped with no notice, as dg does.
+                // A folder this playlist hides is skipped with no notice, as FavoriteWall does.
                 if (shelf.Folder(kind, slot).Hidden) continue;
                 foreach (var saved in shelf.In(kind, slot)) {
                     if (!FavoriteItemVisible(owner, saved, Stub(saved))) { hidden++; continue; }
