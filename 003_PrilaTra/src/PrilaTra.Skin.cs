@@ -325,10 +325,10 @@ sealed partial class Skin
         internal SearchListItem ToItem(FavoriteWallEntry e) => new(e, e.Saved.Title + " · " + owner.NameOf(e.Owner));
         internal void RestoreFocusOnLoad(object a, RoutedEventArgs b) => RestoreFocus();
     }
-    sealed class dh
+    sealed class EntryMatch
     {
         public FavoriteWallEntry @entry;
-        internal bool csw(FavoriteWallEntry x) => x.Identity == @entry.Identity;
+        internal bool Matches(FavoriteWallEntry x) => x.Identity == @entry.Identity;
     }
     sealed class dj
     {
