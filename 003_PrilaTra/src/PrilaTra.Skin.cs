@@ -330,21 +330,21 @@ sealed partial class Skin
         public FavoriteWallEntry @entry;
         internal bool Matches(FavoriteWallEntry x) => x.Identity == @entry.Identity;
     }
-    sealed class dj
+    sealed class WallProfile
     {
         public string id;
-        public FavoriteWall csy;
-        internal void csz()
-        { if (csy.owner.FavoriteSectionAllowed(id, csy.kind) && csy.owner.Access(id)) csy.owner.ShowHome(); }
+        public FavoriteWall wall;
+        internal void UnlockPlaylist()
+        { if (wall.owner.FavoriteSectionAllowed(id, wall.kind) && wall.owner.Access(id)) wall.owner.ShowHome(); }
     }
     sealed class dk
     {
         public FavoriteSlot ownerFolder;
         public HashSet<string> protectedKeys;
-        public dj cta;
-        internal void ctb() { if (cta.csy.owner.FavoriteSectionAllowed(cta.id, cta.csy.kind) && cta.csy.owner.FavoriteAccess(cta.id, ownerFolder, false)) cta.csy.owner.ShowHome(); }
+        public WallProfile cta;
+        internal void ctb() { if (cta.wall.owner.FavoriteSectionAllowed(cta.id, cta.wall.kind) && cta.wall.owner.FavoriteAccess(cta.id, ownerFolder, false)) cta.wall.owner.ShowHome(); }
         internal void ctc()
-        { if (cta.csy.ct.IsCancellationRequested || !cta.csy.owner.FavoriteSectionAllowed(cta.id, cta.csy.kind) || !cta.csy.owner.Access(cta.id) || !cta.csy.owner.AskPin()) return; cta.csy.owner.GrantParentKeys(protectedKeys); cta.csy.owner.ShowHome(); }
+        { if (cta.wall.ct.IsCancellationRequested || !cta.wall.owner.FavoriteSectionAllowed(cta.id, cta.wall.kind) || !cta.wall.owner.Access(cta.id) || !cta.wall.owner.AskPin()) return; cta.wall.owner.GrantParentKeys(protectedKeys); cta.wall.owner.ShowHome(); }
     }
     sealed partial class dn
     {
