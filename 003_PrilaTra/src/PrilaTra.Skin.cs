@@ -337,14 +337,14 @@ sealed partial class Skin
         internal void UnlockPlaylist()
         { if (wall.owner.FavoriteSectionAllowed(id, wall.kind) && wall.owner.Access(id)) wall.owner.ShowHome(); }
     }
-    sealed class dk
+    sealed class WallFolder
     {
         public FavoriteSlot ownerFolder;
         public HashSet<string> protectedKeys;
-        public WallProfile cta;
-        internal void ctb() { if (cta.wall.owner.FavoriteSectionAllowed(cta.id, cta.wall.kind) && cta.wall.owner.FavoriteAccess(cta.id, ownerFolder, false)) cta.wall.owner.ShowHome(); }
-        internal void ctc()
-        { if (cta.wall.ct.IsCancellationRequested || !cta.wall.owner.FavoriteSectionAllowed(cta.id, cta.wall.kind) || !cta.wall.owner.Access(cta.id) || !cta.wall.owner.AskPin()) return; cta.wall.owner.GrantParentKeys(protectedKeys); cta.wall.owner.ShowHome(); }
+        public WallProfile profile;
+        internal void UnlockFolder() { if (profile.wall.owner.FavoriteSectionAllowed(profile.id, profile.wall.kind) && profile.wall.owner.FavoriteAccess(profile.id, ownerFolder, false)) profile.wall.owner.ShowHome(); }
+        internal void UnlockProtected()
+        { if (profile.wall.ct.IsCancellationRequested || !profile.wall.owner.FavoriteSectionAllowed(profile.id, profile.wall.kind) || !profile.wall.owner.Access(profile.id) || !profile.wall.owner.AskPin()) return; profile.wall.owner.GrantParentKeys(protectedKeys); profile.wall.owner.ShowHome(); }
     }
     sealed partial class dn
     {
