@@ -346,29 +346,29 @@ sealed partial class Skin
         internal void UnlockProtected()
         { if (profile.wall.ct.IsCancellationRequested || !profile.wall.owner.FavoriteSectionAllowed(profile.id, profile.wall.kind) || !profile.wall.owner.Access(profile.id) || !profile.wall.owner.AskPin()) return; profile.wall.owner.GrantParentKeys(protectedKeys); profile.wall.owner.ShowHome(); }
     }
-    sealed partial class dn
+    sealed partial class FavoriteFolderEditor
     {
-        public Skin cti;
+        public Skin owner;
         public Place page;
         public TextBox name;
         public FavoriteSlot folder;
         public string kind;
         public int index;
         public StackPanel p;
-        public Action ctj;
-        internal void ctk()
+        public Action flipHidden;
+        internal void SaveName()
         {
             string value = name.Text.Trim();
             // The name is trimmed first, so a name made only of spaces is rejected. Longer names
             // are refused, not cut short.
-            if (value.Length is < 1 or > 32) { cti.Message("Use a folder name of 1–32 characters."); return; }
-            cti.ChangeSetting(() => folder.Name = value);
+            if (value.Length is < 1 or > 32) { owner.Message("Use a folder name of 1–32 characters."); return; }
+            owner.ChangeSetting(() => folder.Name = value);
         }
-        internal void ctl() => cti.ClearFavoriteDisplayFolder(kind, index);
+        internal void ClearFolder() => owner.ClearFavoriteDisplayFolder(kind, index);
         /// <summary>
         /// The toggle delegate is created once and then reused for each call.
         /// </summary>
-        internal void ctm() => cti.ChangeSetting(ctj ??= ctn);
-        internal void ctn() => folder.Hidden = !folder.Hidden;
+        internal void ToggleHidden() => owner.ChangeSetting(flipHidden ??= FlipHidden);
+        internal void FlipHidden() => folder.Hidden = !folder.Hidden;
     }
 }
