@@ -238,8 +238,7 @@ sealed partial class Skin
             : owner.BookmarkActions(e.Owner, e.Saved, owner.ShowHome);
         internal void RememberCursor(SearchListItem result, Button button)
         {
-            object data = result.Link;
-            if (data is FavoriteWallEntry e)
+            if (result.Link is FavoriteWallEntry e)
                 owner.favoriteItemCursor[page.Tab] = (e.Identity, entries.FindIndex(x => x.Identity == e.Identity));
         }
         internal void RestoreFocus()
@@ -312,7 +311,7 @@ sealed partial class Skin
                 state.Text = entries.Count == 0 ? "This folder has no visible favorites. Use Add to choose a title." : entries.Count + " saved titles";
                 // Restoring focus waits for Input priority, or for Loaded, so the grid has been
                 // laid out before focus moves.
-                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, (Action)RestoreFocus);
+                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, RestoreFocus);
                 else root.Loaded += (_, _) => RestoreFocus();
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
