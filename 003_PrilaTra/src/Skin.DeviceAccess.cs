@@ -357,11 +357,11 @@ sealed partial class Skin {
         panel.Show(cached ? retained : reportState);
         // refreshChecking fires once and then clears itself. It skips the check while one is
         // running, so an external refresh cannot overlap a check.
-        refreshChecking = () => { if (!panel.busy) panel.crq(); refreshChecking = null; };
-        retry.Click += (_, _) => panel.crq();
+        refreshChecking = () => { if (!panel.busy) panel.StartCheck(); refreshChecking = null; };
+        retry.Click += (_, _) => panel.StartCheck();
         panel.UpdateRetry();
         // On load a check starts by itself only without a recent result, a fixture or a wait.
-        root.Loaded += panel.cry;
+        root.Loaded += panel.CheckOnLoad;
         return root;
     }
     void CheckReportGeometry(FrameworkElement surface, string terminalName) {
@@ -374,10 +374,10 @@ sealed partial class Skin {
             AutomationProperties.GetAutomationId(t) == "DiagnosticSummary");
         var activity = Logical(surface).OfType<FrameworkElement>().Single(e =>
             AutomationProperties.GetName(e) == "Diagnostic activity");
-        // Bounds are taken in the surface's space by the check's closure class dd (Skin.DiagnosticsAndFavoritePage.cs).
-        var bounds = new dd { terminalName = terminalName, surface = surface };
-        var text = bounds.cse(reportText); var button = bounds.cse(retry);
-        var summary = bounds.cse(steady);
+        // Bounds are taken in the surface's space by the check's closure class ReportBounds (Skin.DiagnosticsAndFavoritePage.cs).
+        var bounds = new ReportBounds { terminalName = terminalName, surface = surface };
+        var text = bounds.BoundsOf(reportText); var button = bounds.BoundsOf(retry);
+        var summary = bounds.BoundsOf(steady);
         var inside = new Point(
             text.Left + text.Width * 0.5, text.Top + text.Height * 0.45);
         var hit = surface.InputHitTest(inside) as DependencyObject;

@@ -34,7 +34,7 @@ sealed partial class Skin
 {
     sealed partial class DiagnosticsPanel
     {
-        internal PlaylistDiagnostics.Sample cru(Uri uri)
+        internal PlaylistDiagnostics.Sample CachedSample(Uri uri)
         {
             SourceObservation observation;
             // A cached stream sample is reused for only 30 seconds after it was taken. After that
@@ -47,21 +47,21 @@ sealed partial class Skin
         /// <summary>
         /// True while a wait period returned by the provider has not yet passed.
         /// </summary>
-        internal bool crv() => DiagWait(id) > DateTimeOffset.UtcNow;
+        internal bool ProviderWaitPending() => DiagWait(id) > DateTimeOffset.UtcNow;
         /// <summary>
-        /// Starts a check from a click, a load or a refresh; crz itself returns at once while one
+        /// Starts a check from a click, a load or a refresh; RunCheck itself returns at once while one
         /// is running or the page has closed.
         /// </summary>
-        internal async void crq() => await crz();
-        internal void crw() => crq();
-        internal void crx(object a, RoutedEventArgs b) => crq();
-        internal void cry(object a, RoutedEventArgs b)
+        internal async void StartCheck() => await RunCheck();
+        internal void CheckOnRefresh() => StartCheck();
+        internal void CheckOnClick(object a, RoutedEventArgs b) => StartCheck();
+        internal void CheckOnLoad(object a, RoutedEventArgs b)
         {
             // An automatic check on load runs only when there is no cached result, no fixture, and
             // no wait period pending.
-            if (!cached && !owner.VpnFixture && !page.IsCancellationRequested && NextRun() <= DateTimeOffset.UtcNow) crq();
+            if (!cached && !owner.VpnFixture && !page.IsCancellationRequested && NextRun() <= DateTimeOffset.UtcNow) StartCheck();
         }
-        public async Task crz()
+        public async Task RunCheck()
         {
             // These early returns happen before busy is set, so the finally block never runs for
             // them.
@@ -76,7 +76,7 @@ sealed partial class Skin
             CancellationTokenSource linked = null;
             try
             {
-                cz route = new() { crz = this, initial = core?.Read() };
+                DiagnosticRoute route = new() { panel = this, initial = core?.Read() };
                 mode.Text = "PLAYLIST   " + owner.NameOf(id) + "     •     CONNECTION   " + RouteName(core).ToUpperInvariant();
                 PlaylistCheckResult start = new()
                 {
@@ -130,12 +130,12 @@ sealed partial class Skin
                 }
                 var result = await PlaylistDiagnostics.Run(new CheckTarget(target, login, core != null, RouteName(core), catalog, network, selected, bypass,
                     core?.Web ?? PlaylistDiagnostics.Direct, core == null ? PlaylistDiagnostics.Direct : PlaylistDiagnostics.Local,
-                    route.csb,
-                    Playback, route.csa, blocked,
+                    route.MediaAllowed,
+                    Playback, route.Unchanged, blocked,
                     secs => SetWait(id, secs),
                     Remember,
-                    cru,
-                    null, crv, countProbe, false), Show, linked.Token);
+                    CachedSample,
+                    null, ProviderWaitPending, countProbe, false), Show, linked.Token);
                 // Results from a check whose page closed are never cached or shown.
                 if (page.IsCancellationRequested) return;
                 // The cache holds at most 16 entries. One enumerated key is dropped before the new
@@ -169,44 +169,44 @@ sealed partial class Skin
             finally { linked?.Dispose(); busy = false; UpdateRetry(); }
         }
     }
-    sealed class cz
+    sealed class DiagnosticRoute
     {
         public RelayCore.Readout initial;
-        public DiagnosticsPanel crz;
+        public DiagnosticsPanel panel;
         /// <summary>
         /// The route counts as unchanged only while three things hold: the diagnostic scope is the
         /// same, the relay core is the same instance, and on the protected route the connection is
         /// still up with the same Since value seen at the start.
         /// </summary>
-        internal bool csa() => crz.owner.DiagnosticScope(crz.id) == crz.scope
-            && ReferenceEquals(RelayHost.Core, crz.core)
-            && (crz.core == null || (crz.core.Read().Since == initial?.Since && crz.core.Connected));
+        internal bool Unchanged() => panel.owner.DiagnosticScope(panel.id) == panel.scope
+            && ReferenceEquals(RelayHost.Core, panel.core)
+            && (panel.core == null || (panel.core.Read().Since == initial?.Since && panel.core.Connected));
         /// <summary>
         /// On the protected route, a URL may be probed only while the route is unchanged and the
         /// gateway reports no playback block for this playlist. Every URL must also pass Safe.
         /// </summary>
-        internal bool csb(Uri u) => PlaylistDiagnostics.Safe(u)
-                        && (crz.core == null || (csa() && crz.gate?.PlaybackBlock(crz.id, u.AbsoluteUri) == null));
+        internal bool MediaAllowed(Uri u) => PlaylistDiagnostics.Safe(u)
+                        && (panel.core == null || (Unchanged() && panel.gate?.PlaybackBlock(panel.id, u.AbsoluteUri) == null));
     }
-    sealed class da
+    sealed class PortalCategoryProbe
     {
         public StalkerGateway adapter;
-        public async Task<int> csc(CancellationToken token)
+        public async Task<int> CountCategories(CancellationToken token)
         {
             using JsonDocument document = JsonDocument.Parse(await adapter.Read("get_live_categories", null, token));
             return document.RootElement.GetArrayLength();
         }
     }
-    sealed class dd
+    sealed class ReportBounds
     {
         public string terminalName;
         public FrameworkElement surface;
-        internal bool csd(TextBox t) => AutomationProperties.GetName(t) == terminalName;
-        internal Rect cse(FrameworkElement e) => e.TransformToAncestor(surface).TransformBounds(new Rect(e.RenderSize));
+        internal bool IsTerminal(TextBox t) => AutomationProperties.GetName(t) == terminalName;
+        internal Rect BoundsOf(FrameworkElement e) => e.TransformToAncestor(surface).TransformBounds(new Rect(e.RenderSize));
     }
-    sealed class dg
+    sealed class FavoriteWall
     {
-        public Skin csj;
+        public Skin owner;
         public string kind;
         public bool opening;
         public CancellationToken ct;
@@ -218,157 +218,156 @@ sealed partial class Skin
         public int slot;
         public TextBlock state;
         public Grid root;
-        public Func<object, bool> csk;
-        internal void csl() => csj.Enter(new Place("favorite-add-profiles", "", kind));
-        internal async void csm(SearchListItem result)
+        public Func<object, bool> profileFilter;
+        internal void AddFavorite() => owner.Enter(new Place("favorite-add-profiles", "", kind));
+        internal async void OpenEntry(SearchListItem result)
         {
             // opening stops a second activation while an entry is still opening.
             if (opening || ct.IsCancellationRequested || result.Link is not FavoriteWallEntry entry) return;
             opening = true;
             // Both identity and position are remembered. This lets focus come back to the same
             // title, or near its old position if the title has gone.
-            csj.favoriteItemCursor[page.Tab] = (entry.Identity, entries.FindIndex(x => x.Identity == entry.Identity));
-            try { await csj.OpenFavoriteEntry(entry, ct); }
+            owner.favoriteItemCursor[page.Tab] = (entry.Identity, entries.FindIndex(x => x.Identity == entry.Identity));
+            try { await owner.OpenFavoriteEntry(entry, ct); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception ex) { if (!ct.IsCancellationRequested) csj.FavoriteRouteError(notices, ex); }
+            catch (Exception ex) { if (!ct.IsCancellationRequested) owner.FavoriteRouteError(notices, ex); }
             finally { opening = false; }
         }
-        internal void csn() => @add.Focus();
-        internal ContextMenu cso(SearchListItem result) => result.Link is not FavoriteWallEntry e ? null
-            : csj.BookmarkActions(e.Owner, e.Saved, csj.ShowHome);
-        internal void csp(SearchListItem result, Button button)
+        internal void FocusAdd() => @add.Focus();
+        internal ContextMenu EntryMenu(SearchListItem result) => result.Link is not FavoriteWallEntry e ? null
+            : owner.BookmarkActions(e.Owner, e.Saved, owner.ShowHome);
+        internal void RememberCursor(SearchListItem result, Button button)
         {
-            object data = result.Link;
-            if (data is FavoriteWallEntry e)
-                csj.favoriteItemCursor[page.Tab] = (e.Identity, entries.FindIndex(x => x.Identity == e.Identity));
+            if (result.Link is FavoriteWallEntry e)
+                owner.favoriteItemCursor[page.Tab] = (e.Identity, entries.FindIndex(x => x.Identity == e.Identity));
         }
-        internal void csq()
+        internal void RestoreFocus()
         {
             if (ct.IsCancellationRequested) return;
-            var cursor = csj.favoriteItemCursor.GetValueOrDefault(page.Tab);
+            var cursor = owner.favoriteItemCursor.GetValueOrDefault(page.Tab);
             // A negative index means nothing could be restored, so focus goes to Add instead.
             int restored = PrilaTra.Core.UiParityPolicy.RestoreIndex(entries.Select(e => e.Identity).ToArray(), cursor.Item, cursor.Cursor);
             if (restored >= 0) grid.FocusAt(restored); else @add.Focus();
         }
-        internal async Task csr()
+        internal async Task LoadEntries()
         {
             try
             {
-                if (!csj.FavoriteDisplayAccess(kind, slot, false))
+                if (!owner.FavoriteDisplayAccess(kind, slot, false))
                 {
                     state.Text = "This folder is locked.";
-                    notices.Children.Add(csj.Choice("Unlock folder", css, "PIN"));
+                    notices.Children.Add(owner.Choice("Unlock folder", UnlockFolder, "PIN"));
                     return;
                 }
                 // The profile filter is created once and reused. With an empty page id every
                 // profile is included.
-                foreach (object p in csj.Profiles(false, false).Where(csk ??= cst).ToArray())
+                foreach (object p in owner.Profiles(false, false).Where(profileFilter ??= ProfileShown).ToArray())
                 {
                     ct.ThrowIfCancellationRequested();
                     string id = Txt(p, "Id");
-                    if (!csj.FavoriteSectionAllowed(id, kind)) continue;
+                    if (!owner.FavoriteSectionAllowed(id, kind)) continue;
                     // A locked playlist that has not been unlocked adds only a PIN notice. Its
                     // favorites are never read.
-                    if (csj.options.PinHash != "" && csj.options.Locked.Contains(id) && !csj.unlocked.Contains(id))
-                    { notices.Children.Add(csj.Choice("Unlock playlist · " + csj.NameOf(id), () => { if (csj.FavoriteSectionAllowed(id, kind) && csj.Access(id)) csj.ShowHome(); }, "PIN")); continue; }
+                    if (owner.options.PinHash != "" && owner.options.Locked.Contains(id) && !owner.unlocked.Contains(id))
+                    { notices.Children.Add(owner.Choice("Unlock playlist · " + owner.NameOf(id), () => { if (owner.FavoriteSectionAllowed(id, kind) && owner.Access(id)) owner.ShowHome(); }, "PIN")); continue; }
                     try
                     {
                         // Legacy rows are merged first from the original rows. Saved rows are
                         // loaded only while legacy items are still pending.
-                        csj.MergeLegacy(id, csj.OriginalRows(id));
-                        var shelf = csj.Shelf(id);
+                        owner.MergeLegacy(id, owner.OriginalRows(id));
+                        var shelf = owner.Shelf(id);
                         if (shelf.PendingLegacy.Count > 0)
                         {
-                            IEnumerable r = await csj.SavedRows(id, ct);
+                            IEnumerable r = await owner.SavedRows(id, ct);
                             ct.ThrowIfCancellationRequested();
-                            if (r != null) csj.MergeLegacy(id, r);
+                            if (r != null) owner.MergeLegacy(id, r);
                         }
                         FavoriteSlot ownerFolder = shelf.Folder(kind, slot);
                         // Hidden folders are skipped with no notice.
                         if (ownerFolder.Hidden) continue;
                         // A locked folder needs a grant for this exact profile, kind and slot.
                         // Without it, only an unlock notice is shown.
-                        if (csj.FolderLocked(id, ownerFolder) && !csj.favoriteGrants.Contains(csj.FolderPrivacyKey(id, kind, slot)))
-                        { notices.Children.Add(csj.Choice("Unlock folder · " + csj.NameOf(id), () => { if (csj.FavoriteSectionAllowed(id, kind) && csj.FavoriteAccess(id, ownerFolder, false)) csj.ShowHome(); }, "PIN")); continue; }
+                        if (owner.FolderLocked(id, ownerFolder) && !owner.favoriteGrants.Contains(owner.FolderPrivacyKey(id, kind, slot)))
+                        { notices.Children.Add(owner.Choice("Unlock folder · " + owner.NameOf(id), () => { if (owner.FavoriteSectionAllowed(id, kind) && owner.FavoriteAccess(id, ownerFolder, false)) owner.ShowHome(); }, "PIN")); continue; }
                         HashSet<string> protectedKeys = new();
                         foreach (SavedFavorite f in shelf.In(kind, slot))
                         {
-                            if (!csj.FavoriteGroupAllowed(id, f.Kind, f.Group)) continue;
-                            Tile t = csj.FavoritePicture(id, f);
+                            if (!owner.FavoriteGroupAllowed(id, f.Kind, f.Group)) continue;
+                            Tile t = owner.FavoritePicture(id, f);
                             // Hidden titles are left out, and the keys they need are collected so
                             // that one PIN can reveal them all.
-                            if (!csj.ContentVisible(id, t.Item, f.Group)) { protectedKeys.UnionWith(csj.Needed(id, t.Item, f.Group)); continue; }
+                            if (!owner.ContentVisible(id, t.Item, f.Group)) { protectedKeys.UnionWith(owner.Needed(id, t.Item, f.Group)); continue; }
                             entries.Add(new FavoriteWallEntry(id, ownerFolder, f, t));
                         }
                         if (protectedKeys.Count > 0)
-                            notices.Children.Add(csj.Choice("Unlock protected favorites · " + csj.NameOf(id), () =>
-                            { if (!ct.IsCancellationRequested && csj.FavoriteSectionAllowed(id, kind) && csj.Access(id) && csj.AskPin()) { csj.GrantParentKeys(protectedKeys); csj.ShowHome(); } }, "PIN"));
+                            notices.Children.Add(owner.Choice("Unlock protected favorites · " + owner.NameOf(id), () =>
+                            { if (!ct.IsCancellationRequested && owner.FavoriteSectionAllowed(id, kind) && owner.Access(id) && owner.AskPin()) { owner.GrantParentKeys(protectedKeys); owner.ShowHome(); } }, "PIN"));
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                    catch (Exception ex) { csj.FavoriteRouteError(notices, ex); }
+                    catch (Exception ex) { owner.FavoriteRouteError(notices, ex); }
                 }
                 ct.ThrowIfCancellationRequested();
-                grid.Show(entries.Select(csu).ToArray(), false, false);
+                grid.Show(entries.Select(ToItem).ToArray(), false, false);
                 state.Text = entries.Count == 0 ? "This folder has no visible favorites. Use Add to choose a title." : entries.Count + " saved titles";
                 // Restoring focus waits for Input priority, or for Loaded, so the grid has been
                 // laid out before focus moves.
-                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, (Action)csq);
-                else root.Loaded += (_, _) => csq();
+                if (root.IsLoaded) root.Dispatcher.BeginInvoke(DispatcherPriority.Input, RestoreFocus);
+                else root.Loaded += (_, _) => RestoreFocus();
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         }
-        internal void css()
+        internal void UnlockFolder()
         {
-            if (csj.FavoriteDisplayAccess(kind, slot, false)) csj.ShowHome();
+            if (owner.FavoriteDisplayAccess(kind, slot, false)) owner.ShowHome();
         }
-        internal bool cst(object p) => page.Id == "" || Txt(p, "Id") == page.Id;
-        internal SearchListItem csu(FavoriteWallEntry e) => new(e, e.Saved.Title + " · " + csj.NameOf(e.Owner));
-        internal void csv(object a, RoutedEventArgs b) => csq();
+        internal bool ProfileShown(object p) => page.Id == "" || Txt(p, "Id") == page.Id;
+        internal SearchListItem ToItem(FavoriteWallEntry e) => new(e, e.Saved.Title + " · " + owner.NameOf(e.Owner));
+        internal void RestoreFocusOnLoad(object a, RoutedEventArgs b) => RestoreFocus();
     }
-    sealed class dh
+    sealed class EntryMatch
     {
         public FavoriteWallEntry @entry;
-        internal bool csw(FavoriteWallEntry x) => x.Identity == @entry.Identity;
+        internal bool Matches(FavoriteWallEntry x) => x.Identity == @entry.Identity;
     }
-    sealed class dj
+    sealed class WallProfile
     {
         public string id;
-        public dg csy;
-        internal void csz()
-        { if (csy.csj.FavoriteSectionAllowed(id, csy.kind) && csy.csj.Access(id)) csy.csj.ShowHome(); }
+        public FavoriteWall wall;
+        internal void UnlockPlaylist()
+        { if (wall.owner.FavoriteSectionAllowed(id, wall.kind) && wall.owner.Access(id)) wall.owner.ShowHome(); }
     }
-    sealed class dk
+    sealed class WallFolder
     {
         public FavoriteSlot ownerFolder;
         public HashSet<string> protectedKeys;
-        public dj cta;
-        internal void ctb() { if (cta.csy.csj.FavoriteSectionAllowed(cta.id, cta.csy.kind) && cta.csy.csj.FavoriteAccess(cta.id, ownerFolder, false)) cta.csy.csj.ShowHome(); }
-        internal void ctc()
-        { if (cta.csy.ct.IsCancellationRequested || !cta.csy.csj.FavoriteSectionAllowed(cta.id, cta.csy.kind) || !cta.csy.csj.Access(cta.id) || !cta.csy.csj.AskPin()) return; cta.csy.csj.GrantParentKeys(protectedKeys); cta.csy.csj.ShowHome(); }
+        public WallProfile profile;
+        internal void UnlockFolder() { if (profile.wall.owner.FavoriteSectionAllowed(profile.id, profile.wall.kind) && profile.wall.owner.FavoriteAccess(profile.id, ownerFolder, false)) profile.wall.owner.ShowHome(); }
+        internal void UnlockProtected()
+        { if (profile.wall.ct.IsCancellationRequested || !profile.wall.owner.FavoriteSectionAllowed(profile.id, profile.wall.kind) || !profile.wall.owner.Access(profile.id) || !profile.wall.owner.AskPin()) return; profile.wall.owner.GrantParentKeys(protectedKeys); profile.wall.owner.ShowHome(); }
     }
-    sealed partial class dn
+    sealed partial class FavoriteFolderEditor
     {
-        public Skin cti;
+        public Skin owner;
         public Place page;
         public TextBox name;
         public FavoriteSlot folder;
         public string kind;
         public int index;
         public StackPanel p;
-        public Action ctj;
-        internal void ctk()
+        public Action flipHidden;
+        internal void SaveName()
         {
             string value = name.Text.Trim();
             // The name is trimmed first, so a name made only of spaces is rejected. Longer names
             // are refused, not cut short.
-            if (value.Length is < 1 or > 32) { cti.Message("Use a folder name of 1–32 characters."); return; }
-            cti.ChangeSetting(() => folder.Name = value);
+            if (value.Length is < 1 or > 32) { owner.Message("Use a folder name of 1–32 characters."); return; }
+            owner.ChangeSetting(() => folder.Name = value);
         }
-        internal void ctl() => cti.ClearFavoriteDisplayFolder(kind, index);
+        internal void ClearFolder() => owner.ClearFavoriteDisplayFolder(kind, index);
         /// <summary>
         /// The toggle delegate is created once and then reused for each call.
         /// </summary>
-        internal void ctm() => cti.ChangeSetting(ctj ??= ctn);
-        internal void ctn() => folder.Hidden = !folder.Hidden;
+        internal void ToggleHidden() => owner.ChangeSetting(flipHidden ??= FlipHidden);
+        internal void FlipHidden() => folder.Hidden = !folder.Hidden;
     }
 }
