@@ -127,7 +127,7 @@ namespace PrilaTra
             Click(home.FooterBack);
             await CheckFavoriteNavigation();
             passed("Favorites: saved category, Add, provider and persisted record routing.");
-            await CheckRepair36Navigation(passed);
+            await CheckSettingsAndFavoritesNavigation(passed);
         }
 
         private async Task ResultArt(string account,List<(SearchListItem Item,Image Image)> cells,CancellationToken ct)

@@ -39,7 +39,7 @@ internal sealed partial class Skin {
 		bool foreground=targetWindow==null? GetAncestor(GetForegroundWindow(),3)==current_window : GetForegroundWindow()==current_window;
 		if(!current.IsActive || !foreground) throw new Exception("Keyboard UI checks require the isolated test window in the foreground.");
 	}
-	private async System.Threading.Tasks.Task RepairPressKey(Key key, bool repeat=false, bool shift=false, Action whileHeld=null, Window targetWindow=null) {
+	private async System.Threading.Tasks.Task PressNativeKey(Key key, bool repeat=false, bool shift=false, Action whileHeld=null, Window targetWindow=null) {
 		if(!TestPlayback) throw new InvalidOperationException("Keyboard proof requires isolated fixture");
 		RequireRepairForeground(targetWindow);
 		// The virtual key code is passed as keybd_event's key argument; the scan code argument is
@@ -70,7 +70,7 @@ internal sealed partial class Skin {
 					long beforeTime=player.Time;DateTime deadline=DateTime.UtcNow+TimeSpan.FromSeconds(6);
 					while((popup.IsOpen||controls.Visibility!=Visibility.Collapsed)&&DateTime.UtcNow<deadline)await System.Threading.Tasks.Task.Delay(80);
 					object focused=Prop(native,"Focused");if(popup.IsOpen||controls.Visibility!=Visibility.Collapsed||!(focused is bool value&&value))throw new Exception("Three-second hide did not return focus to the native video control");
-					await RepairPressKey(key,true,false,()=>{
+					await PressNativeKey(key,true,false,()=>{
 						if(!popup.IsOpen||player.IsPlaying||controls.IsKeyboardFocusWithin)throw new Exception("Held wake key activated playback or moved focus before release");
 					});
 					// A wake key must only reveal the transport: 200 ms of drift is allowed, but
@@ -78,7 +78,7 @@ internal sealed partial class Skin {
 					if(!popup.IsOpen||!controls.IsKeyboardFocusWithin||player.IsPlaying||Math.Abs(player.Time-beforeTime)>200||media!=Field(Field(window,"_tuner"),"_activeMedia"))throw new Exception("Native wake changed media, time or playback state instead of only revealing transport");
 				}
 				Call(native,"Focus");
-				await RepairPressKey(Key.Tab,false,true);
+				await PressNativeKey(Key.Tab,false,true);
 				if(!controls.IsKeyboardFocusWithin||player.IsPlaying)throw new Exception("Shift Tab did not enter the transport without changing playback");
 			}finally{Call(window,"CancelTransportWake");Call(window,"ShowControls");SetCursorPos(pointer.X,pointer.Y);if(wasPlaying)player.SetPause(false);}
 		} else throw new InvalidOperationException("Player keyboard fixture origin");

@@ -90,7 +90,7 @@ namespace PrilaTra
 			// The focus failure message records activation, enabled and loaded state, since any of
 			// them can make Focus return false.
 			if (!reset.Focus()) throw new Exception($"Options focus failed: active={sheet.IsActive}, resetEnabled={reset.IsEnabled}, loaded={reset.IsLoaded}");
-			await RepairPressKey(Key.Down, false, false, null, sheet);
+			await PressNativeKey(Key.Down, false, false, null, sheet);
 			var plus = ToolsButton(sheet, "delay-plus");
 			if (!plus.IsKeyboardFocused || !Home.GetKeyboardMode(plus))
 				throw new Exception($"Options Down did not focus +50 ms: active={sheet.IsActive}, focus={AutomationProperties.GetAutomationId(Keyboard.FocusedElement as DependencyObject ?? sheet)}, keyboard={Home.GetKeyboardMode(plus)}");
@@ -145,7 +145,7 @@ namespace PrilaTra
 			if (toolsWindow != null || player != (object)NativePlayer || !fromPlayer) throw new Exception("Player changed during options");
 		}
 
-		private async Task RepairParentalFolders()
+		private async Task CheckParentalFolderLists()
 		{
 			using (var cancel = new CancellationTokenSource())
 			{
@@ -160,7 +160,7 @@ namespace PrilaTra
 					CategoryControls(stack, "repair36-fixture", Enumerable.Range(1, 60).Select(i => "Folder " + i).ToList());
 					home.Surface(fixture, true, false, false);
 					await RepairLayout();
-					CheckRepairPlainList(Logical(fixture).OfType<ListBox>().Single());
+					CheckPlainListScroll(Logical(fixture).OfType<ListBox>().Single());
 					options.SetPin("4219");
 					parentAdmin = true;
 					var page = ChannelLocks(new Place("channel-locks", Selected, "live"), cancel.Token);
@@ -182,7 +182,7 @@ namespace PrilaTra
 						string text = string.Join(" | ", Logical(page).OfType<TextBlock>().Where(t => t.IsVisible && !string.IsNullOrEmpty(t.Text)).Select(t => t.Text).Take(12));
 						throw new Exception($"Parental fixture expected its saved Live folders; got {folders?.Items.Count ?? 0}, account {NameOf(Selected)}, published M3U {Successful(CurrentRead(Selected)) != null}, page {text}");
 					}
-					CheckRepairPlainList(folders);
+					CheckPlainListScroll(folders);
 				}
 				finally
 				{

@@ -25,7 +25,7 @@ namespace PrilaTra;
 /// <summary>Owns shell visuals, player transport, popup dialogs, and rail navigation.</summary>
 internal sealed partial class Skin
 {
-    const uint RepairKeyUp = 0x0002;
+    const uint KeyUpFlag = 0x0002;
     const string emptyInventoryId = "galreto-no-configured-playlists";
     IEnumerable? linkedSource;
     static readonly object traceLock = new();

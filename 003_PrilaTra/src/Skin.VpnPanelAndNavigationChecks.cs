@@ -174,7 +174,7 @@ sealed partial class Skin
         stack.Children.Add(RouteText("Access denial alone does not prove an IP block.", 12, "#B5C9BE"));
     }
 
-    async Task CheckRepair36Navigation(Action<string> passed)
+    async Task CheckSettingsAndFavoritesNavigation(Action<string> passed)
     {
         // The self-check must start on home with test playback enabled, because it relies on
         // home-page elements.
@@ -197,14 +197,14 @@ sealed partial class Skin
             KeyEventArgs left = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(option), Environment.TickCount, Key.Left) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
             option.RaiseEvent(left);
             if (!left.Handled || !ReferenceEquals(Keyboard.FocusedElement, fixtureParts.SectionButton)) throw new Exception("Nested Left lost the selected section button");
-            await RepairPressKey(activate);
+            await PressNativeKey(activate);
             Place returned = trail.Now;
             if (returned == null || returned.Page != "settings" || returned.Tab != "setup") throw new Exception("Section activation did not return from clock subpage");
             Button section = NamedButton("Setup");
             section.Focus();
-            await RepairPressKey(activate);
+            await PressNativeKey(activate);
             if (ReferenceEquals(Keyboard.FocusedElement, section) || !(Keyboard.FocusedElement is Control c) || !c.IsVisible || !c.IsEnabled) throw new Exception("Active section activation did not enter settings content");
-            await RepairPressKey(Key.Escape);
+            await PressNativeKey(Key.Escape);
             returned = trail.Now;
             if (returned == null || returned.Page != "settings" || returned.Tab != "setup" || !NamedButton("Setup").IsKeyboardFocused) throw new Exception("Settings Back must first restore its section, not leave Settings");
             Click(NamedButton("Close settings"));
@@ -250,7 +250,7 @@ sealed partial class Skin
         await RepairLayout(); ProofImage("repair36-favorite-rim");
         GoBack();
         passed("repair36: Favorites moon centers lie on the rendered rim at three diameters and 100/125/150% layout scaling; actual monitor DPI remains a separate test.");
-        await RepairParentalFolders();
+        await CheckParentalFolderLists();
         passed("repair36: actual Category and Parental list templates hide overflowing scroll tracks, preserve wheel movement and reach the last row.");
     }
     async Task RepairLayout()
@@ -299,18 +299,18 @@ sealed partial class Skin
             if (!buttons[0].Focus()) throw new Exception("Favorites fixture cannot focus its first action.");
             // The F24 key press marks the keyboard as the last input device without moving focus
             // to any visible action.
-            await RepairPressKey(Key.F24);
+            await PressNativeKey(Key.F24);
             await ExpectVisible(0);
             await MoveReliably(buttons[1].PointToScreen(new Point(buttons[1].ActualWidth / 2, buttons[1].ActualHeight / 2)));
             // Hover and focus are placed on different buttons, so the test can tell whether the
             // orbit follows the last input device or keyboard focus.
             if (!buttons[1].IsMouseOver || !buttons[0].IsKeyboardFocusWithin) throw new Exception("Favorites fixture did not retain focus on a different action from the hovered one.");
             await ExpectVisible(1);
-            await RepairPressKey(Key.F24);
+            await PressNativeKey(Key.F24);
             await ExpectVisible(0);
             await MoveReliably(home.Header.PointToScreen(new Point(home.Header.ActualWidth / 2, home.Header.ActualHeight / 2)));
             await ExpectVisible(-1);
-            await RepairPressKey(Key.F24);
+            await PressNativeKey(Key.F24);
             await ExpectVisible(0);
         }
         finally
@@ -325,19 +325,19 @@ sealed partial class Skin
             else Home.SetKeyboardMode(window, (bool)windowMode);
         }
     }
-    async Task CheckRepairManagedScroll()
+    async Task CheckManagedListScroll()
     {
         if (trail.Now.Page != "settings" || trail.Now.Tab != "playlists") Show("settings", "playlists", "settings");
         await RepairLayout();
-        CheckRepairPlainList(NamedList("Category management list"));
+        CheckPlainListScroll(NamedList("Category management list"));
         GoBack();
         // The parental list holds the playlist's folders, so it has rows without a saved rule;
         // the program keeps no parental rules to seed it with.
         Show("settings", "parental", "settings");
         await RepairLayout();
-        CheckRepairPlainList(NamedList("Parental rules list"));
+        CheckPlainListScroll(NamedList("Parental rules list"));
     }
-    static void CheckRepairPlainList(ListBox list)
+    static void CheckPlainListScroll(ListBox list)
     {
         double oldMinimum = list.MinHeight, oldMaximum = list.MaxHeight;
         // A 120-pixel maximum height forces the list to overflow. The original heights are
