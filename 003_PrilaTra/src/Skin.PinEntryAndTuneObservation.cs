@@ -33,10 +33,10 @@ internal sealed partial class Skin {
 	}
 	private void RequireRepairForeground(Window targetWindow=null) {
 		Window current=targetWindow??window;
-		IntPtr current_window=new System.Windows.Interop.WindowInteropHelper(current).Handle;
-		// For the main window the foreground handle may be a child, so its root ancestor (GA_ROOT)
+		IntPtr currentWindow=new System.Windows.Interop.WindowInteropHelper(current).Handle;
+		// For the main window the foreground handle may be a child, so its root owner (GA_ROOTOWNER)
 		// is compared; a given test window must be the foreground itself.
-		bool foreground=targetWindow==null? GetAncestor(GetForegroundWindow(),3)==current_window : GetForegroundWindow()==current_window;
+		bool foreground=targetWindow==null? GetAncestor(GetForegroundWindow(),3)==currentWindow : GetForegroundWindow()==currentWindow;
 		if(!current.IsActive || !foreground) throw new Exception("Keyboard UI checks require the isolated test window in the foreground.");
 	}
 	private async System.Threading.Tasks.Task PressNativeKey(Key key, bool repeat=false, bool shift=false, Action whileHeld=null, Window targetWindow=null) {
@@ -44,14 +44,14 @@ internal sealed partial class Skin {
 		RequireRepairForeground(targetWindow);
 		// The virtual key code is passed as keybd_event's key argument; the scan code argument is
 		// zero.
-		byte scanCode=(byte)KeyInterop.VirtualKeyFromKey(key);bool held=false,shiftHeld=false;
+		byte virtualKey=(byte)KeyInterop.VirtualKeyFromKey(key);bool held=false,shiftHeld=false;
 		try{if(shift){keybd_event(0x10,0,0,UIntPtr.Zero);shiftHeld=true;}
-			keybd_event(scanCode,0,0,UIntPtr.Zero);held=true;await System.Threading.Tasks.Task.Delay(90);RequireRepairForeground(targetWindow);
+			keybd_event(virtualKey,0,0,UIntPtr.Zero);held=true;await System.Threading.Tasks.Task.Delay(90);RequireRepairForeground(targetWindow);
 			// Two more down events without a release stand in for auto repeat while the key is
 			// held.
-			if(repeat){keybd_event(scanCode,0,0,UIntPtr.Zero);keybd_event(scanCode,0,0,UIntPtr.Zero);await System.Threading.Tasks.Task.Delay(90);}
+			if(repeat){keybd_event(virtualKey,0,0,UIntPtr.Zero);keybd_event(virtualKey,0,0,UIntPtr.Zero);await System.Threading.Tasks.Task.Delay(90);}
 			whileHeld?.Invoke();
-		} finally {if(held)keybd_event(scanCode,0,2,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,2,UIntPtr.Zero);}
+		} finally {if(held)keybd_event(virtualKey,0,2,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,2,UIntPtr.Zero);}
 		await System.Threading.Tasks.Task.Delay(160);await RepairLayout();
 	}
 	private async Task CheckPlayerKeyboardWake() {
@@ -352,8 +352,8 @@ internal sealed partial class Skin {
 		}
 		else if(!observed.First) {
 			// Twelve seconds without a frame changes the status from opening to waiting.
-			bool current=age>=12000;why=current ? "No video frame received yet." : "Opening stream…";
-			if(current && !observed.Late){observed.Late=true;TraceTune("NO_FRAME","waiting",kind,observed.Decoded,observed.Displayed);}
+			bool late=age>=12000;why=late ? "No video frame received yet." : "Opening stream…";
+			if(late && !observed.Late){observed.Late=true;TraceTune("NO_FRAME","waiting",kind,observed.Decoded,observed.Displayed);}
 		}
 		// A host recovery message overrides every status computed above.
 		string recovery=Host.PlaybackRecoveryStatus;if(!string.IsNullOrEmpty(recovery))why=recovery;
