@@ -121,12 +121,12 @@ internal sealed partial class Skin
             audioSet = subtitleSet = delaySet = false; playbackSeen = DateTime.MaxValue;
         }
         // The engine may pick its own tracks as the media opens, so the choice is put back until
-        // it has played for a while (APrefs); playbackSeen is when it was first seen playing.
+        // it has played for a while (ApplyTrackPreference); playbackSeen is when it was first seen playing.
         if (mp.IsPlaying && playbackSeen == DateTime.MaxValue) playbackSeen = DateTime.UtcNow;
         if (mp.IsPlaying && PlayerPrefs.EffectiveSound(key, sessionSoundKey, sessionSound, options.SoundMemory.GetValueOrDefault(key)) is { } sound)
         {
-            APrefs(true, sound.Audio, ref audioSet, mp);
-            APrefs(false, sound.Subtitle, ref subtitleSet, mp);
+            ApplyTrackPreference(true, sound.Audio, ref audioSet, mp);
+            ApplyTrackPreference(false, sound.Subtitle, ref subtitleSet, mp);
             if (!delaySet) delaySet = mp.SetAudioDelay(PlayerPrefs.DelayUs(sound.DelayMs));
         }
         ApplyFit(mp);

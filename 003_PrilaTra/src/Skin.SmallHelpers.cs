@@ -113,7 +113,7 @@ private void Fit()
     // gives 66.5.
     galretoActions.Height=Math.Clamp(window.ActualHeight*0.095,57,78);
 }
-private void APrefs(bool audio,TrackChoice? pref,ref bool set,LibVLCSharp.Shared.MediaPlayer player)
+private void ApplyTrackPreference(bool audio,TrackChoice? pref,ref bool set,LibVLCSharp.Shared.MediaPlayer player)
 {
     if(pref==null||set)return;var tracks=Tracks(player,audio);if(tracks.Count==0)return;
     var match=PlayerPrefs.Resolve(pref,tracks,!audio);if(match is not int chosen)return;
