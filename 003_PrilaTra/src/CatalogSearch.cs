@@ -421,7 +421,7 @@ internal sealed class PosterWheel
     internal void Init() => IsConstructed = true;
 
     /// <summary>Control has entered the content beside the list: the pick's hold is over.</summary>
-    internal void Booted()
+    internal void EnterContent()
     {
         IsConstructed = true;
         Hold = null;
@@ -437,9 +437,9 @@ internal sealed class PosterWheel
         Hold = null;
     }
 
-    internal void ResetPointerIntent(string reason) => Unpredict(reason);
+    internal void ResetPointerIntent(string reason) => ClearPrediction(reason);
 
-    internal void Unpredict(string reason)
+    internal void ClearPrediction(string reason)
     {
         Prediction = 0;
     }

@@ -451,15 +451,15 @@ internal sealed partial class Skin
             {
                 // The pointer area reaches 16 px above the list; outside it, or when the list is
                 // not in its active colour, the wheel prediction is dropped.
-                if ($"{left.Background}" != "#FF252633" || !PointerInArea(e.GetPosition(left), new(0, -16, left.ActualWidth, left.ActualHeight + 16))) { wheel.Unpredict("selector_mouse_move_outside"); return; }
+                if ($"{left.Background}" != "#FF252633" || !PointerInArea(e.GetPosition(left), new(0, -16, left.ActualWidth, left.ActualHeight + 16))) { wheel.ClearPrediction("selector_mouse_move_outside"); return; }
                 var pointer = GuidePointer(e.GetPosition(left)); var line = pointer.Index; var delta = pointer.Delta;
                 // Only guide lines 1 to 15 steer the wheel; other lines send 0.
                 wheel.Mouse(line is > 0 and < 16 ? Math.Sign(delta) : 0);
             };
-            ((UIElement)left).MouseLeave += (_, e) => { if ($"{left.Background}" == "#FF252633" && GuidePointer(e.GetPosition(left)).Index <= 0) wheel.HideGuide(); else wheel.Unpredict("selector_mouse_leave"); };
+            ((UIElement)left).MouseLeave += (_, e) => { if ($"{left.Background}" == "#FF252633" && GuidePointer(e.GetPosition(left)).Index <= 0) wheel.HideGuide(); else wheel.ClearPrediction("selector_mouse_leave"); };
             ((UIElement)left).AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((_, _) => { if ($"{left.Background}" == "#FF252633") wheel.ShowAnimated(true); }), true);
             ((UIElement)left).AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.ExtentHeightChange == 0 && e.ViewportHeightChange == 0 && left.IsKeyboardFocusWithin && $"{left.Background}" == "#FF252633" && wheel.IsConstructed && !wheel.Busy) wheel.ShowAnimated(true); }));
-            ((UIElement)root).PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.Unpredict("selector_page_or_tab"); };
+            ((UIElement)root).PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.ClearPrediction("selector_page_or_tab"); };
         }
         left.PreviewMouseLeftButtonDown += (s, e) => { if (Like<ListBoxItem>(e.OriginalSource) == null) e.Handled = true; else { RecordBeat(); wheel.ShowAnimated(true); } };
         left.PreviewKeyDown += (_, e) =>
@@ -502,7 +502,7 @@ internal sealed partial class Skin
             {
                 RecordBeat();
                 ResetCatalogUpBurst(wall ? UpBurstCauses.WallPill : UpBurstCauses.Back);
-                wheel.Booted();
+                wheel.EnterContent();
                 // Opens a delivery burst of 4 with 700 after a side entry into the grid.
                 sideEntryBurst = new UiDeliveryBurst(4, 700, BurstCauses.EntrySide);
                 var lane = UiCatalogState.SuppressPrefetch(1) ? "deferred" : "posters";
