@@ -30,7 +30,7 @@ public sealed class SelectorSpotlight : FrameworkElement
         DependencyProperty.Register(nameof(HighlightColor), typeof(Color), typeof(SelectorSpotlight),
             new FrameworkPropertyMetadata(Color.FromRgb(255, 128, 170),
                 FrameworkPropertyMetadataOptions.AffectsRender,
-                (element, _) => ((SelectorSpotlight)element).ink = null));
+                (element, _) => ((SelectorSpotlight)element).paint = null));
     public static Window? GetOwnerWindow(DependencyObject d) => (Window?)d.GetValue(OwnerWindowProperty);
     public static void SetOwnerWindow(DependencyObject d, Window? value) => d.SetValue(OwnerWindowProperty, value);
     public static bool GetRound(DependencyObject d) => (bool)d.GetValue(RoundProperty);
@@ -51,7 +51,7 @@ public sealed class SelectorSpotlight : FrameworkElement
     internal static bool MotionAllowed(bool keyboard, bool visible, bool active,
         bool lite, bool excluded, bool systemMotion)
         => keyboard && visible && active && !lite && !excluded && systemMotion;
-    internal sealed class Ink
+    internal sealed class SpotlightPaint
     {
         readonly RadialGradientBrush rim;
         readonly Pen edge, soft;
@@ -72,7 +72,7 @@ public sealed class SelectorSpotlight : FrameworkElement
         }
         readonly RadialGradientBrush fill = Wash(46, 223, 71, 127);
         readonly RadialGradientBrush halo = Wash(0x2B, 0xF0, 0x54, 0x8E);
-        public Ink(Color highlight)
+        public SpotlightPaint(Color highlight)
         {
             rim = Wash(0xCA, highlight.R, highlight.G, highlight.B);
             edge = new(rim, 1.25);
@@ -129,7 +129,7 @@ public sealed class SelectorSpotlight : FrameworkElement
     private Brush? thinHalo;
     private bool moving, keyboardHalo;
     private Point? pointer;
-    private Ink? ink;
+    private SpotlightPaint? paint;
     private readonly RailPlacement placement;
 
     public SelectorSpotlight()
@@ -259,7 +259,7 @@ public sealed class SelectorSpotlight : FrameworkElement
         if (pointer == p) return;
         pointer = p;
         // Only the brush centres move here; OnRender picks up the new point on the next redraw.
-        ink?.Move(Center);
+        paint?.Move(Center);
     }
     protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
     {
@@ -285,7 +285,7 @@ public sealed class SelectorSpotlight : FrameworkElement
     {
         base.OnRender(dc);
         bool round = GetRound(this);
-        (ink ??= new(HighlightColor)).Draw(dc, RenderSize, Center, round,
+        (paint ??= new(HighlightColor)).Draw(dc, RenderSize, Center, round,
             round ? null : placement.Layout(), RailBrush,
             round || !keyboardHalo ? null : thinHalo ??= HaloBrush());
         // The glowing lines are drawn only for round selectors in keyboard mode and only above 8

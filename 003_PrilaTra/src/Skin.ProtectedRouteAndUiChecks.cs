@@ -519,7 +519,7 @@ sealed partial class Skin
             var drawing = new DrawingVisual();
             using (var dc = drawing.RenderOpen())
             {
-                new SelectorSpotlight.Ink(Colors.White).Draw(
+                new SelectorSpotlight.SpotlightPaint(Colors.White).Draw(
                     dc, new Size(520, 60), center, false,
                     SelectorRailGeometry.Create(
                         520d, 60d, 1d, 1d, 0d, 0d),
@@ -569,7 +569,7 @@ sealed partial class Skin
         drawing.Transform = new MatrixTransform(scale, 0d, 0d, scale, x, y);
         using (var dc = drawing.RenderOpen())
         {
-            new SelectorSpotlight.Ink(Colors.White).Draw(
+            new SelectorSpotlight.SpotlightPaint(Colors.White).Draw(
                 dc, new Size(elementWidth, elementHeight),
                 new Point(elementWidth / 2d, elementHeight / 2d), false,
                 SelectorRailGeometry.Create(
