@@ -19,20 +19,14 @@ using PrilaTra.Core;
 using WinApp = System.Windows.Application;
 using WinApplication = System.Windows.Application;
 using WinButton = System.Windows.Controls.Button;
-using WinApps = System.Windows.Controls.Image;
 using WinControl = System.Windows.Controls.Control;
-using WinDialog = System.Windows.Controls.Control;
-using WinEditor = System.Windows.Controls.Image;
 using WinElement = System.Windows.UIElement;
-using WinForm = System.Windows.Controls.Border;
 using WinFrame = System.Windows.Controls.Frame;
 using WinImage = System.Windows.Controls.Image;
 using WinKeys = System.Windows.Input.Key;
 using WinLabel = System.Windows.Controls.TextBlock;
 using WinList = System.Windows.Controls.ListBox;
 using WinPanel = System.Windows.Controls.StackPanel;
-using WinPlayer = System.Windows.Controls.ListBox;
-using WinPlaylists = System.Windows.Controls.ListBox;
 using WinSlider = System.Windows.Controls.Slider;
 using WinWindow = System.Windows.Window;
 using Task = System.Threading.Tasks.Task;
@@ -377,8 +371,8 @@ sealed partial class Skin
         if (cancelPin != null)
         {
             // Alt combinations arrive as Key.System, so the real key is read from SystemKey.
-            WinKeys api = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
-            if (api == System.Windows.Input.Key.Escape || (api == System.Windows.Input.Key.Left && System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt)))
+            WinKeys pressedKey = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
+            if (pressedKey == System.Windows.Input.Key.Escape || (pressedKey == System.Windows.Input.Key.Left && System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Alt)))
             {
                 e.Handled = true;
                 cancelPin();
