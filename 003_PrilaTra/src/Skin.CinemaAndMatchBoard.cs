@@ -160,17 +160,17 @@ namespace PrilaTra
 
 		private sealed class CinemaTab
 		{
-			public ValueTuple<string, string, string> t;
+			public ValueTuple<string, string, string> tab;
 			public CinemaWall view;
 
 			internal void Select()
 			{
 				// Picking the tab already shown does nothing, so lastCinema survives and focus
 				// stays on the last opened poster.
-				if (t.Item1 != view.tab)
+				if (tab.Item1 != view.tab)
 				{
 					view.owner.lastCinema = null;
-					view.owner.Replace(view.p with { Tab = t.Item1 });
+					view.owner.Replace(view.p with { Tab = tab.Item1 });
 				}
 			}
 		}
@@ -351,13 +351,13 @@ namespace PrilaTra
 		{
 			public Skin owner;
 			public CancellationToken ct;
-			public Dictionary<string, Button> lb;
-			public Dictionary<DateTime, Button> db;
+			public Dictionary<string, Button> leagueButtons;
+			public Dictionary<DateTime, Button> dayButtons;
 			public Grid banner;
 			public FeedBatch? data;
 			public string state;
 			public StackPanel matches;
-			public ScrollViewer sc;
+			public ScrollViewer scroll;
 			public DateTime today;
 			public Dictionary<string, Image> emblems;
 
@@ -369,11 +369,11 @@ namespace PrilaTra
 				{
 					return;
 				}
-				foreach (KeyValuePair<string, Button> pair in lb)
+				foreach (KeyValuePair<string, Button> pair in leagueButtons)
 				{
 					pair.Value.Tag = pair.Key == owner.matchLeague ? "active" : null;
 				}
-				foreach (KeyValuePair<DateTime, Button> pair in db)
+				foreach (KeyValuePair<DateTime, Button> pair in dayButtons)
 				{
 					pair.Value.Tag = pair.Key == owner.matchDay ? "active" : null;
 				}
@@ -426,7 +426,7 @@ namespace PrilaTra
 				stackPanel.Children.Add(Skin.Caption(owner.matchDay.ToString("dddd · dd MMM", CultureInfo.InvariantCulture), 16d, "#FFFFFF", true));
 				stackPanel.Children.Add(Skin.Caption(state, 12d, "#96C948", false));
 				matches.Children.Clear();
-				sc.ScrollToTop();
+				scroll.ScrollToTop();
 				// Without data the list area repeats the state text, which is the failure message
 				// when loading failed.
 				if (data == null)
@@ -540,12 +540,12 @@ namespace PrilaTra
 
 		private sealed class LeaguePick
 		{
-			public League l;
+			public League league;
 			public MatchBoard board;
 
 			internal void Select()
 			{
-				board.owner.matchLeague = l.Code;
+				board.owner.matchLeague = league.Code;
 				board.Render();
 			}
 		}

@@ -228,7 +228,7 @@ namespace PrilaTra {
             string state = "Loading schedule…";
             // The guide keeps its state in its closure class: Load reads the week and the crests,
             // Render marks the picked league and day and draws the banner and the matches.
-            MatchBoard board = new MatchBoard { owner = this, ct = ct, lb = leagueButtons, db = dates, banner = banner, state = state, matches = matchStrip, sc = sc, today = today, emblems = emblems };
+            MatchBoard board = new MatchBoard { owner = this, ct = ct, leagueButtons = leagueButtons, dayButtons = dates, banner = banner, state = state, matches = matchStrip, scroll = sc, today = today, emblems = emblems };
 
             foreach (var g in MatchGuide.Leagues.GroupBy(l => l.Country)) {
                 // Leagues are grouped by country, with a heading per group; the "Europe" group is
