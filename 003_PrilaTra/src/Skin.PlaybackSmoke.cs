@@ -14,14 +14,14 @@ using LibVLCSharp.Shared;
 namespace PrilaTra {
 sealed partial class Skin {
  async void RunPlaybackSmoke() {
-  string pws;
+  string resultPath;
   try {
-   pws=Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE_RESULT")??throw new InvalidOperationException("Test result");
-   string bus=Path.GetFullPath(Environment.GetEnvironmentVariable("GALRETO_DATA_ROOT")??"");string qaRoot=Path.GetDirectoryName(Path.GetFullPath(pws));
+   resultPath=Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE_RESULT")??throw new InvalidOperationException("Test result");
+   string dataRoot=Path.GetFullPath(Environment.GetEnvironmentVariable("GALRETO_DATA_ROOT")??"");string qaRoot=Path.GetDirectoryName(Path.GetFullPath(resultPath));
    // Isolation guard. The result file must sit in a "GalretoSkinTest-" folder under the temp path,
    // and the data root must be exactly that folder's "profile" subfolder. Otherwise the run stops
    // before it adds a playlist or touches any profile.
-   if(!qaRoot.StartsWith(Path.GetTempPath(),StringComparison.OrdinalIgnoreCase)||!Path.GetFileName(qaRoot).StartsWith("GalretoSkinTest-")||!bus.Equals(Path.Combine(qaRoot,"profile"),StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Isolation");
+   if(!qaRoot.StartsWith(Path.GetTempPath(),StringComparison.OrdinalIgnoreCase)||!Path.GetFileName(qaRoot).StartsWith("GalretoSkinTest-")||!dataRoot.Equals(Path.Combine(qaRoot,"profile"),StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Isolation");
    // Setup runs only while no fixture server exists. It adds the test playlist once, opens its
    // account and lands on LIVE TV.
    if(pattern==null){pattern=new(Environment.GetEnvironmentVariable("GALRETO_SKIN_FIXTURES")??throw new InvalidOperationException("Fixtures"));
@@ -32,30 +32,30 @@ sealed partial class Skin {
    if(Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE")== "navigation"){
     await CheckNavigationAcceptance(WaitForTile,line=>report.Add(line));
     // Navigation mode writes its report and ends before any playback checks.
-    File.WriteAllText(pws,"PASS\n"+string.Join("\n",report));pattern.Dispose();pattern=null;window.Close();
+    File.WriteAllText(resultPath,"PASS\n"+string.Join("\n",report));pattern.Dispose();pattern=null;window.Close();
     return;}
    foreach(var run in new[]{("Pattern Live","Live","LIVE TV"),("Pattern Movie","Movie","MOVIES"),("Pattern S01E01","Series","SERIES")}){string name=run.Item1,e=run.Item2;
     // Live is not clicked because setup already opened LIVE TV.
-    if(e!="Live")Click(NamedButton(run.Item3));Button msr=await WaitForTile(name);
+    if(e!="Live")Click(NamedButton(run.Item3));Button tileButton=await WaitForTile(name);
     if(e=="Live"){
-     CheckLiveWheel();msr=await WaitForTile(name);await CheckLiveList(msr);msr=await WaitForTile(name);
+     CheckLiveWheel();tileButton=await WaitForTile(name);await CheckLiveList(tileButton);tileButton=await WaitForTile(name);
     }
     else if(e=="Movie"||e=="Series"){
-     await CatalogUiChecks(e);msr=await WaitForTile(name);Click(msr);if(trail.Now.Page!=(e=="Series"?"series-detail":"movie-detail")||fromPlayer||!onHome||activeTune!=null)throw new("Opening a VOD poster must show detail without tuning");
+     await CatalogUiChecks(e);tileButton=await WaitForTile(name);Click(tileButton);if(trail.Now.Page!=(e=="Series"?"series-detail":"movie-detail")||fromPlayer||!onHome||activeTune!=null)throw new("Opening a VOD poster must show detail without tuning");
      if(!NamedButton("AI Analysis").IsVisible||!NamedButton("Report").IsVisible||Logical(home.Deck).OfType<Button>().Any(b=>AutomationProperties.GetName(b)=="More"))throw new("Missing detail options");
-     if(e=="Movie"){CheckVodGeometry(false);await CheckVodAnalysis();Click(NamedButton("Add favorite"));Click(NamedButton("New Folder 2"));if(!NamedButton("Manage favorite").IsVisible)throw new("Movie favorite was not saved");msr=NamedButton("Play");}
-     else{msr=await CheckSelectedEpisodeAnalysis();CheckVodGeometry(true);report.Add("Analysis: S02E03 HTTP target, stale S02E02 dismissed, Back restores focus, no playback on row click.");}
+     if(e=="Movie"){CheckVodGeometry(false);await CheckVodAnalysis();Click(NamedButton("Add favorite"));Click(NamedButton("New Folder 2"));if(!NamedButton("Manage favorite").IsVisible)throw new("Movie favorite was not saved");tileButton=NamedButton("Play");}
+     else{tileButton=await CheckSelectedEpisodeAnalysis();CheckVodGeometry(true);report.Add("Analysis: S02E03 HTTP target, stale S02E02 dismissed, Back restores focus, no playback on row click.");}
      report.Add(e+": 6×2 wall, folder/search/filter, mouse wheel pages, detail opens without playback; explicit play action");
     }
-    var st=((Tile)msr.Tag).Item;
+    var tileItem=((Tile)tileButton.Tag).Item;
     var idle=window.FindName("IdleBackground") as Grid;Image nativeBg=idle==null?null:Logical(idle).OfType<Image>().FirstOrDefault();
     if(idle==null||nativeBg?.Source?.ToString()?.Contains("home-z.png")==true)throw new("Stock idle logo still visible");
     if(playSwitch==null||ToolTipService.GetIsEnabled(playSwitch)||playSwitch.ToolTip!=null||playSwitch.FocusVisualStyle!=null)throw new("Native white hover/focus still enabled");
     ProofImage("catalog-"+e,false);
-    if(e=="Live"){Click(msr); //first selection fills the right preview
-    }else{await StartVodFixture(msr,e);}
+    if(e=="Live"){Click(tileButton); //first selection fills the right preview
+    }else{await StartVodFixture(tileButton,e);}
     if(e=="Live"){
-     if(!onHome||fromPlayer||browserVideo?.IsPlaying((Tile)msr.Tag)!=true||NativeVideoFullscreen)throw new("First Live selection did not start the embedded preview.");
+     if(!onHome||fromPlayer||browserVideo?.IsPlaying((Tile)tileButton.Tag)!=true||NativeVideoFullscreen)throw new("First Live selection did not start the embedded preview.");
     }
     else if(!fromPlayer){throw new("Player route "+e);}
     long decoded=0,displayed=0;
@@ -68,30 +68,30 @@ sealed partial class Skin {
      // media released during the read throws ObjectDisposedException, which is ignored and retried
      // on the next poll.
      lock(gate){object req=Field(tunerField,"_activeRequest");
-      if(Txt(req,"AccountId")==selected&&Txt(req,"ChannelId")==Txt(st,"Id")&&Txt(req,"ChannelName")==Txt(st,"Name")&&Field(tunerField,"_activeMedia") is Media media){try{var stats=media.Statistics;decoded=stats.DecodedVideo;displayed=stats.DisplayedPictures;}catch(ObjectDisposedException){}}
+      if(Txt(req,"AccountId")==selected&&Txt(req,"ChannelId")==Txt(tileItem,"Id")&&Txt(req,"ChannelName")==Txt(tileItem,"Name")&&Field(tunerField,"_activeMedia") is Media media){try{var stats=media.Statistics;decoded=stats.DecodedVideo;displayed=stats.DisplayedPictures;}catch(ObjectDisposedException){}}
       if(decoded>=3&&displayed>=3)break;}
     }
     if(decoded<3||displayed<3)throw new InvalidOperationException(e+" produced no confirmed video: decoded="+decoded+" displayed="+displayed);
     // This allows up to 55 × 80 ms = 4.4 s for the player time to reach the 5000 ms resume offset.
     if(e=="Series"){for(int i=0;i<55&&Convert.ToInt64(Prop(NativePlayer,"Time"))<5000;i++)await Task.Delay(80);
      if(Convert.ToInt64(Prop(NativePlayer,"Time"))<5000)throw new("Native player did not apply the chosen resume offset.");}
-    object activeVlc=null,drw=null;Tile tuned=null;IEnumerable sourceItems=null;LiveChannelList channelList0=null;
+    object activeVlc=null,drawable=null;Tile tuned=null;IEnumerable sourceItems=null;LiveChannelList channelList0=null;
     if(e=="Live"){var deck=Logical(home.Deck).OfType<Grid>().Single(g=>AutomationProperties.GetName(g)=="Live video viewport");var host=(FrameworkElement)window.FindName("VideoViewHost");
-     var hostInDeck=deck.TranslatePoint(new Point(0,0),root);var hostInWindow=host.TranslatePoint(new Point(0,0),root);var folderList=Logical(home.Deck).OfType<ListBox>().Single(x=>AutomationProperties.GetName(x)=="Folders");var dirEdge=folderList.TranslatePoint(new Point(folderList.ActualWidth,0),root).X;double msrLeft=msr.TranslatePoint(new Point(0,0),root).X;
+     var hostInDeck=deck.TranslatePoint(new Point(0,0),root);var hostInWindow=host.TranslatePoint(new Point(0,0),root);var folderList=Logical(home.Deck).OfType<ListBox>().Single(x=>AutomationProperties.GetName(x)=="Folders");var dirEdge=folderList.TranslatePoint(new Point(folderList.ActualWidth,0),root).X;double tileLeft=tileButton.TranslatePoint(new Point(0,0),root).X;
      // The channel list must sit between the folder list and the preview, and the preview must
      // start past 31% of the window width. The video host must match the viewport within 2 px in
      // position and size.
-     if(dirEdge>msrLeft+2||msrLeft+((FrameworkElement)msr).ActualWidth>hostInDeck.X||hostInDeck.X<root.ActualWidth*.31||deck.ActualWidth<250||!host.IsVisible||Math.Abs(hostInDeck.X-hostInWindow.X)>2||Math.Abs(hostInDeck.Y-hostInWindow.Y)>2||Math.Abs(deck.ActualWidth-host.ActualWidth)>2||Math.Abs(deck.ActualHeight-host.ActualHeight)>2||!(Call(window,"VerifyVideoSurfaceOwner",window) is bool owner&&owner))throw new("Preview video is not inside the right pane");
+     if(dirEdge>tileLeft+2||tileLeft+((FrameworkElement)tileButton).ActualWidth>hostInDeck.X||hostInDeck.X<root.ActualWidth*.31||deck.ActualWidth<250||!host.IsVisible||Math.Abs(hostInDeck.X-hostInWindow.X)>2||Math.Abs(hostInDeck.Y-hostInWindow.Y)>2||Math.Abs(deck.ActualWidth-host.ActualWidth)>2||Math.Abs(deck.ActualHeight-host.ActualHeight)>2||!(Call(window,"VerifyVideoSurfaceOwner",window) is bool owner&&owner))throw new("Preview video is not inside the right pane");
      channelList0=Logical(home.Deck).OfType<LiveChannelList>().Single();
      var preview=browserVideo;var previewMedia=Field(Field(window,"_tuner"),"_activeMedia");
      // This allows up to 160 × 35 ms = 5.6 s for refresh to restore keyboard focus to the tile of
      // the remembered focus item.
-     msr.Focus();Click(home.FooterRefresh);for(int wait=0;wait<160;wait++){await Task.Delay(35);var focused=WalkVisual(home.Deck).OfType<Button>().FirstOrDefault(b=>b.IsKeyboardFocused&&Position(trail.Now).FocusItem==((Tile)b.Tag).Item);if(focused!=null){msr=focused;break;}}
-     if(!ReferenceEquals(preview,browserVideo)||previewMedia!=Field(Field(window,"_tuner"),"_activeMedia")||!msr.IsKeyboardFocused||browserVideo?.IsPlaying((Tile)msr.Tag)!=true)throw new("Refresh lost the live preview, selected channel or focus");
-     await CheckVolumeWheel(false);await CheckLiveActiveActions(msr);activeVlc=Field(tunerField,"_activeMedia");drw=Prop(NativePlayer,"Hwnd");tuned=(Tile)msr.Tag;sourceItems=channelList0.ItemsSource;Click(msr);
+     tileButton.Focus();Click(home.FooterRefresh);for(int wait=0;wait<160;wait++){await Task.Delay(35);var focused=WalkVisual(home.Deck).OfType<Button>().FirstOrDefault(b=>b.IsKeyboardFocused&&Position(trail.Now).FocusItem==((Tile)b.Tag).Item);if(focused!=null){tileButton=focused;break;}}
+     if(!ReferenceEquals(preview,browserVideo)||previewMedia!=Field(Field(window,"_tuner"),"_activeMedia")||!tileButton.IsKeyboardFocused||browserVideo?.IsPlaying((Tile)tileButton.Tag)!=true)throw new("Refresh lost the live preview, selected channel or focus");
+     await CheckVolumeWheel(false);await CheckLiveActiveActions(tileButton);activeVlc=Field(tunerField,"_activeMedia");drawable=Prop(NativePlayer,"Hwnd");tuned=(Tile)tileButton.Tag;sourceItems=channelList0.ItemsSource;Click(tileButton);
      // Going fullscreen must keep the same media object and native window handle. A new stream or
      // drawable counts as failure.
-     if(!fromPlayer||onHome||!NativeVideoFullscreen||activeVlc!=Field(tunerField,"_activeMedia")||!Equals(drw,Prop(NativePlayer,"Hwnd")))throw new("Fullscreen reopened the stream or changed its drawable.");
+     if(!fromPlayer||onHome||!NativeVideoFullscreen||activeVlc!=Field(tunerField,"_activeMedia")||!Equals(drawable,Prop(NativePlayer,"Hwnd")))throw new("Fullscreen reopened the stream or changed its drawable.");
      await CheckVolumeWheel(true);
     }
     if(home.Footer.IsVisible)throw new("Browse footer overlaps fullscreen playback");
@@ -124,7 +124,7 @@ sealed partial class Skin {
     Click(home.FooterBack);if(trail.Now.Page!="playlist"||browserVideo!=null||(e=="Live"&&activeTune!=null))throw new("Playlist hub back or preview cleanup");
     report.Add(e+": decoded="+decoded+" displayed="+displayed);}
    Click(home.FooterBack);await CheckFavoriteNavigation();report.Add("Favorites: direct saved library and empty state, Add and Back, folder move, removal and reload from encrypted disk.");
-   File.WriteAllText(pws,"PASS\n"+string.Join("\n",report));Hook.Log("PLAYBACK_SMOKE_PASS");pattern?.Dispose();pattern=null;window.Close();
-  }catch(Exception ex){if((pws=Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE_RESULT"))!=null)File.WriteAllText(pws,"FAIL: "+ex.Message);Hook.Log("PLAYBACK_SMOKE_FAIL "+ex.GetType().Name);pattern?.Dispose();pattern=null;window.Close();}}
+   File.WriteAllText(resultPath,"PASS\n"+string.Join("\n",report));Hook.Log("PLAYBACK_SMOKE_PASS");pattern?.Dispose();pattern=null;window.Close();
+  }catch(Exception ex){if((resultPath=Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE_RESULT"))!=null)File.WriteAllText(resultPath,"FAIL: "+ex.Message);Hook.Log("PLAYBACK_SMOKE_FAIL "+ex.GetType().Name);pattern?.Dispose();pattern=null;window.Close();}}
 }
 }
