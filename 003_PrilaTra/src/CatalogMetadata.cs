@@ -125,23 +125,23 @@ internal static class Metadata
       var home = Str(Sub(row, "homeTeam"), "name"); var away = Str(Sub(row, "awayTeam"), "name");
       if (home == "" || away == "") continue;
       var full = Sub(Sub(row, "score"), "fullTime");
-      var hg = Str(full, "home");
+      var homeGoals = Str(full, "home");
       // Times without an offset are read as UTC before conversion to local time.
-      var when = DateTimeOffset.TryParse(Str(row, "utcDate"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var dt);
-      var time = when ? dt.ToLocalTime().ToString("HH:mm") : "";
+      var parsed = DateTimeOffset.TryParse(Str(row, "utcDate"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var dt);
+      var time = parsed ? dt.ToLocalTime().ToString("HH:mm") : "";
       var comp = Sub(row, "competition");
       var code = Str(comp, "code");
-      var ag = Str(full, "away");
+      var awayGoals = Str(full, "away");
       // A score appears only when both full-time goals are present; otherwise the title shows
       // "vs".
-      var score = hg != "" && ag != "" ? hg + " : " + ag : "";
+      var score = homeGoals != "" && awayGoals != "" ? homeGoals + " : " + awayGoals : "";
       var emblem = Str(comp, "emblem"); // absolute HTTPS addresses without user info only
       // Emblems that are relative, non-HTTPS or carry user info are blanked.
       if (!Uri.TryCreate(emblem, UriKind.Absolute, out var emblemUri) || emblemUri.Scheme != "https" || emblemUri.UserInfo != "") emblem = "";
       items.Add(new(home + "   " + (score == "" ? "vs" : score) + "   " + away,
         Str(comp, "name"),
         time + "   " + Str(row, "status").Replace('_', ' '), "",
-        when ? dt.ToLocalTime().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "", "", "", 0, code,
+        parsed ? dt.ToLocalTime().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "", "", "", 0, code,
         Str(Sub(row, "area"), "name"), home, away, time, Str(row, "status"), score, emblem));
     }
     return items;
