@@ -108,10 +108,10 @@ internal sealed partial class Skin
     private sealed class PlaylistEditor
     {
         public string id;
-        public StackPanel mag;
+        public StackPanel portalFields;
         public ComboBox type;
-        public StackPanel m3;
-        public StackPanel xt;
+        public StackPanel m3uFields;
+        public StackPanel xtreamFields;
         public bool saving;
         public TextBox server;
         public Skin owner;
@@ -133,9 +133,9 @@ internal sealed partial class Skin
         {
             // Selected index 0 is M3U, 1 is provider or server, and 2 is MAG portal.
             // SavePlaylistAsync relies on the same mapping.
-            mag.Visibility = type.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
-            m3.Visibility = type.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
-            xt.Visibility = type.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+            portalFields.Visibility = type.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+            m3uFields.Visibility = type.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+            xtreamFields.Visibility = type.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         internal void OnTypeChanged(object sender, SelectionChangedEventArgs e) => ShowSourceFields();

@@ -135,7 +135,7 @@ private Grid AccountForm(string id)
  var result=Text("",14,"#F383A7",false);existing.Children.Add(result);
  // The form keeps its state in PlaylistEditor, the closure its locals describe: its save resolves a
  // DNS code through the provider panel, writes the portal marker for MAG and commits the session.
- var editor=new PlaylistEditor{id=id,owner=this,p=existing,result=result,type=type,m3=m3,xt=xt,mag=mag,server=server,user=user,pass=pass,m3u=m3u,portalUrl=portalUrl,mac=mac,epg=epg,name=name,account=a,cfg=cfg};
+ var editor=new PlaylistEditor{id=id,owner=this,p=existing,result=result,type=type,m3uFields=m3,xtreamFields=xt,portalFields=mag,server=server,user=user,pass=pass,m3u=m3u,portalUrl=portalUrl,mac=mac,epg=epg,name=name,account=a,cfg=cfg};
  existing.Children.Add(Choice("Save playlist",editor.SavePlaylistAsync));
  if(a!=null)existing.Children.Add(Choice("Remove playlist",editor.RemovePlaylist));
  return p;
