@@ -51,7 +51,7 @@ internal sealed partial class Skin {
 			// held.
 			if(repeat){keybd_event(virtualKey,0,0,UIntPtr.Zero);keybd_event(virtualKey,0,0,UIntPtr.Zero);await System.Threading.Tasks.Task.Delay(90);}
 			whileHeld?.Invoke();
-		} finally {if(held)keybd_event(virtualKey,0,2,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,2,UIntPtr.Zero);}
+		} finally {if(held)keybd_event(virtualKey,0,KeyUpFlag,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,KeyUpFlag,UIntPtr.Zero);}
 		await System.Threading.Tasks.Task.Delay(160);await RepairLayout();
 	}
 	private async Task CheckPlayerKeyboardWake() {
