@@ -164,12 +164,9 @@ internal sealed partial class Skin
         Grid.SetRow(status, 3);
         content.Children.Add(status);
         if (livePane is not null) ArrangeLive(area, right, content, folderTitle, left, gridHost, channels!, drawerHost, status, livePane);
-        var counterSource = (string?)null;
         c.counterCount = -1;
         c.folderPositions = new FolderPosition([]);
-        LoadedCatalog? loaded = null, exportFallback = null; ResidencyIdentity? found = null;
-        Action<Tile>? enterLiveGroup = null;
-        Action<string>? enterPosterGroup = null;
+        LoadedCatalog? loaded = null; ResidencyIdentity? found = null;
         c.render = 0;
         c.art = null; c.work = null;
         c.init = true;
@@ -183,11 +180,10 @@ internal sealed partial class Skin
         }
         c.liveFolderNames = new List<string>();
         c.livePinIds = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-        SectionDirectory? directory = null; IReadOnlyList<ProviderTitle>? archives = null;
         c.folderRead = null;
         c.forceRead = false;
         c.scopedExport = false;
-        bool stayed = false, restored = false, restoringChildFocus = false;
+        bool stayed = false, restoringChildFocus = false;
         long indexNoticeUntil = 0; Key indexNoticeTrigger = Key.None;
         LoadedCatalog? renderStore = null; UiDeliveryBurst? sideEntryBurst = null;
         // The page's first load and its failure, the focused element and card, the running wall
@@ -262,7 +258,6 @@ internal sealed partial class Skin
                     var trusted = found.IsTrustedBy(loaded);
                     if (trusted)
                     {
-                        restored = true;
                         var cached = SampledOpen(loaded, kind, pos.GroupId, pos.FolderDistance);
                         // The template is applied first, so the parts that HydrateDerivedDirectory
                         // looks up already exist.

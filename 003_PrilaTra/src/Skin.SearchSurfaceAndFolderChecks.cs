@@ -79,7 +79,7 @@ internal sealed partial class Skin
             language.HorizontalAlignment=HorizontalAlignment.Right;language.Margin=new Thickness(1,1,1,6);
             AutomationProperties.SetName(language,"Keyboard language");AutomationProperties.SetAutomationId(language,"SearchKeyboardLanguage");
             ((Panel)scroll).Children.Add(language);
-            bool arabicKeyboard=false;var chars=new UniformGrid{Columns=10};
+            var chars=new UniformGrid{Columns=10};
             ((Panel)scroll).Children.Add(chars);AutomationProperties.SetAutomationId(chars,"SearchKeyboardCharacters");
             bool touchKeyboard=Tablet.TabletDevices.Cast<TabletDevice>().Any(device=>device.Type==TabletDeviceType.Touch);
             var actions=new Grid{Margin=new Thickness(1,6,1,0)};((Panel)scroll).Children.Add(actions);
