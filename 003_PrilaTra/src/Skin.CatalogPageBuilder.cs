@@ -261,7 +261,7 @@ internal sealed partial class Skin
                         var cached = SampledOpen(loaded, kind, pos.GroupId, pos.FolderDistance);
                         // The template is applied first, so the parts that HydrateDerivedDirectory
                         // looks up already exist.
-                        Dispatcher.Invoke(() => ((FrameworkElement)root).ApplyTemplate());
+                        Dispatcher.Invoke(() => root.ApplyTemplate());
                         Dispatcher.Invoke(() => HydrateDerivedDirectory(root, loaded, kind, pos.GroupId, pos.FolderDistance));
                         Dispatcher.Invoke(() =>
                         {
@@ -442,7 +442,7 @@ internal sealed partial class Skin
         if (wall || live)
         {
             left.Loaded += (_, _) => wheel.Init();
-            ((UIElement)left).MouseMove += (_, e) =>
+            left.MouseMove += (_, e) =>
             {
                 // The pointer area reaches 16 px above the list; outside it, or when the list is
                 // not in its active colour, the wheel prediction is dropped.
@@ -451,10 +451,10 @@ internal sealed partial class Skin
                 // Only guide lines 1 to 15 steer the wheel; other lines send 0.
                 wheel.Mouse(line is > 0 and < 16 ? Math.Sign(delta) : 0);
             };
-            ((UIElement)left).MouseLeave += (_, e) => { if ($"{left.Background}" == "#FF252633" && GuidePointer(e.GetPosition(left)).Index <= 0) wheel.HideGuide(); else wheel.ClearPrediction("selector_mouse_leave"); };
-            ((UIElement)left).AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((_, _) => { if ($"{left.Background}" == "#FF252633") wheel.ShowAnimated(true); }), true);
-            ((UIElement)left).AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.ExtentHeightChange == 0 && e.ViewportHeightChange == 0 && left.IsKeyboardFocusWithin && $"{left.Background}" == "#FF252633" && wheel.IsConstructed && !wheel.Busy) wheel.ShowAnimated(true); }));
-            ((UIElement)root).PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.ClearPrediction("selector_page_or_tab"); };
+            left.MouseLeave += (_, e) => { if ($"{left.Background}" == "#FF252633" && GuidePointer(e.GetPosition(left)).Index <= 0) wheel.HideGuide(); else wheel.ClearPrediction("selector_mouse_leave"); };
+            left.AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((_, _) => { if ($"{left.Background}" == "#FF252633") wheel.ShowAnimated(true); }), true);
+            left.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.ExtentHeightChange == 0 && e.ViewportHeightChange == 0 && left.IsKeyboardFocusWithin && $"{left.Background}" == "#FF252633" && wheel.IsConstructed && !wheel.Busy) wheel.ShowAnimated(true); }));
+            root.PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.ClearPrediction("selector_page_or_tab"); };
         }
         left.PreviewMouseLeftButtonDown += (s, e) => { if (Like<ListBoxItem>(e.OriginalSource) == null) e.Handled = true; else { RecordBeat(); wheel.ShowAnimated(true); } };
         left.PreviewKeyDown += (_, e) =>
@@ -471,7 +471,7 @@ internal sealed partial class Skin
         };
         if (live || wall)
         {
-            ((UIElement)root).KeyDown += (_, e) =>
+            root.KeyDown += (_, e) =>
             {
                 if (Keyboard.FocusedElement is TextBox or ComboBox) return;
                 // Navigation keys that nobody handled are swallowed here so they do not reach
@@ -479,7 +479,7 @@ internal sealed partial class Skin
                 if (!e.Handled && e.Key is Key.Enter or Key.Space or Key.Left or Key.Right) e.Handled = true;
             };
         }
-        ((UIElement)root).PreviewKeyDown += (_, e) =>
+        root.PreviewKeyDown += (_, e) =>
         {
             // Keys other than Left are never handled here; Back and BrowserBack also cancel the
             // page.

@@ -81,7 +81,7 @@ sealed partial class Skin
   sortButton=CatalogButton("NEWEST",() => { panel.selector="sort"; RedrawSelector(true); });
   System.Windows.Controls.Button apply=CatalogButton("APPLY",() => _=panel.Apply(false));
   foreach(System.Windows.Controls.Button button in new[]{genre,rating,sortButton,apply})
-  {button.Style=(System.Windows.Style)((System.Windows.FrameworkElement)home).FindResource("ReferenceCategoryTab");
+  {button.Style=(System.Windows.Style)home.FindResource("ReferenceCategoryTab");
    button.Margin=new System.Windows.Thickness(3);button.MinHeight=42;button.FontSize=14;
    button.Padding=new System.Windows.Thickness(6,3,6,3);controls.Children.Add(button);}
   results.UpFromFirst=() => { foreach(System.Windows.UIElement option in controls.Children) if(option.IsEnabled){option.Focus();return;} };
@@ -114,7 +114,7 @@ sealed partial class Skin
    if(focus) modal.Focus();
   }
   sourceDismissChild=() => { if(panel.selector=="") return false; panel.CloseChooser(); return true; };
-  ((System.Windows.Controls.Primitives.ButtonBase)done).Click+=(s,a)=>panel.CloseChooser();
+  done.Click+=(s,a)=>panel.CloseChooser();
   modal.PreviewKeyDown+=(s,a)=>{if(a.Key==System.Windows.Input.Key.Escape||a.Key==System.Windows.Input.Key.Back){a.Handled=true;panel.CloseChooser();}};
   // Only a click on the dim backdrop itself closes the overlay; clicks inside the sheet have a
   // different original source.

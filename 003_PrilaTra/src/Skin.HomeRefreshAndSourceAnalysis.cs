@@ -127,7 +127,7 @@ internal sealed partial class Skin
         var saved = Keyboard.FocusedElement as UIElement;
         // The place the surface opens over, which its close puts back on the trail.
         var back = trail.Now;
-        var prior = ((System.Windows.Controls.Panel)home.Deck).Children.OfType<UIElement>().ToArray();
+        var prior = home.Deck.Children.OfType<UIElement>().ToArray();
         var enabled = prior.Select(x => x.IsEnabled).ToArray();
         // SetCurrentValue disables the underlying home content without replacing any binding.
         // Keyboard focus and clicks then stay inside the overlay.
@@ -136,14 +136,14 @@ internal sealed partial class Skin
         KeyboardNavigation.SetTabNavigation(outer, KeyboardNavigationMode.Continue);
         AutomationProperties.SetName(outer, title);
         System.Windows.Controls.Panel.SetZIndex(outer, 100);
-        ((System.Windows.Controls.Panel)home.Deck).Children.Add(outer);
+        home.Deck.Children.Add(outer);
         sourceSurface = outer;
         var col = new Grid { Margin = new Thickness(18, 8, 18, 8) };
         outer.Children.Add(col);
         Rows(col, GridLength.Auto, GridLength.Auto, Star(1));
         var heading = Text(title, 26, title == "REPORT A PROBLEM" ? "#F4F0E8" : "#FFD978", true);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
-        col.Children.Add(orb == null ? (UIElement)heading : DiagnosticHeading(heading, orb));
+        col.Children.Add(orb == null ? heading : DiagnosticHeading(heading, orb));
         var desc = Text(subtitle, 15, "#E4DAC3", true); desc.TextTrimming = TextTrimming.CharacterEllipsis; desc.TextWrapping = TextWrapping.NoWrap; Row(col, desc, 1);
         var body = new Grid(); Row(col, body, 2);
         var pane = browserVideo;
@@ -155,10 +155,10 @@ internal sealed partial class Skin
             outer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28, GridUnitType.Star) });
             var dock = new Grid { Margin = new Thickness(0, 8, 10, 8), VerticalAlignment = VerticalAlignment.Top };
             Grid.SetColumn(dock, 1);
-            ((System.Windows.Controls.Panel)outer).Children.Add(dock);
+            outer.Children.Add(dock);
             Rows(dock, GridLength.Auto, GridLength.Auto);
             var label = Text("NOW PLAYING  ·  " + (activeTune?.Row.Name ?? "Live preview"), 12, "#E2D9C7", true);
-            label.TextTrimming = TextTrimming.CharacterEllipsis; label.TextWrapping = TextWrapping.NoWrap; ((System.Windows.Controls.Panel)dock).Children.Add(label);
+            label.TextTrimming = TextTrimming.CharacterEllipsis; label.TextWrapping = TextWrapping.NoWrap; dock.Children.Add(label);
             var viewport = new Grid { Background = Brush("#08090E"), Height = 100 };
             AutomationProperties.SetName(viewport, "Diagnostics video viewport");
             Row(dock, viewport, 1);
@@ -186,7 +186,7 @@ internal sealed partial class Skin
             // The video slot is released only if a video is still attached at close time.
             if (pane?.HasAttachedVideo == true) pane.ReleaseAnalysisSlot();
             outer.ColumnDefinitions.Clear();
-            ((System.Windows.Controls.Panel)home.Deck).Children.Remove(outer); for (var i = 0; i < prior.Length; i++) prior[i].IsEnabled = enabled[i];
+            home.Deck.Children.Remove(outer); for (var i = 0; i < prior.Length; i++) prior[i].IsEnabled = enabled[i];
             // If the trail still stands on the place the surface opened over, live playback is
             // restored instead of redispatching the page.
             if (!trail.Set(back)) RestoreLive();
@@ -247,7 +247,7 @@ internal sealed partial class Skin
         var body = BeginSourceSurface("AI ANALYSIS", caption + "   •   " + route, out var token, orb, selection);
         Rows(body, Star(1), new GridLength(44));
         var view = new ReportView("Source diagnostic report", options.Lite);
-        ((System.Windows.Controls.Panel)body).Children.Add(view.View);
+        body.Children.Add(view.View);
         var retry = CatalogButton("Test again");
         var footer = DiagnosticFooter(retry);
         Row(body, footer, 1);
@@ -290,28 +290,28 @@ internal sealed partial class Skin
         // Sending to the provider needs a managed report id, a provider and a remote id. Without
         // all three only the local save is offered.
         var interactive = accountId != "" && ProviderFor(account) != null && !string.IsNullOrWhiteSpace(remote);
-        ((System.Windows.Controls.Panel)body).Children.Add(Scroll(panel));
+        body.Children.Add(Scroll(panel));
         var intro = Text(interactive ? L("Send the selected issues to your playlist provider or save a local copy.", "مشکلات انتخابی را برای ارائه\u200Cدهنده بفرستید یا یک نسخهٔ محلی ذخیره کنید.") : "Manual playlist · Save a text report and share it with your provider yourself. Nothing is sent automatically.", 15, "#DFE6F0", false);
-        ((System.Windows.Controls.Panel)panel).Children.Add(intro);
-        ((System.Windows.Controls.Panel)panel).Children.Add(Text("WHAT IS THE PROBLEM?", 15, "#FFFFFF", true));
+        panel.Children.Add(intro);
+        panel.Children.Add(Text("WHAT IS THE PROBLEM?", 15, "#FFFFFF", true));
         var choices = new[] { "Not working", "No audio / video", "Audio and video out of sync", "Wrong stream", "Stream freezing" };
         // "No EPG" is offered only for live items.
         if (Txt(tile.Item, "MediaKind") == "Live") choices = choices.Append("No EPG").ToArray();
         var boxes = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new Thickness(0, 2, 0, 4) };
-        ((System.Windows.Controls.Panel)panel).Children.Add(boxes);
+        panel.Children.Add(boxes);
         // Each box's Tag is its index, the reason code PanelReportTools sends for it.
-        var fields = choices.Select((choice, index) => { var box = new CheckBox { Content = choice, Tag = index, Margin = new Thickness(0, 1, 8, 1), Foreground = (Brush)Brush("#F8F3E8"), Style = null }; boxes.Children.Add(box); return box; }).ToArray();
-        ((System.Windows.Controls.Panel)panel).Children.Add(Text("NOTES (OPTIONAL)", 14, "#FFFFFF", true));
+        var fields = choices.Select((choice, index) => { var box = new CheckBox { Content = choice, Tag = index, Margin = new Thickness(0, 1, 8, 1), Foreground = Brush("#F8F3E8"), Style = null }; boxes.Children.Add(box); return box; }).ToArray();
+        panel.Children.Add(Text("NOTES (OPTIONAL)", 14, "#FFFFFF", true));
         var notes = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxLength = 600, Height = 66, Padding = new Thickness(8, 4, 8, 4), Background = Brush("#0B1018"), Foreground = Brush("#FAFCFF"), CaretBrush = Brush("#FFD978"), VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
         AutomationProperties.SetName(notes, "Report notes");
-        ((System.Windows.Controls.Panel)panel).Children.Add(notes);
+        panel.Children.Add(notes);
         var status = Text("Choose at least one issue to save.", 13, "#F4DFB2", false);
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
-        ((System.Windows.Controls.Panel)panel).Children.Add(status);
+        panel.Children.Add(status);
         var save = CatalogButton("Save report…");
         save.MinHeight = 38;
         save.IsEnabled = false;
-        ((System.Windows.Controls.Panel)panel).Children.Add(save);
+        panel.Children.Add(save);
         foreach (var field in fields) { field.Checked += (_, _) => save.IsEnabled = fields.Any(x => x.IsChecked == true); field.Unchecked += (_, _) => save.IsEnabled = fields.Any(x => x.IsChecked == true); }
         save.Click += (_, _) =>
         {
@@ -334,7 +334,7 @@ internal sealed partial class Skin
             });
         };
         if (interactive) PanelReportTools(panel, tile, account, accountId, remote, sectionKind, fields, notes, token);
-        ((System.Windows.Controls.Panel)panel).Loaded += (_, _) => { var first = (Control)boxes.Children.OfType<CheckBox>().FirstOrDefault(x => !x.IsChecked.GetValueOrDefault()) ?? save; (first.IsFocused ? first : first.Focus() ? first : save).Focus(); };
+        panel.Loaded += (_, _) => { var first = (Control)boxes.Children.OfType<CheckBox>().FirstOrDefault(x => !x.IsChecked.GetValueOrDefault()) ?? save; (first.IsFocused ? first : first.Focus() ? first : save).Focus(); };
     }
     (SectionDirectory Dir, LiveLogin Login)? PortalDirectory(string id, object cfg)
     {

@@ -314,9 +314,9 @@ namespace PrilaTra
             internal SurfaceBounds(Skin owner)
             {
                 this.owner = owner;
-                player = (System.Windows.Controls.Grid)((FrameworkElement)owner.window).FindName("PlayerGrid");
+                player = (System.Windows.Controls.Grid)owner.window.FindName("PlayerGrid");
                 native = (System.Windows.Controls.Grid)player.Parent;
-                controls = (System.Windows.Controls.Border)((FrameworkElement)owner.window).FindName("ControlsBar");
+                controls = (System.Windows.Controls.Border)owner.window.FindName("ControlsBar");
                 controlsRow = player.RowDefinitions[1];
                 controlsHeight = controlsRow.Height;
                 // The controls row height is saved before it is set to zero, so Restore can give

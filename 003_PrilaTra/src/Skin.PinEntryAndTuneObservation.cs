@@ -90,7 +90,7 @@ internal sealed partial class Skin {
 		UIElement restoreFocus=Keyboard.FocusedElement as UIElement;
 		// Z index 1900 keeps the overlay over the player; the spans cover every row and column,
 		// with at least one of each.
-		Grid overlay=new Grid{Background=(Brush)Brush("#EE050508"),Focusable=true};Panel.SetZIndex(overlay,1900);Grid.SetRowSpan(overlay,Math.Max(root.RowDefinitions.Count,1));Grid.SetColumnSpan(overlay,Math.Max(root.ColumnDefinitions.Count,1));
+		Grid overlay=new Grid{Background=Brush("#EE050508"),Focusable=true};Panel.SetZIndex(overlay,1900);Grid.SetRowSpan(overlay,Math.Max(root.RowDefinitions.Count,1));Grid.SetColumnSpan(overlay,Math.Max(root.ColumnDefinitions.Count,1));
 		Grid content=new Grid();overlay.Children.Add(content);LivePane pane=browserVideo;
 		if(pane?.HasAttachedVideo==true){
 			overlay.ColumnDefinitions.Add(new ColumnDefinition{Width=Star(3)});
@@ -113,7 +113,7 @@ internal sealed partial class Skin {
 		panel.Children.Add(hint);
 		// Setup allows four characters; entry allows up to twelve, so a longer stored PIN can
 		// still be typed.
-		PasswordBox box=new PasswordBox{Style=(Style)home.FindResource("GalretoPassword"),FontSize=23,MaxLength=setup?4:12,Margin=new Thickness(0,7,0,4),Height=38,Background=(Brush)Brush("#19141B"),Foreground=(Brush)Brush("#FFFFFF"),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center};
+		PasswordBox box=new PasswordBox{Style=(Style)home.FindResource("GalretoPassword"),FontSize=23,MaxLength=setup?4:12,Margin=new Thickness(0,7,0,4),Height=38,Background=Brush("#19141B"),Foreground=Brush("#FFFFFF"),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center};
 		AutomationProperties.SetName(box,"Parental PIN");
 		panel.Children.Add(box);
 		UniformGrid numbers=new UniformGrid{Columns=3,Rows=4};
@@ -273,9 +273,9 @@ internal sealed partial class Skin {
 		Grid brand=window.FindName("IdleBackground") as Grid;if(brand==null)return;
 		Image logo=Logical(brand).OfType<Image>().FirstOrDefault();
 		if(logo!=null){logo.Source=Home.Asset("home-z.png");logo.Width=84;logo.Height=84;logo.Opacity=1;AutomationProperties.SetName(logo,"PrilaTra");}
-		brand.Background=(Brush)Brush("#000000");
+		brand.Background=Brush("#000000");
 		idleMessage=window.FindName("IdleBackgroundText") as TextBlock;
-		if(idleMessage!=null){idleMessage.Text=L("Choose a title to play","یک عنوان برای پخش انتخاب کنید");idleMessage.Foreground=(Brush)Brush("#DBD3DF");}
+		if(idleMessage!=null){idleMessage.Text=L("Choose a title to play","یک عنوان برای پخش انتخاب کنید");idleMessage.Foreground=Brush("#DBD3DF");}
 	}
 	private void StartTune(Tile row) {
 		YieldCatalogToPlayer();

@@ -27,7 +27,7 @@ sealed partial class Skin {
    if(pattern==null){pattern=new(Environment.GetEnvironmentVariable("GALRETO_SKIN_FIXTURES")??throw new InvalidOperationException("Fixtures"));
     Click(home.FooterSettings);Click(NamedButton("Add playlist"));window.UpdateLayout();Logical(home.Deck).OfType<TextBox>().ToArray()[0].Text="GALRETO test";Logical(home.Deck).OfType<TextBox>().First(t=>AutomationProperties.GetName(t)=="Playlist URL").Text=pattern.Base+"/catalog.m3u";Click(NamedButton("Save playlist"));var h=Profiles(false,false).Single(a=>Txt(a,"Name")=="GALRETO test");
     Click(home.FooterBack);
-    string id=Txt(h,"Id");Click(((Panel)home.Accounts).Children.OfType<Button>().Single(b=>Equals(b.Tag,id)));Click(NamedButton("LIVE TV"));}
+    string id=Txt(h,"Id");Click(home.Accounts.Children.OfType<Button>().Single(b=>Equals(b.Tag,id)));Click(NamedButton("LIVE TV"));}
    var report=new List<string>();
    if(Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE")== "navigation"){
     await CheckNavigationAcceptance(WaitForTile,line=>report.Add(line));
@@ -81,7 +81,7 @@ sealed partial class Skin {
      // The channel list must sit between the folder list and the preview, and the preview must
      // start past 31% of the window width. The video host must match the viewport within 2 px in
      // position and size.
-     if(dirEdge>tileLeft+2||tileLeft+((FrameworkElement)tileButton).ActualWidth>hostInDeck.X||hostInDeck.X<root.ActualWidth*.31||deck.ActualWidth<250||!host.IsVisible||Math.Abs(hostInDeck.X-hostInWindow.X)>2||Math.Abs(hostInDeck.Y-hostInWindow.Y)>2||Math.Abs(deck.ActualWidth-host.ActualWidth)>2||Math.Abs(deck.ActualHeight-host.ActualHeight)>2||!(Call(window,"VerifyVideoSurfaceOwner",window) is bool owner&&owner))throw new("Preview video is not inside the right pane");
+     if(dirEdge>tileLeft+2||tileLeft+tileButton.ActualWidth>hostInDeck.X||hostInDeck.X<root.ActualWidth*.31||deck.ActualWidth<250||!host.IsVisible||Math.Abs(hostInDeck.X-hostInWindow.X)>2||Math.Abs(hostInDeck.Y-hostInWindow.Y)>2||Math.Abs(deck.ActualWidth-host.ActualWidth)>2||Math.Abs(deck.ActualHeight-host.ActualHeight)>2||!(Call(window,"VerifyVideoSurfaceOwner",window) is bool owner&&owner))throw new("Preview video is not inside the right pane");
      channelList0=Logical(home.Deck).OfType<LiveChannelList>().Single();
      var preview=browserVideo;var previewMedia=Field(Field(window,"_tuner"),"_activeMedia");
      // This allows up to 160 × 35 ms = 5.6 s for refresh to restore keyboard focus to the tile of

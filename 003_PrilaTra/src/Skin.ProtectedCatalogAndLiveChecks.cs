@@ -178,7 +178,7 @@ namespace PrilaTra
             if (!Near(folderBox.Item1, listBox.Item1) || !Near(folderBox.Item2, listBox.Item2) || !Near(folder.ActualWidth, list.ActualWidth) || !Near(folderFirst.ActualWidth, firstRow.ActualWidth) || !Near(folderFirst.ActualHeight, firstRow.ActualHeight) || !Near(Span(folderFirst).Item1, Span(firstRow).Item1) || !Near(Left(folder), 0) || !Near(Left(folder) + folder.ActualWidth, Left(channels))) throw new System.Exception("Live rails are not equal, touching and flush left");
             if (Logical(home.Deck).OfType<System.Windows.Controls.Button>().Any(b => AutomationProperties.GetName(b) == "Page" || AutomationProperties.GetName(b) == "Filter")) throw new System.Exception("Live still exposes obsolete tools");
             foreach (var edge in new System.Windows.Controls.Control[] { folderFirst, firstRow })
-                if (!(((System.Windows.FrameworkTemplate)edge.Template).FindName("face", edge) is System.Windows.Controls.Border face) || face.Background is not System.Windows.Media.SolidColorBrush brush || brush.Color.R != 0 || brush.Color.G != 0 || brush.Color.B != 0 || face.BorderThickness != new System.Windows.Thickness(0)) throw new System.Exception("Each Live row must have a plain black face without an outline");
+                if (!(edge.Template.FindName("face", edge) is System.Windows.Controls.Border face) || face.Background is not System.Windows.Media.SolidColorBrush brush || brush.Color.R != 0 || brush.Color.G != 0 || brush.Color.B != 0 || face.BorderThickness != new System.Windows.Thickness(0)) throw new System.Exception("Each Live row must have a plain black face without an outline");
             if (WalkVisual(home.Deck).OfType<System.Windows.Controls.Border>().Any(b => b.Name == "LiveFolderDivider")) throw new System.Exception("The folder edge still has a divider.");
             if (listBox.Item2 > Span(home.Footer).Item1 + 1) throw new System.Exception("Footer overlaps the channel viewport");
             // A long title moves once right-to-left, without scrolling or tuning.
@@ -205,7 +205,7 @@ namespace PrilaTra
             // This polls up to 50 times at 40 ms, about two seconds, for the empty-result message
             // before the count is checked.
             for (var i = 0; i < 50 && !Logical(sourceSurface).OfType<System.Windows.Controls.TextBlock>().Any(x => x.Text.StartsWith("No matches")); i++) await Task.Delay(40);
-            if (((CollectionView)results.Items).Count != 0) throw new System.Exception("Current folder exposed a channel in a different folder");
+            if (results.Items.Count != 0) throw new System.Exception("Current folder exposed a channel in a different folder");
             Click(NamedButton("Search all folders")); Click(NamedButton("Run search"));
             await ExpectSearchHit(results, result => result.Link is SearchHit hit && hit.Title == "Pattern Live Two" && hit.Tile.Group == "Sport");
             ProofImage("search-live-playlist");
@@ -260,10 +260,10 @@ namespace PrilaTra
                     var slotBox = Box(slot); var hostBox = Box(host);
                     // The diagnostics slot must be loaded, larger than one pixel, and within 2
                     // pixels of the video host on every edge.
-                    if (((System.Windows.FrameworkElement)slot).IsLoaded && slotBox.Width > 1 && slotBox.Height > 1 && Math.Abs(slotBox.Left - hostBox.Left) <= 2 && Math.Abs(slotBox.Top - hostBox.Top) <= 2 && Math.Abs(slotBox.Width - hostBox.Width) <= 2 && Math.Abs(slotBox.Height - hostBox.Height) <= 2) break;
+                    if (slot.IsLoaded && slotBox.Width > 1 && slotBox.Height > 1 && Math.Abs(slotBox.Left - hostBox.Left) <= 2 && Math.Abs(slotBox.Top - hostBox.Top) <= 2 && Math.Abs(slotBox.Width - hostBox.Width) <= 2 && Math.Abs(slotBox.Height - hostBox.Height) <= 2) break;
                     // Alignment has 3.5 seconds to settle, checked about every 30 ms, before it
                     // counts as an overlap.
-                    if (elapsed.ElapsedMilliseconds >= 3500) throw new System.Exception($"{name}: video overlaps the diagnostic form or report. Slot={slotBox}; host={hostBox}; loaded={((System.Windows.FrameworkElement)slot).IsLoaded}");
+                    if (elapsed.ElapsedMilliseconds >= 3500) throw new System.Exception($"{name}: video overlaps the diagnostic form or report. Slot={slotBox}; host={hostBox}; loaded={slot.IsLoaded}");
                     await Task.Delay(30);
                 }
                 if (name == "AI Analysis")

@@ -30,30 +30,30 @@ internal sealed partial class Skin
     /// Restoring focus is a one-shot request, so it is cleared as soon as it is read and a later
     /// rebuild of this surface will not restore again.
     /// </summary>
-    private void SearchSurface(string subtitle,string narrowLabel,string wideLabel,Func<string> narrowCaption,Func<bool> canFilterWhole,Func<bool,string,bool,Action<string>,CancellationToken,Task<SearchMatches>> read,Action<object> open,Action? invalidate=null,SearchSurfaceMemory? memory=null){memory??=new SearchSurfaceMemory();var rememberedQuery=memory.Query;var rememberedKey=memory.FocusKey;int rememberedIndex=memory.FocusIndex;bool restoreResult=memory.RestoreFocus;memory.RestoreFocus=false;var body=BeginSourceSurface(L("SEARCH","جستجو"),subtitle,out var life);((Panel)sourceSurface!).Background=Brushes.Black;
-            var split=new Grid{Margin=new Thickness(2,5,2,3)};((Panel)body).Children.Add(split);
+    private void SearchSurface(string subtitle,string narrowLabel,string wideLabel,Func<string> narrowCaption,Func<bool> canFilterWhole,Func<bool,string,bool,Action<string>,CancellationToken,Task<SearchMatches>> read,Action<object> open,Action? invalidate=null,SearchSurfaceMemory? memory=null){memory??=new SearchSurfaceMemory();var rememberedQuery=memory.Query;var rememberedKey=memory.FocusKey;int rememberedIndex=memory.FocusIndex;bool restoreResult=memory.RestoreFocus;memory.RestoreFocus=false;var body=BeginSourceSurface(L("SEARCH","جستجو"),subtitle,out var life);sourceSurface!.Background=Brushes.Black;
+            var split=new Grid{Margin=new Thickness(2,5,2,3)};body.Children.Add(split);
             var editorWidth=new ColumnDefinition{Width=new GridLength(330)};split.ColumnDefinitions.Add(editorWidth);var resultWidth=new ColumnDefinition{Width=Star(1)};split.ColumnDefinitions.Add(resultWidth);
             Rows(split,Star(1),new GridLength(0));
             var editor=new Grid{Margin=new Thickness(3,0,8,0)};Rows(editor,GridLength.Auto,GridLength.Auto,GridLength.Auto,GridLength.Auto);
-            var editorScroll=new ScrollViewer{Content=editor,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};((Panel)split).Children.Add(editorScroll);
+            var editorScroll=new ScrollViewer{Content=editor,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};split.Children.Add(editorScroll);
             var choices=new UniformGrid{Rows=1,Columns=2,Margin=new Thickness(3,3,3,8)};
             TextBox box=null!;var search=new SearchEditor{owner=this,memory=memory,whole=memory.Whole,restoreResult=restoreResult,rememberedQuery=rememberedQuery,rememberedKey=rememberedKey,rememberedIndex=rememberedIndex,life=life,body=body,read=read,canFilterWhole=canFilterWhole,wideLabel=wideLabel,narrowCaption=narrowCaption,invalidate=invalidate};
             var fieldSurface=new Grid{Height=52,MaxWidth=570,Margin=new Thickness(4,6,4,4),HorizontalAlignment=HorizontalAlignment.Stretch};
-            var field=new HorizontalRailBorder{Background=Brush("#150A10"),IsHitTestVisible=false};((Panel)fieldSurface).Children.Add(field);
+            var field=new HorizontalRailBorder{Background=Brush("#150A10"),IsHitTestVisible=false};fieldSurface.Children.Add(field);
             var rail=new LinearGradientBrush{StartPoint=new(0,.5),EndPoint=new(1,.5)};rail.GradientStops.Add(new GradientStop(Color.FromRgb(96,23,47),0));rail.GradientStops.Add(new GradientStop(Color.FromRgb(171,47,91),.5));rail.GradientStops.Add(new GradientStop(Color.FromRgb(207,166,93),1));field.BorderBrush=rail;
-            var fieldGrid=new Grid{Margin=new Thickness(13.5,0,5.5,0)};fieldGrid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});fieldGrid.ColumnDefinitions.Add(new(){Width=Star(1)});fieldGrid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});((Panel)fieldSurface).Children.Add(fieldGrid);
-            var fieldGlyph=new System.Windows.Shapes.Path{Width=20,Height=20,Stretch=Stretch.Uniform,Data=Geometry.Parse("M10 2 L12 8 L18 10 L12 12 L10 18 L8 12 L2 10 L8 8 Z M20 14 L21 17 L24 18 L21 19 L20 22 L19 19 L16 18 L19 17 Z"),Stroke=Brush("#D6AA55"),StrokeThickness=1.4,VerticalAlignment=VerticalAlignment.Center};((Panel)fieldGrid).Children.Add(fieldGlyph);
-            var entry=new Grid{Margin=new Thickness(8,0,6,0)};Grid.SetColumn(entry,1);((Panel)fieldGrid).Children.Add(entry);
+            var fieldGrid=new Grid{Margin=new Thickness(13.5,0,5.5,0)};fieldGrid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});fieldGrid.ColumnDefinitions.Add(new(){Width=Star(1)});fieldGrid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});fieldSurface.Children.Add(fieldGrid);
+            var fieldGlyph=new System.Windows.Shapes.Path{Width=20,Height=20,Stretch=Stretch.Uniform,Data=Geometry.Parse("M10 2 L12 8 L18 10 L12 12 L10 18 L8 12 L2 10 L8 8 Z M20 14 L21 17 L24 18 L21 19 L20 22 L19 19 L16 18 L19 17 Z"),Stroke=Brush("#D6AA55"),StrokeThickness=1.4,VerticalAlignment=VerticalAlignment.Center};fieldGrid.Children.Add(fieldGlyph);
+            var entry=new Grid{Margin=new Thickness(8,0,6,0)};Grid.SetColumn(entry,1);fieldGrid.Children.Add(entry);
             box=new TextBox{Text=rememberedQuery,MaxLength=200,Focusable=true,VerticalContentAlignment=VerticalAlignment.Center,Padding=new Thickness(2,0,2,0),FontSize=17,BorderBrush=null!,BorderThickness=new Thickness(0),Background=Brush("#00141525"),Foreground=Brush("#FAF8FF"),CaretBrush=Brush("#FAF8FF")};
             // Enable the same Microsoft IME Arabic needs, while remaining an
             // ordinary tablet surface when no IME is present.
-            InputMethod.SetIsInputMethodEnabled(box,true);AutomationProperties.SetName(box,"Catalog search query");((Panel)entry).Children.Add(box);var placeholder=Text(L("Search titles and channels…","نام فیلم، سریال یا کانال…"),16,"#BBBBCC",false);placeholder.Margin=new Thickness(3,0,3,0);placeholder.VerticalAlignment=VerticalAlignment.Center;placeholder.IsHitTestVisible=false;((Panel)entry).Children.Add(placeholder);
+            InputMethod.SetIsInputMethodEnabled(box,true);AutomationProperties.SetName(box,"Catalog search query");entry.Children.Add(box);var placeholder=Text(L("Search titles and channels…","نام فیلم، سریال یا کانال…"),16,"#BBBBCC",false);placeholder.Margin=new Thickness(3,0,3,0);placeholder.VerticalAlignment=VerticalAlignment.Center;placeholder.IsHitTestVisible=false;entry.Children.Add(placeholder);
             var send=CatalogButton(L("Run search","اجرای جستجو"),null);send.Width=send.Height=38;send.Margin=new Thickness(2,0,0,0);send.Style=(Style)home.FindResource("SettingsClose");
-            send.Content=new System.Windows.Shapes.Path{Data=Geometry.Parse("M12 20 V4 M5 11 L12 4 L19 11"),Stroke=Brush("#F3F1FF"),StrokeThickness=1.8,Stretch=Stretch.Uniform,Width=16,Height=18};send.IsEnabled=false;Grid.SetColumn(send,2);((Panel)fieldGrid).Children.Add(send);
+            send.Content=new System.Windows.Shapes.Path{Data=Geometry.Parse("M12 20 V4 M5 11 L12 4 L19 11"),Stroke=Brush("#F3F1FF"),StrokeThickness=1.8,Stretch=Stretch.Uniform,Width=16,Height=18};send.IsEnabled=false;Grid.SetColumn(send,2);fieldGrid.Children.Add(send);
             Row(editor,choices,0,0);Row(editor,fieldSurface,1,0);
             var within=CatalogButton(narrowLabel,null);var all=CatalogButton(wideLabel,null);
-            foreach(var mode in new[]{within,all}){mode.Style=(Style)home.FindResource("ReferenceCategoryTab");mode.MinHeight=38;mode.FontSize=14;((Panel)choices).Children.Add(mode);}
-            var results=new Grid{Margin=new Thickness(8,2,3,3)};Rows(results,GridLength.Auto,Star(1));Grid.SetColumn(results,1);((Panel)split).Children.Add(results);
+            foreach(var mode in new[]{within,all}){mode.Style=(Style)home.FindResource("ReferenceCategoryTab");mode.MinHeight=38;mode.FontSize=14;choices.Children.Add(mode);}
+            var results=new Grid{Margin=new Thickness(8,2,3,3)};Rows(results,GridLength.Auto,Star(1));Grid.SetColumn(results,1);split.Children.Add(results);
             // Side-by-side is geometry, not a mode: a narrow source window
             // keeps the same typed surfaces in one column until width returns.
             Action layout=()=>{
@@ -61,8 +61,8 @@ internal sealed partial class Skin
                 // results move to row 2 under the editor and the second column collapses to zero.
                 bool wide=split.ActualWidth>=660;Grid.SetColumn(editorScroll,0);Grid.SetRowSpan(editorScroll,wide?2:1);
                 Grid.SetColumn(results,wide?1:0);Grid.SetColumnSpan(results,wide?1:2);resultWidth.Width=wide?Star(1):new GridLength(0);Grid.SetRow(results,wide?0:2);};
-            ((FrameworkElement)split).SizeChanged+=(_,_)=>layout();((FrameworkElement)split).Loaded+=(_,_)=>{layout();box.Focus();Keyboard.Focus(box);};
-            var state=Text("",14,"#D4D5E9",false);state.TextWrapping=TextWrapping.Wrap;state.Margin=new Thickness(6,2,6,4);AutomationProperties.SetLiveSetting(state,AutomationLiveSetting.Polite);((Panel)results).Children.Add(state);
+            split.SizeChanged+=(_,_)=>layout();split.Loaded+=(_,_)=>{layout();box.Focus();Keyboard.Focus(box);};
+            var state=Text("",14,"#D4D5E9",false);state.TextWrapping=TextWrapping.Wrap;state.Margin=new Thickness(6,2,6,4);AutomationProperties.SetLiveSetting(state,AutomationLiveSetting.Polite);results.Children.Add(state);
             ResultsGrid list=null!;
             list=new ResultsGrid(this,Selected,4,"Search results",life,item=>{open(item.Link);Hide();},true){UpFromFirst=()=>list[0].Focus()};list.Highlight=search.RememberItem;
             Row(results,list,1,0);
@@ -78,11 +78,11 @@ internal sealed partial class Skin
             var language=CatalogButton(SearchLayouts.All[languageIndex].Label,null)!;
             language.HorizontalAlignment=HorizontalAlignment.Right;language.Margin=new Thickness(1,1,1,6);
             AutomationProperties.SetName(language,"Keyboard language");AutomationProperties.SetAutomationId(language,"SearchKeyboardLanguage");
-            ((Panel)scroll).Children.Add(language);
+            scroll.Children.Add(language);
             var chars=new UniformGrid{Columns=10};
-            ((Panel)scroll).Children.Add(chars);AutomationProperties.SetAutomationId(chars,"SearchKeyboardCharacters");
+            scroll.Children.Add(chars);AutomationProperties.SetAutomationId(chars,"SearchKeyboardCharacters");
             bool touchKeyboard=Tablet.TabletDevices.Cast<TabletDevice>().Any(device=>device.Type==TabletDeviceType.Touch);
-            var actions=new Grid{Margin=new Thickness(1,6,1,0)};((Panel)scroll).Children.Add(actions);
+            var actions=new Grid{Margin=new Thickness(1,6,1,0)};scroll.Children.Add(actions);
             AutomationProperties.SetAutomationId(actions,"SearchKeyboardActions");
             // Deletion removes only the character before the caret and ignores any selection; at
             // position zero it does nothing.
@@ -93,10 +93,10 @@ internal sealed partial class Skin
             var ok=CatalogButton(L("OK","تأیید"),()=>{box.Focus();search.Run(true);});
             // A 2-pixel gap column goes between buttons, so each button's column index is the
             // running count; Space gets twice the star width of the other actions.
-            foreach(var action in new[]{space,delete,clear,ok}){if(actions.ColumnDefinitions.Count>0)actions.ColumnDefinitions.Add(new(){Width=new GridLength(2)});Grid.SetColumn(action,actions.ColumnDefinitions.Count);actions.ColumnDefinitions.Add(new(){Width=Star(action==space?4:2)});action.Margin=new Thickness(0);((Panel)actions).Children.Add(action);}
+            foreach(var action in new[]{space,delete,clear,ok}){if(actions.ColumnDefinitions.Count>0)actions.ColumnDefinitions.Add(new(){Width=new GridLength(2)});Grid.SetColumn(action,actions.ColumnDefinitions.Count);actions.ColumnDefinitions.Add(new(){Width=Star(action==space?4:2)});action.Margin=new Thickness(0);actions.Children.Add(action);}
             // "X" and "✓" are special cells for backspace and submit; every other cell inserts its
             // text at the caret.
-            void FillKeyboard(){chars.Children.Clear();foreach(var key in SearchLayouts.Cells(SearchLayouts.All[languageIndex]))((Panel)chars).Children.Add(KeyCap(key,()=>{if(key=="X")Backspace();else if(key=="✓"){box.Focus();search.Run(true);}else{int start=box.SelectionStart;box.Text=box.Text.Insert(start,key);box.Focus();}}));}
+            void FillKeyboard(){chars.Children.Clear();foreach(var key in SearchLayouts.Cells(SearchLayouts.All[languageIndex]))chars.Children.Add(KeyCap(key,()=>{if(key=="X")Backspace();else if(key=="✓"){box.Focus();search.Run(true);}else{int start=box.SelectionStart;box.Text=box.Text.Insert(start,key);box.Focus();}}));}
             FillKeyboard();
             language.Click+=(_,_)=>{languageIndex=(languageIndex+1)%SearchLayouts.All.Length;language.Content=SearchLayouts.All[languageIndex].Label;FillKeyboard();box.Focus();};
             // Narrowing the scope rotates the keyboard among the EN and FA layouts only when the
@@ -136,7 +136,7 @@ internal sealed partial class Skin
             // A remembered query of three or more characters reruns once on entry so the earlier
             // results and focus come back.
             search.Publish(search.whole);if(restoreResult&&rememberedQuery.Trim().Length>=3)search.Run(true,false);
-            ((FrameworkElement)box).Loaded+=(_,_)=>{box.Focus();Keyboard.Focus(box);};
+            box.Loaded+=(_,_)=>{box.Focus();Keyboard.Focus(box);};
             sourceRefresh=()=>{search.RefreshWhole();
             };
             // Making the surface visible can happen after the overlay closes, so the check for
@@ -146,7 +146,7 @@ internal sealed partial class Skin
             {
                 if (sourceSurface == null)
                     return;
-                ((FrameworkElement)sourceSurface).Visibility = Visibility.Visible;
+                sourceSurface.Visibility = Visibility.Visible;
                 window.UpdateLayout();
                 sourceRefresh?.Invoke();
             }));});}
@@ -197,11 +197,11 @@ internal sealed partial class Skin
             {
                 list.ScrollIntoView(list.Items[index]);list.UpdateLayout();
                 var row=(ListBoxItem)list.ItemContainerGenerator.ContainerFromIndex(index);
-                double beforeX=((FrameworkElement)row).ActualWidth/2,beforeY=((FrameworkElement)row).ActualHeight/2;
+                double beforeX=row.ActualWidth/2,beforeY=row.ActualHeight/2;
                 // When the environment names a signal file, an outside driver is asked to move the
                 // real cursor instead; the random GUID makes each request distinct even when two
                 // rows land on the same pixel.
-                var point=((Visual)row).PointToScreen(new Point(beforeX,beforeY));int x=(int)Math.Round(point.X),y=(int)Math.Round(point.Y);var signal=Environment.GetEnvironmentVariable("GALRETO_QA_CURSOR_SIGNAL");
+                var point=row.PointToScreen(new Point(beforeX,beforeY));int x=(int)Math.Round(point.X),y=(int)Math.Round(point.Y);var signal=Environment.GetEnvironmentVariable("GALRETO_QA_CURSOR_SIGNAL");
                 if(signal is {Length:>0})File.WriteAllText(signal,$"GALRETO_CURSOR {Guid.NewGuid():N} {x} {y}");
                 else mouse_event(0xC001,(uint)Math.Clamp(Math.Round((x-GetSystemMetrics(76))*65535.0/Math.Max(1,GetSystemMetrics(78)-1)),0,65535),(uint)Math.Clamp(Math.Round((y-GetSystemMetrics(77))*65535.0/Math.Max(1,GetSystemMetrics(79)-1)),0,65535),0,UIntPtr.Zero);
                 // The caption names the hovered folder, showing "ALL" for row 0 and otherwise its

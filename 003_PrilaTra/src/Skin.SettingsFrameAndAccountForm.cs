@@ -264,7 +264,7 @@ private Grid SettingsFrame(string tab,out StackPanel body)
  sections.PreviewKeyDown+=delegate(object _,KeyEventArgs e)
  {
   // Left/Right moves between sections; Up/Down is swallowed so the selected row stays put.
-  int index=Array.FindIndex(buttons.ToArray(),n=>(bool)n.IsKeyboardFocusWithin);if(index<0)return;int next=index;
+  int index=Array.FindIndex(buttons.ToArray(),n=>n.IsKeyboardFocusWithin);if(index<0)return;int next=index;
   if(e.Key==Key.Left||e.Key==Key.Right){e.Handled=true;next=index+(e.Key==Key.Left?-1:1);}
   else if(e.Key==Key.Up||e.Key==Key.Down)e.Handled=true;
   if(next!=index&&next>=0&&next<buttons.Count)buttons[next].Focus();

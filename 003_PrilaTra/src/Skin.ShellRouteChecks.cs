@@ -13,7 +13,7 @@ internal sealed partial class Skin
     private async System.Threading.Tasks.Task CheckShellRoutes()
     {
         if (!home.Footer.IsVisible || !home.FooterBack.IsEnabled || !home.FooterRefresh.IsEnabled) throw new("Home navigation footer");
-        var vpn = ((System.Windows.Controls.Panel)home.QuickActions).Children.OfType<System.Windows.Controls.Button>().Single(b => Equals(b.Tag, "vpn"));
+        var vpn = home.QuickActions.Children.OfType<System.Windows.Controls.Button>().Single(b => Equals(b.Tag, "vpn"));
         home.VpnStatus(1);
         if (!Home.GetIsVpnConnected(vpn) || Logical(vpn).OfType<System.Windows.Controls.TextBlock>().All(t => t.Text != "VPN · ON")) throw new("Connected VPN must be marked on the home shortcut");
         home.VpnStatus(0);
@@ -44,7 +44,7 @@ internal sealed partial class Skin
         await CheckAccountCards(profiles);
         CheckHomeInputOwnership();
         // Seven profiles with six per page leave exactly one card, fixture-7, on the second page.
-        Click(home.NextAccounts); window.UpdateLayout(); if (((System.Windows.Controls.Panel)home.Accounts).Children.Count != 1 || !home.VerifyRows("fixture-7")) throw new("Next six");
+        Click(home.NextAccounts); window.UpdateLayout(); if (home.Accounts.Children.Count != 1 || !home.VerifyRows("fixture-7")) throw new("Next six");
         // Return to the first page and refresh so later clicks see the same account row as before.
         Click(home.PrevAccounts); RefreshHome(true);
         if (Logical(home.Body).OfType<System.Windows.Controls.Button>().Any(b => b.IsVisible && b.Content?.ToString() == "Manage") || Logical(home.Body).OfType<System.Windows.Controls.TextBlock>().Any(t => t.IsVisible && t.Text == "PLAYLISTS")) throw new("Unexpected playlist heading");
@@ -68,7 +68,7 @@ internal sealed partial class Skin
         ProofImage("02-setup", false);
         Click(NamedButton("Add playlist"));
         var protocol = Logical(home.Deck).OfType<System.Windows.Controls.ComboBox>().Single();
-        if (trail.Now.Page != "accountform" || protocol.SelectedIndex != 0 || ((System.Windows.Data.CollectionView)protocol.Items).Count != 3) throw new("Playlist protocol choices");
+        if (trail.Now.Page != "accountform" || protocol.SelectedIndex != 0 || protocol.Items.Count != 3) throw new("Playlist protocol choices");
         protocol.SelectedIndex = 1; if (protocol.SelectedItem?.ToString() != "Xtream") throw new("Xtream setup");
         protocol.SelectedIndex = 2; if (protocol.SelectedItem?.ToString() != "Stalker / MAG") throw new("Portal setup");
         Click(home.FooterBack);
@@ -98,7 +98,7 @@ internal sealed partial class Skin
         Click(NamedButton("Close settings"));
         foreach (var (key, page) in new[] { ("recent", "collections"), ("favorites", "collections"), ("boxoffice", "boxoffice"), ("matchday", "matchday"), ("vpn", "settings") })
         {
-            Click(((System.Windows.Controls.Panel)home.QuickActions).Children.OfType<System.Windows.Controls.Button>().Single(x => Equals(x.Tag, key)));
+            Click(home.QuickActions.Children.OfType<System.Windows.Controls.Button>().Single(x => Equals(x.Tag, key)));
             if (trail.Now.Page != page || !home.Deck.IsVisible || !home.Footer.IsVisible || !home.FooterBack.IsEnabled || !home.FooterSettings.IsVisible || !home.FooterRefresh.IsVisible) throw new("Home column navigation footer " + key);
             if (page == "collections" && trail.Now.Tab != key) throw new("Wrong saved collection");
             if (key == "recent") await CheckRecentWallProof();
@@ -158,11 +158,11 @@ internal sealed partial class Skin
             Click(key == "vpn" ? NamedButton("Close settings") : page is "boxoffice" or "matchday" ? NamedButton("Back") : home.FooterBack);
             if (trail.Now.Page != "home") throw new("Home column Back " + key);
         }
-        Click(((System.Windows.Controls.Panel)home.Accounts).Children.OfType<System.Windows.Controls.Button>().Single(b => Equals(b.Tag, "8f2c433fe7f445fb8962af6d04458576")));
+        Click(home.Accounts.Children.OfType<System.Windows.Controls.Button>().Single(b => Equals(b.Tag, "8f2c433fe7f445fb8962af6d04458576")));
         if (trail.Now != new Place("playlist", "8f2c433fe7f445fb8962af6d04458576", "")) throw new("Playlist route");
         window.UpdateLayout();
         // Bounds are taken in home coordinates so the row check compares every card in one space.
-        var positions = Sections.Select(s => { var b = NamedButton(s.Item2); return ((System.Windows.Media.Visual)b).TransformToAncestor(home).TransformBounds(new(b.RenderSize)); }).ToArray();
+        var positions = Sections.Select(s => { var b = NamedButton(s.Item2); return b.TransformToAncestor(home).TransformBounds(new(b.RenderSize)); }).ToArray();
         if (Logical(home.Deck).OfType<System.Windows.Controls.Viewport3D>().Any()) throw new("Hanging or angled card remained");
         // Each section must share the first card's top within one pixel and begin no earlier than
         // the previous card's right edge. Here i indexes the card before r, because of Skip(1).
@@ -177,7 +177,7 @@ internal sealed partial class Skin
             var card = NamedButton(Sections[path.Port].Item2);
             // Card bounds are converted into the connector's space, where trace start points are
             // expressed.
-            var target = ((System.Windows.Media.Visual)card).TransformToVisual(flow).TransformBounds(new(card.RenderSize));
+            var target = card.TransformToVisual(flow).TransformBounds(new(card.RenderSize));
             if (!target.Contains(new System.Windows.Point(path.Start.X, path.Start.Y))) throw new("Unattached gateway path");
         }
         ProofImage("03-playlist", false);

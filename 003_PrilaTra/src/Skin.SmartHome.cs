@@ -51,7 +51,7 @@ sealed partial class Skin
         styleHook.OnError = ex => Hook.Log("SUBTITLE_STYLE " + ex.GetType().Name);
         InstallPrivatePlaylist();
         InitDesktopScreen();
-        Home.TrackSelectorInput(window, (Style)((FrameworkElement)home).FindResource("GalretoRails"));
+        Home.TrackSelectorInput(window, (Style)home.FindResource("GalretoRails"));
         ApplyGalretoHints(window);
         window.Title = "PRILATRA   ·   1.1.48";
         window.Icon = Home.Asset("home-z.png");

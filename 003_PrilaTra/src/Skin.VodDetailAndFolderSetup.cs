@@ -544,8 +544,8 @@ internal sealed partial class Skin
         var protectedData = MarkCrypt("Unprotect", File.ReadAllBytes(file));
         return JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(protectedData) ?? new();
     }
-    Style FlatStyle => (Style)((FrameworkElement)home).FindResource("Flat");
-    Style RowStyle => (Style)((FrameworkElement)home).FindResource("PlaylistRow");
+    Style FlatStyle => (Style)home.FindResource("Flat");
+    Style RowStyle => (Style)home.FindResource("PlaylistRow");
     static TextBlock Text(string t, double size = 15, string color = "#F3EDEE", bool bold = false) =>
         new()
         {

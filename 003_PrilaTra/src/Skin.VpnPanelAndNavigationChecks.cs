@@ -211,7 +211,7 @@ sealed partial class Skin
             await RepairLayout();
         }
         passed("repair36: nested Settings Left, native Enter/Space and Back restore the visible selected section; activation enters content.");
-        Click(((Panel)home.QuickActions).Children.OfType<Button>().Single(b => Equals(b.Tag, "favorites")));
+        Click(home.QuickActions.Children.OfType<Button>().Single(b => Equals(b.Tag, "favorites")));
         await RepairLayout();
         Button[] favoriteButtons = Logical(home.Deck).OfType<Button>().Where(b => Logical(b).OfType<AccentOrbit>().Any()).ToArray();
         if (favoriteButtons.Length != 3) throw new Exception("Favorites circular actions missing");
