@@ -164,12 +164,9 @@ internal sealed partial class Skin
         Grid.SetRow(status, 3);
         content.Children.Add(status);
         if (livePane is not null) ArrangeLive(area, right, content, folderTitle, left, gridHost, channels!, drawerHost, status, livePane);
-        var counterSource = (string?)null;
         c.counterCount = -1;
         c.folderPositions = new FolderPosition([]);
-        LoadedCatalog? loaded = null, exportFallback = null; ResidencyIdentity? found = null;
-        Action<Tile>? enterLiveGroup = null;
-        Action<string>? enterPosterGroup = null;
+        LoadedCatalog? loaded = null; ResidencyIdentity? found = null;
         c.render = 0;
         c.art = null; c.work = null;
         c.init = true;
@@ -183,11 +180,10 @@ internal sealed partial class Skin
         }
         c.liveFolderNames = new List<string>();
         c.livePinIds = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-        SectionDirectory? directory = null; IReadOnlyList<ProviderTitle>? archives = null;
         c.folderRead = null;
         c.forceRead = false;
         c.scopedExport = false;
-        bool stayed = false, restored = false, restoringChildFocus = false;
+        bool stayed = false, restoringChildFocus = false;
         long indexNoticeUntil = 0; Key indexNoticeTrigger = Key.None;
         LoadedCatalog? renderStore = null; UiDeliveryBurst? sideEntryBurst = null;
         // The page's first load and its failure, the focused element and card, the running wall
@@ -262,11 +258,10 @@ internal sealed partial class Skin
                     var trusted = found.IsTrustedBy(loaded);
                     if (trusted)
                     {
-                        restored = true;
                         var cached = SampledOpen(loaded, kind, pos.GroupId, pos.FolderDistance);
                         // The template is applied first, so the parts that HydrateDerivedDirectory
                         // looks up already exist.
-                        Dispatcher.Invoke(() => ((FrameworkElement)root).ApplyTemplate());
+                        Dispatcher.Invoke(() => root.ApplyTemplate());
                         Dispatcher.Invoke(() => HydrateDerivedDirectory(root, loaded, kind, pos.GroupId, pos.FolderDistance));
                         Dispatcher.Invoke(() =>
                         {
@@ -447,19 +442,19 @@ internal sealed partial class Skin
         if (wall || live)
         {
             left.Loaded += (_, _) => wheel.Init();
-            ((UIElement)left).MouseMove += (_, e) =>
+            left.MouseMove += (_, e) =>
             {
                 // The pointer area reaches 16 px above the list; outside it, or when the list is
                 // not in its active colour, the wheel prediction is dropped.
-                if ($"{left.Background}" != "#FF252633" || !PointerInArea(e.GetPosition(left), new(0, -16, left.ActualWidth, left.ActualHeight + 16))) { wheel.Unpredict("selector_mouse_move_outside"); return; }
+                if ($"{left.Background}" != "#FF252633" || !PointerInArea(e.GetPosition(left), new(0, -16, left.ActualWidth, left.ActualHeight + 16))) { wheel.ClearPrediction("selector_mouse_move_outside"); return; }
                 var pointer = GuidePointer(e.GetPosition(left)); var line = pointer.Index; var delta = pointer.Delta;
                 // Only guide lines 1 to 15 steer the wheel; other lines send 0.
                 wheel.Mouse(line is > 0 and < 16 ? Math.Sign(delta) : 0);
             };
-            ((UIElement)left).MouseLeave += (_, e) => { if ($"{left.Background}" == "#FF252633" && GuidePointer(e.GetPosition(left)).Index <= 0) wheel.HideGuide(); else wheel.Unpredict("selector_mouse_leave"); };
-            ((UIElement)left).AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((_, _) => { if ($"{left.Background}" == "#FF252633") wheel.ShowAnimated(true); }), true);
-            ((UIElement)left).AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.ExtentHeightChange == 0 && e.ViewportHeightChange == 0 && left.IsKeyboardFocusWithin && $"{left.Background}" == "#FF252633" && wheel.IsConstructed && !wheel.Busy) wheel.ShowAnimated(true); }));
-            ((UIElement)root).PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.Unpredict("selector_page_or_tab"); };
+            left.MouseLeave += (_, e) => { if ($"{left.Background}" == "#FF252633" && GuidePointer(e.GetPosition(left)).Index <= 0) wheel.HideGuide(); else wheel.ClearPrediction("selector_mouse_leave"); };
+            left.AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((_, _) => { if ($"{left.Background}" == "#FF252633") wheel.ShowAnimated(true); }), true);
+            left.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => { if (e.ExtentHeightChange == 0 && e.ViewportHeightChange == 0 && left.IsKeyboardFocusWithin && $"{left.Background}" == "#FF252633" && wheel.IsConstructed && !wheel.Busy) wheel.ShowAnimated(true); }));
+            root.PreviewKeyDown += (_, e) => { if (e.Key is Key.Up or Key.Down or Key.Left or Key.Home or Key.End) { RecordBeat(); wheel.ShowAnimated(true); } else if (e.Key is Key.PageUp or Key.PageDown or Key.Tab) wheel.ClearPrediction("selector_page_or_tab"); };
         }
         left.PreviewMouseLeftButtonDown += (s, e) => { if (Like<ListBoxItem>(e.OriginalSource) == null) e.Handled = true; else { RecordBeat(); wheel.ShowAnimated(true); } };
         left.PreviewKeyDown += (_, e) =>
@@ -476,7 +471,7 @@ internal sealed partial class Skin
         };
         if (live || wall)
         {
-            ((UIElement)root).KeyDown += (_, e) =>
+            root.KeyDown += (_, e) =>
             {
                 if (Keyboard.FocusedElement is TextBox or ComboBox) return;
                 // Navigation keys that nobody handled are swallowed here so they do not reach
@@ -484,7 +479,7 @@ internal sealed partial class Skin
                 if (!e.Handled && e.Key is Key.Enter or Key.Space or Key.Left or Key.Right) e.Handled = true;
             };
         }
-        ((UIElement)root).PreviewKeyDown += (_, e) =>
+        root.PreviewKeyDown += (_, e) =>
         {
             // Keys other than Left are never handled here; Back and BrowserBack also cancel the
             // page.
@@ -502,7 +497,7 @@ internal sealed partial class Skin
             {
                 RecordBeat();
                 ResetCatalogUpBurst(wall ? UpBurstCauses.WallPill : UpBurstCauses.Back);
-                wheel.Booted();
+                wheel.EnterContent();
                 // Opens a delivery burst of 4 with 700 after a side entry into the grid.
                 sideEntryBurst = new UiDeliveryBurst(4, 700, BurstCauses.EntrySide);
                 var lane = UiCatalogState.SuppressPrefetch(1) ? "deferred" : "posters";

@@ -33,25 +33,25 @@ internal sealed partial class Skin {
 	}
 	private void RequireRepairForeground(Window targetWindow=null) {
 		Window current=targetWindow??window;
-		IntPtr current_window=new System.Windows.Interop.WindowInteropHelper(current).Handle;
-		// For the main window the foreground handle may be a child, so its root ancestor (GA_ROOT)
+		IntPtr currentWindow=new System.Windows.Interop.WindowInteropHelper(current).Handle;
+		// For the main window the foreground handle may be a child, so its root owner (GA_ROOTOWNER)
 		// is compared; a given test window must be the foreground itself.
-		bool foreground=targetWindow==null? GetAncestor(GetForegroundWindow(),3)==current_window : GetForegroundWindow()==current_window;
+		bool foreground=targetWindow==null? GetAncestor(GetForegroundWindow(),3)==currentWindow : GetForegroundWindow()==currentWindow;
 		if(!current.IsActive || !foreground) throw new Exception("Keyboard UI checks require the isolated test window in the foreground.");
 	}
-	private async System.Threading.Tasks.Task RepairPressKey(Key key, bool repeat=false, bool shift=false, Action whileHeld=null, Window targetWindow=null) {
+	private async System.Threading.Tasks.Task PressNativeKey(Key key, bool repeat=false, bool shift=false, Action whileHeld=null, Window targetWindow=null) {
 		if(!TestPlayback) throw new InvalidOperationException("Keyboard proof requires isolated fixture");
 		RequireRepairForeground(targetWindow);
 		// The virtual key code is passed as keybd_event's key argument; the scan code argument is
 		// zero.
-		byte scanCode=(byte)KeyInterop.VirtualKeyFromKey(key);bool held=false,shiftHeld=false;
+		byte virtualKey=(byte)KeyInterop.VirtualKeyFromKey(key);bool held=false,shiftHeld=false;
 		try{if(shift){keybd_event(0x10,0,0,UIntPtr.Zero);shiftHeld=true;}
-			keybd_event(scanCode,0,0,UIntPtr.Zero);held=true;await System.Threading.Tasks.Task.Delay(90);RequireRepairForeground(targetWindow);
+			keybd_event(virtualKey,0,0,UIntPtr.Zero);held=true;await System.Threading.Tasks.Task.Delay(90);RequireRepairForeground(targetWindow);
 			// Two more down events without a release stand in for auto repeat while the key is
 			// held.
-			if(repeat){keybd_event(scanCode,0,0,UIntPtr.Zero);keybd_event(scanCode,0,0,UIntPtr.Zero);await System.Threading.Tasks.Task.Delay(90);}
+			if(repeat){keybd_event(virtualKey,0,0,UIntPtr.Zero);keybd_event(virtualKey,0,0,UIntPtr.Zero);await System.Threading.Tasks.Task.Delay(90);}
 			whileHeld?.Invoke();
-		} finally {if(held)keybd_event(scanCode,0,2,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,2,UIntPtr.Zero);}
+		} finally {if(held)keybd_event(virtualKey,0,KeyUpFlag,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,KeyUpFlag,UIntPtr.Zero);}
 		await System.Threading.Tasks.Task.Delay(160);await RepairLayout();
 	}
 	private async Task CheckPlayerKeyboardWake() {
@@ -70,7 +70,7 @@ internal sealed partial class Skin {
 					long beforeTime=player.Time;DateTime deadline=DateTime.UtcNow+TimeSpan.FromSeconds(6);
 					while((popup.IsOpen||controls.Visibility!=Visibility.Collapsed)&&DateTime.UtcNow<deadline)await System.Threading.Tasks.Task.Delay(80);
 					object focused=Prop(native,"Focused");if(popup.IsOpen||controls.Visibility!=Visibility.Collapsed||!(focused is bool value&&value))throw new Exception("Three-second hide did not return focus to the native video control");
-					await RepairPressKey(key,true,false,()=>{
+					await PressNativeKey(key,true,false,()=>{
 						if(!popup.IsOpen||player.IsPlaying||controls.IsKeyboardFocusWithin)throw new Exception("Held wake key activated playback or moved focus before release");
 					});
 					// A wake key must only reveal the transport: 200 ms of drift is allowed, but
@@ -78,7 +78,7 @@ internal sealed partial class Skin {
 					if(!popup.IsOpen||!controls.IsKeyboardFocusWithin||player.IsPlaying||Math.Abs(player.Time-beforeTime)>200||media!=Field(Field(window,"_tuner"),"_activeMedia"))throw new Exception("Native wake changed media, time or playback state instead of only revealing transport");
 				}
 				Call(native,"Focus");
-				await RepairPressKey(Key.Tab,false,true);
+				await PressNativeKey(Key.Tab,false,true);
 				if(!controls.IsKeyboardFocusWithin||player.IsPlaying)throw new Exception("Shift Tab did not enter the transport without changing playback");
 			}finally{Call(window,"CancelTransportWake");Call(window,"ShowControls");SetCursorPos(pointer.X,pointer.Y);if(wasPlaying)player.SetPause(false);}
 		} else throw new InvalidOperationException("Player keyboard fixture origin");
@@ -90,7 +90,7 @@ internal sealed partial class Skin {
 		UIElement restoreFocus=Keyboard.FocusedElement as UIElement;
 		// Z index 1900 keeps the overlay over the player; the spans cover every row and column,
 		// with at least one of each.
-		Grid overlay=new Grid{Background=(Brush)Brush("#EE050508"),Focusable=true};Panel.SetZIndex(overlay,1900);Grid.SetRowSpan(overlay,Math.Max(root.RowDefinitions.Count,1));Grid.SetColumnSpan(overlay,Math.Max(root.ColumnDefinitions.Count,1));
+		Grid overlay=new Grid{Background=Brush("#EE050508"),Focusable=true};Panel.SetZIndex(overlay,1900);Grid.SetRowSpan(overlay,Math.Max(root.RowDefinitions.Count,1));Grid.SetColumnSpan(overlay,Math.Max(root.ColumnDefinitions.Count,1));
 		Grid content=new Grid();overlay.Children.Add(content);LivePane pane=browserVideo;
 		if(pane?.HasAttachedVideo==true){
 			overlay.ColumnDefinitions.Add(new ColumnDefinition{Width=Star(3)});
@@ -113,7 +113,7 @@ internal sealed partial class Skin {
 		panel.Children.Add(hint);
 		// Setup allows four characters; entry allows up to twelve, so a longer stored PIN can
 		// still be typed.
-		PasswordBox box=new PasswordBox{Style=(Style)home.FindResource("GalretoPassword"),FontSize=23,MaxLength=setup?4:12,Margin=new Thickness(0,7,0,4),Height=38,Background=(Brush)Brush("#19141B"),Foreground=(Brush)Brush("#FFFFFF"),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center};
+		PasswordBox box=new PasswordBox{Style=(Style)home.FindResource("GalretoPassword"),FontSize=23,MaxLength=setup?4:12,Margin=new Thickness(0,7,0,4),Height=38,Background=Brush("#19141B"),Foreground=Brush("#FFFFFF"),HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center};
 		AutomationProperties.SetName(box,"Parental PIN");
 		panel.Children.Add(box);
 		UniformGrid numbers=new UniformGrid{Columns=3,Rows=4};
@@ -273,9 +273,9 @@ internal sealed partial class Skin {
 		Grid brand=window.FindName("IdleBackground") as Grid;if(brand==null)return;
 		Image logo=Logical(brand).OfType<Image>().FirstOrDefault();
 		if(logo!=null){logo.Source=Home.Asset("home-z.png");logo.Width=84;logo.Height=84;logo.Opacity=1;AutomationProperties.SetName(logo,"PrilaTra");}
-		brand.Background=(Brush)Brush("#000000");
+		brand.Background=Brush("#000000");
 		idleMessage=window.FindName("IdleBackgroundText") as TextBlock;
-		if(idleMessage!=null){idleMessage.Text=L("Choose a title to play","یک عنوان برای پخش انتخاب کنید");idleMessage.Foreground=(Brush)Brush("#DBD3DF");}
+		if(idleMessage!=null){idleMessage.Text=L("Choose a title to play","یک عنوان برای پخش انتخاب کنید");idleMessage.Foreground=Brush("#DBD3DF");}
 	}
 	private void StartTune(Tile row) {
 		YieldCatalogToPlayer();
@@ -352,8 +352,8 @@ internal sealed partial class Skin {
 		}
 		else if(!observed.First) {
 			// Twelve seconds without a frame changes the status from opening to waiting.
-			bool current=age>=12000;why=current ? "No video frame received yet." : "Opening stream…";
-			if(current && !observed.Late){observed.Late=true;TraceTune("NO_FRAME","waiting",kind,observed.Decoded,observed.Displayed);}
+			bool late=age>=12000;why=late ? "No video frame received yet." : "Opening stream…";
+			if(late && !observed.Late){observed.Late=true;TraceTune("NO_FRAME","waiting",kind,observed.Decoded,observed.Displayed);}
 		}
 		// A host recovery message overrides every status computed above.
 		string recovery=Host.PlaybackRecoveryStatus;if(!string.IsNullOrEmpty(recovery))why=recovery;

@@ -135,7 +135,7 @@ private Grid AccountForm(string id)
  var result=Text("",14,"#F383A7",false);existing.Children.Add(result);
  // The form keeps its state in PlaylistEditor, the closure its locals describe: its save resolves a
  // DNS code through the provider panel, writes the portal marker for MAG and commits the session.
- var editor=new PlaylistEditor{id=id,owner=this,p=existing,result=result,type=type,m3=m3,xt=xt,mag=mag,server=server,user=user,pass=pass,m3u=m3u,portalUrl=portalUrl,mac=mac,epg=epg,name=name,account=a,cfg=cfg};
+ var editor=new PlaylistEditor{id=id,owner=this,p=existing,result=result,type=type,m3uFields=m3,xtreamFields=xt,portalFields=mag,server=server,user=user,pass=pass,m3u=m3u,portalUrl=portalUrl,mac=mac,epg=epg,name=name,account=a,cfg=cfg};
  existing.Children.Add(Choice("Save playlist",editor.SavePlaylistAsync));
  if(a!=null)existing.Children.Add(Choice("Remove playlist",editor.RemovePlaylist));
  return p;
@@ -264,7 +264,7 @@ private Grid SettingsFrame(string tab,out StackPanel body)
  sections.PreviewKeyDown+=delegate(object _,KeyEventArgs e)
  {
   // Left/Right moves between sections; Up/Down is swallowed so the selected row stays put.
-  int index=Array.FindIndex(buttons.ToArray(),n=>(bool)n.IsKeyboardFocusWithin);if(index<0)return;int next=index;
+  int index=Array.FindIndex(buttons.ToArray(),n=>n.IsKeyboardFocusWithin);if(index<0)return;int next=index;
   if(e.Key==Key.Left||e.Key==Key.Right){e.Handled=true;next=index+(e.Key==Key.Left?-1:1);}
   else if(e.Key==Key.Up||e.Key==Key.Down)e.Handled=true;
   if(next!=index&&next>=0&&next<buttons.Count)buttons[next].Focus();
