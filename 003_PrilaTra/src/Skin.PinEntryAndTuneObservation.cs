@@ -31,7 +31,7 @@ internal sealed partial class Skin {
 		RelayHost.Core?.SetPlaybackActive(playing);
 		pendingVpn?.Core.SetPlaybackActive(playing);
 	}
-	private void RequireRepairForeground(Window targetWindow=null) {
+	private void RequireForeground(Window targetWindow=null) {
 		Window current=targetWindow??window;
 		IntPtr currentWindow=new System.Windows.Interop.WindowInteropHelper(current).Handle;
 		// For the main window the foreground handle may be a child, so its root owner (GA_ROOTOWNER)
@@ -41,18 +41,18 @@ internal sealed partial class Skin {
 	}
 	private async System.Threading.Tasks.Task PressNativeKey(Key key, bool repeat=false, bool shift=false, Action whileHeld=null, Window targetWindow=null) {
 		if(!TestPlayback) throw new InvalidOperationException("Keyboard proof requires isolated fixture");
-		RequireRepairForeground(targetWindow);
+		RequireForeground(targetWindow);
 		// The virtual key code is passed as keybd_event's key argument; the scan code argument is
 		// zero.
 		byte virtualKey=(byte)KeyInterop.VirtualKeyFromKey(key);bool held=false,shiftHeld=false;
 		try{if(shift){keybd_event(0x10,0,0,UIntPtr.Zero);shiftHeld=true;}
-			keybd_event(virtualKey,0,0,UIntPtr.Zero);held=true;await System.Threading.Tasks.Task.Delay(90);RequireRepairForeground(targetWindow);
+			keybd_event(virtualKey,0,0,UIntPtr.Zero);held=true;await System.Threading.Tasks.Task.Delay(90);RequireForeground(targetWindow);
 			// Two more down events without a release stand in for auto repeat while the key is
 			// held.
 			if(repeat){keybd_event(virtualKey,0,0,UIntPtr.Zero);keybd_event(virtualKey,0,0,UIntPtr.Zero);await System.Threading.Tasks.Task.Delay(90);}
 			whileHeld?.Invoke();
 		} finally {if(held)keybd_event(virtualKey,0,KeyUpFlag,UIntPtr.Zero);if(shiftHeld)keybd_event(0x10,0,KeyUpFlag,UIntPtr.Zero);}
-		await System.Threading.Tasks.Task.Delay(160);await RepairLayout();
+		await System.Threading.Tasks.Task.Delay(160);await SettleLayout();
 	}
 	private async Task CheckPlayerKeyboardWake() {
 		if((Environment.GetEnvironmentVariable("GALRETO_SKIN_SMOKE")=="playback"&&fromPlayer) && NativePlayer is LibVLCSharp.Shared.MediaPlayer player){
@@ -61,9 +61,9 @@ internal sealed partial class Skin {
 			// the checks.
 			object native=Field(window,"_videoView"),media=Field(Field(window,"_tuner"),"_activeMedia");bool wasPlaying=player.IsPlaying;TestPoint pointer;GetCursorPos(out pointer);
 			try{player.SetPause(true);await System.Threading.Tasks.Task.Delay(200);window.Activate();Call(window,"ShowControls");
-				Point target=controls.PointToScreen(new Point(2,2));SetCursorPos((int)target.X,(int)target.Y);await RepairLayout();
+				Point target=controls.PointToScreen(new Point(2,2));SetCursorPos((int)target.X,(int)target.Y);await SettleLayout();
 				foreach(Key key in new[]{Key.Up,Key.Down,Key.Enter,Key.Tab}){
-					Call(window,"ShowControls");await RepairLayout();
+					Call(window,"ShowControls");await SettleLayout();
 					if(playSwitch?.Focus()!=true)throw new Exception("Play/Pause cannot be focused before hiding");
 					// Each key waits up to six seconds for the controls to auto hide before it is
 					// sent.

@@ -159,7 +159,7 @@ namespace PrilaTra
 					fixture.Children.Add(stack);
 					CategoryControls(stack, "repair36-fixture", Enumerable.Range(1, 60).Select(i => "Folder " + i).ToList());
 					home.Surface(fixture, true, false, false);
-					await RepairLayout();
+					await SettleLayout();
 					CheckPlainListScroll(Logical(fixture).OfType<ListBox>().Single());
 					options.SetPin("4219");
 					parentAdmin = true;
@@ -171,7 +171,7 @@ namespace PrilaTra
 					// folders to appear.
 					for (int attempt = 0; attempt < 300; attempt++)
 					{
-						await RepairLayout();
+						await SettleLayout();
 						folders = Logical(page).OfType<ListBox>().FirstOrDefault(x => AutomationProperties.GetName(x) == "Parental folders");
 						if (folders != null && folders.Items.Count > 10) break;
 						await Task.Delay(30);

@@ -180,14 +180,14 @@ sealed partial class Skin
         // home-page elements.
         if (!TestPlayback || trail.Now.Page != "home") throw new InvalidOperationException("Repair fixture origin");
         window.Activate();
-        await RepairLayout();
+        await SettleLayout();
         // Both Enter and Space go through the same section round trip, and settings are closed at
         // the end of each pass.
         foreach (Key activate in new[] { Key.Enter, Key.Space })
         {
             Click(home.FooterSettings);
             Click(NamedButton("Clock format"));
-            await RepairLayout();
+            await SettleLayout();
             Button option = NamedButton("12-hour");
             if (!option.Focus()) throw new Exception("Clock option cannot receive focus");
             Grid settingsFrame = Logical(home.Deck).OfType<Grid>().Single(x => x.Tag is SettingsFrameParts);
@@ -208,11 +208,11 @@ sealed partial class Skin
             returned = trail.Now;
             if (returned == null || returned.Page != "settings" || returned.Tab != "setup" || !NamedButton("Setup").IsKeyboardFocused) throw new Exception("Settings Back must first restore its section, not leave Settings");
             Click(NamedButton("Close settings"));
-            await RepairLayout();
+            await SettleLayout();
         }
         passed("repair36: nested Settings Left, native Enter/Space and Back restore the visible selected section; activation enters content.");
         Click(home.QuickActions.Children.OfType<Button>().Single(b => Equals(b.Tag, "favorites")));
-        await RepairLayout();
+        await SettleLayout();
         Button[] favoriteButtons = Logical(home.Deck).OfType<Button>().Where(b => Logical(b).OfType<AccentOrbit>().Any()).ToArray();
         if (favoriteButtons.Length != 3) throw new Exception("Favorites circular actions missing");
         await CheckFavoriteOrbitOwnership(favoriteButtons);
@@ -230,7 +230,7 @@ sealed partial class Skin
                     {
                         button.Width = button.Height = diameter;
                         button.LayoutTransform = new ScaleTransform(scale, scale);
-                        await RepairLayout();
+                        await SettleLayout();
                         Ellipse track = Logical(button).OfType<Ellipse>().Single();
                         AccentOrbit orbit = Logical(button).OfType<AccentOrbit>().Single();
                         foreach (double degrees in new[] { 0.0, 45, 90, 180, 270, 359 })
@@ -247,13 +247,13 @@ sealed partial class Skin
             }
             finally { button.Width = oldWidth; button.Height = oldHeight; button.LayoutTransform = oldTransform; }
         }
-        await RepairLayout(); ProofImage("repair36-favorite-rim");
+        await SettleLayout(); ProofImage("repair36-favorite-rim");
         GoBack();
         passed("repair36: Favorites moon centers lie on the rendered rim at three diameters and 100/125/150% layout scaling; actual monitor DPI remains a separate test.");
         await CheckParentalFolderLists();
         passed("repair36: actual Category and Parental list templates hide overflowing scroll tracks, preserve wheel movement and reach the last row.");
     }
-    async Task RepairLayout()
+    async Task SettleLayout()
     {
         window.UpdateLayout();
         // Waiting for ApplicationIdle lets queued bindings, templates and focus changes run.
@@ -291,7 +291,7 @@ sealed partial class Skin
         {
             SetCursorPos((int)Math.Round(screen.X), (int)Math.Round(screen.Y));
             Mouse.Synchronize();
-            await RepairLayout();
+            await SettleLayout();
         }
         try
         {
@@ -328,13 +328,13 @@ sealed partial class Skin
     async Task CheckManagedListScroll()
     {
         if (trail.Now.Page != "settings" || trail.Now.Tab != "playlists") Show("settings", "playlists", "settings");
-        await RepairLayout();
+        await SettleLayout();
         CheckPlainListScroll(NamedList("Category management list"));
         GoBack();
         // The parental list holds the playlist's folders, so it has rows without a saved rule;
         // the program keeps no parental rules to seed it with.
         Show("settings", "parental", "settings");
-        await RepairLayout();
+        await SettleLayout();
         CheckPlainListScroll(NamedList("Parental rules list"));
     }
     static void CheckPlainListScroll(ListBox list)

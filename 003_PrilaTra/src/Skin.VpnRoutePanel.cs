@@ -281,17 +281,17 @@ internal sealed partial class Skin
             // fails.
             for (int i = 0; i < 50 && !drawn.OnlyActiveDrawn(); i++)
             {
-                await Task.Delay(20); await owner.RepairLayout();
+                await Task.Delay(20); await owner.SettleLayout();
             }
             if (!drawn.OnlyActiveDrawn()) throw new Exception("Favorites orbit did not follow the last input device.");
         }
 
         internal async Task MovePointerAsync(Point point)
         {
-            owner.RequireRepairForeground(null);
+            owner.RequireForeground(null);
             // Screen coordinates are cut to whole pixels by the int cast.
             if (!SetCursorPos((int)point.X, (int)point.Y)) throw new Exception("Could not move the Favorites fixture pointer.");
-            await Task.Delay(40); await owner.RepairLayout();
+            await Task.Delay(40); await owner.SettleLayout();
         }
     }
 
