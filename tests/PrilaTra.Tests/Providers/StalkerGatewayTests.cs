@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Web;
 using PrilaTra.Core;
 
@@ -87,8 +88,49 @@ public class StalkerGatewayTests
         using var gateway = new StalkerGateway(portal.Root, Mac);
 
         var text = await gateway.Read("get_live_streams", null!, CancellationToken.None);
-        Assert.Equal(["10", "11", "12"], System.Text.Json.JsonDocument.Parse(text).RootElement.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
+        Assert.Equal(new[] { "10", "11", "12" }.Select(id => StalkerPortal.Numeric("live", id)), System.Text.Json.JsonDocument.Parse(text).RootElement.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
         Assert.Contains(portal.Requests, u => u.Contains("action=get_ordered_list&JsHttpRequest=1-xml&genre=*&p=2"));
+    }
+
+    [Fact]
+    public async Task Movies_and_a_shows_episodes_are_listed_under_numeric_ids_and_play_through_vod_links()
+    {
+        // Episodes answer only when the show's own portal id is asked for; links only for vod.
+        using var portal = new Loopback(r =>
+        {
+            var q = HttpUtility.ParseQueryString(r.Url!.Query);
+            var js = (q["type"], q["action"]) switch
+            {
+                (_, "handshake") => """{"token":"T1"}""",
+                (_, "get_profile") => """{"id":"7"}""",
+                ("movie", _) => """{"total_items":2,"data":[{"id":"501","title":"Film","screenshot_uri":"","rating_imdb":"7.1","cmd":"/media/501.mpg"},{"id":"502","title":"Other","screenshot_uri":"img/502.jpg","rating_imdb":{"kinopoisk":"6.5"},"cmd":"/media/502.mpg"}]}""",
+                ("series", _) => """{"total_items":1,"data":[{"id":"shows/9","name":"Show","cover":"c/9.jpg"}]}""",
+                ("episode", _) => q["movie_id"] != "shows/9" ? """{"total_items":0,"data":[]}""" : """{"total_items":1,"data":[{"id":"http://vod.local/ep?f=1","title":"Show S02E03","cmd":"/media/ep1.mpg"}]}""",
+                ("vod", "create_link") => "{\"cmd\":\"ffrt http://vod.local/play?c=" + Uri.EscapeDataString(q["cmd"]!) + "\"}",
+                _ => null
+            };
+            return js is null ? (500, "") : (200, "{\"js\":" + js + "}");
+        });
+        using var gateway = new StalkerGateway(portal.Root, Mac);
+        using var player = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        async Task<string?> Play(string kind, string id)
+        {
+            using var reply = await player.GetAsync(new Uri(gateway.Login.Server, $"{kind}/portal/{gateway.Login.Pass}/{id}.mp4"));
+            return reply.Headers.Location?.AbsoluteUri;
+        }
+
+        var movies = JsonDocument.Parse(await gateway.Read("get_vod_streams", null!, CancellationToken.None)).RootElement;
+        Assert.Equal(new[] { "501", "502" }.Select(id => StalkerPortal.Numeric("movie", id)), movies.EnumerateArray().Select(m => m.GetProperty("id").GetString()));
+        // An empty poster stays empty and a relative one is read from the portal's folder.
+        Assert.Equal(["", portal.Root + "img/502.jpg"], movies.EnumerateArray().Select(m => m.GetProperty("stream_icon").GetString()));
+        Assert.Equal("http://vod.local/play?c=%2Fmedia%2F502.mpg", await Play("movie", movies[1].GetProperty("id").GetString()!));
+
+        var show = JsonDocument.Parse(await gateway.Read("get_series", null!, CancellationToken.None)).RootElement[0];
+        Assert.Equal(portal.Root + "c/9.jpg", show.GetProperty("cover").GetString());
+        var info = JsonDocument.Parse(await gateway.Read("get_series_info", show.GetProperty("series_id").GetString()!, CancellationToken.None)).RootElement;
+        var episode = Assert.Single(info.GetProperty("episodes").GetProperty("2").EnumerateArray());
+        Assert.Equal(("Show S02E03", 3), (episode.GetProperty("title").GetString(), episode.GetProperty("episode_num").GetInt32()));
+        Assert.Equal("http://vod.local/play?c=%2Fmedia%2Fep1.mpg", await Play("series", episode.GetProperty("id").GetString()!));
     }
 
     [Theory]
