@@ -357,12 +357,10 @@ internal sealed partial class Skin
                 var i = n;
                 orbs[n].PreviewKeyDown += (_, e) =>
                 {
-                    // The arrow keys and Space are checked together with the index, so Space on
-                    // the second or third button moves focus back one button; only on the first
-                    // button does Space raise a click. Down or Right on the last button falls
-                    // through.
+                    // Down or Right on the last button and Up or Left on the first fall through;
+                    // Space raises a click on each button.
                     if (e.Key is Key.Down or Key.Right && i < 2) { orbs[i + 1].Focus(); e.Handled = true; }
-                    else if (e.Key is Key.Up or Key.Left or Key.Space && i > 0) { orbs[i - 1].Focus(); e.Handled = true; }
+                    else if (e.Key is Key.Up or Key.Left && i > 0) { orbs[i - 1].Focus(); e.Handled = true; }
                     else if (e.Key == Key.Space) { orbs[i].RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); e.Handled = true; }
                 };
             }

@@ -85,9 +85,10 @@ internal sealed partial class Skin
             var actions=new Grid{Margin=new Thickness(1,6,1,0)};scroll.Children.Add(actions);
             AutomationProperties.SetAutomationId(actions,"SearchKeyboardActions");
             // Deletion removes only the character before the caret and ignores any selection; at
-            // position zero it does nothing.
-            void Backspace(){if(box.SelectionStart>0)box.Text=box.Text.Remove(box.SelectionStart-1,1);box.Focus();}
-            var space=CatalogButton(L("Space","فاصله"),()=>{int start=box.SelectionStart;box.Text=box.Text.Insert(start,"​ ");box.Focus();});
+            // position zero it does nothing. Setting Text puts the caret at the start, so each edit
+            // puts it back after the change.
+            void Backspace(){int start=box.SelectionStart;if(start>0){box.Text=box.Text.Remove(start-1,1);box.SelectionStart=start-1;}box.Focus();}
+            var space=CatalogButton(L("Space","فاصله"),()=>{int start=box.SelectionStart;box.Text=box.Text.Insert(start,"​ ");box.SelectionStart=start+2;box.Focus();});
             var delete=CatalogButton(L("Delete","حذف"),Backspace);
             var clear=CatalogButton(L("Clear","پاک کردن"),()=>{box.Text="";search.submittedWhole=null;placeholder.Visibility=Visibility.Visible;invalidate?.Invoke();memory.Remember(box.Text,"",-1,search.whole);search.Publish(search.whole);box.Focus();});
             var ok=CatalogButton(L("OK","تأیید"),()=>{box.Focus();search.Run(true);});
@@ -96,7 +97,7 @@ internal sealed partial class Skin
             foreach(var action in new[]{space,delete,clear,ok}){if(actions.ColumnDefinitions.Count>0)actions.ColumnDefinitions.Add(new(){Width=new GridLength(2)});Grid.SetColumn(action,actions.ColumnDefinitions.Count);actions.ColumnDefinitions.Add(new(){Width=Star(action==space?4:2)});action.Margin=new Thickness(0);actions.Children.Add(action);}
             // "X" and "✓" are special cells for backspace and submit; every other cell inserts its
             // text at the caret.
-            void FillKeyboard(){chars.Children.Clear();foreach(var key in SearchLayouts.Cells(SearchLayouts.All[languageIndex]))chars.Children.Add(KeyCap(key,()=>{if(key=="X")Backspace();else if(key=="✓"){box.Focus();search.Run(true);}else{int start=box.SelectionStart;box.Text=box.Text.Insert(start,key);box.Focus();}}));}
+            void FillKeyboard(){chars.Children.Clear();foreach(var key in SearchLayouts.Cells(SearchLayouts.All[languageIndex]))chars.Children.Add(KeyCap(key,()=>{if(key=="X")Backspace();else if(key=="✓"){box.Focus();search.Run(true);}else{int start=box.SelectionStart;box.Text=box.Text.Insert(start,key);box.SelectionStart=start+key.Length;box.Focus();}}));}
             FillKeyboard();
             language.Click+=(_,_)=>{languageIndex=(languageIndex+1)%SearchLayouts.All.Length;language.Content=SearchLayouts.All[languageIndex].Label;FillKeyboard();box.Focus();};
             // Narrowing the scope rotates the keyboard among the EN and FA layouts only when the

@@ -269,8 +269,8 @@ private Grid SettingsFrame(string tab,out StackPanel body)
   else if(e.Key==Key.Up||e.Key==Key.Down)e.Handled=true;
   if(next!=index&&next>=0&&next<buttons.Count)buttons[next].Focus();
  };
- // Right moves to the last option of the content.
- content.PreviewKeyDown+=delegate(object _,KeyEventArgs e){if(e.Key!=Key.Right)return;var value=FocusableControls(content).LastOrDefault();if(value!=null){e.Handled=true;value.Focus();}};
+ // Right moves to the last option of the content, unless the focused control takes the arrow.
+ content.PreviewKeyDown+=delegate(object _,KeyEventArgs e){if(e.Key!=Key.Right||SettingsArrowBelongsToControl(Keyboard.FocusedElement))return;var value=FocusableControls(content).LastOrDefault();if(value!=null){e.Handled=true;value.Focus();}};
  // Splitting is queued at Input priority so it runs after the current layout pass, both on resize
  // and on first load.
  region.SizeChanged+=delegate{region.Dispatcher.BeginInvoke(DispatcherPriority.Input,new Action(SplitRegions));};
