@@ -85,8 +85,8 @@ internal sealed partial class Skin
             var actions=new Grid{Margin=new Thickness(1,6,1,0)};scroll.Children.Add(actions);
             AutomationProperties.SetAutomationId(actions,"SearchKeyboardActions");
             // Deletion removes only the character before the caret and ignores any selection; at
-            // position zero it does nothing. Setting Text puts the caret at the start, so each edit
-            // puts it back after the change.
+            // position zero it does nothing. Setting Text puts the caret at the start, so this edit,
+            // Space and the character keys put it back after their change.
             void Backspace(){int start=box.SelectionStart;if(start>0){box.Text=box.Text.Remove(start-1,1);box.SelectionStart=start-1;}box.Focus();}
             var space=CatalogButton(L("Space","فاصله"),()=>{int start=box.SelectionStart;box.Text=box.Text.Insert(start,"​ ");box.SelectionStart=start+2;box.Focus();});
             var delete=CatalogButton(L("Delete","حذف"),Backspace);

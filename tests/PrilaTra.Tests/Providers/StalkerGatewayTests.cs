@@ -88,7 +88,7 @@ public class StalkerGatewayTests
         using var gateway = new StalkerGateway(portal.Root, Mac);
 
         var text = await gateway.Read("get_live_streams", null!, CancellationToken.None);
-        Assert.Equal(new[] { "10", "11", "12" }.Select(id => StalkerPortal.Numeric("live", id)), System.Text.Json.JsonDocument.Parse(text).RootElement.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
+        Assert.Equal(new[] { "10", "11", "12" }.Select(id => StalkerPortal.Numeric("live", id)), JsonDocument.Parse(text).RootElement.EnumerateArray().Select(e => e.GetProperty("id").GetString()));
         Assert.Contains(portal.Requests, u => u.Contains("action=get_ordered_list&JsHttpRequest=1-xml&genre=*&p=2"));
     }
 
